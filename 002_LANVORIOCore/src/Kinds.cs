@@ -1,0 +1,155 @@
+namespace LANVORIO.Core;
+
+public enum CollisionShapeKind
+{
+    Box = 0,
+    Sphere = 1,
+    Capsule = 2,
+    ConvexMesh = 3,
+    TriangleMesh = 4,
+}
+
+public enum CustomMaterialKind
+{
+    Standard = 0,
+    Glass = 1,
+    Game = 2,
+    Multilayer = 3,
+    Instance = 4,
+}
+
+public enum CustomPivot
+{
+    BottomCenter = 0,
+    Center = 1,
+    Original = 2,
+}
+
+public enum CustomUpAxis
+{
+    Y = 0,
+    Z = 1,
+}
+
+/// <summary>
+/// Byte-backed, so values must fit in 0..255.
+/// </summary>
+public enum DecalObjects : byte
+{
+    Static = 0,
+    OfType = 1,
+    Dynamic = 2,
+    All = 3,
+}
+
+public enum ElementKind
+{
+    Light = 0,
+    Particle = 1,
+    Effect = 2,
+    Sound = 3,
+    Decal = 4,
+    Door = 5,
+    Entity = 6,
+    Occluder = 7,
+    CustomSound = 8,
+    Interior = 9,
+}
+
+public enum LightKind
+{
+    Point = 0,
+    Spot = 1,
+    Area = 2,
+}
+
+public enum MaterialParameterType
+{
+    Float = 0,
+    Color = 1,
+    Vector = 2,
+    Resource = 3,
+    Name = 4,
+    Bool = 5,
+}
+
+public enum ModalKind
+{
+    Move = 0,
+    Rotate = 1,
+    Scale = 2,
+}
+
+public enum NoteKind
+{
+    Point = 0,
+    Objects = 1,
+    Line = 2,
+    Box = 3,
+}
+
+public enum PlacementSupport
+{
+    Unsupported = 0,
+    StaticMesh = 1,
+    InstancedMesh = 2,
+    NodeTransform = 3,
+    CollisionActor = 4,
+}
+
+public enum SoundPlayback
+{
+    Loop = 0,
+    Interval = 1,
+}
+
+public enum SurfaceKind : byte
+{
+    Standard = 0,
+    Multilayer = 1,
+    Glass = 2,
+    Decal = 3,
+    Emissive = 4,
+    Foliage = 5,
+    Window = 6,
+    Water = 7,
+    Hidden = 8,
+    LightGradient = 9,
+}
+
+public enum TextureEncoding : byte
+{
+    BC1 = 0,
+    BC2 = 1,
+    BC3 = 2,
+    BC4 = 3,
+    BC5 = 4,
+    BC7 = 5,
+    R8 = 6,
+    Rgba8 = 7,
+}
+
+/// <summary>
+/// Single-bit flags that can be combined; the ushort backing allows exactly these 16 bits.
+/// </summary>
+[Flags]
+public enum TrafficLaneFlags : ushort
+{
+    None = 0,
+    FromRoadSpline = 1,
+    Bidirectional = 2,
+    PatrolRoute = 4,
+    Pavement = 8,
+    Road = 16,
+    Intersection = 32,
+    NeverDeadEnd = 64,
+    TrafficDisabled = 128,
+    CrossWalk = 256,
+    GPSOnly = 512,
+    ShowDebug = 1024,
+    Blockade = 2048,
+    Yield = 4096,
+    NoAIDriving = 8192,
+    Highway = 16384,
+    NoAutodrive = 32768,
+}

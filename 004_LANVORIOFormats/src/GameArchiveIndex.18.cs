@@ -1,0 +1,5 @@
+namespace LANVORIO.Formats;
+
+public sealed partial class GameArchiveIndex : IDisposable
+{
+}
