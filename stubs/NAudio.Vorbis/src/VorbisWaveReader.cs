@@ -1,0 +1,50 @@
+// Stand-in for NAudio.Vorbis (not served): a WaveStream that decodes an OGG Vorbis file through NVorbis
+// and hands on 32-bit float samples, as the custom-sound importer reads it.
+using NAudio.Wave;
+using NVorbis;
+
+namespace NAudio.Vorbis;
+
+public sealed class VorbisWaveReader : WaveStream, ISampleProvider
+{
+    private readonly VorbisReader reader;
+    private float[] scratch = [];
+
+    public VorbisWaveReader(string fileName)
+    {
+        reader = new VorbisReader(fileName);
+        WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(reader.SampleRate, reader.Channels);
+    }
+
+    public override WaveFormat WaveFormat { get; }
+
+    public override long Length => reader.TotalSamples * WaveFormat.BlockAlign;
+
+    public override long Position
+    {
+        get => reader.SamplePosition * WaveFormat.BlockAlign;
+        set => reader.SamplePosition = value / WaveFormat.BlockAlign;
+    }
+
+    public override int Read(byte[] buffer, int offset, int count)
+    {
+        int floats = count / sizeof(float);
+        if (scratch.Length < floats) scratch = new float[floats];
+        int read = Read(scratch, 0, floats);
+        Buffer.BlockCopy(scratch, 0, buffer, offset, read * sizeof(float));
+        return read * sizeof(float);
+    }
+
+    public int Read(float[] buffer, int offset, int count)
+    {
+        // NVorbis reads whole sample frames; the count is cut to a multiple of the channel count.
+        count -= count % WaveFormat.Channels;
+        return reader.ReadSamples(buffer, offset, count);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) reader.Dispose();
+        base.Dispose(disposing);
+    }
+}
