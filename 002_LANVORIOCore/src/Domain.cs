@@ -4,25 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace LANVORIO.Core;
 
-public readonly record struct Bounds3(Vector3 Min, Vector3 Max)
-{
-    public static Bounds3 From(IEnumerable<Vector3> points)
-    {
-        var any = false;
-        var min = Vector3.Zero;
-        var max = Vector3.Zero;
-        foreach (var point in points)
-        {
-            // The first point seeds both corners so the zero start value never leaks into the
-            // result.
-            if (!any) { min = max = point; any = true; continue; }
-            min = Vector3.Min(min, point); max = Vector3.Max(max, point);
-        }
-        if (!any) throw new ArgumentException("Bounds require at least one point.", nameof(points));
-        return new(min, max);
-    }
-}
-
 public sealed record CustomSubmesh(
     int Material,
     Vector3[] Positions,

@@ -11,15 +11,16 @@ public static partial class EdgeAlignment
 
     public static PlacementTransform Apply(PlacementTransform transform, Result result)
     {
-        var applied = transform;
+        var applied = transform with
+        {
+            Position = transform.Position + Coordinates.ViewToGame(result.Shift),
 
-        applied.Position = transform.Position + Coordinates.ViewToGame(result.Shift);
-
-        // A zero turn keeps the stored rotation exactly, avoiding renormalisation drift.
-        applied.Rotation = result.Turn == 0f
+            // A zero turn keeps the stored rotation exactly, avoiding renormalisation drift.
+            Rotation = result.Turn == 0f
             ? transform.Rotation
             : Quaternion.Normalize(Quaternion.Concatenate(transform.Rotation,
-                Quaternion.CreateFromAxisAngle(Vector3.UnitZ, result.Turn)));
+                Quaternion.CreateFromAxisAngle(Vector3.UnitZ, result.Turn)))
+        };
 
         return applied;
     }

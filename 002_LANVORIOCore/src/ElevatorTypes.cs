@@ -127,7 +127,7 @@ public static class ElevatorTypes
         // Atan2(-x, y) is zero when the turned +Y still points along +Y and 90 when it points
         // along -X. For example, a cabin turned so +Y lands on -X, with CabinYaw 0, gives yaw 90.
         var yaw = MathF.Atan2(-up.X, up.Y) * 180 / MathF.PI - type.CabinYaw;
-        return new(id, name, type.Key, cabin.Position, yaw,
+        return new ElevatorDefinition(id, name, type.Key, cabin.Position, yaw,
             ImmutableCollectionsMarshal.AsImmutableArray<ElevatorFloor>(
             [
                 new(0, ElevatorDefinition.DefaultFloorName(0)),

@@ -3,13 +3,6 @@ using System.Numerics;
 
 namespace LANVORIO.Core;
 
-/// <summary>Shape of a junction.</summary>
-public enum JunctionStyle
-{
-    Default,
-    Offset,
-}
-
 /// <summary>
 /// A junction of road arms around a center point.
 /// </summary>

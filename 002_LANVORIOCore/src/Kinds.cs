@@ -7,6 +7,9 @@ public enum CollisionShapeKind
     Capsule = 2,
     ConvexMesh = 3,
     TriangleMesh = 4,
+    Cylinder = 5,
+    Plane = 6,
+    Convex = ConvexMesh,
 }
 
 public enum CustomMaterialKind
@@ -16,19 +19,6 @@ public enum CustomMaterialKind
     Game = 2,
     Multilayer = 3,
     Instance = 4,
-}
-
-public enum CustomPivot
-{
-    BottomCenter = 0,
-    Center = 1,
-    Original = 2,
-}
-
-public enum CustomUpAxis
-{
-    Y = 0,
-    Z = 1,
 }
 
 /// <summary>
@@ -71,6 +61,8 @@ public enum MaterialParameterType
     Resource = 3,
     Name = 4,
     Bool = 5,
+    Scalar = Float,
+    Texture = Resource,
 }
 
 public enum ModalKind
@@ -95,6 +87,10 @@ public enum PlacementSupport
     InstancedMesh = 2,
     NodeTransform = 3,
     CollisionActor = 4,
+    InvisibleBoundary = 5,
+    EditableDecal = 6,
+    EditableEntity = 7,
+    None = Unsupported,
 }
 
 public enum SoundPlayback
@@ -115,6 +111,7 @@ public enum SurfaceKind : byte
     Water = 7,
     Hidden = 8,
     LightGradient = 9,
+    Hologram = 10,
 }
 
 public enum TextureEncoding : byte

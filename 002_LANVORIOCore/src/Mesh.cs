@@ -11,7 +11,7 @@ public sealed record MeshAsset(
     MeshPart[] Parts,
     Bounds3 Bounds,
     string SourceArchive,
-    double LoadMilliseconds)
+    double LoadMilliseconds = 0)
 {
     /// <summary>What kind of world object this is (see the *Object constants).</summary>
     public byte ObjectType { get; init; } = StaticObject;

@@ -215,10 +215,10 @@ public static class NeighborhoodPolicy
         };
         // Collision actors carry a placement index rather than a range, so their range is found
         // from the starts; a default or empty array is passed through unchanged.
-        variant.CollisionActors = sector.CollisionActors.IsDefaultOrEmpty
+        variant = variant with { CollisionActors = sector.CollisionActors.IsDefaultOrEmpty
             ? sector.CollisionActors
             : sector.CollisionActors.Where(a => enabled.Contains(Range(
-                a.PlacementIndex))).ToImmutableArray();
+                a.PlacementIndex))).ToImmutableArray() };
         return variant;
     }
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Numerics;
 using System.Text.Json.Serialization;
-using LANVORIO.Formats;
 
 namespace LANVORIO.Core;
 

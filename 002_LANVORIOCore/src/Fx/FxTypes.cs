@@ -73,6 +73,8 @@ public enum FxShader
     Generic = 1,
     Mesh = 2,
     Unsupported = 3,
+    Normal = 4,
+    Alpha = 5,
 }
 
 /// <summary>

@@ -4,21 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace LANVORIO.Core.Import;
 
-/// <summary>What an import object becomes.</summary>
-public enum ImportedKind
-{
-    Mesh,
-    Light,
-    Audio,
-    Trigger,
-    Human,
-    Animal,
-    Vehicle,
-    Navigation,
-    Zone,
-    Other
-}
-
 /// <summary>One node of an imported world, in world space.</summary>
 public sealed record ImportedObject(ImportedKind Kind, string Name, PlacementTransform Transform)
 {

@@ -36,7 +36,7 @@ public sealed class NavFloorGrid
     /// </summary>
     public int Step(float up) => (int)MathF.Round((up - TileMinimumUp) / 0.3f) + StepOffset;
 
-    public IReadOnlyList<NavFloor> At(int i, int j) => _cells[j * Rect.Width + i] ?? Array.Empty<NavFloor>();
+    public IReadOnlyList<NavFloor> At(int i, int j) => (IReadOnlyList<NavFloor>?)_cells[j * Rect.Width + i] ?? Array.Empty<NavFloor>();
     public bool Any => Array.Exists(_cells, c => c is { Count: > 0 });
     public int Count => _cells.Sum(c => c?.Count ?? 0);
 

@@ -219,8 +219,9 @@ public sealed class NavTile
         return data;
     }
 
-    private ref struct Reader(ReadOnlySpan<byte> data)
+    private ref struct Reader(ReadOnlySpan<byte> source)
     {
+        private readonly ReadOnlySpan<byte> data = source;
         private int at;
 
         public void Skip(int bytes) => at += bytes;
@@ -235,8 +236,9 @@ public sealed class NavTile
         public Vector3 Point() { float x = Float(), z = Float(), y = Float(); return new(x, y, z); }
     }
 
-    private ref struct Writer(Span<byte> data)
+    private ref struct Writer(Span<byte> target)
     {
+        private readonly Span<byte> data = target;
         private int at;
 
         public void Skip(int bytes) => at += bytes;

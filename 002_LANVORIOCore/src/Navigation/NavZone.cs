@@ -62,9 +62,9 @@ public sealed record NavZone(
     public static bool IsZoneId(string id) => id != null && id.StartsWith("n:", StringComparison.Ordinal);
 
     /// <summary>
-    /// Vehicles test the Vehicles flag, and every other agent tests People.
+    /// Vehicles test the Vehicle flag, and every other agent tests Human.
     /// </summary>
-    public bool For(NavAgent agent) => (Agents & (agent == NavAgent.Vehicle ? NavAgents.Vehicles : NavAgents.People)) != 0;
+    public bool For(NavAgent agent) => (Agents & (agent == NavAgent.Vehicle ? NavAgents.Vehicle : NavAgents.Human)) != 0;
 
     [JsonIgnore]
     public float Bottom => Position.Z - Size.Z / 2;
