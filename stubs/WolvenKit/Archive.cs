@@ -1,0 +1,120 @@
+// Stand-in for the WolvenKit archive classes and hashing. It does not read the game's .archive files: its own .archive
+// is a zip whose entries are named by the FNV-1a 64 hash of their depot path, as 16 lower-case hex digits, with the
+// depot path (when known) as the entry's comment. Entries may be stored or deflated.
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.IO.MemoryMappedFiles;
+using System.Security.Cryptography;
+using System.Text;
+using WolvenKit.Common.Services;
+using WolvenKit.RED4.Archive.IO;
+
+namespace WolvenKit.Common.FNV1A
+{
+    public static class FNV1A64HashAlgorithm
+    {
+        /// <summary>FNV-1a 64 over the UTF-8 bytes of the text.</summary>
+        public static ulong HashString(string text)
+        {
+            ulong hash = 14695981039346656037ul;
+            foreach (var b in Encoding.UTF8.GetBytes(text)) { hash ^= b; hash *= 1099511628211ul; }
+            return hash;
+        }
+    }
+}
+
+namespace WolvenKit.Common.Services
+{
+    public class HashService(bool compute = true) { }
+}
+
+namespace WolvenKit.RED4.Types.Pools
+{
+    /// <summary>Names whose hashes resolve to them.</summary>
+    public static class CNamePool
+    {
+        private static readonly ConcurrentDictionary<ulong, string> Names = new();
+        public static ulong AddOrGetHash(string name)
+        {
+            var hash = Common.FNV1A.FNV1A64HashAlgorithm.HashString(name);
+            Names.TryAdd(hash, name);
+            return hash;
+        }
+    }
+}
+
+namespace WolvenKit.RED4.Archive
+{
+    public class FileEntry
+    {
+        private byte[] _sha1;
+        internal FileEntry(IO.Archive archive, ulong key, string fileName, uint size)
+        {
+            Archive = archive;
+            Key = key;
+            FileName = fileName;
+            Size = size;
+        }
+        public IO.Archive Archive { get; }
+        public ulong Key { get; }
+        /// <summary>The depot path, or empty when the archive does not name the entry.</summary>
+        public string FileName { get; }
+        public string Extension => Path.GetExtension(FileName);
+        public uint Size { get; }
+        public byte[] SHA1Hash => _sha1 ??= SHA1.HashData(Archive.Read(Key));
+        public void Extract(Stream output) => output.Write(Archive.Read(Key));
+    }
+}
+
+namespace WolvenKit.RED4.Archive.IO
+{
+    public class Archive : IDisposable
+    {
+        internal Archive(string path) => ArchiveAbsolutePath = path;
+        public string ArchiveAbsolutePath { get; }
+        public Dictionary<ulong, FileEntry> Files { get; } = [];
+
+        /// <summary>Copies the entry's content; the stand-in's entries are whole, so <paramref name="decompress"/> changes nothing.</summary>
+        public void CopyFileToStream(Stream output, ulong hash, bool decompress, MemoryMappedFile mapping = null) => output.Write(Read(hash));
+
+        public void ReleaseFileHandle() { }
+
+        internal byte[] Read(ulong key)
+        {
+            using var zip = Open(ArchiveAbsolutePath);
+            var entry = zip.GetEntry(key.ToString("x16")) ?? throw new FileNotFoundException($"No entry {key:x16} in {ArchiveAbsolutePath}.");
+            using var content = entry.Open();
+            var bytes = new MemoryStream((int)entry.Length);
+            content.CopyTo(bytes);
+            return bytes.ToArray();
+        }
+
+        internal static ZipArchive Open(string path) =>
+            new(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), ZipArchiveMode.Read, false);
+
+        public void Dispose() { }
+    }
+
+    public class ArchiveReader
+    {
+        public EFileReadErrorCodes ReadArchive(string path, HashService hashService, out Archive archive)
+        {
+            archive = null;
+            try
+            {
+                using var zip = Archive.Open(path);
+                archive = new Archive(Path.GetFullPath(path));
+                foreach (var entry in zip.Entries)
+                {
+                    if (!ulong.TryParse(entry.FullName, System.Globalization.NumberStyles.HexNumber, null, out var key)) continue;
+                    archive.Files[key] = new FileEntry(archive, key, entry.Comment ?? "", (uint)entry.Length);
+                }
+                return EFileReadErrorCodes.NoError;
+            }
+            catch (InvalidDataException)
+            {
+                return EFileReadErrorCodes.UnsupportedVersion;
+            }
+        }
+    }
+}
