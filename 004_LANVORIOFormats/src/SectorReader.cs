@@ -228,7 +228,7 @@ public static class SectorReader
     /// <summary>The node data index each variant range starts at; range 0 starts at 0.</summary>
     private static ImmutableArray<int> RangeStarts(worldStreamingSector sector, int count)
     {
-        var starts = sector.VariantIndices.Select(v => (int)v).Where(v => v > 0 && v <= count).Distinct().Order();
+        var starts = sector.VariantIndices.Select(v => (int)(uint)v).Where(v => v > 0 && v <= count).Distinct().Order();
         return [0, .. starts];
     }
 
