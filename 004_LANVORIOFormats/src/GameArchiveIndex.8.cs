@@ -280,7 +280,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     // Parsed once per Multilayer_Setup from the game's own .mlsetup bytes.
     private MaterialLayer[]? SurfaceSetup(ulong hash) => _surfaceSetups.GetOrAdd(hash, _ =>
     {
-        try { return WithResource(hash, SurfaceLayers); }
+        try { return WithResource(hash, ReadMaterialLayers); }
         catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or IOException or InvalidCastException) { return null; }
     });
 

@@ -1,10 +1,10 @@
 // Stand-in for SharpGLTF.Toolkit (not served): the MeshPrimitive accessor extensions the mesh cookers call,
-// written over SharpGLTF.Core's own accessor and buffer-view API.
+// written over SharpGLTF.Core's own accessor and buffer-view API. The cookers call them with and without importing
+// SharpGLTF.Schema2, so the class sits in the global namespace where every caller finds it.
 using System.Numerics;
 using System.Runtime.InteropServices;
 using SharpGLTF.Memory;
-
-namespace SharpGLTF.Schema2;
+using SharpGLTF.Schema2;
 
 public static class MeshPrimitiveAccessors
 {
