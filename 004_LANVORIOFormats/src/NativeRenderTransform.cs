@@ -1,0 +1,46 @@
+using System.Numerics;
+using LANVORIO.Core;
+using WolvenKit.RED4.Types;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
+
+namespace LANVORIO.Formats;
+
+/// <summary>A resolved layer's flat colour, shown where its texture cannot be read: RGB in bytes, and
+/// <see cref="Ba"/> with the layer's blend weight (its opacity) in X and its brightness in Y.</summary>
+public readonly record struct NativeLayerColor(byte R, byte G, byte B, Vector2 Ba);
+
+/// <summary>One multilayer layer as the renderer applies it: which texture (by its layer template), how often it
+/// tiles, where it is shifted to, its flat colour and its colour scale.</summary>
+public sealed record NativeLayer(ulong ColorHash, float TilingFactor, Vector2 LocalOffset, NativeLayerColor Color, Vector3 ColorScale);
+
+/// <summary>Resolves the layers of a multilayer setup for a placement, as the game's renderer lays them out.</summary>
+public static class NativeRenderTransform
+{
+    /// <summary>Neutral grey, so an unreadable layer still shows where it lies.</summary>
+    private const byte Grey = 128;
+
+    /// <summary>
+    /// The layers in order, each with its template's hash, its tiling and its UV offset. A placement with a
+    /// finite position anchors the offset to the world: its ground position in metres shifts the layer, so two
+    /// placements of one setup continue each other's pattern. The unknown placement (infinite position) keeps
+    /// the layer's own offset.
+    /// </summary>
+    public static IEnumerable<NativeLayer> ResolveSetup(PlacementTransform placement, IEnumerable<Multilayer_Layer> layers)
+    {
+        var anchor = float.IsFinite(placement.Position.X) && float.IsFinite(placement.Position.Y) && placement.Position.X < float.MaxValue
+            ? new Vector2(placement.Position.X, placement.Position.Y) : Vector2.Zero;
+        foreach (var layer in layers)
+        {
+            if (layer is null) continue;
+            float tile = layer.MatTile;
+            float opacity = Math.Clamp((float)layer.Opacity, 0f, 1f);
+            yield return new NativeLayer(
+                layer.Material.DepotPath.GetRedHash(),
+                tile > 0 ? tile : 1f,
+                new Vector2(layer.OffsetU, layer.OffsetV) + anchor,
+                new NativeLayerColor(Grey, Grey, Grey, new Vector2(opacity, 1f)),
+                Vector3.One);
+        }
+    }
+}
