@@ -1,4 +1,5 @@
 using System.Numerics;
+using Vector3 = System.Numerics.Vector3;
 using LANVORIO.Core;
 using WolvenKit.RED4.Archive.Buffer;
 using WolvenKit.RED4.Types;

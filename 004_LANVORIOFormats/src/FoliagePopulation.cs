@@ -1,4 +1,6 @@
 using System.Numerics;
+using Quaternion = System.Numerics.Quaternion;
+using Vector3 = System.Numerics.Vector3;
 using WolvenKit.RED4.Archive.Buffer;
 using WolvenKit.RED4.Types;
 

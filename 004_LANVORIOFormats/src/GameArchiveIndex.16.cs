@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Numerics;
+using Vector3 = System.Numerics.Vector3;
 using System.Runtime.CompilerServices;
 using WolvenKit.Common;
 using WolvenKit.Modkit.RED4.GeneralStructs;

@@ -2,6 +2,10 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Numerics;
+using Quaternion = System.Numerics.Quaternion;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 using System.Runtime.InteropServices;
 using WolvenKit.Common;
 using WolvenKit.Common.FNV1A;
@@ -216,12 +220,12 @@ public sealed partial class GameArchiveIndex : IDisposable
                     {
                         return null;
                     }
-                    foreach (var property in definition.BaseMaterial.Properties)
+                    foreach (var property in definition.Values)
                     {
                         // Each default is the value the base material hands down with no further
                         // instances in the chain. A property whose name is null maps to the empty
                         // key.
-                        values[property.ToString() ?? ""] = property.GetValueToInherit(definition, Array.Empty<CMaterialInstance>());
+                        values[property.Key.ToString() ?? ""] = property.Value;
                     }
                     return null;
                 });

@@ -1,4 +1,7 @@
 using System.Numerics;
+using Quaternion = System.Numerics.Quaternion;
+using Vector2 = System.Numerics.Vector2;
+using Vector3 = System.Numerics.Vector3;
 using LANVORIO.Core;
 using LANVORIO.Core.Terrain;
 using LANVORIO.Formats.Terrain;

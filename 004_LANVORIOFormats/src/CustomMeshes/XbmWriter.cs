@@ -2,7 +2,7 @@ using BCnEncoder.Encoder;
 using BCnEncoder.Shared;
 using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Types;
-using WolvenKit.RED4.Types.Enums;
+using static WolvenKit.RED4.Types.Enums;
 
 namespace LANVORIO.Formats.CustomMeshes;
 

@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.IO;
 using WolvenKit.RED4.Types;
-using WolvenKit.RED4.Types.Enums;
+using static WolvenKit.RED4.Types.Enums;
 using Vector3 = System.Numerics.Vector3;
 using Vector4 = WolvenKit.RED4.Types.Vector4;
 

@@ -224,7 +224,7 @@ public static class TrafficExporter
             var i = Resolve(edit.Key);
             var lane = lanes[i];
             var state = edit.State;
-            var oldLength = edit.IsCreated ? 0f : lane.Length;
+            var oldLength = edit.IsCreated ? 0f : (float)lane.Length;
             WriteLane(lane, state, edit.Deleted, oldLength);
 
             var polygon = polygons.Data[i].Value;

@@ -12,12 +12,12 @@ public class worldNodeDataBuffer : List<worldNodeData>, IParseableBuffer { }
 public class RedPackage : RedBaseClass, IParseableBuffer
 {
     public CArray<RedBaseClass> Chunks { get; set; } = new();
-    [RedGraph.Skip] public Dictionary<RedBaseClass, string> ChunkDictionary { get; set; } = new(ReferenceEqualityComparer.Instance);
+    [RedGraph.Skip] public Dictionary<RedBaseClass, ulong> ChunkDictionary { get; set; } = new(ReferenceEqualityComparer.Instance);
     /// <summary>The ids of <see cref="Chunks"/> in order, as the CR2W stand-in stores them.</summary>
-    internal List<string> ChunkIds
+    internal List<ulong> ChunkIds
     {
         get => Chunks.Select(c => ChunkDictionary.GetValueOrDefault(c)).ToList();
-        set { for (int i = 0; i < value.Count && i < Chunks.Count; i++) if (value[i] != null) ChunkDictionary[Chunks[i]] = value[i]; }
+        set { for (int i = 0; i < value.Count && i < Chunks.Count; i++) ChunkDictionary[Chunks[i]] = value[i]; }
     }
 }
 
