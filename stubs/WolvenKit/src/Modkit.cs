@@ -229,6 +229,7 @@ namespace WolvenKit.Modkit.RED4.Tools
             var vertexBytes = (int)vertices.Length;
             var padded = (vertexBytes + 255) / 256 * 256;
             vertices.SetLength(padded);
+            vertices.Position = padded;
             vertices.Write(indices.ToArray());
             var flags = blob.RenderBuffer.Buffer.Flags;
             blob.RenderBuffer = new DataBuffer(vertices.ToArray());

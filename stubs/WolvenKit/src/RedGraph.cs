@@ -37,7 +37,7 @@ internal sealed class RedGraph(Func<string, bool> unknownType)
         var node = WriteExact(value, type);
         if (type == declared || Nullable.GetUnderlyingType(declared) == type) return node;
         var name = type.Assembly == Own ? type.FullName : type.AssemblyQualifiedName;
-        if (node is JsonObject o && !o.ContainsKey("$value")) { o.Insert(0, "$type", name); return o; }
+        if (node is JsonObject o && !o.ContainsKey("$type")) { o.Insert(0, "$type", name); return o; }
         return new JsonObject { ["$type"] = name, ["$value"] = node };
     }
 
@@ -70,6 +70,8 @@ internal sealed class RedGraph(Func<string, bool> unknownType)
         {
             var name = (string)typeName;
             var type = Own.GetType(name) ?? Type.GetType(name);
+            // A handle's object carries its own class: the marker is the handle's only when it holds a value.
+            if (type != null && !o.ContainsKey("$value") && !declared.IsAssignableFrom(type)) return ReadExact(node, declared);
             if (type == null)
             {
                 if (unknownType?.Invoke($"Unknown class {name}") == true) return declared.IsValueType ? Activator.CreateInstance(declared) : null;
