@@ -188,10 +188,13 @@ public sealed class LiveProject : IAsyncDisposable
                 {
                     // The sender is stopped before the connection is disposed, so it never writes
                     // to a closed socket. Unsent messages stay in the channel for the next
-                    // connection.
+                    // connection, but ops: OnReplayDone sends those the replay did not echo.
                     sending.Cancel();
                     try { await sender.ConfigureAwait(false); }
                     catch (OperationCanceledException) { }
+                    List<ClientMessage> unsent = [];
+                    while (_outgoing.Reader.TryRead(out ClientMessage? queued)) if (queued is not SendOp) unsent.Add(queued);
+                    unsent.ForEach(m => _outgoing.Writer.TryWrite(m));
                 }
 
                 int code = (int?)live.CloseStatus ?? 0;
@@ -216,7 +219,7 @@ public sealed class LiveProject : IAsyncDisposable
             {
                 return;
             }
-            catch (Exception ex) when (ex is WebSocketException or HttpRequestException or IOException or CollabApiException or InvalidOperationException)
+            catch (Exception ex) when (ex is WebSocketException or HttpRequestException or IOException or CollabApiException or InvalidOperationException or JsonException)
             {
                 if (ex is CollabApiException refused && refused.Status is 401 or 403 or 404)
                 {
@@ -245,7 +248,7 @@ public sealed class LiveProject : IAsyncDisposable
                     State = LiveState.Reconnecting;
                     _replaying = true;
                     // Sent is cleared so that OnReplayDone re-sends every unacknowledged op on the
-                    // next connection. The server dedupes nothing here, so the echo by ClientOpId
+                    // next connection. The server drops a repeated op id, and the echo by ClientOpId
                     // is what removes it.
                     foreach (PendingOp op in _pending)
                     {
@@ -847,7 +850,8 @@ public sealed class LiveProject : IAsyncDisposable
         }
 
         _snapshotWanted = false;
-        _ = UploadSnapshotAsync();
+        _uploadingSnapshot = true;
+        _ = UploadSnapshotAsync().ContinueWith(_ => _post(() => _uploadingSnapshot = false), TaskScheduler.Default);
     }
 
     /// <summary>Ask for the next quiet moment to upload the session's snapshot, without waiting for it.</summary>

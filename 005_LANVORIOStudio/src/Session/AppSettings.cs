@@ -178,6 +178,9 @@ internal sealed class StudioSettings
     /// <summary>The last session code used.</summary>
     public string? LastSessionCode { get; set; }
 
+    /// <summary>The collaboration server's address; LANVORIO_COLLAB_URL overrides it.</summary>
+    public string? CollabServer { get; set; }
+
     /// <summary>The home page's recent-project list, newest-first with exact-path dedup
     /// (<see cref="RememberProject"/>), capped at <see cref="MaxRecentProjects"/>.</summary>
     public List<RecentProject> RecentProjects { get; set; } = new();
