@@ -193,7 +193,7 @@ public sealed class LiveProject : IAsyncDisposable
                     try { await sender.ConfigureAwait(false); }
                     catch (OperationCanceledException) { }
                     List<ClientMessage> unsent = [];
-                    while (_outgoing.Reader.TryRead(out ClientMessage? queued)) if (queued is not SendOp) unsent.Add(queued);
+                    while (_outgoing.Reader.TryRead(out ClientMessage? queued)) if (queued is not LANVORIO.Collab.SendOp) unsent.Add(queued);
                     unsent.ForEach(m => _outgoing.Writer.TryWrite(m));
                 }
 
