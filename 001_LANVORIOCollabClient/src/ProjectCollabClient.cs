@@ -16,37 +16,31 @@ public sealed class CollabClient : IDisposable
 {
     private readonly HttpClient _http;
 
-    public CollabClient(string? serverSetting, string? token = null)
+    public CollabClient(string? serverSetting)
     {
         string address = Environment.GetEnvironmentVariable("LANVORIO_COLLAB_URL") is { Length: > 0 } overridden ? overridden
             : serverSetting is { Length: > 0 } ? serverSetting
             : throw new InvalidOperationException("No collaboration server is set: set CollabServer in the settings or LANVORIO_COLLAB_URL.");
         _http = new HttpClient { BaseAddress = new Uri(address.TrimEnd('/') + "/") };
-        Token = token;
     }
 
-    public Uri Server => _http.BaseAddress!;
-    public string? Token
+    private string? Token
     {
         get => _http.DefaultRequestHeaders.Authorization?.Parameter;
         set => _http.DefaultRequestHeaders.Authorization = value is null ? null : new("Bearer", value);
     }
 
-    public AccountInfo? Account { get; private set; }
-    internal HttpClient Http => _http;
-
     public async Task<AccountInfo> SignInAsync(string name, CancellationToken cancellation = default)
     {
         AccountInfo account = await SendAsync<AccountInfo>(HttpMethod.Post, "api/auth/sign-in", new SignInRequest(name), cancellation).ConfigureAwait(false);
         Token = account.Token;
-        return Account = account;
+        return account;
     }
 
     public async Task SignOutAsync(CancellationToken cancellation = default)
     {
         await SendAsync(HttpMethod.Post, "api/auth/sign-out", null, cancellation).ConfigureAwait(false);
         Token = null;
-        Account = null;
     }
 
     public Task<SessionInfo> CreateSessionAsync(CreateSessionRequest request, CancellationToken cancellation = default) =>
@@ -86,7 +80,7 @@ public sealed class CollabClient : IDisposable
     /// <summary>Open the session's live room, asking for the ops after <paramref name="since"/>.</summary>
     public async Task<CollabLiveConnection> ConnectAsync(string code, long since, string clientName, CancellationToken cancellation = default)
     {
-        var builder = new UriBuilder(new Uri(Server, $"api/sessions/{Uri.EscapeDataString(code)}/live"))
+        var builder = new UriBuilder(new Uri(_http.BaseAddress!, $"api/sessions/{Uri.EscapeDataString(code)}/live"))
         {
             Query = $"since={since}&client={Uri.EscapeDataString(clientName)}",
         };
@@ -161,7 +155,6 @@ public sealed class CollabApiException(int status, string message) : Exception(m
 public sealed class CollabLiveConnection : IAsyncDisposable
 {
     private readonly ClientWebSocket _socket;
-    private readonly SemaphoreSlim _sending = new(1, 1);
 
     internal CollabLiveConnection(ClientWebSocket socket) => _socket = socket;
 
@@ -190,24 +183,13 @@ public sealed class CollabLiveConnection : IAsyncDisposable
         }
     }
 
-    public async Task SendAsync(ClientMessage message, CancellationToken cancellation)
-    {
-        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(message, CollabProtocol.Json);
-        await _sending.WaitAsync(cancellation).ConfigureAwait(false);
-        try
-        {
-            await _socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellation).ConfigureAwait(false);
-        }
-        finally
-        {
-            _sending.Release();
-        }
-    }
+    /// <summary>Send one message; one sender at a time.</summary>
+    public Task SendAsync(ClientMessage message, CancellationToken cancellation) =>
+        _socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message, CollabProtocol.Json), WebSocketMessageType.Text, true, cancellation);
 
     public ValueTask DisposeAsync()
     {
         _socket.Dispose();
-        _sending.Dispose();
         return ValueTask.CompletedTask;
     }
 }

@@ -164,6 +164,18 @@ public sealed class LiveProjectTests
     }
 
     [Fact]
+    public async Task SigningOutEndsTheLiveSession()
+    {
+        await using CollabHarness harness = await CollabHarness.StartAsync();
+        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
+        await host.Until(l => l.State == LiveState.Live);
+
+        await host.Client.SignOutAsync();
+        await host.Until(l => l.State == LiveState.Ended);
+        Assert.Equal("Your Open//77 session ended: sign in again.", host.Live.EndReason);
+    }
+
+    [Fact]
     public async Task CloseEndsTheOthersSession()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
