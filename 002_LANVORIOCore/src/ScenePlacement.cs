@@ -6,7 +6,7 @@ namespace LANVORIO.Core;
 public sealed record ScenePlacement(
     string Id,
     string? Name,
-    MeshReference Mesh,
+    MeshReference? Mesh,
     PlacementTransform Transform,
     SourcePlacement? Original,
     bool Deleted,

@@ -1,0 +1,348 @@
+using System.Collections.Immutable;
+using System.Numerics;
+
+namespace LANVORIO.Core;
+
+/// <summary>Edits of the scene's objects: each public edit is one undoable step.</summary>
+public sealed partial class EditorDocument
+{
+    private static ProjectData With(ProjectData project, Func<ChangeSet, ChangeSet> change) =>
+        project with { Changes = change(project.Changes) };
+
+    private static ProjectData WithAdded(ProjectData project, AuthoredPlacement added) =>
+        With(project, c => c with { Added = c.Added.SetItem(added.Id, added) });
+
+    /// <summary>The object, when it exists, is not removed and may be edited (a bent or cable mesh may
+    /// still be deleted).</summary>
+    private ScenePlacement Editable(string id, bool deleting = false)
+    {
+        var scene = TryGetObject(id) ?? throw new InvalidOperationException("Unknown object: " + id);
+        if (scene.Deleted) throw new InvalidOperationException($"{scene.Name} was removed.");
+        if (!scene.CanEdit && !(deleting && !scene.SourceMismatch && scene.Original is { } o && ExportPreparation.IsBended(o.Source.NodeType)))
+            throw new InvalidOperationException(scene.Diagnostic.Length > 0 ? scene.Diagnostic : $"{scene.Name} cannot be edited.");
+        return scene;
+    }
+
+    /// <summary>The project with one game node's edit changed; its sector becomes a source of the project.</summary>
+    private ProjectData EditGame(ProjectData project, SourcePlacement source, Func<PlacementEdit, PlacementEdit> change)
+    {
+        var edit = project.Changes.Modified.GetValueOrDefault(source.Id) is { } known && known.Source == source.Source
+            ? known : new PlacementEdit(source.Source);
+        _committed.Add(source.Source.Sector.Hash);
+        return With(project with { Sources = project.Sources.SetItem(source.Source.Sector.Hash, source.Source.Sector) },
+            c => c with { Modified = c.Modified.SetItem(source.Id, change(edit)) });
+    }
+
+    /// <summary>New objects go to the folder of <paramref name="like"/>, or else to the default folder.</summary>
+    private ProjectData Filed(ProjectData project, IEnumerable<string> ids, string? like = null)
+    {
+        var outliner = project.Changes.Outliner;
+        var folder = like is null ? null : outliner.FolderOf(like);
+        folder ??= DefaultFolder is { } f && outliner.Folders.ContainsKey(f) ? f : null;
+        return folder is null ? project : With(project, c => c with { Outliner = outliner.MoveObjects(ids, folder) });
+    }
+
+    /// <summary>A game mesh that can become a project copy of its node: one mesh, no instances or parts.</summary>
+    private static bool Copyable(ScenePlacement scene) =>
+        scene is { Element: null, AuthoredCollision: null, IsCollision: false, Original: { Mesh: not null } source }
+        && source.Element is null && source.InstanceOffsets.IsDefaultOrEmpty && source.EntityParts.IsDefaultOrEmpty;
+
+    /// <summary>An added object as it is, or a game mesh turned into a project copy that replaces its
+    /// node (the node is deleted, so undo restores it).</summary>
+    private (ProjectData Project, AuthoredPlacement Copy) Adopt(ProjectData project, ScenePlacement scene)
+    {
+        if (scene.Added is { } added) return (project, project.Changes.Added.GetValueOrDefault(added.Id) ?? added);
+        if (!Copyable(scene)) throw new InvalidOperationException($"{scene.Name} is not a mesh of its own.");
+        var source = scene.Original!;
+        var copy = new AuthoredPlacement(NewObjectId(), source.Name, source.Mesh!, scene.Transform)
+        {
+            Template = source.Source,
+            Replaces = [source.Id],
+            Occluder = source.Occluder,
+        };
+        project = WithAdded(EditGame(project, source, e => e with { Deleted = true }), copy);
+        return (Filed(project, [copy.Id], source.Id), copy);
+    }
+
+    private ProjectData Delete(ProjectData project, ScenePlacement scene) => scene switch
+    {
+        { Added: { } a } => With(project, c => c with { Added = c.Added.Remove(a.Id) }),
+        { Element: { } e } => With(project, c => c with { Elements = c.Elements.Remove(e.Id) }),
+        { AuthoredCollision: { } k } => With(project, c => c with { Collisions = c.Collisions.Remove(k.Id) }),
+        _ => EditGame(project, scene.Original!, e => e with { Deleted = true }),
+    };
+
+    /// <summary>Places a mesh; returns the new object's id.</summary>
+    public string Add(MeshReference mesh, PlacementTransform transform, string? name)
+    {
+        if (mesh.Hash == 0) throw new InvalidDataException("An added object needs a mesh.");
+        var added = new AuthoredPlacement(NewObjectId(),
+            string.IsNullOrWhiteSpace(name) ? Path.GetFileNameWithoutExtension(mesh.Path.Replace('\\', '/')) : name.Trim(),
+            mesh, transform.Validated());
+        Commit(Filed(WithAdded(Project, added), [added.Id]), "Add " + added.Name);
+        return added.Id;
+    }
+
+    /// <summary>Moves an object just added as part of the step that added it (no step of its own).
+    /// False when it is no longer an added object or already stands there.</summary>
+    public bool AmendAdded(string id, PlacementTransform transform)
+    {
+        if (ReadOnly) throw new InvalidOperationException("This world is read-only.");
+        var t = transform.Validated();
+        if (Project.Changes.Added.GetValueOrDefault(id) is not { } added || added.Transform == t) return false;
+        var next = WithAdded(Project, added with { Transform = t });
+        if (_undo.Count == 0 || !ReferenceEquals(_undo[^1].After, Project))
+        {
+            Commit(next, "Move " + added.Name);
+            return true;
+        }
+        _undo[^1] = _undo[^1] with { After = next };
+        Move(next, _undo[^1].Name);
+        return true;
+    }
+
+    public void TransformMany(IReadOnlyDictionary<string, PlacementTransform> transforms)
+    {
+        var project = Project;
+        foreach (var (id, given) in transforms)
+        {
+            var t = given.Validated();
+            project = Editable(id) switch
+            {
+                { Added: { } a } => WithAdded(project, a with { Transform = t }),
+                { Element: { } e } => With(project, c => c with { Elements = c.Elements.SetItem(id, (e with { Transform = t }).Validated()) }),
+                { AuthoredCollision: { } k } => With(project, c => c with { Collisions = c.Collisions.SetItem(id, k with { Transform = t }) }),
+                { Original: { } source } when source.IsCollisionActor && Vector3.Distance(t.Scale, source.Transform.Scale) > 0.0001f
+                    => throw new InvalidDataException("Game collision cannot be scaled."),
+                { Original: { } source } => EditGame(project, source, e => e with { Transform = t }),
+                _ => project,
+            };
+        }
+        Commit(project, transforms.Count == 1 ? "Move" : $"Move {transforms.Count} objects");
+    }
+
+    public void DeleteMany(IEnumerable<string> ids)
+    {
+        var project = Project;
+        var count = 0;
+        foreach (var id in ids.Distinct(StringComparer.Ordinal))
+        {
+            project = Delete(project, Editable(id, deleting: true));
+            count++;
+        }
+        Commit(project, count == 1 ? "Delete" : $"Delete {count} objects");
+    }
+
+    public void RemoveObject(string id)
+    {
+        var scene = Editable(id, deleting: true);
+        Commit(Delete(Project, scene), "Remove " + scene.Name);
+    }
+
+    /// <summary>Copies objects in place; returns the copies' ids in order.</summary>
+    public IReadOnlyList<string> DuplicateMany(IEnumerable<string> ids)
+    {
+        var project = Project;
+        var created = new List<string>();
+        foreach (var id in ids.Distinct(StringComparer.Ordinal))
+        {
+            var scene = Editable(id);
+            string copy;
+            switch (scene)
+            {
+                case { Added: { } a }:
+                    copy = NewObjectId();
+                    project = WithAdded(project, a with { Id = copy, Replaces = [] });
+                    break;
+                case { Element: { } e }:
+                    copy = AuthoredElement.NewId();
+                    project = With(project, c => c with { Elements = c.Elements.Add(copy, e with { Id = copy, Replaces = [] }) });
+                    break;
+                case { AuthoredCollision: { } k }:
+                    copy = AuthoredCollision.NewId();
+                    project = With(project, c => c with { Collisions = c.Collisions.Add(copy, k with { Id = copy, Replaces = [] }) });
+                    break;
+                case { Original: { Element: { } properties } source }:
+                    var element = new AuthoredElement(AuthoredElement.NewId(), source.Name, properties, scene.Transform) { Template = source.Source }.Validated();
+                    copy = element.Id;
+                    project = With(project, c => c with { Elements = c.Elements.Add(copy, element) });
+                    break;
+                case { Original: { Mesh: { } mesh } source } when Copyable(scene):
+                    copy = NewObjectId();
+                    project = WithAdded(project, new AuthoredPlacement(copy, source.Name, mesh, scene.Transform) { Template = source.Source, Occluder = source.Occluder });
+                    break;
+                default:
+                    throw new InvalidOperationException($"{scene.Name} cannot be copied.");
+            }
+            project = Filed(project, [copy], id);
+            created.Add(copy);
+        }
+        Commit(project, created.Count == 1 ? "Duplicate" : $"Duplicate {created.Count} objects");
+        return created;
+    }
+
+    /// <summary>Renames an added object, element, collision, road, elevator, lane or zone; a game object
+    /// gets the name as its outliner label.</summary>
+    public void RenameObject(string id, string name)
+    {
+        name = name?.Trim() ?? "";
+        if (name.Length == 0) throw new InvalidDataException("A name cannot be empty.");
+        var c = Project.Changes;
+        var next =
+            c.Added.TryGetValue(id, out var added) ? c with { Added = c.Added.SetItem(id, added with { Name = name }) }
+            : c.Elements.TryGetValue(id, out var element) ? c with { Elements = c.Elements.SetItem(id, (element with { Name = name }).Validated()) }
+            : c.Collisions.TryGetValue(id, out var collision) ? c with { Collisions = c.Collisions.SetItem(id, collision with { Name = name }) }
+            : c.Roads.TryGetValue(id, out var road) ? c with { Roads = c.Roads.SetItem(id, road with { Name = name }) }
+            : c.Elevators.TryGetValue(id, out var elevator) ? c with { Elevators = c.Elevators.SetItem(id, (elevator with { Name = name }).Validated()) }
+            : c.Traffic.TryGetValue(id, out var lane) ? c with { Traffic = c.Traffic.SetItem(id, lane with { Name = name }) }
+            : c.NavZones.TryGetValue(id, out var zone) ? c with { NavZones = c.NavZones.SetItem(id, (zone with { Name = name }).Validated()) }
+            : PlacementOf(id) is not null ? c with { Outliner = c.Outliner.Update([id], e => e with { Label = name }) }
+            : throw new InvalidOperationException("Unknown object: " + id);
+        Commit(Project with { Changes = next }, "Rename " + name);
+    }
+
+    /// <summary>Renames the project.</summary>
+    public void Rename(string name)
+    {
+        name = name?.Trim() ?? "";
+        if (name.Length == 0) throw new InvalidDataException("A project needs a name.");
+        if (name != Project.Name) Commit(Project with { Name = name }, "Rename project");
+    }
+
+    /// <summary>Sets an added object's streaming distance (see <see cref="ValidStreamingDistance"/>);
+    /// false when the id is no added object or nothing changed.</summary>
+    public bool SetStreamingDistance(string id, float? distance)
+    {
+        var d = ValidStreamingDistance(distance);
+        if (Project.Changes.Added.GetValueOrDefault(id) is not { } added || added.StreamingDistance == d) return false;
+        Commit(WithAdded(Project, added with { StreamingDistance = d }), "Streaming distance");
+        return true;
+    }
+
+    /// <summary>Sets a mesh's occluder settings (null for none); a game mesh becomes a project copy.
+    /// Returns the id of the object that carries them.</summary>
+    public string SetOccluder(string id, MeshOccluder? occluder)
+    {
+        var valid = occluder?.Validated();
+        var (project, copy) = Adopt(Project, Editable(id));
+        Commit(WithAdded(project, copy with { Occluder = valid }), "Mesh occlusion");
+        return copy.Id;
+    }
+
+    /// <summary>Places an element; returns its id.</summary>
+    public string AddElement(AuthoredElement element)
+    {
+        var valid = element.Validated();
+        if (Project.Changes.Elements.ContainsKey(valid.Id)) throw new InvalidOperationException("The element already exists: " + valid.Id);
+        Commit(Filed(With(Project, c => c with { Elements = c.Elements.Add(valid.Id, valid) }), [valid.Id]), "Add " + valid.Name);
+        return valid.Id;
+    }
+
+    public void UpdateElement(AuthoredElement element, string name)
+    {
+        if (!Project.Changes.Elements.ContainsKey(element.Id)) throw new InvalidOperationException("Unknown element: " + element.Id);
+        var valid = element.Validated();
+        Commit(With(Project, c => c with { Elements = c.Elements.SetItem(valid.Id, valid) }), name);
+    }
+
+    /// <summary>A game element replaced by a project element (a copy of its node); returns the new id.</summary>
+    public string ReplaceGame(SourcePlacement original, AuthoredElement element)
+    {
+        var scene = Editable(original.Id);
+        var valid = (element with { Template = element.Template ?? original.Source, Replaces = [original.Id] }).Validated();
+        var project = EditGame(Project, scene.Original!, e => e with { Deleted = true });
+        project = With(project, c => c with { Elements = c.Elements.Add(valid.Id, valid) });
+        Commit(Filed(project, [valid.Id], original.Id), "Edit " + valid.Name);
+        return valid.Id;
+    }
+
+    /// <summary>A game node replaced by project elements; returns their ids.</summary>
+    public IReadOnlyList<string> ReplaceWithElements(string id, IEnumerable<AuthoredElement> elements)
+    {
+        var scene = Editable(id);
+        if (scene.Original is not { } source) throw new InvalidOperationException($"{scene.Name} is not a game node.");
+        var valid = elements.Select(e => (e with { Replaces = [id] }).Validated()).ToArray();
+        var project = EditGame(Project, source, e => e with { Deleted = true });
+        project = With(project, c => c with { Elements = c.Elements.AddRange(valid.Select(e => KeyValuePair.Create(e.Id, e))) });
+        var ids = valid.Select(e => e.Id).ToArray();
+        Commit(Filed(project, ids, id), "Replace " + scene.Name);
+        return ids;
+    }
+
+    public string AddElevator(ElevatorDefinition elevator)
+    {
+        var valid = elevator.Validated();
+        if (Project.Changes.Elevators.ContainsKey(valid.Id)) throw new InvalidOperationException("The elevator already exists: " + valid.Id);
+        Commit(Filed(With(Project, c => c with { Elevators = c.Elevators.Add(valid.Id, valid) }), [valid.Id]), "Add " + valid.Name);
+        return valid.Id;
+    }
+
+    public void UpdateElevator(ElevatorDefinition elevator, string name)
+    {
+        if (!Project.Changes.Elevators.ContainsKey(elevator.Id)) throw new InvalidOperationException("Unknown elevator: " + elevator.Id);
+        var valid = elevator.Validated();
+        Commit(With(Project, c => c with { Elevators = c.Elevators.SetItem(valid.Id, valid) }), name);
+    }
+
+    public void DeleteElevator(string id)
+    {
+        if (!Project.Changes.Elevators.TryGetValue(id, out var elevator)) throw new InvalidOperationException("Unknown elevator: " + id);
+        Commit(With(Project, c => c with { Elevators = c.Elevators.Remove(id) }), "Delete " + elevator.Name);
+    }
+
+    /// <summary>A project element (a placed cabin) replaced by a working elevator; returns its id.</summary>
+    public string ReplaceElementWithElevator(string elementId, ElevatorDefinition elevator)
+    {
+        if (!Project.Changes.Elements.ContainsKey(elementId)) throw new InvalidOperationException("Unknown element: " + elementId);
+        var valid = elevator.Validated();
+        var project = With(Project, c => c with { Elements = c.Elements.Remove(elementId), Elevators = c.Elevators.Add(valid.Id, valid) });
+        Commit(Filed(project, [valid.Id], elementId), "Make elevator");
+        return valid.Id;
+    }
+
+    public string AddRoad(RoadDefinition road)
+    {
+        var valid = road.Validated();
+        if (Project.Changes.Roads.ContainsKey(valid.Id)) throw new InvalidOperationException("The road already exists: " + valid.Id);
+        Commit(Filed(With(Project, c => c with { Roads = c.Roads.Add(valid.Id, valid) }), [valid.Id]), "Add " + valid.Name);
+        return valid.Id;
+    }
+
+    public void DeleteRoad(string id)
+    {
+        if (!Project.Changes.Roads.TryGetValue(id, out var road)) throw new InvalidOperationException("Unknown road: " + id);
+        Commit(With(Project, c => c with { Roads = c.Roads.Remove(id) }), "Delete " + road.Name);
+    }
+
+    /// <summary>Game road pieces replaced by one project road that lists them; returns the road's id.</summary>
+    public string ReplaceWithRoad(IEnumerable<string> ids, RoadDefinition road)
+    {
+        var pieces = ids.Distinct(StringComparer.Ordinal).ToArray();
+        var valid = (road with { Replaces = [.. pieces] }).Validated();
+        var project = Project;
+        foreach (var id in pieces) project = Delete(project, Editable(id, deleting: true));
+        project = With(project, c => c with { Roads = c.Roads.Add(valid.Id, valid) });
+        Commit(Filed(project, [valid.Id], pieces.FirstOrDefault()), "Road from " + pieces.Length + " pieces");
+        return valid.Id;
+    }
+
+    public string AddCollision(AuthoredCollision collision, string name)
+    {
+        var valid = collision.Validated() with { Transform = collision.Transform.Validated() };
+        if (Project.Changes.Collisions.ContainsKey(valid.Id)) throw new InvalidOperationException("The collision already exists: " + valid.Id);
+        Commit(Filed(With(Project, c => c with { Collisions = c.Collisions.Add(valid.Id, valid) }), [valid.Id], valid.AttachedTo), name);
+        return valid.Id;
+    }
+
+    /// <summary>Removes the project collisions whose object was deleted; returns how many.</summary>
+    public int DeleteOrphanCollision()
+    {
+        var c = Project.Changes;
+        // A game object out of the resident sectors still exists: only its deletion orphans it.
+        bool Gone(string target) => c.Modified.GetValueOrDefault(target)?.Deleted == true
+            || !target.StartsWith("s:", StringComparison.Ordinal) && !c.Added.ContainsKey(target) && !c.Elements.ContainsKey(target);
+        var orphans = c.Collisions.Values.Where(k => k.AttachedTo is { } target && Gone(target)).Select(k => k.Id).ToArray();
+        if (orphans.Length > 0) Commit(With(Project, c => c with { Collisions = c.Collisions.RemoveRange(orphans) }), "Remove orphan collision");
+        return orphans.Length;
+    }
+}
