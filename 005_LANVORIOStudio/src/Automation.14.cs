@@ -313,7 +313,7 @@ internal sealed partial class Automation : IDisposable
                 // The type defaults to "Default" and autohide defaults to 255.
                 var occluder = new MeshOccluder(Str(c, "type") ?? "Default", Int(c, "autohide", 255));
                 string? created = null;
-                var ok = s.ApplyDocument(() => created = s.Document.SetMeshOccluder(id, occluder));
+                var ok = s.ApplyDocument(() => created = s.Document.SetOccluder(id, occluder));
                 // Setting an occluder may create a new object in place of the old one; "replaced"
                 // is true when the id that came back differs.
                 return new { ok, id = created, replaced = created != id, error = s.Error };

@@ -1,0 +1,104 @@
+using System.Collections.Immutable;
+using System.Numerics;
+using LANVORIO.Core;
+using LANVORIO.Core.Navigation;
+using Xunit;
+
+namespace LANVORIO.Tests.Core;
+
+public class EditorDocumentTests
+{
+    private static readonly ResourceIdentity Sector = new(0x1234, @"base\worlds\sector_0.streamingsector", "v1");
+
+    /// <summary>A document over a new project with one resident sector holding one game mesh.</summary>
+    private static (EditorDocument Document, string GameId) Document()
+    {
+        var rock = new SourcePlacement(new SourceAnchor(Sector, 3, 0, 0, 77, "worldStaticMeshNode", 8, 1), "Rock",
+            new MeshReference(0xBEEF, @"base\rock.mesh"), PlacementTransform.Identity, PlacementSupport.StaticMesh);
+        var document = new EditorDocument(ProjectData.Create("Test"));
+        document.Attach(new SectorSnapshot(Sector, 8, 0, "Exterior", [rock], []), committed: false);
+        return (document, rock.Id);
+    }
+
+    private static PlacementTransform At(float x) => PlacementTransform.Identity with { Position = new(x, 0, 0) };
+
+    [Fact]
+    public void EditsUndoAndRedoBackToTheSameProject()
+    {
+        var (document, game) = Document();
+        var start = document.Project;
+        var steps = new List<string>();
+        document.Edited += (before, after, name) => steps.Add(name);
+
+        var id = document.Add(new MeshReference(0xCAFE, @"base\crate.mesh"), At(1), "Crate");
+        document.TransformMany(new Dictionary<string, PlacementTransform> { [id] = At(2), [game] = At(5) });
+        document.RenameObject(id, "Big crate");
+        document.DeleteMany([game]);
+        document.AddElement(new AuthoredElement(AuthoredElement.NewId(), "Lamp", ElementProperties.Preset(ElementKind.Light), At(3)));
+        document.AddNavZone(new NavZone(NavZone.NewId(), "Zone", NavZoneKind.Block, Vector3.Zero, new(4, 4, 3), 0), "Add zone");
+        var end = document.Project;
+
+        Assert.Equal(["Add Crate", "Move 2 objects", "Rename Big crate", "Delete", "Add Lamp", "Add zone"], steps);
+        Assert.Equal("Big crate", document.GetObject(id).Name);
+        Assert.Equal(At(2), document.GetObject(id).Transform);
+        Assert.True(document.TryGetObject(game)!.Deleted);
+        Assert.Equal(Sector, end.Sources[Sector.Hash]);
+        Assert.Single(end.Changes.Elements);
+        Assert.Single(end.Changes.NavZones);
+        EditorDocument.ValidateProject(end);
+
+        while (document.CanUndo) document.Undo();
+        Assert.Same(start, document.Project);
+        Assert.Null(document.TryGetObject(id));
+        Assert.False(document.TryGetObject(game)!.Deleted);
+        while (document.CanRedo) document.Redo();
+        Assert.Same(end, document.Project);
+        Assert.Equal(18, steps.Count);
+    }
+
+    [Fact]
+    public void ReadOnlyDocumentRefusesEdits()
+    {
+        var (document, game) = Document();
+        document.ReadOnly = true;
+        Assert.Throws<InvalidOperationException>(() => document.TransformMany(new Dictionary<string, PlacementTransform> { [game] = At(1) }));
+        Assert.False(document.IsDirty);
+        Assert.Empty(document.Project.Changes.Modified);
+    }
+
+    [Fact]
+    public void SavedDocumentIsDirtyAgainAfterAnEdit()
+    {
+        var (document, game) = Document();
+        document.DeleteMany([game]);
+        document.MarkSaved();
+        Assert.False(document.IsDirty);
+        document.Rename("Other");
+        Assert.True(document.IsDirty);
+    }
+
+    [Fact]
+    public void ValidateProjectRefusesDuplicateIdsAndBrokenTransforms()
+    {
+        var project = ProjectData.Create("Test");
+        var element = new AuthoredElement("e:twice", "Lamp", ElementProperties.Preset(ElementKind.Light), At(0));
+        var twice = project with
+        {
+            Changes = project.Changes with
+            {
+                Added = project.Changes.Added.Add("e:twice", new AuthoredPlacement("e:twice", "Crate", new MeshReference(1, "a.mesh"), At(0))),
+                Elements = project.Changes.Elements.Add("e:twice", element),
+            },
+        };
+        Assert.Contains("e:twice", Assert.Throws<InvalidDataException>(() => EditorDocument.ValidateProject(twice)).Message);
+
+        var broken = project with
+        {
+            Changes = project.Changes with
+            {
+                Elements = project.Changes.Elements.Add("e:twice", element with { Transform = At(float.NaN) }),
+            },
+        };
+        Assert.Throws<InvalidDataException>(() => EditorDocument.ValidateProject(broken));
+    }
+}
