@@ -74,6 +74,19 @@ public sealed partial class EditorDocument
         Move(Patch(Project, step.Before, step.After), step.Name);
     }
 
+    /// <summary>Applies a change made elsewhere (a collaboration session's edit), read-only or not. It
+    /// records no step and raises no <see cref="Edited"/>; undo keeps taking back only this document's
+    /// own steps. Throws <see cref="InvalidDataException"/> when the result is no valid project.</summary>
+    public void ApplyExternal(ProjectDelta delta)
+    {
+        if (delta.IsEmpty) return;
+        var next = delta.ApplyTo(Project);
+        ValidateProject(next);
+        Project = next;
+        Revision++;
+        ContentRevision++;
+    }
+
     /// <summary>Records one step; a change that changes nothing records none.</summary>
     private void Commit(ProjectData next, string name)
     {

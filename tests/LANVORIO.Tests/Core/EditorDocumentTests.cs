@@ -101,4 +101,31 @@ public class EditorDocumentTests
         };
         Assert.Throws<InvalidDataException>(() => EditorDocument.ValidateProject(broken));
     }
+    [Fact]
+    public void RemoteEditsApplyAsJsonAndLocalUndoKeepsThem()
+    {
+        var (host, game) = Document();
+        var (guest, _) = Document();
+        guest.AddNote(NoteKind.Point, "Mine", [Vector3.Zero], null);
+        var heard = 0;
+        guest.Edited += (_, _, _) => heard++;
+        host.Edited += (before, after, name) =>
+        {
+            using var json = System.Text.Json.JsonDocument.Parse(ProjectDelta.Between(before, after).ToJson());
+            guest.ApplyExternal(ProjectDelta.FromJson(json.RootElement));
+        };
+        var crate = host.Add(new MeshReference(0xCAFE, @"base\crate.mesh"), At(1), "Crate");
+        host.TransformMany(new Dictionary<string, PlacementTransform> { [game] = At(4) });
+
+        Assert.Equal(0, heard);
+        Assert.Equal(At(1), guest.GetObject(crate).Transform);
+        Assert.Equal(At(4), guest.GetObject(game).Transform);
+        guest.Undo();
+        Assert.Empty(guest.Notes);
+        Assert.Equal(At(4), guest.GetObject(game).Transform);
+        Assert.True(guest.Project.Changes.Added.ContainsKey(crate));
+
+        var invalid = ProjectDelta.Between(host.Project, host.Project with { Name = " " });
+        Assert.Throws<InvalidDataException>(() => guest.ApplyExternal(invalid));
+    }
 }
