@@ -127,7 +127,8 @@ public static class RoadJunctions
         IEnumerable<(int Road, int Segment)> Near(Vector2 p, float radius)
         {
             var (cx, cy) = Cell(p);
-            var ring = (int)MathF.Ceiling(radius / Bucket) + 1;
+            // Segments are at most about a step long, so one step more reaches any segment passing within radius.
+            var ring = (int)MathF.Ceiling((radius + Step) / Bucket);
             for (var y = cy - ring; y <= cy + ring; y++)
                 for (var x = cx - ring; x <= cx + ring; x++)
                     if (grid.TryGetValue((x, y), out var list))
