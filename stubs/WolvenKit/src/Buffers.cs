@@ -31,7 +31,7 @@ public class Foliage_BucketClass { public CUInt32 PopulationCount { get; set; } 
 public class Foliage_Class1 { public Types.Vector3 Position { get; set; } = new(); public Types.Vector4 Rotation { get; set; } = new(); public CFloat Scale { get; set; } }
 
 public class CollisionBuffer : IParseableBuffer { public CArray<CollisionActor> Actors { get; set; } = new(); }
-public class CollisionActor { public CUInt32 CollisionFlags { get; set; } public CArray<CollisionBufferShape> Shapes { get; set; } = new(); }
+public class CollisionActor { public CUInt32 CollisionFlags { get; set; } public Types.Quaternion Orientation { get; set; } = new(); public WorldPosition Position { get; set; } = new(); public CArray<CollisionBufferShape> Shapes { get; set; } = new(); }
 
 public enum ECollisionShapeType { CST_Box, CST_Sphere, CST_Capsule, CST_Mesh }
 

@@ -36,6 +36,7 @@ public static class Enums
     public enum rendLightGroup { General_0 }
     public enum rendRayTracedShadowsPlatform { PLATFORM_NONE }
     [Flags] public enum TriggerChannel { TC_Player = 1, TC_SoundAmbientArea = 2 }
+    public enum worldStreamingSectorCategory { Exterior, Interior, Quest }
     public enum visWorldOccluderType { Default }
     public enum EFreeVectorAxes { FVA_Three, FVA_Two, FVA_One }
     public enum EMaterialVertexFactory {  }

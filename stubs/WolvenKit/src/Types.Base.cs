@@ -19,4 +19,4 @@ public class Vector2 : RedBaseClass { public CFloat X { get; set; } public CFloa
 public class Vector3 : RedBaseClass { public CFloat X { get; set; } public CFloat Y { get; set; } public CFloat Z { get; set; } }
 public class Vector4 : RedBaseClass { public CFloat W { get; set; } public CFloat X { get; set; } public CFloat Y { get; set; } public CFloat Z { get; set; } }
 public class WorldPosition : RedBaseClass { public FixedPoint X { get; set; } = new(); public FixedPoint Y { get; set; } = new(); public FixedPoint Z { get; set; } = new(); }
-public class WorldTransform : RedBaseClass { public WorldPosition Position { get; set; } = new(); }
+public class WorldTransform : RedBaseClass { public Quaternion Orientation { get; set; } = new(); public WorldPosition Position { get; set; } = new(); }

@@ -3,6 +3,8 @@ using static WolvenKit.RED4.Types.Enums;
 
 namespace WolvenKit.RED4.Types;
 
+public class appearanceAppearanceDefinition : ISerializable { public CArray<CHandle<entIComponent>> Components { get; set; } = new(); public CName Name { get; set; } }
+public class appearanceAppearanceResource : CResource { public CArray<CHandle<appearanceAppearanceDefinition>> Appearances { get; set; } = new(); }
 public class AreaShapeOutline : RedBaseClass { public byte[] Buffer { get; set; } = []; public CFloat Height { get; set; } public CArray<Vector3> Points { get; set; } = new(); }
 public class audioAmbientAreaGroupingSettings : RedBaseClass { public CEnum<audioAmbientGroupingVariant> GroupingVariant { get; set; } public CFloat GroupingVerticallimit { get; set; } public CFloat MaxDistance { get; set; } }
 public class audioAmbientAreaNotifier : worldIAreaNotifier { public CFloat ObstructionChangeTime { get; set; } public CFloat RolloffOverride { get; set; } public CHandle<audioAmbientAreaSettings> Settings { get; set; } = new(); }
@@ -21,9 +23,11 @@ public class ElevatorFloorTerminalController : gameDeviceComponent { }
 public class ElevatorFloorTerminalControllerPS : gameDeviceComponentPS { public ElevatorFloorSetup ElevatorFloorSetup { get; set; } = new(); }
 public class entEntity : IScriptable { }
 public class entEntityInstanceData : ISerializable { public DataBuffer Buffer { get; set; } = new(); }
-public class entEntityTemplate : CResource { public CArray<CHandle<entIComponent>> Components { get; set; } = new(); public CHandle<entEntity> Entity { get; set; } = new(); }
-public class entIComponent : IScriptable { }
-public class gameDeviceComponent : entIComponent { public CName Name { get; set; } public CHandle<gameDeviceComponentPS> PersistentState { get; set; } = new(); }
+public class entEntityTemplate : CResource { public CArray<entTemplateAppearance> Appearances { get; set; } = new(); public CArray<CHandle<entIComponent>> Components { get; set; } = new(); public CName DefaultAppearance { get; set; } public CHandle<entEntity> Entity { get; set; } = new(); }
+public class entIComponent : IScriptable { public CName Name { get; set; } }
+public class entMeshComponent : entIComponent { public WorldTransform LocalTransform { get; set; } = new(); public CResourceAsyncReference<CMesh> Mesh { get; set; } = new(); public CName MeshAppearance { get; set; } }
+public class entTemplateAppearance : RedBaseClass { public CName AppearanceName { get; set; } public CResourceAsyncReference<appearanceAppearanceResource> AppearanceResource { get; set; } = new(); public CName Name { get; set; } }
+public class gameDeviceComponent : entIComponent { public CHandle<gameDeviceComponentPS> PersistentState { get; set; } = new(); }
 public class gameDeviceComponentPS : IScriptable { }
 public class gameDeviceResource : CResource { public CHandle<gameDeviceResourceData> Data { get; set; } = new(); }
 public class gameDeviceResourceData : ISerializable { public CArray<gameDeviceResourceData_Cls1> Unk1 { get; set; } = new(); public CUInt32 Version { get; set; } }
@@ -79,9 +83,10 @@ public class worldStaticOccluderMeshNode : worldNode { public CUInt8 AutohideDis
 public class worldStaticParticleNode : worldNode { public CFloat ForcedAutoHideDistance { get; set; } public CFloat ForcedAutoHideRange { get; set; } public CResourceAsyncReference<CParticleSystem> ParticleSystem { get; set; } = new(); }
 public class worldStaticSoundEmitterNode : worldNode { public CFloat Radius { get; set; } }
 public class worldStreamingBlock : CResource { public CArray<worldStreamingSectorDescriptor> Descriptors { get; set; } = new(); }
-public class worldStreamingSector : CResource { public CUInt8 Level { get; set; } public DataBuffer NodeData { get; set; } = new(); public CArray<CHandle<worldNode>> Nodes { get; set; } = new(); }
-public class worldStreamingSectorDescriptor : RedBaseClass { public CResourceAsyncReference<worldStreamingSector> Data { get; set; } = new(); }
-public class worldStreamingWorld : CResource { }
+public class worldStreamingSector : CResource { public CUInt8 Level { get; set; } public DataBuffer NodeData { get; set; } = new(); public CArray<CHandle<worldNode>> Nodes { get; set; } = new(); public CArray<CUInt32> VariantIndices { get; set; } = new(); }
+public class worldStreamingSectorDescriptor : RedBaseClass { public CEnum<worldStreamingSectorCategory> Category { get; set; } public CResourceAsyncReference<worldStreamingSector> Data { get; set; } = new(); public CUInt8 Level { get; set; } public CUInt32 NumNodeRanges { get; set; } public NodeRef QuestPrefabNodeRef { get; set; } = new(); public Box StreamingBox { get; set; } = new(); public CArray<worldStreamingSectorVariant> Variants { get; set; } = new(); }
+public class worldStreamingSectorVariant : RedBaseClass { public CBool EnabledByDefault { get; set; } public CUInt32 Id { get; set; } public CName Name { get; set; } public NodeRef NodeRef { get; set; } = new(); public CUInt32 ParentId { get; set; } public CUInt32 RangeIndex { get; set; } }
+public class worldStreamingWorld : CResource { public CArray<CResourceReference<worldStreamingBlock>> Blocks { get; set; } = new(); }
 public class worldTerrainCollisionNode : worldNode { public Transform ActorTransform { get; set; } = new(); public CFloat ColumnScale { get; set; } public Vector4 Extents { get; set; } = new(); public CFloat HeightScale { get; set; } public SerializationDeferredDataBuffer HeightfieldGeometry { get; set; } = new(); public CArray<CUInt8> MaterialIndices { get; set; } = new(); public CArray<CName> Materials { get; set; } = new(); public CFloat RowScale { get; set; } }
 public class worldTrafficConnectivityInLane : RedBaseClass { public CUInt16 LaneIndex { get; set; } }
 public class worldTrafficConnectivityOutLane : RedBaseClass { public CUInt8 ExitProbabilityCompressed { get; set; } public CBool IsSharpAngle { get; set; } public CUInt16 LaneIndex { get; set; } public CFloat NextLaneEntryPosition { get; set; } public CFloat ThisLaneExitPosition { get; set; } }
