@@ -12,12 +12,12 @@ public class worldNodeDataBuffer : List<worldNodeData>, IParseableBuffer { }
 public class RedPackage : RedBaseClass, IParseableBuffer
 {
     public CArray<RedBaseClass> Chunks { get; set; } = new();
-    [RedGraph.Skip] public Dictionary<RedBaseClass, string> ChunkDictionary { get; set; } = new(ReferenceEqualityComparer.Instance);
+    [RedGraph.Skip] public Dictionary<RedBaseClass, ulong> ChunkDictionary { get; set; } = new(ReferenceEqualityComparer.Instance);
     /// <summary>The ids of <see cref="Chunks"/> in order, as the CR2W stand-in stores them.</summary>
-    internal List<string> ChunkIds
+    internal List<ulong> ChunkIds
     {
         get => Chunks.Select(c => ChunkDictionary.GetValueOrDefault(c)).ToList();
-        set { for (int i = 0; i < value.Count && i < Chunks.Count; i++) if (value[i] != null) ChunkDictionary[Chunks[i]] = value[i]; }
+        set { for (int i = 0; i < value.Count && i < Chunks.Count; i++) ChunkDictionary[Chunks[i]] = value[i]; }
     }
 }
 
@@ -31,7 +31,7 @@ public class Foliage_BucketClass { public CUInt32 PopulationCount { get; set; } 
 public class Foliage_Class1 { public Types.Vector3 Position { get; set; } = new(); public Types.Vector4 Rotation { get; set; } = new(); public CFloat Scale { get; set; } }
 
 public class CollisionBuffer : IParseableBuffer { public CArray<CollisionActor> Actors { get; set; } = new(); }
-public class CollisionActor { public CUInt32 CollisionFlags { get; set; } public CArray<CollisionBufferShape> Shapes { get; set; } = new(); }
+public class CollisionActor { public CUInt32 CollisionFlags { get; set; } public Types.Quaternion Orientation { get; set; } = new(); public WorldPosition Position { get; set; } = new(); public CArray<CollisionBufferShape> Shapes { get; set; } = new(); }
 
 public enum ECollisionShapeType { CST_Box, CST_Sphere, CST_Capsule, CST_Mesh }
 
