@@ -24,11 +24,10 @@ public sealed partial class EditorDocument
     }
 
     /// <summary>The project with one game node's edit changed; its sector becomes a source of the project.</summary>
-    private ProjectData EditGame(ProjectData project, SourcePlacement source, Func<PlacementEdit, PlacementEdit> change)
+    private static ProjectData EditGame(ProjectData project, SourcePlacement source, Func<PlacementEdit, PlacementEdit> change)
     {
         var edit = project.Changes.Modified.GetValueOrDefault(source.Id) is { } known && known.Source == source.Source
             ? known : new PlacementEdit(source.Source);
-        _committed.Add(source.Source.Sector.Hash);
         return With(project with { Sources = project.Sources.SetItem(source.Source.Sector.Hash, source.Source.Sector) },
             c => c with { Modified = c.Modified.SetItem(source.Id, change(edit)) });
     }
@@ -84,12 +83,12 @@ public sealed partial class EditorDocument
     }
 
     /// <summary>Moves an object just added as part of the step that added it (no step of its own).
-    /// False when it is no longer an added object or already stands there.</summary>
+    /// False when the document is read-only, or the object is no longer an added one or already
+    /// stands there.</summary>
     public bool AmendAdded(string id, PlacementTransform transform)
     {
-        if (ReadOnly) throw new InvalidOperationException("This world is read-only.");
         var t = transform.Validated();
-        if (Project.Changes.Added.GetValueOrDefault(id) is not { } added || added.Transform == t) return false;
+        if (ReadOnly || Project.Changes.Added.GetValueOrDefault(id) is not { } added || added.Transform == t) return false;
         var next = WithAdded(Project, added with { Transform = t });
         if (_undo.Count == 0 || !ReferenceEquals(_undo[^1].After, Project))
         {

@@ -8,7 +8,7 @@ public sealed partial class EditorDocument
 {
     private readonly Dictionary<ulong, SectorSnapshot> _sectors = [];
     private readonly Dictionary<string, SourcePlacement> _placements = new(StringComparer.Ordinal);
-    // Sectors the project needs (restored for it, or holding an edit): streaming does not evict them.
+    // Sectors attached for the project (restored from its sources): streaming does not evict them.
     private readonly HashSet<ulong> _committed = [];
 
     public IReadOnlyDictionary<ulong, SectorSnapshot> ResidentSectors => _sectors;
