@@ -63,7 +63,7 @@ public sealed partial class EditorDocument
         return (Filed(project, [copy.Id], source.Id), copy);
     }
 
-    private ProjectData Delete(ProjectData project, ScenePlacement scene) => scene switch
+    private static ProjectData Delete(ProjectData project, ScenePlacement scene) => scene switch
     {
         { Added: { } a } => With(project, c => c with { Added = c.Added.Remove(a.Id) }),
         { Element: { } e } => With(project, c => c with { Elements = c.Elements.Remove(e.Id) }),
