@@ -63,10 +63,14 @@ public sealed partial class EditorDocument
         Commit(With(Project, c => c with { Notes = c.Notes.SetItem(id, note with { Resolved = true, Reply = reply.Trim() }) }), "Resolve note");
     }
 
-    private static ProjectMaterial ValidMaterial(ProjectMaterial material) =>
-        string.IsNullOrWhiteSpace(material.Id) || string.IsNullOrWhiteSpace(material.Name)
-            ? throw new InvalidDataException("A material needs an id and a name.")
-            : material with { Material = MaterialDefinitions.Validated(material.Material) };
+    /// <summary>The material as given, once it passes its checks: callers find it again by equality.</summary>
+    private static ProjectMaterial ValidMaterial(ProjectMaterial material)
+    {
+        if (string.IsNullOrWhiteSpace(material.Id) || string.IsNullOrWhiteSpace(material.Name))
+            throw new InvalidDataException("A material needs an id and a name.");
+        MaterialDefinitions.Validated(material.Material);
+        return material;
+    }
 
     /// <summary>Adds or replaces project materials.</summary>
     public void SetMaterials(IEnumerable<ProjectMaterial> materials, string name) =>

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Numerics;
 
 namespace LANVORIO.Core;
 
@@ -111,8 +110,6 @@ public sealed partial class EditorDocument
                 { Added: { } a } => WithAdded(project, a with { Transform = t }),
                 { Element: { } e } => With(project, c => c with { Elements = c.Elements.SetItem(id, (e with { Transform = t }).Validated()) }),
                 { AuthoredCollision: { } k } => With(project, c => c with { Collisions = c.Collisions.SetItem(id, k with { Transform = t }) }),
-                { Original: { } source } when source.IsCollisionActor && Vector3.Distance(t.Scale, source.Transform.Scale) > 0.0001f
-                    => throw new InvalidDataException("Game collision cannot be scaled."),
                 { Original: { } source } => EditGame(project, source, e => e with { Transform = t }),
                 _ => project,
             };

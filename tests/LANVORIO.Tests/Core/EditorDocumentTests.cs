@@ -57,13 +57,36 @@ public class EditorDocumentTests
     }
 
     [Fact]
-    public void ReadOnlyDocumentRefusesEdits()
+    public void RefusedEditsChangeNothing()
     {
         var (document, game) = Document();
+        Assert.Throws<InvalidOperationException>(() => document.DeleteMany(["s:0000000000001234:9:0:0"]));
         document.ReadOnly = true;
         Assert.Throws<InvalidOperationException>(() => document.TransformMany(new Dictionary<string, PlacementTransform> { [game] = At(1) }));
         Assert.False(document.IsDirty);
+        Assert.False(document.CanUndo);
         Assert.Empty(document.Project.Changes.Modified);
+    }
+
+    [Fact]
+    public void GameMeshWearingAMaterialBecomesAProjectCopy()
+    {
+        var (document, game) = Document();
+        var paint = new ProjectMaterial(ProjectMaterial.NewId(), "Paint", new CustomMaterial("Paint"));
+        Assert.True(document.CanWearMaterials(game, out _));
+
+        var copy = Assert.Single(document.AssignMaterial([game], ["body"], paint.Id, [paint]));
+        Assert.True(document.GetObject(game).Deleted);
+        Assert.Equal(game, Assert.Single(document.GetObject(copy).Added!.Replaces));
+        Assert.Equal([copy], document.ObjectsWearing(paint.Id));
+        Assert.Same(paint, document.Materials[paint.Id]);
+
+        document.RemoveMaterial(paint.Id);
+        Assert.Empty(document.GetObject(copy).Materials);
+        document.Undo();
+        document.Undo();
+        Assert.False(document.GetObject(game).Deleted);
+        Assert.Null(document.TryGetObject(copy));
     }
 
     [Fact]
