@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using System.Numerics;
 using LANVORIO.Core;
 using LANVORIO.Core.Navigation;
