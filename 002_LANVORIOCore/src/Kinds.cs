@@ -19,6 +19,14 @@ public enum CustomMaterialKind
     Game = 2,
     Multilayer = 3,
     Instance = 4,
+    /// <summary>A base material with parameters the user sets, textures included.</summary>
+    Custom = 5,
+    Parameters = Custom,
+    GameFile = Game,
+    GameMaterial = Game,
+    TintedGameMaterial = Instance,
+    Emissive = Glass,
+    DetailMask = Multilayer,
 }
 
 /// <summary>
@@ -30,6 +38,7 @@ public enum DecalObjects : byte
     OfType = 1,
     Dynamic = 2,
     All = 3,
+    StaticOnly = Static,
 }
 
 public enum ElementKind
@@ -44,6 +53,36 @@ public enum ElementKind
     Occluder = 7,
     CustomSound = 8,
     Interior = 9,
+    /// <summary>An element no view draws or lists with an icon.</summary>
+    Other = 10,
+    AllFx = Occluder,
+    Cover = Occluder,
+    Area = Interior,
+    InteriorZone = Interior,
+    Trigger = Interior,
+    Audio = Sound,
+    AudioEmitter = Sound,
+    SoundEmitter = Sound,
+    SpeakerEmitter = Sound,
+    Spot = Sound,
+    Sounds = CustomSound,
+    EmitterComponent = CustomSound,
+    IstStaticSound = CustomSound,
+    Box = Light,
+    Fog = Decal,
+    Custom = Entity,
+    Elevator = Entity,
+    EntityProxy = Entity,
+    InteractiveDoor = Entity,
+    Mesh = Entity,
+    Spawner = Entity,
+    TramRun = Entity,
+    WorldEntity = Entity,
+    Prefab = Door,
+    CableRun = Door,
+    ParticleSystem = Particle,
+    PickupEffect = Particle,
+    PropEffect = Effect,
 }
 
 public enum LightKind
@@ -51,6 +90,9 @@ public enum LightKind
     Point = 0,
     Spot = 1,
     Area = 2,
+    Directional = 3,
+    Omni = Point,
+    Rectangle = Area,
 }
 
 public enum MaterialParameterType
@@ -78,6 +120,11 @@ public enum NoteKind
     Objects = 1,
     Line = 2,
     Box = 3,
+    Ground = Point,
+    Object = Objects,
+    Path = Line,
+    Alignment = Box,
+    Measure = Box,
 }
 
 public enum PlacementSupport
@@ -97,6 +144,9 @@ public enum SoundPlayback
 {
     Loop = 0,
     Interval = 1,
+    Continuous = Loop,
+    OneShot = Loop,
+    Play = Interval,
 }
 
 public enum SurfaceKind : byte
@@ -112,6 +162,10 @@ public enum SurfaceKind : byte
     Hidden = 8,
     LightGradient = 9,
     Hologram = 10,
+    Opaque = Standard,
+    UnlitUV = Emissive,
+    WindowCard = Window,
+    Gradient = LightGradient,
 }
 
 public enum TextureEncoding : byte
@@ -124,6 +178,15 @@ public enum TextureEncoding : byte
     BC7 = 5,
     R8 = 6,
     Rgba8 = 7,
+    Dxt1 = BC1,
+    Dxt3 = BC2,
+    Dxt5 = BC3,
+    Bc4 = BC4,
+    Bc5 = BC5,
+    Bc7 = BC7,
+    Grayscale = R8,
+    Rgba = Rgba8,
+    Uncompressed32 = Rgba8,
 }
 
 /// <summary>
@@ -149,4 +212,25 @@ public enum TrafficLaneFlags : ushort
     NoAIDriving = 8192,
     Highway = 16384,
     NoAutodrive = 32768,
+    Driving = Road,
+    Ped = Pavement,
+    Pedestrian = Pavement | CrossWalk,
+    Crosswalk = CrossWalk,
+    TwoWay = Bidirectional,
+    TwoWayLanes = Bidirectional,
+    IsTwoWays = Bidirectional,
+    HasTrafficLights = Intersection,
+    IsMarkedForDelete = TrafficDisabled,
+    // The unnamed bits by letter, A being the lowest.
+    UnkA = FromRoadSpline,
+    UnkB = Bidirectional,
+    UnkF = Intersection,
+    UnkH = TrafficDisabled,
+    // Names the lane data has no bit for: every bit is taken, so they stand for none.
+    Cycle = None,
+    Rail = None,
+    Restricted = None,
+    Clear = None,
+    Unknown = None,
+    IsMovingForward = None,
 }

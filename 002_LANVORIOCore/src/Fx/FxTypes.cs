@@ -14,6 +14,9 @@ public enum FxDrawer
     FacingTrail = 7,
     Beam = 8,
     FacingBeam = 9,
+    Generic = Billboard,
+    Common = MotionBlur,
+    Plane = EmitterOrientation,
 }
 
 public enum FxMeshOrientation
@@ -21,6 +24,9 @@ public enum FxMeshOrientation
     Normal = 0,
     MovementDirection = 1,
     NoRotation = 2,
+    CameraFacing = Normal,
+    Emitter = NoRotation,
+    Velocity = MovementDirection,
 }
 
 public enum FxModuleKind
@@ -65,6 +71,11 @@ public enum FxModuleKind
     Noise = 30,
     Orbit = 31,
     Collision = 32,
+    Lifetime = LifeTime,
+    Box = SpawnBox,
+    Sphere = SpawnSphere,
+    Circle = SpawnCircle,
+    Turbulize = VelocityTurbulize,
 }
 
 public enum FxShader
@@ -75,6 +86,7 @@ public enum FxShader
     Unsupported = 3,
     Normal = 4,
     Alpha = 5,
+    Particle = Generic,
 }
 
 /// <summary>

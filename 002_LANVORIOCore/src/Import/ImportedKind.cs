@@ -15,4 +15,9 @@ public enum ImportedKind
     Effect,
     Collision,
     Occluder,
+    Area,
+    Sound,
+    Element = Entity,
+    Item = Particle,
+    Prop = Effect,
 }

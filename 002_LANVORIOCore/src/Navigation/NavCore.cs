@@ -18,10 +18,13 @@ public enum NavAgents
     /// for it.
     /// </summary>
     Both = Human | Vehicle,
+    // The two passes a navigation rebuild makes: people, then vehicles.
+    Player = Human,
+    Ai = Vehicle,
 }
 
 /// <summary>Move type for one agent pass.</summary>
-public enum NavAgent : byte { Human, Vehicle }
+public enum NavAgent : byte { Human, Vehicle, Pedestrian = Human, Vehicles = Vehicle, Player = Human, Ai = Vehicle }
 
 /// <summary>What a navmesh polygon is.</summary>
 public enum NavPolyKind : byte
@@ -29,6 +32,7 @@ public enum NavPolyKind : byte
     Ground,
     Link,
     Restricted,
+    Offmesh = Link,
 }
 
 /// <summary>What a navigation zone does.</summary>
@@ -38,6 +42,8 @@ public enum NavZoneKind
     Block,
     Walkable,
     Area,
+    Blocked = Block,
+    Cover = Walkable,
 }
 
 public interface INavMesher

@@ -26,4 +26,9 @@ public enum TerrainBrushKind
     Erode,
     Ramp,
     ClearPlants,
+    Height = Raise,
+    Add = Mountain,
+    Sculpt = Lower,
+    Stamp = Hole,
+    Plateau = Flatten,
 }
