@@ -31,10 +31,15 @@ public enum FxMeshOrientation
 
 public enum FxModuleKind
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
+    Lifetime = LifeTime,
     LifeTime = 0,
     Position = 1,
     SpawnBox = 2,
+    Box = SpawnBox,
     SpawnSphere = 3,
+    Sphere = SpawnSphere,
+    Circle = SpawnCircle,
     SpawnCircle = 4,
     Velocity = 5,
     VelocitySpread = 6,
@@ -68,14 +73,10 @@ public enum FxModuleKind
     SizeByDistance = 27,
     AlphaOverEffect = 28,
     VelocityTurbulize = 29,
+    Turbulize = VelocityTurbulize,
     Noise = 30,
     Orbit = 31,
     Collision = 32,
-    Lifetime = LifeTime,
-    Box = SpawnBox,
-    Sphere = SpawnSphere,
-    Circle = SpawnCircle,
-    Turbulize = VelocityTurbulize,
 }
 
 public enum FxShader

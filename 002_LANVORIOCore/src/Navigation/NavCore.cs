@@ -11,16 +11,17 @@ public enum NavAgents
     /// None is zero, so a test with HasFlag(None) is always true.
     /// </summary>
     None = 0,
+    // The two passes a navigation rebuild makes, people then vehicles; each stands before its twin,
+    // so that ToString of these flags still gives the Core name.
+    Player = Human,
     Human = 1,
+    Ai = Vehicle,
     Vehicle = 2,
     /// <summary>
     /// Both is the union of the two single bits, so a flag test against Human or Vehicle succeeds
     /// for it.
     /// </summary>
     Both = Human | Vehicle,
-    // The two passes a navigation rebuild makes: people, then vehicles.
-    Player = Human,
-    Ai = Vehicle,
 }
 
 /// <summary>Move type for one agent pass.</summary>

@@ -13,22 +13,23 @@ public interface ITerrainSource
 
 public enum TerrainBrushKind
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
     Raise=0,
+    Height = Raise,
     Lower,
+    Sculpt = Lower,
     Smooth,
     Flatten,
+    Plateau = Flatten,
     Mountain,
+    Add = Mountain,
     Roughen,
     Hole,
+    Stamp = Hole,
     Paint,
     Restore,
     Terrace,
     Erode,
     Ramp,
     ClearPlants,
-    Height = Raise,
-    Add = Mountain,
-    Sculpt = Lower,
-    Stamp = Hole,
-    Plateau = Flatten,
 }
