@@ -6,7 +6,7 @@ namespace LANVORIO.Tests.Core;
 
 public class ProjectTests
 {
-    [Fact(Skip = "EditorDocument.ValidateProject, which Read and WriteAtomic call, is not written yet.")]
+    [Fact]
     public void ProjectStorageWritesAndReadsAProjectBack()
     {
         string folder = Path.Combine(Path.GetTempPath(), "lanvorio-test-" + Guid.NewGuid().ToString("N"));
