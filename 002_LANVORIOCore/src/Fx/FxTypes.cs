@@ -14,6 +14,9 @@ public enum FxDrawer
     FacingTrail = 7,
     Beam = 8,
     FacingBeam = 9,
+    Generic = Billboard,
+    Common = MotionBlur,
+    Plane = EmitterOrientation,
 }
 
 public enum FxMeshOrientation
@@ -21,14 +24,22 @@ public enum FxMeshOrientation
     Normal = 0,
     MovementDirection = 1,
     NoRotation = 2,
+    CameraFacing = Normal,
+    Emitter = NoRotation,
+    Velocity = MovementDirection,
 }
 
 public enum FxModuleKind
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
+    Lifetime = LifeTime,
     LifeTime = 0,
     Position = 1,
     SpawnBox = 2,
+    Box = SpawnBox,
     SpawnSphere = 3,
+    Sphere = SpawnSphere,
+    Circle = SpawnCircle,
     SpawnCircle = 4,
     Velocity = 5,
     VelocitySpread = 6,
@@ -62,6 +73,7 @@ public enum FxModuleKind
     SizeByDistance = 27,
     AlphaOverEffect = 28,
     VelocityTurbulize = 29,
+    Turbulize = VelocityTurbulize,
     Noise = 30,
     Orbit = 31,
     Collision = 32,
@@ -75,6 +87,7 @@ public enum FxShader
     Unsupported = 3,
     Normal = 4,
     Alpha = 5,
+    Particle = Generic,
 }
 
 /// <summary>
