@@ -306,8 +306,8 @@ public sealed partial class GameArchiveIndex : IDisposable
                     return new SurfaceLayerTemplate(template.ColorTexture.DepotPath.GetRedHash(), template.NormalTexture.DepotPath.GetRedHash(),
                         template.RoughnessTexture.DepotPath.GetRedHash(), template.MetalnessTexture.DepotPath.GetRedHash(),
                         tiling > 0f ? tiling : 1f, scales, strengths,
-                        Curve(overrides.RoughLevelsIn), Curve(overrides.RoughLevelsOut),
-                        Curve(overrides.MetalLevelsIn), Curve(overrides.MetalLevelsOut));
+                        ReadLevels(overrides.RoughLevelsIn), ReadLevels(overrides.RoughLevelsOut),
+                        ReadLevels(overrides.MetalLevelsIn), ReadLevels(overrides.MetalLevelsOut));
                 });
             }
             catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or IOException or InvalidCastException) { return null; }
