@@ -39,9 +39,9 @@ public sealed partial class GameArchiveIndex : IDisposable
         public void Debug(string s) { }
     }
 
-    private sealed record LinearImage(int Width, int Height, Vector3[] Pixels);
+    private sealed partial record LinearImage(int Width, int Height, Vector3[] Pixels);
 
-    private sealed record MaskImage(int Width, int Height, byte[] Values);
+    private sealed partial record MaskImage(int Width, int Height, byte[] Values);
 
     /// <summary>
     /// Scales maps a name to a per-channel multiplier; ColorTexture is a ulong archive key.

@@ -430,7 +430,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         var look = meta.Appearances.FirstOrDefault(a => a.Name == appearance)
             ?? meta.Appearances.FirstOrDefault(a => a.Name == "default") ?? meta.Appearances.FirstOrDefault();
         return [.. meta.Slots.Select(s => new SlotInfo(
-            s.Name, Colors.Describe(s.Instance), !s.External, look?.Remap.GetValueOrDefault(s.Index, 1) ?? 1))];
+            s.Name, s.Local ? s.BaseMaterial : s.Reference, s.Local, look?.ChunkMaterials.Count(c => c == s.Name) ?? 1))];
     }
 
     private CustomMeshInfo CustomInfo(ulong meshHash) =>
@@ -440,6 +440,6 @@ public sealed partial class GameArchiveIndex : IDisposable
     /// the STA view thread.</summary>
     public Task<IReadOnlyList<MeshMaterialInfo>> ReadSlotMaterialsAsync(
         ulong meshHash, string appearance, CancellationToken cancellation = default) =>
-        Task.Run(() => Colors.InspectSurfaces(meshHash, appearance, cancellation), cancellation);
+        Task.Run(() => MeshMaterials(meshHash, cancellation, appearance), cancellation);
 
 }
