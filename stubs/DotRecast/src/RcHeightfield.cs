@@ -90,6 +90,7 @@ public static class RcRasterizations
                 minZ = MathF.Min(minZ, verts[v + 2]);
                 maxZ = MathF.Max(maxZ, verts[v + 2]);
             }
+            bool flat = Area(tris, verts, t) > 1e-9f;
             int x0 = Math.Max(0, (int)MathF.Floor((minX - hf.bmin.X) / hf.cs));
             int x1 = Math.Min(hf.width - 1, (int)MathF.Floor((maxX - hf.bmin.X) / hf.cs));
             int z0 = Math.Max(0, (int)MathF.Floor((minZ - hf.bmin.Z) / hf.cs));
@@ -108,7 +109,9 @@ public static class RcRasterizations
                     Clip(clipped, polygon, p => left + hf.cs - p.X, 0);
                     Clip(polygon, clipped, p => p.Z - back, 2);
                     Clip(clipped, polygon, p => back + hf.cs - p.Z, 2);
-                    if (polygon.Count == 0) continue;
+                    // A triangle that only touches the column's edge covers none of it; walls, which have no
+                    // area from above, still fill every column they pass through.
+                    if (polygon.Count == 0 || flat && PlanArea(polygon) < 1e-9f) continue;
                     float low = float.MaxValue, high = float.MinValue;
                     foreach (var p in polygon)
                     {
@@ -122,6 +125,23 @@ public static class RcRasterizations
                     AddSpan(hf, x, z, bottom, top, areas[t], flagMergeThreshold);
                 }
         }
+    }
+
+    private static float Area(int[] tris, float[] verts, int t)
+    {
+        int a = tris[t * 3] * 3, b = tris[t * 3 + 1] * 3, c = tris[t * 3 + 2] * 3;
+        return MathF.Abs((verts[b] - verts[a]) * (verts[c + 2] - verts[a + 2]) - (verts[c] - verts[a]) * (verts[b + 2] - verts[a + 2])) * 0.5f;
+    }
+
+    private static float PlanArea(List<(float X, float Y, float Z)> polygon)
+    {
+        float twice = 0;
+        for (int i = 0; i < polygon.Count; i++)
+        {
+            var (a, b) = (polygon[i], polygon[(i + 1) % polygon.Count]);
+            twice += a.X * b.Z - b.X * a.Z;
+        }
+        return MathF.Abs(twice) * 0.5f;
     }
 
     /// <summary>Keeps the part of a polygon where <paramref name="inside"/> is not negative.</summary>
