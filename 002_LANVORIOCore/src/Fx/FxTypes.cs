@@ -85,8 +85,8 @@ public enum FxShader
     Generic = 1,
     Mesh = 2,
     Unsupported = 3,
-    Normal = 4,
-    Alpha = 5,
+    Normal = Generic,
+    Alpha = Blackbody,
     Particle = Generic,
 }
 
