@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Numerics;
 
 namespace LANVORIO.Core;
 
@@ -24,11 +23,10 @@ public sealed partial class EditorDocument
     }
 
     /// <summary>The project with one game node's edit changed; its sector becomes a source of the project.</summary>
-    private ProjectData EditGame(ProjectData project, SourcePlacement source, Func<PlacementEdit, PlacementEdit> change)
+    private static ProjectData EditGame(ProjectData project, SourcePlacement source, Func<PlacementEdit, PlacementEdit> change)
     {
         var edit = project.Changes.Modified.GetValueOrDefault(source.Id) is { } known && known.Source == source.Source
             ? known : new PlacementEdit(source.Source);
-        _committed.Add(source.Source.Sector.Hash);
         return With(project with { Sources = project.Sources.SetItem(source.Source.Sector.Hash, source.Source.Sector) },
             c => c with { Modified = c.Modified.SetItem(source.Id, change(edit)) });
     }
@@ -64,7 +62,7 @@ public sealed partial class EditorDocument
         return (Filed(project, [copy.Id], source.Id), copy);
     }
 
-    private ProjectData Delete(ProjectData project, ScenePlacement scene) => scene switch
+    private static ProjectData Delete(ProjectData project, ScenePlacement scene) => scene switch
     {
         { Added: { } a } => With(project, c => c with { Added = c.Added.Remove(a.Id) }),
         { Element: { } e } => With(project, c => c with { Elements = c.Elements.Remove(e.Id) }),
@@ -84,12 +82,12 @@ public sealed partial class EditorDocument
     }
 
     /// <summary>Moves an object just added as part of the step that added it (no step of its own).
-    /// False when it is no longer an added object or already stands there.</summary>
+    /// False when the document is read-only, or the object is no longer an added one or already
+    /// stands there.</summary>
     public bool AmendAdded(string id, PlacementTransform transform)
     {
-        if (ReadOnly) throw new InvalidOperationException("This world is read-only.");
         var t = transform.Validated();
-        if (Project.Changes.Added.GetValueOrDefault(id) is not { } added || added.Transform == t) return false;
+        if (ReadOnly || Project.Changes.Added.GetValueOrDefault(id) is not { } added || added.Transform == t) return false;
         var next = WithAdded(Project, added with { Transform = t });
         if (_undo.Count == 0 || !ReferenceEquals(_undo[^1].After, Project))
         {
@@ -112,8 +110,6 @@ public sealed partial class EditorDocument
                 { Added: { } a } => WithAdded(project, a with { Transform = t }),
                 { Element: { } e } => With(project, c => c with { Elements = c.Elements.SetItem(id, (e with { Transform = t }).Validated()) }),
                 { AuthoredCollision: { } k } => With(project, c => c with { Collisions = c.Collisions.SetItem(id, k with { Transform = t }) }),
-                { Original: { } source } when source.IsCollisionActor && Vector3.Distance(t.Scale, source.Transform.Scale) > 0.0001f
-                    => throw new InvalidDataException("Game collision cannot be scaled."),
                 { Original: { } source } => EditGame(project, source, e => e with { Transform = t }),
                 _ => project,
             };

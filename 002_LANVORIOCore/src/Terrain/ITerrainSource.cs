@@ -13,13 +13,19 @@ public interface ITerrainSource
 
 public enum TerrainBrushKind
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
     Raise=0,
+    Height = Raise,
     Lower,
+    Sculpt = Lower,
     Smooth,
     Flatten,
+    Plateau = Flatten,
     Mountain,
+    Add = Mountain,
     Roughen,
     Hole,
+    Stamp = Hole,
     Paint,
     Restore,
     Terrace,
