@@ -8,6 +8,7 @@
 // The glTF import takes the meshes of the file's nodes in order, one chunk per primitive, flips V of the first UV set
 // and swaps the first two corners of each triangle; the glTF export does the reverse for positions and triangles.
 using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Numerics;
 using SharpGLTF.Schema2;
 using WolvenKit.Common.Model.Arguments;
@@ -291,6 +292,33 @@ namespace WolvenKit.Modkit.RED4
             {
                 loggerService?.Error(exception);
                 return false;
+            }
+        }
+
+        /// <summary>Packs every file under <paramref name="raw"/> into <c>name.archive</c> in <paramref name="output"/>, keyed by the hash of its
+        /// depot path (its path under <paramref name="raw"/>); the opened archive, or null on failure.</summary>
+        public Archive Pack(DirectoryInfo raw, DirectoryInfo output, string name)
+        {
+            try
+            {
+                output.Create();
+                var path = Path.Combine(output.FullName, name + ".archive");
+                using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                    foreach (var file in raw.EnumerateFiles("*", SearchOption.AllDirectories).OrderBy(f => f.FullName, StringComparer.Ordinal))
+                    {
+                        var depot = Path.GetRelativePath(raw.FullName, file.FullName).Replace(Path.DirectorySeparatorChar, '\\').ToLowerInvariant();
+                        var entry = zip.CreateEntry(new ResourcePath(depot).GetRedHash().ToString("x16"));
+                        entry.Comment = depot;
+                        using var content = entry.Open();
+                        using var source = file.OpenRead();
+                        source.CopyTo(content);
+                    }
+                return new ArchiveReader().ReadArchive(path, hashService, out var archive) == EFileReadErrorCodes.NoError ? archive : null;
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                loggerService?.Error(exception);
+                return null;
             }
         }
     }
