@@ -240,11 +240,14 @@ public static class SectorReader
         return range;
     }
 
-    /// <summary>A sector's file name starts with its category: exterior_…, interior_…, quest_….</summary>
+    private static readonly string[] Categories = ["Exterior", "Interior", "Quest", "Navigation", "AlwaysLoaded"];
+
+    /// <summary>A game sector's file name starts with its category (exterior_…, interior_…, quest_…); any
+    /// other sector counts as exterior.</summary>
     private static string Category(string path)
     {
         string word = Path.GetFileName(path.Replace('\\', '/')).Split('_')[0];
-        return word.Length == 0 ? "Exterior" : char.ToUpperInvariant(word[0]) + word[1..].ToLowerInvariant();
+        return Categories.FirstOrDefault(c => c.Equals(word, StringComparison.OrdinalIgnoreCase)) ?? "Exterior";
     }
 
     private static MeshReference? Mesh(ResourcePath path, Func<ulong, ArchiveResource?> find)
