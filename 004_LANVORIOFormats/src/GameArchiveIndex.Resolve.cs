@@ -87,7 +87,7 @@ public sealed partial class GameArchiveIndex : IDisposable
                 : index < mesh.PreloadLocalMaterialInstances.Count ? mesh.PreloadLocalMaterialInstances[index].Chunk
                 : null) as CMaterialInstance;
             chain = Chain(instance);
-            mve = $"{Path.GetFileName(fileName)} local {index}";
+            mve = $"{Path.GetFileName(fileName.Replace('\\', '/'))} local {index}";
         }
         else
         {

@@ -73,7 +73,7 @@ public static class SectorReader
             SourcePlacement Place(MeshReference? mesh, PlacementTransform at, PlacementSupport support,
                 int instance = -1, int instances = 1, string? name = null, string? diagnostic = null) =>
                 new(new SourceAnchor(identity, nodeIndex, i, instance, id, type, count, instances),
-                    name ?? (debugName.Length > 0 ? debugName : mesh is null ? type : Path.GetFileNameWithoutExtension(mesh.Path)),
+                    name ?? (debugName.Length > 0 ? debugName : mesh is null ? type : Stem(mesh.Path)),
                     mesh, at, support, diagnostic)
                 {
                     RangeIndex = range,
@@ -114,10 +114,10 @@ public static class SectorReader
                     var mesh = Mesh(bended.Mesh.DepotPath, find);
                     string? note = null;
                     if (mesh is null && bended.Mesh.DepotPath.GetResolvedText() is { Length: > 0 } path
-                        && bendedTemplate(Path.GetFileName(path)) is { } stand)
+                        && bendedTemplate(Stem(path) + ".mesh") is { } stand)
                     {
                         mesh = new MeshReference(stand.Hash, stand.Path);
-                        note = "Bended mesh shown through " + Path.GetFileName(stand.Path);
+                        note = "Bended mesh shown through " + Stem(stand.Path);
                     }
                     Add(Place(mesh, transform, mesh is null ? PlacementSupport.Unsupported : PlacementSupport.StaticMesh, diagnostic: note));
                     break;
@@ -146,7 +146,7 @@ public static class SectorReader
                     string appearance = entity.AppearanceName.ToString() ?? "default";
                     var visual = template == 0 ? null : resolveEntity(template, appearance);
                     var placement = Place(null, transform, PlacementSupport.EditableEntity,
-                        name: debugName.Length > 0 ? debugName : Path.GetFileNameWithoutExtension(templatePath),
+                        name: debugName.Length > 0 ? debugName : Stem(templatePath),
                         diagnostic: visual is null ? "Entity template could not be resolved: " + templatePath : null);
                     var info = new EntityInfo(templatePath, visual?.Appearance ?? appearance);
                     if (visual is not null)
@@ -163,7 +163,7 @@ public static class SectorReader
                 }
                 case worldStaticDecalNode decal:
                     Add(Place(null, transform, PlacementSupport.EditableDecal,
-                        name: debugName.Length > 0 ? debugName : Path.GetFileNameWithoutExtension(decal.Material.DepotPath.GetResolvedText() ?? "decal")) with
+                        name: debugName.Length > 0 ? debugName : Stem(decal.Material.DepotPath.GetResolvedText() ?? "decal")) with
                     {
                         Decal = new DecalInfo(decal.Material.DepotPath.GetRedHash(), decal.HorizontalFlip, decal.VerticalFlip,
                             decal.AutoHideDistance, (byte)decal.OrderNo, decal.IsStretchingEnabled)
@@ -246,9 +246,12 @@ public static class SectorReader
     /// other sector counts as exterior.</summary>
     private static string Category(string path)
     {
-        string word = Path.GetFileName(path.Replace('\\', '/')).Split('_')[0];
+        string word = Stem(path).Split('_')[0];
         return Categories.FirstOrDefault(c => c.Equals(word, StringComparison.OrdinalIgnoreCase)) ?? "Exterior";
     }
+
+    /// <summary>A depot path's file name without extension; depot paths use '\\' on every system.</summary>
+    private static string Stem(string depotPath) => Path.GetFileNameWithoutExtension(depotPath.Replace('\\', '/'));
 
     private static MeshReference? Mesh(ResourcePath path, Func<ulong, ArchiveResource?> find)
     {

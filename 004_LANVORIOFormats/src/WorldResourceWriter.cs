@@ -102,7 +102,7 @@ public static class WorldResourceWriter
                     Mesh = new CResourceAsyncReference<CMesh>(o.Mesh.Path),
                     MeshAppearance = o.Mesh.Appearance,
                     CastShadows = true,
-                    OccluderType = Enum.TryParse<Enums.visWorldOccluderType>(o.Occluder?.OccluderType, out var occluder) ? occluder : default,
+                    OccluderType = Enum.TryParse<Enums.visWorldOccluderType>(o.Occluder?.Type, out var occluder) ? occluder : default,
                     OccluderAutohideDistanceScale = (byte)(o.Occluder?.AutohideScale ?? 0),
                 };
             }
