@@ -55,7 +55,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     /// Copies one entry without the archive's stream lock, so concurrent extractions do not
     /// serialise; the returned stream is rewound and owned by the caller.
     /// </summary>
-    internal MemoryStream ExtractEntry(FileEntry entry, CancellationToken cancellation)
+    internal MemoryStream ExtractEntry(FileEntry entry, CancellationToken cancellation = default)
     {
         cancellation.ThrowIfCancellationRequested();
         // A resource stalls for a whole second inside the mod's Extract while a city street is
