@@ -151,9 +151,12 @@ public sealed partial class GameArchiveIndex : IDisposable
         return found;
     }
 
-    /// <summary>A mesh's UV sets and vertex counts per part with the material every appearance gives each part.</summary>
+    /// <summary>A mesh's UV sets and vertex counts per part with the material every appearance gives each part;
+    /// kept in <see cref="SurfaceCache"/> when one is set.</summary>
     public Task<MeshSurface> ReadSurfaceAsync(ulong mesh, CancellationToken cancellation = default) => Task.Run(() =>
     {
+        string? key = SurfaceCache is not null && Provenance(mesh) is { EntrySha1.Length: 40 } source ? SurfaceDiskCache.Key(source, ArchiveSet()) : null;
+        if (key is not null && SurfaceCache!.Read(key) is { } cached) return cached;
         var asset = LoadMesh(mesh, cancellation, 256L << 20, 256L << 20, true, 0, "default");
         var slots = PartSlots(mesh) ?? new Dictionary<string, string[]>();
         var viewed = WithResource(mesh, file => file.RootChunk is CMesh source
@@ -170,8 +173,7 @@ public sealed partial class GameArchiveIndex : IDisposable
             [.. asset.Parts.Select(p => p.Uv is { Length: > 0 } uv ? uv : null)],
             [.. asset.Parts.Select(p => p.Vertices.Length)],
             appearances);
-        if (SurfaceCache is { } cache && Provenance(mesh) is { EntrySha1.Length: 40 } source)
-            cache.Store(SurfaceDiskCache.Key(source, ArchiveSet()), surface);
+        if (key is not null) SurfaceCache!.Store(key, surface);
         return surface;
     }, cancellation);
 

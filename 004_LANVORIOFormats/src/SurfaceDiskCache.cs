@@ -11,7 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 namespace LANVORIO.Formats;
 /// <summary>A bounded raw-mesh store. Every write creates an unpredictable temporary file and atomically replaces its hash-addressed target. Eviction is opportunistic and removes the oldest entries first.</summary>
-public sealed class SurfaceDiskCache {
+public sealed partial class SurfaceDiskCache {
     /// <summary>The surface conversion schema identifier.</summary>
     public const string Conversion = "lanvorio-surface-v8";
     /// <summary>
