@@ -78,7 +78,7 @@ public class multiChannelCurve<T> : IRedMultiChannelCurve
 /// <summary>Raw bytes, or a parsed buffer (<see cref="Data"/>) that the CR2W stand-in stores as objects.</summary>
 public class RedBuffer
 {
-    public byte[] Bytes { get; set; } = [];
+    internal byte[] Bytes { get; set; } = [];
     public IParseableBuffer Data { get; set; }
     public uint Flags { get; set; }
     public uint MemSize => (uint)Bytes.Length;
