@@ -2,24 +2,24 @@ using System.Numerics;
 
 namespace LANVORIO.Core.Navigation;
 
-/// <summary>The area of a navmesh polygon, kept in six bits of the tile.</summary>
+/// <summary>The area of a navmesh polygon, kept in six bits of the tile; 0 is not walkable.</summary>
 public enum NavArea : byte
 {
-    Regular = 0,
-    Road = 1,
-    Pavement = 2,
-    Terrain = 3,
-    Stairs = 4,
-    Crouchable = 5,
-    Drones = 6,
-    Door = 7,
-    Ladder = 8,
-    Jump = 9,
-    Elevator = 10,
-    AIExploration = 11,
-    Cover = 12,
-    Obstacle = 13,
-    Blocked = 14,
+    Blocked = 0,
+    Regular = 1,
+    Road = 2,
+    Pavement = 3,
+    Terrain = 4,
+    Stairs = 5,
+    Crouchable = 6,
+    Drones = 7,
+    Door = 8,
+    Ladder = 9,
+    Jump = 10,
+    Elevator = 11,
+    AIExploration = 12,
+    Cover = 13,
+    Obstacle = 14,
 
     // Other names the editor uses for the same areas.
     Ground = Regular,
