@@ -54,13 +54,13 @@ public sealed record DoorSettings
     public string InitialState { get; init; } = "CLOSED";
 
     /// <summary>The opening (<see cref="Openings"/>).</summary>
-    public string Opening { get; init; } = "SLIDING_HORIZONTALLY";
+    public string Opening { get; set; } = "SLIDING_HORIZONTALLY";
 
     /// <summary>Whether the door closes by itself.</summary>
     public bool ClosesAutomatically { get; init; } = true;
 
     /// <summary>Delay before closing, when it does. In seconds, 0..600.</summary>
-    public float CloseDelay { get; init; } = 3f;
+    public float CloseDelay { get; set; } = 3f;
 
     /// <summary>How fast it opens. Above 0 up to 20, default 1.</summary>
     public float OpeningSpeed { get; init; } = 1f;

@@ -7,7 +7,7 @@ using static WolvenKit.RED4.Types.Enums;
 
 namespace LANVORIO.Formats;
 
-public sealed record PreparedNode(string Id, worldNode Node, PlacementTransform Transform, string GlobalReference, Bounds3 Bounds);
+public sealed record PreparedNode(string Id, worldNode Node, PlacementTransform Transform, string? GlobalReference = null, Bounds3 Bounds = default);
 
 public sealed record DeviceEntry(ulong Hash,
                                  string ClassName,

@@ -95,11 +95,4 @@ public sealed partial class GameArchiveIndex : IDisposable {
     public IReadOnlyDictionary<string, string>? Slots { get; init; }
     public ulong Rig { get; init; }
   }
-  private sealed record TemplateInfo(
-    string? EntityClass,
-    DoorSettings? Door,
-    string? DefaultAppearance,
-    (string Name, ulong Json, string Component)[] Appearances,
-    ComponentInfo[] Components
-  );
 }

@@ -30,6 +30,6 @@ public sealed partial class GameArchiveIndex : IDisposable
         Dictionary<string, System.Numerics.Vector2> RoughIn, Dictionary<string, System.Numerics.Vector2> RoughOut,
         Dictionary<string, System.Numerics.Vector2> MetalIn, Dictionary<string, System.Numerics.Vector2> MetalOut);
 
-    public sealed record OccluderGeometry(System.Numerics.Vector3[] Positions, uint[] Indices,
+    public sealed partial record OccluderGeometry(System.Numerics.Vector3[] Positions, uint[] Indices,
         bool TwoSided, string DefaultType, int VertexBytes, int IndexBytes);
 }

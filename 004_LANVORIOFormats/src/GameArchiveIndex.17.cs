@@ -81,7 +81,7 @@ public sealed partial class GameArchiveIndex : IDisposable
                 {
                     yield return $"slot {slot.Name} local base={instance.BaseMaterial.DepotPath.GetResolvedText()}";
                     foreach (var kvp in instance.Values)
-                        yield return $"    {kvp.Key} = {Describe(kvp.Value)}";
+                        yield return $"    {kvp.Key} = {Format(kvp.Value)}";
                 }
                 else
                 {

@@ -176,7 +176,7 @@ public sealed partial class GameArchiveIndex : IDisposable
                 // defaults appended after them.
                 case CMaterialInstance:
                     // The chain's resolved values, in name order, as shared parameters.
-                    if (ExternalChain(hash) is { } chain)
+                    if (ExternalChain(hash) is var chain && chain is { })
                         foreach (var (name, value) in chain.Values.OrderBy(p => p.Key, StringComparer.Ordinal))
                             if (CustomMeshes.MaterialInstances.Parameter(name, value) is { } parameter) result.Add(parameter);
                     // Then the template's own defaults for every parameter not yet listed.
@@ -226,7 +226,7 @@ public sealed partial class GameArchiveIndex : IDisposable
             var chain = material.Kind == CustomMaterialKind.GameFile && material.GameMaterial is { } game ? GameMaterialChain(game)
                 : Chain(CustomMeshes.MaterialInstances.Build(material, texture));
             // Masks are not applied when classifying for the viewport.
-            return chain is null ? null : Classify(chain, key, applyMasks: false);
+            return chain is null ? null : Classify(chain, key, cutUnmasked: false);
         }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException or IOException or InvalidCastException or ArgumentException)
         {

@@ -338,9 +338,7 @@ public sealed partial class GameArchiveIndex : IDisposable
                 // by the tolerance.
                 var low = geometry.Positions.Aggregate(Vector3.Min);
                 var high = geometry.Positions.Aggregate(Vector3.Max);
-                lines.Add(FormattableString.Invariant($"occluder: {geometry.Positions.Length} vertices ({geometry.VertexBytes} bytes), " +
-                                                      $"{geometry.Indices.Length / 3} triangles ({geometry.IndexBytes} bytes), " +
-                                                      $"two-sided {geometry.TwoSided}, default type {geometry.DefaultType}"));
+                lines.Add(FormattableString.Invariant($"occluder: {geometry.Positions.Length} vertices ({geometry.VertexBytes} bytes), {geometry.Indices.Length / 3} triangles ({geometry.IndexBytes} bytes), two-sided {geometry.TwoSided}, default type {geometry.DefaultType}"));
                 lines.Add(FormattableString.Invariant($"  game axes: x {low.X:0.###}..{high.X:0.###}  y {low.Y:0.###}..{high.Y:0.###}  z {low.Z:0.###}..{high.Z:0.###}"));
                 // Only the first eight positions are listed, to keep the dump short.
                 foreach (Vector3 position in geometry.Positions.Take(8))
@@ -358,7 +356,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     }
 
     // Reads the resource on every call; an empty list where it is not a mesh with a render buffer.
-    public IReadOnlyList<ChunkSide> ChunkSides(ulong hash) => WithResource(hash, static file =>
+    public IReadOnlyList<ChunkSide> ChunkSides(ulong hash) => WithResource(hash, file =>
     {
         if (file.RootChunk is not CMesh mesh || mesh.RenderResourceBlob?.Chunk is not rendRenderMeshBlob blob)
             return null;

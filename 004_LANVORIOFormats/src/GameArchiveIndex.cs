@@ -62,6 +62,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         return (tracked, missing, paths);
     }
 
+#if STALE_DIAGNOSTICS // nothing calls it, and the rig and layer-blob readers it uses are in no file
     public IEnumerable<string> InspectMeshRig(ulong meshHash)
     {
         FileEntry entry = EntryOrNull(meshHash) ?? throw new FileNotFoundException("not in archive"); using MemoryStream stream = ExtractEntry(entry);
@@ -83,6 +84,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         yield return string.Join(", ", influence.Select(x => $"{x:0.###}"));
         yield return "weighted bones: " + string.Join(", ", report.WeightedBoneIndexes.Select(i => $"{i}:{report.BoneNames[i]}:{weightedBones.GetValueOrDefault(i):0.###}"));
     }
+#endif
 
     // Reads the persistent cable source nodes of a sector.
     public IReadOnlyList<CableFacts> CableSurvey(ulong sectorHash)
@@ -137,6 +139,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         return facts;
     }
 
+#if STALE_DIAGNOSTICS // nothing calls it, and the rig and layer-blob readers it uses are in no file
     public IEnumerable<string> InspectBended(ulong sectorHash, int limit = 2)
     {
         foreach (BendedNodeInfo bended in ReadBended(sectorHash).Take(limit))
@@ -181,6 +184,7 @@ public sealed partial class GameArchiveIndex : IDisposable
             yield return $"subnode tangents {subnodeTangents.Count} bounds {subnodeLo}/{subnodeHi} profile {string.Join(", ", bended.SpawnableSubNodes.SelectMany((x, i) => Enumerable.Range(1, x.Description.Definitions.Count - 1).Select(d => new { Start = x.DefinitionRanges[d], Definition = x.Description.Definitions[d], Position = x.Positions[x.DefinitionRanges[d]], Tangent = x.Tangents[x.DefinitionRanges[d]], Floats = $"{x.EmbeddedFloats[0][x.DefinitionRanges[d]]},{x.EmbeddedFloats[^1][x.DefinitionRanges[d]]}" })).GroupBy(x => x.Definition, StringComparer.Ordinal).Select(x => $"{x.Key}:{string.Join("+", x.Select(x => x.Position + "/" + x.Tangent + "/" + x.Floats))}"))}";
         }
     }
+#endif
 
     // The sector's `worldBendedMeshNode`s with their placement from the node-data buffer.
     public List<BendedNodeInfo> ReadBended(ulong sectorHash)

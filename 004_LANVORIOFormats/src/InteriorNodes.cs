@@ -101,7 +101,7 @@ public static class InteriorNodes
         {
             // Any kind other than "sound" or "air" becomes an interior area. The fog node takes
             // the box placement, while the other two take the half-size transform.
-            yield return part.Kind switch
+            yield return part.Part switch
             {
                 "sound" => new PreparedNode(
                     $"{element.Id}:sound",

@@ -43,12 +43,12 @@ public static class MaterialInstances
             CustomMaterialKind.Instance => CustomMeshCooker.Instance(
                 m.GameMaterial ?? "engine\\materials\\metal_base.remt"),
             CustomMaterialKind.Glass =>
-                CustomMeshCooker.Glass(m, slot: 0, channels: channels),
+                CustomMeshCooker.Glass(m, 0, channels),
             CustomMaterialKind.Multilayer =>
                 CustomMeshCooker.Multilayer(m),
             CustomMaterialKind.Parameters =>
                 FromParameters(m, texture),
-            _ => CustomMeshCooker.Standard(m, slot: 0, channels: channels),
+            _ => CustomMeshCooker.Standard(m, 0, channels),
         };
     }
 

@@ -380,7 +380,7 @@ public sealed class GameSounds : IDisposable
                 }
                 break;
             case WwiseKind.Switch:
-                (uint key, uint[]? chosen) = node.Switches.FirstOrDefault(s => s.State == node.DefaultSwitch && s.Children.Any(Sounds));
+                (uint key, uint[]? chosen) = node.Switches.FirstOrDefault(s => s.Value == node.DefaultSwitch && s.Children.Any(Sounds));
                 if (chosen is null)
                     (key, chosen) = node.Switches.FirstOrDefault(s => s.Children.Any(Sounds));
                 // Rerolls is set whenever more than one branch could sound, even though this plan

@@ -1,5 +1,4 @@
 using LANVORIO.Core.Terrain;
-using LANVORIO.Formats.Materials;
 using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Types;
 using Vector2 = System.Numerics.Vector2;

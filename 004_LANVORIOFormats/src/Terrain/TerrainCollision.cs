@@ -3,7 +3,6 @@ using Quaternion = System.Numerics.Quaternion;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;
 using WolvenKit.RED4.Types;
-using LANVORIO.Core.Assets;
 using LANVORIO.Core.Terrain;
 using WolvenKit.RED4.Archive.Buffer;
 

@@ -1,11 +1,7 @@
 using LANVORIO.Core;
-using LANVORIO.Core.Formats;
-using LANVORIO.Core.Formats.Rendering;
-using LANVORIO.Core.Formats.Rendering.Mesh;
 using LANVORIO.Formats.CustomMeshes;
 using System.Collections.Generic;
 using System.Numerics;
-using LANVORIO.Formats.Rendering;
 using WolvenKit.RED4.CR2W.Archive;
 using WolvenKit.RED4.Types;
 

@@ -592,8 +592,8 @@ public static class TerrainExporter
                 followed[s] = stance;
                 present[s] = true;
                 // Only when the cell an instance actually stands in was sculpted differently.
-                if (TerrainFollow.OnEditedGround(sculptor, world, maxDrop: 2.5f,
-                    coarseStep: 1f) is not { } follow) continue;
+                if (TerrainFollow.OnEditedGround(sculptor, world, below: 2.5f,
+                    above: 1f) is not { } follow) continue;
                 if (follow.Gone)
                 {
                     present[s] = false;
