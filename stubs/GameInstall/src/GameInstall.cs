@@ -1,0 +1,63 @@
+// Stands in for the game's installation, a host program these machines don't have. It writes a small synthetic install
+// in the WolvenKit stand-in's own formats (archives as zips of entries keyed by path hash, CR2W files as object
+// graphs): the streaming world at the path the code names, its blocks, a few sectors with the kinds of nodes the editor
+// shows and edits, the meshes and materials they name, a terrain cell, a navigation tile, traffic lanes and a sound
+// bank. It holds data only; everything made of it is made by the project's own readers.
+using System.IO.Compression;
+using WolvenKit.RED4.Archive.CR2W;
+using WolvenKit.RED4.Archive.IO;
+using WolvenKit.RED4.Types;
+using LANVORIO.Formats.GameAudio;
+using LANVORIO.Formats.Navigation;
+
+namespace LANVORIO.Stubs;
+
+public static partial class GameInstall
+{
+    /// <summary>The folder of the compiled world, as the navigation reader names it; the world is named after its folder.</summary>
+    public static readonly string WorldFolder = GameNavigation.SectorFolder;
+    public static readonly string WorldPath = WorldFolder + WorldFolder.Split('\\')[2] + ".streamingworld";
+    public const string ArchiveName = "basegame_1_world.archive";
+
+    /// <summary>Writes the install into <paramref name="directory"/>: the game's library the archive readers load,
+    /// the world archive and the two sound archives.</summary>
+    public static void Write(string directory)
+    {
+        var content = Directory.CreateDirectory(Path.Combine(directory, "archive", "pc", "content")).FullName;
+        // The compression library the readers load from the game before opening archives; the stand-in's archives
+        // are not compressed, so an empty file is enough.
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(directory, "bin", "x64")).FullName, "oo2ext_7_win64.dll"), []);
+        Pack(Path.Combine(content, ArchiveName), [.. World(), .. Resources()]);
+        var sounds = GameSounds.ArchivePaths(directory);
+        Pack(sounds[0], Events());
+        Pack(sounds[1], Banks());
+    }
+
+    /// <summary>A stand-in archive: a zip whose entries are named by the depot path's hash, with the path as comment.</summary>
+    private static void Pack(string path, IEnumerable<(string Path, byte[] Data)> files)
+    {
+        using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
+        foreach (var (depot, data) in files)
+        {
+            var entry = zip.CreateEntry(new ResourcePath(depot).GetRedHash().ToString("x16"), CompressionLevel.Fastest);
+            entry.Comment = depot;
+            using var stream = entry.Open();
+            stream.Write(data);
+        }
+    }
+
+    /// <summary>A CR2W file of the stand-in, with its embedded files by depot path.</summary>
+    private static byte[] Cr2w(RedBaseClass root, params (string Name, RedBaseClass Content)[] embedded)
+    {
+        var file = new CR2WFile { RootChunk = root };
+        foreach (var (name, content) in embedded)
+            file.EmbeddedFiles.Add(new CR2WEmbeddedFile { FileName = name, Content = content });
+        using var memory = new MemoryStream();
+        using (var writer = new CR2WWriter(memory, null, true)) writer.WriteFile(file);
+        return memory.ToArray();
+    }
+
+    private static Vector4 V4(float x, float y, float z, float w = 1) => new() { X = x, Y = y, Z = z, W = w };
+    private static Vector3 V3(float x, float y, float z) => new() { X = x, Y = y, Z = z };
+    private static Box Box(float x0, float y0, float z0, float x1, float y1, float z1) => new() { Min = V4(x0, y0, z0), Max = V4(x1, y1, z1) };
+}
