@@ -163,7 +163,7 @@ public static partial class GameInstall
             TileBuffers = { new DataBuffer(tile.Write()) },
             TilesData = { new worldNavigationTileData { BufferIndex = 0, TileX = 0, TileY = 0, AgentSize = NavGenAgentSize.NGAS_Human } },
         };
-        var sector = Sector(new worldNavigationNode { NavigationTileResource = new(resource) }, Place(0, new(0, 0, 0)));
+        var sector = Sector([new worldNavigationNode { NavigationTileResource = new(resource) }], Place(0, new(0, 0, 0)));
         return (GameNavigation.SectorPath(0, 0, 0), Cr2w(sector, (resource, tiles)));
     }
 }
