@@ -19,6 +19,7 @@ public static partial class GameInstall
     public const string PillarMesh = @"base\environment\props\pillar_a.mesh";
     public const string KioskMesh = @"base\environment\props\kiosk_a.mesh";
     public const string KioskTemplate = @"base\environment\props\kiosk_a.ent";
+    public const string KioskLooks = @"base\environment\props\kiosk_a.app";
     public const string DoorMesh = @"base\gameplay\devices\doors\door_a.mesh";
     public const string DoorTemplate = @"base\gameplay\devices\doors\door_a.ent";
     public const string DecalMaterial = @"base\environment\decals\stain_a.mi";
@@ -37,10 +38,20 @@ public static partial class GameInstall
         yield return (KioskMesh, Cr2w(Mesh(Cuboid(1f, 0.8f, 2.2f), "kiosk", local: Material(0.7f, 0.1f, 0.1f), appearances: ["default", "red"])));
         yield return (DoorMesh, Cr2w(Mesh(Cuboid(0.6f, 0.05f, 2.1f), "door", local: Material(0.3f, 0.32f, 0.35f))));
         yield return (DecalMaterial, Cr2w(Material(0.1f, 0.1f, 0.1f)));
-        yield return (KioskTemplate, Cr2w(new entEntityTemplate { Entity = new gameObject() }));
+        yield return (KioskTemplate, Cr2w(new entEntityTemplate
+        {
+            Entity = new gameObject(),
+            DefaultAppearance = "default",
+            Appearances = { Look("default", KioskLooks), Look("red", KioskLooks) },
+        }));
+        yield return (KioskLooks, Cr2w(new appearanceAppearanceResource
+        {
+            Appearances = { Looks("default", Part("body", KioskMesh, "default")), Looks("red", Part("body", KioskMesh, "red")) },
+        }));
         yield return (DoorTemplate, Cr2w(new entEntityTemplate
         {
             Entity = new Door { DoorOpeningType = EDoorOpeningType.SLIDING_HORIZONTALLY, AutomaticCloseDelay = 2f },
+            DefaultAppearance = "default",
             Components =
             {
                 new DoorController
@@ -51,6 +62,7 @@ public static partial class GameInstall
                         DoorProperties = { DoorType = EDoorType.AUTOMATIC, InitialDoorState = EDoorStatus.CLOSED, OpeningSpeed = 1.5f, AutomaticallyClosesItself = true },
                     },
                 },
+                Part("door", DoorMesh, "default"),
             },
         }));
         yield return (Cell.MeshPath, Cr2w(Terrain()));
@@ -65,6 +77,24 @@ public static partial class GameInstall
         foreach (var traffic in Traffic()) yield return traffic;
         yield return Navigation();
     }
+
+    private static entTemplateAppearance Look(string name, string resource) => new()
+    {
+        Name = name, AppearanceName = name, AppearanceResource = new(resource),
+    };
+
+    private static appearanceAppearanceDefinition Looks(string name, params entIComponent[] components)
+    {
+        var look = new appearanceAppearanceDefinition { Name = name };
+        foreach (var component in components) look.Components.Add(component);
+        return look;
+    }
+
+    private static entMeshComponent Part(string name, string mesh, string appearance) => new()
+    {
+        Name = name, Mesh = new(mesh), MeshAppearance = appearance,
+        LocalTransform = { Orientation = { R = 1 } },
+    };
 
     private static CMaterialInstance Material(float r, float g, float b) => new()
     {
