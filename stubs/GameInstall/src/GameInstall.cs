@@ -3,7 +3,8 @@
 // graphs): the streaming world at the path the code names, its blocks, a few sectors with the kinds of nodes the editor
 // shows and edits, the meshes and materials they name, a terrain cell, a navigation tile, traffic lanes and a sound
 // bank. It holds data only; everything made of it is made by the project's own readers.
-using System.IO.Compression;
+using WolvenKit.Common.Services;
+using WolvenKit.Modkit.RED4;
 using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.Types;
@@ -33,17 +34,23 @@ public static partial class GameInstall
         Pack(sounds[1], Banks());
     }
 
-    /// <summary>A stand-in archive: a zip whose entries are named by the depot path's hash, with the path as comment.</summary>
-    private static void Pack(string path, IEnumerable<(string Path, byte[] Data)> files)
+    /// <summary>Packs the files, by depot path, into an archive through the stand-in's own packer.</summary>
+    private static void Pack(string archive, IEnumerable<(string Path, byte[] Data)> files)
     {
-        using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
-        foreach (var (depot, data) in files)
+        var raw = Directory.CreateTempSubdirectory("game-install-");
+        try
         {
-            var entry = zip.CreateEntry(new ResourcePath(depot).GetRedHash().ToString("x16"), CompressionLevel.Fastest);
-            entry.Comment = depot;
-            using var stream = entry.Open();
-            stream.Write(data);
+            foreach (var (depot, data) in files)
+            {
+                var path = Path.Combine([raw.FullName, .. depot.Split('\\')]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllBytes(path, data);
+            }
+            using var packed = new ModTools(null!, null!, new HashService(), null!, null!, null!)
+                .Pack(raw, new DirectoryInfo(Path.GetDirectoryName(archive)!), Path.GetFileNameWithoutExtension(archive))
+                ?? throw new IOException("The archive could not be packed: " + archive);
         }
+        finally { raw.Delete(true); }
     }
 
     /// <summary>A CR2W file of the stand-in, with its embedded files by depot path.</summary>
