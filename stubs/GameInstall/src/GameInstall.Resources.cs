@@ -25,7 +25,7 @@ public static partial class GameInstall
     public const string DecalMaterial = @"base\environment\decals\stain_a.mi";
     private const string BaseMaterial = @"engine\materials\metal_base.remt";
 
-    /// <summary>The terrain cell under the world's origin.</summary>
+    /// <summary>The terrain cell whose south-west corner is the world's origin.</summary>
     public static readonly TerrainCell Cell = TerrainCell.At(1, 1);
     /// <summary>The meshblock at the world's origin, carved for people.</summary>
     public static readonly (NavAgent Agent, int X, int Y) NavBlock = (NavAgent.Human, 0, 0);

@@ -1,6 +1,10 @@
 using LANVORIO.Core;
 using LANVORIO.Formats;
 using LANVORIO.Formats.GameAudio;
+using LANVORIO.Formats.Navigation;
+using LANVORIO.Formats.Terrain;
+using LANVORIO.Formats.Traffic;
+using Xunit;
 using Install = LANVORIO.Stubs.GameInstall;
 
 namespace LANVORIO.Tests.GameInstall;
@@ -49,6 +53,34 @@ public sealed class GameInstallTests
             sector.Placements.Where(p => p.Mesh is not null).Select(p => p.Mesh!.Path));
         Assert.Contains(sector.Placements, p => p.Decal is not null);
         Assert.Single(sector.CollisionActors);
+        var kiosk = Assert.Single(sector.Placements, p => p.Entity is not null);
+        Assert.Equal("red", kiosk.Entity!.Appearance);
+        Assert.Equal(new MeshReference(GameArchiveIndex.ResourceHash(Install.KioskMesh), Install.KioskMesh, "red"), Assert.Single(kiosk.EntityParts).Mesh);
+    }
+
+    [Fact]
+    public async Task DoorDeviceResolvesToItsMovingLeafAndSetup()
+    {
+        using var index = await OpenAsync();
+        var sector = await index.LoadSectorAsync(GameArchiveIndex.ResourceHash(Install.ShopSector));
+        var door = Assert.Single(sector.Placements, p => p.Entity is not null);
+        Assert.Equal("AUTOMATIC", door.Entity!.Door.DoorType);
+        Assert.True(Assert.Single(door.EntityParts).Moving);
+    }
+
+    [Fact]
+    public async Task TerrainNavigationAndTrafficReadFromTheInstall()
+    {
+        using var index = await OpenAsync();
+        var ground = new ArchiveTerrainSource(index).Read(Install.Cell);
+        Assert.NotNull(ground);
+        Assert.All(ground.Covered, Assert.True);
+        Assert.Equal(2, ground.LayerNames.Length);
+        var block = GameNavigation.Read(index, Install.NavBlock.Agent, Install.NavBlock.X, Install.NavBlock.Y);
+        Assert.Equal(2, Assert.Single(block.Tiles).Tile.GroundCount);
+        var traffic = TrafficNetwork.Load(index);
+        Assert.Equal(2, traffic.Count);
+        Assert.Equal(1, traffic.TwinOf(0));
     }
 
     [Fact]

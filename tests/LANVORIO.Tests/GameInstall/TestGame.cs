@@ -8,8 +8,8 @@ public static class TestGame
 {
     private static readonly Lazy<string> Install = new(() =>
     {
-        var directory = Directory.CreateTempSubdirectory("lanvorio-game-").FullName;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(directory, true);
+        var directory = System.IO.Directory.CreateTempSubdirectory("lanvorio-game-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => System.IO.Directory.Delete(directory, true);
         LANVORIO.Stubs.GameInstall.Write(directory);
         return directory;
     });
