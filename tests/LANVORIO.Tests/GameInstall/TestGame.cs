@@ -16,6 +16,6 @@ public static class TestGame
 
     public static string Directory => Install.Value;
 
-    /// <summary>A fresh folder for a test's caches.</summary>
-    public static string Scratch() => System.IO.Directory.CreateTempSubdirectory("lanvorio-cache-").FullName;
+    /// <summary>A fresh folder for a test's caches, beside the install and removed with it.</summary>
+    public static string Scratch() => System.IO.Directory.CreateDirectory(Path.Combine(Directory, "caches", Guid.NewGuid().ToString("N"))).FullName;
 }
