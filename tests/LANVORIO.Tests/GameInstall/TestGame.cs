@@ -8,14 +8,14 @@ public static class TestGame
 {
     private static readonly Lazy<string> Install = new(() =>
     {
-        var directory = Directory.CreateTempSubdirectory("lanvorio-game-").FullName;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(directory, true);
+        var directory = System.IO.Directory.CreateTempSubdirectory("lanvorio-game-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => System.IO.Directory.Delete(directory, true);
         LANVORIO.Stubs.GameInstall.Write(directory);
         return directory;
     });
 
     public static string Directory => Install.Value;
 
-    /// <summary>A fresh folder for a test's caches.</summary>
-    public static string Scratch() => System.IO.Directory.CreateTempSubdirectory("lanvorio-cache-").FullName;
+    /// <summary>A fresh folder for a test's caches, beside the install and removed with it.</summary>
+    public static string Scratch() => System.IO.Directory.CreateDirectory(Path.Combine(Directory, "caches", Guid.NewGuid().ToString("N"))).FullName;
 }
