@@ -1,7 +1,12 @@
 using System.Numerics;
 using LANVORIO.Core;
 using LANVORIO.Formats;
+using LANVORIO.Core.Navigation;
+using LANVORIO.Core.Terrain;
 using LANVORIO.Formats.CustomMeshes;
+using LANVORIO.Formats.Navigation;
+using LANVORIO.Formats.Terrain;
+using LANVORIO.Formats.Traffic;
 using LANVORIO.Tests.GameInstall;
 using SharpGLTF.Schema2;
 using WolvenKit.RED4.Types;
@@ -9,6 +14,7 @@ using Quaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
 using Vector4 = System.Numerics.Vector4;
 using Xunit;
+using Install = LANVORIO.Stubs.GameInstall;
 
 namespace LANVORIO.Tests.Formats;
 
@@ -100,5 +106,108 @@ public sealed class FormatsJobTests : IDisposable
         Assert.Equal(["Square A", "Square B"], sector.Placements.Select(p => p.Name));
         Assert.All(sector.Placements, p => Assert.Equal((mesh.Hash, PlacementSupport.StaticMesh), (p.Mesh!.Hash, p.Support)));
         Assert.Equal(objects.Select(o => o.Transform), sector.Placements.Select(p => p.Transform), Near);
+    }
+
+    [Fact]
+    public async Task ProjectMaterialIsCookedAndReadBack()
+    {
+        var project = Guid.NewGuid();
+        var store = new MaterialStore(Folder("materials"));
+        var red = store.AddTexture(new RgbaImage(8, 8, [.. Enumerable.Range(0, 64).SelectMany(_ => new byte[] { 255, 0, 0, 255 })]));
+        var material = new ProjectMaterial(ProjectMaterial.NewId(), "Red", new CustomMaterial("Red") { BaseColorTexture = red, Roughness = 0.25f });
+        var files = ProjectMaterialCooker.Cook(project, material, store);
+        string instance = MaterialPaths.Instance(project, material), texture = MaterialPaths.Texture(project, material, "d");
+        Assert.Equal([instance, texture], files.Select(f => f.Path));
+        using (var game = await OpenAsync())
+            await game.PackFilesAsync(files, Folder("raw"), Expansion("material"));
+
+        using var index = await OpenAsync();
+        var imported = index.ImportMaterialFile(instance).Material;
+        Assert.Equal(texture, imported.Parameters.Single(p => p.Name == "BaseColor").Text);
+        Assert.Equal(0.25f, imported.Parameters.Single(p => p.Name == "RoughnessBias").Numbers[0], 3);
+        var read = await index.ReadTextureAsync(GameArchiveIndex.ResourceHash(texture), 64);
+        Assert.Equal((8, 8), (read!.Width, read.Height));
+    }
+
+    [Fact]
+    public async Task SculptedTerrainIsExportedAndReadBack()
+    {
+        var centre = Install.Cell.Centre;
+        IReadOnlyDictionary<string, TerrainCellData> committed;
+        float before;
+        using (var game = await OpenAsync())
+        {
+            var sculptor = new TerrainSculptor(new ArchiveTerrainSource(game));
+            sculptor.Load([Install.Cell]);
+            before = sculptor.HeightAt(centre)!.Value;
+            sculptor.BeginStroke(new TerrainBrush(TerrainBrushKind.Raise, Radius: 8, Strength: 2), centre);
+            sculptor.Stamp(centre);
+            committed = sculptor.EndStroke().ToDictionary(c => c.Key, c => c.Value!);
+            var export = await TerrainExporter.BuildAsync(game, Guid.NewGuid(), committed);
+            Assert.Equal(1, export.Summary.SculptedCells);
+            await game.PackFilesAsync(export.Files, Folder("raw"), Expansion("terrain"));
+        }
+
+        using var index = await OpenAsync();
+        var read = new TerrainSculptor(new ArchiveTerrainSource(index));
+        read.Load([Install.Cell]);
+        Assert.Equal(before + 2, read.HeightAt(centre)!.Value, 1);
+    }
+
+    [Fact]
+    public async Task EditedNavigationTileIsExportedAndReadBack()
+    {
+        var (agent, x, y) = Install.NavBlock;
+        using (var game = await OpenAsync())
+        {
+            var tile = Assert.Single(GameNavigation.Read(game, agent, x, y).Tiles);
+            tile.Tile.Vertices = [.. tile.Tile.Vertices.Select(v => v + Vector3.UnitZ)];
+            var export = NavigationExporter.Build(game, new Dictionary<string, NavTileData> { [tile.Key.ToString()] = NavTileData.From(tile.Tile, "test") });
+            Assert.Equal((1, 0), (export.Tiles, export.Skipped.Count));
+            await game.PackFilesAsync(export.Files, Folder("raw"), Expansion("navigation"));
+        }
+
+        using var index = await OpenAsync();
+        var original = new GameArchiveIndex(TestGame.Directory);
+        await original.BuildAsync();
+        var read = Assert.Single(GameNavigation.Read(index, agent, x, y).Tiles).Tile;
+        Assert.Equal(Assert.Single(GameNavigation.Read(original, agent, x, y).Tiles).Tile.Vertices.Select(v => v + Vector3.UnitZ), read.Vertices);
+        original.Dispose();
+    }
+
+    [Fact]
+    public async Task EditedTrafficIsExportedAndReadBack()
+    {
+        TrafficLaneState moved;
+        using (var game = await OpenAsync())
+        {
+            // The install has no lane grid; the game's holds one identity per lane.
+            var grid = new TrafficSpatialData();
+            grid.Identities.AddRange(TrafficNetwork.Load(game).Ids.Select((id, i) => (id, i)));
+            var spatial = new worldTrafficPersistentSpatialResource { Buffer = grid.Write() };
+            await game.PackFilesAsync([new CookedFile(TrafficNetwork.SpatialPath, CustomCr2w.Write(spatial))], Folder("grid"), Expansion("traffic_grid"));
+        }
+        using (var game = await OpenAsync())
+        {
+            var network = TrafficNetwork.Load(game);
+            moved = network.Lanes[0] with { Outline = [.. network.Lanes[0].Outline.Select(p => p + new Vector3(0, 2, 0))] };
+            var lane = TrafficKeys.NewLane();
+            var created = network.Lanes[0] with { Outline = [new(0, 0, 0), new(0, 30, 0)], Out = [], In = [] };
+            var (files, summary) = TrafficExporter.Build(game, new Dictionary<string, TrafficLaneEdit>
+            {
+                [TrafficKeys.Game(0)] = new(TrafficKeys.Game(0), moved) { Game = network.Ids[0] },
+                [TrafficKeys.Game(1)] = new(TrafficKeys.Game(1), network.Lanes[1]) { Game = network.Ids[1], Deleted = true },
+                [lane] = new(lane, created),
+            });
+            Assert.Equal(new TrafficExportSummary(1, 1, 1, 3), summary);
+            await game.PackFilesAsync(files, Folder("raw"), Expansion("traffic"));
+        }
+
+        using var index = await OpenAsync();
+        var read = TrafficNetwork.Load(index);
+        Assert.Equal(3, read.Count);
+        Assert.Equal(moved.Outline, read.Lanes[0].Outline, (a, b) => Vector3.Distance(a, b) < 1e-3f);
+        Assert.True(read.Lanes[1].Flags.HasFlag(TrafficLaneFlags.IsMarkedForDelete));
+        Assert.Equal([new(0, 0, 0), new(0, 30, 0)], read.Lanes[2].Outline, (a, b) => Vector3.Distance(a, b) < 1e-3f);
     }
 }
