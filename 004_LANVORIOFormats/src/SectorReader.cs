@@ -59,7 +59,7 @@ public static class SectorReader
             cancellation.ThrowIfCancellationRequested();
             worldNodeData data = nodeData![i];
             int nodeIndex = (ushort)data.NodeIndex;
-            if (nodeIndex >= sector.Nodes.Count || sector.Nodes[nodeIndex].Chunk is not { } node)
+            if (nodeIndex >= sector.Nodes.Count || sector.Nodes[nodeIndex]?.Chunk is not { } node)
             {
                 diagnostics.Add($"Node data {i} names missing node {nodeIndex}.");
                 continue;

@@ -3,11 +3,15 @@ using LANVORIO.Core;
 using LANVORIO.Formats;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
+using System.Text;
 using LANVORIO.Formats.CustomMeshes;
+using LANVORIO.Formats.CustomSounds;
+using LANVORIO.Formats.Import;
 using LANVORIO.Formats.Navigation;
 using LANVORIO.Formats.Terrain;
 using LANVORIO.Formats.Traffic;
 using LANVORIO.Tests.GameInstall;
+using NAudio.Wave;
 using SharpGLTF.Schema2;
 using WolvenKit.RED4.Types;
 using Quaternion = System.Numerics.Quaternion;
@@ -209,5 +213,73 @@ public sealed class FormatsJobTests : IDisposable
         Assert.Equal(moved.Outline, read.Lanes[0].Outline, (a, b) => Vector3.Distance(a, b) < 1e-3f);
         Assert.True(read.Lanes[1].Flags.HasFlag(TrafficLaneFlags.IsMarkedForDelete));
         Assert.Equal([new(0, 0, 0), new(0, 30, 0)], read.Lanes[2].Outline, (a, b) => Vector3.Distance(a, b) < 1e-3f);
+    }
+
+    [Fact]
+    public void CustomSoundIsImportedIntoTheLibrary()
+    {
+        var source = Path.Combine(Folder("audio"), "door_chime.wav");
+        using (var writer = new WaveFileWriter(source, new WaveFormat(22050, 16, 2)))
+            writer.Write(new byte[22050 * 4 / 2], 0, 22050 * 4 / 2);
+        var library = new CustomSoundLibrary(Folder("sounds"));
+
+        var info = library.Import(source);
+
+        Assert.Equal((0.5, 22050, 2, false), (info.Duration, info.SampleRate, info.Channels, info.Converted));
+        Assert.True(File.Exists(library.FilePath(info)));
+        Assert.Equal(info.Id, Assert.Single(new CustomSoundLibrary(library.Directory).List()).Id);
+    }
+
+    [Fact]
+    public async Task WorldBuilderProjectIsImportedWithItsGroupFile()
+    {
+        var folder = Folder("builder");
+        File.WriteAllText(Path.Combine(folder, "plaza.json"), """{ "name": "Plaza", "groups": ["street"] }""");
+        File.WriteAllText(Path.Combine(Folder("builder/objects"), "street.json"), """
+            { "name": "street", "childs": [ { "name": "lamp", "spawnable": { "modulePath": "mesh/mesh", "spawnData": "base\\lamp.mesh",
+                "position": { "x": 1, "y": 2, "z": 3, "w": 1 }, "rotation": { "roll": 0, "pitch": 0, "yaw": 0 } } } ] }
+            """);
+        using var index = await OpenAsync();
+
+        var import = WorldImportFiles.Read(index, Path.Combine(folder, "plaza.json"));
+
+        Assert.Equal(("World Builder project", "Plaza"), (import.Format, import.Name));
+        var lamp = Assert.Single(import.Objects);
+        Assert.Equal(("base\\lamp.mesh", new Vector3(1, 2, 3)), (lamp.Resource, lamp.Transform.Position));
+    }
+
+    [Fact]
+    public async Task SectorWithAnUnknownNodeClassStillLoads()
+    {
+        var project = Guid.NewGuid();
+        var mesh = new MeshReference(1, @"base\props\crate.mesh");
+        var world = WorldResourceWriter.Build(project, [
+            new("a", "A", mesh, new PlacementTransform(Vector3.Zero, Quaternion.Identity, Vector3.One)),
+            new("b", "B", mesh, new PlacementTransform(Vector3.One, Quaternion.Identity, Vector3.One))], new Dictionary<ulong, ExportMeshInfo>());
+        var sector = world.Resources[0];
+        var text = Encoding.UTF8.GetString(CustomCr2w.Write(sector.File.RootChunk));
+        int first = text.IndexOf(".worldMeshNode\"", StringComparison.Ordinal);
+        var corrupt = Encoding.UTF8.GetBytes(text[..first] + ".worldFutureNode\"" + text[(first + ".worldMeshNode\"".Length)..]);
+        using (var game = await OpenAsync())
+            await game.PackFilesAsync([new CookedFile(sector.Path, corrupt)], Folder("raw"), Expansion("corrupt"));
+
+        using var index = await OpenAsync();
+        var read = await index.LoadSectorAsync(GameArchiveIndex.ResourceHash(sector.Path));
+
+        Assert.Equal("B", Assert.Single(read.Placements).Name);
+        Assert.Contains(read.Diagnostics, d => d.Contains("missing node", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task ArchiveXlFileWithoutItsArchiveSaysWhereTheSectorsAre()
+    {
+        var file = Path.Combine(Folder("mod"), "plaza.archive.xl");
+        File.WriteAllText(file, "streaming:\n  blocks:\n    - mod\\plaza.streamingblock\n");
+        using var index = await OpenAsync();
+
+        var import = WorldImportFiles.Read(index, file);
+
+        Assert.Empty(import.Objects);
+        Assert.Contains(import.Notes, n => n.Contains("not beside it", StringComparison.Ordinal));
     }
 }
