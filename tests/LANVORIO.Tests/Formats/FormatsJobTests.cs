@@ -1,12 +1,14 @@
 using System.Numerics;
 using LANVORIO.Core;
 using LANVORIO.Formats;
+using LANVORIO.Core.MeshEditing;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
 using System.Text;
 using LANVORIO.Formats.CustomMeshes;
 using LANVORIO.Formats.CustomSounds;
 using LANVORIO.Formats.Import;
+using LANVORIO.Formats.MeshEditing;
 using LANVORIO.Formats.Navigation;
 using LANVORIO.Formats.Terrain;
 using LANVORIO.Formats.Traffic;
@@ -281,5 +283,38 @@ public sealed class FormatsJobTests : IDisposable
 
         Assert.Empty(import.Objects);
         Assert.Contains(import.Notes, n => n.Contains("not beside it", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task EditedGameMeshIsCookedAndReadBack()
+    {
+        const string edited = @"lanvorio\edited\crate_a.mesh";
+        using (var game = await OpenAsync())
+        {
+            var source = game.ReadEditableMesh(GameArchiveIndex.ResourceHash(Install.CrateMesh));
+            var mesh = MeshEditor.Apply(source.Mesh, [new DeleteFacesOp([new PartIndices(0, [0, 1])])]);
+            var bytes = EditedMeshCooker.Cook(game, source.Path, mesh, Folder("work"), "test");
+            await game.PackFilesAsync([new CookedFile(edited, bytes)], Folder("raw"), Expansion("edited"));
+        }
+
+        using var index = await OpenAsync();
+        var read = await index.LoadMeshAsync(GameArchiveIndex.ResourceHash(edited));
+        Assert.Equal(10, Assert.Single(read.Parts).Indices.Length / 3);
+    }
+
+    [Fact]
+    public async Task ProjectPackageCarriesItsCustomMeshToAnotherLibrary()
+    {
+        var (library, info) = await ImportSquare();
+        var document = new EditorDocument(ProjectData.Create("Shared"));
+        document.Add(new MeshReference(info.Hash, info.MeshPath), new PlacementTransform(Vector3.Zero, Quaternion.Identity, Vector3.One), "Square");
+
+        var package = ProjectPackage.Pack(document.Project, library, new CustomSoundLibrary(Folder("sounds")));
+        var other = new CustomMeshLibrary(Folder("other"));
+        var (project, installed) = ProjectPackage.Unpack(package, other, new CustomSoundLibrary(Folder("other-sounds")));
+
+        Assert.Equal([info.Id], installed.Meshes);
+        Assert.Equal(info.Hash, other.Get(info.Id)!.Hash);
+        Assert.Equal(info.MeshPath, Assert.Single(project.Changes.Added.Values).Mesh.Path);
     }
 }
