@@ -1,10 +1,9 @@
-using System.Numerics;
+using System.Text;
 using LANVORIO.Core;
-using LANVORIO.Formats;
 using LANVORIO.Core.MeshEditing;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
-using System.Text;
+using LANVORIO.Formats;
 using LANVORIO.Formats.CustomMeshes;
 using LANVORIO.Formats.CustomSounds;
 using LANVORIO.Formats.Import;
@@ -16,11 +15,10 @@ using LANVORIO.Tests.GameInstall;
 using NAudio.Wave;
 using SharpGLTF.Schema2;
 using WolvenKit.RED4.Types;
-using Quaternion = System.Numerics.Quaternion;
-using Vector3 = System.Numerics.Vector3;
-using Vector4 = System.Numerics.Vector4;
 using Xunit;
 using Install = LANVORIO.Stubs.GameInstall;
+using Quaternion = System.Numerics.Quaternion;
+using Vector3 = System.Numerics.Vector3;
 
 namespace LANVORIO.Tests.Formats;
 
@@ -50,7 +48,7 @@ public sealed class FormatsJobTests : IDisposable
         using var game = await OpenAsync();
         var mesh = new CMesh { RenderResourceBlob = new CHandle<IRenderResourceBlob>(new rendRenderMeshBlob()) };
         await game.PackFilesAsync([new CookedFile(@"base\environment\decoration\misc\paper\magazine\magazine_a.mesh", CustomCr2w.Write(mesh))],
-            Directory.CreateTempSubdirectory("lanvorio-template-").FullName, Expansion("template"));
+            Path.Combine(TestGame.Directory, "template"), Expansion("template"));
     });
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
