@@ -4,6 +4,7 @@ using LANVORIO.Core.MeshEditing;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
 using LANVORIO.Formats;
+using LANVORIO.Formats.CustomDecals;
 using LANVORIO.Formats.CustomMeshes;
 using LANVORIO.Formats.CustomSounds;
 using LANVORIO.Formats.Import;
@@ -14,6 +15,8 @@ using LANVORIO.Formats.Traffic;
 using LANVORIO.Tests.GameInstall;
 using NAudio.Wave;
 using SharpGLTF.Schema2;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using WolvenKit.RED4.Types;
 using Xunit;
 using Install = LANVORIO.Stubs.GameInstall;
@@ -314,5 +317,29 @@ public sealed class FormatsJobTests : IDisposable
         Assert.Equal([info.Id], installed.Meshes);
         Assert.Equal(info.Hash, other.Get(info.Id)!.Hash);
         Assert.Equal(info.MeshPath, Assert.Single(project.Changes.Added.Values).Mesh.Path);
+    }
+
+    [Fact]
+    public async Task CustomDecalIsTrimmedCookedAndReadBack()
+    {
+        var png = Path.Combine(Folder("pictures"), "arrow.png");
+        using (var picture = new Image<Rgba32>(32, 16))
+        {
+            for (int y = 4; y < 12; y++)
+                for (int x = 8; x < 24; x++) picture[x, y] = new Rgba32(255, 255, 0, 255);
+            picture.SaveAsPng(png);
+        }
+        var decals = new CustomDecalLibrary(Folder("decals"));
+        var info = decals.ImportPng(png, trim: true);
+        Assert.Equal((16, 8), (info.Width, info.Height));
+        using (var game = await OpenAsync())
+            await game.PackFilesAsync(decals.Cook(info), Folder("raw"), Expansion("decal"));
+
+        using var index = await OpenAsync();
+        var material = index.ReadDecal(GameArchiveIndex.ResourceHash(CustomDecalPaths.Material(info.Id)));
+
+        Assert.Equal(GameArchiveIndex.ResourceHash(CustomDecalPaths.Texture(info.Id)), material!.Diffuse);
+        var texture = await index.ReadTextureAsync(material.Diffuse, 64);
+        Assert.Equal((16, 8), (texture!.Width, texture.Height));
     }
 }
