@@ -342,4 +342,19 @@ public sealed class FormatsJobTests : IDisposable
         var texture = await index.ReadTextureAsync(material.Diffuse, 64);
         Assert.Equal((16, 8), (texture!.Width, texture.Height));
     }
+
+    [Fact]
+    public async Task SectorOfAnArchiveGoneSinceIndexingIsReportedMissing()
+    {
+        var mesh = new MeshReference(1, @"base\props\crate.mesh");
+        var project = Guid.NewGuid();
+        var archive = Expansion("gone");
+        using (var game = await OpenAsync())
+            await game.PackAuthoredWorldAsync(project, [new("a", "A", mesh, new PlacementTransform(Vector3.Zero, Quaternion.Identity, Vector3.One))],
+                new Dictionary<ulong, ExportMeshInfo>(), Folder("raw"), archive);
+        using var index = await OpenAsync();
+        File.Delete(archive);
+
+        await Assert.ThrowsAsync<FileNotFoundException>(() => index.LoadSectorAsync(GameArchiveIndex.ResourceHash(WorldResourceWriter.Namespace(project) + @"\world\authored.streamingsector")));
+    }
 }
