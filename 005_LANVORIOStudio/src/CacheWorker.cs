@@ -110,18 +110,18 @@ internal static class CacheWorker
         int threads, long diskBudget, CancellationToken cancellation)
     {
         Report(new { phase = "index" });
-        using GameArchiveIndex index = new(game, buildRuntimeIndex: true);
+        using GameArchiveIndex index = new(game, true);
         await index.BuildAsync(null, cancellation);
         // Single throws unless exactly one world matches; Run reports that as an error.
         ArchiveResource scene = index.Worlds.Single(w => w.Path.EndsWith(@"\03_night_city.streamingworld", StringComparison.OrdinalIgnoreCase));
         string cache = Path.Combine(state, "Cache");
-        WorldCatalog catalog = await index.LoadWorldCatalogCachedAsync(
+        StreamingCatalog catalog = await index.LoadWorldCatalogCachedAsync(
             scene.Hash, new SnapshotCache(Path.Combine(cache, "Catalog-v1")), null, cancellation);
         SectorSpatialIndex query = new(catalog.Descriptors);
         CachedStreamingSource source = new(
             index, Path.Combine(cache, "Meshes-v1"), diskBudget,
-            sectorCacheDirectory: Path.Combine(cache, "Sectors-v1"),
-            retainParsedSectors: true, maxParsedSectors: int.MaxValue);
+            Path.Combine(cache, "Sectors-v1"),
+            true, int.MaxValue);
         StreamingDescriptor[] targets = query.Query(center, radius,
             100_000, NeighborhoodPolicy.SupportsRuntime).Candidates
             .Select(d => (d, distance: SectorSpatialIndex.DistanceSquared(center, d.GameBounds)))
