@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using LANVORIO.Core;
 using LANVORIO.Core.MeshEditing;
+using LANVORIO.Core.Terrain;
 using LANVORIO.Formats;
 using LANVORIO.Formats.CustomDecals;
 using LANVORIO.Formats.CustomMeshes;
