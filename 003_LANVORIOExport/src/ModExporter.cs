@@ -190,7 +190,7 @@ public static class ModExporter
                 index.Custom as CustomMeshLibrary ?? new CustomMeshLibrary(Path.Combine(work, "meshes")),
                 // A mod carries no new sounds (Open77 plays them), so its project copy holds none.
                 new CustomSoundLibrary(Path.Combine(work, "sounds")), index.MaterialStore, index.Decals as CustomDecalLibrary), cancellation), cancellation);
-            if (changes.Elements.Values.Any(e => e.Properties.Kind == ElementKind.CustomSound))
+            if (changes.Elements.Values.Any(IsCustomSound))
                 notes.Add("Custom sounds are played by Open77 only: export for Open77 to carry them.");
 
             var manifest = new ExportManifest(
@@ -294,7 +294,7 @@ public static class ModExporter
         foreach (var element in project.Changes.Elements.Values.OrderBy(e => e.Id, StringComparer.Ordinal))
         {
             var kind = element.Properties.Kind;
-            if (kind == ElementKind.CustomSound) { tracker.Item(element.Name); continue; }
+            if (IsCustomSound(element)) { tracker.Item(element.Name); continue; }
             if (kind == ElementKind.Interior) prepared.AddRange(InteriorNodes.Create(element));
             else
             {
@@ -333,6 +333,10 @@ public static class ModExporter
         extra.Add(new GeneratedResource(ElevatorNodes.TextsPath(project.Id), ElevatorNodes.TextResource(texts)));
         return (patches, ElevatorNodes.TextsPath(project.Id));
     }
+
+    /// <summary>A sound of the custom library: Open77 plays it, a mod cannot carry it.</summary>
+    private static bool IsCustomSound(AuthoredElement element) =>
+        element.Properties.Kind == ElementKind.CustomSound || element.Properties.Kind == ElementKind.Sound && element.Properties.Audio is not null;
 
     /// <summary>The game node a copy is made from, as its sector holds it.</summary>
     private static worldNode? TemplateNode(GameArchiveIndex index, SourceAnchor anchor) =>

@@ -1,0 +1,199 @@
+using System.Collections.Immutable;
+using System.Numerics;
+using LANVORIO.Core;
+using LANVORIO.Core.Navigation;
+using LANVORIO.Export;
+using LANVORIO.Formats;
+using LANVORIO.Formats.CustomMeshes;
+using LANVORIO.Formats.CustomSounds;
+using SharpGLTF.Schema2;
+using WolvenKit.Common.Services;
+using WolvenKit.RED4.Archive.IO;
+using WolvenKit.RED4.CR2W;
+using WolvenKit.RED4.Types;
+using Xunit;
+using Vector3 = System.Numerics.Vector3;
+
+namespace LANVORIO.Tests.Export;
+
+public sealed class ExportTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lanvorio-export-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+
+    /// <summary>A game folder the index opens without archives; the project's meshes are custom,
+    /// imported from a one-triangle model into the library the index serves them from.</summary>
+    private (GameArchiveIndex Index, CustomMeshInfo Mesh) Game()
+    {
+        var model = ModelRoot.CreateModel();
+        var mesh = model.CreateMesh("piece");
+        mesh.CreatePrimitive()
+            .WithVertexAccessor("POSITION", new[] { new Vector3(-2, 0, 0), new Vector3(2, 0, 0), new Vector3(0, 0, 8) })
+            .WithIndicesAccessor(PrimitiveType.TRIANGLES, new[] { 0, 1, 2 });
+        model.UseScene(0).CreateNode("piece").WithMesh(mesh);
+        var source = Path.Combine(Folder("model"), "br_piece.glb");
+        model.SaveGLB(source);
+        var library = new CustomMeshLibrary(Folder("meshes"));
+        var info = library.Import(library.Prepare(source), "br piece", new CustomImportSettings());
+        return (new GameArchiveIndex(Folder("game")) { Custom = library }, info);
+    }
+
+    private static ProjectData Project(CustomMeshInfo mesh)
+    {
+        var document = new EditorDocument(ProjectData.Create("Test world"));
+        var reference = new MeshReference(mesh.Hash, CustomMeshPaths.Mesh(mesh.Id));
+        document.Add(reference, new PlacementTransform(new Vector3(10, 20, 5), Quaternion.Identity, Vector3.One), "Kiosk");
+        document.AddElement(new AuthoredElement(AuthoredElement.NewId(), "Hall", ElementProperties.Preset(ElementKind.Interior),
+            new PlacementTransform(new Vector3(0, 0, 0), Quaternion.Identity, new Vector3(4, 4, 3))));
+        document.AddRoad(new RoadDefinition(EditorDocument.NewRoadId(), "Lane", reference, [new Vector3(0, 0, 0), new Vector3(0, 40, 0)]));
+        document.AddNavZone(new NavZone(NavZone.NewId(), "Yard", NavZoneKind.Walkable, new Vector3(0, 10, 0), new Vector3(6, 6, 3), 0), "Yard");
+        return document.Project;
+    }
+
+    private static CR2WFile Read(Archive archive, ulong key)
+    {
+        var bytes = new MemoryStream();
+        archive.CopyFileToStream(bytes, key, true);
+        bytes.Position = 0;
+        Assert.Equal(WolvenKit.RED4.Archive.EFileReadErrorCodes.NoError, new CR2WReader(bytes).ReadFile(out var file));
+        return file!;
+    }
+
+    [Fact]
+    public async Task ExportsTheProjectAndReadsItBack()
+    {
+        var (index, mesh) = Game();
+        var project = Project(mesh);
+
+        var result = await ModExporter.ExportAsync(project, index, Folder("out"));
+
+        var manifest = ModExporter.ReadManifest(result.Directory);
+        Assert.Equal((1, 1, 1), (manifest.Added, manifest.Roads, manifest.Elements));
+        Assert.Equal(5, manifest.RoadSegments);   // a 40 m road of 8 m pieces
+        var archivePath = Assert.Single(manifest.Files, f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal));
+        var full = Path.Combine(result.Directory, archivePath.RelativePath);
+        Assert.Equal(ModExporter.HashFile(full), archivePath.Sha256);
+        Assert.Contains(manifest.Files, f => f.RelativePath == archivePath.RelativePath + ".xl");
+
+        Assert.Equal(WolvenKit.RED4.Archive.EFileReadErrorCodes.NoError, new ArchiveReader().ReadArchive(full, new HashService(), out var archive));
+        Assert.Contains(mesh.Hash, archive!.Files.Keys);
+        var sector = archive.Files.Values.Single(f => f.Extension == ".streamingsector");
+        using var file = Read(archive, sector.Key);
+        var snapshot = SectorReader.Convert((worldStreamingSector)file.RootChunk!, new ResourceIdentity(sector.Key, sector.FileName, ""),
+            index.Find, default, int.MaxValue, _ => null, _ => null, (_, _) => null);
+        Assert.Contains(snapshot.Placements, p => p.Mesh?.Hash == mesh.Hash && Vector3.Distance(p.Transform.Position, new Vector3(10, 20, 5)) < 0.01f);
+    }
+
+    private sealed class CancelAt(string key, CancellationTokenSource cancel) : IProgress<ExportProgress>
+    {
+        public void Report(ExportProgress value) { if (value.Stage?.Key == key) cancel.Cancel(); }
+    }
+
+    [Fact]
+    public async Task ACancelledExportLeavesNothing()
+    {
+        var (index, mesh) = Game();
+        var project = Project(mesh);
+        using var cancel = new CancellationTokenSource();
+        var tracker = ModExporter.Plan(project, index, new CancelAt("world", cancel), new Progress<string>());
+        var folder = Folder("out");
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ModExporter.ExportAsync(project, index, folder, null, cancel.Token, tracker));
+
+        Assert.Empty(Directory.EnumerateFileSystemEntries(folder));
+    }
+
+    [Fact]
+    public async Task InstallThenUninstallLeavesTheGameAsItWas()
+    {
+        var (index, mesh) = Game();
+        var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
+        var gameFile = Path.Combine(index.GameDirectory, "archive", "pc", "mod", "other.archive");
+        Directory.CreateDirectory(Path.GetDirectoryName(gameFile)!);
+        File.WriteAllText(gameFile, "another mod");
+        var before = Directory.GetFiles(index.GameDirectory, "*", SearchOption.AllDirectories);
+
+        var receipt = await ModInstallation.InstallAsync(result.Directory, index, Folder("receipts"), default);
+
+        foreach (var file in result.Manifest.Files.Where(f => f.RelativePath.StartsWith("archive/pc/mod/", StringComparison.Ordinal)))
+            Assert.Equal(file.Sha256, ModExporter.HashFile(Path.Combine(index.GameDirectory, file.RelativePath)));
+        ModInstallation.Uninstall(receipt, index.GameDirectory);
+        Assert.Equal(before, Directory.GetFiles(index.GameDirectory, "*", SearchOption.AllDirectories));
+        Assert.False(File.Exists(receipt));
+    }
+
+    [Fact]
+    public async Task AnotherModsFileIsNotOverwritten()
+    {
+        var (index, mesh) = Game();
+        var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
+        var archive = result.Manifest.Files.First(f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal)).RelativePath;
+        var taken = Path.Combine(index.GameDirectory, archive);
+        Directory.CreateDirectory(Path.GetDirectoryName(taken)!);
+        File.WriteAllText(taken, "another mod");
+
+        await Assert.ThrowsAsync<IOException>(() => ModInstallation.InstallAsync(result.Directory, index, Folder("receipts"), default));
+
+        Assert.Equal("another mod", File.ReadAllText(taken));
+    }
+
+    [Fact]
+    public void PublishesAnOpen77ResourceOfSounds()
+    {
+        var wave = Path.Combine(Folder("audio"), "bell.wav");
+        using (var writer = new NAudio.Wave.WaveFileWriter(wave, new NAudio.Wave.WaveFormat(48000, 16, 1)))
+            writer.Write(new byte[48000], 0, 48000);
+        var sounds = new CustomSoundLibrary(Folder("sounds"));
+        var sound = sounds.Import(wave, "Bell");
+        var project = ProjectData.Create("Bells") with
+        {
+            Changes = ChangeSet.Empty with
+            {
+                Elements = ImmutableDictionary<string, AuthoredElement>.Empty.Add("e:bell", new AuthoredElement("e:bell", "Bell",
+                    ElementProperties.Preset(ElementKind.Sound) with { Audio = new SoundSettings { Sound = sound.Id } },
+                    PlacementTransform.Identity)),
+            },
+        };
+        var resource = Path.Combine(Folder("resources"), "bells");
+
+        var report = Open77ResourceExporter.WriteSoundsOnly(resource, Open77Sounds.Collect(project, sounds), project.Name, project.Id);
+
+        Assert.Equal(("bells", "1.0.0", 1), (report.ResourceName, report.Version, report.Sounds));
+        Assert.Equal(File.ReadAllBytes(wave), File.ReadAllBytes(Path.Combine(resource, report.SoundFiles.Single())));
+        Assert.Contains("resource \"bells\"", File.ReadAllText(Path.Combine(resource, "open77.lua")));
+    }
+
+    [Fact]
+    public void TheWorldBuilderFileReadsBackThroughTheImport()
+    {
+        var (index, mesh) = Game();
+        var project = Project(mesh);
+
+        var report = WorldBuilderExporter.Write(project, Folder("wb"), index.GameDirectory);
+        var imported = WorldImportFiles.Read(index, report.JsonPath);
+
+        var added = project.Changes.Added.Values.Single();
+        Assert.Contains(imported.Objects, o => GameArchiveIndex.ResourceHash(o.Resource) == added.Mesh.Hash
+            && Vector3.Distance(o.Transform.Position, added.Transform.Position) < 0.01f);
+    }
+
+    [Fact]
+    public void RegistersAnMcpClientInItsConfigFile()
+    {
+        var environment = new McpEnvironment(Folder("home"), Folder("appdata"));
+        var server = Path.Combine(_root, "LANVORIO.Mcp.exe");
+        var config = McpClientSetup.ConfigPath(McpClientKind.Cursor, environment);
+        Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+        File.WriteAllText(config, """{ "mcpServers": { "other": { "command": "x" } } }""");
+
+        McpClientSetup.Register(McpClientKind.Cursor, environment, server);
+
+        Assert.Equal(McpRegistration.Registered, McpClientSetup.Inspect(McpClientKind.Cursor, environment, server).Registration);
+        Assert.Contains("\"other\"", File.ReadAllText(config));
+        McpClientSetup.Unregister(McpClientKind.Cursor, environment);
+        Assert.Equal(McpRegistration.NotRegistered, McpClientSetup.Inspect(McpClientKind.Cursor, environment, server).Registration);
+    }
+}
