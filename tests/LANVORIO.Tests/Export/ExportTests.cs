@@ -6,10 +6,11 @@ using LANVORIO.Export;
 using LANVORIO.Formats;
 using LANVORIO.Formats.CustomMeshes;
 using LANVORIO.Formats.CustomSounds;
+using LANVORIO.Formats.Import;
 using SharpGLTF.Schema2;
 using WolvenKit.Common.Services;
 using WolvenKit.RED4.Archive.IO;
-using WolvenKit.RED4.CR2W;
+using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Types;
 using Xunit;
 using Vector3 = System.Numerics.Vector3;
@@ -33,7 +34,7 @@ public sealed class ExportTests : IDisposable
         mesh.CreatePrimitive()
             .WithVertexAccessor("POSITION", new[] { new Vector3(-2, 0, 0), new Vector3(2, 0, 0), new Vector3(0, 0, 8) })
             .WithIndicesAccessor(PrimitiveType.TRIANGLES, new[] { 0, 1, 2 });
-        model.UseScene(0).CreateNode("piece").WithMesh(mesh);
+        model.UseScene(0).CreateNode("piece").Mesh = mesh;
         var source = Path.Combine(Folder("model"), "br_piece.glb");
         model.SaveGLB(source);
         var library = new CustomMeshLibrary(Folder("meshes"));
@@ -58,7 +59,7 @@ public sealed class ExportTests : IDisposable
         var bytes = new MemoryStream();
         archive.CopyFileToStream(bytes, key, true);
         bytes.Position = 0;
-        Assert.Equal(WolvenKit.RED4.Archive.EFileReadErrorCodes.NoError, new CR2WReader(bytes).ReadFile(out var file));
+        Assert.Equal(EFileReadErrorCodes.NoError, new CR2WReader(bytes).ReadFile(out var file));
         return file!;
     }
 
@@ -78,7 +79,7 @@ public sealed class ExportTests : IDisposable
         Assert.Equal(ModExporter.HashFile(full), archivePath.Sha256);
         Assert.Contains(manifest.Files, f => f.RelativePath == archivePath.RelativePath + ".xl");
 
-        Assert.Equal(WolvenKit.RED4.Archive.EFileReadErrorCodes.NoError, new ArchiveReader().ReadArchive(full, new HashService(), out var archive));
+        Assert.Equal(EFileReadErrorCodes.NoError, new ArchiveReader().ReadArchive(full, new HashService(), out var archive));
         Assert.Contains(mesh.Hash, archive!.Files.Keys);
         var sector = archive.Files.Values.Single(f => f.Extension == ".streamingsector");
         using var file = Read(archive, sector.Key);
