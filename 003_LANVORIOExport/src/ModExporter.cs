@@ -166,9 +166,7 @@ public static class ModExporter
             }
             foreach (var road in changes.Roads.Values)
                 meshes.TryAdd(road.Template.Hash, MeshInfo(road.Template, templates[road.Template.Hash]));
-            var objectTemplates = objects.Values.Where(p => p.Template is not null)
-                .Select(p => (p.Id, Node: TemplateNode(index, p.Template!)))
-                .Where(t => t.Node is not null).ToDictionary(t => t.Id, t => t.Node!, StringComparer.Ordinal);
+            var objectTemplates = TemplateNodes(index, objects.Values.Where(p => p.Template is not null).Select(p => (p.Id, p.Template!)));
             var authored = objects.Count + elements.Count + roads.Count + collisions.Count + prepared.Count + extra.Count != 0;
             var packed = authored
                 ? await index.PackAuthoredWorldAsync(project.Id, objects.Values.ToArray(), meshes, Path.Combine(work, "raw"), archive,
@@ -291,6 +289,7 @@ public static class ModExporter
         List<(AuthoredElement, worldNode, entEntityTemplate)> elements, List<PreparedNode> prepared, List<AuthoredCollision> collisions,
         List<GeneratedResource> extra, List<string> notes, ExportTracker tracker)
     {
+        var templates = TemplateNodes(index, project.Changes.Elements.Values.Where(e => e.Template is not null).Select(e => (e.Id, e.Template!)));
         foreach (var element in project.Changes.Elements.Values.OrderBy(e => e.Id, StringComparer.Ordinal))
         {
             var kind = element.Properties.Kind;
@@ -298,8 +297,8 @@ public static class ModExporter
             if (kind == ElementKind.Interior) prepared.AddRange(InteriorNodes.Create(element));
             else
             {
-                var template = element.Template is { } anchor ? TemplateNode(index, anchor)
-                    ?? throw new InvalidDataException($"Element \"{element.Name}\": its template node could not be read.") : null;
+                var template = element.Template is null ? null : templates.GetValueOrDefault(element.Id)
+                    ?? throw new InvalidDataException($"Element \"{element.Name}\": its template node could not be read.");
                 var entity = element.Properties.Resource.EndsWith(".ent", StringComparison.OrdinalIgnoreCase)
                     ? index.ReadEntityTemplate(GameArchiveIndex.ResourceHash(element.Properties.Resource)) : null;
                 elements.Add((element, ElementNodes.Create(element, template, kind == ElementKind.Door ? entity : null), entity!));
@@ -338,10 +337,20 @@ public static class ModExporter
     private static bool IsCustomSound(AuthoredElement element) =>
         element.Properties.Kind == ElementKind.CustomSound || element.Properties.Kind == ElementKind.Sound && element.Properties.Audio is not null;
 
-    /// <summary>The game node a copy is made from, as its sector holds it.</summary>
-    private static worldNode? TemplateNode(GameArchiveIndex index, SourceAnchor anchor) =>
-        index.ReadStreamingSector(anchor.Sector.Hash, sector =>
-            anchor.NodeIndex >= 0 && anchor.NodeIndex < sector.Nodes.Count ? sector.Nodes[anchor.NodeIndex].Chunk : null);
+    /// <summary>The game nodes copies are made from, by the copy's id, each sector read once.</summary>
+    private static Dictionary<string, worldNode> TemplateNodes(GameArchiveIndex index, IEnumerable<(string Id, SourceAnchor Anchor)> copies)
+    {
+        var nodes = new Dictionary<string, worldNode>(StringComparer.Ordinal);
+        foreach (var sector in copies.GroupBy(c => c.Anchor.Sector.Hash))
+            index.ReadStreamingSector(sector.Key, read =>
+            {
+                foreach (var (id, anchor) in sector)
+                    if (anchor.NodeIndex >= 0 && anchor.NodeIndex < read.Nodes.Count && read.Nodes[anchor.NodeIndex].Chunk is { } node)
+                        nodes[id] = node;
+                return nodes;
+            });
+        return nodes;
+    }
 
     private static ExportMeshInfo MeshInfo(MeshReference reference, MeshAsset asset) =>
         new(reference, asset.Bounds, asset.SourceHash, asset.SourceArchive);

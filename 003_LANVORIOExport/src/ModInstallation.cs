@@ -8,10 +8,10 @@ namespace LANVORIO.Export;
 /// had when it was copied.</summary>
 public sealed record InstalledFile(string RelativePath, string Sha256, long Bytes);
 
-/// <summary>What an installation placed: the export it came from and every file, so removing the
-/// mod deletes exactly those.</summary>
+/// <summary>What an installation placed: the export it came from, every file and the folders it
+/// had to create, so removing the mod deletes exactly those.</summary>
 public sealed record InstallReceipt(Guid ProjectId, string ProjectName, string ExportDirectory, string GameDirectory,
-    DateTimeOffset InstalledUtc, InstalledFile[] Files);
+    DateTimeOffset InstalledUtc, InstalledFile[] Files, string[] Folders);
 
 /// <summary>Copies an export's mod files into the game folder where the game loads mods, and
 /// removes them again by the receipt it writes.</summary>
@@ -42,6 +42,7 @@ public static class ModInstallation
 
         var game = Path.GetFullPath(index.GameDirectory);
         var placed = new List<InstalledFile>();
+        var folders = new List<string>();
         try
         {
             foreach (var file in files)
@@ -53,6 +54,8 @@ public static class ModInstallation
                 if (File.Exists(target) && !string.Equals(ModExporter.HashFile(target), file.Sha256, StringComparison.OrdinalIgnoreCase)
                     && !OwnedByReceipt(receiptsDirectory, manifest.ProjectId, file.RelativePath))
                     throw new IOException($"{file.RelativePath} already exists in the game folder and is not this mod's: remove it first.");
+                for (var folder = Path.GetDirectoryName(target)!; !Directory.Exists(folder); folder = Path.GetDirectoryName(folder)!)
+                    folders.Add(Path.GetRelativePath(game, folder).Replace('\\', '/'));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Copy(Source(exportDirectory, file), target, overwrite: true);
                 placed.Add(new InstalledFile(file.RelativePath, file.Sha256, file.Bytes));
@@ -62,13 +65,14 @@ public static class ModInstallation
         {
             // A failed install leaves nothing behind.
             foreach (var file in placed) File.Delete(Inside(game, file.RelativePath));
+            RemoveEmpty(game, folders);
             throw;
         }
 
         Directory.CreateDirectory(receiptsDirectory);
         var receipt = Path.Combine(receiptsDirectory, $"{manifest.ProjectId:N}.json");
         File.WriteAllText(receipt, JsonSerializer.Serialize(new InstallReceipt(manifest.ProjectId, manifest.ProjectName,
-            Path.GetFullPath(exportDirectory), game, DateTimeOffset.UtcNow, [.. placed]), Json));
+            Path.GetFullPath(exportDirectory), game, DateTimeOffset.UtcNow, [.. placed], [.. folders]), Json));
         return receipt;
     }
 
@@ -86,14 +90,18 @@ public static class ModInstallation
             if (!File.Exists(target)) continue;
             if (!string.Equals(ModExporter.HashFile(target), file.Sha256, StringComparison.OrdinalIgnoreCase)) { kept.Add(file.RelativePath); continue; }
             File.Delete(target);
-            // Folders the install created are removed once empty, never the game folder itself.
-            for (var folder = Path.GetDirectoryName(target); folder is not null && folder.Length > game.Length
-                     && Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any(); folder = Path.GetDirectoryName(folder))
-                Directory.Delete(folder);
         }
+        RemoveEmpty(game, installed.Folders ?? []);
         File.Delete(receipt);
         if (kept.Count > 0)
             throw new IOException("These files changed since the install and were left in place: " + string.Join(", ", kept));
+    }
+
+    /// <summary>Removes the folders an install created once they are empty, deepest first.</summary>
+    private static void RemoveEmpty(string game, IEnumerable<string> folders)
+    {
+        foreach (var folder in folders.Select(f => Inside(game, f)).OrderByDescending(f => f.Length))
+            if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
     }
 
     private static string Source(string exportDirectory, PackageFile file) =>

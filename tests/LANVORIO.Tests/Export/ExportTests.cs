@@ -112,17 +112,17 @@ public sealed class ExportTests : IDisposable
     {
         var (index, mesh) = Game();
         var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
-        var gameFile = Path.Combine(index.GameDirectory, "archive", "pc", "mod", "other.archive");
+        var gameFile = Path.Combine(index.GameDirectory, "archive", "pc", "content", "basegame_1.archive");
         Directory.CreateDirectory(Path.GetDirectoryName(gameFile)!);
-        File.WriteAllText(gameFile, "another mod");
-        var before = Directory.GetFiles(index.GameDirectory, "*", SearchOption.AllDirectories);
+        File.WriteAllText(gameFile, "the game");
+        var before = Directory.GetFileSystemEntries(index.GameDirectory, "*", SearchOption.AllDirectories);
 
         var receipt = await ModInstallation.InstallAsync(result.Directory, index, Folder("receipts"), default);
 
         foreach (var file in result.Manifest.Files.Where(f => f.RelativePath.StartsWith("archive/pc/mod/", StringComparison.Ordinal)))
             Assert.Equal(file.Sha256, ModExporter.HashFile(Path.Combine(index.GameDirectory, file.RelativePath)));
         ModInstallation.Uninstall(receipt, index.GameDirectory);
-        Assert.Equal(before, Directory.GetFiles(index.GameDirectory, "*", SearchOption.AllDirectories));
+        Assert.Equal(before, Directory.GetFileSystemEntries(index.GameDirectory, "*", SearchOption.AllDirectories));
         Assert.False(File.Exists(receipt));
     }
 
