@@ -71,10 +71,10 @@ public static class ModExporter
         var staging = Path.Combine(Path.GetFullPath(folder), ".lanvorio-export-" + Guid.NewGuid().ToString("N")[..8]);
         var work = Path.Combine(Path.GetTempPath(), "lanvorio-work-" + Guid.NewGuid().ToString("N"));
         var archive = Path.Combine(staging, ModFolder.Replace('/', Path.DirectorySeparatorChar), $"lanvorio-{slug}.archive");
-        Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
-        Directory.CreateDirectory(work);
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
+            Directory.CreateDirectory(work);
             // Sources: the sectors the edits were made against, as the game holds them now.
             Stage(tracker, "sources", project.Sources.Count, cancellation);
             var fresh = new Dictionary<ulong, SectorSnapshot>();
@@ -377,7 +377,7 @@ public static class ModExporter
             var origin = At(line, distance, from);
             var frames = ImmutableArray.CreateBuilder<Matrix4x4>(steps + 1);
             for (var k = 0; k <= steps; k++) frames.Add(Frame(line, distance, from + length * k / steps, origin, road.Banking));
-            var bent = RoadBending.Deform(template, frames, road.Name, axis).Bounds;
+            var bent = (road.IsCable ? CableBending.Deform(template, frames, road.Name) : RoadBending.Deform(template, frames, road.Name, axis)).Bounds;
             var box = Bounds3.From(Enumerable.Range(0, 8).Select(i => Coordinates.ViewToGame(new Vector3(
                 (i & 1) == 0 ? bent.Min.X : bent.Max.X, (i & 2) == 0 ? bent.Min.Y : bent.Max.Y, (i & 4) == 0 ? bent.Min.Z : bent.Max.Z))));
             yield return new AuthoredRoadSegment($"{road.Id}:{s}", road.Name, road.Template, origin, frames.MoveToImmutable(), box)

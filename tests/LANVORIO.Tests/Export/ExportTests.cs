@@ -26,7 +26,8 @@ public sealed class ExportTests : IDisposable
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
     /// <summary>A game folder the index opens without archives; the project's meshes are custom,
-    /// imported from a one-triangle model into the library the index serves them from.</summary>
+    /// imported from a one-triangle model into the library the index serves them from. Named a
+    /// cable, the mesh also serves as a road's template.</summary>
     private (GameArchiveIndex Index, CustomMeshInfo Mesh) Game()
     {
         var model = ModelRoot.CreateModel();
@@ -35,10 +36,10 @@ public sealed class ExportTests : IDisposable
             .WithVertexAccessor("POSITION", new[] { new Vector3(-2, 0, 0), new Vector3(2, 0, 0), new Vector3(0, 0, 8) })
             .WithIndicesAccessor(PrimitiveType.TRIANGLES, new[] { 0, 1, 2 });
         model.UseScene(0).CreateNode("piece").Mesh = mesh;
-        var source = Path.Combine(Folder("model"), "br_piece.glb");
+        var source = Path.Combine(Folder("model"), "cable_piece.glb");
         model.SaveGLB(source);
         var library = new CustomMeshLibrary(Folder("meshes"));
-        var info = library.Import(library.Prepare(source), "br piece", new CustomImportSettings());
+        var info = library.Import(library.Prepare(source), "cable piece", new CustomImportSettings());
         return (new GameArchiveIndex(Folder("game")) { Custom = library }, info);
     }
 
@@ -73,7 +74,7 @@ public sealed class ExportTests : IDisposable
 
         var manifest = ModExporter.ReadManifest(result.Directory);
         Assert.Equal((1, 1, 1), (manifest.Added, manifest.Roads, manifest.Elements));
-        Assert.Equal(5, manifest.RoadSegments);   // a 40 m road of 8 m pieces
+        Assert.Equal(1, manifest.RoadSegments);   // a cable spans its whole road
         var archivePath = Assert.Single(manifest.Files, f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal));
         var full = Path.Combine(result.Directory, archivePath.RelativePath);
         Assert.Equal(ModExporter.HashFile(full), archivePath.Sha256);
