@@ -19,6 +19,14 @@ public enum CustomMaterialKind
     Game = 2,
     Multilayer = 3,
     Instance = 4,
+    /// <summary>A base material with parameters the user sets, textures included.</summary>
+    Custom = 5,
+    Parameters = Custom,
+    GameFile = Game,
+    GameMaterial = Game,
+    TintedGameMaterial = Instance,
+    Emissive = Glass,
+    DetailMask = Multilayer,
 }
 
 /// <summary>
@@ -30,20 +38,52 @@ public enum DecalObjects : byte
     OfType = 1,
     Dynamic = 2,
     All = 3,
+    StaticOnly = Static,
 }
 
 public enum ElementKind
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
+    Box = Light,
     Light = 0,
+    ParticleSystem = Particle,
+    PickupEffect = Particle,
     Particle = 1,
+    PropEffect = Effect,
     Effect = 2,
+    Audio = Sound,
+    AudioEmitter = Sound,
     Sound = 3,
+    SoundEmitter = Sound,
+    SpeakerEmitter = Sound,
+    Spot = Sound,
+    Fog = Decal,
     Decal = 4,
+    Prefab = Door,
     Door = 5,
+    CableRun = Door,
+    Custom = Entity,
     Entity = 6,
+    Elevator = Entity,
+    EntityProxy = Entity,
+    InteractiveDoor = Entity,
+    Mesh = Entity,
+    Spawner = Entity,
+    TramRun = Entity,
+    WorldEntity = Entity,
+    AllFx = Occluder,
+    Cover = Occluder,
     Occluder = 7,
+    Sounds = CustomSound,
     CustomSound = 8,
+    EmitterComponent = CustomSound,
+    IstStaticSound = CustomSound,
     Interior = 9,
+    Area = Interior,
+    InteriorZone = Interior,
+    Trigger = Interior,
+    /// <summary>An element no view draws or lists with an icon.</summary>
+    Other = 10,
 }
 
 public enum LightKind
@@ -51,6 +91,9 @@ public enum LightKind
     Point = 0,
     Spot = 1,
     Area = 2,
+    Directional = 3,
+    Omni = Point,
+    Rectangle = Area,
 }
 
 public enum MaterialParameterType
@@ -78,6 +121,11 @@ public enum NoteKind
     Objects = 1,
     Line = 2,
     Box = 3,
+    Ground = Point,
+    Object = Objects,
+    Path = Line,
+    Alignment = Box,
+    Measure = Box,
 }
 
 public enum PlacementSupport
@@ -97,6 +145,9 @@ public enum SoundPlayback
 {
     Loop = 0,
     Interval = 1,
+    Continuous = Loop,
+    OneShot = Loop,
+    Play = Interval,
 }
 
 public enum SurfaceKind : byte
@@ -112,18 +163,32 @@ public enum SurfaceKind : byte
     Hidden = 8,
     LightGradient = 9,
     Hologram = 10,
+    Opaque = Standard,
+    UnlitUV = Emissive,
+    WindowCard = Window,
+    Gradient = LightGradient,
 }
 
 public enum TextureEncoding : byte
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
     BC1 = 0,
+    Dxt1 = BC1,
     BC2 = 1,
+    Dxt3 = BC2,
     BC3 = 2,
+    Dxt5 = BC3,
     BC4 = 3,
+    Bc4 = BC4,
     BC5 = 4,
+    Bc5 = BC5,
     BC7 = 5,
+    Bc7 = BC7,
     R8 = 6,
+    Grayscale = R8,
     Rgba8 = 7,
+    Rgba = Rgba8,
+    Uncompressed32 = Rgba8,
 }
 
 /// <summary>
@@ -132,16 +197,38 @@ public enum TextureEncoding : byte
 [Flags]
 public enum TrafficLaneFlags : ushort
 {
+    // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
     None = 0,
+    // Names the lane data has no bit for: every bit is taken, so they stand for none.
+    Cycle = None,
+    Rail = None,
+    Restricted = None,
+    Clear = None,
+    Unknown = None,
+    IsMovingForward = None,
+    // The unnamed bits, by letter from the lowest.
+    UnkA = FromRoadSpline,
     FromRoadSpline = 1,
+    TwoWay = Bidirectional,
+    TwoWayLanes = Bidirectional,
+    IsTwoWays = Bidirectional,
+    UnkB = Bidirectional,
     Bidirectional = 2,
     PatrolRoute = 4,
+    Ped = Pavement,
     Pavement = 8,
+    Driving = Road,
     Road = 16,
+    HasTrafficLights = Intersection,
+    UnkF = Intersection,
     Intersection = 32,
     NeverDeadEnd = 64,
+    IsMarkedForDelete = TrafficDisabled,
+    UnkH = TrafficDisabled,
     TrafficDisabled = 128,
+    Crosswalk = CrossWalk,
     CrossWalk = 256,
+    Pedestrian = Pavement | CrossWalk,
     GPSOnly = 512,
     ShowDebug = 1024,
     Blockade = 2048,
