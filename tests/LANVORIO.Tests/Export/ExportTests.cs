@@ -12,6 +12,7 @@ using WolvenKit.Common.Services;
 using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Types;
+using LANVORIO.Tests.GameInstall;
 using Xunit;
 using Vector3 = System.Numerics.Vector3;
 
@@ -25,9 +26,9 @@ public sealed class ExportTests : IDisposable
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
-    /// <summary>A game folder the index opens without archives; the project's meshes are custom,
-    /// imported from a one-triangle model into the library the index serves them from. Named a
-    /// cable, the mesh also serves as a road's template.</summary>
+    /// <summary>The test install, whose archives the export does not need: the project's meshes are
+    /// custom, imported from a one-triangle model into the library the index serves them from.
+    /// Named a cable, the mesh also serves as a road's template.</summary>
     private (GameArchiveIndex Index, CustomMeshInfo Mesh) Game()
     {
         var model = ModelRoot.CreateModel();
@@ -40,7 +41,7 @@ public sealed class ExportTests : IDisposable
         model.SaveGLB(source);
         var library = new CustomMeshLibrary(Folder("meshes"));
         var info = library.Import(library.Prepare(source), "cable piece", new CustomImportSettings());
-        return (new GameArchiveIndex(Folder("game")) { Custom = library }, info);
+        return (new GameArchiveIndex(TestGame.Directory) { Custom = library }, info);
     }
 
     private static ProjectData Project(CustomMeshInfo mesh)
@@ -113,17 +114,20 @@ public sealed class ExportTests : IDisposable
     {
         var (index, mesh) = Game();
         var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
-        var gameFile = Path.Combine(index.GameDirectory, "archive", "pc", "content", "basegame_1.archive");
+        var game = new GameArchiveIndex(Folder("game"));
+        var gameFile = Path.Combine(game.GameDirectory, "archive", "pc", "content", "basegame_1.archive");
         Directory.CreateDirectory(Path.GetDirectoryName(gameFile)!);
         File.WriteAllText(gameFile, "the game");
-        var before = Directory.GetFileSystemEntries(index.GameDirectory, "*", SearchOption.AllDirectories);
+        var before = Directory.GetFileSystemEntries(game.GameDirectory, "*", SearchOption.AllDirectories);
 
-        var receipt = await ModInstallation.InstallAsync(result.Directory, index, Folder("receipts"), default);
+        var receipt = await ModInstallation.InstallAsync(result.Directory, game, Folder("receipts"), default);
 
-        foreach (var file in result.Manifest.Files.Where(f => f.RelativePath.StartsWith("archive/pc/mod/", StringComparison.Ordinal)))
-            Assert.Equal(file.Sha256, ModExporter.HashFile(Path.Combine(index.GameDirectory, file.RelativePath)));
-        ModInstallation.Uninstall(receipt, index.GameDirectory);
-        Assert.Equal(before, Directory.GetFileSystemEntries(index.GameDirectory, "*", SearchOption.AllDirectories));
+        var installed = result.Manifest.Files.Where(f => f.RelativePath.StartsWith("archive/pc/mod/", StringComparison.Ordinal)).ToArray();
+        Assert.Equal(2, installed.Length);   // the archive and its .xl
+        foreach (var file in installed)
+            Assert.Equal(file.Sha256, ModExporter.HashFile(Path.Combine(game.GameDirectory, file.RelativePath)));
+        ModInstallation.Uninstall(receipt, game.GameDirectory);
+        Assert.Equal(before, Directory.GetFileSystemEntries(game.GameDirectory, "*", SearchOption.AllDirectories));
         Assert.False(File.Exists(receipt));
     }
 
@@ -132,13 +136,14 @@ public sealed class ExportTests : IDisposable
     {
         var (index, mesh) = Game();
         var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
-        var archive = result.Manifest.Files.First(f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal)).RelativePath;
-        var taken = Path.Combine(index.GameDirectory, archive);
+        var game = new GameArchiveIndex(Folder("game"));
+        var taken = Path.Combine(game.GameDirectory, result.Manifest.Files.First(f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal)).RelativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(taken)!);
         File.WriteAllText(taken, "another mod");
 
-        await Assert.ThrowsAsync<IOException>(() => ModInstallation.InstallAsync(result.Directory, index, Folder("receipts"), default));
+        await Assert.ThrowsAsync<IOException>(() => ModInstallation.InstallAsync(result.Directory, game, Folder("receipts"), default));
 
+        Assert.Equal([Path.GetFileName(taken)], Directory.GetFiles(Path.GetDirectoryName(taken)!).Select(Path.GetFileName));
         Assert.Equal("another mod", File.ReadAllText(taken));
     }
 
