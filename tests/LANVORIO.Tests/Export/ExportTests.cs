@@ -14,6 +14,7 @@ using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Types;
 using LANVORIO.Tests.GameInstall;
 using Xunit;
+using Quaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
 
 namespace LANVORIO.Tests.Export;
