@@ -45,7 +45,8 @@ public static class ModExporter
         var changes = project.Changes;
         var tracker = new ExportTracker(stages!, status!);
         tracker.Plan("sources", "Checking the game's sectors", 1);
-        if (changes.Added.Values.Any(p => index.IsCustom(p.Mesh.Hash) || p.MeshEdit is not null || !p.Materials.IsDefaultOrEmpty))
+        if (changes.Added.Values.Any(p => index.IsCustom(p.Mesh.Hash) || p.MeshEdit is not null || !p.Materials.IsDefaultOrEmpty)
+            || changes.Roads.Values.Any(r => index.IsCustom(r.Template.Hash)))
             tracker.Plan("meshes", "Cooking meshes and materials", 3);
         if (changes.Elements.Count != 0 || changes.Elevators.Count != 0) tracker.Plan("elements", "Building elements", 1);
         if (changes.Roads.Count != 0) tracker.Plan("roads", "Bending roads", 1);
@@ -92,7 +93,7 @@ public static class ModExporter
             var objects = changes.Added.Values.ToDictionary(p => p.Id, StringComparer.Ordinal);
 
             // Meshes: custom meshes, worn project materials, paint variants and edited meshes.
-            if (Stage(tracker, "meshes", changes.Added.Count, cancellation))
+            if (Stage(tracker, "meshes", changes.Added.Count + changes.Roads.Count, cancellation))
                 await Task.Run(() => CookMeshes(project, index, objects, files, tracker, work, cancellation), cancellation);
 
             // Elements and elevators become nodes of the authored world.
@@ -278,6 +279,14 @@ public static class ModExporter
                 objects[placement.Id] = placement with { Mesh = new MeshReference(GameArchiveIndex.ResourceHash(path), path, mesh.Appearance) };
             }
             tracker.Item(placement.Name);
+        }
+        // A road laid with a custom piece carries it too.
+        foreach (var road in project.Changes.Roads.Values)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            if (library is not null && library.Has(road.Template.Hash) && cooked.Add(road.Template.Path))
+                files.AddRange(library.Cook(road.Template.Hash, index, tracker.Messages(), cancellation));
+            tracker.Item(road.Name);
         }
         // Each project material that something wears, once.
         foreach (var id in objects.Values.SelectMany(p => p.Materials.IsDefault ? [] : p.Materials).Select(s => s.Material).Distinct().Order(StringComparer.Ordinal))

@@ -27,32 +27,39 @@ public sealed class ExportTests : IDisposable
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
-    /// <summary>The test install, whose archives the export does not need: the project's meshes are
-    /// custom, imported from a one-triangle model into the library the index serves them from.
-    /// Named a cable, the mesh also serves as a road's template.</summary>
-    private (GameArchiveIndex Index, CustomMeshInfo Mesh) Game()
+    /// <summary>The test install's index, with a custom mesh in the library it serves them from,
+    /// imported from a one-triangle model and cooked from one of the game's. Named a cable, it serves
+    /// as a road's template.</summary>
+    private async Task<(GameArchiveIndex Index, CustomMeshInfo Cable)> Game()
     {
         var model = ModelRoot.CreateModel();
         var mesh = model.CreateMesh("piece");
         mesh.CreatePrimitive()
-            .WithVertexAccessor("POSITION", new[] { new Vector3(-2, 0, 0), new Vector3(2, 0, 0), new Vector3(0, 0, 8) })
+            .WithVertexAccessor("POSITION", new[] { new Vector3(-0.1f, 0, 0), new Vector3(0.1f, 0, 0), new Vector3(0, 0, 8) })
             .WithIndicesAccessor(PrimitiveType.TRIANGLES, new[] { 0, 1, 2 });
         model.UseScene(0).CreateNode("piece").Mesh = mesh;
         var source = Path.Combine(Folder("model"), "cable_piece.glb");
         model.SaveGLB(source);
         var library = new CustomMeshLibrary(Folder("meshes"));
         var info = library.Import(library.Prepare(source), "cable piece", new CustomImportSettings());
-        return (new GameArchiveIndex(TestGame.Directory) { Custom = library }, info);
+        var index = new GameArchiveIndex(TestGame.Directory) { Custom = library };
+        await index.BuildAsync();
+        return (index, info);
     }
 
-    private static ProjectData Project(CustomMeshInfo mesh)
+    private static readonly MeshReference Kiosk = new(GameArchiveIndex.ResourceHash(LANVORIO.Stubs.GameInstall.KioskMesh), LANVORIO.Stubs.GameInstall.KioskMesh);
+
+    /// <summary>A game mesh added and an interior zone; with <paramref name="cable"/>, a cable road
+    /// laid with it and a navigation zone.</summary>
+    private static ProjectData Project(CustomMeshInfo? cable = null)
     {
         var document = new EditorDocument(ProjectData.Create("Test world"));
-        var reference = new MeshReference(mesh.Hash, CustomMeshPaths.Mesh(mesh.Id));
-        document.Add(reference, new PlacementTransform(new Vector3(10, 20, 5), Quaternion.Identity, Vector3.One), "Kiosk");
+        document.Add(Kiosk, new PlacementTransform(new Vector3(10, 20, 5), Quaternion.Identity, Vector3.One), "Kiosk");
         document.AddElement(new AuthoredElement(AuthoredElement.NewId(), "Hall", ElementProperties.Preset(ElementKind.Interior),
             new PlacementTransform(new Vector3(0, 0, 0), Quaternion.Identity, new Vector3(4, 4, 3))));
-        document.AddRoad(new RoadDefinition(EditorDocument.NewRoadId(), "Lane", reference, [new Vector3(0, 0, 0), new Vector3(0, 40, 0)]));
+        if (cable is null) return document.Project;
+        document.AddRoad(new RoadDefinition(EditorDocument.NewRoadId(), "Line", new MeshReference(cable.Hash, CustomMeshPaths.Mesh(cable.Id)),
+            [new Vector3(0, 0, 6), new Vector3(0, 40, 6)]));
         document.AddNavZone(new NavZone(NavZone.NewId(), "Yard", NavZoneKind.Walkable, new Vector3(0, 10, 0), new Vector3(6, 6, 3), 0), "Yard");
         return document.Project;
     }
@@ -69,8 +76,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task ExportsTheProjectAndReadsItBack()
     {
-        var (index, mesh) = Game();
-        var project = Project(mesh);
+        var (index, cable) = await Game();
+        var project = Project(cable);
 
         var result = await ModExporter.ExportAsync(project, index, Folder("out"));
 
@@ -83,12 +90,12 @@ public sealed class ExportTests : IDisposable
         Assert.Contains(manifest.Files, f => f.RelativePath == archivePath.RelativePath + ".xl");
 
         Assert.Equal(EFileReadErrorCodes.NoError, new ArchiveReader().ReadArchive(full, new HashService(), out var archive));
-        Assert.Contains(mesh.Hash, archive!.Files.Keys);
+        Assert.Contains(cable.Hash, archive!.Files.Keys);
         var sector = archive.Files.Values.Single(f => f.Extension == ".streamingsector");
         using var file = Read(archive, sector.Key);
         var snapshot = SectorReader.Convert((worldStreamingSector)file.RootChunk!, new ResourceIdentity(sector.Key, sector.FileName, ""),
             index.Find, default, int.MaxValue, _ => null, _ => null, (_, _) => null);
-        Assert.Contains(snapshot.Placements, p => p.Mesh?.Hash == mesh.Hash && Vector3.Distance(p.Transform.Position, new Vector3(10, 20, 5)) < 0.01f);
+        Assert.Contains(snapshot.Placements, p => p.Mesh?.Hash == Kiosk.Hash && Vector3.Distance(p.Transform.Position, new Vector3(10, 20, 5)) < 0.01f);
     }
 
     private sealed class CancelAt(string key, CancellationTokenSource cancel) : IProgress<ExportProgress>
@@ -99,8 +106,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task ACancelledExportLeavesNothing()
     {
-        var (index, mesh) = Game();
-        var project = Project(mesh);
+        var (index, _) = await Game();
+        var project = Project();
         using var cancel = new CancellationTokenSource();
         var tracker = ModExporter.Plan(project, index, new CancelAt("world", cancel), new Progress<string>());
         var folder = Folder("out");
@@ -113,8 +120,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task InstallThenUninstallLeavesTheGameAsItWas()
     {
-        var (index, mesh) = Game();
-        var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
+        var (index, _) = await Game();
+        var result = await ModExporter.ExportAsync(Project(), index, Folder("out"));
         var game = new GameArchiveIndex(Folder("game"));
         var gameFile = Path.Combine(game.GameDirectory, "archive", "pc", "content", "basegame_1.archive");
         Directory.CreateDirectory(Path.GetDirectoryName(gameFile)!);
@@ -135,8 +142,8 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task AnotherModsFileIsNotOverwritten()
     {
-        var (index, mesh) = Game();
-        var result = await ModExporter.ExportAsync(Project(mesh), index, Folder("out"));
+        var (index, _) = await Game();
+        var result = await ModExporter.ExportAsync(Project(), index, Folder("out"));
         var game = new GameArchiveIndex(Folder("game"));
         var taken = Path.Combine(game.GameDirectory, result.Manifest.Files.First(f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal)).RelativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(taken)!);
@@ -175,10 +182,10 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public void TheWorldBuilderFileReadsBackThroughTheImport()
+    public async Task TheWorldBuilderFileReadsBackThroughTheImport()
     {
-        var (index, mesh) = Game();
-        var project = Project(mesh);
+        var (index, _) = await Game();
+        var project = Project();
 
         var report = WorldBuilderExporter.Write(project, Folder("wb"), index.GameDirectory);
         var imported = WorldImportFiles.Read(index, report.JsonPath);
