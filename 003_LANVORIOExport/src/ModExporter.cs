@@ -42,22 +42,28 @@ public static class ModExporter
     /// <summary>The stages this project's export runs, weighted by how long they take.</summary>
     public static ExportTracker Plan(ProjectData project, GameArchiveIndex index, IProgress<ExportProgress>? stages, IProgress<string>? status)
     {
-        var changes = project.Changes;
         var tracker = new ExportTracker(stages!, status!);
-        tracker.Plan("sources", "Checking the game's sectors", 1);
+        foreach (var stage in Stages(project, index)) tracker.Plan(stage.Key, stage.Title, stage.Weight);
+        return tracker;
+    }
+
+    /// <summary>The stages the project has work for, in the order they run.</summary>
+    private static IEnumerable<ExportStage> Stages(ProjectData project, GameArchiveIndex index)
+    {
+        var changes = project.Changes;
+        yield return new("sources", "Checking the game's sectors", 1);
         if (changes.Added.Values.Any(p => index.IsCustom(p.Mesh.Hash) || p.MeshEdit is not null || !p.Materials.IsDefaultOrEmpty)
             || changes.Roads.Values.Any(r => index.IsCustom(r.Template.Hash)))
-            tracker.Plan("meshes", "Cooking meshes and materials", 3);
-        if (changes.Elements.Count != 0 || changes.Elevators.Count != 0) tracker.Plan("elements", "Building elements", 1);
-        if (changes.Roads.Count != 0) tracker.Plan("roads", "Bending roads", 1);
+            yield return new("meshes", "Cooking meshes and materials", 3);
+        if (changes.Elements.Count != 0 || changes.Elevators.Count != 0) yield return new("elements", "Building elements", 1);
+        if (changes.Roads.Count != 0) yield return new("roads", "Bending roads", 1);
         if (changes.Terrain.Count != 0 || changes.Roads.Values.Any(r => r.Ground is not null && !r.IsCable))
-            tracker.Plan("terrain", "Shaping the terrain", 3);
-        if (changes.NavTiles.Count != 0) tracker.Plan("navigation", "Writing navigation", 1);
-        if (changes.Traffic.Count != 0) tracker.Plan("traffic", "Writing traffic", 1);
-        if (changes.Modified.Values.Any(e => e.Deleted)) tracker.Plan("proxies", "Correcting proxies", 1);
-        tracker.Plan("world", "Packing the world", 3);
-        tracker.Plan("package", "Writing the mod files", 0.5);
-        return tracker;
+            yield return new("terrain", "Shaping the terrain", 3);
+        if (changes.NavTiles.Count != 0) yield return new("navigation", "Writing navigation", 1);
+        if (changes.Traffic.Count != 0) yield return new("traffic", "Writing traffic", 1);
+        if (changes.Modified.Values.Any(e => e.Deleted)) yield return new("proxies", "Correcting proxies", 1);
+        yield return new("world", "Packing the world", 3);
+        yield return new("package", "Writing the mod files", 0.5);
     }
 
     /// <summary>Exports the project into <c>lanvorio-&lt;name&gt;</c> under <paramref name="folder"/>,
@@ -67,6 +73,16 @@ public static class ModExporter
     {
         tracker ??= Plan(project, index, null, null);
         var changes = project.Changes;
+        var needed = Stages(project, index).ToDictionary(s => s.Key);
+        // A stage runs when the project has work for it, and reports when the tracker planned it.
+        bool Stage(string key, int total)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            if (!needed.TryGetValue(key, out var stage)) return false;
+            tracker.Begin(key, total);
+            tracker.Text?.Report(stage.Title + "...");
+            return true;
+        }
         var slug = Slug(project.Name);
         var directory = Path.Combine(Path.GetFullPath(folder), "lanvorio-" + slug);
         var staging = Path.Combine(Path.GetFullPath(folder), ".lanvorio-export-" + Guid.NewGuid().ToString("N")[..8]);
@@ -77,7 +93,7 @@ public static class ModExporter
             Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
             Directory.CreateDirectory(work);
             // Sources: the sectors the edits were made against, as the game holds them now.
-            Stage(tracker, "sources", project.Sources.Count, cancellation);
+            Stage("sources", project.Sources.Count);
             var fresh = new Dictionary<ulong, SectorSnapshot>();
             foreach (var source in project.Sources.Values)
             {
@@ -93,7 +109,7 @@ public static class ModExporter
             var objects = changes.Added.Values.ToDictionary(p => p.Id, StringComparer.Ordinal);
 
             // Meshes: custom meshes, worn project materials, paint variants and edited meshes.
-            if (Stage(tracker, "meshes", changes.Added.Count + changes.Roads.Count, cancellation))
+            if (Stage("meshes", changes.Added.Count + changes.Roads.Count))
                 await Task.Run(() => CookMeshes(project, index, objects, files, tracker, work, cancellation), cancellation);
 
             // Elements and elevators become nodes of the authored world.
@@ -103,14 +119,14 @@ public static class ModExporter
             var extra = new List<GeneratedResource>();
             Dictionary<string, string>? patches = null;
             string? texts = null;
-            if (Stage(tracker, "elements", changes.Elements.Count + changes.Elevators.Count, cancellation))
+            if (Stage("elements", changes.Elements.Count + changes.Elevators.Count))
                 (patches, texts) = BuildElements(project, index, elements, prepared, collisions, extra, notes, tracker);
 
             // Roads: each road's template piece repeated along it, bent onto its spline.
             var roads = new List<AuthoredRoadSegment>();
             var shapes = new List<TerrainShape>();
             var templates = new Dictionary<ulong, MeshAsset>();
-            if (Stage(tracker, "roads", changes.Roads.Count, cancellation))
+            if (Stage("roads", changes.Roads.Count))
                 foreach (var road in changes.Roads.Values.OrderBy(r => r.Id, StringComparer.Ordinal))
                 {
                     var template = templates.GetValueOrDefault(road.Template.Hash)
@@ -124,7 +140,7 @@ public static class ModExporter
             // Terrain: sculpted, painted and cut cells, the ground under the roads, and the
             // game's nodes they replace.
             var deletions = new List<ExtraNodeDeletion>();
-            if (Stage(tracker, "terrain", 0, cancellation))
+            if (Stage("terrain", 0))
             {
                 var terrain = await TerrainExporter.BuildAsync(index, project.Id, changes.Terrain, tracker.Messages(), cancellation, shapes);
                 files.AddRange(terrain.Files);
@@ -133,18 +149,18 @@ public static class ModExporter
                 notes.AddRange(terrain.Summary.Notes);
             }
 
-            if (Stage(tracker, "navigation", changes.NavTiles.Count, cancellation))
+            if (Stage("navigation", changes.NavTiles.Count))
             {
                 var navigation = await Task.Run(() => NavigationExporter.Build(index, changes.NavTiles, cancellation), cancellation);
                 files.AddRange(navigation.Files);
                 notes.AddRange(navigation.Skipped.Select(s => "Navigation tile left out: " + s));
             }
 
-            if (Stage(tracker, "traffic", changes.Traffic.Count, cancellation))
+            if (Stage("traffic", changes.Traffic.Count))
                 files.AddRange((await Task.Run(() => TrafficExporter.Build(index, changes.Traffic), cancellation)).Files);
 
             var proxies = ImmutableArray<ProxyCorrection>.Empty;
-            if (Stage(tracker, "proxies", 0, cancellation))
+            if (Stage("proxies", 0))
                 proxies = await ProxyCorrections.ComputeAsync(project, index, cancellation);
 
             if (junctions is not null)
@@ -155,7 +171,7 @@ public static class ModExporter
             }
 
             // World: every authored piece and cooked file packed into the mod's archive.
-            Stage(tracker, "world", objects.Count, cancellation);
+            Stage("world", objects.Count);
             var meshes = new Dictionary<ulong, ExportMeshInfo>();
             foreach (var placement in objects.Values)
             {
@@ -177,7 +193,7 @@ public static class ModExporter
                     : new PackedWorld([], [], []);
 
             // The ArchiveXL file, the project's package and the manifest.
-            Stage(tracker, "package", 0, cancellation);
+            Stage("package", 0);
             var block = packed.Resources.FirstOrDefault(r => r.Path.EndsWith(".streamingblock", StringComparison.OrdinalIgnoreCase))?.Path;
             string? xl;
             // A project that only replaces files (traffic, navigation) has nothing for ArchiveXL.
@@ -232,18 +248,6 @@ public static class ModExporter
     public static ExportManifest ReadManifest(string exportDirectory) =>
         JsonSerializer.Deserialize<ExportManifest>(File.ReadAllText(Path.Combine(exportDirectory, ManifestName)), ProjectStorage.JsonOptions)
         ?? throw new InvalidDataException("The export has no manifest.");
-
-    /// <summary>Moves to the stage when it was planned, after a cancellation check; false when the
-    /// plan left it out.</summary>
-    private static bool Stage(ExportTracker tracker, string key, int total, CancellationToken cancellation)
-    {
-        cancellation.ThrowIfCancellationRequested();
-        var planned = tracker.Stages.FirstOrDefault(s => s.Key == key);
-        if (planned is null) return false;
-        tracker.Begin(key, total, "", false);
-        tracker.Text?.Report(planned.Title + "...");
-        return true;
-    }
 
     private static void CookMeshes(ProjectData project, GameArchiveIndex index, Dictionary<string, AuthoredPlacement> objects,
         List<CookedFile> files, ExportTracker tracker, string work, CancellationToken cancellation)
