@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Numerics;
+using System.Text.Json.Nodes;
 using LANVORIO.Core;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Export;
@@ -96,6 +97,45 @@ public sealed class ExportTests : IDisposable
         var snapshot = SectorReader.Convert((worldStreamingSector)file.RootChunk!, new ResourceIdentity(sector.Key, sector.FileName, ""),
             index.Find, default, int.MaxValue, _ => null, _ => null, (_, _) => null);
         Assert.Contains(snapshot.Placements, p => p.Mesh?.Hash == Kiosk.Hash && Vector3.Distance(p.Transform.Position, new Vector3(10, 20, 5)) < 0.01f);
+    }
+
+    /// <summary>A project that deletes one of the game's pillars from the street sector.</summary>
+    private static async Task<(ProjectData Project, SourcePlacement Pillar)> StreetEdit(GameArchiveIndex index)
+    {
+        var street = await index.LoadSectorAsync(GameArchiveIndex.ResourceHash(LANVORIO.Stubs.GameInstall.StreetSector));
+        var document = new EditorDocument(ProjectData.Create("Street edits"));
+        document.Attach(street, committed: true);
+        var pillar = street.Placements.First(p => p.Mesh?.Path == LANVORIO.Stubs.GameInstall.PillarMesh);
+        document.DeleteMany([pillar.Id]);
+        return (document.Project, pillar);
+    }
+
+    [Fact]
+    public async Task DeletesAGameNodeThroughArchiveXl()
+    {
+        var (index, _) = await Game();
+        var (project, pillar) = await StreetEdit(index);
+
+        var result = await ModExporter.ExportAsync(project, index, Folder("out"));
+
+        Assert.Equal(1, result.Manifest.Deleted);
+        var xl = Assert.Single(result.Manifest.Files, f => f.RelativePath.EndsWith(".xl", StringComparison.Ordinal));
+        var sector = JsonNode.Parse(File.ReadAllText(Path.Combine(result.Directory, xl.RelativePath)))!["streaming"]!["sectors"]!.AsArray().Single()!;
+        Assert.Equal(LANVORIO.Stubs.GameInstall.StreetSector, (string?)sector["path"]);
+        Assert.Equal(pillar.Source.PlacementIndex, (int?)sector["nodeDeletions"]!.AsArray().Single()!["index"]);
+    }
+
+    [Fact]
+    public async Task ASectorTheGameChangedIsRefused()
+    {
+        var (index, _) = await Game();
+        var (project, _) = await StreetEdit(index);
+        var stale = project with { Sources = project.Sources.SetItem(project.Sources.Keys.Single(), project.Sources.Values.Single() with { Fingerprint = "stale" }) };
+        var folder = Folder("out");
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => ModExporter.ExportAsync(stale, index, folder));
+
+        Assert.Empty(Directory.EnumerateFileSystemEntries(folder));
     }
 
     private sealed class CancelAt(string key, CancellationTokenSource cancel) : IProgress<ExportProgress>
