@@ -120,7 +120,7 @@ public static class ModExporter
             Dictionary<string, string>? patches = null;
             string? texts = null;
             if (Stage("elements", changes.Elements.Count + changes.Elevators.Count))
-                (patches, texts) = BuildElements(project, index, elements, prepared, collisions, extra, notes, tracker);
+                (patches, texts) = BuildElements(project, index, elements, prepared, collisions, extra, tracker);
 
             // Roads: each road's template piece repeated along it, bent onto its spline.
             var roads = new List<AuthoredRoadSegment>();
@@ -300,7 +300,7 @@ public static class ModExporter
 
     private static (Dictionary<string, string>? Patches, string? Texts) BuildElements(ProjectData project, GameArchiveIndex index,
         List<(AuthoredElement, worldNode, entEntityTemplate)> elements, List<PreparedNode> prepared, List<AuthoredCollision> collisions,
-        List<GeneratedResource> extra, List<string> notes, ExportTracker tracker)
+        List<GeneratedResource> extra, ExportTracker tracker)
     {
         var templates = TemplateNodes(index, project.Changes.Elements.Values.Where(e => e.Template is not null).Select(e => (e.Id, e.Template!)));
         foreach (var element in project.Changes.Elements.Values.OrderBy(e => e.Id, StringComparer.Ordinal))
