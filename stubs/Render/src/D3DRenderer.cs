@@ -78,6 +78,7 @@ public sealed class D3DRenderer : IDisposable
     public void SetPreviewLights(PreviewLight[] lights) => PreviewLights = lights;
     public void SetStaticXray(int slot, List<DebugLine>? lines, int version, bool xray) => _staticXray[slot] = lines ?? [];
     public void SetStaticFill(int slot, List<DebugTriangle>? fills, int version) => _staticFills[slot] = fills ?? [];
+    /// <summary>The traffic overlay hands its fills without a slot; they keep slot 0.</summary>
     public void SetStaticFill(List<DebugTriangle>? fills, int version) => SetStaticFill(0, fills, version);
     public int StaticXrayLines(int slot) => _staticXray.TryGetValue(slot, out var lines) ? lines.Count : 0;
     public int StaticXrayCount => _staticXray.Values.Sum(l => l.Count);
