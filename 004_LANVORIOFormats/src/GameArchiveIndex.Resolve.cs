@@ -211,7 +211,7 @@ public sealed partial class GameArchiveIndex : IDisposable
             var local = component.LocalTransform;
             var rotation = new Quaternion(local.Orientation.I, local.Orientation.J, local.Orientation.K, local.Orientation.R);
             var placement = new PlacementTransform(
-                new Vector3(Fixed(local.Position.X), Fixed(local.Position.Y), Fixed(local.Position.Z)),
+                new Vector3(F(local.Position.X), F(local.Position.Y), F(local.Position.Z)),
                 Normalize(rotation), Vector3.One);
             // A door's leaves are the components named for the door; its frame stays put.
             string name = component.Name.ToString() ?? "";
@@ -232,10 +232,7 @@ public sealed partial class GameArchiveIndex : IDisposable
                 .FirstOrDefault(a => a is not null && a.Name.ToString() == name));
     }
 
-    /// <summary>Fixed-point world coordinates carry 17 fractional bits.</summary>
-    private static float Fixed(FixedPoint value) => value.Bits / 131072f;
-
-    private static void Tally(Dictionary<string, int> counts, string key) => counts[key] = counts.GetValueOrDefault(key) + 1;
+    private static void Tally(Dictionary<string, int> counts, string key) => Add(counts, key);
 
     /// <summary>The root class of a file, with how many files it embeds.</summary>
     private static string TypeLabel(CR2WFile file) =>
@@ -257,7 +254,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     }
 
     /// <summary>A RED vector's position part.</summary>
-    private static Vector3 lr(WolvenKit.RED4.Types.Vector4 v) => new(v.X, v.Y, v.Z);
+    private static Vector3 lr(WolvenKit.RED4.Types.Vector4 v) => V(v);
 
     /// <summary>An entity node's header line, then its template's appearances and parts.</summary>
     private IEnumerable<string> InspectEntity(string header)

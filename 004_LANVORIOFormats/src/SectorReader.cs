@@ -184,7 +184,7 @@ public static class SectorReader
                     {
                         var actor = buffer.Actors[a];
                         var at = new PlacementTransform(
-                            new Vector3(Fixed(actor.Position.X), Fixed(actor.Position.Y), Fixed(actor.Position.Z)),
+                            new Vector3(GameArchiveIndex.F(actor.Position.X), GameArchiveIndex.F(actor.Position.Y), GameArchiveIndex.F(actor.Position.Z)),
                             Rotation(actor.Orientation), Vector3.One);
                         actors.Add(new CollisionActorRecord(nodeIndex, i, id, a, buffer.Actors.Count, name, at,
                             [.. actor.Shapes.Select(Shape)], identity.Hash));
@@ -271,9 +271,6 @@ public static class SectorReader
         var value = new Quaternion(q.I, q.J, q.K, q.R);
         return value.LengthSquared() < 1e-8f ? Quaternion.Identity : Quaternion.Normalize(value);
     }
-
-    /// <summary>Fixed-point world coordinates carry 17 fractional bits.</summary>
-    private static float Fixed(FixedPoint value) => value.Bits / 131072f;
 
     /// <summary>A foliage stance placed in its node's frame.</summary>
     private static PlacementTransform Compose(PlacementTransform node, FoliageStance stance) => new(
