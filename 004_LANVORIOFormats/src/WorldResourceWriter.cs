@@ -35,17 +35,11 @@ public static class WorldResourceWriter
 
     /// <summary>How far a node's bounds reach from its position: the distance to the farthest corner. A node
     /// must stream in at least this far away or its far side pops in.</summary>
-    public static float StreamingRange(Bounds3 bounds, Vector3 position)
-    {
-        float range = 0;
-        for (int corner = 0; corner < 8; corner++)
-        {
-            var point = new Vector3((corner & 1) == 0 ? bounds.Min.X : bounds.Max.X,
-                (corner & 2) == 0 ? bounds.Min.Y : bounds.Max.Y, (corner & 4) == 0 ? bounds.Min.Z : bounds.Max.Z);
-            range = MathF.Max(range, Vector3.Distance(point, position));
-        }
-        return range;
-    }
+    public static float StreamingRange(Bounds3 bounds, Vector3 position) =>
+        Corners(bounds).Aggregate(0f, (range, point) => MathF.Max(range, Vector3.Distance(point, position)));
+
+    private static IEnumerable<Vector3> Corners(Bounds3 bounds) => Enumerable.Range(0, 8).Select(corner => new Vector3(
+        (corner & 1) == 0 ? bounds.Min.X : bounds.Max.X, (corner & 2) == 0 ? bounds.Min.Y : bounds.Max.Y, (corner & 4) == 0 ? bounds.Min.Z : bounds.Max.Z));
 
     public static GeneratedWorld Build(
         Guid project,
@@ -236,16 +230,8 @@ public static class WorldResourceWriter
     /// <summary>A view-space box moved, turned and scaled by a placement, as the box around the result.</summary>
     private static Bounds3 Transformed(Bounds3 bounds, PlacementTransform at)
     {
-        Vector3 low = new(float.MaxValue), high = new(float.MinValue);
-        for (int corner = 0; corner < 8; corner++)
-        {
-            var point = new Vector3((corner & 1) == 0 ? bounds.Min.X : bounds.Max.X,
-                (corner & 2) == 0 ? bounds.Min.Y : bounds.Max.Y, (corner & 4) == 0 ? bounds.Min.Z : bounds.Max.Z);
-            var placed = Vector3.Transform(point * at.Scale, at.Rotation) + at.Position;
-            low = Vector3.Min(low, placed);
-            high = Vector3.Max(high, placed);
-        }
-        return new Bounds3(low, high);
+        var placed = Corners(bounds).Select(point => Vector3.Transform(point * at.Scale, at.Rotation) + at.Position).ToArray();
+        return new Bounds3(placed.Aggregate(Vector3.Min), placed.Aggregate(Vector3.Max));
     }
 
     private static Box Box(Bounds3 bounds) => new()
