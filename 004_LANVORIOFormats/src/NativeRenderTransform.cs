@@ -20,16 +20,10 @@ public static class NativeRenderTransform
     /// <summary>Neutral grey, so an unreadable layer still shows where it lies.</summary>
     private const byte Grey = 128;
 
-    /// <summary>
-    /// The layers in order, each with its template's hash, its tiling and its UV offset. A placement with a
-    /// finite position anchors the offset to the world: its ground position in metres shifts the layer, so two
-    /// placements of one setup continue each other's pattern. The unknown placement (infinite position) keeps
-    /// the layer's own offset.
-    /// </summary>
+    /// <summary>The layers in order, each with its template's hash, its tiling and its own UV offset; the one caller
+    /// bakes a setup for no placement (the unknown one).</summary>
     public static IEnumerable<NativeLayer> ResolveSetup(PlacementTransform placement, IEnumerable<Multilayer_Layer> layers)
     {
-        var anchor = float.IsFinite(placement.Position.X) && float.IsFinite(placement.Position.Y) && placement.Position.X < float.MaxValue
-            ? new Vector2(placement.Position.X, placement.Position.Y) : Vector2.Zero;
         foreach (var layer in layers)
         {
             if (layer is null) continue;
@@ -38,7 +32,7 @@ public static class NativeRenderTransform
             yield return new NativeLayer(
                 layer.Material.DepotPath.GetRedHash(),
                 tile > 0 ? tile : 1f,
-                new Vector2(layer.OffsetU, layer.OffsetV) + anchor,
+                new Vector2(layer.OffsetU, layer.OffsetV),
                 new NativeLayerColor(Grey, Grey, Grey, new Vector2(opacity, 1f)),
                 Vector3.One);
         }
