@@ -273,13 +273,8 @@ public static class WorldResourceWriter
     private sealed class PackLog : ILoggerService
     {
         public List<string> Errors { get; } = new();
-        public LoggerVerbosity LoggerVerbosity { get; private set; }
-        public void SetLoggerVerbosity(LoggerVerbosity verbosity) => LoggerVerbosity = verbosity;
-        public void Info(string message) { }
         public void Warning(string message) { }
         public void Error(string message) => Errors.Add(message);
         public void Error(Exception exception) => Errors.Add(exception.Message);
-        public void Success(string message) { }
-        public void Debug(string message) { }
     }
 }

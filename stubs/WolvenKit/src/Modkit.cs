@@ -28,18 +28,13 @@ using Vector4 = System.Numerics.Vector4;
 
 namespace WolvenKit.Core.Interfaces
 {
-    public enum LoggerVerbosity { Minimal, Normal, Detailed }
+    public enum LoggerVerbosity { }
 
     public interface ILoggerService
     {
-        LoggerVerbosity LoggerVerbosity { get; }
-        void SetLoggerVerbosity(LoggerVerbosity verbosity);
-        void Info(string s);
         void Warning(string s);
         void Error(string s);
         void Error(Exception exception);
-        void Success(string s);
-        void Debug(string s);
     }
 }
 
