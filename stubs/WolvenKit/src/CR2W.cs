@@ -45,10 +45,7 @@ namespace WolvenKit.RED4.Archive.IO
 {
     public enum EFileReadErrorCodes { NoError, NoCr2w, UnsupportedVersion }
 
-    public class ParsingErrorEventArgs(string message) : EventArgs
-    {
-        public string Message { get; } = message;
-    }
+    public class ParsingErrorEventArgs : EventArgs { }
 
     /// <summary>Asked when a class in the file is unknown; true skips it (read as null), false fails the read.</summary>
     public delegate bool ParsingErrorEventHandler(ParsingErrorEventArgs args);
@@ -99,7 +96,7 @@ namespace WolvenKit.RED4.Archive.IO
         private bool Unknown(string message)
         {
             LoggerService?.Warning(message);
-            return ParsingError?.Invoke(new ParsingErrorEventArgs(message)) == true;
+            return ParsingError?.Invoke(new ParsingErrorEventArgs()) == true;
         }
 
         public void Dispose() { }

@@ -20,11 +20,7 @@ public class CArray<T> : List<T>, IRedArray<T>
     public CArray(IEnumerable<T> items) : base(items) { }
 }
 
-public class CStatic<T> : List<T>, IRedArray<T>
-{
-    public CStatic() { }
-    public CStatic(IEnumerable<T> items) : base(items) { }
-}
+public class CStatic<T> : List<T>, IRedArray<T> { }
 
 public class CHandle<T> : IRedHandle<T> where T : RedBaseClass
 {
