@@ -7,7 +7,7 @@ namespace LANVORIO.Core;
 public readonly record struct Ray3(Vector3 Origin, Vector3 Direction);
 
 /// <summary>Turns the pointer into a view ray and tests rays against meshes and boxes.</summary>
-public static partial class ScenePicking
+public static class ScenePicking
 {
     /// <summary>The ray from the camera through a pointer position (pixels, origin top left), in the
     /// space the view matrix maps from.</summary>
