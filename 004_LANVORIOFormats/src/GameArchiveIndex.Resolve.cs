@@ -64,12 +64,8 @@ public sealed partial class GameArchiveIndex : IDisposable
         template.Contains("multilayered", StringComparison.OrdinalIgnoreCase)
         || template.Contains("mlsetup", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Templates that draw nothing in the game's view: shadow casters, occluders and invisible helpers.</summary>
-    private static bool IsHiddenTemplate(string template) =>
-        template.Contains("invisible", StringComparison.OrdinalIgnoreCase)
-        || template.Contains("shadows_only", StringComparison.OrdinalIgnoreCase)
-        || template.Contains("shadow_only", StringComparison.OrdinalIgnoreCase)
-        || template.Contains("occluder", StringComparison.OrdinalIgnoreCase);
+    /// <summary>Templates that draw nothing in the game's view (<see cref="HiddenTemplates"/>).</summary>
+    private static bool IsHiddenTemplate(string template) => HiddenTemplates.Any(template.Contains);
 
     /// <summary>How one material slot of a mesh shows in the viewport; <paramref name="mve"/> names where its
     /// material came from.</summary>
