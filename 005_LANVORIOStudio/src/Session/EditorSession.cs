@@ -20,5 +20,3 @@ public enum LoadingHold { Follow, Keep, Area }
 
 public enum MeshEditTool { Select, Cut }
 
-// Which sub-element a mesh-edit click selects: a vertex (corner) or a whole face.
-public enum MeshSelectMode { Vertex, Face }

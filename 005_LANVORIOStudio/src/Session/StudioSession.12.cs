@@ -2,21 +2,12 @@ using System.Collections.Immutable;
 using System.Numerics;
 using LANVORIO.Collab;
 using LANVORIO.Core;
-using LANVORIO.Core.Direction;
-using LANVORIO.Core.Landscape;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
 using LANVORIO.Export;
-using LANVORIO.Export.Sqlite;
 using LANVORIO.Formats;
-using LANVORIO.Formats.Cook;
-using LANVORIO.Formats.Direction;
 using LANVORIO.Formats.Navigation;
-using LANVORIO.Formats.Texture;
 using LANVORIO.Render;
-using LANVORIO.Render.Dx11;
-using LANVORIO.Render.Rtd;
-using LANVORIO.Studio.Interface;
 
 namespace LANVORIO.Studio.Session;
 

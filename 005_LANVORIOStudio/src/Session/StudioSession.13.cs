@@ -8,14 +8,6 @@ using LANVORIO.Export;
 using LANVORIO.Formats;
 using LANVORIO.Formats.Navigation;
 using LANVORIO.Formats.Terrain;
-using LANVORIO.Render.Atmosphere;
-using LANVORIO.Render.Picking;
-using LANVORIO.Render.Gi;
-using LANVORIO.Render.Hiz;
-using LANVORIO.Render.Recipes;
-using LANVORIO.Render.Rt;
-using LANVORIO.Render.Vegetation;
-using LANVORIO.Render.Vt;
 using LANVORIO.Studio.Viewport;
 
 namespace LANVORIO.Studio.Session;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using LANVORIO.Collab;
 using LANVORIO.Core;
 using LANVORIO.Core.Terrain;
-using LANVORIO.Core.Traffic;
 using LANVORIO.Export;
 using LANVORIO.Formats.Terrain;
 using LANVORIO.Render;

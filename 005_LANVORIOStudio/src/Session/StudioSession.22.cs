@@ -14,10 +14,7 @@ namespace LANVORIO.Studio.Session;
 
 internal sealed partial class StudioSession : IDisposable
 {
-    public sealed partial record ElementStamp(
-        string Name,
-        ElementProperties Properties,
-        SourceAnchor Template)
+    public sealed partial record ElementStamp
     {
         public Vector3? Scale { get; init; }
     }

@@ -9,10 +9,7 @@ using LANVORIO.Core.MeshEditing;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Export;
 using LANVORIO.Formats;
-using LANVORIO.Formats.Redmod;
 using LANVORIO.Render;
-using LANVORIO.Studio.Rendering;
-using LANVORIO.Studio.Services;
 
 namespace LANVORIO.Studio.Session;
 
@@ -147,13 +144,4 @@ internal sealed partial class StudioSession : IDisposable
     /// </summary>
     private sealed record NavJob(NavTileKey Key, NavTile Original,
         float MinimumUp, float MaximumUp, NavZone[] Zones, string Signature);
-
-    private sealed record NavBakeResult(
-        Dictionary<string, NavTileData> Data,
-        Dictionary<string, string> Hashes,
-        List<string> Errors,
-        // surfaceless triangles actually rejected, summed over the cooked tiles; correct even
-        // when an edit later touches the tile a cook produced
-        int Rejected,
-        double Milliseconds);
 }

@@ -3,17 +3,8 @@ using System.Text.Json;
 using LANVORIO.Core;
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
-using LANVORIO.Core.Text;
-using LANVORIO.Export.Wem;
-using LANVORIO.Export.Wwise;
-using LANVORIO.Export.WorldStreaming;
 using LANVORIO.Formats;
-using LANVORIO.Formats.Mesh;
-using LANVORIO.Formats.Redmod;
-using LANVORIO.Formats.Scene;
-using LANVORIO.Formats.Scene.Community;
 using LANVORIO.Render;
-using LANVORIO.Render.Community;
 using ImGuiNET;
 
 namespace LANVORIO.Studio.Session;

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using LANVORIO.Core;
-using LANVORIO.Core.Plugins;
 
 namespace LANVORIO.Studio.Session;
 

@@ -104,8 +104,6 @@ internal sealed partial class StudioSession
         NavZoneKind.Walkable => new(0.35f, 1.00f, 0.55f, 1), NavZoneKind.Blocked => new(1.00f, 0.35f, 0.30f, 1),
         NavZoneKind.Area => new(0.35f, 0.70f, 1.00f, 1), _ => new(1.00f, 0.85f, 0.30f, 1),
     };
-    /// <summary>One navigation tile's geometry · built once per tile, then replayed every frame.</summary>
-    private sealed record NavTileShape(DebugTriangle[] Surface, DebugLine[] Edges, DebugLine[] Links, DebugLine[] Xray, int GroundCount);
 
     /// <summary>Open borders are drawn white; edges shared with another polygon or tile are drawn dim in the area's colour.</summary>
     private static NavTileShape Shape(NavTile tile)

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using LANVORIO.Core;
 using LANVORIO.Formats;
 using LANVORIO.Render;
-using LANVORIO.Studio.Localization;
 using WolvenKit.Common.FNV1A;
 
 namespace LANVORIO.Studio.Session;

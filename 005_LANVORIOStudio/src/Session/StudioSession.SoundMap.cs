@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Numerics;
 using LANVORIO.Core;
-using LANVORIO.Core.Plugins;
 using LANVORIO.Core.Terrain;
 using LANVORIO.Export;
 using LANVORIO.Formats.GameAudio;

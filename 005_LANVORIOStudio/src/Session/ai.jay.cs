@@ -67,68 +67,44 @@ internal sealed partial class StudioSession : IDisposable
         bool Project,
         bool IncludeDeleted,
         bool EditableOnly);
-    private Vector3 ToWorld(Vector3 local, ref OverlayContext a) => Vector3.Transform(local, a.model);
+    private static Vector3 V(Vector3 local, Matrix4x4 model) => Vector3.Transform(local, model);
     /// <summary>
     /// Grows 0.006 per unit of camera distance (100 units gives 0.6), never below 0.01.
     /// </summary>
-    private float MarkerSize(Vector3 view, ref OverlayContext a) => MathF.Max(0.01f, Vector3.Distance(view, Camera.Eye) * 0.006f);
-    private void DrawCross(Vector3 local, Vector4 color, ref OverlayContext a)
+    private float MarkerSize(Vector3 view) => MathF.Max(0.01f, Vector3.Distance(view, Camera.Eye) * 0.006f);
+    private void Point(Vector3 local, Vector4 color, Matrix4x4 model)
     {
-        var p = ToWorld(local, ref a);
-        var r = MarkerSize(p, ref a);
+        var p = V(local, model);
+        var r = MarkerSize(p);
         _renderer.OverlayLines.Add(new(p - Vector3.UnitX * r, p + Vector3.UnitX * r, color));
         _renderer.OverlayLines.Add(new(p - Vector3.UnitY * r, p + Vector3.UnitY * r, color));
         _renderer.OverlayLines.Add(new(p - Vector3.UnitZ * r, p + Vector3.UnitZ * r, color));
     }
-    private void FillTriangle(int p, int f, Vector4 color, ref OverlayContext a)
+    private void Fill(int p, int f, Vector4 color, Matrix4x4 model)
     {
+        var a = (mesh: MeshEditResult!, model);
         if (p >= a.mesh.Parts.Count || f >= a.mesh.Parts[p].TriangleCount)
             return;
         var (i0, i1, i2) = a.mesh.Parts[p].Triangle(f);
         _renderer.OverlayFills.Add(new(
-            ToWorld(a.mesh.Parts[p].Positions[i0], ref a),
-            ToWorld(a.mesh.Parts[p].Positions[i1], ref a),
-            ToWorld(a.mesh.Parts[p].Positions[i2], ref a),
+            V(a.mesh.Parts[p].Positions[i0], model),
+            V(a.mesh.Parts[p].Positions[i1], model),
+            V(a.mesh.Parts[p].Positions[i2], model),
             color));
     }
-    private Vector3 CutPoint(float x, float y, float z, ref OverlayContext a) => ToWorld(a.cut.O + a.cut.U * x + a.cut.V * y + a.cut.W * z, ref a);
     private Vector3 ObjectPosition(string id) => Document.TryGetObject(id)?.Transform.Position ?? Vector3.Zero;
 
     private Vector3 TargetPosition(string id) => Document.TryGetObject(id)?.Transform.Position ?? Vector3.Zero;
-    private static Vector3 RingPoint(float t, int plane, ref MarkerContext a) => plane switch
+    private static Vector3 Ring(float t, int plane, float radius) => plane switch
     {
         0 => new Vector3(MathF.Cos(t), 0, MathF.Sin(t)),
         1 => new Vector3(MathF.Cos(t), MathF.Sin(t), 0),
         _ => new Vector3(0, MathF.Cos(t), MathF.Sin(t)),
-    } * a.marker.Radius;
+    } * radius;
 
-    private bool SkipSnap(RoadSnapTarget t, ref RoadSnapContext a)
+    private static Vector3[] Round(Vector3 anchor, Vector3 p, Vector3? leave, Vector3? arrive, Vector3? behind, float radius)
     {
-        if (t.RoadId is not { } roadId)
-            return false;
-        if (roadId == a.excluded)
-        {
-            if (_roadDrag is { Start: false, Index: var index } && Roads.TryGetValue(roadId, out var road)
-                && road.Points.Length > 2 && !IsLoop(road))
-            {
-                // Dragging an end point of an open road with more than two points may snap only to
-                // that road's opposite end; a middle point never snaps to its own road.
-                return !(index == road.Points.Length - 1 ? t.Start : index == 0 && !t.Start);
-            }
-            return true;
-        }
-        if (roadId == a.extending)
-        {
-            // When extending, only the road end away from the anchor is a target, and only when it
-            // lies more than 1 unit from the anchor point.
-            if (a.anchor is (var anchorPoint, _, _, var atStart, var atEnd) && (atEnd ? t.Start : atStart && !t.Start))
-                return !(Vector3.Distance(t.Point, anchorPoint) > 1);
-            return true;
-        }
-        return false;
-    }
-    private static Vector3[] LinkPoints(Vector3? leave, Vector3? behind, ref RoadLinkContext a)
-    {
+        var a = (anchor: (Point: anchor, 0), p, arrive, radius);
         var links = RoadGeometry.Connect(a.anchor.Point, leave, a.p, a.arrive, a.radius, behind);
         var i = 0;
         var pts = new Vector3[1 + links.Length]; links.AsSpan().CopyTo(pts.AsSpan(i, links.Length)); i += links.Length;
@@ -140,9 +116,10 @@ internal sealed partial class StudioSession : IDisposable
     /// </summary>
     internal static Vector3 StartPoint(SourcePlacement p) => Vector3.Transform(p.Deformation[0].Translation, p.Transform.GameMatrix);
     internal static Vector3 EndPoint(SourcePlacement p) => Vector3.Transform(p.Deformation[^1].Translation, p.Transform.GameMatrix);
-    private bool InCells(Vector3 p, ref TerrainFollowContext a) => a.cells.Contains(TerrainCell.At(new(p.X, p.Y)));
-    private void FollowTerrain(ScenePlacement item, ref TerrainFollowContext a)
+    private static bool InCells(Vector3 p, HashSet<TerrainCell> cells) => cells.Contains(TerrainCell.At(new(p.X, p.Y)));
+    private void FollowTerrain(ScenePlacement item, TerrainSculptor sculptor, Dictionary<string, PlacementTransform> moved)
     {
+        var a = (sculptor, moved);
         if (!item.CanEdit || item.Deleted || item.IsCollision || item.Original?.OccluderNode == true ||
             item.Original?.Source.NodeType is "worldFoliageNode" or "worldTerrainMeshNode"
                 or "worldTerrainCollisionNode" or "worldRoadProxyMeshNode")
