@@ -327,8 +327,8 @@ internal sealed partial class StudioSession
                 var lo = Math.Max(0, from - 1);
                 var hi = Math.Min(hovering.Points.Length, to + 2);
                 var line = RoadSpline.SampleSegments(hovering.Points[lo..hi], 0.5f)
-                    .Where(s => s.Index + lo >= from && s.Index + lo < Math.Max(to, from + 1))
-                    .Select(s => s.Point).ToArray();
+                    .Where(s => s.Span + lo >= from && s.Span + lo < Math.Max(to, from + 1))
+                    .Select(s => s.Position).ToArray();
                 // When the turn radius is tighter than the half width, the whole ribbon is marked
                 // too steep. Otherwise each segment is tinted by its grade.
                 AddRibbon(line, hovered, hover.Radius is { } r && r < hovered ? RoadTooSteep : null);

@@ -50,7 +50,7 @@ internal sealed partial class StudioSession : IDisposable
 
     /// <summary>Occluder hashes don't say which channel they came from, so remember it on arrival.</summary>
     private readonly Dictionary<ulong, MeshAsset> _occluderMeshes = new();
-    private readonly ConcurrentQueue<(ulong Hash, MeshAsset)> _occluderArrivals = new();
+    private readonly ConcurrentQueue<(ulong Hash, MeshAsset Mesh)> _occluderArrivals = new();
     private readonly HashSet<ulong> _occluderPending = new();
 
     /// <summary>A sector's occluder stamps, taken once when it publishes; a shape's hash doesn't
@@ -177,7 +177,7 @@ internal sealed partial class StudioSession : IDisposable
 
     public PreflightWorker Preflight { get; } = new();
 
-    private readonly List<(Vector3, float)> _preflightDone = new();
+    private readonly List<(Vector3 Center, float Radius)> _preflightDone = new();
     /// <summary>
     /// Negative infinity, as for _restBuiltAt.
     /// </summary>
@@ -220,7 +220,7 @@ internal sealed partial class StudioSession : IDisposable
 
     private readonly Dictionary<string, PlayingEffect> _effects = new(StringComparer.Ordinal);
     private readonly List<ParticleBatch> _effectBatches = new();
-    private readonly List<(float, string, string, Vector3, Quaternion)> _effectCandidates = new();
+    private readonly List<(float Distance, string Id, string Resource, Vector3 Position, Quaternion Rotation)> _effectCandidates = new();
     private double _effectsScanned = -1d;
     private readonly List<MarkerIcon> _icons = new();
 
@@ -339,15 +339,15 @@ internal sealed partial class StudioSession : IDisposable
     public int RoadHoverHandle { get; private set; } = -1;
 
     // The previous draw click, for recognizing a double-click.
-    private (double At, Vector2 At2) _lastDrawClick = (double.NegativeInfinity, default);
+    private (double At, Vector2 Pixel) _lastDrawClick = (double.NegativeInfinity, default);
 
     /// <summary>Every drawn road's XBM template and recipe, keyed by lane, with the config the shapes were
     /// built under: the record's stamp tracks lane pointers and keys only, so a recipe edit re-resolves
     /// where the path goes but leaves the rest of its read unchanged. The world picture compares this at
     /// the base revision and re-charts when they disagree.</summary>
-    private readonly Dictionary<string, (RoadDefinition Definition, float MeshHeading, bool ControlsLocked, TerrainShape Shape)>
+    private readonly Dictionary<string, (RoadDefinition Road, float Width, bool Changed, TerrainShape Shape)>
         _roadShapes = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (Junction Model, RoadGround Ground, bool ControlsLocked, TerrainShape[] Arms)>
+    private readonly Dictionary<string, (Junction Junction, RoadGround Ground, bool Changed, TerrainShape[] Shapes)>
         _junctionShapes = new(StringComparer.Ordinal);
 
     private int _roadShapesBases = -1;

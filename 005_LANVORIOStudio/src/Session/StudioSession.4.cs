@@ -280,7 +280,7 @@ internal sealed partial class StudioSession : IDisposable
                 _assetErrors.Clear();
                 foreach (var (key, error) in _streamer.Errors)
                 {
-                    if (key.IsDrawable) { _assetErrors[key.MeshHash] = error; }
+                    if (key.Mesh) { _assetErrors[key.Hash] = error; }
                 }
                 _assetErrorCount = _streamer.Errors.Count;
             }

@@ -25,7 +25,7 @@ internal sealed partial class StudioSession
             if (target.RoadId is not { } id) return false;
             if (id == excluded)
             {
-                if (_roadDrag is { } drag && !drag.New
+                if (_roadDrag is { } drag && !drag.Insert
                     && Roads.TryGetValue(id, out var road) && road.Points.Length > 2 && !IsLoop(road))
                 {
                     // When an end point of an open road with more than two points is dragged, it
