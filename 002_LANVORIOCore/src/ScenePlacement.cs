@@ -8,10 +8,10 @@ public sealed record ScenePlacement(
     string? Name,
     MeshReference? Mesh,
     PlacementTransform Transform,
-    SourcePlacement? Original,
-    bool Deleted,
-    bool SourceMismatch,
-    string Diagnostic)
+    SourcePlacement? Original = null,
+    bool Deleted = false,
+    bool SourceMismatch = false,
+    string Diagnostic = "")
 {
     /// <summary>
     /// Editing is refused when the source disagrees, and a placement with an original also inherits

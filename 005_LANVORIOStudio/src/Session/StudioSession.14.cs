@@ -30,7 +30,7 @@ internal sealed partial class StudioSession
 
         foreach (AuthoredPlacement placement in changes.Added.Values)
         {
-            items.Add(new OutlinerItem(placement.Id, placement.Name, OutlinerKind.Prefab,
+            items.Add(new OutlinerItem(placement.Id, placement.Name, OutlinerKind.Mesh,
                 Path.GetFileNameWithoutExtension(placement.Mesh.Path), placement.Transform.Position));
         }
 
@@ -150,7 +150,7 @@ internal sealed partial class StudioSession
                         ? Loc.T("moved · ")
                         : Loc.T("shapes off · "))
                 + Path.GetFileNameWithoutExtension(edit.Source.Sector.Path);
-            items.Add(new OutlinerItem(id, source, edit.Deleted ? OutlinerKind.Deleted : OutlinerKind.Game,
+            items.Add(new OutlinerItem(id, source, edit.Deleted ? OutlinerKind.GameDeleted : OutlinerKind.Game,
                 detail, (edit.Transform ?? original?.Original?.Transform)?.Position));
         }
 

@@ -136,7 +136,7 @@ internal sealed partial class StudioSession : IDisposable
             var added = Document.Project.Changes.Added;
             var authored = added != _plannedAdded || !ReferenceEquals(Document.Project.Changes.Elements, _plannedElements)
                 || _doorVisualsVersion != _plannedDoorVisuals || !ReferenceEquals(Document.Project.Changes.Elevators, _plannedElevators);
-            var holding = Hold is not HoldMode.Off;
+            var holding = Hold is not LoadingHold.Follow;
             // While holding, only authored or hold changes trigger a plan, otherwise one every 2
             // s. Otherwise, movement replans at most every 0.25 s, authored changes replan at
             // once, and 2 s past the due time forces a plan.

@@ -35,7 +35,7 @@ internal sealed partial class StudioSession : IDisposable
             return hit;
         }
         // Other support layers own their domain.
-        if (Layer != EditLayer.Placements)
+        if (Layer != EditLayer.Scene)
         {
             // Collision picks only collision shapes. Every other support layer tries occluders
             // first and then falls back to ordinary placements.

@@ -72,7 +72,7 @@ internal sealed partial class StudioSession : IDisposable
         // Completions are recorded before this check, so a run that finishes after preflight is
         // turned off still counts as covered.
         if (!Settings.Preflight) return;
-        if (Hold != CameraHold.None)
+        if (Hold != LoadingHold.Follow)
         {
             // A whole-city run is left alone while the camera is held. A camera-following run is
             // stopped, and its 5-second restart wait counts from now.
@@ -389,10 +389,10 @@ internal sealed partial class StudioSession : IDisposable
         if (stamp.Template is null && stamp.Properties.Kind is ElementKind.Door or ElementKind.Elevator
             && ElevatorTypes.FindByTemplate(stamp.Properties.Resource) is { } type)
         {
-            var id = CreateElevator(point, type, stamp.Properties.Appearance);
-            if (id is not null)
+            var elevator = CreateElevator(point, type, stamp.Properties.Appearance);
+            if (elevator is not null)
                 Status = Loc.T("Elevator placed with two floors: click on each level of the building where it stops (Elevators tool, 9), or set the floors in the Inspector.");
-            return id;
+            return elevator;
         }
         // A solid sits on top of what was clicked without reaching into it (well above the 8 cm of
         // collision separation); the rest are centered on the point.

@@ -55,9 +55,9 @@ private List<string> InteriorsInRectangle(Vector2 min, Vector2 max, CameraFrame 
         RoadProfile profile;
         // A mesh the profile reader rejects still gets a flat profile, at least 0.5 wide either
         // side.
-        try { profile = RoadProfile.Of(asset, axis); }
+        try { profile = LANVORIO.Core.RoadProfile.Of(asset, axis); }
         catch (Exception e) when (e is ArgumentException or InvalidDataException)
-        { profile = RoadProfile.Flat(MathF.Max(0.5f, RoadBending.HalfWidth(asset, axis))); }
+        { profile = LANVORIO.Core.RoadProfile.Flat(MathF.Max(0.5f, RoadBending.HalfWidth(asset, axis))); }
         return _roadProfiles[template.Hash] = profile; // cached: this mesh never changes
     }
 
@@ -373,7 +373,7 @@ private List<string> InteriorsInRectangle(Vector2 min, Vector2 max, CameraFrame 
         // A non-finite radius falls back to MarqueeRange. Any other radius is clamped.
         radius = float.IsFinite(radius) ? Math.Clamp(radius, MinHoldRadius, MaxHoldRadius) : MarqueeRange;
         var centre = Coordinates.ViewToGame(Camera.Eye);
-        var decided = NeighborhoodPolicy.ChooseArea(Spatial, centre, radius);
+        var decided = NeighborhoodPolicy.ChooseArea(Spatial, centre, radius, int.MaxValue);
         // The memory budget still caps what is held; what is left out is counted and reported
         var cap = _streamer.Budgets.MaximumSectors;
         // Keeps the first cap entries in ChooseArea's order. For example, 1200 chosen with a cap

@@ -86,15 +86,15 @@ internal sealed partial class StudioSession : IDisposable
                 D3DRenderer.AddBox(this._renderer.OverlayLines, new Bounds3(new Vector3(-0.5f), new Vector3(0.5f)), transform.ViewMatrix, debug with { W = 1 });
             else if (properties.Kind == ElementKind.EmitterComponent)
             {
-                this.AddRadius(this._renderer.OverlayLines, at, new DebugMarker("Sound", CustomSoundColor with { W = 0.8f }, properties.Radius));
+                AddRadius(this._renderer.OverlayLines, at, new DebugMarker("Sound", CustomSoundColor with { W = 0.8f }, properties.Radius));
                 SoundSettings? audio = properties.Audio;
                 if (audio is not null && audio.MinDistance > 0.05f)
-                    this.AddRadius(this._renderer.OverlayLines, at, new DebugMarker("Sound", new Vector4(CustomSoundColor.X, CustomSoundColor.Y, CustomSoundColor.Z, 0.45f), audio.MinDistance));
+                    AddRadius(this._renderer.OverlayLines, at, new DebugMarker("Sound", new Vector4(CustomSoundColor.X, CustomSoundColor.Y, CustomSoundColor.Z, 0.45f), audio.MinDistance));
             }
             else if (properties.Kind is ElementKind.Light or ElementKind.SpeakerEmitter)
             {
                 if (placement.Element is not null)
-                    this.AddRadius(this._renderer.OverlayLines, at, new DebugMarker(IconKind(properties.Kind), debug, properties.Radius));
+                    AddRadius(this._renderer.OverlayLines, at, new DebugMarker(IconKind(properties.Kind), debug, properties.Radius));
             if (properties is { Kind: ElementKind.Light, LightType: LightKind.Spot })
             {
                 Matrix4x4 rotation = Matrix4x4.CreateFromQuaternion(transform.Rotation);

@@ -257,7 +257,7 @@ internal sealed partial class StudioSession
                         _elevatorLabels.Add(new ElevatorLabel(
                             corner, $"{i}  {e.Floors[i].Name}", FloorHeightText(e, i) +
                             (i == e.StartFloor ? Loc.T(" · cabin waits here") : ""), e.Id, i,
-                            i == SelectedElevatorFloor));
+                            i == SelectedElevatorFloor, false));
                     }
                 }
             }

@@ -271,9 +271,9 @@ internal sealed partial class StudioSession
 		var scale = plane ? new Vector3(4f, 1f, 3f) : new Vector3(4f, 4f, 3f);
 		var newId = LANVORIO.Core.AuthoredElement.NewId();
 		var name = UniqueName(plane ? Loc.T("Plane occluder") : Loc.T("Box occluder"));
-		var transform = PlacementTransform.Identity;
-		transform.Position = gamePosition + new Vector3(0f, 0f, 1.5f);
-		transform.Scale = scale;
+		var transform = PlacementTransform.Identity with {
+		Position = gamePosition + new Vector3(0f, 0f, 1.5f),
+		Scale = scale };
 		var element = new LANVORIO.Core.AuthoredElement(newId, name, properties, transform);
 		string? id = null;
 		if (Apply(() => id = Document.AddElement(element)))

@@ -83,7 +83,7 @@ internal sealed partial class StudioSession
 				? ev.Name + "\n" + DescribeInterior(itd, ev.Transform.Scale) : null;
 			return;
 		}
-		if (Layer == EditLayer.Props)
+		if (Layer == EditLayer.Scene)
 		{
 			_hoverShape = null;
 			HoverLabel = null;

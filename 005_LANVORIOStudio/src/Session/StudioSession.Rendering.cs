@@ -26,7 +26,7 @@ internal sealed partial class StudioSession
         // IconAt finds nothing.
         _icons.Clear();
         PollDoorVisuals();
-        if (Layer != StudioSession.EditLayer.World) return;
+        if (Layer != StudioSession.EditLayer.Scene) return;
         AddElementIcons(frame, viewport);     // the loaded project's own icons (any dialog play)
         // Project icons and markers keep the priority they have in the plugin's icon list (so normal markers win
         // over doors): markers pass normal ones, project-only mode doors, elements-only mode neither.
@@ -118,7 +118,7 @@ internal sealed partial class StudioSession
                 : Loc.F("{0} interior zone{1} selected · Move/Rotate/Scale tools, Del, Ctrl+D", _selection.Count, _selection.Count == 1 ? "" : "s");
             return zones.Count;
         }
-        if (Layer != StudioSession.EditLayer.World) // collision/fx hit shapes inside the rectangle
+        if (Layer != StudioSession.EditLayer.Scene) // collision/fx hit shapes inside the rectangle
         {
             var hits = Layer == StudioSession.EditLayer.Collision ? CollisionInRectangle(min, max, frame, viewport) : OccludersInRectangle(min, max, frame, viewport);
             // Clearing the road keeps the box selection and the road selection exclusive.

@@ -307,7 +307,7 @@ internal sealed partial class StudioSession : IDisposable
         var viewMatrix = origin.ViewMatrix;
         // A single object, the Origin mode or missing bounds all use the lead's full matrix,
         // rotation included, whatever local says.
-        if (Pivot == PivotMode.Origin || _selection.Count < 2 || SelectionViewBounds() is not { } bounds)
+        if (Pivot == PivotMode.Active || _selection.Count < 2 || SelectionViewBounds() is not { } bounds)
         {
             return viewMatrix;
         }
