@@ -78,10 +78,10 @@ public static class Coordinates
 {
     // Game-space (Z-up, right-handed) -> viewer space (Y-up, right-handed): a rotation about
     // the X axis rather than a reflection, so the relative layout of composed contents is kept.
-    public static Vector3 GameToView(Vector3 p) => new(p.X, p.Z, -p.Y);
+    public static Vector3 GameToView(this Vector3 p) => new(p.X, p.Z, -p.Y);
     /// <summary>
     /// Exact inverse of GameToView: game (1, 2, 3) becomes view (1, 3, -2) and returns to (1, 2,
     /// 3).
     /// </summary>
-    public static Vector3 ViewToGame(Vector3 p) => new(p.X, -p.Z, p.Y);
+    public static Vector3 ViewToGame(this Vector3 p) => new(p.X, -p.Z, p.Y);
 }

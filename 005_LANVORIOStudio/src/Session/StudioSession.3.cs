@@ -195,7 +195,7 @@ internal sealed partial class StudioSession : IDisposable
     private AuthoredElement[] _elementList = Array.Empty<AuthoredElement>();
     private AuthoredElement[] _interiorList = Array.Empty<AuthoredElement>();
 
-    private readonly Dictionary<(string, string), Task<EntityVisual>> _doorVisuals = new();
+    private readonly Dictionary<(string, string), Task<EntityVisual?>> _doorVisuals = new();
     private readonly Dictionary<(ulong, string), Task<MeshAsset>> _doorSurfaces = new();
     private readonly HashSet<(ulong, string)> _doorSurfacesReady = new();
     private readonly HashSet<(ulong, string)> _doorSurfacesFresh = new();

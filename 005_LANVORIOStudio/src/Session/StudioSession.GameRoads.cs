@@ -16,7 +16,7 @@ internal sealed partial class StudioSession
         // The committed game view sees every edited and moved piece where
         // it stands: an edit in flight falls within matching range of nothing.
         Dictionary<string, SourcePlacement> pieces = Document.Objects()
-            .Where(o => !o.Deleted && o.Deformation is { IsDefaultOrEmpty: false })
+            .Where(o => !o.Deleted && o.Original?.Deformation is { IsDefaultOrEmpty: false })
             .ToDictionary(o => o.Id, o => o.Original);
         // The pieces in the order the road runs, each flagged when its control line runs against
         // that order.
@@ -33,7 +33,7 @@ internal sealed partial class StudioSession
         {
             Vector3 tail = Tail();
             SourcePlacement? next = pieces.Values.FirstOrDefault(o => !used.Contains(o.Id)
-                && RoadBuilder.PiecesLink(o.Transform, placed.Name, tail));
+                && RoadBuilder.PiecesLink(o.Transform, placed.Path, tail));
             if (next is null) break;
             // Reversed unless the link is at its head: the tail of what has
             // been gathered meets the head of the next.
@@ -44,7 +44,7 @@ internal sealed partial class StudioSession
         {
             Vector3 head = Head();
             SourcePlacement? previous = pieces.Values.FirstOrDefault(o => !used.Contains(o.Id)
-                && RoadBuilder.PiecesLink(o.Transform, placed.Name, head));
+                && RoadBuilder.PiecesLink(o.Transform, placed.Path, head));
             if (previous is null) break;
             // Reversed unless its tail is within 0.3 of the chain's head.
             chain.AddFirst((previous, Vector3.Distance(TailOf(previous), head) >= 0.3f));

@@ -53,6 +53,8 @@ internal sealed partial class StudioSession
     private int _doorSurfacesBuilt;
     private int _doorSurfacesVersion;
     private long _doorVisualsVersion;
+    private int _doorVisualsPending;
+    private double _nextDoorSurfaceScan;
     private long _drawableVersion;
     private bool _dressPending;
     private ImmutableDictionary<string, AuthoredPlacement>? _dressedAdded;
