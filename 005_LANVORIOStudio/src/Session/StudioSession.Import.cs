@@ -25,7 +25,7 @@ internal sealed partial class StudioSession
         {
             // Disk reading runs off-thread; applying resumes after the await.
             var loaded = await Task.Run(() => WorldImportFiles.Read(index, path));
-            return await ApplyImportAsync(loaded, select);
+            return await ImportWorldAsync(loaded, select);
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or NotSupportedException or UnauthorizedAccessException or System.Text.Json.JsonException
             or InvalidOperationException or FormatException or ArgumentException or KeyNotFoundException or InvalidCastException or OverflowException or IndexOutOfRangeException)
