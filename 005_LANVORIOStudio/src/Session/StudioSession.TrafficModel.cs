@@ -1,0 +1,68 @@
+using System.Collections.Immutable;
+using System.Numerics;
+using LANVORIO.Core;
+using LANVORIO.Formats.Traffic;
+
+namespace LANVORIO.Studio.Session;
+
+/// <summary>The traffic lanes as the editor sees them: the game's network, with the project's
+/// lane edits over it.</summary>
+internal sealed partial class StudioSession
+{
+    /// <summary>The game's lane network; null until <see cref="EnsureTraffic"/> has loaded it.</summary>
+    public TrafficNetwork? Traffic { get; private set; }
+    private Task<TrafficNetwork>? _trafficLoad;
+
+    public ImmutableDictionary<string, TrafficLaneEdit> TrafficEdits => Document.Project.Changes.Traffic;
+    public bool TrafficDrawing { get; private set; }
+    /// <summary>The lane a link is being drawn from, and whether the clicked lane becomes its start.</summary>
+    public (string From, bool AsStart)? TrafficLinking { get; private set; }
+    public int TrafficShown { get; private set; }
+    public TrafficLaneState? SelectedLaneState => SelectedLane is { } key ? Lane(key) : null;
+
+    /// <summary>Starts loading the game's lanes once, and takes them up when they are in.</summary>
+    private void EnsureTraffic()
+    {
+        if (Traffic is null && Index is { } index)
+            _trafficLoad ??= Task.Run(() => TrafficNetwork.Load(index));
+        if (_trafficLoad is { IsCompleted: true } load)
+        {
+            _trafficLoad = null;
+            if (load.IsCompletedSuccessfully) { Traffic = load.Result; TrafficVersion++; }
+        }
+    }
+
+    /// <summary>A lane as edited, or as the game has it; null for an unknown key.</summary>
+    public TrafficLaneState? Lane(string key) =>
+        TrafficEdits.TryGetValue(key, out var edit) ? edit.State
+        : Traffic is { } network && TrafficKeys.GameIndex(key) is var i and >= 0 && i < network.Count ? network.Lanes[i] : null;
+
+    private bool IsLaneDeleted(string key) => TrafficEdits.TryGetValue(key, out var edit) && edit.Deleted;
+
+    /// <summary>Keys of the lanes within the radius: the game's near the point, and the created
+    /// ones with an outline point that close.</summary>
+    private IEnumerable<string> LanesNear(Vector3 point, float radius) =>
+        (Traffic?.Near(point, radius).Select(TrafficKeys.Game) ?? [])
+            .Concat(TrafficEdits.Values.Where(e => e.IsCreated && e.State.Outline.Any(p => Vector3.Distance(p, point) <= radius)).Select(e => e.Key));
+
+    /// <summary>Writes lane states as one undo step: game lanes in hidden are marked deleted,
+    /// created lanes in removed are dropped. False when the document refused it.</summary>
+    private bool CommitTraffic(Dictionary<string, TrafficLaneState> changes, string name,
+        List<string>? hidden = null, List<string>? removed = null, Dictionary<string, string>? names = null)
+    {
+        var edits = changes.Select(c => Edit(c.Key, c.Value)).ToList();
+        foreach (var key in hidden ?? [])
+            if (Lane(key) is { } state) edits.Add(Edit(key, state) with { Deleted = true });
+        var done = Apply(() => Document.UpdateTraffic(edits, removed ?? [], name));
+        if (done) TrafficVersion++;
+        return done;
+
+        TrafficLaneEdit Edit(string key, TrafficLaneState state) =>
+            TrafficEdits.TryGetValue(key, out var edit) ? edit with { State = state }
+            : new TrafficLaneEdit(key, state)
+            {
+                Game = Traffic is { } network && TrafficKeys.GameIndex(key) is var i and >= 0 && i < network.Count ? network.Ids[i] : null,
+                Name = names?.GetValueOrDefault(key) ?? "",
+            };
+    }
+}
