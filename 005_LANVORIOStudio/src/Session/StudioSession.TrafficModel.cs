@@ -65,4 +65,32 @@ internal sealed partial class StudioSession
                 Name = names?.GetValueOrDefault(key) ?? "",
             };
     }
+
+    public void SelectLane(string? key)
+    {
+        SelectedLane = key;
+        SelectedLanePoint = -1;
+        _lanePreview = null;
+        TrafficVersion++;
+    }
+
+    public void SelectLanePoint(int point)
+    {
+        SelectedLanePoint = point;
+        TrafficVersion++;
+    }
+
+    /// <summary>The lane running the other way beside this one, if any.</summary>
+    public string? TwinOf(string key) =>
+        TrafficEdits.GetValueOrDefault(key)?.Twin is { } twin ? twin
+        : Traffic is { } network && TrafficKeys.GameIndex(key) is var i and >= 0 && network.TwinOf(i) is var t and >= 0 ? TrafficKeys.Game(t)
+        : null;
+
+    /// <summary>The id a lane and its twin share in the outliner: the lesser of the two keys.</summary>
+    public string LaneEntryId(string key) =>
+        TwinOf(key) is { } twin && string.CompareOrdinal(twin, key) < 0 ? twin : key;
+
+    /// <summary>The name of a lane's kind, as the outliner and the status line show it.</summary>
+    private static string LaneKind(TrafficLaneFlags flags) =>
+        (flags & TrafficLaneFlags.Pavement) != 0 ? "Pavement" : (flags & TrafficLaneFlags.Road) != 0 ? "Road" : "Traffic";
 }
