@@ -115,7 +115,7 @@ internal sealed partial class StudioSession
             if (control && cursor.Snap is null)
             {
                 var flat = point;
-                flat.Z = drag.Height.Z;
+                flat.Z = drag.Point.Z;
                 point = flat;
             }
             int last = road.Points.Length;

@@ -32,7 +32,7 @@ internal sealed partial class StudioSession
     private Vector3? _roadFirstOutward;
     private RoadDefinition? _roadPreview;
     private RoadDefinition? _roadGhost;
-    private (int Index, bool Insert, Vector3 Height)? _roadDrag;
+    private (int Index, bool Insert, Vector3 Point)? _roadDrag;
     private (Vector3 First, Vector3 Second, Vector3 Normal, Vector3 X, Vector3 Y)? _meshCut;
     private (string Id, TransformVerticesOp Op)? _meshEditPreview;
     private ElevatorDefinition? _elevatorPreview;

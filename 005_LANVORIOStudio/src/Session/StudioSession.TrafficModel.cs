@@ -45,10 +45,11 @@ internal sealed partial class StudioSession
         (Traffic?.Near(point, radius).Select(TrafficKeys.Game) ?? [])
             .Concat(TrafficEdits.Values.Where(e => e.IsCreated && e.State.Outline.Any(p => Vector3.Distance(p, point) <= radius)).Select(e => e.Key));
 
-    /// <summary>Writes lane states as one undo step: game lanes in hidden are marked deleted,
+    /// <summary>Writes lane states as one undo step (twins pairs up created lanes): game lanes in hidden are marked deleted,
     /// created lanes in removed are dropped. False when the document refused it.</summary>
     private bool CommitTraffic(Dictionary<string, TrafficLaneState> changes, string name,
-        List<string>? hidden = null, List<string>? removed = null, Dictionary<string, string>? names = null)
+        List<string>? hidden = null, List<string>? removed = null,
+        Dictionary<string, string>? twins = null, Dictionary<string, string>? names = null)
     {
         var edits = changes.Select(c => Edit(c.Key, c.Value)).ToList();
         foreach (var key in hidden ?? [])
@@ -63,13 +64,13 @@ internal sealed partial class StudioSession
             {
                 Game = Traffic is { } network && TrafficKeys.GameIndex(key) is var i and >= 0 && i < network.Count ? network.Ids[i] : null,
                 Name = names?.GetValueOrDefault(key) ?? "",
-            };
+            } is var made && twins?.GetValueOrDefault(key) is { } twin ? made with { Twin = twin } : made;
     }
 
-    public void SelectLane(string? key)
+    public void SelectLane(string? key, int point = -1)
     {
         SelectedLane = key;
-        SelectedLanePoint = -1;
+        SelectedLanePoint = point;
         _lanePreview = null;
         TrafficVersion++;
     }
