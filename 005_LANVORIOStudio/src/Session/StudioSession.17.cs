@@ -45,20 +45,12 @@ internal sealed partial class StudioSession : IDisposable
         var created = new List<string>();
         void Make(Vector3[] edge, string name)
         {
-            var id = new byte[16];
-            Random.Shared.NextBytes(id);
             var at = edge[edge.Length / 2];
-            var state = new TrafficLaneState(
-                id: id, bounds: Bounds3.Around(edge),
-                outline: [.. edge.Select(p => new Vector3(p.X, p.Y, at.Z))],
-                paving: [PavingMid, flags, Speed(speed), default, VeryIntensePositive],
-                yMax: at.Y, widthScale: 1, priority: 0, r: [1], heading: 0,
-                input: [], output: [], speedLimit: BytesLittle.UInt16((ushort)speed),
-                detail: [default, 0xFF], u: [0], surfaces: [default], y2: []);
-            var key = LaneKey(id);
+            var state = new TrafficLaneState([.. edge.Select(p => new Vector3(p.X, p.Y, at.Z))], laneWidth, speed, flags);
+            var key = TrafficKeys.NewLane();
             // A random id that is already used, here or in this batch, skips the lane. The count
             // returned can then be lower than asked.
-            if (Traffic!.Index.ContainsKey(LaneKeyBytes(key)) || changes.ContainsKey(key)) return;
+            if (TrafficEdits.ContainsKey(key) || changes.ContainsKey(key)) return;
             changes[key] = state;
             names[key] = name;
             created.Add(key);
