@@ -16,6 +16,7 @@ internal sealed partial class StudioSession : IDisposable
     static (List<DebugLine> Lines, List<DebugTriangle> Triangles, TrafficLaneView[] Views) TrafficGeometryBuild(List<(string Key, TrafficLaneState Lane, TrafficLaneEdit? Edit, int Index)> lanes, Vector3 eye, string? selected, int point, TrafficLaneState? selectedState, List<(string Key, bool Out, TrafficLaneState Lane)> linked, bool roads, bool pavements, bool disabled, Dictionary<string, TrafficLaneState> states, bool showLinks, bool deadEnds)
     {
         var lift = new Vector3(0, 0, 0.08f);
+        Vector3 Up(Vector3 game) => Coordinates.GameToView(game + lift);
         var lines = new List<DebugLine>(lanes.Count * 24);
         var triangles = new List<DebugTriangle>(lanes.Count * 24);
         var views = new List<TrafficLaneView>(lanes.Count);
@@ -111,6 +112,8 @@ internal sealed partial class StudioSession : IDisposable
             var colour = LaneColor(lane.Flags, deleted);
             var polygon = TrafficGeometry.Polygon(outline, lane.Width);
             int n = outline.Length;
+            // Corner t of the footprint: its left side, or with at: n the right side, which runs back.
+            Vector3 V(int t, int at = 0) => Up(new Vector3(at == 0 ? polygon[t] : polygon[2 * at - 1 - t], outline[t].Z));
 
             // The fill: translucent, in the view-space the rest of the scene uses. Selected
             // lanes get a brighter, more opaque fill so the whole route stands out.
