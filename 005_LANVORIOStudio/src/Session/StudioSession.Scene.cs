@@ -55,4 +55,8 @@ internal sealed partial class StudioSession
         var boxes = ids.Select(Document.TryGetObject).OfType<ScenePlacement>().Select(GameBounds).OfType<Bounds3>().ToList();
         return boxes.Count == 0 ? null : Bounds3.From(boxes.SelectMany(b => new[] { b.Min, b.Max }));
     }
+
+    /// <summary>Where a note about an object points: the middle of its box, or its position.</summary>
+    private Vector3 ObjectAnchor(string id) =>
+        Document.TryGetObject(id) is not { } o ? Vector3.Zero : GameBounds(o) is { } b ? b.Center : o.Transform.Position;
 }
