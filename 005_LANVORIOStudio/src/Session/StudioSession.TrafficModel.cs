@@ -94,4 +94,15 @@ internal sealed partial class StudioSession
     /// <summary>The name of a lane's kind, as the outliner and the status line show it.</summary>
     private static string LaneKind(TrafficLaneFlags flags) =>
         (flags & TrafficLaneFlags.Pavement) != 0 ? "Pavement" : (flags & TrafficLaneFlags.Road) != 0 ? "Road" : "Traffic";
+
+    /// <summary>Size of a lane handle: it grows with the distance from the eye (both in game
+    /// space) as the other markers do, 0.006 per unit and never below 0.01.</summary>
+    private static float HandleScale(Vector3 eye, Vector3 at) => MathF.Max(0.01f, Vector3.Distance(eye, at) * 0.006f);
+
+    /// <summary>The game point under the cursor for lane drawing: what the road tool's ground
+    /// pick finds, else where the ray meets height zero, else below the eye.</summary>
+    private Vector3 RoadGroundPoint(Vector2 pixel, Vector2 viewport) =>
+        RoadGroundHit(pixel, viewport)
+        ?? (GameRay(pixel, viewport) is { } ray && ray.Direction.Z < 0 ? ray.Origin + ray.Direction * (-ray.Origin.Z / ray.Direction.Z)
+            : Coordinates.ViewToGame(Camera.Eye) with { Z = 0 });
 }
