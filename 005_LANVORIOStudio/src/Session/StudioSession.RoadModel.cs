@@ -16,4 +16,21 @@ internal sealed partial class StudioSession
         SelectedRoadPoint = point;
         RoadVersion++;
     }
+
+    /// <summary>Ends drawing: the ghost and the pending first point go, the road stays selected.</summary>
+    private void StopRoadDrawing()
+    {
+        RoadDrawing = false;
+        _roadGhost = null;
+        _roadFirstPoint = null;
+        _roadFirstOutward = null;
+        RoadVersion++;
+    }
+
+    /// <summary>Drops the uncommitted shape of the selected road.</summary>
+    private void CancelRoadPreview()
+    {
+        _roadPreview = null;
+        RoadVersion++;
+    }
 }
