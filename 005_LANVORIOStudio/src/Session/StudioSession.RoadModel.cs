@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace LANVORIO.Studio.Session;
 
 /// <summary>Which road, and which of its points, the road tool works on.</summary>
@@ -32,5 +34,16 @@ internal sealed partial class StudioSession
     {
         _roadPreview = null;
         RoadVersion++;
+    }
+
+    /// <summary>The selected road's point whose handle is nearest the pixel, within the knob
+    /// reach lane handles have; -1 when none is.</summary>
+    private int RoadPointAt(Vector2 pixel, Vector2 viewport)
+    {
+        var (best, bestDistance) = (-1, KnobPixels);
+        foreach (var handle in RoadHandles(viewport))
+            if (Vector2.Distance(handle.Position, pixel) is var d && d < bestDistance)
+                (best, bestDistance) = (handle.Index, d);
+        return best;
     }
 }
