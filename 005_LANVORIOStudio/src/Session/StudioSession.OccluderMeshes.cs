@@ -1,3 +1,4 @@
+using System.Numerics;
 using LANVORIO.Core;
 using LANVORIO.Formats;
 
@@ -18,4 +19,20 @@ internal sealed partial class StudioSession
         });
         return null;
     }
+
+    /// <summary>Orders occluders for a capped overlay: their distance, doubled behind the camera,
+    /// so the volumes in view come first.</summary>
+    private static float Rank(Vector3 position, Vector3 eye, Vector3 heading)
+    {
+        var to = position - eye;
+        return to.Length() * (Vector3.Dot(to, heading) < 0 ? 2f : 1f);
+    }
+
+    /// <summary>The camera's heading as one of eight 45° sectors while the overlay is capped
+    /// (the ranking then depends on it), else 0.</summary>
+    private int Heading(bool capped) =>
+        capped && Coordinates.ViewToGame(Camera.Forward) is var f ? (int)MathF.Round(MathF.Atan2(f.Y, f.X) * 4 / MathF.PI) & 7 : 0;
+
+    /// <summary>Each occluder type gets a colour of its own, as collision presets do.</summary>
+    private static Vector4 OccluderColor(string type) => CollisionPresets.Color(type);
 }
