@@ -6,6 +6,9 @@ namespace LANVORIO.Studio.Session;
 
 internal sealed partial class StudioSession
 {
+    /// <summary>Occluders are drawn on every layer, not only on the Occlusion layer.</summary>
+    public bool ShowOccluders { get; set; }
+
     /// <summary>The mesh an occluder is drawn from: loaded already, or asked for once from the
     /// game and null until it has arrived (BuildOccluderOverlay takes the arrivals up).</summary>
     private MeshAsset? OccluderMesh(ulong hash)

@@ -18,6 +18,11 @@ internal sealed partial class StudioSession
     /// <summary>The lane a link is being drawn from, and whether the clicked lane becomes its start.</summary>
     public (string From, bool AsStart)? TrafficLinking { get; private set; }
     public int TrafficShown { get; private set; }
+    /// <summary>The traffic tool is active; lanes are drawn then, or when the overlay is on.</summary>
+    public bool TrafficMode { get; set; }
+    public bool ShowTrafficOverlay { get; set; }
+    /// <summary>How far around the camera lanes are drawn, kept in the settings.</summary>
+    public float TrafficRange { get => Settings.TrafficRange; set => Settings.TrafficRange = value; }
     public TrafficLaneState? SelectedLaneState => SelectedLane is { } key ? Lane(key) : null;
 
     /// <summary>Starts loading the game's lanes once, and takes them up when they are in.</summary>
@@ -105,4 +110,16 @@ internal sealed partial class StudioSession
         RoadGroundHit(pixel, viewport)
         ?? (GameRay(pixel, viewport) is { } ray && ray.Direction.Z < 0 ? ray.Origin + ray.Direction * (-ray.Origin.Z / ray.Direction.Z)
             : Coordinates.ViewToGame(Camera.Eye) with { Z = 0 });
+
+    /// <summary>True once the game's lanes are in; the first call starts loading them.</summary>
+    private bool TrafficReady()
+    {
+        EnsureTraffic();
+        return Traffic is not null;
+    }
+
+    /// <summary>Two lane states that would draw and drive alike, links included.</summary>
+    private static bool SameLane(TrafficLaneState a, TrafficLaneState b) =>
+        a.Width == b.Width && a.MaxSpeed == b.MaxSpeed && a.Flags == b.Flags && a.Outline.SequenceEqual(b.Outline)
+        && a.Out.SequenceEqual(b.Out) && a.In.SequenceEqual(b.In);
 }
