@@ -304,6 +304,14 @@ public sealed partial class EditorDocument
         return valid.Id;
     }
 
+    /// <summary>A project road replaced by its edited definition, as one undo step.</summary>
+    public void UpdateRoad(RoadDefinition road, string name)
+    {
+        var valid = road.Validated();
+        if (!Project.Changes.Roads.ContainsKey(valid.Id)) throw new InvalidOperationException("Unknown road: " + valid.Id);
+        Commit(With(Project, c => c with { Roads = c.Roads.SetItem(valid.Id, valid) }), name);
+    }
+
     public void DeleteRoad(string id)
     {
         if (!Project.Changes.Roads.TryGetValue(id, out var road)) throw new InvalidOperationException("Unknown road: " + id);

@@ -1,4 +1,5 @@
 using System.Numerics;
+using LANVORIO.Core;
 
 namespace LANVORIO.Studio.Session;
 
@@ -45,5 +46,16 @@ internal sealed partial class StudioSession
             if (Vector2.Distance(handle.Position, pixel) is var d && d < bestDistance)
                 (best, bestDistance) = (handle.Index, d);
         return best;
+    }
+
+    /// <summary>Writes a road as one undo step: an edit of a project road, or a new one. A refusal
+    /// lands in Error.</summary>
+    private void CommitRoad(RoadDefinition road, string name)
+    {
+        if (Apply(() => { if (Roads.ContainsKey(road.Id)) Document.UpdateRoad(road, name); else Document.AddRoad(road); }))
+        {
+            _roadPreview = null;
+            RoadVersion++;
+        }
     }
 }
