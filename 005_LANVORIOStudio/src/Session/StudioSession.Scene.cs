@@ -59,4 +59,10 @@ internal sealed partial class StudioSession
     /// <summary>Where a note about an object points: the middle of its box, or its position.</summary>
     private Vector3 ObjectAnchor(string id) =>
         Document.TryGetObject(id) is not { } o ? Vector3.Zero : GameBounds(o) is { } b ? b.Center : o.Transform.Position;
+
+    /// <summary>The point a group turns about: the middle of its box, or of its positions while
+    /// no mesh of it is loaded.</summary>
+    private Vector3 GroupPivot(IReadOnlyCollection<ScenePlacement> objects) =>
+        GroupBounds(objects.Select(o => o.Id)) is { } box ? box.Center
+        : objects.Aggregate(Vector3.Zero, (sum, o) => sum + o.Transform.Position) / Math.Max(1, objects.Count);
 }
