@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Markup;
 using LANVORIO.Core;
 using LANVORIO.Render;
-using Loc = LANVORIO.Studio.Session.Loc;
 
 namespace LANVORIO.Studio;
 

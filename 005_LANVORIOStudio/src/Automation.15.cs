@@ -2,8 +2,6 @@ using System.Numerics;
 using System.Text.Json;
 using LANVORIO.Core;
 using LANVORIO.Formats.GameAudio;
-using LANVORIO.Formats.Nif;
-using LANVORIO.Formats.Recipes;
 using LANVORIO.Render;
 using LANVORIO.Studio.Session;
 

@@ -13,7 +13,6 @@ using LANVORIO.Core;
 using LANVORIO.Export;
 using LANVORIO.Formats;
 using LANVORIO.Render;
-using LANVORIO.Studio.Import;
 using LANVORIO.Studio.Session;
 using LANVORIO.Studio.Viewport;
 using Vortice.Direct3D11;

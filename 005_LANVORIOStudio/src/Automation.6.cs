@@ -199,6 +199,16 @@ sealed partial class Automation : IDisposable
         );
     }
 
+    /// <summary>Stops the pipe loop and closes what the bridge opened: the preview renderer and a splash preview.</summary>
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _previewRenderer?.Dispose();
+        _previewRenderer = null;
+        _splash?.Close();
+        _splash = null;
+    }
+
     // Comments, light lists and interior details travel as ONE JSON element with the same fields in
     // both places, so a spawned child and an edit have exactly one parser.
     private static ElementProperties ElementFromJson(JsonElement j, ElementProperties p)

@@ -368,6 +368,12 @@ internal sealed partial class Automation : IDisposable
     internal static bool? B(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? v.GetBoolean() : null;
+    /// <summary>A command's parameters together with the session they act on.</summary>
+    private struct Req
+    {
+        public JsonElement c;
+        public StudioSession s;
+    }
     /// <summary>
     /// Every array element must be a number, or GetSingle throws.
     /// </summary>

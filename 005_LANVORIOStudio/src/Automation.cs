@@ -41,8 +41,6 @@ internal sealed partial class Automation : IDisposable
     [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     internal static extern int GetClassNameW(IntPtr hWnd, System.Text.StringBuilder name, int count);
 
-    private string? _client;
-
     /// <summary>
     /// Show defaults to on: the feature is for someone WATCHING the machine work.
     /// </summary>

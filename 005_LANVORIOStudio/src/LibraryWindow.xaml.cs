@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Win32;
-using LANVORIO.Formats.Engine;
 using LANVORIO.Render;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
@@ -31,3 +30,6 @@ public sealed partial class LibraryWindow : Window
     /// </summary>
     Pair<string, int> FolderWithCount(string folder) => new Pair<string, int>(folder, _store.Favorites.Count(x => x.Folder == folder));
 }
+
+/// <summary>A key with its value, as a list row shows it (a folder and its favourite count).</summary>
+public sealed record Pair<TKey, TValue>(TKey Key, TValue Value);

@@ -1,5 +1,3 @@
-using LANVORIO.Core.Data;
-
 namespace LANVORIO.Studio.Viewport;
 
 /// <summary>
@@ -44,3 +42,13 @@ public sealed record RouteReport(
     long PeakCommittedBytes = 0,
     double PeakMemoryLoadPercent = 0,
     object? Allocations = null);
+
+/// <summary>The garbage-collection pauses of a route, per kind of collection, as GcPauses counts them.</summary>
+public sealed record GcBreakdown(
+    int Ephemeral,
+    double EphemeralMs,
+    int Background,
+    double BackgroundMs,
+    int Blocking,
+    double BlockingMs,
+    double MaxPauseMs);
