@@ -91,9 +91,9 @@ internal sealed class AssetPreview : IDisposable
         InfoChanged?.Invoke();
         try
         {
-            // The surfaced read is used only when Surfaces is on and the path's axis is Z; every
-            // other case takes the plain read.
-            var mesh = Surfaces && RoadBending.AxisOf(resource.Path) == RoadBending.Axis.Z
+            // The surfaced read is used only when Surfaces is on and the mesh is not a road piece
+            // (pieces bend along X or Y); every other case takes the plain read.
+            var mesh = Surfaces && !RoadBending.IsRoadPiece(resource.Path)
                 ? await index.ReadSurfacedMeshAsync(resource.Hash, cancellation: cancel.Token)
                 : await index.ReadMeshConcurrentAsync(resource.Hash, cancel.Token);
             // A newer Show, ShowItem or Clear cancels this token, and the read can still complete
@@ -155,7 +155,7 @@ internal sealed class AssetPreview : IDisposable
             if (quick)
             {
                 var box = entity
-                    ? await index.ReadEntityMeshAsync(resource.Hash, appearance, cancellation: cancel.Token)
+                    ? await index.ReadEntityMeshAsync(resource.Hash, appearance, false, cancellation: cancel.Token)
                     : await index.ReadMeshConcurrentAsync(resource.Hash, cancel.Token);
                 if (cancel.IsCancellationRequested)
                 {

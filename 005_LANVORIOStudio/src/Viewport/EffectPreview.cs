@@ -327,8 +327,9 @@ internal sealed class EffectPreview : IDisposable
         {
             if (!Paused)
                 playback.Step(delta, Matrix4x4.Identity, Coordinates.ViewToGame(_camera.Eye), Sound);
-            // Batches are collected even while paused, so frozen particles stay on screen.
-            FxBatches.Collect(playback, _cache, Matrix4x4.Identity, _batches, ref drawn);
+            // Batches are collected even while paused, so frozen particles stay on screen. The
+            // card shows one effect, so no budget holds any of its emitters back.
+            FxBatches.Collect(playback, _cache, Matrix4x4.Identity, _batches, ref drawn, int.MaxValue);
         }
         Particles = drawn;
         _renderer.Particles = _batches;
