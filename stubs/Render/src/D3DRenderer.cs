@@ -92,6 +92,7 @@ public sealed class D3DRenderer : IDisposable
     public float DrawDistance { get; set; }
     public float DecalRange { get; set; } = 100f;
     public float MaterialRange { get; set; }
+    public int TextureLimit { get; set; }
     public int DecalDebug { get; set; }
     public bool Atmosphere { get; set; } = true;
     public bool Wireframe { get; set; }
@@ -148,11 +149,11 @@ public sealed class D3DRenderer : IDisposable
     public int MaterialBindsSkipped => 0;
     public int SurfaceCount => 0;
     public int TextureCount => 0;
-    public int TextureLimit => 0;
     public long TextureBytes => 0;
     public long TextureBudget => 0;
     public long TextureBudgetNow => 0;
     public ulong DedicatedVideoMemory => 0;
+    public string Adapter => "none (renderer stand-in)";
     public (long Free, long Total)? VideoMemory() => null;
     public object? SurfaceDiagnostic(ulong key, string appearance = "default") => null;
     public object DecalDiagnostic() => new { groups = Decals.Count, decals = Decals.Sum(g => g.Items.Length), shown = ShowDecals };
