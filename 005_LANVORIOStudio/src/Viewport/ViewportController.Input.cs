@@ -295,15 +295,20 @@ internal sealed partial class ViewportController
         }
     }
 
-    /// <summary>Per frame: the hover of the current tool follows the pointer, and a terrain stroke goes on.</summary>
+    /// <summary>Per frame: the hover of the current tool follows the pointer, and a terrain stroke goes on under it.</summary>
     private void FollowPointer(float step)
     {
-        if (_gesture == Gesture.Terrain) Session.TerrainStrokeTick(step, false);
         // Hover is worked out once a frame, however many moves came in, and not while a drag or a transform owns the pointer.
-        if (!_hoverStale || _transform is not null || _gesture is not (Gesture.None or Gesture.Terrain)) return;
-        _hoverStale = false;
-        Vector2? at = _pointer;
-        Vector2 view = ViewportPixels;
+        if (_hoverStale && _transform is null && _gesture is Gesture.None or Gesture.Terrain)
+        {
+            _hoverStale = false;
+            Hover(_pointer, ViewportPixels);
+        }
+        if (_gesture == Gesture.Terrain) Session.TerrainStrokeTick(step, false);
+    }
+
+    private void Hover(Vector2? at, Vector2 view)
+    {
         if (Session.MeshEditing) Session.UpdateMeshEditHover(at, view);
         else switch (Tool)
         {
