@@ -157,7 +157,7 @@ public sealed partial class MainWindow
         var pivot = s.MeshUvCenter(faces);
         var offset = new Vector2(Parts.Value(MeshUvOffsetU, 0), Parts.Value(MeshUvOffsetV, 0));
         var matrix = Matrix3x2.CreateTranslation(-pivot) * Matrix3x2.CreateScale(Parts.Value(MeshUvScale, 1))
-            * Matrix3x2.CreateRotation((Parts.Value(MeshUvRotate, 0)) * MathF.PI / 180) * Matrix3x2.CreateTranslation(pivot + offset);
+            * Matrix3x2.CreateRotation(Parts.Value(MeshUvRotate, 0) * MathF.PI / 180) * Matrix3x2.CreateTranslation(pivot + offset);
         s.MeshEditDo(new UvTransformOp(faces, matrix));
     }
 

@@ -116,24 +116,17 @@ public sealed partial class MainWindow
         SearchAssets(AddSearch.Text, -1);
     }
 
+    /// <summary>Starts drawing a new road of the chosen type with the Roads tool.</summary>
     private void OnNewRoad(object sender, RoutedEventArgs e)
     {
         if (ToolSession is not { } s) return;
-        if (s.RoadTemplate is null)
-        {
-            s.Error = Loc.T("Choose a road type in the list first.");
-            return;
-        }
         SetTool(EditorTool.Road);
         s.StartRoadDrawing();
     }
 
     private void OnApplyRoadType(object sender, RoutedEventArgs e)
     {
-        if (ToolSession is not { } s) return;
-        if (s.RoadTemplate is not { } template) s.Error = Loc.T("Choose a road type in the list first.");
-        else if (s.SelectedRoad is null) s.Error = Loc.T("Select a road to give it this type.");
-        else s.SetRoadTemplate(template);
+        if (ToolSession is { RoadTemplate: { } template } s) s.SetRoadTemplate(template);
     }
 
     private void OnRoadDrawToggle(object sender, RoutedEventArgs e)
