@@ -231,7 +231,7 @@ public sealed partial class MainWindow
         Connect(535, depth);
         var grid = Parts.Number("Snap (m)", 0, 5, 0.05);
         Connect(536, grid);
-        var jambs = new CheckBox { Content = Loc.T("Line the opening (jambs)") };
+        var jambs = Parts.Check("Line the opening (jambs)");
         Connect(510, jambs);
         var offsetU = Parts.Number("U", -100, 100, 0.05);
         offsetU.Value = 0;

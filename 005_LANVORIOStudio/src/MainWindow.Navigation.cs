@@ -77,11 +77,11 @@ public sealed partial class MainWindow
         Connect(268, people);
         var vehicles = new ToggleButton { Content = Loc.T("Vehicles"), HorizontalAlignment = HorizontalAlignment.Stretch };
         Connect(269, vehicles);
-        var triangles = new CheckBox { Content = Loc.T("Triangles") };
+        var triangles = Parts.Check("Triangles");
         Connect(262, triangles);
-        var xray = new CheckBox { Content = Loc.T("See through walls") };
+        var xray = Parts.Check("See through walls");
         Connect(263, xray);
-        var dim = new CheckBox { Content = Loc.T("Dim the world") };
+        var dim = Parts.Check("Dim the world");
         Connect(264, dim);
         var rangeText = new TextBlock();
         Connect(267, rangeText);

@@ -266,7 +266,7 @@ public sealed partial class MainWindow
         var bankingRow = Parts.Columns(banking);
         Connect(323, bankingRow);
 
-        var ground = new CheckBox { Content = Loc.T("Shape the terrain under the road") };
+        var ground = Parts.Check("Shape the terrain under the road");
         Connect(324, ground);
         var slope = Parts.Number("Side slope (°)", 10, 80, 1);
         Connect(343, slope);
@@ -274,9 +274,9 @@ public sealed partial class MainWindow
         Connect(344, margin);
         var groundRow = Parts.Columns(slope, margin);
         Connect(325, groundRow);
-        var plants = new CheckBox { Content = Loc.T("Clear plants along the road") };
+        var plants = Parts.Check("Clear plants along the road");
         Connect(326, plants);
-        var overpass = new CheckBox { Content = Loc.T("Overpass (no junctions, clears the terrain)") };
+        var overpass = Parts.Check("Overpass (no junctions, clears the terrain)");
         Connect(328, overpass);
 
         var joinGame = Parts.ActionButton("Rebuild the game roads it meets");

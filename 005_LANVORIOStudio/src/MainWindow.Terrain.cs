@@ -132,7 +132,7 @@ public sealed partial class MainWindow
 
         var level = Parts.Number("Level (m)", -1000, 2000, 0.5);
         Connect(499, level);
-        var levelUnder = new CheckBox { Content = Loc.T("Level to where the stroke starts") };
+        var levelUnder = Parts.Check("Level to where the stroke starts");
         Connect(500, levelUnder);
         var flattenRow = Parts.Columns(level, levelUnder);
         Connect(493, flattenRow);
@@ -158,7 +158,7 @@ public sealed partial class MainWindow
         Connect(489, shading);
         foreach (var child in new UIElement[] { layers, Parts.Columns(slope, slopeAngle), shading }) paint.Children.Add(child);
 
-        var follow = new CheckBox { Content = Loc.T("Objects follow the ground") };
+        var follow = Parts.Check("Objects follow the ground");
         Connect(496, follow);
         var cursor = Parts.Hint("");
         Connect(495, cursor);

@@ -144,15 +144,15 @@ public sealed partial class MainWindow
     {
         var stats = Parts.Hint("");
         Connect(477, stats);
-        var links = new CheckBox { Content = Loc.T("Links") };
+        var links = Parts.Check("Links");
         Connect(478, links);
-        var deadEnds = new CheckBox { Content = Loc.T("Dead ends") };
+        var deadEnds = Parts.Check("Dead ends");
         Connect(479, deadEnds);
-        var roads = new CheckBox { Content = Loc.T("Roads") };
+        var roads = Parts.Check("Roads");
         Connect(480, roads);
-        var pavements = new CheckBox { Content = Loc.T("Pavements") };
+        var pavements = Parts.Check("Pavements");
         Connect(481, pavements);
-        var disabled = new CheckBox { Content = Loc.T("Disabled lanes") };
+        var disabled = Parts.Check("Disabled lanes");
         Connect(482, disabled);
         var rangeText = new TextBlock();
         Connect(484, rangeText);
@@ -166,9 +166,9 @@ public sealed partial class MainWindow
         Connect(474, drawWidth);
         var drawSpeed = Parts.Number("Speed", 1, 255, 1);
         Connect(475, drawSpeed);
-        var drawBoth = new CheckBox { Content = Loc.T("Both ways") };
+        var drawBoth = Parts.Check("Both ways");
         Connect(470, drawBoth);
-        var drawLink = new CheckBox { Content = Loc.T("Link to the lanes its ends meet") };
+        var drawLink = Parts.Check("Link to the lanes its ends meet");
         Connect(471, drawLink);
         var drawText = new TextBlock();
         Connect(473, drawText);
