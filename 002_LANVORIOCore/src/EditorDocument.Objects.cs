@@ -99,9 +99,12 @@ public sealed partial class EditorDocument
         return true;
     }
 
-    public void TransformMany(IReadOnlyDictionary<string, PlacementTransform> transforms)
+    public void TransformMany(IReadOnlyDictionary<string, PlacementTransform> transforms) =>
+        Commit(Transformed(Project, transforms), transforms.Count == 1 ? "Move" : $"Move {transforms.Count} objects");
+
+    /// <summary>The project with the objects moved, each where its kind keeps its transform.</summary>
+    private ProjectData Transformed(ProjectData project, IReadOnlyDictionary<string, PlacementTransform> transforms)
     {
-        var project = Project;
         foreach (var (id, given) in transforms)
         {
             var t = given.Validated();
@@ -114,7 +117,7 @@ public sealed partial class EditorDocument
                 _ => project,
             };
         }
-        Commit(project, transforms.Count == 1 ? "Move" : $"Move {transforms.Count} objects");
+        return project;
     }
 
     public void DeleteMany(IEnumerable<string> ids)

@@ -370,7 +370,7 @@ public static class ModExporter
 
     /// <summary>A road as pieces of its template laid end to end along its spline, each bent onto
     /// a frame a metre; pieces whose middle falls in a junction's gap are left out.</summary>
-    private static IEnumerable<AuthoredRoadSegment> Segments(RoadDefinition road, MeshAsset template, RoadBending.Axis axis,
+    public static IEnumerable<AuthoredRoadSegment> Segments(RoadDefinition road, MeshAsset template, RoadBending.Axis axis,
         ImmutableArray<(float a, float b)> gaps)
     {
         var line = RoadSpline.Sample(road.Points, 0.25f);

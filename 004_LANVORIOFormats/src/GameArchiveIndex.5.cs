@@ -396,9 +396,11 @@ public sealed partial class GameArchiveIndex : IDisposable
             try
             {
                 using var file = ReadFile(depotPath);
-                return file?.RootChunk is worldEffect effect
-                    ? Formats.Fx.ParticleReader.ReadEffect(effect, depotPath)
-                    : null;
+                if (file?.RootChunk is not worldEffect effect) return null;
+                var read = Formats.Fx.ParticleReader.ReadEffect(effect, depotPath);
+                // Each entry carries the system it plays, read through the same cache.
+                foreach (var particles in read.Particles) particles.Particles = ReadParticleSystem(particles.System);
+                return read;
             }
             catch (Exception e) when (e is InvalidDataException or IOException
                 or InvalidCastException or ArgumentException or NullReferenceException) { return null; }

@@ -32,6 +32,13 @@ public sealed class FxEffectParticles
 {
     public string System { get; init; } = "";
 
+    /// <summary>What the entry is called where it is listed: its system's file name.</summary>
+    public string Name => global::System.IO.Path.GetFileNameWithoutExtension(System);
+
+    /// <summary>The particle system the entry plays, once the effect's reader has read it; null when
+    /// it could not be read.</summary>
+    public FxSystem? Particles { get; set; }
+
     /// <summary>
     /// Per-entry multipliers default to one so an unset curve leaves the system unchanged.
     /// </summary>

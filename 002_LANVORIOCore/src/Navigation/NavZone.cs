@@ -72,6 +72,20 @@ public sealed record NavZone(
     [JsonIgnore]
     public float Top => Position.Z + Size.Z / 2;
 
+    /// <summary>West edge of <see cref="FlatBounds"/>: the yawed footprint's least X.</summary>
+    [JsonIgnore]
+    public float Left => FlatBounds().Minimum.X;
+
+    [JsonIgnore]
+    public float Right => FlatBounds().Maximum.X;
+
+    /// <summary>South edge of <see cref="FlatBounds"/>: the footprint's least Y.</summary>
+    [JsonIgnore]
+    public float Far => FlatBounds().Minimum.Y;
+
+    [JsonIgnore]
+    public float Near => FlatBounds().Maximum.Y;
+
     public NavZone Validated()
     {
         if (!IsZoneId(Id))

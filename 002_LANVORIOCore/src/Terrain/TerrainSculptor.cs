@@ -78,6 +78,17 @@ public sealed class TerrainSculptor
     }
   }
 
+  /// <summary>One cell's base, read now if it is not in yet; null where the game has no ground.</summary>
+  public TerrainBase? ReadCell(TerrainCell cell, System.Threading.CancellationToken cancellation = default)
+  {
+    Load([cell], cancellation);
+    return Base(cell);
+  }
+
+  /// <summary>Whether the edits drill any hole in the cell; its base is read first, so heights
+  /// asked of it afterwards are answered.</summary>
+  public bool HasHoleAt(TerrainCell cell) => ReadCell(cell) is not null && Edit(cell)?.Holes?.Contains(true) == true;
+
   public bool Pending => _loading.IsEmpty == false;
 
   public IEnumerable<TerrainCell> EditedCells

@@ -12,6 +12,12 @@ public sealed record GameSoundEvent(string Name, uint Id, float MinDuration, flo
     public bool Playable => Variations > 0;
 }
 
+/// <summary>Where a sound event is fired and where it is heard from, in game space.</summary>
+public readonly record struct GameSoundContext(System.Numerics.Vector3 Source, System.Numerics.Vector3 Listener)
+{
+    public float Distance => System.Numerics.Vector3.Distance(Source, Listener);
+}
+
 /// <summary>One trigger in a resolved sound: which media to play, its gain, timing and trimming.</summary>
 public sealed record GameSoundClip(uint Media, float Gain, double PlayAt = 0, double TrimStart = 0, double TrimEnd = 0, bool Loop = false);
 

@@ -302,6 +302,29 @@ public sealed class GameSounds : IDisposable
     /// <summary>A sound event by its Wwise event name.</summary>
     public GameSoundEvent? Find(string name) => _byName.GetValueOrDefault(name);
 
+    /// <summary>The events a name stands for: the one called exactly that, else every event whose
+    /// name holds it (case aside).</summary>
+    public IReadOnlyList<GameSoundEvent> Lookup(string name) =>
+        Find(name) is { } exact ? [exact] : [.. Events.Where(e => e.Name.Contains(name, StringComparison.OrdinalIgnoreCase))];
+
+    /// <summary>Up to <paramref name="limit"/> events whose name holds every word of the query.</summary>
+    public IEnumerable<GameSoundEvent> Search(string query, int limit)
+    {
+        var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return Events.Where(e => words.All(w => e.Name.Contains(w, StringComparison.OrdinalIgnoreCase))).Take(limit);
+    }
+
+    /// <summary>The events that play a recording.</summary>
+    public IEnumerable<GameSoundEvent> Playable() => Events.Where(e => e.Playable);
+
+    public IEnumerable<GameSoundEvent> Looping() => Events.Where(e => e.Looping);
+
+    public int PlayableCount => Events.Count(e => e.Playable);
+
+    /// <summary>What was read, in a line: how many events, how many play, from how many banks.</summary>
+    public string Note => $"{Events.Count} sound events, {PlayableCount} playable, from {BankCount} banks"
+        + (Diagnostics.Count > 0 ? $"; {Diagnostics.Count} bank problems" : "");
+
     /// <summary>Plans one play of a sound event: which media to play, each with its loudness.</summary>
     /// <remarks>
     /// The event's action is resolved down the hierarchy: a Switch by its default State,

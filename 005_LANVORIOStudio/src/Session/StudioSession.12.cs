@@ -28,7 +28,7 @@ internal sealed partial class StudioSession : IDisposable
         {
             try
             {
-                foreach (var box in NavZones.Bounds(transform, shapes, cooked)) boxes.Add(box);
+                foreach (var box in ActorBounds(transform, shapes, cooked)) boxes.Add(box);
             }
             catch (InvalidDataException) { return; }
             catch (ArgumentOutOfRangeException) { return; }
@@ -53,7 +53,7 @@ internal sealed partial class StudioSession : IDisposable
         {
             if (entry.Road.IsCable) continue;
             foreach (var (_, mesh, place, instances) in entry.Segments)
-                Add(PlacementTransform.Identity with { Position = place }, RoadShapes(mesh, instances), 0);
+                Add(PlacementTransform.Identity with { Position = place }, RoadCollision.Shapes(mesh, instances), 0);
         }
 
         // Where terrain has been painted.
@@ -128,7 +128,7 @@ internal sealed partial class StudioSession : IDisposable
         }
         IReadOnlyList<string> ids = [];
         // If Apply fails, ids stays empty and 0 is returned.
-        if (Apply(() => { RemovedZones = rebuilt; ids = AddNavZonesCore(zones); }))
+        if (Apply(() => ids = Document.AddNavZones(zones, Loc.T("Add navigation zones"))))
         {
             NavZoneVersion++;
             Status = Loc.F("{0} rebuild zone{1} added around what the project changed; their navigation is being worked out.", ids.Count, ids.Count == 1 ? "" : "s");
@@ -344,7 +344,7 @@ internal sealed partial class StudioSession : IDisposable
         // Everything the bake reads is gathered here, before Task.Run, so the background work uses
         // values taken at this moment.
         var roads = _roadMeshes.Values.Where(r => !r.Road.IsCable)
-            .SelectMany(r => r.Segments.Select(s => (s.Item3, RoadShapes(s.Item2, s.Item4)))).ToArray();
+            .SelectMany(r => r.Segments.Select(s => (s.Item3, RoadCollision.Shapes(s.Item2, s.Item4)))).ToArray();
         var shapes = Terrain?.Shapes.ToArray() ?? [];
         var source = _source!;
         var spatial = Spatial;

@@ -283,7 +283,7 @@ internal sealed partial class StudioSession : IDisposable
                     job.Original, job.MinimumUp, job.MaximumUp, job.Zones), recast,
                     (low, high) => GatherNavigation(low, high,
                         sculptor ??= NavigationTerrain(index, changes, shapes), source, spatial,
-                        changes, sectors, job.Key.RoadWidths, roads, cancellation));
+                        changes, sectors, new NavCollisionBuilder(low, high, job.Key.Agent, index.CollisionMesh), roads, cancellation));
                 // A null tile means the patcher found nothing to rebuild. The signature is still
                 // recorded as current.
                 if (tile is null)

@@ -38,14 +38,13 @@ internal sealed partial class StudioSession
     private static ulong TerrainMaskHash(TerrainCell cell) => FNV1A.FNV1A64HashAlgorithm.HashString("lanvorio-terrain-mask:" + cell);
 
     /// <summary>
-    /// The resolver hands TerrainCell.TryParse a hash as sixteen lowercase hex digits, with no
-    /// prefix; for example 0x1A becomes 000000000000001a. The source built here is also kept in
-    /// _terrainMaterials.
+    /// A mesh is a terrain cell's when its path is a cell's mesh path; the cell's textures are the
+    /// ones embedded in that mesh. The source built here is also kept in _terrainMaterials.
     /// </summary>
     private IMaterialSource TerrainMaterials(IMaterialSource inner) => _terrainMaterials
         = new TerrainMaterialSource(inner, this,
-            hash => TerrainCell.TryParse(hash is 0 ? "" : $"cell:{hash:x16}".Substring("cell:".Length)),
-            cell => Terrain!.Resources(cell));
+            hash => TerrainCell.TryParseMeshPath(Index?.Find(hash)?.Path!, out var cell) ? cell : null,
+            cell => Index!.ReadTerrainCellTextures(cell));
 
     /// <summary>Let go of everything about the terrain: a new game or project
     /// is an unrelated terrain, and its edits and its archive's papers.</summary>

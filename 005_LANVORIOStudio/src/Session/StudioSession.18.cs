@@ -26,10 +26,10 @@ internal sealed partial class StudioSession : IDisposable
             Vector3.DistanceSquared(Coordinates.GameToView(candidate.Lane.Outline[0]), eye)).Take(9000))
         {
             var deleted = edit?.Deleted == true;
-            // A lane with both forbidden flags counts only as a vehicle-forbidden lane and follows
-            // the roads toggle alone.
-            var vehicle = (lane.Flags & RoadLaneFlags.VehicleForbidden) != 0;
-            var pavement = !vehicle && (lane.Flags & RoadLaneFlags.PedestrianForbidden) != 0;
+            // A lane flagged both road and pavement counts only as a road lane and follows the roads
+            // toggle alone.
+            var vehicle = (lane.Flags & TrafficLaneFlags.Road) != 0;
+            var pavement = !vehicle && (lane.Flags & TrafficLaneFlags.Pavement) != 0;
             if (vehicle && !roads)
             {
                 continue;
@@ -39,7 +39,7 @@ internal sealed partial class StudioSession : IDisposable
                 continue;
             }
             // With disabled off, deleted and manually disabled lanes are hidden entirely.
-            if (!disabled && (deleted || (lane.Flags & RoadLaneFlags.ManuallyDisabled) != 0))
+            if (!disabled && (deleted || (lane.Flags & TrafficLaneFlags.TrafficDisabled) != 0))
             {
                 continue;
             }
@@ -51,7 +51,7 @@ internal sealed partial class StudioSession : IDisposable
             bool isSelected = key == selected;
 
             // Lanes the game can never pick up get no paint.
-            var dormant = deleted || (lane.Flags & RoadLaneFlags.ManuallyDisabled) != 0;
+            var dormant = deleted || (lane.Flags & TrafficLaneFlags.TrafficDisabled) != 0;
 
             // Links: golden curves to each lane this one leads to, an arrowhead at the target.
             if (showLinks && !dormant && !isSelected)
@@ -88,7 +88,7 @@ internal sealed partial class StudioSession : IDisposable
             // Dead ends: the lane leads nowhere and does not leave the district - cars
             // spawned or warped here turn around. A red bar across it (edited roads are always
             // drawn, to check an extension).
-            var deadEnd = !dormant && lane.Out.Length == 0 && (lane.Flags & RoadLaneFlags.DistrictExit) == 0;
+            var deadEnd = !dormant && lane.Out.Length == 0 && (lane.Flags & TrafficLaneFlags.NeverDeadEnd) == 0;
             // The bar needs at least two points to take an end direction.
             if (deadEnd && (deadEnds || edit != null) && outline.Length > 1)
             {
@@ -423,7 +423,7 @@ internal sealed partial class StudioSession : IDisposable
         {
             return key;
         }
-        bool dead = lane.Out.Length == 0 && (lane.Flags & RoadLaneFlags.DistrictExit) == 0;
+        bool dead = lane.Out.Length == 0 && (lane.Flags & TrafficLaneFlags.NeverDeadEnd) == 0;
         // 3.6 turns metres per second into km/h, so 13.9 shows as 50. Deleted outranks drawn,
         // which outranks edited.
         return Loc.F("{0} · {1:0} m · {2:0} km/h · {3} out, {4} in{5}{6}", Loc.T(LaneKind(lane.Flags)), lane.Length, lane.MaxSpeed * 3.6, lane.Out.Length, lane.In.Length, dead ? Loc.T(" · dead end") : "", IsLaneDeleted(key) ? Loc.T(" · deleted") : TrafficKeys.IsCreated(key) ? Loc.T(" · drawn") : TrafficEdits.ContainsKey(key) ? Loc.T(" · edited") : "");

@@ -23,17 +23,17 @@ internal sealed partial class StudioSession
         LinkedList<(SourcePlacement Piece, bool Reversed)> chain = new();
         chain.AddFirst((piece, false));
         HashSet<string> used = [piece.Id];
-        Vector3 Tail() => ToGameMatrix(chain.Last!.Value.Piece.Deformation[^1]).Position;
-        Vector3 Head() => ToGameMatrix(chain.First!.Value.Piece.Deformation[0]).Position;
-        static Vector3 TailOf(SourcePlacement p) => ToGameMatrix(p.Deformation[^1]).Position;
-        static Vector3 HeadOf(SourcePlacement p) => ToGameMatrix(p.Deformation[0]).Position;
+        Vector3 Tail() => GameRoadPieces.Line(chain.Last!.Value.Piece)[^1];
+        Vector3 Head() => GameRoadPieces.Line(chain.First!.Value.Piece)[0];
+        static Vector3 TailOf(SourcePlacement p) => GameRoadPieces.Line(p)[^1];
+        static Vector3 HeadOf(SourcePlacement p) => GameRoadPieces.Line(p)[0];
         // At most 64 pieces are added on each side, so a chain holds at most 129 pieces, even if
         // the links close into a loop.
         for (int i = 0; i < 64; i++)
         {
             Vector3 tail = Tail();
             SourcePlacement? next = pieces.Values.FirstOrDefault(o => !used.Contains(o.Id)
-                && RoadBuilder.PiecesLink(o.Transform, placed.Path, tail));
+                && RoadBuilder.PiecesLink(o, placed.Path, tail));
             if (next is null) break;
             // Reversed unless the link is at its head: the tail of what has
             // been gathered meets the head of the next.
@@ -44,7 +44,7 @@ internal sealed partial class StudioSession
         {
             Vector3 head = Head();
             SourcePlacement? previous = pieces.Values.FirstOrDefault(o => !used.Contains(o.Id)
-                && RoadBuilder.PiecesLink(o.Transform, placed.Path, head));
+                && RoadBuilder.PiecesLink(o, placed.Path, head));
             if (previous is null) break;
             // Reversed unless its tail is within 0.3 of the chain's head.
             chain.AddFirst((previous, Vector3.Distance(TailOf(previous), head) >= 0.3f));
@@ -55,7 +55,7 @@ internal sealed partial class StudioSession
         List<Vector3> drawn = [];
         foreach ((SourcePlacement p, bool reversed) in chain)
         {
-            ImmutableArray<Vector3> points = RoadBuilder.ControlPoints(p.Transform, p.Deformation);
+            ImmutableArray<Vector3> points = GameRoadPieces.Line(p);
             IEnumerable<Vector3> strip = reversed ? points.Reverse() : points;
             // Every piece after the first drops its first point, the joint it shares with the end
             // of the line so far.

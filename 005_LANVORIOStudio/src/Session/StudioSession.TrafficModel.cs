@@ -25,28 +25,48 @@ internal sealed partial class StudioSession
     public float TrafficRange { get => Settings.TrafficRange; set => Settings.TrafficRange = value; }
     public TrafficLaneState? SelectedLaneState => SelectedLane is { } key ? Lane(key) : null;
 
-    /// <summary>Starts loading the game's lanes once, and takes them up when they are in.</summary>
-    private void EnsureTraffic()
+    /// <summary>Starts loading the game's lanes once, and takes them up when they are in; a failed
+    /// load leaves its reason in <see cref="TrafficError"/> and is not tried again.</summary>
+    public void EnsureTraffic()
     {
-        if (Traffic is null && Index is { } index)
+        if (Traffic is null && TrafficError.Length == 0 && Index is { } index)
             _trafficLoad ??= Task.Run(() => TrafficNetwork.Load(index));
         if (_trafficLoad is { IsCompleted: true } load)
         {
             _trafficLoad = null;
             if (load.IsCompletedSuccessfully) { Traffic = load.Result; TrafficVersion++; }
+            else TrafficError = load.Exception?.GetBaseException().Message ?? Loc.T("The traffic lanes could not be read.");
         }
     }
+
+    /// <summary>Whether the game's lanes are still being read; asking takes them up once they are in.</summary>
+    public bool TrafficLoading
+    {
+        get { EnsureTraffic(); return _trafficLoad is not null; }
+    }
+
+    /// <summary>Why the game's lanes could not be read; empty when nothing went wrong.</summary>
+    public string TrafficError { get; private set; } = "";
+
+    /// <summary>How many lanes the project edits, creates or deletes.</summary>
+    public int TrafficEditCount => TrafficEdits.Count;
+
+    /// <summary>The project's edit of a lane; null when the lane is as the game has it.</summary>
+    public TrafficLaneEdit? LaneEdit(string key) => TrafficEdits.GetValueOrDefault(key);
+
+    /// <summary>The points placed so far of a lane being drawn.</summary>
+    public IReadOnlyList<Vector3> TrafficDrawPoints => _drawPoints;
 
     /// <summary>A lane as edited, or as the game has it; null for an unknown key.</summary>
     public TrafficLaneState? Lane(string key) =>
         TrafficEdits.TryGetValue(key, out var edit) ? edit.State
         : Traffic is { } network && TrafficKeys.GameIndex(key) is var i and >= 0 && i < network.Count ? network.Lanes[i] : null;
 
-    private bool IsLaneDeleted(string key) => TrafficEdits.TryGetValue(key, out var edit) && edit.Deleted;
+    public bool IsLaneDeleted(string key) => TrafficEdits.TryGetValue(key, out var edit) && edit.Deleted;
 
     /// <summary>Keys of the lanes within the radius: the game's near the point, and the created
     /// ones with an outline point that close.</summary>
-    private IEnumerable<string> LanesNear(Vector3 point, float radius) =>
+    public IEnumerable<string> LanesNear(Vector3 point, float radius) =>
         (Traffic?.Near(point, radius).Select(TrafficKeys.Game) ?? [])
             .Concat(TrafficEdits.Values.Where(e => e.IsCreated && e.State.Outline.Any(p => Vector3.Distance(p, point) <= radius)).Select(e => e.Key));
 
@@ -97,7 +117,7 @@ internal sealed partial class StudioSession
         TwinOf(key) is { } twin && string.CompareOrdinal(twin, key) < 0 ? twin : key;
 
     /// <summary>The name of a lane's kind, as the outliner and the status line show it.</summary>
-    private static string LaneKind(TrafficLaneFlags flags) =>
+    public static string LaneKind(TrafficLaneFlags flags) =>
         (flags & TrafficLaneFlags.Pavement) != 0 ? "Pavement" : (flags & TrafficLaneFlags.Road) != 0 ? "Road" : "Traffic";
 
     /// <summary>Size of a lane handle: it grows with the distance from the eye (both in game
@@ -116,6 +136,25 @@ internal sealed partial class StudioSession
     {
         EnsureTraffic();
         return Traffic is not null;
+    }
+
+    /// <summary>How far the pixel is from a segment given in view space, on screen; null when either
+    /// end is behind the camera.</summary>
+    private static float? SegmentDistance(Vector2 pixel, Vector3 a, Vector3 b, Vector2 viewport, CameraFrame frame)
+    {
+        if (ProjectView(a, frame, viewport) is not { } from || ProjectView(b, frame, viewport) is not { } to) return null;
+        var along = to - from;
+        var t = along.LengthSquared() < 1e-6f ? 0 : Math.Clamp(Vector2.Dot(pixel - from, along) / along.LengthSquared(), 0, 1);
+        return Vector2.Distance(pixel, from + along * t);
+    }
+
+    /// <summary>Looks at the whole lane from above, a lane's width around it.</summary>
+    public void FrameLane(string key)
+    {
+        if (Lane(key) is not { Outline.Length: > 0 } lane) return;
+        var bounds = Bounds3.From(lane.Outline.Select(Coordinates.GameToView));
+        Camera.Frame(new Bounds3(bounds.Min - new Vector3(lane.Width + 2), bounds.Max + new Vector3(lane.Width + 2)));
+        _nextPlan = 0;
     }
 
     /// <summary>Two lane states that would draw and drive alike, links included.</summary>
