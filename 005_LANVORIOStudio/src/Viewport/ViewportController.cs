@@ -93,8 +93,8 @@ internal sealed partial class ViewportController : IDisposable
     /// <summary>Lets go of the panel: no more frames or input from it.</summary>
     public void Detach()
     {
-        CompositionTarget.Rendering -= OnRendering;
         if (_panel is not { } panel) return;
+        CompositionTarget.Rendering -= OnRendering;
         panel.SizeChanged -= OnPanelChanged;
         panel.CompositionScaleChanged -= OnPanelChanged;
         panel.PointerPressed -= OnPointer;
@@ -269,8 +269,7 @@ internal sealed partial class ViewportController : IDisposable
         if (DeviceLost) return;
         DeviceLost = true;
         CancelInteraction();
-        CompositionTarget.Rendering -= OnRendering;
-        if (_panel is { } panel) SwapChainPanels.Detach(panel);
+        Detach();
         Session.Error = Loc.F("The 3D view stopped ({0}). The project is safe: save it and restart the studio.", reason);
         App.TraceLine("Viewport device lost: " + reason + (ex is null ? "" : " · " + ex.GetType().Name + ": " + ex.Message));
         if (ex is not null) App.WriteCrash(ex);
