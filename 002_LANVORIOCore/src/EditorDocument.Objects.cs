@@ -341,6 +341,80 @@ public sealed partial class EditorDocument
         return valid.Id;
     }
 
+    /// <summary>A project collision replaced by its edited version, as one undo step.</summary>
+    public void UpdateCollision(AuthoredCollision collision, string name)
+    {
+        if (!Project.Changes.Collisions.ContainsKey(collision.Id)) throw new InvalidOperationException("Unknown collision: " + collision.Id);
+        var valid = collision.Validated() with { Transform = collision.Transform.Validated() };
+        Commit(With(Project, c => c with { Collisions = c.Collisions.SetItem(valid.Id, valid) }), name);
+    }
+
+    /// <summary>Turns one shape of a game collision actor off or back on (the exported mod leaves the
+    /// disabled ones out).</summary>
+    public void SetShapeEnabled(string id, int index, bool enabled)
+    {
+        var scene = Editable(id);
+        if (scene.Original is not { IsCollisionActor: true } source) throw new InvalidOperationException($"{scene.Name} is not a game collision: edit its shapes instead.");
+        if (index < 0 || index >= scene.CollisionShapes.Length) throw new InvalidOperationException($"{scene.Name} has no shape {index}.");
+        Commit(EditGame(Project, source, e =>
+        {
+            var off = e.DisabledShapes.IsDefault ? [] : e.DisabledShapes;
+            return e with { DisabledShapes = enabled ? off.Remove(index) : off.Contains(index) ? off : off.Add(index).Sort() };
+        }), enabled ? "Enable collision shape" : "Disable collision shape");
+    }
+
+    /// <summary>A game collision actor replaced by a project collision (its node is deleted, so undo
+    /// restores it); returns the new id.</summary>
+    public string ReplaceWithCollision(string id, AuthoredCollision collision)
+    {
+        var scene = Editable(id);
+        if (scene.Original is not { IsCollisionActor: true } source) throw new InvalidOperationException($"{scene.Name} is not a game collision.");
+        var valid = (collision with { Replaces = [id] }).Validated() with { Transform = collision.Transform.Validated() };
+        var project = EditGame(Project, source, e => e with { Deleted = true });
+        project = With(project, c => c with { Collisions = c.Collisions.Add(valid.Id, valid) });
+        Commit(Filed(project, [valid.Id], id), "Make collision editable");
+        return valid.Id;
+    }
+
+    /// <summary>Adds placements, elements and collisions, the project materials they wear (those the
+    /// project lacks) and edits of game nodes, all as one step; <paramref name="outliner"/> then files
+    /// them. Returns the new objects' ids in order.</summary>
+    public IReadOnlyList<string> AddMany(IEnumerable<AuthoredPlacement> added, IEnumerable<AuthoredElement> elements,
+        IEnumerable<AuthoredCollision> collisions, string name, IEnumerable<ProjectMaterial>? materials = null,
+        IEnumerable<PlacementEdit>? edits = null, Func<ProjectOutliner, ProjectOutliner>? outliner = null)
+    {
+        var placements = added.Select(a => a.Mesh is null || a.Mesh.Hash == 0
+            ? throw new InvalidDataException($"{a.Name}: an added object needs a mesh.") : a with { Transform = a.Transform.Validated() }).ToArray();
+        var valid = elements.Select(e => e.Validated()).ToArray();
+        var shapes = collisions.Select(k => k.Validated() with { Transform = k.Transform.Validated() }).ToArray();
+        string[] ids = [.. placements.Select(p => p.Id), .. valid.Select(e => e.Id), .. shapes.Select(k => k.Id)];
+        var known = Project.Changes;
+        var used = new HashSet<string>(StringComparer.Ordinal);
+        if (ids.FirstOrDefault(id => !used.Add(id) || known.Added.ContainsKey(id) || known.Elements.ContainsKey(id) || known.Collisions.ContainsKey(id)) is { } taken)
+            throw new InvalidOperationException("The object already exists: " + taken);
+        var project = With(Project, c => c with
+        {
+            Added = c.Added.AddRange(placements.Select(p => KeyValuePair.Create(p.Id, p))),
+            Elements = c.Elements.AddRange(valid.Select(e => KeyValuePair.Create(e.Id, e))),
+            Collisions = c.Collisions.AddRange(shapes.Select(k => KeyValuePair.Create(k.Id, k))),
+            Materials = c.Materials.AddRange((materials ?? []).Where(m => !c.Materials.ContainsKey(m.Id)).Select(ValidMaterial)
+                .DistinctBy(m => m.Id).Select(m => KeyValuePair.Create(m.Id, m))),
+        });
+        foreach (var edit in edits ?? [])
+        {
+            var transform = edit.Transform?.Validated();
+            project = project with
+            {
+                Sources = project.Sources.SetItem(edit.Source.Sector.Hash, edit.Source.Sector),
+                Changes = project.Changes with { Modified = project.Changes.Modified.SetItem(edit.Source.ObjectId, edit with { Transform = transform }) },
+            };
+        }
+        project = Filed(project, ids);
+        if (outliner is not null) project = With(project, c => c with { Outliner = outliner(c.Outliner).Validated() });
+        Commit(project, name);
+        return ids;
+    }
+
     /// <summary>Removes the project collisions whose object was deleted; returns how many.</summary>
     public int DeleteOrphanCollision()
     {

@@ -33,4 +33,9 @@ public sealed record ScenePlacement(
     /// A default array from the added placement is treated as no materials.
     /// </summary>
     public ImmutableArray<SlotMaterial> Materials => Added?.Materials is { IsDefault: false } materials ? materials : [];
+    /// <summary>
+    /// The pose a reset gives back: a game node's own, or for the project's objects no turn and no
+    /// scale where they stand.
+    /// </summary>
+    public PlacementTransform Default => Original?.Transform ?? Transform with { Rotation = Quaternion.Identity, Scale = Vector3.One };
 }

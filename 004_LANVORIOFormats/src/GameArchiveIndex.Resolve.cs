@@ -100,7 +100,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         _entries.TryGetValue(hash, out var entry) && !string.IsNullOrEmpty(entry.FileName) ? entry.FileName : Find(hash)?.Path;
 
     /// <summary>Every named depot path in the archives.</summary>
-    private IEnumerable<string> AllPaths() =>
+    public IEnumerable<string> AllPaths() =>
         _entries.Values.Where(e => !string.IsNullOrEmpty(e.FileName)).Select(e => e.FileName);
 
     /// <summary>The resources of every given extension, sorted by path.</summary>

@@ -101,6 +101,26 @@ public sealed class WorldImport(string format, string name)
         foreach (var n in other.Notes) Note(n);
     }
 
+    /// <summary>The outliner folders deepest kept for one object.</summary>
+    public const int MaximumFolderDepth = 8;
+
+    /// <summary>
+    /// A node's source folders as outliner folders: names trimmed, blank ones and a folder named
+    /// as its parent dropped, and at most <see cref="MaximumFolderDepth"/> outermost levels.
+    /// </summary>
+    public static ImmutableArray<string> Shorten(ImmutableArray<string> folder)
+    {
+        var kept = ImmutableArray.CreateBuilder<string>();
+        foreach (var name in folder.IsDefault ? [] : folder)
+        {
+            var trimmed = name?.Trim() ?? "";
+            if (trimmed.Length == 0 || kept.Count > 0 && kept[^1] == trimmed) continue;
+            if (kept.Count == MaximumFolderDepth) break;
+            kept.Add(trimmed);
+        }
+        return kept.ToImmutable();
+    }
+
     public (Vector3 Min, Vector3 Max)? Bounds()
     {
         // An empty import has no bounds; returning null avoids handing back the MaxValue/MinValue

@@ -44,7 +44,14 @@ public sealed class PlacementGrid
     /// <paramref name="excludePrefix"/> are passed through; <paramref name="fronts"/> hits
     /// one-sided faces from the front only.
     /// </summary>
-    public float? Raycast(Ray3 ray, float max, string? ignoreId = null, string? excludePrefix = null, bool fronts = false)
+    public float? Raycast(Ray3 ray, float max, string? ignoreId = null, string? excludePrefix = null, bool fronts = false) =>
+        Hit(ray, max, id => id == ignoreId || excludePrefix != null && id.StartsWith(excludePrefix, StringComparison.Ordinal), fronts)?.Distance;
+
+    /// <summary>
+    /// The nearest triangle along the ray within <paramref name="max"/>, and the id of the item it
+    /// belongs to; the items <paramref name="skip"/> names are passed through.
+    /// </summary>
+    public (float Distance, string Id)? Hit(Ray3 ray, float max, Func<string, bool> skip, bool fronts = false)
     {
         var candidates = new HashSet<int>(_large);
         foreach (var cell in CellsAlong(ray, max))
@@ -53,11 +60,11 @@ public sealed class PlacementGrid
         foreach (int index in candidates)
         {
             var (id, _, _, box) = _items[index];
-            if (id == ignoreId || excludePrefix != null && id.StartsWith(excludePrefix, StringComparison.Ordinal)) continue;
+            if (skip(id)) continue;
             if (ScenePicking.Enter(ray, box.Center, box.Extents) is { } entry && entry <= max) boxes.Add((index, entry));
         }
         var nearest = ScenePicking.Nearest(boxes, index => ScenePicking.Intersect(ray, _items[index].Mesh, _items[index].Model, 0, fronts));
-        return nearest is { } hit && hit.Item2 <= max ? hit.Item2 : null;
+        return nearest is { } hit && hit.Item2 <= max ? (hit.Item2, _items[hit.Item1].Id) : null;
     }
 
     /// <summary>

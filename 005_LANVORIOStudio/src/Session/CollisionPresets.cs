@@ -5,6 +5,9 @@ namespace LANVORIO.Studio.Session;
 /// <summary>Overlay colours of the collision presets: each preset name gets a hue of its own.</summary>
 internal static class CollisionPresets
 {
+    /// <summary>The preset names a collision can take: the game's, in the order world-builder files number them.</summary>
+    public static System.Collections.Immutable.ImmutableArray<string> Presets => LANVORIO.Core.Import.WorldBuilderReader.Presets;
+
     public static Vector4 Color(string preset)
     {
         var hue = LANVORIO.Core.CustomMeshInfo.Fnv1a64(preset ?? "") % 360 / 60f;

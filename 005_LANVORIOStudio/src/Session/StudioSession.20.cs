@@ -355,7 +355,7 @@ internal sealed partial class StudioSession : IDisposable
     private static readonly Vector4 ElevatorSelectedFloor = new(1f, 0.78f, 0.18f, 1f);
     private static readonly Vector4 ElevatorCable = new(1f, 0.5f, 0.15f, 1f);
     private static readonly Vector4 InteriorColor = new(0.3f, 0.88f, 0.78f, 1f);
-    private static readonly Vector3 DefaultInteriorSize = new(8f, 8f, 3.2f);
+    internal static readonly Vector3 DefaultInteriorSize = new(8f, 8f, 3.2f);
     private static readonly ShapeMesh InteriorBox = BoxMesh(new Vector3(0.5f));
     private static readonly CustomMaterial Highlight = new("highlight") { BaseColor = new Vector4(1f, 0.52f, 0.06f, 1f), Roughness = 0.45f };
     private static readonly Vector4 MeshWire = new(0.35f, 0.85f, 1f, 0.55f);

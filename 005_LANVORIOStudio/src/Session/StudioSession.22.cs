@@ -82,6 +82,7 @@ internal sealed partial class StudioSession : IDisposable
             _frame = frame;
             _viewport = viewport;
             _fronts = fronts;
+            (_min, _max) = (min, max);
             var kept = new List<DrawnPlacement>();
             var meshes = new List<MeshAsset>();
             var rects = new List<Rect>();

@@ -237,17 +237,10 @@ internal sealed partial class StudioSession
         // set.
         if (objects.Count + elements.Count + collisions.Count + edits.Count > 0) if (!Apply(() =>
         {
-            Document.Project.Objects.AddRange(objects);
-            Document.Project.Elements.AddRange(elements);
-            Document.Project.Changes.Collisions.AddRange(collisions);
-            Document.Project.Changes.Edits.AddRange(edits);
-            foreach (var (resource, folder) in folders)
-                if (folder.Length > 0) Document.Project.Groups[resource] = folder; else Document.Project.Groups.Remove(resource);
-            Document.Project.Changes.HideGameNode.UnionWith(hidden);
-            // Each edited game node's sector is added to the hidden set, next to the hidden nodes
-            // the import carries.
-            foreach (var overlay in edits) Document.Project.Changes.HideGameNode.Add(overlay.SectorPath);
-            added = [.. objects.Select(o => o.Id), .. elements.Select(e => e.Id), .. collisions.Select(c => c.Id)];
+            // Each edited game node's sector becomes a source of the project; the objects go into
+            // the outliner folders the file sorts them in, and the nodes it had tagged away are
+            // hidden.
+            added = Document.AddMany(objects, elements, collisions, Loc.F("Import {0}", title), null, edits, Filed);
             Document.Selection = [.. added];
         })) return null;
         Vector3? centre = null;
@@ -327,6 +320,30 @@ internal sealed partial class StudioSession
             var folder = WorldImport.Shorten(item.Folder);
             // Objects with no folder get no entry and stay at the project's top level.
             if (folder.Length > 0) folders[id] = folder;
+            if (item.Hidden) hidden.Add(id);
+        }
+
+        // Each folder path is found, or made, level by level under the outliner's root.
+        ProjectOutliner Filed(ProjectOutliner outliner)
+        {
+            foreach (var (id, path) in folders)
+            {
+                if (path.Length == 0) continue;
+                string? parent = null;
+                foreach (var name in path)
+                {
+                    var known = outliner.ChildFolders(parent!).FirstOrDefault(f => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                    if (known is null)
+                    {
+                        var made = ProjectOutliner.NewFolderId();
+                        outliner = outliner.AddFolder(made, name, parent!);
+                        parent = made;
+                    }
+                    else parent = known.Id;
+                }
+                outliner = outliner.MoveObjects([id], parent!);
+            }
+            return outliner.SetHidden(hidden, [], true);
         }
     }
 }

@@ -201,7 +201,7 @@ internal sealed partial class StudioSession
     /// <summary>Assign a project material (adding it when it comes with copies) to the given objects'
     /// slots — every slot if <paramref name="slot"/> is null. Returns the applied object ids;
     /// Status/Error describe the outcome.</summary>
-    public IReadOnlyList<string> ApplyMaterial(IEnumerable<string> ids, string? slot, string? materialId,
+    public IReadOnlyList<string> ApplyMaterial(IEnumerable<string> ids, string? slot, string? materialId = null,
         IReadOnlyList<ProjectMaterial>? add = null)
     {
         // Objects that can't wear materials are skipped; with one object, its reason becomes the error.

@@ -235,7 +235,7 @@ internal sealed partial class StudioSession
             {
                 var fresh = _doorSurfacesFresh;
                 foreach (var (sectorId, _) in _sectorRender
-                    .Where(pair => !new AssemblyEntryView(this).Touches(pair.Key, pair.Value.Sector) || fresh.Contains(pair.Key))
+                    .Where(pair => WearsFreshSurface(pair.Value.Sector))
                     .ToArray())
                 {
                     if (_doorRebuildNarrow)

@@ -41,7 +41,7 @@ internal sealed partial class StudioSession
         ScenePicking.Enter(new Ray3(origin, direction), Vector3.Zero, halfSize);
 
     /// <summary>The game-space box of an object's mesh as it stands; null while its mesh is not loaded.</summary>
-    private Bounds3? GameBounds(ScenePlacement o)
+    internal Bounds3? GameBounds(ScenePlacement o)
     {
         if (o.Mesh is not { } mesh || !_assets.TryGetValue(mesh.Hash, out var asset)) return null;
         var (min, max, model) = (asset.Bounds.Min, asset.Bounds.Max, o.Transform.ViewMatrix);
@@ -50,7 +50,7 @@ internal sealed partial class StudioSession
     }
 
     /// <summary>The game-space box around the objects with these ids; null when none has one.</summary>
-    private Bounds3? GroupBounds(IEnumerable<string> ids)
+    internal Bounds3? GroupBounds(IEnumerable<string> ids)
     {
         var boxes = ids.Select(Document.TryGetObject).OfType<ScenePlacement>().Select(GameBounds).OfType<Bounds3>().ToList();
         return boxes.Count == 0 ? null : Bounds3.From(boxes.SelectMany(b => new[] { b.Min, b.Max }));

@@ -117,7 +117,7 @@ internal sealed partial class StudioSession : IDisposable
 
         // The project materials the items name, carried along with the prefab.
         var materials = items.SelectMany(i => i.Materials).Select(s => s.Material).Distinct(StringComparer.Ordinal)
-                             .Select(CatalogMaterial).OfType<ProjectMaterial>().ToImmutableArray();
+                             .Select(id => Document.Materials.GetValueOrDefault(id)).OfType<ProjectMaterial>().ToImmutableArray();
         return (new Prefab(1, name, items.ToImmutableArray()) { Materials = materials }, skipped);
     }
 
@@ -456,7 +456,7 @@ internal sealed partial class StudioSession : IDisposable
             return;
         }
 
-        if (Apply(() => MoveInsideFolder(moves)))
+        if (Apply(() => Document.TransformMany(moves)))
         {
             Status = Loc.F("Aligned {0} object{1} ({2} {3}) with {4}.",
                 moves.Count, moves.Count == 1 ? "" : "s", "XYZ"[axis], edge.ToString().ToLowerInvariant(), DisplayName(lead));
@@ -514,7 +514,7 @@ internal sealed partial class StudioSession : IDisposable
             return;
         }
 
-        if (Apply(() => MoveInsideFolder(moves)))
+        if (Apply(() => Document.TransformMany(moves)))
         {
             Status = Loc.F("Distributed {0} objects along {1}: {2:0.###} m between them.", ordered.Length, "XYZ"[axis], gap);
         }
