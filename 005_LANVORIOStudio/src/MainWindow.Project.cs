@@ -328,8 +328,15 @@ public sealed partial class MainWindow
         if (ProjectSession is not { } s)
             return;
         IssuesText.Text = Loc.T("Checking…");
-        var problems = await s.ValidateAsync();
-        IssuesText.Text = problems.Count == 0 ? Loc.T("No problems found.") : string.Join("\n", problems.Select(p => "• " + p));
+        try
+        {
+            var problems = await s.ValidateAsync();
+            IssuesText.Text = problems.Count == 0 ? Loc.T("No problems found.") : string.Join("\n", problems.Select(p => "• " + p));
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or KeyNotFoundException or InvalidOperationException)
+        {
+            IssuesText.Text = Loc.F("The project could not be checked: {0}", error.Message);
+        }
     }
 
     private void OnUndo(object sender, RoutedEventArgs e) => ProjectSession?.Undo();
@@ -358,6 +365,8 @@ public sealed partial class MainWindow
         {
             if (ProjectSession is { } s) s.Error = error.Message;
         }
+        // A failed open has already put its reason in the session's error, which the status bar shows.
+        catch (InvalidOperationException) { }
     }
 
     /// <summary>Indexes the game installed at <paramref name="path"/> and starts streaming its world (the bridge's <c>open-game</c>).</summary>
@@ -370,6 +379,8 @@ public sealed partial class MainWindow
         App.Breadcrumb("Open game " + path);
         await s.OpenGameAsync(Path.GetFullPath(path));
         RefreshShell();
+        if (s.Index is null && s.Error.Length > 0)
+            throw new InvalidOperationException(s.Error);
     }
 
     // ── imports ──
@@ -665,7 +676,7 @@ public sealed partial class MainWindow
         if (ProjectSession is not { } s || await PickFolderPathAsync() is not { } folder)
             return;
         App.Breadcrumb("World Builder export to " + folder);
-        if (s.ExportWorldBuilder(folder) is { } report)
+        if (s.ExportWorldBuilder(folder) is not null)
             await ShowMessageAsync(Loc.T("World Builder file"), s.Status);
     }
 

@@ -198,7 +198,7 @@ public sealed partial class MainWindow
         ProjectTitle.Text = project.Name;
         DirtyDot.Visibility = dirty ? Visibility.Visible : Visibility.Collapsed;
         Title = (dirty ? "• " : "") + project.Name + " — LANVORIO Studio";
-        if (FocusManager.GetFocusedElement(Content.XamlRoot) != ProjectNameBox)
+        if (Content.XamlRoot is not { } xamlRoot || FocusManager.GetFocusedElement(xamlRoot) != ProjectNameBox)
             ProjectNameBox.Text = project.Name;
         ProjectPathText.Text = s.ProjectPath ?? Loc.T("Not saved yet");
         ProjectChanges.Text = Loc.F("{0:N0} objects added · {1:N0} game objects changed · {2:N0} roads{3}",
@@ -490,7 +490,7 @@ public sealed partial class MainWindow
 
     private void OnViewportKeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (Controller is not { } v || QuietInput.Repeat(e.Key, down: true) && IsHeldKey(e.Key))
+        if (Controller is not { } v || IsHeldKey(e.Key) && QuietInput.Repeat(e.Key, down: true))
         {
             e.Handled = Controller is not null;
             return;
