@@ -14,7 +14,7 @@ public sealed class FxEffect
     /// <summary>
     /// Null means the effect has no loop span; otherwise the pair holds two bounds of the span.
     /// </summary>
-    public (float, float)? Loop { get; init; }
+    public (float Start, float End)? Loop { get; init; }
 
     public FxEffectParticles[] Particles { get; init; } = Array.Empty<FxEffectParticles>();
 
