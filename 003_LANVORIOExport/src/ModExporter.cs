@@ -347,7 +347,7 @@ public static class ModExporter
     }
 
     /// <summary>A sound of the custom library: Open77 plays it, a mod cannot carry it.</summary>
-    private static bool IsCustomSound(AuthoredElement element) =>
+    internal static bool IsCustomSound(AuthoredElement element) =>
         element.Properties.Kind == ElementKind.CustomSound || element.Properties.Kind == ElementKind.Sound && element.Properties.Audio is not null;
 
     /// <summary>The game nodes copies are made from, by the copy's id, each sector read once.</summary>

@@ -64,7 +64,7 @@ public static class Open77Sounds
 
         // Elements are walked in ordinal Id order so that repeated exports of an unchanged project
         // write the same scripts byte for byte.
-        foreach (var element in project.Changes.Elements.Values.Where(e => e.Properties.Kind == ElementKind.Sound).OrderBy(e => e.Id, StringComparer.Ordinal))
+        foreach (var element in project.Changes.Elements.Values.Where(ModExporter.IsCustomSound).OrderBy(e => e.Id, StringComparer.Ordinal))
         {
             var settings = element.Properties.Audio;
             // A sound whose library entry has gone is an error, not a silent skip, so the export

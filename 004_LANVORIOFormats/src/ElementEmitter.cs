@@ -26,10 +26,10 @@ public static class ElementNodes
         // always need a template.
         worldNode node = template ?? (p.Kind switch
         {
-            ElementKind.Mesh or ElementKind.Prefab =>
+            ElementKind.Entity or ElementKind.Door =>
                 new worldEntityNode { IoPriority = entEntitySpawnPriority.High },
             ElementKind.Audio => throw new InvalidDataException("A sound emitter needs a template node."),
-            ElementKind.Cover => new worldStaticOccluderMeshNode { IsVisibleInGame = true },
+            ElementKind.Occluder => new worldStaticOccluderMeshNode { IsVisibleInGame = true },
             ElementKind.Light => NewLight(),
             ElementKind.Particle => new worldStaticParticleNode { ForcedAutoHideDistance = -1f, ForcedAutoHideRange = -1f },
             ElementKind.Effect => new worldEffectNode(),
@@ -44,7 +44,7 @@ public static class ElementNodes
             },
             _ => throw new InvalidDataException("A sound emitter needs a template node.")
         });
-        bool entityKind = p.Kind is ElementKind.Mesh or ElementKind.Prefab;
+        bool entityKind = p.Kind is ElementKind.Entity or ElementKind.Door;
         // Mesh and prefab elements accept any worldEntityNode template, including subclasses.
         // Every other kind needs the node's runtime type name to equal p.NodeType() exactly.
         if (node.GetType().Name != p.NodeType() && !(entityKind && node is worldEntityNode))

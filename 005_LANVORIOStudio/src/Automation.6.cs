@@ -320,11 +320,11 @@ sealed partial class Automation : IDisposable
             if (OptFloat(j, "min_distance") is { } md)
                 a = a with { MinDistance = md };
             // "playback" is the whole waiting question: "interval" (or "repeat") waits between
-            // plays. Anything else is the one-shot the engine started with.
+            // plays. Anything else is the loop the engine started with.
             if (Str(j, "playback") is { } pb)
                 a = a with { Playback = pb.ToLowerInvariant() is "interval" or "repeat"
                     ? SoundPlayback.Interval
-                    : SoundPlayback.OneShot };
+                    : SoundPlayback.Loop };
             // The waiting, as TWO numbers: give them as a "pause" the sound goes interval.
             if (j.TryGetProperty("pause", out var pb2)
                 && pb2.ValueKind == JsonValueKind.Array

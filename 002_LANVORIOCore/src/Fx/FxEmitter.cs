@@ -53,7 +53,7 @@ public sealed class FxEmitter
     public bool Sorted { get; init; }
     /// <summary>
     /// Only mesh emitters with at least one mesh and a mesh shader, or other drawers whose shader
-    /// is Normal or Alpha, count as drawable.
+    /// is one the reader knows (generic or blackbody), count as drawable.
     /// </summary>
     public bool Drawable
     {
@@ -68,7 +68,7 @@ public sealed class FxEmitter
                 case FxDrawer.Trail: case FxDrawer.FacingTrail:
                 case FxDrawer.Beam: case FxDrawer.FacingBeam:
                     return false;
-                default: return Material.Shader is FxShader.Normal or FxShader.Alpha;
+                default: return Material.Shader is FxShader.Generic or FxShader.Blackbody;
             }
         }
     }

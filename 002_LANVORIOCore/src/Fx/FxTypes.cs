@@ -85,8 +85,6 @@ public enum FxShader
     Generic = 1,
     Mesh = 2,
     Unsupported = 3,
-    Normal = Generic,
-    Alpha = Blackbody,
     Particle = Generic,
 }
 

@@ -11,11 +11,7 @@ public enum NavAgents
     /// None is zero, so a test with HasFlag(None) is always true.
     /// </summary>
     None = 0,
-    // The two passes a navigation rebuild makes, people then vehicles; each stands before its twin,
-    // so that ToString of these flags still gives the Core name.
-    Player = Human,
     Human = 1,
-    Ai = Vehicle,
     Vehicle = 2,
     /// <summary>
     /// Both is the union of the two single bits, so a flag test against Human or Vehicle succeeds
@@ -25,7 +21,7 @@ public enum NavAgents
 }
 
 /// <summary>Move type for one agent pass.</summary>
-public enum NavAgent : byte { Human, Vehicle, Pedestrian = Human, Vehicles = Vehicle, Player = Human, Ai = Vehicle }
+public enum NavAgent : byte { Human, Vehicle, Pedestrian = Human, Vehicles = Vehicle }
 
 /// <summary>What a navmesh polygon is.</summary>
 public enum NavPolyKind : byte

@@ -519,7 +519,7 @@ public static class WorldImportFiles
 			if (kind == "worldCollisionNode")
 				continue;
 
-			if (placement.Element is { Kind: ElementKind.AllFx } allFx && placement.Mesh is not null)
+			if (placement.Element is { Kind: ElementKind.Occluder } allFx && placement.Mesh is not null)
 			{
 				// One occluder per instance, of the element's occluder type and autohide scale.
 				MeshOccluder occluder = new(MeshOccluder.Types.Contains(allFx.OccluderType) ? allFx.OccluderType : "Default",

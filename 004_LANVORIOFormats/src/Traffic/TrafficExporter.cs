@@ -4,6 +4,8 @@ using LANVORIO.Core;
 using LANVORIO.Formats.CustomMeshes;
 using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Types;
+// The lane flags written here are the game file's own, not the editor's.
+using TrafficLaneFlags = WolvenKit.RED4.Types.Enums.TrafficLaneFlags;
 
 namespace LANVORIO.Formats.Traffic;
 
@@ -327,7 +329,7 @@ public static class TrafficExporter
     {
         // A created lane is a copy of an existing one: preferring a linked lane of the same
         // kind, then any linked lane, then any lane of the kind, then the first lane.
-        var kind = state.Flags & (TrafficLaneFlags.IsTwoWays | TrafficLaneFlags.HasTrafficLights);
+        var kind = (TrafficLaneFlags)(ushort)state.Flags & (TrafficLaneFlags.IsTwoWays | TrafficLaneFlags.HasTrafficLights);
         var neighbours = state.Out.Select(l => TrafficKeys.GameIndex(l.Lane))
             .Concat(state.In.Select(TrafficKeys.GameIndex))
             .Where(i => i >= 0 && i < baseCount)
@@ -365,7 +367,7 @@ public static class TrafficExporter
                         TrafficLaneFlags.IsMovingForward;
         // Only these three flags come from the editor. Every other flag on the lane is cleared,
         // and the delete mark is added when needed.
-        var flags = (state.Flags & preserved) |
+        var flags = ((TrafficLaneFlags)(ushort)state.Flags & preserved) |
                     (deleted ? TrafficLaneFlags.IsMarkedForDelete : 0);
 
         var length = TrafficGeometry.Length(state.Outline);

@@ -111,7 +111,7 @@ internal sealed partial class StudioSession : IDisposable
         }
         // Rebuild zones already covering both agents: a change inside one of them
         // needs no zone of its own.
-        var rebuilt = Document.NavZones.Values.Where(z => z.Kind == NavZoneKind.Rebuild && z.Agents == (NavAgents.Player | NavAgents.Ai)).ToArray();
+        var rebuilt = Document.NavZones.Values.Where(z => z.Kind == NavZoneKind.Rebuild && z.Agents == (NavAgents.Human | NavAgents.Vehicle)).ToArray();
         var zones = new List<NavZone>();
         // Numbering continues from the zone count: with 3 zones, the first new one is "Rebuilt
         // navigation 4".
@@ -224,7 +224,7 @@ internal sealed partial class StudioSession : IDisposable
         var seen = new Dictionary<string, (NavTileKey, NavBlockTile?, NavBlock)>(StringComparer.Ordinal);
         var ok = true;
         foreach (var zone in zones)
-            foreach (var agent in new[] { NavAgent.Player, NavAgent.Ai })
+            foreach (var agent in new[] { NavAgent.Human, NavAgent.Vehicle })
                 if (zone.For(agent))
                     foreach (var (x, y) in zone.Tiles())
                     {

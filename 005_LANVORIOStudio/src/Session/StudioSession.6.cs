@@ -386,7 +386,7 @@ internal sealed partial class StudioSession : IDisposable
     public string? AddElementAt(ElementStamp stamp, Vector3 point, Vector3? normal = null)
     {
         // A stamp whose resource is an elevator type's template brings the elevator back whole, with its floors.
-        if (stamp.Template is null && stamp.Properties.Kind is ElementKind.Door or ElementKind.Elevator
+        if (stamp.Template is null && stamp.Properties.Kind is ElementKind.Door or ElementKind.Entity
             && ElevatorTypes.FindByTemplate(stamp.Properties.Resource) is { } type)
         {
             var elevator = CreateElevator(point, type, stamp.Properties.Appearance);
@@ -398,11 +398,11 @@ internal sealed partial class StudioSession : IDisposable
         // collision separation); the rest are centered on the point.
         var lift = stamp.Properties.Kind switch
         {
-            ElementKind.Box => 0.5f, ElementKind.Decal => 0.02f,
-            ElementKind.Door or ElementKind.Elevator => 0f, _ => FillAlpha
+            ElementKind.Light => 0.5f, ElementKind.Decal => 0.02f,
+            ElementKind.Door or ElementKind.Entity => 0f, _ => FillAlpha
         };
         // Without a template, a door or elevator takes the visual of its resource (and a door its settings).
-        if (stamp.Properties.Kind is ElementKind.Door or ElementKind.Elevator && stamp.Template is null
+        if (stamp.Properties.Kind is ElementKind.Door or ElementKind.Entity && stamp.Template is null
             && DoorVisual(stamp.Properties.Resource, stamp.Properties.Appearance) is { } visual)
             stamp = stamp with { Properties = stamp.Properties with { Appearance = visual.Appearance, Door = stamp.Properties.Kind == ElementKind.Door ? visual.Door ?? stamp.Properties.Door : null } };
         // Decals are lifted along the normal. Everything else is lifted along game +Z.
@@ -410,7 +410,7 @@ internal sealed partial class StudioSession : IDisposable
         var transform = PlacementTransform.Identity with
         {
             Position = point + (onSurface && normal is { } n ? n * lift : new Vector3(0, 0, lift)),
-            Rotation = stamp.Properties.LightType == LightKind.Rectangle && stamp.Properties.Kind == ElementKind.Box
+            Rotation = stamp.Properties.LightType == LightKind.Rectangle && stamp.Properties.Kind == ElementKind.Light
                 ? Quaternion.CreateFromAxisAngle(Vector3.UnitX, -MathF.PI / 2)
                 : onSurface && normal is { } face
                     ? DecalRotation(face, LANVORIO.Core.Coordinates.ViewToGame(Camera.Forward))

@@ -444,9 +444,9 @@ internal sealed partial class StudioSession
 
             foreach (var element in Document.Project.Changes.Elements.Values)
             {
-                // Of the elements, only cable and tram runs are drawn here, and only when they
+                // Of the elements, only doors and entities are drawn here, and only when they
                 // yield parts.
-                if (element.Properties.Kind is ElementKind.CableRun or ElementKind.TramRun
+                if (element.Properties.Kind is ElementKind.Door or ElementKind.Entity
                     && !_selectionSet.Contains(element.Id) && IsShown(element.Id))
                 {
                     var parts = ElementParts(element);

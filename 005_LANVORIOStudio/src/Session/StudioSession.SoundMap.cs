@@ -52,13 +52,13 @@ internal sealed partial class StudioSession
         // project edit under its object id.
         foreach (SectorSnapshot sector in Document.ResidentSectors.Values)
             foreach (SourcePlacement p in sector.Placements)
-                if (p.Element is { Kind: ElementKind.Spot, SoundEvent: { Length: > 0 } @event }
+                if (p.Element is { Kind: ElementKind.Sound, SoundEvent: { Length: > 0 } @event }
                     && Vector3.DistanceSquared(p.Transform.Position, around) <= limit
                     && (!modified.TryGetValue(p.Source.ObjectId, out PlacementEdit? edit) || !edit.Deleted))
                     yield return (p.Source.ObjectId, p.Element.SoundEvent, p.Transform.Position, p.Element.Radius);
         // Authored elements are checked only for kind, event and range.
         foreach (AuthoredElement element in Elements.Values)
-            if (element.Properties is { Kind: ElementKind.Spot, SoundEvent: { Length: > 0 } @event }
+            if (element.Properties is { Kind: ElementKind.Sound, SoundEvent: { Length: > 0 } @event }
                 && Vector3.DistanceSquared(element.Transform.Position, around) <= limit)
                 yield return (element.Id, element.Properties.SoundEvent!, element.Transform.Position, element.Properties.Radius);
     }
@@ -66,10 +66,10 @@ internal sealed partial class StudioSession
     /// <summary>An element stamped with a custom sound, ready to play:
     /// fifteen metres of range and two metres of minimum distance.</summary>
     public static ElementStamp SoundStamp(CustomSoundInfo info) => new(info.Name,
-        new(ElementKind.Sound) { Radius = 15, Audio = new() { Sound = info.Id, MinDistance = 2 } });
+        new(ElementKind.CustomSound) { Radius = 15, Audio = new() { Sound = info.Id, MinDistance = 2 } });
 
     public int CustomSoundUses(string id) => Elements.Values.Count(e => e.Properties.Audio?.Sound == id);
-    public int CustomSoundCount => Elements.Values.Count(e => e.Properties.Kind == ElementKind.Sound);
+    public int CustomSoundCount => Elements.Values.Count(e => e.Properties.Kind == ElementKind.CustomSound);
 
     /// <summary>Whether anything would change if this session were written
     /// to its project: custom sounds travel with such a session only in a
@@ -82,7 +82,7 @@ internal sealed partial class StudioSession
             // Elements that are only sounds do not count as world changes.
             return changes.Modified.Count > 0 || changes.Added.Count > 0 || changes.Roads.Count > 0
                 || changes.Collisions.Count > 0 || (changes.Traffic?.Count ?? 0) > 0
-                || changes.Elements.Values.Any(e => e.Properties.Kind != ElementKind.Sound);
+                || changes.Elements.Values.Any(e => e.Properties.Kind != ElementKind.CustomSound);
         }
     }
 
@@ -92,6 +92,6 @@ internal sealed partial class StudioSession
     /// <summary>A sound element whose custom sound is gone from the library:
     /// saved anyway (the element exists whether or not it sounds), but
     /// flagged.</summary>
-    public bool IsMissingSound(ElementProperties p) => p.Kind == ElementKind.Sound
+    public bool IsMissingSound(ElementProperties p) => p.Kind == ElementKind.CustomSound
         && (p.Audio is null || CustomSounds.Get(p.Audio.Sound) is null);
 }

@@ -85,7 +85,7 @@ internal sealed partial class StudioSession : IDisposable
             {
                 items.Add(new PrefabItem("element", o.Name, local)
                 {
-                    Element = ElementProperties.Preset(entity.IsDoor ? ElementKind.Door : ElementKind.Custom) with
+                    Element = ElementProperties.Preset(entity.IsDoor ? ElementKind.Door : ElementKind.Entity) with
                     {
                         Resource = entity.Template,
                         Appearance = entity.Appearance,

@@ -35,6 +35,9 @@ public static class Enums
     [Flags] public enum rendLightChannel { LC_Channel1 = 1 }
     public enum rendLightGroup { General_0 }
     public enum rendRayTracedShadowsPlatform { PLATFORM_NONE }
+    /// <summary>A traffic lane's flags in the game's lane file. The bits are those the editor's lane flags read
+    /// from the same field as two-way, intersection and disabled; moving forward takes a bit the editor never sets.</summary>
+    [Flags] public enum TrafficLaneFlags : ushort { IsTwoWays = 2, IsMovingForward = 4, HasTrafficLights = 32, IsMarkedForDelete = 128 }
     [Flags] public enum TriggerChannel { TC_Player = 1, TC_SoundAmbientArea = 2 }
     public enum worldStreamingSectorCategory { Exterior, Interior, Quest }
     public enum visWorldOccluderType { Default }

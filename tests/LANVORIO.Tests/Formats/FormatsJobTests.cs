@@ -197,7 +197,9 @@ public sealed class FormatsJobTests : IDisposable
         using (var game = await OpenAsync())
         {
             var network = TrafficNetwork.Load(game);
-            moved = network.Lanes[0] with { Outline = [.. network.Lanes[0].Outline.Select(p => p + new Vector3(0, 2, 0))] };
+            // The game's forward flag set on the moved lane is one of those the export keeps.
+            moved = network.Lanes[0] with { Outline = [.. network.Lanes[0].Outline.Select(p => p + new Vector3(0, 2, 0))],
+                Flags = (TrafficLaneFlags)(ushort)Enums.TrafficLaneFlags.IsMovingForward };
             var lane = TrafficKeys.NewLane();
             var created = network.Lanes[0] with { Outline = [new(0, 0, 0), new(0, 30, 0)], Out = [], In = [] };
             var (files, summary) = TrafficExporter.Build(game, new Dictionary<string, TrafficLaneEdit>
@@ -214,7 +216,8 @@ public sealed class FormatsJobTests : IDisposable
         var read = TrafficNetwork.Load(index);
         Assert.Equal(3, read.Count);
         Assert.Equal(moved.Outline, read.Lanes[0].Outline, (a, b) => Vector3.Distance(a, b) < 1e-3f);
-        Assert.True(read.Lanes[1].Flags.HasFlag(TrafficLaneFlags.IsMarkedForDelete));
+        Assert.Equal(Enums.TrafficLaneFlags.IsMovingForward, (Enums.TrafficLaneFlags)(ushort)read.Lanes[0].Flags);
+        Assert.Equal(Enums.TrafficLaneFlags.IsMarkedForDelete, (Enums.TrafficLaneFlags)(ushort)read.Lanes[1].Flags);
         Assert.Equal([new(0, 0, 0), new(0, 30, 0)], read.Lanes[2].Outline, (a, b) => Vector3.Distance(a, b) < 1e-3f);
     }
 
