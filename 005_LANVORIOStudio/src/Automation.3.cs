@@ -71,7 +71,7 @@ sealed partial class Automation : IDisposable
     static object ElementJson(ElementProperties p) => new
     {
         kind = p.Kind.ToString().ToLowerInvariant(), lightType = p.Kind == ElementKind.Light ? p.LightType.ToString().ToLowerInvariant() : null,
-        color = p.Kind is ElementKind.Light or ElementKind.Fog ? new[] { R(p.Color.X), R(p.Color.Y), R(p.Color.Z) } : null,
+        color = p.Kind is ElementKind.Light or ElementKind.Decal ? new[] { R(p.Color.X), R(p.Color.Y), R(p.Color.Z) } : null,
         temperature = p.Kind == ElementKind.Light ? p.Temperature : (float?)null,
         intensity = p.Kind == ElementKind.Light ? p.Intensity : (float?)null,
         radius = p.Kind is ElementKind.Light or ElementKind.Audio or ElementKind.Interior ? p.Radius : (float?)null,
@@ -83,7 +83,7 @@ sealed partial class Automation : IDisposable
         shadows = p.Kind == ElementKind.Light ? p.Shadows : (bool?)null,
         resource = p.Resource is { Length: > 0 } res ? res : null,
         appearance = p.Appearance is { Length: > 0 } app ? app : null,
-        alpha = p.Kind == ElementKind.Fog ? p.Alpha : (float?)null,
+        alpha = p.Kind == ElementKind.Decal ? p.Alpha : (float?)null,
         occluderType = p.Kind == ElementKind.Occluder ? p.OccluderType : null,
         autohideScale = p.Kind == ElementKind.Occluder ? p.AutohideScale : (int?)null,
         door = p.Door is { } d ? new { doorType = d.DoorType, initialState = d.InitialState, opening = d.Opening,

@@ -112,7 +112,7 @@ internal sealed partial class Automation : IDisposable
     /// <summary>
     /// Merges a JSON brush spec into the window's brush. Every property the spec
     /// omits keeps its current value. <c>brush</c> accepts the editor's tool
-    /// names as aliases: dig=Sculpt, cut=Stamp, plants=ClearPlants.
+    /// names as aliases: dig=Lower, cut=Hole, plants=ClearPlants.
     /// </summary>
     private static TerrainBrush BrushFrom(JsonElement c, TerrainBrush current)
     {
@@ -123,9 +123,9 @@ internal sealed partial class Automation : IDisposable
             {
                 Kind = brush.ToLowerInvariant() switch
                 {
-                    "dig" => TerrainBrushKind.Sculpt,
+                    "dig" => TerrainBrushKind.Lower,
                     "mountains" => TerrainBrushKind.Add,
-                    "cut" => TerrainBrushKind.Stamp,
+                    "cut" => TerrainBrushKind.Hole,
                     "terraces" => TerrainBrushKind.Terrace,
                     "erosion" => TerrainBrushKind.Erode,
                     "clear_plants" or "plants" => TerrainBrushKind.ClearPlants,
