@@ -233,7 +233,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     public SurfaceTexture? BakeMultilayer(string key, ulong setupHash, ulong maskHash, int size, CancellationToken cancellation = default)
     {
         var masks = WithResource(maskHash, file => file.RootChunk is Multilayer_Mask mask ? ReadMasks(mask, size) : null) ?? throw new InvalidDataException("Unreadable multilayer mask.");
-        var layers = WithResource(setupHash, file => file.RootChunk is Multilayer_Setup setup ? NativeRenderTransform.ResolveSetup(Unknown, setup.Layers) : null) ?? throw new InvalidDataException("Unreadable multilayer setup.");
+        var layers = WithResource(setupHash, file => file.RootChunk is Multilayer_Setup setup ? NativeRenderTransform.ResolveSetup(Unknown, setup.Layers, Template) : null) ?? throw new InvalidDataException("Unreadable multilayer setup.");
         cancellation.ThrowIfCancellationRequested();
         var resolvedLayers = layers.ToArray();
         var rgba = new byte[size * size * 4];

@@ -46,7 +46,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     /// <summary>
     /// Scales maps a name to a per-channel multiplier; ColorTexture is a ulong archive key.
     /// </summary>
-    private sealed record LayerTemplate(ulong ColorTexture, float Tiling, Dictionary<string, Vector3> Scales);
+    internal sealed record LayerTemplate(ulong ColorTexture, float Tiling, Dictionary<string, Vector3> Scales);
     private sealed record Layer(
         LinearImage Color,
         Vector3 Scale,

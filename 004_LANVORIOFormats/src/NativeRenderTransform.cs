@@ -20,21 +20,23 @@ public static class NativeRenderTransform
     /// <summary>Neutral grey, so an unreadable layer still shows where it lies.</summary>
     private const byte Grey = 128;
 
-    /// <summary>The layers in order, each with its template's hash, its tiling and its own UV offset; the one caller
-    /// bakes a setup for no placement (the unknown one).</summary>
-    public static IEnumerable<NativeLayer> ResolveSetup(PlacementTransform placement, IEnumerable<Multilayer_Layer> layers)
+    /// <summary>The layers in order, each with its template's colour texture, tiling and the colour scale the layer
+    /// names, and its own UV offset; the one caller bakes a setup for no placement (the unknown one).</summary>
+    internal static IEnumerable<NativeLayer> ResolveSetup(PlacementTransform placement, IEnumerable<Multilayer_Layer> layers,
+        Func<ulong, GameArchiveIndex.LayerTemplate?> templates)
     {
         foreach (var layer in layers)
         {
             if (layer is null) continue;
+            var template = templates(layer.Material.DepotPath.GetRedHash());
             float tile = layer.MatTile;
             float opacity = Math.Clamp((float)layer.Opacity, 0f, 1f);
             yield return new NativeLayer(
-                layer.Material.DepotPath.GetRedHash(),
-                tile > 0 ? tile : 1f,
+                template?.ColorTexture ?? 0,
+                (tile > 0 ? tile : 1f) * (template?.Tiling ?? 1f),
                 new Vector2(layer.OffsetU, layer.OffsetV),
                 new NativeLayerColor(Grey, Grey, Grey, new Vector2(opacity, 1f)),
-                Vector3.One);
+                template?.Scales.GetValueOrDefault(layer.ColorScale.ToString() ?? "", Vector3.One) ?? Vector3.One);
         }
     }
 }
