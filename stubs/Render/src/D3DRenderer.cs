@@ -71,7 +71,12 @@ public sealed class D3DRenderer : IDisposable
     public void SetMesh(MeshAsset? mesh) => Mesh = mesh;
     public void SetWorld(IReadOnlyDictionary<ulong, MeshAsset> assets) => _world = assets;
     public void UpdateWorld(IReadOnlyDictionary<ulong, MeshAsset> assets, IReadOnlyList<ulong> removed, IReadOnlyList<ulong> added) => _world = assets;
-    public bool UpdateWorldMeshInPlace(ulong hash, MeshAsset mesh) => _world.ContainsKey(hash);
+    public bool UpdateWorldMeshInPlace(ulong hash, MeshAsset mesh)
+    {
+        if (!_world.ContainsKey(hash)) return false;
+        _world = new Dictionary<ulong, MeshAsset>(_world) { [hash] = mesh };
+        return true;
+    }
     public void SetWorldSets(IReadOnlyList<RenderGroupSet> sets) => _sets = [.. sets];
     public void SetDecals(IReadOnlyList<RenderDecalGroup> groups) => Decals = [.. groups];
     public void ForgetDecalMaterial(ulong material) { }
@@ -136,12 +141,13 @@ public sealed class D3DRenderer : IDisposable
     public IReadOnlyList<DrawnPlacement> DrawnPlacements => _visible;
     public int VisibleCount => _visible.Count;
     public int VisiblePlacements => _visible.Count;
+    /// <summary>One draw for each placement the last frame drew.</summary>
+    public int DrawCalls => _visible.Count;
     public DrawnPlacement? VisibleAt(int index) => index < _visible.Count ? _visible[index] : null;
     public InstanceBounds VisibleBounds(int index) => _visibleBounds[index];
 
     // Counters and diagnostics: no device, so plain values.
     public int PendingWorldUploads => 0;
-    public int DrawCalls => 0;
     public int DrawThreads => 1;
     public int LightGradientDraws => 0;
     public int MaterialLoads => 0;
