@@ -26,8 +26,11 @@ public static partial class GameInstall
     {
         var content = Directory.CreateDirectory(Path.Combine(directory, "archive", "pc", "content")).FullName;
         // The compression library the readers load from the game before opening archives; the stand-in's archives
-        // are not compressed, so an empty file is enough.
-        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(directory, "bin", "x64")).FullName, "oo2ext_7_win64.dll"), []);
+        // are not compressed, so an empty file is enough. The game's executable beside it is what the Studio looks for
+        // to tell an installation (GameLocator); nothing runs it, so it is empty too.
+        var binaries = Directory.CreateDirectory(Path.Combine(directory, "bin", "x64")).FullName;
+        File.WriteAllBytes(Path.Combine(binaries, "oo2ext_7_win64.dll"), []);
+        File.WriteAllBytes(Path.Combine(binaries, "Cyberpunk2077.exe"), []);
         Pack(Path.Combine(content, ArchiveName), [.. World(), .. Resources()]);
         var sounds = GameSounds.ArchivePaths(directory);
         Pack(sounds[0], Events());
