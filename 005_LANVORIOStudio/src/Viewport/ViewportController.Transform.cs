@@ -276,7 +276,8 @@ internal sealed partial class ViewportController
         for (int axis = 0; axis < 3; axis++)
         {
             Vector3 direction = AxisOf(axis, start, scaling || Session.Settings.LocalSpace);
-            Vector3[] points = turning ? Ring(pivot, direction, length) : [pivot, pivot + direction * length];
+            // An axis starts clear of the centre, which is the free handle's.
+            Vector3[] points = turning ? Ring(pivot, direction, length) : [pivot + direction * length * 0.25f, pivot + direction * length];
             Vector2[] line = points.Select(p => ModalTransform.Project(p, viewProjection, size)).OfType<Vector2>().ToArray();
             if (line.Length == points.Length) _handles.Add(new Handle(AxisNames[axis], axis, line));
         }
