@@ -29,10 +29,14 @@ internal sealed partial class StudioSession
     public bool TransformBatch(IReadOnlyDictionary<string, PlacementTransform> transforms) =>
         Apply(() => Document.TransformMany(transforms));
 
-    /// <summary>Deletes objects as one undo step; the deleted ones leave the selection.</summary>
+    /// <summary>Deletes objects as one undo step, with the collision and the occluders that stand for
+    /// them (those that can be edited); the deleted ones leave the selection.</summary>
     public bool DeleteBatch(IEnumerable<string> ids)
     {
-        var targets = ids.Distinct(StringComparer.Ordinal).ToArray();
+        var given = ids.ToArray();
+        var targets = given.Concat(given.SelectMany(id => Document.CollisionOf(id).Concat(Document.OccludersOf(id)))
+                .Where(id => Document.TryGetObject(id) is { CanEdit: true, Deleted: false }))
+            .Distinct(StringComparer.Ordinal).ToArray();
         if (!Apply(() => Document.DeleteMany(targets))) return false;
         if (targets.Any(_selectionSet.Contains)) SelectMany(_selection.Except(targets, StringComparer.Ordinal).ToArray());
         return true;
