@@ -35,7 +35,7 @@ internal sealed partial class Automation
         // The "api." family is routed away before any local helper or switch case runs. The match
         // is ordinal, so the prefix is case-sensitive.
         if (operation.StartsWith("api.", StringComparison.Ordinal))
-            return await ExecuteApi(operation, o, v);
+            return await Execute(v, operation, o);
 
         // Reads a required number as double and narrows it to float. A missing key or a non-number
         // throws.
@@ -254,7 +254,7 @@ internal sealed partial class Automation
                 {
                     ok = true,
                     items = s.HitAll(new System.Numerics.Vector2(Dbl("x"), Dbl("y")), v.ViewportPixels)
-                        .Take(30).Select(h => new { kind = h.Kind, detail = h.Detail, dist = h.T }).ToArray()
+                        .Take(30).Select(h => new { id = h.Id, mesh = h.Mesh, dist = h.Distance }).ToArray()
                 };
 
             // Clicks a screen pixel through the picker and selects the result, as a left click
@@ -263,7 +263,7 @@ internal sealed partial class Automation
             {
                 string picked = s.Pick(new System.Numerics.Vector2(Dbl("x"), Dbl("y")), v.ViewportPixels,
                     additive: o.TryGetProperty("additive", out JsonElement ja) && ja.GetBoolean(),
-                    preferDecals: o.TryGetProperty("decals", out JsonElement jd) && jd.GetBoolean());
+                    decals: o.TryGetProperty("decals", out JsonElement jd) && jd.GetBoolean());
                 return new { ok = true, picked, selectedIds = s.SelectedIds };
             }
 
@@ -715,11 +715,11 @@ internal sealed partial class Automation
                 // Five are returned unless "take" says otherwise.
                 var gameShapes = s.Document.ResidentSectors.Values
                     .SelectMany(sector => sector.CollisionActors.Select(a => (sector, a)))
-                    .OrderBy(x => x.a.Outline.Min(p => (p - eyeGame).Length()))
+                    .OrderBy(x => Outline(x.a).Min(p => (p - eyeGame).Length()))
                     .Take(o.TryGetProperty("take", out JsonElement jt) ? jt.GetInt32() : 5)
-                    .Select(x => new { sector = x.sector.Key.ToString(), id = x.a.Id.ToString(),
-                        distance = x.a.Outline.Min(p => (p - eyeGame).Length()),
-                        outline = x.a.Outline.Select(p => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{p.X:0.##} {p.Y:0.##} {p.Z:0.##}")).ToArray() })
+                    .Select(x => new { sector = x.sector.Resource.Path, id = x.sector.CollisionPlacement(x.a).Id,
+                        distance = Outline(x.a).Min(p => (p - eyeGame).Length()),
+                        outline = Outline(x.a).Select(p => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{p.X:0.##} {p.Y:0.##} {p.Z:0.##}")).ToArray() })
                     .ToArray();
                 var occluders = s.Document.ResidentSectors.Values
                     .SelectMany(sector => sector.Placements.Where(p => p.OccluderNode))
@@ -727,7 +727,7 @@ internal sealed partial class Automation
                         ? p.Transform.Position : p.Transform.Apply(p.InstanceOffsets[0]).Position))
                     .OrderBy(x => (x.position - eyeGame).Length())
                     .Take(o.TryGetProperty("occluderTake", out JsonElement jot) ? jot.GetInt32() : 0)
-                    .Select(x => new { id = x.placement.WorldNodeId.ToString(), name = x.placement.Name, mesh = Path.GetFileName(x.placement.MeshPath),
+                    .Select(x => new { id = x.placement.Id, name = x.placement.Name, mesh = Path.GetFileName(x.placement.Mesh?.Path),
                         instances = x.placement.InstanceOffsets.IsDefaultOrEmpty ? 1 : x.placement.InstanceOffsets.Length,
                         distance = (x.position - eyeGame).Length() })
                     .ToArray();

@@ -443,7 +443,7 @@ internal sealed partial class Automation : IDisposable
                 {
                     var position = at.Position;
                     position.Z = below.Item1;
-                    at.Position = position;
+                    at = at with { Position = position };
                 }
                 var placed = s.PlacePrefab(prefab, at, true) ?? throw new InvalidOperationException(s.Error);
                 return new { ok = true, ids = placed, position = A(at.Position) };
@@ -498,7 +498,7 @@ internal sealed partial class Automation : IDisposable
                     s.SelectRoad(id, -1);
                     s.SnapRoadToGround();
                 }
-                return new { ok = s.Error.Length == 0, id, error = s.Error, roads = Roads(s).Where(r => r.Id == id).ToArray() };
+                return new { ok = s.Error.Length == 0, id, error = s.Error, roads = Roads(s).Where(r => r.id == id).ToArray() };
             }
 
             case "api.roads.edit":
@@ -567,7 +567,7 @@ internal sealed partial class Automation : IDisposable
                     default:
                         throw new ArgumentException("Unknown road action (reverse, snap_to_ground, smooth_profile, even_grade, rebuild_game_roads, delete).");
                 }
-                return new { ok = s.Error.Length == 0, error = s.Error, roads = Roads(s).Where(r => r.Id == id).ToArray() };
+                return new { ok = s.Error.Length == 0, error = s.Error, roads = Roads(s).Where(r => r.id == id).ToArray() };
             }
 
             case "api.roads.rebuild":
@@ -578,7 +578,7 @@ internal sealed partial class Automation : IDisposable
                     ok = s.Error.Length == 0,
                     error = s.Error,
                     id = s.SelectedRoadId,
-                    roads = Roads(s).Where(r => r.Id == s.SelectedRoadId).ToArray(),
+                    roads = Roads(s).Where(r => r.id == s.SelectedRoadId).ToArray(),
                 };
 
             case "api.elevators.types":
@@ -832,21 +832,21 @@ internal sealed partial class Automation : IDisposable
             // Prefix groups are tested only after every exact name above, so a command name
             // matching exactly takes precedence over a group.
             case var custom when custom.StartsWith("api.custom.", StringComparison.Ordinal):
-                return await Custom(s, custom, c);
+                return await CustomMeshCommand(custom, c, s);
             case var sounds when sounds.StartsWith("api.sounds.", StringComparison.Ordinal):
                 return await Sounds(s, sounds, c);
             case var gameSounds when gameSounds.StartsWith("api.gamesounds.", StringComparison.Ordinal):
-                return await GameSoundsApi(s, gameSounds, c);
+                return await GameSound(gameSounds, c, s);
             case var fx when fx.StartsWith("api.fx.", StringComparison.Ordinal):
                 return await FxApi(s, fx, c);
             case var decalOp when decalOp.StartsWith("api.decals.", StringComparison.Ordinal):
-                return await Decals(s, decalOp, c);
+                return await DecalsCommand(decalOp, c, s);
             case var traffic when traffic.StartsWith("api.traffic.", StringComparison.Ordinal):
                 return await TrafficOp(s, traffic, c);
             case var terrain when terrain.StartsWith("api.terrain.", StringComparison.Ordinal):
-                return await TerrainOp(s, v, terrain, c);
+                return await TerrainOp(terrain, c, s, v);
             case var nav when nav.StartsWith("api.nav.", StringComparison.Ordinal):
-                return await NavigationOp(s, nav, c);
+                return await Nav(s, nav, c);
             case var materials when materials.StartsWith("api.materials.", StringComparison.Ordinal):
                 return await Materials(s, materials, c);
             case var notes when notes.StartsWith("api.notes.", StringComparison.Ordinal):

@@ -138,20 +138,18 @@ internal sealed partial class Automation
                     // Decoding runs on the thread pool instead of the calling thread.
                     var scoreboard = await System.Threading.Tasks.Task.Run(() => plan.Clips.Select(clip =>
                     {
-                        var file = sounds.File(clip.Media);
-                        var raw = NcwAudio.SoundFile(file.Resource, file.Entry);
-                        var pcm = OpusNative.SamplesOf(raw);
+                        var pcm = sounds.Decode(clip.Media);
                         // The sum is kept in double so that long clips don't lose precision.
                         // Math.Max(1, …) makes an empty decode report rms 0 rather than NaN. For
                         // samples 0.5 and -0.5, rms is 0.5.
                         double sum = 0;
-                        foreach (var sample in pcm) sum += sample * (double)sample;
+                        foreach (var sample in pcm.Samples) sum += sample * (double)sample;
                         return new
                         {
                             media = clip.Media, playAt = clip.PlayAt,
-                            declaredBytes = raw.Length,
-                            decodedFrames = pcm.Length,
-                            rms = Math.Sqrt(sum / Math.Max(1, pcm.Length)),
+                            channels = pcm.Channels, rate = pcm.Rate,
+                            decodedFrames = pcm.Frames,
+                            rms = Math.Sqrt(sum / Math.Max(1, pcm.Samples.Length)),
                         };
                     }).ToArray());
                     return new { ready = true, info = GameSoundInfo(named), clips = scoreboard };

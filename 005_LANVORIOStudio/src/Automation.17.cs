@@ -88,10 +88,10 @@ internal sealed partial class Automation : IDisposable
             {
                 var isDoor = facts?.Door is not null || resource.Path.Contains("\\devices\\doors\\", StringComparison.OrdinalIgnoreCase);
                 var properties = ElementProperties.Preset(isDoor ? ElementKind.Door : ElementKind.Entity, default) with { Resource = resource.Path };
-                properties.Appearance = appearance.Length > 0 ? appearance : facts?.DefaultAppearance ?? "";
+                properties = properties with { Appearance = appearance.Length > 0 ? appearance : facts?.DefaultAppearance ?? "" };
                 // Door settings apply only to doors and fall back to defaults when facts are
                 // missing.
-                properties.Door = isDoor ? facts?.Door ?? new DoorSettings() : null;
+                properties = properties with { Door = isDoor ? facts?.Door ?? new DoorSettings() : null };
                 // An explicit "door" object overrides the preset built above.
                 if (item.TryGetProperty("door", out _)) properties = ElementFromJson(item, properties);
                 var element = new AuthoredElement(AuthoredElement.NewId(), name, properties, transform);

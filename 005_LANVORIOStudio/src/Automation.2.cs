@@ -212,7 +212,7 @@ sealed partial class Automation : IDisposable
                         // are skipped silently.
                         var first = true;
                         foreach (var id in Ids(item, "ids").Take(200))
-                            if (s.GroupBounds(new ObjectId(id)) is { } box)
+                            if (s.GroupBounds([id]) is { } box)
                             {
                                 v.Ai.Box(box, first ? text : null, color, stays);
                                 first = false;

@@ -92,7 +92,7 @@ sealed partial class Automation : IDisposable
         interior = p.Interior is { } ii ? new { sound = ii.Sound, preset = ii.Preset, roomTone = ii.RoomTone,
             reverb = ii.Reverb, isolation = ii.Isolation, priority = ii.Priority, air = ii.Air,
             fogDensity = ii.FogDensity, interior = ii.Interior,
-            heard = ii.Sound ? new { total = InteriorNodes.Heard(ii).Total, filter = InteriorNodes.Heard(ii).Filter } : null } : null,
+            heard = ii.Sound ? new { tone = InteriorNodes.Heard(ii).Tone, reverb = InteriorNodes.Heard(ii).Reverb } : null } : null,
     };
 
     /// <summary>
@@ -144,14 +144,14 @@ sealed partial class Automation : IDisposable
             dirty = s.Document.IsDirty,
             counts = new { added = ch.Added.Count, elements = ch.Elements.Count,
                            collision = ch.Collisions.Count, roads = ch.Roads.Count,
-                           hidden = ch.Modified.Values.Count(e => e.Hidden),
-                           locked = ch.Modified.Values.Count(e => e.Locked) },
+                           hidden = ch.Outliner.Flagged(locked: false).Count,
+                           locked = ch.Outliner.Flagged(locked: true).Count },
             added = ch.Added.Values.Take(limit).Select(o => new { id = o.Id, name = o.Name,
-                mesh = o.Resource, position = A(o.Transform.Position) }).ToArray(),
+                mesh = o.Mesh.Path, position = A(o.Transform.Position) }).ToArray(),
             elements    = ch.Elements.Values.Take(limit).Select(e => new { id = e.Id, name = e.Name,
-                mesh = e.Resource, position = A(e.Transform.Position) }).ToArray(),
+                mesh = e.Properties.Resource, position = A(e.Transform.Position) }).ToArray(),
             collision   = ch.Collisions.Values.Take(limit).Select(c => new { id = c.Id, name = c.Name,
-                shapes = c.Shape.Shapes.Length, position = A(c.Transform.Position), attachedTo = c.AttachedTo }).ToArray(),
+                shapes = c.Shapes.Length, position = A(c.Transform.Position), attachedTo = c.AttachedTo }).ToArray(),
             roads       = Roads(s).Take(limit).ToArray(),
         };
     }

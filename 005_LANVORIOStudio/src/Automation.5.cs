@@ -22,7 +22,7 @@ internal sealed partial class Automation : IDisposable
         string appearance = Str(c, "appearance") ?? "";
         var mesh = asset.EndsWith(".ent", StringComparison.OrdinalIgnoreCase)
             ? await index.ReadEntityMeshAsync(hash, appearance, true, MaximumRays)
-            : await index.ReadSurfacedMeshAsync(hash, MaximumRays, surface: appearance.Length > 0 ? appearance : "default");
+            : await index.ReadSurfacedMeshAsync(hash, MaximumRays, appearance: appearance.Length > 0 ? appearance : "default");
         if (mesh.Parts.Length == 0)
             return new { ok = false, error = "This asset has nothing to draw." };
 
@@ -67,7 +67,7 @@ internal sealed partial class Automation : IDisposable
             ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
         // The size of the model's box in game space.
         var box = StudioSession.GameBox(mesh.Bounds);
-        return new { ok = true, path, width = outW, height = outH, gizmo = Array1(box.Size) };
+        return new { ok = true, path, width = outW, height = outH, gizmo = A(box.Size) };
     }
 
     /// <summary>Searches the asset library by name. Doors, entities and meshes can be
@@ -138,7 +138,7 @@ internal sealed partial class Automation : IDisposable
             total = found.Count,
             // Which groups exist, so an agent can narrow by "Vehicles" or
             // "Characters" instead of paging through all of them.
-            categories = LibraryCatalog.Categories.Select(x => x.Id).ToArray(),
+            categories = LibraryCatalog.Categories.Select(x => x.Title).ToArray(),
             results = found.Select(i => new
             {
                 path = i.Resource.Path,
@@ -266,10 +266,10 @@ internal sealed partial class Automation : IDisposable
         string wanted = text.Trim().ToLowerInvariant().Replace(' ', '_');
         // Blank text and "none" both return the same empty id before any lookup.
         if (wanted is "" or "none") return "";
-        if (InteriorSettings.Presets.Any(p => p.Id == wanted)) return wanted;
+        if (InteriorSettings.Presets.Any(p => p.Name == wanted)) return wanted;
         // A full prefixed id is checked before the short words, so a preset ending in "_room"
         // would win over the room alias.
-        string? word = InteriorSettings.Presets.Select(p => p.Id).FirstOrDefault(id => id == "amb_area_int_default_" + wanted)
+        string? word = InteriorSettings.Presets.Select(p => p.Name).FirstOrDefault(id => id == "amb_area_int_default_" + wanted)
             ?? wanted switch
             {
                 "room" => "amb_area_int_default_room_medium",

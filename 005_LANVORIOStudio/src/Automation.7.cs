@@ -84,7 +84,7 @@ sealed partial class Automation : IDisposable
                         ok = true,
                         path,
                         duration = effect.Length,
-                        loop = effect.Loop is { } l ? new[] { l.Start, l.Length } : null,
+                        loop = effect.Loop is { } l ? new[] { l.Start, l.End - l.Start } : null,
                         particles = effect.Particles.Select(p =>
                             new { name = p.Name, system = p.System, drawable = Drawable(p.Particles) }).ToArray(),
                         sounds = effect.Sounds.Select(i => new { name = i.Event, at = i.Begin }).ToArray(),
@@ -288,9 +288,10 @@ sealed partial class Automation : IDisposable
 
         // Fewer than three numbers leave the colour unchanged. With exactly three, alpha becomes
         // 1.
-        if (Floats(c, "base_color") is { Length: >= 3 } bc)
+        var a = new Req { c = c, s = s };
+        if (V("base_color", ref a) is { Length: >= 3 } bc)
             m = m with { BaseColor = new System.Numerics.Vector4(bc[0], bc[1], bc[2], bc.Length > 3 ? bc[3] : 1f) };
-        if (Floats(c, "emissive_color") is { Length: >= 3 } ec)
+        if (V("emissive_color", ref a) is { Length: >= 3 } ec)
             m = m with { EmissiveColor = new System.Numerics.Vector3(ec[0], ec[1], ec[2]) };
 
         // Each key overrides one field only when present. Every other field keeps the value from
@@ -298,19 +299,19 @@ sealed partial class Automation : IDisposable
         m = m with
         {
             Name = Str(c, "name") ?? m.Name,
-            BaseColorTexture = Tex(Str(c, "base_color_texture"), m.BaseColorTexture),
+            BaseColorTexture = Keep(Tex("base_color_texture", ref a), m.BaseColorTexture),
             Roughness = OptFloat(c, "roughness") ?? m.Roughness,
-            RoughnessTexture = Tex(Str(c, "roughness_texture"), m.RoughnessTexture),
+            RoughnessTexture = Keep(Tex("roughness_texture", ref a), m.RoughnessTexture),
             RoughnessChannel = Int(c, "roughness_channel", m.RoughnessChannel),
             InvertRoughness = c.TryGetProperty("invert_roughness", out var ir) ? ir.GetBoolean() : m.InvertRoughness,
             Metalness = OptFloat(c, "metalness") ?? m.Metalness,
-            MetalnessTexture = Tex(Str(c, "metalness_texture"), m.MetalnessTexture),
+            MetalnessTexture = Keep(Tex("metalness_texture", ref a), m.MetalnessTexture),
             MetalnessChannel = Int(c, "metalness_channel", m.MetalnessChannel),
-            NormalTexture = Tex(Str(c, "normal_texture"), m.NormalTexture),
+            NormalTexture = Keep(Tex("normal_texture", ref a), m.NormalTexture),
             NormalStrength = OptFloat(c, "normal_strength") ?? m.NormalStrength,
             FlipNormalGreen = c.TryGetProperty("flip_normal_green", out var fg) ? fg.GetBoolean() : m.FlipNormalGreen,
             EmissiveEV = OptFloat(c, "emissive_ev") ?? m.EmissiveEV,
-            EmissiveTexture = Tex(Str(c, "emissive_texture"), m.EmissiveTexture),
+            EmissiveTexture = Keep(Tex("emissive_texture", ref a), m.EmissiveTexture),
             AlphaCutout = c.TryGetProperty("alpha_cutout", out var ac) ? ac.GetBoolean() : m.AlphaCutout,
             AlphaThreshold = OptFloat(c, "alpha_threshold") ?? m.AlphaThreshold,
             DoubleSided = c.TryGetProperty("double_sided", out var ds) ? ds.GetBoolean() : m.DoubleSided,

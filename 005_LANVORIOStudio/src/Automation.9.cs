@@ -23,6 +23,9 @@ internal sealed partial class Automation : IDisposable
     private async Task<object> Sounds(StudioSession s, string op, JsonElement c)
     {
         var library = s.CustomSounds;
+        // The sound the command names by "id".
+        CustomSoundInfo Sound(StudioSession s) => s.CustomSounds.Get(Str(c, "id") ?? throw new ArgumentException("id is required (api.sounds.list names the sounds)."))
+            ?? throw new KeyNotFoundException($"No sound {Str(c, "id")}.");
         switch (op)
         {
             case "api.sounds.list":

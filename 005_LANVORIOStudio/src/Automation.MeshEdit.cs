@@ -258,7 +258,7 @@ internal sealed partial class Automation
                         Coordinates.GameToView(camera), inverse))
                     : EditablePart.Unit(MeshSelection.Flatten(faces).Aggregate(
                         Vector3.Zero, (sum, x) => sum +
-                            mesh.Parts[x.Part].FaceCross(x.Face) *
+                            mesh.Parts[x.Part].FaceCross(x.Index) *
                             mesh.Parts[x.Part].WindingSign()));
                 // Crossing the world up with the direction gives a horizontal axis; when
                 // projecting straight up or down it falls back to local Z.

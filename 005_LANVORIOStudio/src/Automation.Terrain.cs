@@ -23,10 +23,10 @@ internal sealed partial class Automation : IDisposable
         {
             case "api.terrain.drag":
             {
-                var from = Vec2(c, "from")
+                var from = Pair(c, "from")
                     ?? throw new ArgumentException("from: [x, y] viewport pixel");
                 // Without "to" the drag stays on the start pixel for its whole duration.
-                var to = Vec2(c, "to") ?? from;
+                var to = Pair(c, "to") ?? from;
                 var seconds = (float)(OptFloat(c, "seconds") ?? 1.0);
                 var alt = c.TryGetProperty("alt", out var a) && a.GetBoolean();
                 // Each shot is [seconds, path]. Sorting by time lets the loop check only the head

@@ -1,3 +1,6 @@
+using LANVORIO.Studio.Viewport;
+using Microsoft.UI.Xaml;
+
 namespace LANVORIO.Studio;
 
 /// <summary>The AI bridge (the automation pipe agents drive the Studio through) and the AI agents window.</summary>
@@ -21,6 +24,9 @@ public sealed partial class MainWindow
 
     /// <summary>The AI agents window while it is open.</summary>
     internal McpWindow? McpWindow { get; private set; }
+
+    /// <summary>The VFX browser's hover preview while its card is shown (the bridge's api.fx.hover reads it).</summary>
+    internal EffectPreview? EffectHover => FxHoverCard?.Visibility == Visibility.Visible ? _effectHover : null;
 
     /// <summary>Starts listening on the pipe; the choice is kept for the next start.</summary>
     internal void StartBridge()

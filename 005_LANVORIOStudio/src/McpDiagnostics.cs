@@ -71,9 +71,9 @@ internal static class McpDiagnostics
         }
         else
         {
-            checks.Add(new Check(Loc.T("Server program"), server.UpdateAvailable ? Level.Warning : Level.Ok,
+            checks.Add(new Check(Loc.T("Server program"), server.Stale ? Level.Warning : Level.Ok,
                 Loc.F("{0} ({1} MB, {2:yyyy-MM-dd HH:mm}){3}", server.Stable, server.StableBytes / 1048576,
-                    server.StableDate, server.UpdateAvailable
+                    server.StableWritten, server.Stale
                         ? Loc.T(". This Studio build carries a newer one: update it.")
                         : ".")));
         }
@@ -85,9 +85,9 @@ internal static class McpDiagnostics
         else if (server.StableExists)
             checks.Add(new Check(Loc.T("Round trip"), Level.Info, Loc.T("Skipped: the bridge is not listening.")));
 
-        var connected = c.Clients.Where(x => x.State == McpRegistration.Registered)
+        var connected = c.Clients.Where(x => x.Registration == McpRegistration.Registered)
             .Select(x => x.Name).ToArray();
-        var other = c.Clients.Where(x => x.State == McpRegistration.OtherServer).ToArray();
+        var other = c.Clients.Where(x => x.Registration == McpRegistration.OtherPath).ToArray();
         if (other.Length > 0)
             checks.Add(new Check(Loc.T("AI clients"), Level.Warning,
                 string.Join(" ", other.Select(o => Loc.F("{0} runs another program ({1}): register it again.", o.Name, o.RegisteredCommand)))));

@@ -297,12 +297,12 @@ public sealed partial class McpWindow : Window
     {
         McpServerFiles files = _server;
         // Size is in whole megabytes, truncated: 5 600 000 bytes shows as 5 MB.
-        ServerPath.Text = files.Stable + (files.StableExists ? Loc.F("   ·   {0} MB, {1:yyyy-MM-dd HH:mm}", files.StableBytes / (1024 * 1024), files.StableDate) : "");
-        (string key, string text) chip = !files.StableExists ? ("DangerSoftBrush", Loc.T("Not installed")) : files.UpdateAvailable ? ("AccentSoftBrush", Loc.T("Update available")) : ("TileBackgroundBrush", Loc.T("Up to date"));
+        ServerPath.Text = files.Stable + (files.StableExists ? Loc.F("   ·   {0} MB, {1:yyyy-MM-dd HH:mm}", files.StableBytes / (1024 * 1024), files.StableWritten) : "");
+        (string key, string text) chip = !files.StableExists ? ("DangerSoftBrush", Loc.T("Not installed")) : files.Stale ? ("AccentSoftBrush", Loc.T("Update available")) : ("TileBackgroundBrush", Loc.T("Up to date"));
         // A missing program takes precedence over an available update.
         ServerChip.Background = Brush(chip.key);
         ServerChipText.Text = chip.text;
-        ServerUpdateButton.Visibility = !files.StableExists || files.UpdateAvailable ? Visibility.Visible : Visibility.Collapsed;
+        ServerUpdateButton.Visibility = !files.StableExists || files.Stale ? Visibility.Visible : Visibility.Collapsed;
         ServerUpdateButton.Content = files.StableExists ? Loc.T("Update") : Loc.T("Install");
         GenericCommand.Text = files.Stable;
         GenericJson.Text = McpClientSetup.GenericJson(files.Stable);
@@ -365,20 +365,20 @@ public sealed partial class McpWindow : Window
     }
 
     /// <summary>
-    /// The default arm covers NotFound and any other value.
+    /// The default arm covers NotInstalled and any other value.
     /// </summary>
     static (string Key, string Text, string Glyph) StateLook(McpRegistration state) => state switch
     {
         McpRegistration.Registered => ("SuccessBrush", Loc.T("Connected"), "\uE73E"),
-        McpRegistration.Foreign => ("WarningBrush", Loc.T("Other program"), "\uE7BA"),
-        McpRegistration.Missing => ("AccentBrush", Loc.T("Not connected"), "\uE710"),
+        McpRegistration.OtherPath => ("WarningBrush", Loc.T("Other program"), "\uE7BA"),
+        McpRegistration.NotRegistered => ("AccentBrush", Loc.T("Not connected"), "\uE710"),
         _ => ("TextTertiaryBrush", Loc.T("Not installed"), "\uE711"),
     };
 
     /// <summary>Compact client state shown at the head of the setup page.</summary>
     static Border Chip(McpClientState client)
     {
-        (string key, string text, string glyph) = StateLook(client.State);
+        (string key, string text, string glyph) = StateLook(client.Registration);
         StackPanel body = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
         body.Children.Add(new FontIcon { Glyph = glyph, FontSize = 11, Foreground = Brush(key) });
         body.Children.Add(new TextBlock { Text = client.Name, FontSize = 12 });
@@ -388,7 +388,7 @@ public sealed partial class McpWindow : Window
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(10, 4, 10, 4),
             Child = body,
-            Opacity = client.State == McpRegistration.NotFound ? 0.55 : 1,
+            Opacity = client.Registration == McpRegistration.NotInstalled ? 0.55 : 1,
         };
         ToolTipService.SetToolTip(chip, client.Name + ": " + text.ToLowerInvariant());
         return chip;
@@ -396,7 +396,7 @@ public sealed partial class McpWindow : Window
 
     Border ClientCard(McpClientState client)
     {
-        (string key, string text, string glyph) = StateLook(client.State);
+        (string key, string text, string glyph) = StateLook(client.Registration);
         Grid grid = new() { ColumnSpacing = 16, RowSpacing = 6 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -411,11 +411,11 @@ public sealed partial class McpWindow : Window
         left.Children.Add(head);
         left.Children.Add(new TextBlock
         {
-            Text = client.State switch
+            Text = client.Registration switch
             {
-                McpRegistration.Registered => Loc.F("Runs {0}. {1}", client.RegisteredCommand, client.Restart),
-                McpRegistration.Foreign => Loc.F("Registered with another program: {0}. Update it to use this one.", client.RegisteredCommand),
-                McpRegistration.Missing => client.CanEdit ? Loc.T("Installed on this PC, not connected yet.") : Loc.T("Installed, but its command line was not found: paste the command below by hand."),
+                McpRegistration.Registered => Loc.F("Runs {0}. {1}", client.RegisteredCommand, client.RestartHint),
+                McpRegistration.OtherPath => Loc.F("Registered with another program: {0}. Update it to use this one.", client.RegisteredCommand),
+                McpRegistration.NotRegistered => client.CanRegister ? Loc.T("Installed on this PC, not connected yet.") : Loc.T("Installed, but its command line was not found: paste the command below by hand."),
                 _ => Loc.T("Not found on this PC."),
             },
             Style = (Style)Application.Current.Resources["CaptionStyle"],
@@ -424,31 +424,31 @@ public sealed partial class McpWindow : Window
         grid.Children.Add(left);
 
         StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Top };
-        if (client.CanEdit && client.State != McpRegistration.Registered)
+        if (client.CanRegister && client.Registration != McpRegistration.Registered)
         {
-            Button connect = new() { Content = client.State == McpRegistration.Foreign ? Loc.T("Update") : Loc.T("Connect"), Style = (Style)Application.Current.Resources["AccentButtonStyle"], MinWidth = 96 };
+            Button connect = new() { Content = client.Registration == McpRegistration.OtherPath ? Loc.T("Update") : Loc.T("Connect"), Style = (Style)Application.Current.Resources["AccentButtonStyle"], MinWidth = 96 };
             // The handler keeps this card's snapshot of the client. RefreshSetup after each action
             // rebuilds the cards with fresh states.
             connect.Click += async (_, _) => await ClientAction(client, register: true);
             buttons.Children.Add(connect);
         }
-        // Reads as CanEdit && (State is Registered or Foreign), because `or` binds to State alone.
+        // Reads as CanRegister && (Registration is Registered or OtherPath), because `or` binds to Registration alone.
         // Disconnect appears for editable clients that point at this server or at another program.
-        if (client.CanEdit && client.State is McpRegistration.Registered or McpRegistration.Foreign)
+        if (client.CanRegister && client.Registration is McpRegistration.Registered or McpRegistration.OtherPath)
         {
             Button disconnect = new() { Content = Loc.T("Disconnect") };
             disconnect.Click += async (_, _) => await ClientAction(client, register: false);
             buttons.Children.Add(disconnect);
         }
         Button copy = new() { Content = new FontIcon { Glyph = "\uE8C8", FontSize = 14 } };
-        ToolTipService.SetToolTip(copy, client.Kind is McpClientKind.GenericJson ? Loc.T("Copy the command") : Loc.T("Copy the configuration to paste by hand"));
+        ToolTipService.SetToolTip(copy, Loc.T("Copy the configuration to paste by hand"));
         copy.Click += (_, _) =>
         {
             Copy(client.Snippet);
             StatusLine.Text = Loc.F("{0}: copied to the clipboard.", client.Name);
         };
         buttons.Children.Add(copy);
-        if (File.Exists(client.ConfigPath) && client.Kind is not McpClientKind.GenericJson)
+        if (File.Exists(client.ConfigPath))
         {
             Button show = new() { Content = new FontIcon { Glyph = "\uE838", FontSize = 14 } };
             ToolTipService.SetToolTip(show, Loc.T("Show the configuration file"));
@@ -459,7 +459,7 @@ public sealed partial class McpWindow : Window
         grid.Children.Add(buttons);
 
         // Clients not found on this PC are dimmed here and on their chips.
-        return new Border { Style = (Style)Root.Resources["PanelStyle"], Child = grid, Opacity = client.State == McpRegistration.NotFound ? 0.6 : 1 };
+        return new Border { Style = (Style)Root.Resources["PanelStyle"], Child = grid, Opacity = client.Registration == McpRegistration.NotInstalled ? 0.6 : 1 };
     }
 
     async Task ClientAction(McpClientState client, bool register)
@@ -500,7 +500,7 @@ public sealed partial class McpWindow : Window
             McpEnvironment environment = _environment;
             string server = _server.Stable;
             string result = await Task.Run(() => register ? McpClientSetup.Register(client.Kind, environment, server) : McpClientSetup.Unregister(client.Kind, environment));
-            StatusLine.Text = client.Name + ": " + result + (register ? " " + client.Restart : "");
+            StatusLine.Text = client.Name + ": " + result + (register ? " " + client.RestartHint : "");
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException or TimeoutException)
         {
@@ -808,10 +808,10 @@ public sealed partial class McpWindow : Window
         StringBuilder text = new();
         // The state name is lowercased, and a stopped bridge reads "off" whatever its record says.
         text.AppendLine($"LANVORIO Studio {Brand.BuildLabel} · AI bridge {(_main.BridgeRunning ? _main.Bridge.State.ToString().ToLowerInvariant() : "off")} on pipe {_main.BridgePipe} · {_main.Bridge.Requests} commands, {_main.Bridge.Errors} failed");
-        text.AppendLine($"Server program: {_server.Stable} ({(_server.StableExists ? $"{_server.StableBytes:N0} bytes, {_server.StableDate:yyyy-MM-dd HH:mm}" : "missing")}{(_server.UpdateAvailable ? ", update available" : "")})");
+        text.AppendLine($"Server program: {_server.Stable} ({(_server.StableExists ? $"{_server.StableBytes:N0} bytes, {_server.StableWritten:yyyy-MM-dd HH:mm}" : "missing")}{(_server.Stale ? ", update available" : "")})");
         foreach (McpClientState client in _clients)
         {
-            text.AppendLine($"{client.Name}: {client.State}{(client.RegisteredCommand is not null ? " → " + client.RegisteredCommand : "")}");
+            text.AppendLine($"{client.Name}: {client.Registration}{(client.RegisteredCommand is not null ? " → " + client.RegisteredCommand : "")}");
         }
         if (_checks.Count > 0)
         {
@@ -867,8 +867,8 @@ public sealed partial class McpWindow : Window
             bridge = BridgeTitle.Text,
             calls = _main.Bridge.Requests,
             busy = _busy,
-            server = new { path = _server.Stable, installed = _server.StableExists, update_available = _server.UpdateAvailable, bundled = _server.Bundled },
-            clients = _clients.Select(c => new { name = c.Name, state = c.State.ToString(), command = c.RegisteredCommand }).ToArray(),
+            server = new { path = _server.Stable, installed = _server.StableExists, update_available = _server.Stale, bundled = _server.Bundled },
+            clients = _clients.Select(c => new { name = c.Name, state = c.Registration.ToString(), command = c.RegisteredCommand }).ToArray(),
             checks = _checks.Select(c => new { title = c.Title, level = c.Level.ToString(), detail = c.Detail }).ToArray(),
             activity = _main.Bridge.Entries().Take(8).Select(e => $"{e.Client} {e.Op} {(e.Ok ? "ok" : "failed")}").ToArray(),
         };
