@@ -19,8 +19,8 @@ internal sealed partial class StudioSession
         ulong CookedSector, ImmutableArray<int> Disabled);
 
     private Task<(List<DebugLine>, List<DebugTriangle>, bool)>? _collisionBuild;
-    private (int X, int Y, int Z, long Revision, long Selection, float Range, bool Game, bool Project, int Heading, long Display) _collisionKey;
-    private (int X, int Y, int Z, long Revision, long Selection, float Range, bool Game, bool Project, int Heading, long Display) _collisionBuildKey;
+    private (int X, int Y, int Z, long Revision, long Selection, long Assets, float Range, bool Game, bool Project, int Heading, long Display) _collisionKey;
+    private (int X, int Y, int Z, long Revision, long Selection, long Assets, float Range, bool Game, bool Project, int Heading, long Display) _collisionBuildKey;
 
     /// <summary>The collision actors within CollisionRange of the eye: the game's as the project
     /// edits them (deleted ones left out) and the project's, each behind its own toggle; hidden
@@ -76,7 +76,8 @@ internal sealed partial class StudioSession
         var eye = Coordinates.ViewToGame(Camera.Eye);
         // The eye is quantised to 2 m cells, as for the occluders.
         var wanted = (X: (int)MathF.Floor(eye.X / 2), Y: (int)MathF.Floor(eye.Y / 2), Z: (int)MathF.Floor(eye.Z / 2),
-            Revision: Document.Revision, Selection: SelectionVersion, Range: CollisionRange, Game: ShowGameCollision,
+            // Road meshes built since come in with the assets.
+            Revision: Document.Revision, Selection: SelectionVersion, Assets: _assetsVersion, Range: CollisionRange, Game: ShowGameCollision,
             Project: ShowProjectCollision, Heading: Heading(_collisionCapped), Display: LayerDisplayVersion);
         if (_collisionBuild is { IsCompleted: true } finished)
         {
@@ -101,6 +102,13 @@ internal sealed partial class StudioSession
             var heading = Coordinates.ViewToGame(Camera.Eye + Camera.Forward) - eye;
             var items = CollisionItems(eye).Where(i => !_selectionSet.Contains(i.Id))
                 .Select(i => (Rank: Rank(i.Transform.Position, eye, heading), Item: i)).ToList();
+            // The project's roads bring collision of their own: boxes over each bent segment.
+            var roads = new List<(Vector3 Place, MeshAsset Mesh, ImmutableArray<Matrix4x4> Frames)>();
+            if (ShowProjectCollision)
+                foreach (var road in _roadMeshes.Values)
+                    if (road is { Road.IsCable: false })
+                        foreach (var (_, mesh, place, frames) in road.Segments)
+                            if (Vector3.DistanceSquared(place, eye) <= CollisionRange * CollisionRange) roads.Add((place, mesh, frames));
             var hidden = HiddenCollisionPresets.ToHashSet(StringComparer.Ordinal);
             var faded = FadeUnselected && Layer == EditLayer.Collision && _selectionSet.Count > 0;
             var lines = _collisionSpare;
@@ -109,13 +117,20 @@ internal sealed partial class StudioSession
             {
                 lines.Clear();
                 var fills = new List<DebugTriangle>();
+                var (alpha, dim) = faded ? (FadedAlpha, 0.30f) : (FillAlpha, 0.9f);
                 // The nearest actors in view come first, so a capped overlay keeps them.
                 items.Sort((a, b) => a.Rank.CompareTo(b.Rank));
                 foreach (var (_, item) in items)
                 {
                     if (lines.Count >= MaximumOccluderLines) return (lines, fills, true);
-                    AddCollisionActor(lines, fills, item.Transform, item.Shapes, item.CookedSector, null, item.Disabled,
-                        faded ? FadedAlpha : FillAlpha, faded ? 0.30f : 0.9f, eye, hidden);
+                    AddCollisionActor(lines, fills, item.Transform, item.Shapes, item.CookedSector, null, item.Disabled, alpha, dim, eye, hidden);
+                }
+                foreach (var (place, mesh, frames) in roads)
+                {
+                    if (lines.Count >= MaximumOccluderLines) return (lines, fills, true);
+                    // Worked out once per bent mesh and kept with it.
+                    var shapes = RoadShapeCache.GetValue(mesh, m => new RoadShapeSet(RoadCollision.Shapes(m, frames))).Shapes;
+                    AddCollisionActor(lines, fills, PlacementTransform.Identity with { Position = place }, shapes, 0, ProjectCollision, [], alpha, dim, eye, hidden);
                 }
                 return (lines, fills, false);
             });
