@@ -79,7 +79,11 @@ internal sealed class AssetPreview : IDisposable
         CompositionTarget.Rendering += OnRendering;
     }
 
-    private void Attach() => SwapChainPanels.Set(_panel, _renderer.SwapChain!.NativePointer);
+    // A renderer with no device (the stand-in) has no swap chain to show.
+    private void Attach()
+    {
+        if (_renderer.SwapChain is { } chain) SwapChainPanels.Set(_panel, chain.NativePointer);
+    }
 
     public async void Show(GameArchiveIndex index, ArchiveResource resource)
     {
@@ -267,7 +271,7 @@ internal sealed class AssetPreview : IDisposable
             {
                 _renderer.Resize(width, height);
                 // The panel shows the buffer in DIPs; scale it back by the composition scale.
-                using var matrix = _renderer.SwapChain!.QueryInterfaceOrNull<IDXGISwapChain2>();
+                using var matrix = _renderer.SwapChain?.QueryInterfaceOrNull<IDXGISwapChain2>();
                 matrix?.MatrixTransform = new Matrix3x2(1 / scale, 0, 0, 1 / scaleY, 0, 0);
             }
             if (!_dragging && _mesh != null)

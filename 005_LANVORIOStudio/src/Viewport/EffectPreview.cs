@@ -62,7 +62,8 @@ internal sealed class EffectPreview : IDisposable
         _renderer.ParticleMeshSource = async hash => index.Find(hash) is null
             ? null
             : await index.ReadMeshConcurrentAsync(hash);
-        SwapChainPanels.Set(_panel, _renderer.SwapChain.NativePointer);
+        // A renderer with no device (the stand-in) has no swap chain to show.
+        if (_renderer.SwapChain is { } chain) SwapChainPanels.Set(_panel, chain.NativePointer);
 
         _panel.PointerPressed += (_, e) =>
         {
@@ -314,7 +315,7 @@ internal sealed class EffectPreview : IDisposable
             _renderer.Resize(width, height);
             // Not every swap chain exposes IDXGISwapChain2, so without it no scale transform is
             // set. Example: a scale of 1.5 makes a 400-wide panel 600 pixels, drawn back at 1/1.5.
-            using var sized = ((SharpGen.Runtime.ComObject)_renderer.SwapChain).QueryInterfaceOrNull<IDXGISwapChain2>();
+            using var sized = _renderer.SwapChain?.QueryInterfaceOrNull<IDXGISwapChain2>();
             if (sized is not null)
                 sized.MatrixTransform = new Matrix3x2(1f / scaleX, 0, 0, 1f / scaleY, 0, 0);
         }
