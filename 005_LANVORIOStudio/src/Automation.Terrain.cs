@@ -63,9 +63,10 @@ internal sealed partial class Automation : IDisposable
                     {
                         Capture(_window, shots[0].Item2);
                         shots.RemoveAt(0);
-                        // Records which cells had been edited at the moment of that shot.
+                        // Records which cells had been edited at the moment of that shot, with the
+                        // layer the brush paints.
                         shotsTaken.Add(sculptor.EditedCells.Select(cell =>
-                            (object)new { cell = cell.ToString(), name = s.TerrainLayerName(cell.Layer) }).ToArray());
+                            (object)new { cell = cell.ToString(), name = s.TerrainLayerName(s.TerrainBrush.Layer) }).ToArray());
                     }
                 }
                 // The last tick can stop short of the end, so the pointer is set exactly on "to"

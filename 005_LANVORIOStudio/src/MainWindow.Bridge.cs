@@ -28,21 +28,14 @@ public sealed partial class MainWindow
     /// <summary>The VFX browser's hover preview while its card is shown (the bridge's api.fx.hover reads it).</summary>
     internal EffectPreview? EffectHover => FxHoverCard?.Visibility == Visibility.Visible ? _effectHover : null;
 
-    /// <summary>Starts listening on the pipe; the choice is kept for the next start.</summary>
-    internal void StartBridge()
-    {
-        _automation ??= new Automation(BridgePipe, this, Bridge);
-        Settings.AiBridge = true;
-        Settings.Save();
-    }
+    /// <summary>Starts listening on the pipe.</summary>
+    internal void StartBridge() => _automation ??= new Automation(BridgePipe, this, Bridge);
 
     /// <summary>Stops the pipe: agents' commands fail until it is started again.</summary>
     internal void StopBridge()
     {
         _automation?.Dispose();
         _automation = null;
-        Settings.AiBridge = false;
-        Settings.Save();
     }
 
     /// <summary>Stops the bridge and starts it again after <paramref name="milliseconds"/>, as a
