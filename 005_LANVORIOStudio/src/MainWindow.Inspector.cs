@@ -57,8 +57,8 @@ public sealed partial class MainWindow
 
         var palette = Parts.Wire(this, 446, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 });
         foreach (var (label, fill) in ProjectOutliner.Palette)
-            palette.Children.Add(Swatch(Parts.BrushOf(fill)!, fill, label));
-        palette.Children.Add(Swatch(Parts.Resource<Brush>("TileBackgroundBrush"), null, "No colour"));
+            palette.Children.Add(ColourSwatch(Parts.BrushOf(fill)!, fill, label));
+        palette.Children.Add(ColourSwatch(Parts.Resource<Brush>("TileBackgroundBrush"), null, "No colour"));
         var colour = Parts.Wire(this, 441, new Button
         {
             Content = Parts.Wire(this, 444, new Ellipse { Width = 14, Height = 14, Stroke = Parts.Resource<Brush>("TextSecondaryBrush") }),
@@ -104,7 +104,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>A colour swatch of the outliner palette; the colour is set on the whole selection.</summary>
-    private Button Swatch(Brush fill, string? color, string label)
+    private Button ColourSwatch(Brush fill, string? color, string label)
     {
         var swatch = new Button { Width = 24, Height = 24, Padding = new Thickness(0), Background = fill, Tag = color };
         ToolTipService.SetToolTip(swatch, Loc.T(label));
@@ -388,9 +388,9 @@ public sealed partial class MainWindow
             DoorSettings door = p.Door ?? new DoorSettings();
             DoorDecorativeNote.Visibility = Parts.Shown(door.Decorative);
             DoorBehaviour.Visibility = Parts.Shown(!door.Decorative);
-            Pick(DoorTypeBox, door.DoorType);
-            Pick(DoorStateBox, door.InitialState);
-            Pick(DoorOpeningBox, door.Opening);
+            PickTagged(DoorTypeBox, door.DoorType);
+            PickTagged(DoorStateBox, door.InitialState);
+            PickTagged(DoorOpeningBox, door.Opening);
             DoorSpeedBox.Value = door.OpeningSpeed;
             DoorDelayBox.Value = door.CloseDelay;
             DoorAutoCloseBox.IsChecked = door.ClosesAutomatically;
@@ -406,7 +406,8 @@ public sealed partial class MainWindow
         if (kind == ElementKind.Sound)
         {
             SoundEventName.Text = p.SoundEvent.Length > 0 ? p.SoundEvent : p.Resource;
-            SoundEventDetail.Text = Loc.F("A copy of the game's emitter {0}", o.Element?.Template is null ? o.Name ?? "" : Loc.T("it was made from"));
+            SoundEventDetail.Text = o.Element is null ? Loc.T("A sound of the game: editing it makes a project copy that replaces it.")
+                : Loc.T("A copy of a game sound emitter, playing the same event.");
             SoundRadiusBox.Value = p.Radius;
         }
         if (kind == ElementKind.CustomSound)
@@ -439,7 +440,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private static void Pick(ComboBox box, string value) =>
+    private static void PickTagged(ComboBox box, string value) =>
         box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == value);
 
     /// <summary>Lists an entity's appearances in the door editor; the facts load in the background.</summary>
@@ -519,7 +520,7 @@ public sealed partial class MainWindow
         InspectorFolderMenu.Items.Add(new MenuFlyoutSeparator());
         InspectorFolderMenu.Items.Add(Parts.MenuItem("New folder with the selection…", async (_, _) =>
         {
-            if (await Parts.AskText(Content.XamlRoot, "New folder", Loc.T("Folder"), "Create") is { } name)
+            if (await Parts.AskText(this, "New folder", Loc.T("Folder"), "Create") is { } name)
                 s.NewFolder(name, s.ActiveFolder, ids);
         }, glyph: "\uE8F4"));
     }

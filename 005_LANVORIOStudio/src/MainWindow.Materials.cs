@@ -96,11 +96,11 @@ public sealed partial class MainWindow
         menu.Items.Add(Parts.MenuItem("End the try-on", (_, _) => s.EndTrial(this), glyph: "\uE711"));
         menu.Items.Add(Parts.MenuItem("Rename…", async (_, _) =>
         {
-            if (await Parts.AskText(Content.XamlRoot, "Rename material", asset.Name, "Rename") is { } name) s.SaveBankMaterial(asset with { Name = name });
+            if (await Parts.AskText(this, "Rename material", asset.Name, "Rename") is { } name) s.SaveBankMaterial(asset with { Name = name });
         }, glyph: "\uE8AC"));
         menu.Items.Add(Parts.MenuItem("Delete from the bank", async (_, _) =>
         {
-            if (await Parts.AskYes(Content.XamlRoot, "Delete material", Loc.F("Delete {0} from the bank? Meshes already wearing it keep their copy.", asset.Name), "Delete"))
+            if (await Parts.AskYes(this, "Delete material", Loc.F("Delete {0} from the bank? Meshes already wearing it keep their copy.", asset.Name), "Delete"))
                 s.DeleteBankMaterial(asset.Id);
         }, glyph: "\uE74D"));
         menu.ShowAt(_materialBankGrid, e.GetPosition(_materialBankGrid));

@@ -231,17 +231,17 @@ public sealed partial class MainWindow
         return row;
     }
 
-    private static OutlinerRow? RowOf(object sender) => (sender as FrameworkElement)?.Tag as OutlinerRow;
+    private static OutlinerRow? OutlinerRowOf(object sender) => (sender as FrameworkElement)?.Tag as OutlinerRow;
 
     /// <summary>A plain click selects the object (a folder becomes the active folder), Ctrl adds or removes, Shift selects the run from the last click.</summary>
     private void OnOutlinerRowTapped(object sender, TappedRoutedEventArgs e)
     {
-        if (RowOf(sender) is not { } row) return;
-        OutlinerClick(row, Down(VirtualKey.Control), Down(VirtualKey.Shift));
+        if (OutlinerRowOf(sender) is not { } row) return;
+        OutlinerClick(row, KeyHeld(VirtualKey.Control), KeyHeld(VirtualKey.Shift));
         OutlinerList.Focus(FocusState.Pointer);
     }
 
-    private static bool Down(VirtualKey key) =>
+    private static bool KeyHeld(VirtualKey key) =>
         Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(key).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
 
     private void OutlinerClick(OutlinerRow row, bool control, bool shift)
@@ -270,7 +270,7 @@ public sealed partial class MainWindow
 
     private void OnOutlinerRowDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
     {
-        if (RowOf(sender) is not { } row || Controller?.Session is not { } s) return;
+        if (OutlinerRowOf(sender) is not { } row || Controller?.Session is not { } s) return;
         e.Handled = true;
         if (row.Folder) ToggleOutlinerFolder(row.Id);
         else
@@ -288,7 +288,7 @@ public sealed partial class MainWindow
 
     private void OnOutlinerChevron(object sender, RoutedEventArgs e)
     {
-        if (RowOf(sender) is { } row) ToggleOutlinerFolder(row.Id);
+        if (OutlinerRowOf(sender) is { } row) ToggleOutlinerFolder(row.Id);
     }
 
     /// <summary>The ids a row's eye or lock acts on: the selection when the row is part of it, else the row.</summary>
@@ -298,21 +298,21 @@ public sealed partial class MainWindow
 
     private void OnOutlinerEye(object sender, RoutedEventArgs e)
     {
-        if (RowOf(sender) is not { } row || Controller?.Session is not { } s) return;
+        if (OutlinerRowOf(sender) is not { } row || Controller?.Session is not { } s) return;
         var (objects, folders) = OutlinerTargets(s, row);
         s.SetHidden(objects, folders, !row.Hidden);
     }
 
     private void OnOutlinerLock(object sender, RoutedEventArgs e)
     {
-        if (RowOf(sender) is not { } row || Controller?.Session is not { } s) return;
+        if (OutlinerRowOf(sender) is not { } row || Controller?.Session is not { } s) return;
         var (objects, folders) = OutlinerTargets(s, row);
         s.SetLocked(objects, folders, !row.Locked);
     }
 
     private void OnOutlinerRowRightTapped(object sender, RightTappedRoutedEventArgs e)
     {
-        if (RowOf(sender) is not { } row || Controller?.Session is not { } s) return;
+        if (OutlinerRowOf(sender) is not { } row || Controller?.Session is not { } s) return;
         e.Handled = true;
         if (!row.Folder && !s.IsSelected(row.Id)) s.Select(row.Id);
         var (objects, folders) = OutlinerTargets(s, row);
@@ -325,7 +325,7 @@ public sealed partial class MainWindow
             menu.Items.Add(Parts.MenuItem("Delete folder (keep its objects)", (_, _) => s.DeleteFolder(row.Id, false), glyph: "\uE74D"));
             menu.Items.Add(Parts.MenuItem("Delete folder and its objects", async (_, _) =>
             {
-                if (await Parts.AskYes(Content.XamlRoot, "Delete folder", Loc.F("Delete {0} and the {1} objects in it?", row.Name, s.ObjectsIn(row.Id).Count), "Delete"))
+                if (await Parts.AskYes(this, "Delete folder", Loc.F("Delete {0} and the {1} objects in it?", row.Name, s.ObjectsIn(row.Id).Count), "Delete"))
                     s.DeleteFolder(row.Id, true);
             }, glyph: "\uE74D"));
         }
@@ -410,7 +410,7 @@ public sealed partial class MainWindow
     private void OnOutlinerKey(object sender, KeyRoutedEventArgs e)
     {
         if (_outlinerRenaming is not null) return;
-        e.Handled = OutlinerKey(e.Key, Down(VirtualKey.Control), Down(VirtualKey.Shift));
+        e.Handled = OutlinerKey(e.Key, KeyHeld(VirtualKey.Control), KeyHeld(VirtualKey.Shift));
     }
 
     private bool OutlinerKey(VirtualKey key, bool control, bool shift)
@@ -509,7 +509,7 @@ public sealed partial class MainWindow
 
     private void OnOutlinerRowDragOver(object sender, DragEventArgs e)
     {
-        if (_outlinerDragged is null || RowOf(sender) is not { } row) return;
+        if (_outlinerDragged is null || OutlinerRowOf(sender) is not { } row) return;
         e.Handled = true;
         e.AcceptedOperation = DataPackageOperation.Move;
         e.DragUIOverride.Caption = row.Folder ? Loc.F("Into {0}", row.Name) : Loc.F("Before {0}", row.Name);
@@ -522,7 +522,7 @@ public sealed partial class MainWindow
     /// <summary>Dropped on a folder: into it. Dropped on an object: into its folder, just before it.</summary>
     private void OnOutlinerRowDrop(object sender, DragEventArgs e)
     {
-        if (_outlinerDragged is null || RowOf(sender) is not { } row || Controller?.Session is not { } s) return;
+        if (_outlinerDragged is null || OutlinerRowOf(sender) is not { } row || Controller?.Session is not { } s) return;
         e.Handled = true;
         ((Grid)sender).BorderThickness = new Thickness(0);
         OutlinerDrop(s, _outlinerDragged, row);

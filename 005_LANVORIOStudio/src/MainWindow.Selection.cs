@@ -162,6 +162,7 @@ public sealed partial class MainWindow
     {
         if (Controller?.Session.SelectedId is not { } id) return;
         if (BeginOutlinerRename(id)) return;
+        ShowTab("Inspector");
         InspectorNameBox.Focus(FocusState.Programmatic);
         InspectorNameBox.SelectAll();
     }
@@ -175,7 +176,7 @@ public sealed partial class MainWindow
             return;
         }
         string initial = s.Selected is { } primary ? primary.Name ?? Loc.T("Prefab") : Loc.T("Prefab");
-        if (await Parts.AskText(Content.XamlRoot, "Save as prefab", initial, "Save") is { } name)
+        if (await Parts.AskText(this, "Save as prefab", initial, "Save") is { } name)
             await SavePrefab(name);
     }
 
