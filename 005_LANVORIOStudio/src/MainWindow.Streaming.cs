@@ -152,6 +152,12 @@ public sealed partial class MainWindow
             : Loc.T("The cache is no longer prepared in the background.");
     }
 
+    /// <summary>The pre-warm's menu item tells how far the cache worker is, or why it stopped.</summary>
+    private static string PreflightText(PreflightWorker worker) =>
+        worker.Running ? Loc.F("Prepare the cache in the background ({0}: {1:N0} of {2:N0} blocks)", worker.Phase, worker.SectorsDone, worker.SectorsTotal)
+        : worker.Error is { } error ? Loc.F("Prepare the cache in the background (stopped: {0})", error)
+        : Loc.T("Prepare the cache in the background");
+
     private void OnPrepareCity(object sender, RoutedEventArgs e)
     {
         if (Controller?.Session is not { } s)

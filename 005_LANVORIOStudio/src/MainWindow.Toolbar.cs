@@ -48,8 +48,9 @@ public sealed partial class MainWindow
         ToolTipService.SetToolTip(grip, Loc.T("Drag to move the toolbar; double-click to turn it"));
         grip.Dragged += (dx, dy) =>
         {
-            Settings.ToolbarX = (double.IsNaN(Settings.ToolbarX) ? Canvas.GetLeft(FloatingToolbar) : Settings.ToolbarX) + dx;
-            Settings.ToolbarY += dy;
+            // From where it is shown, which is kept inside the view, so a drag past an edge does not run away.
+            Settings.ToolbarX = Canvas.GetLeft(FloatingToolbar) + dx;
+            Settings.ToolbarY = Canvas.GetTop(FloatingToolbar) + dy;
             PlaceToolbar();
         };
         grip.DragCompleted += Settings.Save;

@@ -457,6 +457,8 @@ public sealed partial class MainWindow
         _viewTimer.Interval = TimeSpan.FromMilliseconds(100);
         UiDispatch.OnTick(_viewTimer, RefreshView);
         _viewTimer.Start();
+        // The controller is disposed when the window closes; nothing may read it after.
+        Closed += (_, _) => _viewTimer.Stop();
     }
 
     /// <summary>What the session takes from the settings and the window once it exists.</summary>
@@ -510,6 +512,7 @@ public sealed partial class MainWindow
             NavigationMenu.IsChecked = s.ShowNavigation;
             PlayEffectsMenu.IsChecked = s.PlayEffects;
             PreflightMenu.IsChecked = Settings.Preflight;
+            PreflightMenu.Text = PreflightText(s.Preflight);
             AlignPlacedMenu.IsChecked = Settings.AlignPlaced;
             BlenderKeysMenu.IsChecked = Settings.BlenderKeys == true;
             ShowIcons(s);
