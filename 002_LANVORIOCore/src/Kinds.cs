@@ -183,16 +183,10 @@ public enum TextureEncoding : byte
 /// Single-bit flags that can be combined; the ushort backing allows exactly these 16 bits.
 /// </summary>
 [Flags]
-public enum TrafficLaneFlags : ushort
+public enum TrafficLaneFlags : uint
 {
     // The names other parts use stand beside their twins, placed so that ToString still gives the Core name.
     None = 0,
-    // Names the lane data has no bit for: every bit is taken, so they stand for none.
-    Cycle = None,
-    Rail = None,
-    Restricted = None,
-    Clear = None,
-    Unknown = None,
     // The unnamed bits, by letter from the lowest.
     UnkA = FromRoadSpline,
     FromRoadSpline = 1,
@@ -220,4 +214,11 @@ public enum TrafficLaneFlags : ushort
     NoAIDriving = 8192,
     Highway = 16384,
     NoAutodrive = 32768,
+    // The editor's own lane classes, above the game's sixteen bits: the game's lane data has no bit
+    // for them, so they live in the project and are not exported.
+    Cycle = 1 << 16,
+    Rail = 1 << 17,
+    Restricted = 1 << 18,
+    Clear = 1 << 19,
+    Unknown = 1 << 20,
 }

@@ -370,7 +370,7 @@ internal sealed partial class StudioSession
         if (Traffic is null) { Error = Loc.T("The traffic lanes are still loading."); return null; }
 
         // The two-way flag is set only when a twin is drawn with the lane.
-        TrafficLaneFlags flags = (TrafficLaneFlags)((ushort)settings.Kind | (settings.BothWays ? (ushort)TrafficLaneFlags.TwoWayLanes : (ushort)0));
+        TrafficLaneFlags flags = (TrafficLaneFlags)((uint)settings.Kind | (settings.BothWays ? (uint)TrafficLaneFlags.TwoWayLanes : 0u));
         string key = TrafficKeys.NewLane();
         TrafficLaneState state = new(points.ToImmutableArray(), Math.Clamp(settings.Width, 0.2f, 40f), Math.Max((byte)1, settings.Speed), flags);
         Dictionary<string, TrafficLaneState> changes = new() { [key] = state };

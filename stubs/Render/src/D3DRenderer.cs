@@ -99,6 +99,9 @@ public sealed class D3DRenderer : IDisposable
     public float MaterialRange { get; set; }
     public int TextureLimit { get; set; }
     public int DecalDebug { get; set; }
+    /// <summary>Exposure offsets, in stops, of the particle effects and of the light gradients.</summary>
+    public float EffectExposure { get; set; }
+    public float LightGradientExposure { get; set; }
     public bool Atmosphere { get; set; } = true;
     public bool Wireframe { get; set; }
     public bool GameFaces { get; set; } = true;
