@@ -575,16 +575,16 @@ public sealed partial class MainWindow
     private void OnLightColorClosed(object sender, object e)
     {
         if (Controller?.Session.SelectedElementProperties is not { Kind: ElementKind.Light } p) return;
-        Vector3 color = Parts.VectorOf(LightColorPicker.Color);
+        // Closed without picking: nothing changes (the picker shows the colour as bytes, so compare those).
+        if (LightColorPicker.Color == Parts.ColorOf(p.Color)) return;
         // A picked colour replaces the temperature, as the bridge's element edit does.
-        if (color != p.Color || p.Temperature > 0) ApplyElement(p with { Color = color, Temperature = -1 }, "Light colour");
+        ApplyElement(p with { Color = Parts.VectorOf(LightColorPicker.Color), Temperature = -1 }, "Light colour");
     }
 
     private void OnDecalColorClosed(object sender, object e)
     {
         if (Controller?.Session.SelectedElementProperties is not { Kind: ElementKind.Decal } p) return;
-        Vector3 color = Parts.VectorOf(DecalColorPicker.Color);
-        if (color != p.Color) ApplyElement(p with { Color = color }, "Decal tint");
+        if (DecalColorPicker.Color != Parts.ColorOf(p.Color)) ApplyElement(p with { Color = Parts.VectorOf(DecalColorPicker.Color) }, "Decal tint");
     }
 
     /// <summary>The door settings as the door editor shows them.</summary>

@@ -237,6 +237,9 @@ public sealed partial class MainWindow
     private void OnOutlinerRowTapped(object sender, TappedRoutedEventArgs e)
     {
         if (OutlinerRowOf(sender) is not { } row) return;
+        // The chevron, eye and lock buttons do their own job: a tap on them does not select.
+        for (var element = e.OriginalSource as DependencyObject; element is not null && element != sender; element = VisualTreeHelper.GetParent(element))
+            if (element is ButtonBase or TextBox) return;
         OutlinerClick(row, KeyHeld(VirtualKey.Control), KeyHeld(VirtualKey.Shift));
         OutlinerList.Focus(FocusState.Pointer);
     }
@@ -532,10 +535,11 @@ public sealed partial class MainWindow
     {
         _outlinerDragged = null;
         ProjectOutliner outliner = s.Outliner;
-        string[] folders = [.. dragged.Where(outliner.Folders.ContainsKey).Where(f => target is null || !outliner.Subtree(f).Contains(target.Id))];
+        string? folder = target is null ? null : target.Folder ? target.Id : outliner.FolderOf(target.Id);
+        // A folder cannot go into itself or into one of its own folders.
+        string[] folders = [.. dragged.Where(outliner.Folders.ContainsKey).Where(f => folder is null || !outliner.Subtree(f).Contains(folder))];
         string[] objects = [.. dragged.Where(id => !outliner.Folders.ContainsKey(id))];
         if (objects.Length + folders.Length == 0) return;
-        string? folder = target is null ? null : target.Folder ? target.Id : outliner.FolderOf(target.Id);
         string? before = target is { Folder: false } && !objects.Contains(target.Id) ? target.Id : null;
         if (s.MoveInto(objects, folders, folder, before) && folder is not null) _outlinerExpanded.Add(folder);
     }
