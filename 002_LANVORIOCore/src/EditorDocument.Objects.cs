@@ -353,8 +353,7 @@ public sealed partial class EditorDocument
     /// disabled ones out).</summary>
     public void SetShapeEnabled(string id, int index, bool enabled)
     {
-        var scene = Editable(id);
-        if (scene.Original is not { IsCollisionActor: true } source) throw new InvalidOperationException($"{scene.Name} is not a game collision: edit its shapes instead.");
+        var (scene, source) = GameCollision(id);
         if (index < 0 || index >= scene.CollisionShapes.Length) throw new InvalidOperationException($"{scene.Name} has no shape {index}.");
         Commit(EditGame(Project, source, e =>
         {
@@ -367,13 +366,23 @@ public sealed partial class EditorDocument
     /// restores it); returns the new id.</summary>
     public string ReplaceWithCollision(string id, AuthoredCollision collision)
     {
-        var scene = Editable(id);
-        if (scene.Original is not { IsCollisionActor: true } source) throw new InvalidOperationException($"{scene.Name} is not a game collision.");
+        var (_, source) = GameCollision(id);
         var valid = (collision with { Replaces = [id] }).Validated() with { Transform = collision.Transform.Validated() };
         var project = EditGame(Project, source, e => e with { Deleted = true });
         project = With(project, c => c with { Collisions = c.Collisions.Add(valid.Id, valid) });
         Commit(Filed(project, [valid.Id], id), "Make collision editable");
         return valid.Id;
+    }
+
+    /// <summary>A game collision actor that is still there: it has no mesh, so it is never editable as an
+    /// object, yet its shapes can be switched off and it can be replaced.</summary>
+    private (ScenePlacement Scene, SourcePlacement Source) GameCollision(string id)
+    {
+        var scene = TryGetObject(id) ?? throw new InvalidOperationException("Unknown object: " + id);
+        if (scene.Deleted) throw new InvalidOperationException($"{scene.Name} was removed.");
+        if (scene.SourceMismatch) throw new InvalidOperationException(scene.Diagnostic);
+        return scene.Original is { IsCollisionActor: true } source ? (scene, source)
+            : throw new InvalidOperationException($"{scene.Name} is not a game collision: edit a project collision's shapes instead.");
     }
 
     /// <summary>Adds placements, elements and collisions, the project materials they wear (those the

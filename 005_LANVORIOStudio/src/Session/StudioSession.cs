@@ -40,7 +40,7 @@ internal sealed partial class StudioSession : IDisposable
         {
             // The object's matrix followed by the inverse pivot translation gives its transform
             // relative to the pivot, which is what lets the pivot land on the placement point.
-            var local = PlacementTransform.FromViewMatrix(o.Transform.ViewMatrix * inverse);
+            var local = PlacementTransform.FromGameMatrix(o.Transform.GameMatrix * inverse);
             if (o.IsCollision)
             {
                 // Disabled shapes are left out: the prefab is the state the designer is placing.
