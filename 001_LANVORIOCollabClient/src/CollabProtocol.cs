@@ -22,11 +22,17 @@ public sealed record SignInRequest(string Name);
 
 public sealed record AccountInfo(Guid AccountId, string DisplayName, string Token);
 
-public sealed record CreateSessionRequest(string Name, Guid? ProjectId = null, string? Password = null, string DefaultRole = "editor");
+/// <summary>A new session. Locked keeps out anyone not yet a member; a MaxParticipants of 0 sets no limit.</summary>
+public sealed record CreateSessionRequest(string Name, Guid? ProjectId = null, string? Password = null, string DefaultRole = "editor",
+    bool Locked = false, int MaxParticipants = 0);
+
+/// <summary>The owner's change to a session's settings: a null value stays as it is, an empty password removes it.</summary>
+public sealed record SessionSettingsRequest(string? DefaultRole = null, bool? Locked = null, int? MaxParticipants = null, string? Password = null);
 
 public sealed record JoinSessionRequest(string? Password);
 
-public sealed record SessionInfo(string Id, string Name, Guid? ProjectId, string YourRole, SnapshotInfo? Snapshot);
+public sealed record SessionInfo(string Id, string Name, Guid? ProjectId, string YourRole, SnapshotInfo? Snapshot,
+    string DefaultRole = "editor", bool Locked = false, int MaxParticipants = 0, bool HasPassword = false);
 
 public sealed record SnapshotInfo(long Seq, string ContentType, long Size);
 
@@ -39,6 +45,9 @@ public sealed record PresenceState(string ParticipantId, JsonElement Data);
 public sealed record RoleRequest(string Role);
 
 public sealed record KickRequest(bool Ban, string? Reason);
+
+/// <summary>An account banned from a session, which the owner can let back in.</summary>
+public sealed record BanInfo(Guid AccountId, string DisplayName);
 
 public sealed record ShareRequest(string Name);
 

@@ -61,6 +61,16 @@ public sealed class CollabClient : IDisposable
     public Task KickAsync(string code, Guid account, bool ban, string? reason, CancellationToken cancellation = default) =>
         SendAsync(HttpMethod.Post, $"api/sessions/{Uri.EscapeDataString(code)}/members/{account}/kick", new KickRequest(ban, reason), cancellation);
 
+    /// <summary>Change the session's settings (the owner only); the room is told through SessionUpdated.</summary>
+    public Task<SessionInfo> UpdateSessionAsync(string code, SessionSettingsRequest request, CancellationToken cancellation = default) =>
+        SendAsync<SessionInfo>(HttpMethod.Put, $"api/sessions/{Uri.EscapeDataString(code)}/settings", request, cancellation);
+
+    public Task<BanInfo[]> BansAsync(string code, CancellationToken cancellation = default) =>
+        SendAsync<BanInfo[]>(HttpMethod.Get, $"api/sessions/{Uri.EscapeDataString(code)}/bans", null, cancellation);
+
+    public Task UnbanAsync(string code, Guid account, CancellationToken cancellation = default) =>
+        SendAsync(HttpMethod.Delete, $"api/sessions/{Uri.EscapeDataString(code)}/bans/{account}", null, cancellation);
+
     public async Task<SnapshotInfo> UploadSnapshotAsync(string code, byte[] bytes, long seq, string contentType, CancellationToken cancellation = default)
     {
         var content = new ByteArrayContent(bytes);

@@ -35,8 +35,10 @@ internal sealed class Room(string id, CreateSessionRequest request)
     private const int SnapshotEvery = 50;
 
     public string Id { get; } = id;
-    public CreateSessionRequest Settings { get; } = request;
+    public CreateSessionRequest Settings { get; set; } = request;
     public Dictionary<Guid, string> Members { get; } = [];
+    /// <summary>The name each account had when it came in, so a ban can be listed by name.</summary>
+    public Dictionary<Guid, string> Names { get; } = [];
     public HashSet<Guid> Banned { get; } = [];
     public Dictionary<string, Connection> Live { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, LockInfo> Locks { get; } = new(StringComparer.Ordinal);
@@ -50,7 +52,17 @@ internal sealed class Room(string id, CreateSessionRequest request)
     private long _requestedAt;
     private long _chatId;
 
-    public SessionInfo Info(Guid account) => new(Id, Settings.Name, Settings.ProjectId, Members.GetValueOrDefault(account, "viewer"), Snapshot);
+    public SessionInfo Info(Guid account) => new(Id, Settings.Name, Settings.ProjectId, Members.GetValueOrDefault(account, "viewer"), Snapshot,
+        Settings.DefaultRole, Settings.Locked, Settings.MaxParticipants, Settings.Password is { Length: > 0 });
+
+    /// <summary>Tell every connection the session's new settings, each with its own role.</summary>
+    public void Updated()
+    {
+        foreach (Connection connection in Live.Values)
+        {
+            connection.Send(new SessionUpdated(Info(connection.Account.Id)));
+        }
+    }
 
     public void Broadcast(ServerMessage message, Connection? except = null)
     {

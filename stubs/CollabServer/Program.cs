@@ -75,6 +75,7 @@ public static class Program
 
                 var room = new Room(code, request);
                 room.Members[account.Id] = "owner";
+                room.Names[account.Id] = account.Name;
                 store.Sessions[code] = room;
                 return Json(room.Info(account.Id));
             });
@@ -92,12 +93,23 @@ public static class Program
 
                 if (!room.Members.ContainsKey(account.Id))
                 {
+                    if (room.Settings.Locked)
+                    {
+                        return Results.Text("The session is locked: no one new can join.", statusCode: 403);
+                    }
+
+                    if (room.Settings.MaxParticipants > 0 && room.Members.Count >= room.Settings.MaxParticipants)
+                    {
+                        return Results.Text("The session is full.", statusCode: 403);
+                    }
+
                     if (room.Settings.Password is { Length: > 0 } password && password != request?.Password)
                     {
                         return Results.Text("Wrong session password.", statusCode: 403);
                     }
 
                     room.Members[account.Id] = SessionRoles.CanEdit(room.Settings.DefaultRole) ? "editor" : "viewer";
+                    room.Names[account.Id] = account.Name;
                 }
 
                 return Json(room.Info(account.Id));
@@ -128,6 +140,34 @@ public static class Program
             store.Sessions.Remove(room.Id);
             return Results.NoContent();
         }));
+
+        app.MapPut("/api/sessions/{code}/settings", async (HttpContext context, string code) =>
+        {
+            SessionSettingsRequest? request = await context.Request.ReadFromJsonAsync<SessionSettingsRequest>(CollabProtocol.Json);
+            return InRoom(store, context, code, "owner", (account, room) =>
+            {
+                if (request is null || request.DefaultRole is not (null or "editor" or "viewer") || request.MaxParticipants < 0)
+                {
+                    return Results.Text("Those settings cannot be given.", statusCode: 400);
+                }
+
+                room.Settings = room.Settings with
+                {
+                    DefaultRole = request.DefaultRole ?? room.Settings.DefaultRole,
+                    Locked = request.Locked ?? room.Settings.Locked,
+                    MaxParticipants = request.MaxParticipants ?? room.Settings.MaxParticipants,
+                    Password = request.Password is null ? room.Settings.Password : request.Password.Length == 0 ? null : request.Password,
+                };
+                room.Updated();
+                return Json(room.Info(account.Id));
+            });
+        });
+
+        app.MapGet("/api/sessions/{code}/bans", (HttpContext context, string code) => InRoom(store, context, code, "owner", (account, room) =>
+            Json(room.Banned.Select(id => new BanInfo(id, room.Names.GetValueOrDefault(id, "Someone"))).ToList())));
+
+        app.MapDelete("/api/sessions/{code}/bans/{member:guid}", (HttpContext context, string code, Guid member) => InRoom(store, context, code, "owner", (account, room) =>
+            room.Banned.Remove(member) ? Results.NoContent() : Results.Text("This account is not banned.", statusCode: 404)));
 
         app.MapPut("/api/sessions/{code}/members/{member:guid}/role", async (HttpContext context, string code, Guid member) =>
         {
