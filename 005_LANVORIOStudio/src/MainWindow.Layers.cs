@@ -259,4 +259,18 @@ public sealed partial class MainWindow
 
     /// <summary>Every selected mesh gets a box collision that fits it, in one undo step.</summary>
     private void OnFitCollision(object sender, RoutedEventArgs e) => Controller?.Session.FitCollisionToSelection();
+
+    /// <summary>A collision shape of the kind the button carries, 6 m in front of the camera as the bridge's <c>collision-do add</c> puts it.</summary>
+    private void OnAddCollision(object sender, RoutedEventArgs e)
+    {
+        if (Controller?.Session is { } s && sender is FrameworkElement { Tag: CollisionShapeKind kind })
+            s.AddCollisionAt(kind, Coordinates.ViewToGame(s.Camera.Eye + s.Camera.Forward * 6));
+    }
+
+    /// <summary>A box or plane occluder (the button's Tag says plane), 6 m in front of the camera.</summary>
+    private void OnAddOccluder(object sender, RoutedEventArgs e)
+    {
+        if (Controller?.Session is { } s && sender is FrameworkElement { Tag: bool plane })
+            s.AddOccluderAt(plane, Coordinates.ViewToGame(s.Camera.Eye + s.Camera.Forward * 6));
+    }
 }

@@ -141,6 +141,7 @@ internal sealed class AiPresence
         _visuals.RemoveAll(v => v.Duration > 0 && _now - v.Born - v.Delay > v.Duration + FadeOut);
         _labels.Clear();
         DrawNotes();
+        DrawPeers();
         // Walking backwards draws the newest mark first, so its caption claims screen space before
         // older ones, and an older caption that would overlap it is the one skipped. Notes are
         // drawn before this loop, so their captions win over every AI mark.
@@ -228,6 +229,36 @@ internal sealed class AiPresence
                 // A draft has no number yet, so only its text is shown.
                 Label(at, mark.Draft ? mark.Text : $"{mark.Number}  {mark.Text}",
                     color, alpha, lift: 14);
+            }
+        }
+    }
+
+    /// The other people of a live session, handed in by the window on each
+    /// live tick: where each looks from and what each has selected.
+    IReadOnlyList<CollabPeer> _peers = Array.Empty<CollabPeer>();
+    public void SetPeers(IReadOnlyList<CollabPeer> peers) => _peers = peers;
+
+    /// Each peer's eye with a short line along its view and its name, and a
+    /// box around each object it has selected, in the peer's colour; viewers
+    /// are drawn dimmer, since they cannot edit.
+    void DrawPeers()
+    {
+        foreach (var peer in _peers)
+        {
+            var alpha = peer.Viewer ? 0.5f : 0.9f;
+            foreach (var box in peer.Selection)
+            {
+                DrawBox(box.Min, box.Max, peer.Color, alpha, 2f, true);
+            }
+            if (peer.Eye is not { } eye)
+            {
+                continue;
+            }
+            Line(eye, eye + peer.Forward * 3f, peer.Color, alpha, 2f, true);
+            Dot(eye, 4f, peer.Color, alpha);
+            if (Project(eye, out var at))
+            {
+                Label(at, string.IsNullOrEmpty(peer.Tool) ? peer.Name : $"{peer.Name} · {peer.Tool}", peer.Color, alpha, lift: 14);
             }
         }
     }
