@@ -301,9 +301,18 @@ public sealed partial class MainWindow
             bool interiorZone = p?.Kind == ElementKind.Interior;
             InteriorPanel.Visibility = Parts.Shown(s.Layer == StudioSession.EditLayer.Interior || interiorZone);
             RefreshInteriorPanel(s, interiorZone ? o : null);
-            InspectorEmpty.Visibility = Parts.Shown(o is null && s.Layer == StudioSession.EditLayer.Scene);
-            InspectorContent.Visibility = Parts.Shown(o is not null);
-            if (o is null) return;
+            // A road or an elevator is selected apart from the objects: its own section shows, the object's do not.
+            bool other = s.SelectedRoad is not null || s.SelectedElevator is not null;
+            InspectorEmpty.Visibility = Parts.Shown(o is null && !other && s.Layer == StudioSession.EditLayer.Scene);
+            InspectorContent.Visibility = Parts.Shown(o is not null || other);
+            if (o is null)
+            {
+                foreach (UIElement section in new UIElement[] { InspectorWarning, TransformSection, ArrangeSection, StreamingSection,
+                    LightSection, DoorSection, DecalSection, SoundSection, CustomSoundSection, ResourceSection, CollisionSection,
+                    InfoSection, MaterialsSection })
+                    section.Visibility = Visibility.Collapsed;
+                return;
+            }
 
             bool editable = o.CanEdit && !o.Deleted;
             StudioSession.OutlinerKind kind = KindOfPlacement(o);

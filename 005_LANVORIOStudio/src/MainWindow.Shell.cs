@@ -51,6 +51,8 @@ public sealed partial class MainWindow
 
         Controller = new ViewportController(Settings);
         Controller.Attach(Viewport);
+        // XAML's full-collection requests wait for a calm frame (the controller serves them).
+        XamlCollections.Install(Root);
         WireShell();
 
         if (!TryShowTab(Settings.SidebarTab))
@@ -434,8 +436,13 @@ public sealed partial class MainWindow
             var at = e.GetPosition(Viewport);
             float scale = (float)Viewport.CompositionScaleX;
             var point = s.PlacementPoint(new Vector2((float)at.X * scale, (float)at.Y * scale), Controller.ViewportPixels);
+            // Entity templates go in as elements (doors as doors), the way the Add panel places them.
             foreach (var item in LibraryWindow.Dragged)
-                s.AddMesh(item.Resource, point);
+                if (item.IsEntity)
+                    s.AddElementAt(new StudioSession.ElementStamp(item.Name, ElementProperties.Preset(item.Category == "Doors"
+                        ? ElementKind.Door : ElementKind.Entity) with { Resource = item.Resource.Path }), point);
+                else
+                    s.AddMesh(item.Resource, point);
             App.Breadcrumb($"Placed {LibraryWindow.Dragged.Count} library items by drag and drop");
             return;
         }

@@ -155,6 +155,7 @@ internal sealed partial class ViewportController : IDisposable
         FollowPointer(step);
         Session.Tick(now);
         GcPauses.Poll();
+        XamlCollections.Serve(calm: !Session.Busy && Renderer.PendingWorldUploads == 0);
         TickMilliseconds = Lap(stage, "tick");
         Session.UpdateEffects(step, now);
         Session.UpdatePreviewLights();
