@@ -5,6 +5,8 @@
 // - ByteOffsets[1..5] (0 = absent): normals (3 floats), tangents (4 floats), UV0 (2 floats), UV1 (2 floats), colours (4 floats);
 // - indices: 16-bit, at the header's IndexBufferOffset + ChunkIndices.TeOffset, NumIndices of them;
 // - a chunk's LOD is the lowest set bit of its LodMask, counted from 1.
+// The buffers are in the game's axes (Z up); the mesh tools hand positions, normals and tangents in glTF's (Y up: the
+// game's (x, y, z) is (x, z, -y)), and the writer takes them back.
 // The glTF import takes the meshes of the file's nodes in order, one chunk per primitive, flips V of the first UV set
 // and swaps the first two corners of each triangle; the glTF export does the reverse for positions and triangles.
 using System.Buffers.Binary;
@@ -129,9 +131,9 @@ namespace WolvenKit.Modkit.RED4.Tools
                 result.Add(new RawMeshContainer
                 {
                     lod = lod,
-                    positions = Read(0, p => offset + scale * new Vector3(S(p), S(p + 2), S(p + 4))),
-                    normals = Read(1, p => new Vector3(F(p), F(p + 4), F(p + 8))),
-                    tangents = Read(2, p => new Vector4(F(p), F(p + 4), F(p + 8), F(p + 12))),
+                    positions = Read(0, p => ToGltf(offset + scale * new Vector3(S(p), S(p + 2), S(p + 4)))),
+                    normals = Read(1, p => ToGltf(new Vector3(F(p), F(p + 4), F(p + 8)))),
+                    tangents = Read(2, p => new Vector4(ToGltf(new Vector3(F(p), F(p + 4), F(p + 8))), F(p + 12))),
                     texCoords0 = Read(3, p => new Vector2(F(p), F(p + 4))),
                     texCoords1 = Read(4, p => new Vector2(F(p), F(p + 4))),
                     colors0 = Read(5, p => new Vector4(F(p), F(p + 4), F(p + 8), F(p + 12))),
@@ -166,6 +168,10 @@ namespace WolvenKit.Modkit.RED4.Tools
             return model;
         }
 
+        private static Vector3 ToGltf(Vector3 game) => new(game.X, game.Z, -game.Y);
+
+        private static Vector3 ToGame(Vector3 gltf) => new(gltf.X, -gltf.Z, gltf.Y);
+
         internal static uint Lod(CUInt8 mask) => mask == 0 ? 1u : (uint)System.Numerics.BitOperations.TrailingZeroCount((uint)(byte)mask) + 1;
 
         /// <summary>Swaps the first two corners of every whole triangle.</summary>
@@ -181,7 +187,7 @@ namespace WolvenKit.Modkit.RED4.Tools
         {
             var low = new Vector3(float.MaxValue);
             var high = new Vector3(float.MinValue);
-            foreach (var p in pieces.SelectMany(p => p.positions)) { low = Vector3.Min(low, p); high = Vector3.Max(high, p); }
+            foreach (var p in pieces.SelectMany(p => p.positions).Select(ToGame)) { low = Vector3.Min(low, p); high = Vector3.Max(high, p); }
             if (pieces.All(p => p.positions.Length == 0)) low = high = Vector3.Zero;
             var offset = (low + high) / 2;
             var scale = Vector3.Max((high - low) / 2, new Vector3(0.001f));
@@ -199,7 +205,7 @@ namespace WolvenKit.Modkit.RED4.Tools
                 offsets.Add((uint)vertices.Length);
                 foreach (var p in piece.positions)
                 {
-                    var q = (p - offset) / scale;
+                    var q = (ToGame(p) - offset) / scale;
                     foreach (var v in new[] { q.X, q.Y, q.Z, 1f }) vertices.Write(BitConverter.GetBytes((short)Math.Clamp(MathF.Round(v * short.MaxValue), -short.MaxValue, short.MaxValue)));
                 }
                 void Floats<T>(T[] items, Func<T, float[]> parts)
@@ -208,8 +214,8 @@ namespace WolvenKit.Modkit.RED4.Tools
                     if (offsets[^1] == 0) return;
                     foreach (var item in items) foreach (var f in parts(item)) vertices.Write(BitConverter.GetBytes(f));
                 }
-                Floats(piece.normals, n => [n.X, n.Y, n.Z]);
-                Floats(piece.tangents, t => [t.X, t.Y, t.Z, t.W]);
+                Floats(piece.normals, n => { var g = ToGame(n); return [g.X, g.Y, g.Z]; });
+                Floats(piece.tangents, t => { var g = ToGame(new Vector3(t.X, t.Y, t.Z)); return [g.X, g.Y, g.Z, t.W]; });
                 Floats(piece.texCoords0, t => [t.X, t.Y]);
                 Floats(piece.texCoords1, t => [t.X, t.Y]);
                 Floats(piece.colors0, c => [c.X, c.Y, c.Z, c.W]);
