@@ -279,17 +279,9 @@ internal sealed partial class StudioSession
 
         void Missing(string resource) { missing[resource] = missing.GetValueOrDefault(resource) + 1; }
 
-        // A resource's cook path — where the game's cook will look for it. The editor's own
-        // gently writes use backslashes, which the cook does not find; a container path that
-        // does not lower into an "assets" path is not shipped with the rest, so it is refused.
-        string? CookPath(string resource)
-        {
-            // The check works on the lower-cased form with forward slashes. Only a path containing
-            // "/assets/", or a file named collision.bent or sound.bsnd anywhere, is accepted.
-            var path = resource.Replace('\\', '/').ToLowerInvariant();
-            return path.Contains("/assets/") || Path.GetFileName(path) is "collision.bent" or "sound.bsnd"
-                ? path : null;
-        }
+        // A resource's path as the game's archives (or the custom libraries) hold it, whatever
+        // slashes and case the file writes; one the game does not have is missing.
+        string? CookPath(string resource) => index.Find(GameArchiveIndex.ResourceHash(resource))?.Path;
 
         // A name not already used, the incoming one extended with a number until it is.
         string UniqueName(string given, HashSet<string> used)
