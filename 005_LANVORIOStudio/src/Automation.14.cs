@@ -13,7 +13,7 @@ namespace LANVORIO.Studio;
 internal sealed partial class Automation : IDisposable
 {
     /// <summary>Runs one API command against the viewport's session and returns the JSON-ready answer.</summary>
-    private async Task<object> Execute(ViewportController v, string op, JsonElement c)
+    internal async Task<object> Execute(ViewportController v, string op, JsonElement c)
     {
         // Every command acts on this one session; handlers below read it after their edits, so the
         // values returned reflect the state left by the command itself.
