@@ -12,12 +12,12 @@ public static class RoadBending
     /// <summary>
     /// Only pieces named "br_" run along Y; every other piece is treated as X.
     /// </summary>
-    public static Axis AxisOf(string path) => Path.GetFileName(path).StartsWith("br_", StringComparison.OrdinalIgnoreCase) ? Axis.Y : Axis.X;
+    public static Axis AxisOf(string path) => Path.GetFileName(path.Replace('\\', '/')).StartsWith("br_", StringComparison.OrdinalIgnoreCase) ? Axis.Y : Axis.X;
 
     /// <summary>Whether a mesh file should ask for the option at all.</summary>
     public static bool IsRoadPiece(string meshPath)
     {
-        string f = Path.GetFileName(meshPath);
+        string f = Path.GetFileName(meshPath.Replace('\\', '/'));
         // Sidewalk and rail track meshes are excluded first, even when they would match the road
         // rules below.
         if (f.Contains("rt_sidewalk", StringComparison.OrdinalIgnoreCase) || f.Contains("railtrack", StringComparison.OrdinalIgnoreCase)) return false;

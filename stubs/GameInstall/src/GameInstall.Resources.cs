@@ -1,5 +1,5 @@
 // Part of the game-install stand-in: the resources the sectors name (meshes, materials, entity templates), a terrain
-// cell with its layer setup, the traffic lanes and a navigation sector with its tile.
+// cell with its layer setup, a road piece for the road tools, the traffic lanes and a navigation sector with its tile.
 using LANVORIO.Core.Navigation;
 using LANVORIO.Core.Terrain;
 using LANVORIO.Formats.Navigation;
@@ -23,6 +23,8 @@ public static partial class GameInstall
     public const string DoorMesh = @"base\gameplay\devices\doors\door_a.mesh";
     public const string DoorTemplate = @"base\gameplay\devices\doors\door_a.ent";
     public const string DecalMaterial = @"base\environment\decals\stain_a.mi";
+    /// <summary>A straight road piece the road tools draw roads with.</summary>
+    public const string RoadPiece = @"base\environment\architecture\street\br_street_10m.mesh";
     private const string BaseMaterial = @"engine\materials\metal_base.remt";
 
     /// <summary>The terrain cell whose south-west corner is the world's origin.</summary>
@@ -38,6 +40,7 @@ public static partial class GameInstall
         yield return (KioskMesh, Cr2w(Mesh(Cuboid(1f, 0.8f, 2.2f), "kiosk", local: Material(0.7f, 0.1f, 0.1f), appearances: ["default", "red"])));
         yield return (DoorMesh, Cr2w(Mesh(Cuboid(0.6f, 0.05f, 2.1f), "door", local: Material(0.3f, 0.32f, 0.35f))));
         yield return (DecalMaterial, Cr2w(Material(0.1f, 0.1f, 0.1f)));
+        yield return (RoadPiece, Cr2w(RoadPieceMesh()));
         yield return (KioskTemplate, Cr2w(new entEntityTemplate
         {
             Entity = new gameObject(),
@@ -120,6 +123,20 @@ public static partial class GameInstall
         if (local is not null) mesh.LocalMaterialBuffer.Materials.Add(local);
         if (external is not null) mesh.ExternalMaterials.Add(new(external));
         TerrainCellMesh.Write(mesh, [new(geometry.Positions, geometry.Indices)]);
+        return mesh;
+    }
+
+    /// <summary>A flat slab 8 m wide running 10 m south of its origin, rigged as the game's road pieces are: a
+    /// RoadBone every 5 m down its length.</summary>
+    private static CMesh RoadPieceMesh()
+    {
+        var (points, faces) = Cuboid(4f, 5f, 0.2f);
+        var mesh = Mesh(([.. points.Select(p => p - new Point(0, 5, 0))], faces), "asphalt", local: Material(0.2f, 0.2f, 0.22f));
+        for (int i = 0; i < 3; i++)
+        {
+            mesh.BoneNames.Add("RoadBone" + i);
+            mesh.BoneRigMatrices.Add(new CMatrix { X = V4(1, 0, 0, 0), Y = V4(0, 1, 0, 0), Z = V4(0, 0, 1, 0), W = V4(0, -5f * i, 0) });
+        }
         return mesh;
     }
 

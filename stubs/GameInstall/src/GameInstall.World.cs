@@ -41,8 +41,8 @@ public static partial class GameInstall
         Data = new(sector), StreamingBox = bounds, Level = level, Category = category, NumNodeRanges = 1,
     };
 
-    /// <summary>The plaza: two crates and a pillar, a lamp, a stain on the ground, a fountain's sound and the collision
-    /// of the crates.</summary>
+    /// <summary>The plaza: two crates and a pillar, a lamp, a stain on the ground, a fountain's sound, the collision
+    /// of the crates and the terrain cell's mesh, laid on its cell as the game lays its ground.</summary>
     private static worldStreamingSector Plaza()
     {
         var collision = new CollisionBuffer();
@@ -60,10 +60,12 @@ public static partial class GameInstall
                 new worldStaticSoundEmitterNode { Radius = 15f, DebugName = "fountain" },
                 new worldCollisionNode { CompiledData = { Buffer = { Data = collision } }, BoundingBox = Box(3, 1, 0, 5, 3, 1) },
                 new worldEntityNode { EntityTemplate = new(KioskTemplate), AppearanceName = "red", DebugName = "kiosk" },
+                new worldMeshNode { Mesh = new(Cell.MeshPath) },
             ],
             Place(0, new(4, 2, 0), id: 1), Place(0, new(4.6f, 3.2f, 0), 30, id: 2), Place(1, new(-10, -10, 0), id: 3),
             Place(2, new(-10, -9, 3.5f), id: 4), Place(3, new(0, 0, 0.05f), id: 5), Place(4, new(-6, 6, 0.5f), id: 6),
-            Place(5, new(0, 0, 0), id: 7), Place(6, new(8, -6, 0), 90, id: 8));
+            Place(5, new(0, 0, 0), id: 7), Place(6, new(8, -6, 0), 90, id: 8),
+            Place(7, new(Cell.Centre.X, Cell.Centre.Y, 0), id: 9));
     }
 
     /// <summary>The street east of the plaza: two pillars along the road the traffic lanes follow.</summary>

@@ -1,8 +1,8 @@
 // Stands in for the game's installation, a host program these machines don't have. It writes a small synthetic install
 // in the WolvenKit stand-in's own formats (archives as zips of entries keyed by path hash, CR2W files as object
 // graphs): the streaming world at the path the code names, its blocks, a few sectors with the kinds of nodes the editor
-// shows and edits, the meshes and materials they name, a terrain cell, a navigation tile, traffic lanes and a sound
-// bank. It holds data only; everything made of it is made by the project's own readers.
+// shows and edits, the meshes and materials they name, a terrain cell, a road piece, a navigation tile, traffic lanes
+// and a sound bank. It holds data only; everything made of it is made by the project's own readers.
 using WolvenKit.Common.Services;
 using WolvenKit.Modkit.RED4;
 using WolvenKit.RED4.Archive.CR2W;

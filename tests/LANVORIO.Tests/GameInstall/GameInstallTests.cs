@@ -49,7 +49,7 @@ public sealed class GameInstallTests
         var source = new CachedStreamingSource(index, TestGame.Scratch(), sectorDirectory: TestGame.Scratch());
         var sector = await source.ReadSectorAsync(GameArchiveIndex.ResourceHash(Install.PlazaSector), 96L << 20, default);
         Assert.NotNull(sector);
-        Assert.Equal([Install.CrateMesh, Install.CrateMesh, Install.PillarMesh],
+        Assert.Equal([Install.CrateMesh, Install.CrateMesh, Install.PillarMesh, Install.Cell.MeshPath],
             sector.Placements.Where(p => p.Mesh is not null).Select(p => p.Mesh!.Path));
         Assert.Contains(sector.Placements, p => p.Decal is not null);
         Assert.Single(sector.CollisionActors);
