@@ -26,7 +26,7 @@ internal sealed class StudioHarness : IDisposable
     {
         State = state;
         StudioSettings.StateDirectory = state;
-        // The synthetic world lies around the origin; the camera starts south of it, looking north and a little down.
+        // The synthetic world lies around the origin; the camera starts south of it, looking north (a negative pitch tilts the view a little up).
         var settings = StudioSettings.Load();
         settings.Camera = new CameraBookmark("Plaza", 0, -30, 8, 0, -0.2f);
         View = new ViewportController(settings);
