@@ -78,7 +78,7 @@ internal sealed partial class StudioSession
     {
         var edits = changes.Select(c => Edit(c.Key, c.Value)).ToList();
         foreach (var key in hidden ?? [])
-            if (Lane(key) is { } state) edits.Add(Edit(key, state) with { Deleted = true });
+            if ((changes.GetValueOrDefault(key) ?? Lane(key)) is { } state) edits.Add(Edit(key, state) with { Deleted = true });
         var done = Apply(() => Document.UpdateTraffic(edits, removed ?? [], name));
         if (done) TrafficVersion++;
         return done;
