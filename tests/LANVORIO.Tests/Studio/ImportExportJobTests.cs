@@ -1,5 +1,7 @@
+using System.Collections.Immutable;
 using System.Numerics;
 using LANVORIO.Core;
+using LANVORIO.Export;
 using LANVORIO.Studio.Session;
 using LANVORIO.Tests.GameInstall;
 using SixLabors.ImageSharp;
@@ -132,5 +134,70 @@ public sealed class ImportExportJobTests
         Assert.Equal("", s.Error);
         Assert.False(Directory.Exists(mod));
         Assert.False(File.Exists(receipt));
+    }
+
+    [Fact]
+    public async Task AWorldFileNamingWhatTheGameLacksImportsTheRestAndSaysWhatWasLeftOut()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        var s = studio.Session;
+        // Written by the project's own exporter: one mesh as another tool spells it (forward slashes, other case), one the game lacks.
+        AuthoredPlacement Placed(string path, float x) => new(EditorDocument.NewObjectId(), Path.GetFileName(path),
+            new MeshReference(CustomMeshInfo.Fnv1a64(path), path, "default"), PlacementTransform.Identity with { Position = new(x, -20, 0) });
+        var project = ProjectData.Create("Elsewhere") with
+        {
+            Changes = ChangeSet.Empty with
+            {
+                Added = new[] { Placed("Base/Environment/Props/CRATE_A.mesh", 10), Placed(@"base\environment\props\gone.mesh", 12) }
+                    .ToImmutableDictionary(p => p.Id),
+            },
+        };
+        var folder = Directory.CreateTempSubdirectory("lanvorio-worldbuilder-");
+        var file = WorldBuilderExporter.Write(project, folder.FullName, TestGame.Directory).JsonPath;
+
+        var imported = await s.ImportWorldAsync(file);
+        folder.Delete(true);
+
+        Assert.True(imported is not null, s.Error);
+        Assert.Equal(1, imported.Meshes);
+        Assert.Equal(@"base\environment\props\gone.mesh", Assert.Single(imported.MissingResources).Key);
+        Assert.Equal(Install.CrateMesh, Assert.Single(s.Document.Project.Changes.Added.Values).Mesh.Path);
+    }
+
+    [Fact]
+    public async Task AProjectMadeAgainstOtherSectorsIsReportedAndNotExported()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        var s = studio.Session;
+        var crate = s.Document.Objects().First(o => o.Original is not null && o.Mesh?.Path == Install.CrateMesh);
+        Assert.True(s.TransformBatch(new Dictionary<string, PlacementTransform> { [crate.Id] = crate.Transform with { Position = crate.Transform.Position + Vector3.UnitX } }));
+        // The project as it reads after a game patch changed the crate's sector.
+        var sector = Assert.Single(s.Document.Project.Sources);
+        var stale = s.Document.Project with { Sources = s.Document.Project.Sources.SetItem(sector.Key, sector.Value with { Fingerprint = "before the patch" }) };
+        var path = Path.Combine(studio.State, "stale.lanvorio.json");
+        ProjectStorage.WriteAtomic(path, stale);
+        await s.OpenProjectAsync(path);
+        Assert.Equal("", s.Error);
+
+        Assert.Equal(["Source fingerprint changed: " + sector.Value.Path], await s.ValidateAsync());
+        var folder = Path.Combine(studio.State, "export");
+        Assert.Null(await s.ExportAsync(folder));
+        Assert.NotEqual("", s.Error);
+        Assert.False(Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder).Any());
+    }
+
+    [Fact]
+    public async Task AProjectOfOnlyCustomSoundsIsNotExportedAsAnArchiveXlMod()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        var s = studio.Session;
+        var wave = Path.Combine(studio.State, "hum.wav");
+        using (var writer = new NAudio.Wave.WaveFileWriter(wave, new NAudio.Wave.WaveFormat(48000, 16, 1)))
+            writer.Write(new byte[9600], 0, 9600);
+        s.AddElementAt(StudioSession.SoundStamp(s.CustomSounds.Import(wave)), new Vector3(0, -10, 1));
+
+        Assert.Null(await s.ExportAsync(Path.Combine(studio.State, "export")));
+        Assert.Contains("Open77", s.Error);
+        Assert.Null(s.LastExportDirectory);
     }
 }
