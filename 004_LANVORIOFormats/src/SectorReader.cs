@@ -158,13 +158,19 @@ public static class SectorReader
                         };
                         placement = placement with { EntityParts = visual.Parts };
                     }
-                    Add(placement with { Entity = info });
+                    Add(placement with
+                    {
+                        Entity = info,
+                        Element = ElementProperties.Preset(info.IsDoor ? ElementKind.Door : ElementKind.Entity) with
+                            { Resource = templatePath, Appearance = info.Appearance, Door = info.Door },
+                    });
                     break;
                 }
                 case worldStaticDecalNode decal:
                     Add(Place(null, transform, PlacementSupport.EditableDecal,
                         name: debugName.Length > 0 ? debugName : Stem(decal.Material.DepotPath.GetResolvedText() ?? "decal")) with
                     {
+                        Element = ElementProperties.Preset(ElementKind.Decal) with { Resource = decal.Material.DepotPath.GetResolvedText() ?? "" },
                         Decal = new DecalInfo(decal.Material.DepotPath.GetRedHash(), decal.HorizontalFlip, decal.VerticalFlip,
                             decal.AutoHideDistance, (byte)decal.OrderNo, decal.IsStretchingEnabled)
                         {
@@ -191,17 +197,48 @@ public static class SectorReader
                     }
                     break;
                 }
+                // The game's lights, sounds and effects are elements: edited in the inspector (a project element then
+                // replaces the node) and copied as templates.
                 case worldStaticLightNode light:
-                    Add(Place(null, transform, PlacementSupport.NodeTransform) with
+                {
+                    var color = new Vector3(light.Color.Red, light.Color.Green, light.Color.Blue) / 255f;
+                    Add(Place(null, transform, PlacementSupport.EditableEntity) with
                     {
-                        Marker = new DebugMarker("Light", LightColor with { X = light.Color.Red / 255f, Y = light.Color.Green / 255f, Z = light.Color.Blue / 255f }, 0.25f),
+                        Marker = new DebugMarker("Light", new Vector4(color, LightColor.W), 0.25f),
+                        // The element ElementNodes writes back: the same fields, read the other way.
+                        Element = ElementProperties.Preset(ElementKind.Light, (Enums.ELightType)light.Type switch
+                        {
+                            Enums.ELightType.Spot => LightKind.Spot,
+                            Enums.ELightType.Directional => LightKind.Directional,
+                            _ => LightKind.Point,
+                        }) with
+                        {
+                            Color = color, Temperature = light.Temperature, Intensity = light.Intensity, Radius = light.Radius,
+                            InnerAngle = light.InnerAngle, OuterAngle = light.OuterAngle, Shadows = light.EnableLocalShadows,
+                        },
                     });
                     break;
+                }
                 case worldStaticSoundEmitterNode sound:
-                    Add(Place(null, transform, PlacementSupport.NodeTransform) with { Marker = new DebugMarker("Sound", SoundColor, sound.Radius) });
+                    Add(Place(null, transform, PlacementSupport.EditableEntity) with
+                    {
+                        Marker = new DebugMarker("Sound", SoundColor, sound.Radius),
+                        Element = new ElementProperties(ElementKind.Sound) { Radius = sound.Radius },
+                    });
                     break;
-                case worldStaticParticleNode or worldEffectNode:
-                    Add(Place(null, transform, PlacementSupport.NodeTransform) with { Marker = new DebugMarker("Effect", EffectColor, 0.25f) });
+                case worldStaticParticleNode particle:
+                    Add(Place(null, transform, PlacementSupport.EditableEntity) with
+                    {
+                        Marker = new DebugMarker("Effect", EffectColor, 0.25f),
+                        Element = new ElementProperties(ElementKind.Particle) { Resource = particle.ParticleSystem.DepotPath.GetResolvedText() ?? "" },
+                    });
+                    break;
+                case worldEffectNode effect:
+                    Add(Place(null, transform, PlacementSupport.EditableEntity) with
+                    {
+                        Marker = new DebugMarker("Effect", EffectColor, 0.25f),
+                        Element = new ElementProperties(ElementKind.Effect) { Resource = effect.Effect.DepotPath.GetResolvedText() ?? "" },
+                    });
                     break;
                 case worldAreaShapeNode:
                     Add(Place(null, transform, PlacementSupport.InvisibleBoundary) with { Marker = new DebugMarker("Area", AreaColor, 0.25f) });

@@ -403,7 +403,7 @@ internal sealed partial class StudioSession : IDisposable
         };
         // Without a template, a door or elevator takes the visual of its resource (and a door its settings).
         if (stamp.Properties.Kind is ElementKind.Door or ElementKind.Entity && stamp.Template is null
-            && DoorVisual(stamp.Properties.Resource, stamp.Properties.Appearance) is { } visual)
+            && DoorVisual(stamp.Properties.Resource, stamp.Properties.Appearance, wait: true) is { } visual)
             stamp = stamp with { Properties = stamp.Properties with { Appearance = visual.Appearance, Door = stamp.Properties.Kind == ElementKind.Door ? visual.Door ?? stamp.Properties.Door : null } };
         // Decals are lifted along the normal. Everything else is lifted along game +Z.
         var onSurface = stamp.Properties.Kind == ElementKind.Decal;
@@ -437,7 +437,7 @@ internal sealed partial class StudioSession : IDisposable
         (Vector3 Point, float T)? At(Vector2 p)
         {
             var ray = ScenePicking.ViewRay(p, viewport, frame.View, frame.Projection);
-            return NearestDrawn(ray, frame) is var (_, t) ? (ray.Origin + ray.Direction * t, t) : null;
+            return NearestDrawn(ray, frame) is var (_, t) ? (ray.Origin + ray.Direction * t + frame.Origin, t) : null;
         }
         // All three rays must hit, or there is no surface.
         if (At(pixel) is not var (point, distance) || At(pixel + new Vector2(3, 0)) is not var (right, _)

@@ -134,7 +134,9 @@ internal sealed partial class StudioSession : IDisposable
             _ => new Vector4(0.88f, 0.9f, 0.95f, 1),
         };
 
-    public EntityVisual? DoorVisual(string template, string appearance)
+    /// <param name="wait">Waits for a lookup still running: a placed door takes its template's settings even when it
+    /// is the first of its kind.</param>
+    public EntityVisual? DoorVisual(string template, string appearance, bool wait = false)
     {
         GameArchiveIndex? index = this.Index;
         if (index is null || template.Length == 0) return null;
@@ -147,6 +149,7 @@ internal sealed partial class StudioSession : IDisposable
             this._doorVisuals[key] = task = Task.Run(() => index.ResolveEntity(hash, appearance));
             this._doorVisualsPending++;
         }
+        if (wait) Task.WaitAny(task);
         // A null result means still loading. A faulted or cancelled lookup stays in the cache, so
         // that key keeps returning null and is never requested again.
         return task.IsCompletedSuccessfully ? task.Result : null;
