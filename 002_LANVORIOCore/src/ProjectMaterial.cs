@@ -9,11 +9,12 @@ public sealed record ProjectMaterial(string Id, string Name, CustomMaterial Mate
     /// <summary>The material bank entry this material was taken from, if any.</summary>
     public string? BankId { get; init; }
 
-    /// <summary>The folder and file stem of its cooked files: its id.</summary>
+    /// <summary>The folder and file stem of its cooked files: its id, less the "m:" that marks it.</summary>
     [JsonIgnore]
-    public string Key => Id;
+    public string Key => Id.StartsWith("m:", StringComparison.Ordinal) ? Id[2..] : Id;
 
-    public static string NewId() => Guid.NewGuid().ToString("N");
+    /// <summary>"m:" marks a project material's id apart from a bank entry's (the bridge's apply tells them so).</summary>
+    public static string NewId() => "m:" + Guid.NewGuid().ToString("N");
 }
 
 /// <summary>One material override on a mesh slot of an added object: the slot's name and the
