@@ -18,13 +18,14 @@ public enum NavArea : byte
     Jump = 10,
     Elevator = 11,
     AIExploration = 12,
-    Cover = 13,
     Obstacle = 14,
 
     // Other names the editor uses for the same areas.
     Ground = Regular,
     Normal = Regular,
     CrouchOnly = Crouchable,
+    // Cover is ground an agent crouches on (the area new zones other than walkable floors designate).
+    Cover = Crouchable,
     Tiny = Drones,
 }
 

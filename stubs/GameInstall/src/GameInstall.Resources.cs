@@ -202,8 +202,9 @@ public static partial class GameInstall
         var resource = GameNavigation.ResourcePath(NavBlock.Agent, NavBlock.X, NavBlock.Y);
         float size = NavTile.Size;
         Point[] corners = [new(0, 0, 0), new(size, 0, 0), new(0, size, 0), new(size, size, 0)];
+        // Wound clockwise seen from above, as the game's ground polygons are.
         var tile = NavTileBuilder.Build(0, 0, NavAgentSettings.Of(NavBlock.Agent), -1f, 3f, corners,
-            [new NavTriangle(0, 1, 2, NavArea.Regular), new NavTriangle(1, 3, 2, NavArea.Regular)], []);
+            [new NavTriangle(0, 2, 1, NavArea.Regular), new NavTriangle(1, 2, 3, NavArea.Regular)], []);
         var tiles = new worldNavigationTileResource
         {
             LocalBoundingBox = Box(0, 0, -1, size, size, 3),
