@@ -79,7 +79,7 @@ public sealed class ElementJobTests
     }
 
     [Fact]
-    public async Task AnOccluderIsAddedInFrontOfTheCameraAndItsTypeEdited()
+    public async Task APlaneOccluderIsAddedAndItsTypeEdited()
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
