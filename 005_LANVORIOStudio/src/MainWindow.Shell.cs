@@ -70,9 +70,17 @@ public sealed partial class MainWindow
         App.Breadcrumb("Main window opened");
     }
 
+    /// <summary>A note the Note tool finished: its text is asked for, then it is pinned on the project.</summary>
+    private async void OnNoteReady(NoteKind kind, Vector3[] points, string[] ids)
+    {
+        if (Controller?.Session is { } s && await PanelParts.AskText(this, "Note", "", "Pin") is { } text)
+            s.Document.AddNote(kind, text, points, ids);
+    }
+
     /// <summary>The events the shell follows that Connect does not attach: sizers, keys, the close and the refresh timer.</summary>
     private void WireShell()
     {
+        Controller!.Session.NoteReady += OnNoteReady;
         SidebarSizer.Dragged += dx => SidebarColumn.Width = new GridLength(Math.Clamp(SidebarColumn.Width.Value - dx, 280, 900));
         SidebarSizer.DragCompleted += () => { Settings.SidebarWidth = SidebarColumn.Width.Value; Settings.Save(); };
         OutlinerSizer.Dragged += dy => OutlinerRowDef.Height = new GridLength(Math.Clamp(OutlinerRowDef.Height.Value + dy, 120, 1200));
