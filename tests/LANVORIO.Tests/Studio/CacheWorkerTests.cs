@@ -6,6 +6,7 @@ using Install = LANVORIO.Stubs.GameInstall;
 
 namespace LANVORIO.Tests.Studio;
 
+[Collection("Studio")]
 public sealed class CacheWorkerTests
 {
     [Fact]
