@@ -38,6 +38,7 @@ public sealed record AuthoredCollision(string Id, string Name, PlacementTransfor
 
     public static string NewId() => "c:" + Guid.NewGuid().ToString("N");
 
+    /// <summary>Checks the id, the shapes and the transform.</summary>
     public AuthoredCollision Validated()
     {
         if (string.IsNullOrWhiteSpace(Id)) throw new InvalidDataException("A collision needs an id.");
@@ -45,6 +46,6 @@ public sealed record AuthoredCollision(string Id, string Name, PlacementTransfor
         foreach (var shape in Shapes)
             if (!float.IsFinite(shape.Position.Length()) || !float.IsFinite(shape.Size.Length()) || shape.Size.X < 0 || shape.Size.Y < 0 || shape.Size.Z < 0)
                 throw new InvalidDataException($"Collision {Name} has a shape with a bad size or position.");
-        return this;
+        return this with { Transform = Transform.Validated() };
     }
 }

@@ -335,7 +335,7 @@ public sealed partial class EditorDocument
 
     public string AddCollision(AuthoredCollision collision, string name)
     {
-        var valid = collision.Validated() with { Transform = collision.Transform.Validated() };
+        var valid = collision.Validated();
         if (Project.Changes.Collisions.ContainsKey(valid.Id)) throw new InvalidOperationException("The collision already exists: " + valid.Id);
         Commit(Filed(With(Project, c => c with { Collisions = c.Collisions.Add(valid.Id, valid) }), [valid.Id], valid.AttachedTo), name);
         return valid.Id;
@@ -345,7 +345,7 @@ public sealed partial class EditorDocument
     public void UpdateCollision(AuthoredCollision collision, string name)
     {
         if (!Project.Changes.Collisions.ContainsKey(collision.Id)) throw new InvalidOperationException("Unknown collision: " + collision.Id);
-        var valid = collision.Validated() with { Transform = collision.Transform.Validated() };
+        var valid = collision.Validated();
         Commit(With(Project, c => c with { Collisions = c.Collisions.SetItem(valid.Id, valid) }), name);
     }
 
@@ -367,7 +367,7 @@ public sealed partial class EditorDocument
     public string ReplaceWithCollision(string id, AuthoredCollision collision)
     {
         var (_, source) = GameCollision(id);
-        var valid = (collision with { Replaces = [id] }).Validated() with { Transform = collision.Transform.Validated() };
+        var valid = (collision with { Replaces = [id] }).Validated();
         var project = EditGame(Project, source, e => e with { Deleted = true });
         project = With(project, c => c with { Collisions = c.Collisions.Add(valid.Id, valid) });
         Commit(Filed(project, [valid.Id], id), "Make collision editable");
@@ -395,7 +395,7 @@ public sealed partial class EditorDocument
         var placements = added.Select(a => a.Mesh is null || a.Mesh.Hash == 0
             ? throw new InvalidDataException($"{a.Name}: an added object needs a mesh.") : a with { Transform = a.Transform.Validated() }).ToArray();
         var valid = elements.Select(e => e.Validated()).ToArray();
-        var shapes = collisions.Select(k => k.Validated() with { Transform = k.Transform.Validated() }).ToArray();
+        var shapes = collisions.Select(k => k.Validated()).ToArray();
         string[] ids = [.. placements.Select(p => p.Id), .. valid.Select(e => e.Id), .. shapes.Select(k => k.Id)];
         var known = Project.Changes;
         var used = new HashSet<string>(StringComparer.Ordinal);

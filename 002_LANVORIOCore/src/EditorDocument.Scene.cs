@@ -85,13 +85,13 @@ public sealed partial class EditorDocument
     }
 
     private static ScenePlacement Scene(AuthoredPlacement added) =>
-        new(added.Id, added.Name, added.Mesh, added.Transform, null, false, false, "") { Added = added };
+        new(added.Id, added.Name, added.Mesh, added.Transform) { Added = added };
 
     private static ScenePlacement Scene(AuthoredElement element) =>
-        new(element.Id, element.Name, null, element.Transform, null, false, false, "") { Element = element };
+        new(element.Id, element.Name, null, element.Transform) { Element = element };
 
     private static ScenePlacement Scene(AuthoredCollision collision) =>
-        new(collision.Id, collision.Name, null, collision.Transform, null, false, false, "") { AuthoredCollision = collision };
+        new(collision.Id, collision.Name, null, collision.Transform) { AuthoredCollision = collision };
 
     /// <summary>The project collisions attached to an object.</summary>
     public IReadOnlyList<string> AttachedCollisions(string id) =>

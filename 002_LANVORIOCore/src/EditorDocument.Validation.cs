@@ -48,7 +48,7 @@ public sealed partial class EditorDocument
             });
         }
         foreach (var (id, element) in c.Elements) { Id(id, element?.Id); Check(id, () => element!.Validated()); }
-        foreach (var (id, collision) in c.Collisions) { Id(id, collision?.Id); Check(id, () => collision!.Validated().Transform.Validated()); }
+        foreach (var (id, collision) in c.Collisions) { Id(id, collision?.Id); Check(id, () => collision!.Validated()); }
         foreach (var (id, road) in c.Roads) { Id(id, road?.Id); Check(id, () => road!.Validated()); }
         foreach (var (id, elevator) in c.Elevators) { Id(id, elevator?.Id); Check(id, () => elevator!.Validated()); }
         foreach (var (id, zone) in c.NavZones) { Id(id, zone?.Id); Check(id, () => zone!.Validated()); }

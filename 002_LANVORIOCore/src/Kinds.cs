@@ -180,7 +180,7 @@ public enum TextureEncoding : byte
 }
 
 /// <summary>
-/// Single-bit flags that can be combined; the ushort backing allows exactly these 16 bits.
+/// Single-bit flags that can be combined: the game's 16 bits, then the editor's own lane classes above them.
 /// </summary>
 [Flags]
 public enum TrafficLaneFlags : uint
