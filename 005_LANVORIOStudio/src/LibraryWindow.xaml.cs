@@ -18,6 +18,7 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
 using WinRT.Interop;
+using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
@@ -307,12 +308,12 @@ public sealed partial class LibraryWindow : Window
             : _scope?.Kind is "AllFavorites" or "Folder" ? ("No favorites here yet", "Star an asset, or drag it onto a folder on the left.", "Browse everything")
             : _scope?.Kind == "Recent" ? ("Nothing used yet", "The assets you add to the project show here.", "Browse everything")
             : ("Nothing here", "The game holds no assets of this kind.", "Browse everything");
-        EmptyState.Visibility = Shown(_shown.Count == 0 && _view == "List");
+        EmptyState.Visibility = Parts.Shown(_shown.Count == 0 && _view == "List");
         EmptyTitle.Text = Loc.T(title);
         EmptyText.Text = ReferenceEquals(text, _error) ? text : Loc.T(text);
         EmptyAction.Content = action is null ? null : Loc.T(action);
         EmptyAction.Tag = action;
-        EmptyAction.Visibility = Shown(action is not null);
+        EmptyAction.Visibility = Parts.Shown(action is not null);
     }
 
     private void OnEmptyAction(object sender, RoutedEventArgs e)
@@ -354,11 +355,11 @@ public sealed partial class LibraryWindow : Window
             _quiet = false;
         }
         _view = view;
-        Thumb.Visibility = Shown(view != "List");
-        ThumbTable.Visibility = Shown(view == "Cards");
-        ThumbText.Visibility = Shown(view == "Details");
-        ThumbImage.Visibility = Shown(view == "Details" && _detail?.Thumbnail is not null);
-        ThumbListBack.Visibility = Shown(view == "Details");
+        Thumb.Visibility = Parts.Shown(view != "List");
+        ThumbTable.Visibility = Parts.Shown(view == "Cards");
+        ThumbText.Visibility = Parts.Shown(view == "Details");
+        ThumbImage.Visibility = Parts.Shown(view == "Details" && _detail?.Thumbnail is not null);
+        ThumbListBack.Visibility = Parts.Shown(view == "Details");
         SizeButton.Content = Loc.T(view == "List" ? "List" : _store.SmallCards ? "Small cards" : "Large cards");
         UpdateEmpty();
         UpdateFavoriteState();
@@ -675,7 +676,7 @@ public sealed partial class LibraryWindow : Window
     {
         var items = Selection();
         bool any = items.Count > 0, favorite = any && items.All(i => i.IsFavorite);
-        Favorite.Visibility = AddToProjectButton.Visibility = ThumbFavorite.Visibility = Shown(any);
+        Favorite.Visibility = AddToProjectButton.Visibility = ThumbFavorite.Visibility = Parts.Shown(any);
         Favorite.IsChecked = ThumbFavorite.IsChecked = favorite;
         FavoriteGlyph.Glyph = ThumbFavoriteGlyph.Glyph = favorite ? "\uE735" : "\uE734";
         ToolTipService.SetToolTip(Favorite, Loc.T(favorite ? "Remove from favorites" : "Add to favorites"));
@@ -684,7 +685,7 @@ public sealed partial class LibraryWindow : Window
         ThumbKind.Text = first is null ? "" : items.Count > 1 ? Loc.F("{0:N0} chosen", items.Count) : $"{first.KindLabel} · {first.CategoryLabel}";
         ThumbMeta.Text = first is null ? "" : $"{first.Resource.Path} · {first.Resource.Archive} · {first.Resource.Bytes / 1024.0:N0} KB";
         foreach (var row in _nav)
-            row.Star.Visibility = Shown(first is not null && row.Nav.Kind switch
+            row.Star.Visibility = Parts.Shown(first is not null && row.Nav.Kind switch
             {
                 "Folder" => _store.IsIn(first.Key, row.Nav.Value!),
                 "AllFavorites" => first.IsFavorite,
@@ -709,7 +710,7 @@ public sealed partial class LibraryWindow : Window
             Status.Text = Loc.T("Open the game first.");
             return;
         }
-        Vector3 point = MainWindow.PanelParts.PointInFront(_session, 5f);
+        Vector3 point = Parts.PointInFront(_session, 5f);
         for (int n = 0; n < items.Count; n++)
         {
             var item = items[n];
@@ -969,8 +970,6 @@ public sealed partial class LibraryWindow : Window
     {
         name = item.Name, path = item.Key, kind = item.IsEntity ? "entity" : "prop", category = item.Category, folder = item.Folder, favorite = item.IsFavorite,
     };
-
-    private static Visibility Shown(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
     /// Matches folder names by exact, case-sensitive string equality, so names differing only in

@@ -105,7 +105,7 @@ public sealed partial class McpWindow
         var pages = new StackPanel { Spacing = 4 };
         NavOverview = NavButton("Overview", "\uE80F", "Overview");
         NavConnect = NavButton("Connect an AI", "\uE71B", "Connect");
-        NavActivityCount = new TextBlock { FontSize = 11, Foreground = Resource("TextTertiaryBrush"), HorizontalAlignment = HorizontalAlignment.Right };
+        NavActivityCount = new TextBlock { FontSize = 11, Foreground = Brush("TextTertiaryBrush"), HorizontalAlignment = HorizontalAlignment.Right };
         NavActivity = NavButton("Activity", "\uE81C", "Activity", NavActivityCount);
         NavDiagnostics = NavButton("Diagnostics", "\uE9D9", "Diagnostics");
         pages.Children.Add(NavOverview);
@@ -379,8 +379,6 @@ public sealed partial class McpWindow
     private static ScrollViewer PageScroller(UIElement content) => new() { Content = content, Visibility = Visibility.Collapsed, Padding = new Thickness(0, 0, 12, 0) };
 
     private static Style TextStyle(string key) => (Style)Application.Current.Resources[key];
-
-    private static Brush Resource(string key) => (Brush)Application.Current.Resources[key];
 
     private static void Rows(Grid grid, params GridLength[] heights)
     {

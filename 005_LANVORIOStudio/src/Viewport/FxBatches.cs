@@ -12,10 +12,10 @@ namespace LANVORIO.Studio.Viewport;
 /// </summary>
 internal static class FxBatches
 {
-    /// <summary>Batches of every emitter in <paramref name="playback"/>; <paramref name="particles"/> counts the budget; without one every emitter is drawn.</summary>
+    /// <summary>Batches of every emitter in <paramref name="playback"/>; <paramref name="particles"/> counts the budget.</summary>
     public static void Collect(
         FxPlayback playback, Dictionary<(FxEmitterInstance emitter, int slot), ParticleBatch> cache,
-        in Matrix4x4 toWorld, List<ParticleBatch> output, ref int particles, int budget = int.MaxValue)
+        in Matrix4x4 toWorld, List<ParticleBatch> output, ref int particles, int budget)
     {
         // Every batch of this playback shares one view-space centre, taken from the translation of
         // the world transform.
