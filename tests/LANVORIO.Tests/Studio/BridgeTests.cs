@@ -1,34 +1,12 @@
 using System.Numerics;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using LANVORIO.Studio;
-using LANVORIO.Studio.Viewport;
 using Xunit;
+using static LANVORIO.Tests.Studio.StudioHarness;
 
 namespace LANVORIO.Tests.Studio;
 
 [Collection("Studio")]
 public sealed class BridgeTests
 {
-    /// <summary>The bridge's reply options: named floats, no nulls, compact (its failure check reads the first property).</summary>
-    private static readonly JsonSerializerOptions Options = new()
-    {
-        IncludeFields = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-    };
-
-    /// <summary>One command answered as the pipe loop answers it: the result serialised, or a thrown failure as ok:false with its message.</summary>
-    private static async Task<JsonElement> Answer(Automation bridge, ViewportController view, string command)
-    {
-        var c = JsonDocument.Parse(command).RootElement;
-        string reply;
-        try { reply = JsonSerializer.Serialize(await bridge.Execute(view, c.GetProperty("op").GetString()!, c), Options); }
-        catch (Exception error) { reply = JsonSerializer.Serialize(new { ok = false, error = error.Message }); }
-        return JsonDocument.Parse(reply).RootElement;
-    }
-
-    private static Automation Bridge() => new("lanvorio-test-" + Guid.NewGuid().ToString("N"), null!, new BridgeActivity());
-
     [Fact]
     public async Task APlacedObjectIsFoundByAQueryAndMovedByATransform()
     {

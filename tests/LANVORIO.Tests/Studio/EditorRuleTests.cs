@@ -19,22 +19,22 @@ public sealed class EditorRuleTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
         var onCrate = studio.PixelOf(Spot + new Vector3(0, 0, 0.5f));
         s.Select(null);
 
-        Assert.Equal(id, Click(studio, onCrate));
-        Assert.Null(Click(studio, new Vector2(studio.View.ViewportPixels.X / 2, 4)));
+        Assert.Equal(id, studio.Click(onCrate));
+        Assert.Null(studio.Click(new Vector2(studio.View.ViewportPixels.X / 2, 4)));
 
         s.Select(id);
         s.ToggleLockSelected();
-        Assert.NotEqual(id, Click(studio, onCrate));
+        Assert.NotEqual(id, studio.Click(onCrate));
         s.UnlockAll();
-        Assert.Equal(id, Click(studio, onCrate));
+        Assert.Equal(id, studio.Click(onCrate));
 
         s.HideSelected();
         studio.Frames();
-        Assert.NotEqual(id, Click(studio, onCrate));
+        Assert.NotEqual(id, studio.Click(onCrate));
     }
 
     [Theory]
@@ -47,7 +47,7 @@ public sealed class EditorRuleTests
         var v = studio.View;
         studio.Session.Settings.Snap = snap;
         studio.Session.Settings.TranslateSnap = 0.5f;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         DragXArrow(studio, 37, control);
 
@@ -63,8 +63,8 @@ public sealed class EditorRuleTests
     {
         using var studio = await StudioHarness.StartAsync();
         var (s, v) = (studio.Session, studio.View);
-        string first = await PlaceCrateAsync(studio, Spot);
-        string second = await PlaceCrateAsync(studio, Spot + new Vector3(0, 3, 0));
+        string first = await studio.AddCrateAsync(Spot);
+        string second = await studio.AddCrateAsync(Spot + new Vector3(0, 3, 0));
 
         // A drag through several pointer moves.
         DragXArrow(studio, 60, false);
@@ -113,38 +113,17 @@ public sealed class EditorRuleTests
 
     private static HashSet<string> Resident(StudioSession s) => s.Document.ResidentSectors.Values.Select(r => r.Resource.Path).ToHashSet();
 
-    /// <summary>A left click at <paramref name="pixel"/> with the Select tool; what is selected after it.</summary>
-    private static string? Click(StudioHarness studio, Vector2 pixel)
-    {
-        studio.View.SimulatePointer(pixel);
-        studio.View.SimulateButton(down: true);
-        studio.View.SimulateButton(down: false);
-        return studio.Session.SelectedId;
-    }
-
     /// <summary>Drags the selection's Move gizmo by its X arrow, <paramref name="pixels"/> along it in a few steps.</summary>
     private static void DragXArrow(StudioHarness studio, float pixels, bool control)
     {
         var v = studio.View;
         v.Tool = EditorTool.Move;
         studio.Frames(1);
-        var pivot = studio.Session.Selected!.Transform.Position;
-        var centre = studio.PixelOf(pivot);
-        var along = Vector2.Normalize(studio.PixelOf(pivot + Vector3.UnitX) - centre);
-        var grip = centre + along * 55;
+        var (grip, along) = studio.XArrow(studio.Session.Selected!.Transform.Position);
         v.SimulatePointer(grip);
         v.SimulateButton(down: true);
         for (int step = 1; step <= 4; step++)
             v.SimulatePointer(grip + along * pixels * step / 4, control: control);
         v.SimulateButton(down: false, control: control);
-    }
-
-    private static async Task<string> PlaceCrateAsync(StudioHarness studio, Vector3 at)
-    {
-        var s = studio.Session;
-        s.AddMesh((await s.AssetCatalog()).First(i => !i.IsEntity && i.Resource.Path == Install.CrateMesh).Resource, at);
-        string id = s.SelectedId!;
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == id));
-        return id;
     }
 }

@@ -41,7 +41,7 @@ public sealed class ElementJobTests
         };
         s.ArmElement(stamp);
         studio.View.Tool = EditorTool.Element;
-        Click(studio, studio.PixelOf(Crate));
+        studio.Click(Crate);
 
         var id = s.SelectedId;
         Assert.True(id is not null && s.Elements.ContainsKey(id), s.Error);
@@ -98,7 +98,7 @@ public sealed class ElementJobTests
         var s = studio.Session;
         s.ArmElevator(new StudioSession.ElevatorStamp(ElevatorTypes.Default, ""));
         studio.View.Tool = EditorTool.Elevator;
-        Click(studio, studio.PixelOf(new Vector3(-4, 30, 0)));
+        studio.Click(new Vector3(-4, 30, 0));
 
         var elevator = Assert.Single(s.Elevators.Values);
         Assert.Equal(elevator.Id, s.SelectedElevatorId);
@@ -117,9 +117,7 @@ public sealed class ElementJobTests
         Assert.True(box is not null, s.Error);
         Assert.Equal(new Vector3(0, 20, 1), s.Document.Project.Changes.Collisions[box].Transform.Position);
 
-        s.AddMesh(s.Index!.Meshes.First(m => m.Path == Install.CrateMesh), new Vector3(-4, 30, 0));
-        var crate = s.SelectedId!;
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == crate));
+        var crate = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
         Assert.Equal(1, s.FitCollisionToSelection());
         var fitted = s.Document.Project.Changes.Collisions[s.SelectedId!];
         Assert.Equal(crate, fitted.AttachedTo);
@@ -191,13 +189,5 @@ public sealed class ElementJobTests
         Assert.Equal(elevator.Id, id);
         Assert.Equal(type.Key, elevator.Type);
         Assert.Equal(2, elevator.Floors.Length);
-    }
-
-    /// <summary>A click of the view's pointer at <paramref name="pixel"/>, as the mouse makes it.</summary>
-    private static void Click(StudioHarness studio, Vector2 pixel)
-    {
-        studio.View.SimulatePointer(pixel);
-        studio.View.SimulateButton(down: true);
-        studio.View.SimulateButton(down: false);
     }
 }

@@ -34,7 +34,7 @@ public sealed class ImportExportJobTests
         var placed = Assert.IsType<string>(s.SelectedId);
         Assert.Equal("Block", s.Document.TryGetObject(placed)!.Name);
         s.FrameSelection();
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == placed));
+        await studio.UntilAsync(() => studio.Drawn(placed));
     }
 
     [Fact]

@@ -62,7 +62,7 @@ public sealed class LiveJobTests
         guest.Start(b.Session.Document, baseSeq);
 
         await Until(a, b, () => guest.State == LiveState.Live && host.Participants.Count == 2
-            && b.View.Renderer.DrawnPlacements.Any(p => p.Id == before));
+            && b.Drawn(before));
         Assert.Equal(a.Session.Document.Project.Name, b.Session.Document.Project.Name);
 
         string hosts = a.Session.DuplicateBatch([crate.Id])!.Single();

@@ -1,11 +1,9 @@
 using System.Numerics;
-using System.Text.Json;
 using LANVORIO.Core;
 using LANVORIO.Studio;
 using LANVORIO.Studio.Session;
-using LANVORIO.Studio.Viewport;
 using Xunit;
-using Install = LANVORIO.Stubs.GameInstall;
+using static LANVORIO.Tests.Studio.StudioHarness;
 
 namespace LANVORIO.Tests.Studio;
 
@@ -24,18 +22,18 @@ public sealed class MaterialJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        var crate = await AddCrate(studio, new Vector3(-4, 30, 0));
-        var plain = Drawn(studio, crate);
+        var crate = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
+        var plain = studio.DrawnMesh(crate);
         var window = new object();
 
         s.TryMaterial(s.TrialOf([crate], null, RedPaint)!, window);
-        await studio.UntilAsync(() => Drawn(studio, crate) != plain);
-        Assert.Contains("+dressed:", Drawn(studio, crate));
+        await studio.UntilAsync(() => studio.DrawnMesh(crate) != plain);
+        Assert.Contains("+dressed:", studio.DrawnMesh(crate));
         s.EndTrial(new object());
         Assert.NotNull(s.Trial);
 
         s.EndTrial(window);
-        await studio.UntilAsync(() => Drawn(studio, crate) == plain);
+        await studio.UntilAsync(() => studio.DrawnMesh(crate) == plain);
         Assert.Null(s.Trial);
         Assert.Empty(s.Document.Materials);
         Assert.True(s.Document.TryGetObject(crate)!.Materials.IsDefaultOrEmpty);
@@ -46,9 +44,9 @@ public sealed class MaterialJobTests
     public async Task AProjectMaterialCreatedThroughTheBridgeIsTriedAndAppliedToASlot()
     {
         using var studio = await StudioHarness.StartAsync();
-        using var bridge = new Automation("lanvorio-test-" + Guid.NewGuid().ToString("N"), null!, new BridgeActivity());
+        using var bridge = Bridge();
         var s = studio.Session;
-        var crate = await AddCrate(studio, new Vector3(-4, 30, 0));
+        var crate = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
 
         var created = await Answer(bridge, studio.View, """{"op":"api.materials.create","name":"Red paint","target":"project","base_color":[0.8,0.1,0.1]}""");
         Assert.True(created.GetProperty("ok").GetBoolean(), created.ToString());
@@ -64,7 +62,7 @@ public sealed class MaterialJobTests
         var (slot, worn) = Assert.Single(s.SlotsOf(crate));
         Assert.Equal((Slot, "Red paint"), (slot.Name, worn?.Name));
         Assert.Equal([crate], s.Document.ObjectsWearing(id));
-        await studio.UntilAsync(() => Drawn(studio, crate).Contains("+dressed:"));
+        await studio.UntilAsync(() => studio.DrawnMesh(crate).Contains("+dressed:"));
     }
 
     /// <summary>The bank's material put on the selection: a project copy linked to the bank entry, reused by the next
@@ -75,8 +73,8 @@ public sealed class MaterialJobTests
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
         var bank = s.SaveBankMaterial(new MaterialAsset(MaterialAsset.NewId("Red paint"), "Red paint", RedPaint))!;
-        var first = await AddCrate(studio, new Vector3(-4, 30, 0));
-        var second = await AddCrate(studio, new Vector3(-8, 30, 0));
+        var first = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
+        var second = await studio.AddCrateAsync(new Vector3(-8, 30, 0));
 
         Assert.Equal([first], s.ApplyBankMaterial([first], null, bank.Id));
         Assert.Equal([second], s.ApplyBankMaterial([second], Slot, bank.Id));
@@ -108,36 +106,12 @@ public sealed class MaterialJobTests
         Assert.False(s.Document.TryGetObject(game)!.Deleted);
         Assert.Empty(s.Document.ObjectsWearing(material.Id));
 
-        var crate = await AddCrate(studio, new Vector3(-4, 30, 0));
+        var crate = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
         Assert.Empty(s.ApplyMaterial([crate], "glass", material.Id));
         Assert.Equal("None of the selected objects has this slot.", s.Error);
         var light = s.AddElementAt(new StudioSession.ElementStamp("Lamp", ElementProperties.Preset(ElementKind.Light)), new Vector3(0, 20, 0))!;
         Assert.Empty(s.ApplyMaterial([light], null, material.Id));
         Assert.Contains("only meshes wear materials", s.Error);
         Assert.Empty(s.Document.ObjectsWearing(material.Id));
-    }
-
-    /// <summary>Adds the install's crate as the Add panel does and waits for it to draw.</summary>
-    private static async Task<string> AddCrate(StudioHarness studio, Vector3 at)
-    {
-        var s = studio.Session;
-        s.AddMesh(s.Index!.Meshes.First(m => m.Path == Install.CrateMesh), at);
-        var id = s.SelectedId!;
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == id));
-        return id;
-    }
-
-    /// <summary>The fingerprint of the mesh the last frame drew the object with.</summary>
-    private static string Drawn(StudioHarness studio, string id) =>
-        studio.View.Renderer.DrawnPlacements.First(p => p.Id == id).MeshFingerprint;
-
-    /// <summary>One bridge command answered as its pipe answers it: the result serialised, or a failure as ok:false.</summary>
-    private static async Task<JsonElement> Answer(Automation bridge, ViewportController view, string command)
-    {
-        var c = JsonDocument.Parse(command).RootElement;
-        string reply;
-        try { reply = JsonSerializer.Serialize(await bridge.Execute(view, c.GetProperty("op").GetString()!, c)); }
-        catch (Exception error) { reply = JsonSerializer.Serialize(new { ok = false, error = error.Message }); }
-        return JsonDocument.Parse(reply).RootElement;
     }
 }

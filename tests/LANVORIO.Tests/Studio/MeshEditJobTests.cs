@@ -3,7 +3,6 @@ using System.Numerics;
 using LANVORIO.Core.MeshEditing;
 using LANVORIO.Studio.Session;
 using Xunit;
-using Install = LANVORIO.Stubs.GameInstall;
 
 namespace LANVORIO.Tests.Studio;
 
@@ -27,7 +26,7 @@ public sealed class MeshEditJobTests
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
         var crate = await EditCrate(studio);
-        var plain = Drawn(studio, crate);
+        var plain = studio.DrawnMesh(crate);
 
         s.MeshSelectMode = MeshSelectMode.Face;
         s.MeshEditClick(studio.PixelOf(Front + new Vector3(0.2f, 0, 0.1f)), studio.View.ViewportPixels, additive: false, subtract: false);
@@ -42,7 +41,7 @@ public sealed class MeshEditJobTests
             _ => new SubdivideFacesOp(faces),
         }), s.Error);
 
-        await studio.UntilAsync(() => !s.MeshEditStale && Drawn(studio, crate) != plain);
+        await studio.UntilAsync(() => !s.MeshEditStale && studio.DrawnMesh(crate) != plain);
         Assert.Equal(triangles, s.MeshEditResult!.TriangleCount);
         Assert.Single(s.Document.Project.Changes.Added[crate].MeshEdit!.Ops);
     }
@@ -106,9 +105,7 @@ public sealed class MeshEditJobTests
     private static async Task<string> EditCrate(StudioHarness studio)
     {
         var s = studio.Session;
-        s.AddMesh(s.Index!.Meshes.First(m => m.Path == Install.CrateMesh), new Vector3(-4, 30, 0));
-        var id = s.SelectedId!;
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == id));
+        var id = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
         Assert.True(s.BeginMeshEditing(), s.Error);
         Assert.Equal(id, s.MeshEditId);
         await studio.UntilAsync(() => !s.MeshEditLoading(id));
@@ -116,8 +113,4 @@ public sealed class MeshEditJobTests
         studio.Frames();
         return id;
     }
-
-    /// <summary>The fingerprint of the mesh the last frame drew the object with.</summary>
-    private static string Drawn(StudioHarness studio, string id) =>
-        studio.View.Renderer.DrawnPlacements.First(p => p.Id == id).MeshFingerprint;
 }

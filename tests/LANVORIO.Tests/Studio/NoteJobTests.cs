@@ -4,7 +4,7 @@ using LANVORIO.Studio.Session;
 using LANVORIO.Studio.Viewport;
 using Windows.System;
 using Xunit;
-using Install = LANVORIO.Stubs.GameInstall;
+using static LANVORIO.Tests.Studio.StudioHarness;
 
 namespace LANVORIO.Tests.Studio;
 
@@ -12,28 +12,15 @@ namespace LANVORIO.Tests.Studio;
 [Collection("Studio")]
 public sealed class NoteJobTests
 {
-    /// <summary>The install's ground: its terrain cell spans 0..128 on both axes and rises half a metre every 16 to the east.</summary>
-    private static Vector3 Ground(float x, float y) => new(x, y, x / 32f);
-
     /// <summary>A Studio looking down on the terrain cell with the Note tool on, whose finished notes are pinned to the
     /// document with a text, as the host of <see cref="StudioSession.NoteReady"/> does.</summary>
     private static async Task<StudioHarness> NotesAsync()
     {
         var studio = await StudioHarness.StartAsync();
-        studio.Session.SetCameraGame(new(35, -15, 40), 0, -45);
-        var ground = StudioSession.TerrainMeshHash(Install.Cell);
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.MeshHash == ground));
+        await studio.LookDownOnTheGroundAsync();
         studio.View.Tool = EditorTool.Note;
         studio.Session.NoteReady += (kind, points, ids) => studio.Session.Document.AddNote(kind, "Look here", points, ids);
         return studio;
-    }
-
-    private static void Click(StudioHarness studio, Vector3 game)
-    {
-        studio.View.SimulatePointer(studio.PixelOf(game));
-        studio.Frames(1);
-        studio.View.SimulateButton(true);
-        studio.View.SimulateButton(false);
     }
 
     [Fact]
@@ -43,7 +30,7 @@ public sealed class NoteJobTests
         var s = studio.Session;
         s.NoteKindChoice = NoteKind.Ground;
 
-        Click(studio, Ground(20, 20));
+        studio.Click(Ground(20, 20));
 
         var note = Assert.Single(s.Document.Notes.Values);
         Assert.Equal(NoteKind.Ground, note.Kind);
@@ -61,15 +48,12 @@ public sealed class NoteJobTests
     {
         using var studio = await NotesAsync();
         var s = studio.Session;
-        var crate = (await s.AssetCatalog()).First(i => !i.IsEntity && i.Resource.Path == Install.CrateMesh).Resource;
-        s.AddMesh(crate, Ground(40, 30));
-        var crateId = s.SelectedId!;
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == crateId));
+        var crateId = await studio.AddCrateAsync(Ground(40, 30));
 
         // A line: one point a click, Enter pins it.
         s.NoteKindChoice = NoteKind.Line;
-        Click(studio, Ground(10, 20));
-        Click(studio, Ground(30, 20));
+        studio.Click(Ground(10, 20));
+        studio.Click(Ground(30, 20));
         Assert.Empty(s.Document.Notes);
         Assert.True(studio.View.KeyDown(VirtualKey.Enter, false, false, false));
         var line = Assert.Single(s.Document.Notes.Values);
@@ -77,14 +61,14 @@ public sealed class NoteJobTests
         Assert.Equal(2, line.Points.Length);
 
         // Escape drops a line under way.
-        Click(studio, Ground(10, 40));
+        studio.Click(Ground(10, 40));
         Assert.True(studio.View.KeyDown(VirtualKey.Escape, false, false, false));
         Assert.Empty(s.NoteDraftPoints);
         Assert.False(studio.View.KeyDown(VirtualKey.Enter, false, false, false));
 
         // An object note holds the pieces clicked.
         s.NoteKindChoice = NoteKind.Object;
-        Click(studio, Ground(40, 30) + new Vector3(0, 0, 0.5f));
+        studio.Click(Ground(40, 30) + new Vector3(0, 0, 0.5f));
         Assert.True(studio.View.KeyDown(VirtualKey.Enter, false, false, false));
         var objects = s.Document.Notes.Values.Single(n => n.Kind == NoteKind.Object);
         Assert.Equal(crateId, Assert.Single(objects.ObjectIds));
@@ -122,7 +106,7 @@ public sealed class NoteJobTests
         s.GoTo(new CameraBookmark("Go to", 120, -40, 6, s.Camera.Yaw, s.Camera.Pitch));
 
         Assert.True(Vector3.Distance(new(120, -40, 6), s.CameraGame().At) < 0.01f);
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == pillar.Id));
+        await studio.UntilAsync(() => studio.Drawn(pillar.Id));
         // A pitch past straight down is held short of it.
         s.SetCameraGame(new(120, -40, 6), 0, -120);
         Assert.Equal(-89.5f, s.CameraGame().Pitch, 0.01f);

@@ -29,7 +29,7 @@ public sealed class ObjectJobTests
         Assert.Equal(added.Id, s.SelectedId);
         Assert.Equal(Install.CrateMesh, added.Mesh.Path);
         Assert.Equal(point, added.Transform.Position);
-        await studio.UntilAsync(() => Drawn(studio, added.Id));
+        await studio.UntilAsync(() => studio.Drawn(added.Id));
         Assert.True(Vector2.Distance(studio.PixelOf(point), v.ViewportPixels / 2) < 1);
     }
 
@@ -38,10 +38,10 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var v = studio.View;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
         v.Tool = EditorTool.Move;
         studio.Frames(1);
-        var (grip, along) = XArrow(studio, Spot);
+        var (grip, along) = studio.XArrow(Spot);
         v.SimulatePointer(grip);
         studio.Frames(1);
         Assert.Equal("x", v.GizmoHot);
@@ -62,7 +62,7 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var v = studio.View;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         // G X 2.5, kept with the left button's ConfirmModal.
         Assert.True(v.BeginModal(ModalKind.Move, simulated: true));
@@ -86,7 +86,7 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         s.DuplicateSelected();
 
@@ -94,7 +94,7 @@ public sealed class ObjectJobTests
         Assert.NotEqual(id, copy);
         Assert.Equal(s.Document.GetObject(id).Transform, s.Document.GetObject(copy).Transform);
         Assert.Equal(Install.CrateMesh, s.Document.GetObject(copy).Mesh?.Path);
-        await studio.UntilAsync(() => Drawn(studio, copy) && Drawn(studio, id));
+        await studio.UntilAsync(() => studio.Drawn(copy) && studio.Drawn(id));
     }
 
     [Fact]
@@ -102,10 +102,10 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string added = await PlaceCrateAsync(studio, Spot);
+        string added = await studio.AddCrateAsync(Spot);
         // The shop's crate, which the camera sees.
         string game = s.Document.Objects().Single(o => o.Original is not null && o.Transform.Position == new Vector3(6, 30, 0)).Id;
-        await studio.UntilAsync(() => Drawn(studio, game));
+        await studio.UntilAsync(() => studio.Drawn(game));
 
         s.SelectMany([added, game]);
         s.DeleteSelected();
@@ -114,7 +114,7 @@ public sealed class ObjectJobTests
         Assert.Null(s.Document.TryGetObject(added));
         Assert.True(s.Document.GetObject(game).Deleted);
         studio.Frames();
-        Assert.False(Drawn(studio, added) || Drawn(studio, game));
+        Assert.False(studio.Drawn(added) || studio.Drawn(game));
     }
 
     [Fact]
@@ -122,7 +122,7 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         var content = StudioSession.ParseClipboard(s.CopySelection());
         Assert.NotNull(content);
@@ -134,7 +134,7 @@ public sealed class ObjectJobTests
         Assert.Equal(new Vector3(-4, 22, 0), s.Document.GetObject(there).Transform.Position);
         Assert.Equal(Install.CrateMesh, s.Document.GetObject(there).Mesh?.Path);
         Assert.Null(StudioSession.ParseClipboard("crate"));
-        await studio.UntilAsync(() => Drawn(studio, there) && Drawn(studio, inPlace) && Drawn(studio, id));
+        await studio.UntilAsync(() => studio.Drawn(there) && studio.Drawn(inPlace) && studio.Drawn(id));
     }
 
     [Fact]
@@ -142,16 +142,16 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         s.HideSelected();
         studio.Frames();
-        Assert.False(Drawn(studio, id));
+        Assert.False(studio.Drawn(id));
         Assert.Empty(s.SelectedIds);
         Assert.False(s.IsShown(id));
 
         s.RevealAll();
-        await studio.UntilAsync(() => Drawn(studio, id));
+        await studio.UntilAsync(() => studio.Drawn(id));
     }
 
     [Fact]
@@ -159,7 +159,7 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var (s, v) = (studio.Session, studio.View);
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         s.ToggleLockSelected();
         Assert.True(s.IsLocked(id));
@@ -178,7 +178,7 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
         var others = studio.View.Renderer.DrawnPlacements.Select(p => p.Id).Where(o => o != id).ToHashSet();
         Assert.NotEmpty(others);
 
@@ -187,7 +187,7 @@ public sealed class ObjectJobTests
         Assert.Equal([id], studio.View.Renderer.DrawnPlacements.Select(p => p.Id).Distinct());
 
         s.ToggleIsolation();
-        await studio.UntilAsync(() => others.All(o => Drawn(studio, o)));
+        await studio.UntilAsync(() => others.All(o => studio.Drawn(o)));
         Assert.Null(s.Isolated);
     }
 
@@ -196,7 +196,7 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string id = await PlaceCrateAsync(studio, Spot);
+        string id = await studio.AddCrateAsync(Spot);
 
         Assert.True(s.Rename(id, "Crate by the door"));
         Assert.False(s.Rename(id, "  "));
@@ -210,8 +210,8 @@ public sealed class ObjectJobTests
     {
         using var studio = await StudioHarness.StartAsync();
         var s = studio.Session;
-        string first = await PlaceCrateAsync(studio, Spot);
-        string second = await PlaceCrateAsync(studio, Spot + new Vector3(2, 0, 0));
+        string first = await studio.AddCrateAsync(Spot);
+        string second = await studio.AddCrateAsync(Spot + new Vector3(2, 0, 0));
 
         // As the outliner's New folder does: the selection goes into it.
         s.SelectMany([first, second]);
@@ -231,24 +231,4 @@ public sealed class ObjectJobTests
         Assert.True(s.SetHidden([], [props], true));
         Assert.False(s.IsShown(first) || s.IsShown(second));
     }
-
-    /// <summary>A crate placed as the Add panel places it, selected and drawn.</summary>
-    private static async Task<string> PlaceCrateAsync(StudioHarness studio, Vector3 at)
-    {
-        var s = studio.Session;
-        s.AddMesh((await s.AssetCatalog()).First(i => !i.IsEntity && i.Resource.Path == Install.CrateMesh).Resource, at);
-        string id = s.SelectedId!;
-        await studio.UntilAsync(() => Drawn(studio, id));
-        return id;
-    }
-
-    /// <summary>A pixel on the middle of the gizmo's X arrow at <paramref name="pivot"/>, and the arrow's direction on screen.</summary>
-    private static (Vector2 Grip, Vector2 Along) XArrow(StudioHarness studio, Vector3 pivot)
-    {
-        var centre = studio.PixelOf(pivot);
-        var along = Vector2.Normalize(studio.PixelOf(pivot + Vector3.UnitX) - centre);
-        return (centre + along * 55, along);
-    }
-
-    private static bool Drawn(StudioHarness studio, string id) => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == id);
 }

@@ -34,7 +34,7 @@ public sealed class ProjectJobTests
         Assert.Equal(new Vector3(2, -4, 0), s.Document.GetObject(first).Transform.Position);
         Assert.Equal(new Vector3(-2, -4, 0), s.Document.GetObject(second).Transform.Position);
         Assert.Equal(Install.CrateMesh, s.Document.GetObject(second).Mesh?.Path);
-        await studio.UntilAsync(() => Drawn(studio, first) && Drawn(studio, second));
+        await studio.UntilAsync(() => studio.Drawn(first) && studio.Drawn(second));
     }
 
     [Fact]
@@ -55,7 +55,7 @@ public sealed class ProjectJobTests
 
         Assert.Equal(new Vector3(6, -2, 0), s.Document.GetObject(placed).Transform.Position);
         Assert.Null(s.ProjectPath);
-        await studio.UntilAsync(() => Drawn(studio, placed));
+        await studio.UntilAsync(() => studio.Drawn(placed));
     }
 
     [Fact]
@@ -78,12 +78,10 @@ public sealed class ProjectJobTests
         s.Redo();
         Assert.Equal(new Vector3(-6, 20, 0), s.Document.GetObject(id).Transform.Position);
         Assert.False(s.Document.CanRedo);
-        await studio.UntilAsync(() => Drawn(studio, id));
+        await studio.UntilAsync(() => studio.Drawn(id));
     }
 
     /// <summary>A mesh of the install as the Add panel lists it.</summary>
     private static async Task<ArchiveResource> Catalogued(StudioSession s, string path) =>
         (await s.AssetCatalog()).First(i => !i.IsEntity && i.Resource.Path == path).Resource;
-
-    private static bool Drawn(StudioHarness studio, string id) => studio.View.Renderer.DrawnPlacements.Any(p => p.Id == id);
 }

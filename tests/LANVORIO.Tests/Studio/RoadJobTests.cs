@@ -5,16 +5,13 @@ using LANVORIO.Studio.Session;
 using LANVORIO.Studio.Viewport;
 using Windows.System;
 using Xunit;
-using Install = LANVORIO.Stubs.GameInstall;
+using static LANVORIO.Tests.Studio.StudioHarness;
 
 namespace LANVORIO.Tests.Studio;
 
 [Collection("Studio")]
 public sealed class RoadJobTests
 {
-    /// <summary>The install's ground: its terrain cell spans 0..128 on both axes and rises half a metre every 16 to the east.</summary>
-    private static Vector3 Ground(float x, float y) => new(x, y, x / 32f);
-
     /// <summary>A Studio on the install, looking down on the terrain cell once its ground is drawn, with the Road
     /// tool on and the install's road piece the type new roads are drawn with (as the Add panel's road list sets it).</summary>
     private static async Task<StudioHarness> RoadsAsync()
@@ -22,27 +19,16 @@ public sealed class RoadJobTests
         var studio = await StudioHarness.StartAsync();
         var type = Assert.Single(RoadTemplateItem.Load(studio.Session), t => t.Exportable);
         studio.Session.RoadTemplate = new MeshReference(type.Resource.Hash, type.Resource.Path, "default");
-        studio.Session.SetCameraGame(new(35, -15, 40), 0, -45);
-        var ground = StudioSession.TerrainMeshHash(Install.Cell);
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.MeshHash == ground));
+        await studio.LookDownOnTheGroundAsync();
         studio.View.Tool = EditorTool.Road;
         return studio;
-    }
-
-    /// <summary>A left click at the game point <paramref name="game"/>, the pointer moved there first.</summary>
-    private static void Click(StudioHarness studio, Vector3 game)
-    {
-        studio.View.SimulatePointer(studio.PixelOf(game));
-        studio.Frames(1);
-        studio.View.SimulateButton(true);
-        studio.View.SimulateButton(false);
     }
 
     /// <summary>Draws a new road through the points with the Road tool, finished with Enter; its id.</summary>
     private static string Draw(StudioHarness studio, params Vector3[] points)
     {
         studio.Session.StartRoadDrawing();
-        foreach (var point in points) Click(studio, point);
+        foreach (var point in points) studio.Click(point);
         Assert.True(studio.View.KeyDown(VirtualKey.Enter, false, false, false));
         Assert.False(studio.Session.RoadDrawing);
         return Assert.IsType<string>(studio.Session.SelectedRoadId);
@@ -134,15 +120,15 @@ public sealed class RoadJobTests
     {
         using var studio = await RoadsAsync();
         studio.Session.StartRoadDrawing();
-        Click(studio, Ground(10, 20));
-        Click(studio, Ground(35, 24));
+        studio.Click(Ground(10, 20));
+        studio.Click(Ground(35, 24));
         var id = Assert.Single(studio.Session.Roads.Keys);
 
         // Down to its two points the road goes, and the stroke starts again from its first point.
         Assert.True(studio.View.KeyDown(VirtualKey.Back, false, false, false));
         Assert.Empty(studio.Session.Roads);
         Assert.True(studio.Session.RoadDrawing);
-        Click(studio, Ground(60, 20));
+        studio.Click(Ground(60, 20));
         var road = Assert.Single(studio.Session.Roads.Values);
         Assert.NotEqual(id, road.Id);
         Assert.Equal(Ground(10, 20), road.Points[0], new Vector3Near(0.5f));

@@ -3,6 +3,7 @@ using LANVORIO.Core.Terrain;
 using LANVORIO.Studio.Session;
 using LANVORIO.Studio.Viewport;
 using Xunit;
+using static LANVORIO.Tests.Studio.StudioHarness;
 using Install = LANVORIO.Stubs.GameInstall;
 
 namespace LANVORIO.Tests.Studio;
@@ -10,20 +11,13 @@ namespace LANVORIO.Tests.Studio;
 [Collection("Studio")]
 public sealed class TerrainJobTests
 {
-    /// <summary>The install's ground: its terrain cell spans 0..128 on both axes and rises half a metre every 16 to the east.</summary>
-    private static Vector3 Ground(float x, float y) => new(x, y, x / 32f);
-
     /// <summary>A Studio on the install looking down on the terrain cell, with a crate of the project standing on the
     /// ground at <paramref name="crate"/>; its id.</summary>
     private static async Task<(StudioHarness Studio, string Crate)> GroundWithCrateAsync(Vector3 crate)
     {
         var studio = await StudioHarness.StartAsync();
-        studio.Session.SetCameraGame(new(35, -15, 40), 0, -45);
-        var ground = StudioSession.TerrainMeshHash(Install.Cell);
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.MeshHash == ground));
-        var resource = (await studio.Session.AssetCatalog()).First(i => !i.IsEntity && i.Resource.Path == Install.CrateMesh).Resource;
-        studio.Session.AddMesh(resource, crate);
-        return (studio, studio.Session.SelectedId!);
+        await studio.LookDownOnTheGroundAsync();
+        return (studio, await studio.AddCrateAsync(crate));
     }
 
     private static float Height(StudioHarness studio, string id) => studio.Session.Document.GetObject(id).Transform.Position.Z;

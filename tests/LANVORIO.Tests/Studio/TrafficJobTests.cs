@@ -1,45 +1,30 @@
 using System.Numerics;
 using LANVORIO.Core;
-using LANVORIO.Studio.Session;
 using LANVORIO.Studio.Viewport;
 using Windows.System;
 using Xunit;
-using Install = LANVORIO.Stubs.GameInstall;
+using static LANVORIO.Tests.Studio.StudioHarness;
 
 namespace LANVORIO.Tests.Studio;
 
 [Collection("Studio")]
 public sealed class TrafficJobTests
 {
-    /// <summary>The install's ground: its terrain cell spans 0..128 on both axes and rises half a metre every 16 to the east.</summary>
-    private static Vector3 Ground(float x, float y) => new(x, y, x / 32f);
-
     /// <summary>A Studio on the install looking down on the terrain cell, with the Traffic tool on and the game's lanes in.</summary>
     private static async Task<StudioHarness> TrafficAsync()
     {
         var studio = await StudioHarness.StartAsync();
-        studio.Session.SetCameraGame(new(35, -15, 40), 0, -45);
-        var ground = StudioSession.TerrainMeshHash(Install.Cell);
-        await studio.UntilAsync(() => studio.View.Renderer.DrawnPlacements.Any(p => p.MeshHash == ground));
+        await studio.LookDownOnTheGroundAsync();
         studio.View.Tool = EditorTool.Traffic;
         await studio.UntilAsync(() => !studio.Session.TrafficLoading && studio.Session.Traffic is not null);
         return studio;
-    }
-
-    /// <summary>A left click at the game point <paramref name="game"/>, the pointer moved there first.</summary>
-    private static void Click(StudioHarness studio, Vector3 game)
-    {
-        studio.View.SimulatePointer(studio.PixelOf(game));
-        studio.Frames(1);
-        studio.View.SimulateButton(true);
-        studio.View.SimulateButton(false);
     }
 
     /// <summary>Draws a lane through the points with the Traffic tool, finished with Enter; its key.</summary>
     private static string Draw(StudioHarness studio, params Vector3[] points)
     {
         studio.Session.StartTrafficDrawing();
-        foreach (var point in points) Click(studio, point);
+        foreach (var point in points) studio.Click(point);
         Assert.True(studio.View.KeyDown(VirtualKey.Enter, false, false, false));
         Assert.False(studio.Session.TrafficDrawing);
         return Assert.IsType<string>(studio.Session.SelectedLane);
@@ -79,7 +64,7 @@ public sealed class TrafficJobTests
         await studio.UntilAsync(() => s.TrafficLaneAt(studio.PixelOf(Ground(41, 30)), studio.View.ViewportPixels) == into);
 
         s.StartLinking(incoming: false);
-        Click(studio, Ground(41, 30));
+        studio.Click(Ground(41, 30));
 
         Assert.Null(s.TrafficLinking);
         var link = Assert.Single(s.Lane(from)!.Out);
