@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Numerics;
 using LANVORIO.Core;
+using LANVORIO.Core.MeshEditing;
 using LANVORIO.Render;
 
 namespace LANVORIO.Studio.Session;
@@ -181,20 +182,9 @@ internal sealed partial class StudioSession
         float? best = null;
         for (var i = 0; i + 2 < mesh.Triangles.Length; i += 3)
         {
-            Vector3 a = mesh.Vertices[mesh.Triangles[i]], b = mesh.Vertices[mesh.Triangles[i + 1]], c = mesh.Vertices[mesh.Triangles[i + 2]];
-            // Möller–Trumbore: the ray against the triangle's plane, then the barycentric bounds.
-            Vector3 ab = b - a, ac = c - a, p = Vector3.Cross(direction, ac);
-            var determinant = Vector3.Dot(ab, p);
-            if (MathF.Abs(determinant) < 1e-12f) continue;
-            var inverseDeterminant = 1f / determinant;
-            var s = origin - a;
-            var u = Vector3.Dot(s, p) * inverseDeterminant;
-            if (u < 0 || u > 1) continue;
-            var q = Vector3.Cross(s, ab);
-            var v = Vector3.Dot(direction, q) * inverseDeterminant;
-            if (v < 0 || u + v > 1) continue;
-            var t = Vector3.Dot(ac, q) * inverseDeterminant;
-            if (t >= 0 && (best is null || t < best)) best = t;
+            var t = MeshSelection.Intersect(origin, direction, mesh.Vertices[mesh.Triangles[i]],
+                mesh.Vertices[mesh.Triangles[i + 1]], mesh.Vertices[mesh.Triangles[i + 2]]);
+            if (t is not null && (best is null || t < best)) best = t;
         }
         return best;
     }
@@ -250,10 +240,7 @@ internal sealed partial class StudioSession
         {
             if (o.IsCollision || o.Mesh is not { } mesh || !_assets.TryGetValue(MeshKeyFor(o.Id, mesh), out var asset)) continue;
             // The model's box in its own game axes: view corners turned back to game space.
-            var local = Bounds3.From(Enumerable.Range(0, 8).Select(i => Coordinates.ViewToGame(new Vector3(
-                (i & 1) == 0 ? asset.Bounds.Min.X : asset.Bounds.Max.X,
-                (i & 2) == 0 ? asset.Bounds.Min.Y : asset.Bounds.Max.Y,
-                (i & 4) == 0 ? asset.Bounds.Min.Z : asset.Bounds.Max.Z))));
+            var local = GameBox(asset.Bounds);
             // A flat model still gets a box a few centimetres thick.
             var half = Vector3.Max(local.Size / 2, new Vector3(0.02f));
             collisions.Add(new AuthoredCollision(AuthoredCollision.NewId(), UniqueName(Loc.F("{0} collision", o.Name), names),

@@ -97,7 +97,7 @@ internal sealed partial class StudioSession
         if (!resource.Path.EndsWith(".mesh", StringComparison.OrdinalIgnoreCase) && !resource.Path.EndsWith(".w2mesh", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException(Loc.F("{0} is not a mesh or an entity template.", resource.Path));
         var asset = await index.ReadMeshConcurrentAsync(resource.Hash, cancellation);
-        var bounds = Bounds3.From(GameCorners(asset.Bounds));
+        var bounds = GameBox(asset.Bounds);
         // A mesh's appearances, when its materials can be read; every mesh has its default one.
         ImmutableArray<string> appearances;
         try { appearances = [.. index.DescribeMaterials(resource.Hash).Appearances.Select(a => a.Name)]; }
