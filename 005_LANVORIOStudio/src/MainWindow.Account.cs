@@ -41,13 +41,13 @@ public sealed partial class MainWindow
         {
             Padding = new Thickness(16),
             CornerRadius = new CornerRadius(8),
-            Background = ShellParts.Brush("LayerFillColorDefaultBrush"),
+            Background = Parts.Brush("LayerFillColorDefaultBrush"),
         });
         var signedOut = Wire(21, new StackPanel { Spacing = 8 });
         signedOut.Children.Add(Parts.Text("Your account", "CaptionStyle"));
         signedOut.Children.Add(Parts.Text("Sign in to work live with others and keep your worlds in the cloud."));
-        signedOut.Children.Add(Wire(31, new Button { Content = Loc.T("Sign in…"), Style = ShellParts.Resource<Style>("AccentButtonStyle"), HorizontalAlignment = HorizontalAlignment.Stretch }));
-        signedOut.Children.Add(Wire(32, new Button { Content = Loc.T("Get an Open//77 account"), Style = ShellParts.Resource<Style>("SubtleButtonStyle"), HorizontalAlignment = HorizontalAlignment.Stretch }));
+        signedOut.Children.Add(Wire(31, new Button { Content = Loc.T("Sign in…"), Style = Parts.Resource<Style>("AccentButtonStyle"), HorizontalAlignment = HorizontalAlignment.Stretch }));
+        signedOut.Children.Add(Wire(32, new Button { Content = Loc.T("Get an Open//77 account"), Style = Parts.Resource<Style>("SubtleButtonStyle"), HorizontalAlignment = HorizontalAlignment.Stretch }));
 
         var signingIn = Wire(22, new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed });
         signingIn.Children.Add(Parts.Row(new ProgressRing { IsActive = true, Width = 18, Height = 18 }, Parts.Text("Signing in…")));
@@ -55,11 +55,11 @@ public sealed partial class MainWindow
 
         var signedIn = Wire(23, new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed });
         var avatar = new Grid { Width = 36, Height = 36, VerticalAlignment = VerticalAlignment.Center };
-        avatar.Children.Add(new Ellipse { Fill = ShellParts.Brush("AccentBrush") });
+        avatar.Children.Add(new Ellipse { Fill = Parts.Brush("AccentBrush") });
         avatar.Children.Add(Wire(29, new TextBlock { FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }));
         var who = Parts.Stack(
             Wire(27, new TextBlock { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis }),
-            Wire(28, new TextBlock { Style = ShellParts.Resource<Style>("CaptionStyle"), TextWrapping = TextWrapping.Wrap }));
+            Wire(28, new TextBlock { Style = Parts.Resource<Style>("CaptionStyle"), TextWrapping = TextWrapping.Wrap }));
         who.Spacing = 2;
         signedIn.Children.Add(Parts.Row(avatar, who));
         signedIn.Children.Add(Wire(33, new Border
@@ -68,15 +68,15 @@ public sealed partial class MainWindow
             HorizontalAlignment = HorizontalAlignment.Left,
             CornerRadius = new CornerRadius(4),
             Padding = new Thickness(8, 2, 8, 2),
-            Background = ShellParts.Brush("AccentSoftBrush"),
-            Child = Wire(34, new TextBlock { Style = ShellParts.Resource<Style>("CaptionStyle") }),
+            Background = Parts.Brush("AccentSoftBrush"),
+            Child = Wire(34, new TextBlock { Style = Parts.Resource<Style>("CaptionStyle") }),
         }));
         signedIn.Children.Add(Parts.Row(
             Wire(25, new HyperlinkButton { Content = Loc.T("Manage the account") }),
             Wire(26, new HyperlinkButton { Content = Loc.T("Sign out") })));
 
         card.Children.Add(Parts.Stack(signedOut, signingIn, signedIn,
-            Wire(24, new TextBlock { Foreground = ShellParts.Brush("DangerBrush"), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed })));
+            Wire(24, new TextBlock { Foreground = Parts.Brush("DangerBrush"), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed })));
         return card;
     }
 
@@ -95,19 +95,19 @@ public sealed partial class MainWindow
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, -2, -6, 0),
         }));
-        var collab = Wire(693, new Button { Content = collabContent, Style = ShellParts.Resource<Style>("SubtleButtonStyle") });
+        var collab = Wire(693, new Button { Content = collabContent, Style = Parts.Resource<Style>("SubtleButtonStyle") });
         ToolTipService.SetToolTip(collab, Loc.T("Live session"));
 
-        var open77 = Wire(695, new Button { Content = "Open//77", Style = ShellParts.Resource<Style>("SubtleButtonStyle") });
+        var open77 = Wire(695, new Button { Content = "Open//77", Style = Parts.Resource<Style>("SubtleButtonStyle") });
         ToolTipService.SetToolTip(open77, Loc.T("Open the Open//77 site"));
 
         var face = new Grid { Width = 24, Height = 24 };
-        face.Children.Add(Wire(697, new Ellipse { Fill = ShellParts.Brush("AccentBrush"), Visibility = Visibility.Collapsed }));
+        face.Children.Add(Wire(697, new Ellipse { Fill = Parts.Brush("AccentBrush"), Visibility = Visibility.Collapsed }));
         face.Children.Add(Wire(698, new TextBlock { FontSize = 12, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }));
         face.Children.Add(Wire(699, new FontIcon { Glyph = "\uE77B", FontSize = 16 }));
         var account = Wire(694, new Button
         {
-            Style = ShellParts.Resource<Style>("SubtleButtonStyle"),
+            Style = Parts.Resource<Style>("SubtleButtonStyle"),
             Content = Parts.Row(face, Wire(696, new TextBlock { Text = Loc.T("Sign in"), VerticalAlignment = VerticalAlignment.Center, MaxWidth = 160, TextTrimming = TextTrimming.CharacterEllipsis })),
             Flyout = Wire(700, new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight }),
         });

@@ -50,10 +50,10 @@ public sealed partial class MainWindow
         var name = Wire(627, new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
         Grid.SetColumn(name, 1);
         header.Children.Add(name);
-        var count = Wire(628, new TextBlock { Style = ShellParts.Resource<Style>("CaptionStyle"), VerticalAlignment = VerticalAlignment.Center });
+        var count = Wire(628, new TextBlock { Style = Parts.Resource<Style>("CaptionStyle"), VerticalAlignment = VerticalAlignment.Center });
         Grid.SetColumn(count, 2);
         header.Children.Add(count);
-        var toggle = Wire(629, new Button { Content = new FontIcon { Glyph = "\uE70E", FontSize = 12 }, Style = ShellParts.Resource<Style>("IconButtonStyle") });
+        var toggle = Wire(629, new Button { Content = new FontIcon { Glyph = "\uE70E", FontSize = 12 }, Style = Parts.Resource<Style>("IconButtonStyle") });
         ToolTipService.SetToolTip(toggle, Loc.T("Fold the agent's messages"));
         Grid.SetColumn(toggle, 3);
         header.Children.Add(toggle);
@@ -61,7 +61,7 @@ public sealed partial class MainWindow
         {
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(10, 4, 4, 4),
-            Background = ShellParts.Brush("TileBackgroundBrush"),
+            Background = Parts.Brush("TileBackgroundBrush"),
             Child = header,
         }));
 
@@ -74,7 +74,7 @@ public sealed partial class MainWindow
         {
             Visibility = Visibility.Collapsed,
             Padding = new Thickness(10, 0, 10, 0),
-            Style = ShellParts.Resource<Style>("CaptionStyle"),
+            Style = Parts.Resource<Style>("CaptionStyle"),
             TextTrimming = TextTrimming.CharacterEllipsis,
         });
         Grid.SetRow(hint, 2);
@@ -175,11 +175,11 @@ public sealed partial class MainWindow
     private void DrawFeedMessage(FeedMessage message)
     {
         var (glyph, brush) = FeedLook(message.Kind);
-        message.View.Background = ShellParts.Brush("TileBackgroundBrush");
-        message.View.BorderBrush = ShellParts.Brush(message.Status == "failed" ? "DangerBrush" : brush);
+        message.View.Background = Parts.Brush("TileBackgroundBrush");
+        message.View.BorderBrush = Parts.Brush(message.Status == "failed" ? "DangerBrush" : brush);
         var body = new StackPanel { Spacing = 4 };
         var top = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } } };
-        top.Children.Add(new FontIcon { Glyph = glyph, FontSize = 14, Foreground = ShellParts.Brush(brush), VerticalAlignment = VerticalAlignment.Top });
+        top.Children.Add(new FontIcon { Glyph = glyph, FontSize = 14, Foreground = Parts.Brush(brush), VerticalAlignment = VerticalAlignment.Top });
         var text = new TextBlock { Text = message.Text, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true };
         Grid.SetColumn(text, 1);
         top.Children.Add(text);
@@ -188,8 +188,8 @@ public sealed partial class MainWindow
             var state = new TextBlock
             {
                 Text = status switch { "running" => Loc.T("running"), "done" => Loc.T("done"), _ => Loc.T("failed") },
-                Style = ShellParts.Resource<Style>("CaptionStyle"),
-                Foreground = ShellParts.Brush(status switch { "done" => "SuccessBrush", "failed" => "DangerBrush", _ => "AccentBrush" }),
+                Style = Parts.Resource<Style>("CaptionStyle"),
+                Foreground = Parts.Brush(status switch { "done" => "SuccessBrush", "failed" => "DangerBrush", _ => "AccentBrush" }),
             };
             Grid.SetColumn(state, 2);
             top.Children.Add(state);
@@ -199,10 +199,10 @@ public sealed partial class MainWindow
         {
             bool done = message.Done.Contains(i);
             body.Children.Add(Parts.Row(
-                new FontIcon { Glyph = done ? "\uE73A" : "\uE739", FontSize = 12, Foreground = ShellParts.Brush(done ? "SuccessBrush" : "TextTertiaryBrush") },
+                new FontIcon { Glyph = done ? "\uE73A" : "\uE739", FontSize = 12, Foreground = Parts.Brush(done ? "SuccessBrush" : "TextTertiaryBrush") },
                 new TextBlock { Text = message.Steps[i], TextWrapping = TextWrapping.Wrap, Opacity = done ? 0.7 : 1 }));
         }
-        body.Children.Add(new TextBlock { Text = Loc.F("{0} · {1:t}", message.Agent, message.At), Style = ShellParts.Resource<Style>("HintStyle") });
+        body.Children.Add(new TextBlock { Text = Loc.F("{0} · {1:t}", message.Agent, message.At), Style = Parts.Resource<Style>("HintStyle") });
         message.View.Child = body;
     }
 

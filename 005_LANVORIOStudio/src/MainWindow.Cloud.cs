@@ -76,7 +76,7 @@ public sealed partial class MainWindow
                     new TextBlock
                     {
                         Text = Loc.F("Version {0} · {1:g}{2}", project.Version, project.SavedAt.LocalDateTime, project.Note is { } note ? " · " + note : ""),
-                        Style = ShellParts.Resource<Style>("CaptionStyle"),
+                        Style = Parts.Resource<Style>("CaptionStyle"),
                     }),
             });
         var version = Parts.Number("Version (empty: the newest)", 1, 100000, 1);

@@ -57,7 +57,7 @@ public sealed partial class MainWindow
         Connect(433, text);
         var convert = Parts.ActionButton("Make it a working elevator");
         Connect(434, convert);
-        var bar = new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Resource<Brush>("AccentSoftBrush") };
+        var bar = new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Brush("AccentSoftBrush") };
         Connect(297, bar);
         WatchToolPanels();
         return bar;

@@ -31,74 +31,74 @@ public sealed partial class MainWindow
         root.Children.Add(BuildTerrainPanel());
         root.Children.Add(BuildTrafficPanel());
         root.Children.Add(BuildNavigationPanel());
-        root.Children.Add(Parts.Wire(this, 247, Parts.Stack(
+        root.Children.Add(Wire(247, Parts.Stack(
             Parts.Text("Nothing selected", "CaptionStyle"),
             Parts.Hint("Click an object in the view or in the outliner to edit it, or add something new."),
-            Parts.Wire(this, 450, Parts.ActionButton("Add objects", glyph: "\uE710")))));
+            Wire(450, Parts.ActionButton("Add objects", glyph: "\uE710")))));
         root.Children.Add(BuildLayerPanel());
-        root.Children.Add(Parts.Wire(this, 250, Parts.Stack(Parts.Caption("Interior zones"), Parts.Wire(this, 270, new StackPanel { Spacing = 6 }))));
-        root.Children.Add(Parts.Wire(this, 248, BuildInspectorContent()));
-        return Parts.Wire(this, 65, new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        root.Children.Add(Wire(250, Parts.Stack(Parts.Caption("Interior zones"), Wire(270, new StackPanel { Spacing = 6 }))));
+        root.Children.Add(Wire(248, BuildInspectorContent()));
+        return Wire(65, new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
     }
 
     private StackPanel BuildInspectorContent()
     {
         // Header: glyph, name, kind; folder and colour; frame and deselect.
-        var glyph = Parts.Wire(this, 440, new Border { Width = 36, Height = 36, CornerRadius = new CornerRadius(6),
-            Background = Parts.Resource<Brush>("TileBackgroundBrush"), Child = Parts.Wire(this, 449, Parts.Icon("\uE8B7", 18)) });
-        var name = Parts.Wire(this, 447, new TextBox { PlaceholderText = Loc.T("Name") });
+        var glyph = Wire(440, new Border { Width = 36, Height = 36, CornerRadius = new CornerRadius(6),
+            Background = Parts.Brush("TileBackgroundBrush"), Child = Wire(449, Parts.Icon("\uE8B7", 18)) });
+        var name = Wire(447, new TextBox { PlaceholderText = Loc.T("Name") });
         var title = new Grid { ColumnSpacing = 8 };
         title.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         title.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var names = Parts.Stack(name, Parts.Wire(this, 448, Parts.Hint("")));
+        var names = Parts.Stack(name, Wire(448, Parts.Hint("")));
         Grid.SetColumn(names, 1);
         title.Children.Add(glyph);
         title.Children.Add(names);
 
-        var palette = Parts.Wire(this, 446, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 });
+        var palette = Wire(446, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 });
         foreach (var (label, fill) in ProjectOutliner.Palette)
             palette.Children.Add(ColourSwatch(Parts.BrushOf(fill)!, fill, label));
-        palette.Children.Add(ColourSwatch(Parts.Resource<Brush>("TileBackgroundBrush"), null, "No colour"));
-        var colour = Parts.Wire(this, 441, new Button
+        palette.Children.Add(ColourSwatch(Parts.Brush("TileBackgroundBrush"), null, "No colour"));
+        var colour = Wire(441, new Button
         {
-            Content = Parts.Wire(this, 444, new Ellipse { Width = 14, Height = 14, Stroke = Parts.Resource<Brush>("TextSecondaryBrush") }),
-            Flyout = Parts.Wire(this, 445, new Flyout { Content = palette }),
+            Content = Wire(444, new Ellipse { Width = 14, Height = 14, Stroke = Parts.Brush("TextSecondaryBrush") }),
+            Flyout = Wire(445, new Flyout { Content = palette }),
         });
         ToolTipService.SetToolTip(colour, Loc.T("Colour in the outliner"));
-        var folderMenu = Parts.Wire(this, 439, new MenuFlyout());
-        var folder = Parts.Wire(this, 436, new DropDownButton
+        var folderMenu = Wire(439, new MenuFlyout());
+        var folder = Wire(436, new DropDownButton
         {
-            Content = Parts.Row(Parts.Wire(this, 437, Parts.Icon("\uE8B7")), Parts.Wire(this, 438, new TextBlock { Text = Loc.T("No folder") })),
+            Content = Parts.Row(Wire(437, Parts.Icon("\uE8B7")), Wire(438, new TextBlock { Text = Loc.T("No folder") })),
             Flyout = folderMenu,
         });
-        var actions = Parts.Row(folder, colour, Parts.Wire(this, 442, Parts.ActionButton("", glyph: "\uE8A3")), Parts.Wire(this, 443, Parts.ActionButton("", glyph: "\uE711")));
+        var actions = Parts.Row(folder, colour, Wire(442, Parts.ActionButton("", glyph: "\uE8A3")), Wire(443, Parts.ActionButton("", glyph: "\uE711")));
         ToolTipService.SetToolTip(actions.Children[2], Loc.T("Frame the selection"));
         ToolTipService.SetToolTip(actions.Children[3], Loc.T("Deselect"));
 
-        var warning = Parts.Wire(this, 296, new Border
+        var warning = Wire(296, new Border
         {
-            Padding = new Thickness(8), CornerRadius = new CornerRadius(4), Background = Parts.Resource<Brush>("DangerSoftBrush"),
-            Child = Parts.Wire(this, 435, Parts.Text("")),
+            Padding = new Thickness(8), CornerRadius = new CornerRadius(4), Background = Parts.Brush("DangerSoftBrush"),
+            Child = Wire(435, Parts.Text("")),
         });
 
         return Parts.Stack(title, actions, warning, BuildElevatorConvertBar(),
             Parts.Section(this, 298, "Transform", BuildTransformEditor()),
             Parts.Section(this, 299, "Arrange", BuildArrangeEditor()),
-            Parts.Section(this, 300, "Streaming", Parts.Wire(this, 408, BuildStreamingEditor())),
+            Parts.Section(this, 300, "Streaming", Wire(408, BuildStreamingEditor())),
             Parts.Section(this, 301, "Light", BuildLightEditor()),
             Parts.Section(this, 302, "Door", BuildDoorEditor()),
             Parts.Section(this, 303, "Resource", BuildResourceEditor()),
             Parts.Section(this, 304, "Decal", BuildDecalEditor()),
             Parts.Section(this, 305, "Sound", BuildSoundEditor()),
             Parts.Section(this, 306, "Custom sound", BuildCustomSoundEditor()),
-            Parts.Section(this, 307, "Collision", Parts.Wire(this, 350, Parts.Hint("")), Parts.Wire(this, 351, new StackPanel { Spacing = 4 })),
+            Parts.Section(this, 307, "Collision", Wire(350, Parts.Hint("")), Wire(351, new StackPanel { Spacing = 4 })),
             BuildRoadSection(),
             BuildElevatorSection(),
-            Parts.Section(this, 310, "Info", Parts.Wire(this, 316, Parts.Text("")), Parts.Wire(this, 317, Parts.Hint(""))),
-            Parts.Section(this, 311, "Materials", Parts.Wire(this, 314, Parts.Hint("")), Parts.Wire(this, 315, new StackPanel { Spacing = 6 })),
-            Parts.Wire(this, 312, new Button
+            Parts.Section(this, 310, "Info", Wire(316, Parts.Text("")), Wire(317, Parts.Hint(""))),
+            Parts.Section(this, 311, "Materials", Wire(314, Parts.Hint("")), Wire(315, new StackPanel { Spacing = 6 })),
+            Wire(312, new Button
             {
-                Content = Parts.Row(Parts.Icon("\uE74D"), Parts.Wire(this, 313, new TextBlock { Text = Loc.T("Delete") })),
+                Content = Parts.Row(Parts.Icon("\uE74D"), Wire(313, new TextBlock { Text = Loc.T("Delete") })),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
             }));
     }
@@ -118,18 +118,18 @@ public sealed partial class MainWindow
 
     private StackPanel BuildTransformEditor()
     {
-        NumberBox Box(int id, string header) => Parts.Wire(this, id, Parts.Number(header, -1e6, 1e6, 0.1));
-        return Parts.Wire(this, 419, Parts.Stack(
+        NumberBox Box(int id, string header) => Wire(id, Parts.Number(header, -1e6, 1e6, 0.1));
+        return Wire(419, Parts.Stack(
             Parts.Caption("Position (m)"), Parts.Columns(Box(432, "X"), Box(431, "Y"), Box(430, "Z")),
             Parts.Caption("Rotation (°)"), Parts.Columns(Box(429, "Yaw"), Box(428, "Pitch"), Box(427, "Roll")),
             Parts.Caption("Scale"), Parts.Columns(Box(426, "X"), Box(425, "Y"), Box(424, "Z")),
-            Parts.Columns(Parts.Wire(this, 421, Parts.ActionButton("Drop to ground", glyph: "\uE74B")), Parts.Wire(this, 422, Parts.ActionButton("Reset", glyph: "\uE777"))),
-            Parts.Columns(Parts.Wire(this, 423, Parts.ActionButton("Duplicate", glyph: "\uE8C8")), Parts.Wire(this, 420, Parts.ActionButton("Edit mesh", glyph: "\uE70F")))));
+            Parts.Columns(Wire(421, Parts.ActionButton("Drop to ground", glyph: "\uE74B")), Wire(422, Parts.ActionButton("Reset", glyph: "\uE777"))),
+            Parts.Columns(Wire(423, Parts.ActionButton("Duplicate", glyph: "\uE8C8")), Wire(420, Parts.ActionButton("Edit mesh", glyph: "\uE70F")))));
     }
 
     private StackPanel BuildArrangeEditor()
     {
-        var align = Parts.Wire(this, 418, new Grid { ColumnSpacing = 4, RowSpacing = 4 });
+        var align = Wire(418, new Grid { ColumnSpacing = 4, RowSpacing = 4 });
         for (int column = 0; column < 3; column++)
             align.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         foreach (StudioSession.AlignEdge edge in Enum.GetValues<StudioSession.AlignEdge>())
@@ -145,22 +145,22 @@ public sealed partial class MainWindow
         }
         var spread = Parts.Columns(Enumerable.Range(0, 3).Select(axis =>
             (UIElement)Parts.ActionButton(Loc.F("Distribute {0}", AxisNames[axis]), OnDistributeMenu, axis)).ToArray());
-        var count = Parts.Wire(this, 413, Parts.Number("Copies", 1, 500, 1));
+        var count = Wire(413, Parts.Number("Copies", 1, 500, 1));
         count.Value = 3;
-        var seriesText = Parts.Wire(this, 412, new TextBlock { Text = Loc.F("Make {0} copies", 3) });
+        var seriesText = Wire(412, new TextBlock { Text = Loc.F("Make {0} copies", 3) });
         count.ValueChanged += (_, _) => seriesText.Text = Loc.F("Make {0} copies", (int)Parts.Value(count, 1));
-        var x = Parts.Wire(this, 417, Parts.Number("X", -1e4, 1e4, 0.5));
+        var x = Wire(417, Parts.Number("X", -1e4, 1e4, 0.5));
         x.Value = 2;
-        var y = Parts.Wire(this, 416, Parts.Number("Y", -1e4, 1e4, 0.5));
-        var z = Parts.Wire(this, 415, Parts.Number("Z", -1e4, 1e4, 0.5));
+        var y = Wire(416, Parts.Number("Y", -1e4, 1e4, 0.5));
+        var z = Wire(415, Parts.Number("Z", -1e4, 1e4, 0.5));
         y.Value = z.Value = 0;
-        var turn = Parts.Wire(this, 414, Parts.Number("Turn (°)", -360, 360, 5));
+        var turn = Wire(414, Parts.Number("Turn (°)", -360, 360, 5));
         turn.Value = 0;
-        return Parts.Wire(this, 409, Parts.Stack(Parts.Caption("Align"), align, spread,
+        return Wire(409, Parts.Stack(Parts.Caption("Align"), align, spread,
             Parts.Caption("Duplicate in series: each copy is offset (m) and turned from the one before"),
             Parts.Columns(x, y, z), Parts.Columns(turn, count),
-            Parts.Columns(Parts.Wire(this, 410, Parts.ActionButton("Fit to size", glyph: "\uE9A6")),
-                Parts.Wire(this, 411, new Button { Content = seriesText, HorizontalAlignment = HorizontalAlignment.Stretch }))));
+            Parts.Columns(Wire(410, Parts.ActionButton("Fit to size", glyph: "\uE9A6")),
+                Wire(411, new Button { Content = seriesText, HorizontalAlignment = HorizontalAlignment.Stretch }))));
     }
 
     private StackPanel BuildStreamingEditor()
@@ -179,64 +179,64 @@ public sealed partial class MainWindow
 
     private StackPanel BuildLightEditor()
     {
-        var type = Parts.Wire(this, 407, Parts.Combo("Type", []));
+        var type = Wire(407, Parts.Combo("Type", []));
         foreach (LightKind kind in new[] { LightKind.Point, LightKind.Spot, LightKind.Area, LightKind.Directional })
             type.Items.Add(new ComboBoxItem { Content = Loc.T(kind.ToString()), Tag = kind });
-        var picker = Parts.Wire(this, 406, new ColorPicker { IsAlphaEnabled = false });
-        var colour = Parts.Wire(this, 402, new Button
+        var picker = Wire(406, new ColorPicker { IsAlphaEnabled = false });
+        var colour = Wire(402, new Button
         {
-            Content = Parts.Row(Parts.Wire(this, 404, new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(3) }), new TextBlock { Text = Loc.T("Colour") }),
-            Flyout = Parts.Wire(this, 405, new Flyout { Content = picker }),
+            Content = Parts.Row(Wire(404, new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(3) }), new TextBlock { Text = Loc.T("Colour") }),
+            Flyout = Wire(405, new Flyout { Content = picker }),
         });
-        return Parts.Wire(this, 395, Parts.Stack(type, Parts.Columns(colour, Parts.Wire(this, 403, Parts.Number("Temperature (K, empty = colour)", 1000, 40000, 100))),
-            Parts.Columns(Parts.Wire(this, 401, Parts.Number("Intensity (lm)", 0, 1000000, 10)), Parts.Wire(this, 400, Parts.Number("Radius (m)", 0.01, 1000, 0.5))),
-            Parts.Wire(this, 396, Parts.Columns(Parts.Wire(this, 398, Parts.Number("Inner angle (°)", 0, 360, 1)), Parts.Wire(this, 399, Parts.Number("Outer angle (°)", 0, 360, 1)))),
-            Parts.Wire(this, 397, Parts.Check("Casts shadows"))));
+        return Wire(395, Parts.Stack(type, Parts.Columns(colour, Wire(403, Parts.Number("Temperature (K, empty = colour)", 1000, 40000, 100))),
+            Parts.Columns(Wire(401, Parts.Number("Intensity (lm)", 0, 1000000, 10)), Wire(400, Parts.Number("Radius (m)", 0.01, 1000, 0.5))),
+            Wire(396, Parts.Columns(Wire(398, Parts.Number("Inner angle (°)", 0, 360, 1)), Wire(399, Parts.Number("Outer angle (°)", 0, 360, 1)))),
+            Wire(397, Parts.Check("Casts shadows"))));
     }
 
     private StackPanel BuildDoorEditor()
     {
         ComboBox Choices(int id, string header, ImmutableArray<string> values)
         {
-            var box = Parts.Wire(this, id, Parts.Combo(header, []));
+            var box = Wire(id, Parts.Combo(header, []));
             foreach (string value in values) box.Items.Add(new ComboBoxItem { Content = Loc.T(DoorSettings.Label(value)), Tag = value });
             return box;
         }
-        return Parts.Wire(this, 384, Parts.Stack(
-            Parts.Wire(this, 394, Parts.Combo("Appearance", [])),
-            Parts.Wire(this, 385, Parts.Hint("This is a decorative frame: it never opens.")),
-            Parts.Wire(this, 386, Parts.Stack(
+        return Wire(384, Parts.Stack(
+            Wire(394, Parts.Combo("Appearance", [])),
+            Wire(385, Parts.Hint("This is a decorative frame: it never opens.")),
+            Wire(386, Parts.Stack(
                 Choices(393, "Type", DoorSettings.Types), Choices(392, "Starts", DoorSettings.States),
                 Choices(391, "Opening", DoorSettings.Openings),
-                Parts.Columns(Parts.Wire(this, 390, Parts.Number("Opening speed", 0.05, 20, 0.1)), Parts.Wire(this, 389, Parts.Number("Closes after (s)", 0, 600, 0.5))),
-                Parts.Wire(this, 387, Parts.Check("Closes by itself")), Parts.Wire(this, 388, Parts.Check("The player can lock and unlock it"))))));
+                Parts.Columns(Wire(390, Parts.Number("Opening speed", 0.05, 20, 0.1)), Wire(389, Parts.Number("Closes after (s)", 0, 600, 0.5))),
+                Wire(387, Parts.Check("Closes by itself")), Wire(388, Parts.Check("The player can lock and unlock it"))))));
     }
 
     private StackPanel BuildResourceEditor() => Parts.Stack(
-        Parts.Wire(this, 377, Parts.Stack(
-            Parts.Wire(this, 378, new TextBox { Header = Loc.T("Resource (Enter applies)") }),
-            Parts.Wire(this, 379, Parts.Hint("")),
-            Parts.Wire(this, 380, Parts.ActionButton("Use the one chosen in the Add panel", glyph: "\uE8C8")))),
-        Parts.Wire(this, 381, Parts.Columns(Parts.Wire(this, 382, Parts.Hint("")), Parts.Wire(this, 383, Parts.ActionButton("Restart", glyph: "\uE72C")))));
+        Wire(377, Parts.Stack(
+            Wire(378, new TextBox { Header = Loc.T("Resource (Enter applies)") }),
+            Wire(379, Parts.Hint("")),
+            Wire(380, Parts.ActionButton("Use the one chosen in the Add panel", glyph: "\uE8C8")))),
+        Wire(381, Parts.Columns(Wire(382, Parts.Hint("")), Wire(383, Parts.ActionButton("Restart", glyph: "\uE72C")))));
 
     private StackPanel BuildDecalEditor()
     {
-        var picker = Parts.Wire(this, 376, new ColorPicker { IsAlphaEnabled = false });
-        return Parts.Wire(this, 371, Parts.Stack(
-            Parts.Wire(this, 372, Parts.Number("Opacity", 0, 1, 0.05)),
-            Parts.Wire(this, 373, new Button
+        var picker = Wire(376, new ColorPicker { IsAlphaEnabled = false });
+        return Wire(371, Parts.Stack(
+            Wire(372, Parts.Number("Opacity", 0, 1, 0.05)),
+            Wire(373, new Button
             {
-                Content = Parts.Row(Parts.Wire(this, 374, new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(3) }), new TextBlock { Text = Loc.T("Tint") }),
-                Flyout = Parts.Wire(this, 375, new Flyout { Content = picker }),
+                Content = Parts.Row(Wire(374, new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(3) }), new TextBlock { Text = Loc.T("Tint") }),
+                Flyout = Wire(375, new Flyout { Content = picker }),
             })));
     }
 
     private Grid BuildSoundEditor()
     {
-        var play = Parts.Wire(this, 368, new Button { Content = Parts.Wire(this, 369, Parts.Icon("\uE768")), VerticalAlignment = VerticalAlignment.Top });
+        var play = Wire(368, new Button { Content = Wire(369, Parts.Icon("\uE768")), VerticalAlignment = VerticalAlignment.Top });
         ToolTipService.SetToolTip(play, Loc.T("Listen to the event"));
-        var text = Parts.Stack(Parts.Wire(this, 367, Parts.Text("", wrap: false)), Parts.Wire(this, 366, Parts.Hint("")), Parts.Wire(this, 370, Parts.Number("Radius (m)", 0.1, 1000, 0.5)));
-        var grid = Parts.Wire(this, 365, new Grid { ColumnSpacing = 8 });
+        var text = Parts.Stack(Wire(367, Parts.Text("", wrap: false)), Wire(366, Parts.Hint("")), Wire(370, Parts.Number("Radius (m)", 0.1, 1000, 0.5)));
+        var grid = Wire(365, new Grid { ColumnSpacing = 8 });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Grid.SetColumn(play, 1);
@@ -247,19 +247,19 @@ public sealed partial class MainWindow
 
     private StackPanel BuildCustomSoundEditor()
     {
-        var playback = Parts.Wire(this, 358, Parts.Combo("Plays", []));
+        var playback = Wire(358, Parts.Combo("Plays", []));
         playback.Items.Add(new ComboBoxItem { Content = Loc.T("Over and over (loop)"), Tag = SoundPlayback.Loop });
         playback.Items.Add(new ComboBoxItem { Content = Loc.T("Now and then (with pauses)"), Tag = SoundPlayback.Interval });
-        var play = Parts.Wire(this, 363, new Button { Content = Parts.Wire(this, 364, Parts.Icon("\uE768")) });
+        var play = Wire(363, new Button { Content = Wire(364, Parts.Icon("\uE768")) });
         ToolTipService.SetToolTip(play, Loc.T("Listen"));
-        var sound = Parts.Wire(this, 362, Parts.Combo("Sound", []));
-        return Parts.Wire(this, 352, Parts.Stack(
-            Parts.Columns(sound, play), Parts.Wire(this, 353, Parts.Hint("")),
-            Parts.Columns(Parts.Wire(this, 361, Parts.Number("Volume", 0, 4, 0.05)), Parts.Wire(this, 359, Parts.Number("Full volume within (m)", 0, 1000, 0.5)),
-                Parts.Wire(this, 360, Parts.Number("Heard up to (m)", 0.1, 1000, 1))),
+        var sound = Wire(362, Parts.Combo("Sound", []));
+        return Wire(352, Parts.Stack(
+            Parts.Columns(sound, play), Wire(353, Parts.Hint("")),
+            Parts.Columns(Wire(361, Parts.Number("Volume", 0, 4, 0.05)), Wire(359, Parts.Number("Full volume within (m)", 0, 1000, 0.5)),
+                Wire(360, Parts.Number("Heard up to (m)", 0.1, 1000, 1))),
             playback,
-            Parts.Wire(this, 354, Parts.Columns(Parts.Wire(this, 356, Parts.Number("Pause from (s)", 0, 3600, 1)), Parts.Wire(this, 357, Parts.Number("to (s)", 0, 3600, 1)))),
-            Parts.Wire(this, 355, Parts.Check("Heard in sync by every player"))));
+            Wire(354, Parts.Columns(Wire(356, Parts.Number("Pause from (s)", 0, 3600, 1)), Wire(357, Parts.Number("to (s)", 0, 3600, 1)))),
+            Wire(355, Parts.Check("Heard in sync by every player"))));
     }
 
     /// <summary>The glyph the outliner and the inspector show for a kind of object.</summary>

@@ -21,34 +21,34 @@ public sealed partial class MainWindow
     /// <summary>The layer panel (StackPanel 249), placed in the inspector by its builder.</summary>
     private StackPanel BuildLayerPanel()
     {
-        var range = Parts.Wire(this, 294, ToolSlider(0, 300, 5));
-        var size = Parts.Wire(this, 292, ToolSlider(0, 100, 1));
-        var sizeRow = Parts.Wire(this, 284, ToolSliderRow(Loc.T("Largest"), size, Parts.Wire(this, 293, new TextBlock())));
+        var range = Wire(294, ToolSlider(0, 300, 5));
+        var size = Wire(292, ToolSlider(0, 100, 1));
+        var sizeRow = Wire(284, ToolSliderRow(Loc.T("Largest"), size, Wire(293, new TextBlock())));
         ToolTipService.SetToolTip(sizeRow, Loc.T("Hides occluders larger than this, to see the small ones inside big ones (0 shows every size)"));
         var section = Parts.Section(this, 271, "Collision",
-            Parts.Wire(this, 283, Parts.Hint("")),
-            Parts.Wire(this, 285, Parts.Stack(Parts.Wire(this, 290, Parts.Check("The game's collision")), Parts.Wire(this, 291, Parts.Check("The project's collision")))),
-            Parts.Wire(this, 286, Parts.Check("See them through walls")),
-            Parts.Wire(this, 287, Parts.Check("Fade the others while one is selected")),
-            Parts.Wire(this, 288, Parts.Check("Dim the world behind them")),
-            ToolSliderRow(Loc.T("Range"), range, Parts.Wire(this, 295, new TextBlock())),
+            Wire(283, Parts.Hint("")),
+            Wire(285, Parts.Stack(Wire(290, Parts.Check("The game's collision")), Wire(291, Parts.Check("The project's collision")))),
+            Wire(286, Parts.Check("See them through walls")),
+            Wire(287, Parts.Check("Fade the others while one is selected")),
+            Wire(288, Parts.Check("Dim the world behind them")),
+            ToolSliderRow(Loc.T("Range"), range, Wire(295, new TextBlock())),
             sizeRow,
-            Parts.Wire(this, 289, Parts.Hint("")));
+            Wire(289, Parts.Hint("")));
 
         // The add buttons carry what they add in their Tag: the shape's kind, or whether the occluder is a plane.
-        var collision = Parts.Wire(this, 275, Parts.Rows(new Grid { RowSpacing = 6 },
+        var collision = Wire(275, Parts.Rows(new Grid { RowSpacing = 6 },
             Parts.Columns(
-                Parts.Wire(this, 280, Parts.ActionButton("Box", tag: CollisionShapeKind.Box, glyph: "\uE739")),
-                Parts.Wire(this, 281, Parts.ActionButton("Sphere", tag: CollisionShapeKind.Sphere, glyph: "\uEA3A")),
-                Parts.Wire(this, 282, Parts.ActionButton("Capsule", tag: CollisionShapeKind.Capsule, glyph: "\uE91F"))),
-            Parts.Wire(this, 276, Parts.ActionButton("Fit to the selected meshes", glyph: "\uE9A6"))));
-        var occluder = Parts.Wire(this, 277, Parts.Columns(
-            Parts.Wire(this, 278, Parts.ActionButton("Box occluder", tag: false, glyph: "\uE739")),
-            Parts.Wire(this, 279, Parts.ActionButton("Plane occluder", tag: true, glyph: "\uE7B8"))));
+                Wire(280, Parts.ActionButton("Box", tag: CollisionShapeKind.Box, glyph: "\uE739")),
+                Wire(281, Parts.ActionButton("Sphere", tag: CollisionShapeKind.Sphere, glyph: "\uEA3A")),
+                Wire(282, Parts.ActionButton("Capsule", tag: CollisionShapeKind.Capsule, glyph: "\uE91F"))),
+            Wire(276, Parts.ActionButton("Fit to the selected meshes", glyph: "\uE9A6"))));
+        var occluder = Wire(277, Parts.Columns(
+            Wire(278, Parts.ActionButton("Box occluder", tag: false, glyph: "\uE739")),
+            Wire(279, Parts.ActionButton("Plane occluder", tag: true, glyph: "\uE7B8"))));
         var add = Parts.Section(this, 272, "Add in front of the camera", collision, occluder);
-        var colours = Parts.Section(this, 273, "Colours", Parts.Wire(this, 274, new StackPanel { Spacing = 2 }));
+        var colours = Parts.Section(this, 273, "Colours", Wire(274, new StackPanel { Spacing = 2 }));
 
-        var panel = Parts.Wire(this, 249, new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed, Children = { section, add, colours } });
+        var panel = Wire(249, new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed, Children = { section, add, colours } });
         WatchView();
         return panel;
     }

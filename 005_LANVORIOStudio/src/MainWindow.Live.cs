@@ -47,18 +47,18 @@ public sealed partial class MainWindow
     {
         var stack = new StackPanel { Spacing = 10, Padding = new Thickness(16, 12, 16, 16) };
         stack.Children.Add(Parts.Row(
-            Wire(102, new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center, Fill = ShellParts.Brush("TextTertiaryBrush") }),
+            Wire(102, new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center, Fill = Parts.Brush("TextTertiaryBrush") }),
             Wire(103, new TextBlock { Text = Loc.T("Not in a live session"), FontWeight = FontWeights.SemiBold })));
-        stack.Children.Add(Wire(89, new TextBlock { Style = ShellParts.Resource<Style>("CaptionStyle"), TextWrapping = TextWrapping.Wrap }));
+        stack.Children.Add(Wire(89, new TextBlock { Style = Parts.Resource<Style>("CaptionStyle"), TextWrapping = TextWrapping.Wrap }));
 
         var idle = Wire(90, new StackPanel { Spacing = 8 });
         idle.Children.Add(Wire(97, new TextBlock
         {
-            Style = ShellParts.Resource<Style>("HintStyle"),
+            Style = Parts.Resource<Style>("HintStyle"),
             TextWrapping = TextWrapping.Wrap,
             Text = Loc.T("Sign in to start or join a live session, and to keep this world in the cloud."),
         }));
-        idle.Children.Add(Wire(100, new Button { Content = Loc.T("Start a live session"), Style = ShellParts.Resource<Style>("AccentButtonStyle"), HorizontalAlignment = HorizontalAlignment.Stretch }));
+        idle.Children.Add(Wire(100, new Button { Content = Loc.T("Start a live session"), Style = Parts.Resource<Style>("AccentButtonStyle"), HorizontalAlignment = HorizontalAlignment.Stretch }));
         idle.Children.Add(Wire(101, new Button { Content = Loc.T("Join with an invitation code…"), HorizontalAlignment = HorizontalAlignment.Stretch }));
         idle.Children.Add(Parts.Text("Worlds in the cloud", "CaptionStyle"));
         idle.Children.Add(Parts.Columns(
@@ -73,7 +73,7 @@ public sealed partial class MainWindow
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Content = Parts.Row(new FontIcon { Glyph = "\uE8C8", FontSize = 14 },
-                Wire(95, new TextBlock { FontFamily = ShellParts.Resource<FontFamily>("MonoFont"), FontSize = 16, VerticalAlignment = VerticalAlignment.Center })),
+                Wire(95, new TextBlock { FontFamily = Parts.Resource<FontFamily>("MonoFont"), FontSize = 16, VerticalAlignment = VerticalAlignment.Center })),
         });
         ToolTipService.SetToolTip(code, Loc.T("Copy the invitation code"));
         active.Children.Add(code);
@@ -84,7 +84,7 @@ public sealed partial class MainWindow
         active.Children.Add(Parts.Section(this, 70, "People", Wire(88, new StackPanel { Spacing = 4 })));
 
         var chatBody = new StackPanel { Spacing = 4 };
-        chatBody.Children.Add(Wire(84, new TextBlock { Text = Loc.T("No messages yet."), Style = ShellParts.Resource<Style>("HintStyle") }));
+        chatBody.Children.Add(Wire(84, new TextBlock { Text = Loc.T("No messages yet."), Style = Parts.Resource<Style>("HintStyle") }));
         chatBody.Children.Add(Wire(87, new StackPanel { Spacing = 6 }));
         var chatBox = Wire(85, new TextBox { PlaceholderText = Loc.T("Write to everyone"), MaxLength = 2000 });
         var send = Wire(86, new Button { Content = new FontIcon { Glyph = "\uE724", FontSize = 14 } });
@@ -106,7 +106,7 @@ public sealed partial class MainWindow
                 Wire(82, new Button { Content = Loc.T("Banned people…"), HorizontalAlignment = HorizontalAlignment.Stretch }))));
 
         active.Children.Add(Parts.Section(this, 73, "Keep this world",
-            Wire(77, new TextBlock { Style = ShellParts.Resource<Style>("HintStyle"), TextWrapping = TextWrapping.Wrap }),
+            Wire(77, new TextBlock { Style = Parts.Resource<Style>("HintStyle"), TextWrapping = TextWrapping.Wrap }),
             Parts.Columns(
                 Wire(74, new Button { Content = Loc.T("Save to the cloud"), HorizontalAlignment = HorizontalAlignment.Stretch }),
                 Wire(75, new Button { Content = Loc.T("Save as…"), HorizontalAlignment = HorizontalAlignment.Stretch }))));
@@ -464,7 +464,7 @@ public sealed partial class MainWindow
         LiveIdle.Visibility = Parts.Shown(!active);
         LiveActive.Visibility = Parts.Shown(active);
         CopyInvitationMenu.IsEnabled = LeaveSessionMenu.IsEnabled = active;
-        var stateBrush = ShellParts.Brush(live?.State switch
+        var stateBrush = Parts.Brush(live?.State switch
         {
             LiveState.Live => "SuccessBrush",
             LiveState.Connecting or LiveState.Reconnecting => "WarningBrush",
@@ -526,7 +526,7 @@ public sealed partial class MainWindow
             row.Children.Add(new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center, Fill = Parts.BrushOf(new Vector3(c.X, c.Y, c.Z)) });
             var who = Parts.Stack(
                 new TextBlock { Text = you ? Loc.F("{0} (you)", person.DisplayName) : person.DisplayName, TextTrimming = TextTrimming.CharacterEllipsis },
-                new TextBlock { Text = detail, Style = ShellParts.Resource<Style>("CaptionStyle") });
+                new TextBlock { Text = detail, Style = Parts.Resource<Style>("CaptionStyle") });
             who.Spacing = 0;
             Grid.SetColumn(who, 1);
             row.Children.Add(who);
@@ -540,7 +540,7 @@ public sealed partial class MainWindow
                     (_, _) => RunCollab(() => SignedIn.KickAsync(live.Code, person.AccountId, false, null), "Could not remove them: {0}")));
                 menu.Items.Add(Parts.MenuItem("Ban from the session",
                     (_, _) => RunCollab(() => SignedIn.KickAsync(live.Code, person.AccountId, true, null), "Could not ban them: {0}")));
-                var more = new Button { Content = new FontIcon { Glyph = "\uE712", FontSize = 12 }, Style = ShellParts.Resource<Style>("IconButtonStyle"), Flyout = menu };
+                var more = new Button { Content = new FontIcon { Glyph = "\uE712", FontSize = 12 }, Style = Parts.Resource<Style>("IconButtonStyle"), Flyout = menu };
                 Grid.SetColumn(more, 2);
                 row.Children.Add(more);
             }
@@ -574,7 +574,7 @@ public sealed partial class MainWindow
                 new TextBlock
                 {
                     Text = Loc.F("{0} · {1:t}", posted.DisplayName, posted.At.LocalDateTime),
-                    Style = ShellParts.Resource<Style>("CaptionStyle"),
+                    Style = Parts.Resource<Style>("CaptionStyle"),
                     Foreground = Parts.BrushOf(new Vector3(c.X, c.Y, c.Z)),
                 },
                 new TextBlock { Text = posted.Text, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true }));

@@ -53,7 +53,7 @@ public sealed partial class MainWindow
             Parts.Hint("Click a material to put it on every slot of the selected meshes you added; the inspector's tiles set one slot."),
             _materialBankGrid);
         pane.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
-        return Parts.Wire(this, 154, pane);
+        return Wire(154, pane);
     }
 
     /// <summary>Lists the material bank in the Materials category.</summary>

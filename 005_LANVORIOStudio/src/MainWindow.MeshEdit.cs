@@ -245,7 +245,7 @@ public sealed partial class MainWindow
         var rotate = Parts.Number("Turn (°)", -360, 360, 15);
         rotate.Value = 0;
         Connect(523, rotate);
-        var uv = new Canvas { Width = 200, Height = 200, Background = Parts.Resource<Brush>("TileBackgroundBrush") };
+        var uv = new Canvas { Width = 200, Height = 200, Background = Parts.Brush("TileBackgroundBrush") };
         Connect(524, uv);
         var history = Parts.Hint("");
         Connect(512, history);
@@ -327,13 +327,13 @@ public sealed partial class MainWindow
         var max = Vector2.Max(Vector2.One, triangles.SelectMany(t => t).Aggregate(Vector2.Max));
         _meshUvScale = MeshUvCanvas.Width / Math.Max(max.X - min.X, max.Y - min.Y);
         Point At(Vector2 uv) => new((uv.X - min.X) * _meshUvScale, (uv.Y - min.Y) * _meshUvScale);
-        var square = new Rectangle { Width = _meshUvScale, Height = _meshUvScale, Stroke = Parts.Resource<Brush>("TextTertiaryBrush"), StrokeThickness = 1 };
+        var square = new Rectangle { Width = _meshUvScale, Height = _meshUvScale, Stroke = Parts.Brush("TextTertiaryBrush"), StrokeThickness = 1 };
         Canvas.SetLeft(square, At(Vector2.Zero).X);
         Canvas.SetTop(square, At(Vector2.Zero).Y);
         MeshUvCanvas.Children.Add(square);
         _meshUvLines = new Canvas();
         foreach (var triangle in triangles)
-            _meshUvLines.Children.Add(new Polygon { Points = { At(triangle[0]), At(triangle[1]), At(triangle[2]) }, Stroke = Parts.Resource<Brush>("AccentBrush"), StrokeThickness = 1 });
+            _meshUvLines.Children.Add(new Polygon { Points = { At(triangle[0]), At(triangle[1]), At(triangle[2]) }, Stroke = Parts.Brush("AccentBrush"), StrokeThickness = 1 });
         MeshUvCanvas.Children.Add(_meshUvLines);
     }
 }

@@ -39,18 +39,18 @@ public sealed partial class MainWindow
     private Grid BuildOutlinerPane()
     {
         StartPanelRefresh();
-        var project = Parts.Wire(this, 597, new ToggleButton { Content = Loc.T("Project"), IsChecked = true });
-        var world = Parts.Wire(this, 598, new ToggleButton { Content = Loc.T("World") });
-        var search = Parts.Wire(this, 579, new TextBox { PlaceholderText = Loc.T("Search"), MinWidth = 80 });
+        var project = Wire(597, new ToggleButton { Content = Loc.T("Project"), IsChecked = true });
+        var world = Wire(598, new ToggleButton { Content = Loc.T("World") });
+        var search = Wire(579, new TextBox { PlaceholderText = Loc.T("Search"), MinWidth = 80 });
         var filters = new MenuFlyout();
         foreach ((int id, string label) in new[] { (589, "Meshes"), (590, "Lights"), (591, "Effects, sounds and decals"),
             (592, "Entities and doors"), (593, "Collision and occluders"), (594, "Roads and elevators"), (595, "Traffic lanes"), (596, "Game objects") })
-            filters.Items.Add(Parts.Wire(this, id, new ToggleMenuFlyoutItem { Text = Loc.T(label), IsChecked = true }));
-        var filter = Parts.Wire(this, 588, new Button { Content = Parts.Icon("\uE71C"), Flyout = filters });
+            filters.Items.Add(Wire(id, new ToggleMenuFlyoutItem { Text = Loc.T(label), IsChecked = true }));
+        var filter = Wire(588, new Button { Content = Parts.Icon("\uE71C"), Flyout = filters });
         ToolTipService.SetToolTip(filter, Loc.T("Show kinds"));
-        var newFolder = Parts.Wire(this, 586, new Button { Content = Parts.Icon("\uE8F4") });
+        var newFolder = Wire(586, new Button { Content = Parts.Icon("\uE8F4") });
         ToolTipService.SetToolTip(newFolder, Loc.T("New folder"));
-        var expand = Parts.Wire(this, 587, new Button { Content = Parts.Icon("\uE8A9") });
+        var expand = Wire(587, new Button { Content = Parts.Icon("\uE8A9") });
         ToolTipService.SetToolTip(expand, Loc.T("Expand or collapse every folder"));
         var tools = new Grid { ColumnSpacing = 4 };
         foreach (var width in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto, GridLength.Auto })
@@ -64,12 +64,12 @@ public sealed partial class MainWindow
 
         Grid Bar(int id, int textId, int buttonId, string button)
         {
-            var text = Parts.Wire(this, textId, new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-            var close = Parts.Wire(this, buttonId, new Button { Content = Loc.T(button) });
-            var bar = Parts.Wire(this, id, new Grid
+            var text = Wire(textId, new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+            var close = Wire(buttonId, new Button { Content = Loc.T(button) });
+            var bar = Wire(id, new Grid
             {
                 ColumnSpacing = 6, Padding = new Thickness(8, 4, 4, 4), Visibility = Visibility.Collapsed,
-                Background = Parts.Resource<Brush>("AccentSoftBrush"), CornerRadius = new CornerRadius(4),
+                Background = Parts.Brush("AccentSoftBrush"), CornerRadius = new CornerRadius(4),
             });
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -80,28 +80,28 @@ public sealed partial class MainWindow
         }
         var bars = Parts.Stack(Bar(580, 584, 585, "Clear"), Bar(581, 582, 583, "Show all"));
 
-        var list = Parts.Wire(this, 560, new ListView
+        var list = Wire(560, new ListView
         {
             SelectionMode = ListViewSelectionMode.None, CanDragItems = true, AllowDrop = true, IsTabStop = true,
         });
-        var empty = Parts.Wire(this, 561, Parts.Stack(Parts.Wire(this, 562, Parts.Caption("")), Parts.Wire(this, 563, Parts.Hint(""))));
+        var empty = Wire(561, Parts.Stack(Wire(562, Parts.Caption("")), Wire(563, Parts.Hint(""))));
         empty.Margin = new Thickness(12);
-        var tree = Parts.Wire(this, 550, new Grid());
+        var tree = Wire(550, new Grid());
         tree.Children.Add(list);
         tree.Children.Add(empty);
 
-        var editable = Parts.Wire(this, 559, Parts.Check("Editable only"));
+        var editable = Wire(559, Parts.Check("Editable only"));
         editable.IsChecked = true;
-        var entities = Parts.Wire(this, 552, new ListView { SelectionMode = ListViewSelectionMode.Single });
-        var worldPane = Parts.Wire(this, 551, Parts.Rows(new Grid { Visibility = Visibility.Collapsed, RowSpacing = 4 },
-            Parts.Columns(editable, Parts.Wire(this, 558, Parts.Hint(""))), entities));
+        var entities = Wire(552, new ListView { SelectionMode = ListViewSelectionMode.Single });
+        var worldPane = Wire(551, Parts.Rows(new Grid { Visibility = Visibility.Collapsed, RowSpacing = 4 },
+            Parts.Columns(editable, Wire(558, Parts.Hint(""))), entities));
         worldPane.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
 
         var pane = Parts.Rows(new Grid { RowSpacing = 6, Padding = new Thickness(8) }, tools, bars, tree);
         pane.RowDefinitions[2].Height = new GridLength(1, GridUnitType.Star);
         Grid.SetRow(worldPane, 2);
         pane.Children.Add(worldPane);
-        return Parts.Wire(this, 63, pane);
+        return Wire(63, pane);
     }
 
     /// <summary>The kinds each filter item lets through.</summary>
@@ -185,16 +185,16 @@ public sealed partial class MainWindow
     {
         bool selected = !info.Folder && s.IsSelected(info.Id);
         bool active = info.Folder && s.ActiveFolder == info.Id;
-        var row = Parts.Wire(this, 565, new Grid
+        var row = Wire(565, new Grid
         {
             Tag = info, AllowDrop = true, ColumnSpacing = 4, Padding = new Thickness(2 + info.Depth * 16, 1, 2, 1),
-            Background = selected || active ? Parts.Resource<Brush>("AccentSoftBrush") : new SolidColorBrush(Microsoft.UI.Colors.Transparent),
+            Background = selected || active ? Parts.Brush("AccentSoftBrush") : new SolidColorBrush(Microsoft.UI.Colors.Transparent),
             Opacity = info.Hidden ? 0.5 : 1,
         });
         foreach (var width in new[] { new GridLength(20), GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto })
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
         UIElement chevron = info.Folder && info.HasChildren
-            ? Parts.Wire(this, 569, new Button
+            ? Wire(569, new Button
             {
                 Tag = info, Padding = new Thickness(2), Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new Thickness(0),
                 Content = Parts.Icon(_outlinerExpanded.Contains(info.Id) || OutlinerSearch.Text.Trim().Length > 0 ? "\uE70D" : "\uE76C", 10),
@@ -204,13 +204,13 @@ public sealed partial class MainWindow
         if (Parts.BrushOf(info.Color) is { } tint) glyph.Foreground = tint;
         var name = new TextBlock { Text = info.Name, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         ToolTipService.SetToolTip(name, info.Detail.Length > 0 ? info.Name + "\n" + info.Detail : info.Name);
-        var rename = Parts.Wire(this, 572, new TextBox { Text = info.Name, Tag = info, Visibility = Visibility.Collapsed, Padding = new Thickness(4, 0, 4, 0), MinHeight = 0 });
+        var rename = Wire(572, new TextBox { Text = info.Name, Tag = info, Visibility = Visibility.Collapsed, Padding = new Thickness(4, 0, 4, 0), MinHeight = 0 });
         var names = new Grid();
         names.Children.Add(name);
         names.Children.Add(rename);
         Button Toggle(int id, string on, string off, bool state, string tip)
         {
-            var button = Parts.Wire(this, id, new Button
+            var button = Wire(id, new Button
             {
                 Tag = info, Padding = new Thickness(4, 2, 4, 2), Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent),
                 BorderThickness = new Thickness(0), Content = Parts.Icon(state ? on : off, 12), Opacity = state ? 1 : 0.45,
@@ -516,7 +516,7 @@ public sealed partial class MainWindow
         e.Handled = true;
         e.AcceptedOperation = DataPackageOperation.Move;
         e.DragUIOverride.Caption = row.Folder ? Loc.F("Into {0}", row.Name) : Loc.F("Before {0}", row.Name);
-        ((Grid)sender).BorderBrush = Parts.Resource<Brush>("AccentBrush");
+        ((Grid)sender).BorderBrush = Parts.Brush("AccentBrush");
         ((Grid)sender).BorderThickness = row.Folder ? new Thickness(1) : new Thickness(0, 2, 0, 0);
     }
 

@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml.Input;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
@@ -130,13 +131,13 @@ public sealed partial class MainWindow
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Left,
-                    Style = ShellParts.Resource<Style>("SubtleButtonStyle"),
+                    Style = Parts.Resource<Style>("SubtleButtonStyle"),
                     Content = new StackPanel
                     {
                         Children =
                         {
                             new TextBlock { Text = project.Name, TextTrimming = TextTrimming.CharacterEllipsis },
-                            new TextBlock { Text = Loc.F("{0} · {1:g}", project.Path, project.Opened), Style = ShellParts.Resource<Style>("HintStyle"), TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis },
+                            new TextBlock { Text = Loc.F("{0} · {1:g}", project.Path, project.Opened), Style = Parts.Resource<Style>("HintStyle"), TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis },
                         },
                     },
                 };
@@ -495,9 +496,9 @@ public sealed partial class MainWindow
                     var facts = Loc.F("{0:N0} vertices · {1:N0} triangles · {2} meshes · {3:0.##} × {4:0.##} × {5:0.##}", analysis.Vertices, analysis.Triangles, analysis.Meshes, size.X, size.Y, size.Z);
                     var body = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = facts, TextWrapping = TextWrapping.Wrap }, nameBox, scaleBox } };
                     foreach (var warning in analysis.Warnings)
-                        body.Children.Add(new TextBlock { Text = "⚠ " + warning, TextWrapping = TextWrapping.Wrap, Foreground = ShellParts.Brush("WarningBrush") });
+                        body.Children.Add(new TextBlock { Text = "⚠ " + warning, TextWrapping = TextWrapping.Wrap, Foreground = Parts.Brush("WarningBrush") });
                     if (source.License is { Length: > 0 } license)
-                        body.Children.Add(new TextBlock { Text = license, TextWrapping = TextWrapping.Wrap, MaxHeight = 120, Style = ShellParts.Resource<Style>("HintStyle") });
+                        body.Children.Add(new TextBlock { Text = license, TextWrapping = TextWrapping.Wrap, MaxHeight = 120, Style = Parts.Resource<Style>("HintStyle") });
                     var answer = await ShowShellDialogAsync(new ContentDialog
                     {
                         Title = Loc.F("Import {0}", Path.GetFileName(path)),
@@ -631,7 +632,7 @@ public sealed partial class MainWindow
             return;
         var stage = new TextBlock { Text = Loc.T("Preparing…"), TextWrapping = TextWrapping.Wrap };
         var bar = new ProgressBar { Minimum = 0, Maximum = 1, IsIndeterminate = true };
-        var detail = new TextBlock { Style = ShellParts.Resource<Style>("HintStyle"), TextWrapping = TextWrapping.Wrap };
+        var detail = new TextBlock { Style = Parts.Resource<Style>("HintStyle"), TextWrapping = TextWrapping.Wrap };
         var dialog = new ContentDialog
         {
             Title = open77 ? Loc.T("Export for Open77") : Loc.T("Export the ArchiveXL mod"),

@@ -243,7 +243,7 @@ public sealed partial class MainWindow
         var profile = new Canvas { Height = 64 };
         Connect(346, profile);
         var profileBox = new Border { Child = profile, Padding = new Thickness(4), BorderThickness = new Thickness(1),
-            BorderBrush = Parts.Resource<Brush>("TextTertiaryBrush") };
+            BorderBrush = Parts.Brush("TextTertiaryBrush") };
         Connect(322, profileBox);
 
         var draw = new ToggleButton { Content = Loc.T("Draw"), HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -368,7 +368,7 @@ public sealed partial class MainWindow
         double width = RoadProfileCanvas.ActualWidth > 0 ? RoadProfileCanvas.ActualWidth : 240, height = RoadProfileCanvas.Height;
         if (line.Length < 2) return;
         float low = line.Min(p => p.Z), high = line.Max(p => p.Z), length = RoadSpline.Length(line), along = 0;
-        var profile = new Polyline { StrokeThickness = 1.5, Stroke = Parts.Resource<Brush>("AccentBrush") };
+        var profile = new Polyline { StrokeThickness = 1.5, Stroke = Parts.Brush("AccentBrush") };
         for (int i = 0; i < line.Length; i++)
         {
             if (i > 0) along += Vector3.Distance(line[i - 1], line[i]);

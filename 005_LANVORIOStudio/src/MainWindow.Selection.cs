@@ -21,7 +21,7 @@ public sealed partial class MainWindow
         T Item<T>(int id, T item, string english) where T : MenuFlyoutItem
         {
             item.Text = Loc.T(english);
-            return Parts.Wire(this, id, item);
+            return Wire(id, item);
         }
         menu.Items.Add(Item(782, new MenuFlyoutItem(), "Undo"));
         menu.Items.Add(Item(783, new MenuFlyoutItem(), "Redo"));

@@ -21,6 +21,7 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
 using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Windows.UI.Core;
+using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
@@ -73,7 +74,7 @@ public sealed partial class MainWindow
     /// <summary>A note the Note tool finished: its text is asked for, then it is pinned on the project.</summary>
     private async void OnNoteReady(NoteKind kind, Vector3[] points, string[] ids)
     {
-        if (Controller?.Session is { } s && await PanelParts.AskText(this, "Note", "", "Pin") is { } text)
+        if (Controller?.Session is { } s && await Parts.AskText(this, "Note", "", "Pin") is { } text)
             s.Document.AddNote(kind, text, points, ids);
     }
 
@@ -195,7 +196,7 @@ public sealed partial class MainWindow
         bool error = s.Error.Length > 0;
         StatusText.Text = error ? s.Error : s.Status;
         StatusIcon.Glyph = error ? "\uE783" : s.Busy ? "\uE895" : "\uE946";
-        StatusIcon.Foreground = ShellParts.Brush(error ? "DangerBrush" : "TextSecondaryBrush");
+        StatusIcon.Foreground = Parts.Brush(error ? "DangerBrush" : "TextSecondaryBrush");
         DismissError.Visibility = error ? Visibility.Visible : Visibility.Collapsed;
         FpsText.Text = s.Index is null ? "" : Loc.F("{0:0} fps", v.FramesPerSecond);
         var eye = Coordinates.ViewToGame(s.Camera.Eye);

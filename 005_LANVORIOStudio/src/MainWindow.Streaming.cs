@@ -20,16 +20,16 @@ public sealed partial class MainWindow
     /// <summary>The Loading submenu of the View menu: the hold modes, then the cache pre-warm.</summary>
     private MenuFlyoutSubItem BuildLoadingMenu()
     {
-        var loading = Parts.Wire(this, 734, new MenuFlyoutSubItem { Text = Loc.T("Loading"), Icon = Parts.Icon("\uE896") });
-        loading.Items.Add(Parts.Wire(this, 737, new RadioMenuFlyoutItem { Text = Loc.T("Follow the camera"), GroupName = "Loading", Tag = LoadingHold.Follow, IsChecked = true }));
-        loading.Items.Add(Parts.Wire(this, 738, new RadioMenuFlyoutItem { Text = Loc.T("Keep what is loaded, load nothing more"), GroupName = "Loading", Tag = LoadingHold.Keep }));
+        var loading = Wire(734, new MenuFlyoutSubItem { Text = Loc.T("Loading"), Icon = Parts.Icon("\uE896") });
+        loading.Items.Add(Wire(737, new RadioMenuFlyoutItem { Text = Loc.T("Follow the camera"), GroupName = "Loading", Tag = LoadingHold.Follow, IsChecked = true }));
+        loading.Items.Add(Wire(738, new RadioMenuFlyoutItem { Text = Loc.T("Keep what is loaded, load nothing more"), GroupName = "Loading", Tag = LoadingHold.Keep }));
         loading.Items.Add(new MenuFlyoutSeparator());
         foreach (var (id, radius) in new[] { (739, 150f), (740, 300f), (741, 600f), (742, 1000f) })
-            loading.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem { Text = Loc.F("Load {0:0} m around the camera only", radius), GroupName = "Loading", Tag = radius }));
-        loading.Items.Add(Parts.Wire(this, 743, new RadioMenuFlyoutItem { Text = Loc.T("Load another distance around the camera only…"), GroupName = "Loading" }));
+            loading.Items.Add(Wire(id, new RadioMenuFlyoutItem { Text = Loc.F("Load {0:0} m around the camera only", radius), GroupName = "Loading", Tag = radius }));
+        loading.Items.Add(Wire(743, new RadioMenuFlyoutItem { Text = Loc.T("Load another distance around the camera only…"), GroupName = "Loading" }));
         loading.Items.Add(new MenuFlyoutSeparator());
-        loading.Items.Add(Parts.Wire(this, 735, new ToggleMenuFlyoutItem { Text = Loc.T("Prepare the cache in the background"), IsChecked = Settings.Preflight }));
-        loading.Items.Add(Parts.Wire(this, 736, new MenuFlyoutItem { Text = Loc.T("Prepare the whole city now") }));
+        loading.Items.Add(Wire(735, new ToggleMenuFlyoutItem { Text = Loc.T("Prepare the cache in the background"), IsChecked = Settings.Preflight }));
+        loading.Items.Add(Wire(736, new MenuFlyoutItem { Text = Loc.T("Prepare the whole city now") }));
         return loading;
     }
 
@@ -37,12 +37,12 @@ public sealed partial class MainWindow
     {
         var draw = new MenuFlyoutSubItem { Text = Loc.T("Draw distance"), Icon = Parts.Icon("\uE7B3") };
         foreach (var (id, metres) in new[] { (744, 0f), (745, 100f), (746, 200f), (747, 400f), (748, 800f) })
-            draw.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem
+            draw.Items.Add(Wire(id, new RadioMenuFlyoutItem
             {
                 Text = metres == 0 ? Loc.T("Everything loaded") : Loc.F("{0:0} m", metres),
                 GroupName = "DrawDistance", Tag = metres,
             }));
-        draw.Items.Add(Parts.Wire(this, 749, new RadioMenuFlyoutItem { Text = Loc.T("Other…"), GroupName = "DrawDistance" }));
+        draw.Items.Add(Wire(749, new RadioMenuFlyoutItem { Text = Loc.T("Other…"), GroupName = "DrawDistance" }));
         ShowDrawDistance(Settings.DrawDistance);
         return draw;
     }
@@ -50,13 +50,13 @@ public sealed partial class MainWindow
     /// <summary>The toolbar's materials button and its flyout: textures on or off, their range and quality.</summary>
     private DropDownButton BuildMaterialsButton()
     {
-        var range = Parts.Wire(this, 667, ToolSlider(20, 500, 10));
+        var range = Wire(667, ToolSlider(20, 500, 10));
         range.Value = Settings.MaterialRange;
-        var quality = Parts.Wire(this, 666, new ComboBox { Header = Loc.T("Texture quality"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var quality = Wire(666, new ComboBox { Header = Loc.T("Texture quality"), HorizontalAlignment = HorizontalAlignment.Stretch });
         foreach (int size in TextureSizes)
             quality.Items.Add(new ComboBoxItem { Content = Loc.F("{0} px", size), Tag = size });
         quality.SelectedIndex = Array.IndexOf(TextureSizes, Settings.TextureLimit);
-        var flyout = Parts.Wire(this, 663, new Flyout
+        var flyout = Wire(663, new Flyout
         {
             Content = new StackPanel
             {
@@ -64,17 +64,17 @@ public sealed partial class MainWindow
                 Spacing = 8,
                 Children =
                 {
-                    Parts.Wire(this, 664, new ToggleSwitch { Header = Loc.T("Textured materials"), IsOn = Settings.MaterialRange > 0 }),
-                    ToolSliderRow(Loc.T("Range"), range, Parts.Wire(this, 668, new TextBlock())),
+                    Wire(664, new ToggleSwitch { Header = Loc.T("Textured materials"), IsOn = Settings.MaterialRange > 0 }),
+                    ToolSliderRow(Loc.T("Range"), range, Wire(668, new TextBlock())),
                     quality,
-                    Parts.Wire(this, 665, Parts.Hint("")),
+                    Wire(665, Parts.Hint("")),
                 },
             },
         });
-        var button = Parts.Wire(this, 659, new DropDownButton
+        var button = Wire(659, new DropDownButton
         {
             Style = Parts.Resource<Style>("SubtleButtonStyle"),
-            Content = Parts.Row(Parts.Icon("\uE790"), Parts.Wire(this, 662, new TextBlock())),
+            Content = Parts.Row(Parts.Icon("\uE790"), Wire(662, new TextBlock())),
             Flyout = flyout,
         });
         ToolTipService.SetToolTip(button, Loc.T("The game's textures: how far they load and how sharp"));

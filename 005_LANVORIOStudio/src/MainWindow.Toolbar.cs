@@ -37,13 +37,13 @@ public sealed partial class MainWindow
 
     private Canvas BuildFloatingToolbar()
     {
-        var items = Parts.Wire(this, 648, new StackPanel { Spacing = 2, Orientation = Settings.ToolbarVertical ? Orientation.Vertical : Orientation.Horizontal });
-        var grip = Parts.Wire(this, 649, new GripBorder { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center });
+        var items = Wire(648, new StackPanel { Spacing = 2, Orientation = Settings.ToolbarVertical ? Orientation.Vertical : Orientation.Horizontal });
+        var grip = Wire(649, new GripBorder { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center });
         grip.Content = new Border
         {
             Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent),
             Padding = new Thickness(4),
-            Child = Parts.Wire(this, 687, new FontIcon { FontSize = 12, Opacity = 0.6 }),
+            Child = Wire(687, new FontIcon { FontSize = 12, Opacity = 0.6 }),
         };
         ToolTipService.SetToolTip(grip, Loc.T("Drag to move the toolbar; double-click to turn it"));
         grip.Dragged += (dx, dy) =>
@@ -60,7 +60,7 @@ public sealed partial class MainWindow
         foreach (var (id, tool, label, glyph) in ToolButtons)
             tools.Children.Add(ToolbarToggle(id, label, glyph, tool, Settings.KeyFor(tool.ToString())));
         tools.Children.Add(ToolbarToggle(641, "Edit the mesh", "\uE70F", null, Settings.KeyFor("MeshEdit")));
-        items.Children.Add(Parts.Wire(this, 601, new Border { CornerRadius = new CornerRadius(4), Background = Parts.Resource<Brush>("AccentSoftBrush"), Child = tools }));
+        items.Children.Add(Wire(601, new Border { CornerRadius = new CornerRadius(4), Background = Parts.Brush("AccentSoftBrush"), Child = tools }));
 
         items.Children.Add(ToolbarButton(642, "Asset library", "\uE8F1"));
         items.Children.Add(ToolbarButton(643, "Frame the selection", "\uE71E"));
@@ -70,17 +70,17 @@ public sealed partial class MainWindow
 
         items.Children.Add(ToolbarToggle(650, "Fly", "\uE709", null, Settings.KeyFor("ToggleWalk")));
         items.Children.Add(ToolbarToggle(651, "Walk", "\uE805", null, Settings.KeyFor("ToggleWalk")));
-        var speed = Parts.Wire(this, 675, new Slider
+        var speed = Wire(675, new Slider
         {
             Width = 90, Minimum = Math.Log2(0.5), Maximum = Math.Log2(2000), StepFrequency = 0.05, SmallChange = 0.25,
             VerticalAlignment = VerticalAlignment.Center, Value = Math.Log2(Settings.FlySpeed),
         });
         ToolTipService.SetToolTip(speed, Loc.T("Flying speed (the wheel changes it too)"));
-        items.Children.Add(Parts.Row(Parts.Wire(this, 676, new TextBlock { MinWidth = 52, VerticalAlignment = VerticalAlignment.Center, Style = Parts.Resource<Style>("CaptionStyle") }), speed));
-        var fov = Parts.Wire(this, 653, new Button
+        items.Children.Add(Parts.Row(Wire(676, new TextBlock { MinWidth = 52, VerticalAlignment = VerticalAlignment.Center, Style = Parts.Resource<Style>("CaptionStyle") }), speed));
+        var fov = Wire(653, new Button
         {
             Style = Parts.Resource<Style>("SubtleButtonStyle"),
-            Content = Parts.Row(Parts.Icon("\uE7B3"), Parts.Wire(this, 674, new TextBlock())),
+            Content = Parts.Row(Parts.Icon("\uE7B3"), Wire(674, new TextBlock())),
         });
         ToolTipService.SetToolTip(fov, Loc.T("Field of view (Ctrl + wheel zooms); click to reset it"));
         items.Children.Add(fov);
@@ -92,29 +92,29 @@ public sealed partial class MainWindow
             (681, StudioSession.EditLayer.Occlusion, "Occlusion"), (682, StudioSession.EditLayer.Navigation, "Navigation"),
             (683, StudioSession.EditLayer.Interior, "Interiors"),
         })
-            layers.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem { Text = Loc.T(label), GroupName = "EditLayer", Tag = layer, Icon = Parts.Icon(LayerGlyph(layer)) }));
-        var layerButton = Parts.Wire(this, 652, new Button
+            layers.Items.Add(Wire(id, new RadioMenuFlyoutItem { Text = Loc.T(label), GroupName = "EditLayer", Tag = layer, Icon = Parts.Icon(LayerGlyph(layer)) }));
+        var layerButton = Wire(652, new Button
         {
             Style = Parts.Resource<Style>("SubtleButtonStyle"),
-            Content = Parts.Row(Parts.Wire(this, 677, Parts.Icon(LayerGlyph(StudioSession.EditLayer.Scene))), Parts.Wire(this, 678, new TextBlock { Text = Loc.T("Scene") })),
+            Content = Parts.Row(Wire(677, Parts.Icon(LayerGlyph(StudioSession.EditLayer.Scene))), Wire(678, new TextBlock { Text = Loc.T("Scene") })),
             Flyout = layers,
         });
         ToolTipService.SetToolTip(layerButton, Loc.T("What the edits work on: the scene, collision, occlusion, navigation or interiors"));
         items.Children.Add(layerButton);
 
-        var space = Parts.Wire(this, 654, new ToggleButton { Style = Parts.Resource<Style>("SubtleButtonStyle"), IsChecked = Settings.LocalSpace, Content = Parts.Wire(this, 673, new TextBlock()) });
+        var space = Wire(654, new ToggleButton { Style = Parts.Resource<Style>("SubtleButtonStyle"), IsChecked = Settings.LocalSpace, Content = Wire(673, new TextBlock()) });
         ToolTipService.SetToolTip(space, Loc.T("Move and turn along the object's own axes (local) or the world's (global)"));
         items.Children.Add(space);
         items.Children.Add(ToolbarToggle(655, "Snap to the grid (Ctrl inverts it while dragging)", "\uE80A", null, ""));
         items.Children.Add(ToolbarToggle(656, "Snap to the objects around", "\uE8A3", null, ""));
         var pivots = new MenuFlyout();
         foreach (var (id, mode) in new[] { (670, PivotMode.Active), (671, PivotMode.Center), (672, PivotMode.Individual) })
-            pivots.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem { Text = PivotName(mode), GroupName = "Pivot", Tag = mode }));
-        var pivot = Parts.Wire(this, 657, new DropDownButton { Style = Parts.Resource<Style>("SubtleButtonStyle"), Content = Parts.Wire(this, 669, new TextBlock()), Flyout = pivots });
+            pivots.Items.Add(Wire(id, new RadioMenuFlyoutItem { Text = PivotName(mode), GroupName = "Pivot", Tag = mode }));
+        var pivot = Wire(657, new DropDownButton { Style = Parts.Resource<Style>("SubtleButtonStyle"), Content = Wire(669, new TextBlock()), Flyout = pivots });
         ToolTipService.SetToolTip(pivot, Loc.T("What two or more objects turn and scale about"));
         items.Children.Add(pivot);
 
-        var distance = Parts.Wire(this, 658, new ComboBox { MinWidth = 96, VerticalAlignment = VerticalAlignment.Center });
+        var distance = Wire(658, new ComboBox { MinWidth = 96, VerticalAlignment = VerticalAlignment.Center });
         foreach (var step in Enum.GetValues<ViewDistance>())
             distance.Items.Add(new ComboBoxItem { Content = Loc.T(step.ToString()), Tag = step });
         distance.SelectedIndex = (int)Settings.ViewDistance;
@@ -125,19 +125,19 @@ public sealed partial class MainWindow
         items.Children.Add(ToolbarToggle(661, "Night atmosphere: lights, glow and tone", "\uE708", null, ""));
 
         var orientation = new MenuFlyout();
-        orientation.Items.Add(Parts.Wire(this, 684, new RadioMenuFlyoutItem { Text = Loc.T("Horizontal"), GroupName = "ToolbarOrientation", Tag = false }));
-        orientation.Items.Add(Parts.Wire(this, 685, new RadioMenuFlyoutItem { Text = Loc.T("Vertical"), GroupName = "ToolbarOrientation", Tag = true }));
+        orientation.Items.Add(Wire(684, new RadioMenuFlyoutItem { Text = Loc.T("Horizontal"), GroupName = "ToolbarOrientation", Tag = false }));
+        orientation.Items.Add(Wire(685, new RadioMenuFlyoutItem { Text = Loc.T("Vertical"), GroupName = "ToolbarOrientation", Tag = true }));
         orientation.Items.Add(new MenuFlyoutSeparator());
-        orientation.Items.Add(Parts.Wire(this, 686, new MenuFlyoutItem { Text = Loc.T("Reset the toolbar") }));
-        var toolbar = Parts.Wire(this, 647, new Border
+        orientation.Items.Add(Wire(686, new MenuFlyoutItem { Text = Loc.T("Reset the toolbar") }));
+        var toolbar = Wire(647, new Border
         {
             Padding = new Thickness(4),
             CornerRadius = new CornerRadius(8),
-            Background = Parts.Resource<Brush>("TileBackgroundBrush"),
+            Background = Parts.Brush("TileBackgroundBrush"),
             Child = items,
             ContextFlyout = orientation,
         });
-        var canvas = Parts.Wire(this, 600, new Canvas());
+        var canvas = Wire(600, new Canvas());
         canvas.Children.Add(toolbar);
         canvas.SizeChanged += (_, _) => PlaceToolbar();
         toolbar.SizeChanged += (_, _) => PlaceToolbar();
@@ -150,14 +150,14 @@ public sealed partial class MainWindow
 
     private ToggleButton ToolbarToggle(int id, string label, string glyph, EditorTool? tool, string key)
     {
-        var toggle = Parts.Wire(this, id, new ToggleButton { Style = Parts.Resource<Style>("ToolbarButtonStyle"), Content = Parts.Icon(glyph, 16), Tag = tool });
+        var toggle = Wire(id, new ToggleButton { Style = Parts.Resource<Style>("ToolbarButtonStyle"), Content = Parts.Icon(glyph, 16), Tag = tool });
         ToolTipService.SetToolTip(toggle, key.Length > 0 ? Loc.T(label) + " (" + key.Replace("Number", "") + ")" : Loc.T(label));
         return toggle;
     }
 
     private Button ToolbarButton(int id, string label, string glyph)
     {
-        var button = Parts.Wire(this, id, new Button { Style = Parts.Resource<Style>("ToolbarButtonStyle"), Content = Parts.Icon(glyph, 16) });
+        var button = Wire(id, new Button { Style = Parts.Resource<Style>("ToolbarButtonStyle"), Content = Parts.Icon(glyph, 16) });
         ToolTipService.SetToolTip(button, Loc.T(label));
         return button;
     }

@@ -40,7 +40,7 @@ public sealed partial class MainWindow
     {
         var view = new MenuBarItem { Title = Loc.T("View") };
         var items = view.Items;
-        var frame = Parts.Wire(this, 750, new MenuFlyoutItem { Text = Loc.T("Frame the selection"), Icon = Parts.Icon("\uE71E") });
+        var frame = Wire(750, new MenuFlyoutItem { Text = Loc.T("Frame the selection"), Icon = Parts.Icon("\uE71E") });
         frame.KeyboardAcceleratorTextOverride = Settings.KeyFor("Focus");
         items.Add(frame);
         items.Add(new MenuFlyoutSeparator());
@@ -51,48 +51,48 @@ public sealed partial class MainWindow
             (771, SceneShading.Render, "Game materials"), (772, SceneShading.Tinted, "Tinted by kind"),
             (773, SceneShading.Clay, "Clay"), (774, SceneShading.Type, "Coloured by type"),
         })
-            shading.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem { Text = Loc.T(label), GroupName = "Shading", Tag = mode, IsChecked = Settings.Shading == mode }));
+            shading.Items.Add(Wire(id, new RadioMenuFlyoutItem { Text = Loc.T(label), GroupName = "Shading", Tag = mode, IsChecked = Settings.Shading == mode }));
         items.Add(shading);
-        items.Add(Parts.Wire(this, 751, new ToggleMenuFlyoutItem { Text = Loc.T("Wireframe") }));
-        items.Add(Parts.Wire(this, 775, new ToggleMenuFlyoutItem { Text = Loc.T("Surfaces (the game's materials)"), IsChecked = true }));
-        items.Add(Parts.Wire(this, 752, new ToggleMenuFlyoutItem { Text = Loc.T("The game's faces"), IsChecked = Settings.GameFaces }));
-        items.Add(Parts.Wire(this, 776, new ToggleMenuFlyoutItem { Text = Loc.T("Decals"), IsChecked = Settings.ShowDecals }));
-        items.Add(Parts.Wire(this, 729, new ToggleMenuFlyoutItem { Text = Loc.T("Night") }));
-        items.Add(Parts.Wire(this, 728, new ToggleMenuFlyoutItem { Text = Loc.T("Night atmosphere (lights, glow, tone)"), IsChecked = Settings.Atmosphere }));
-        items.Add(Parts.Wire(this, 727, new ToggleMenuFlyoutItem { Text = Loc.T("Distant city") }));
+        items.Add(Wire(751, new ToggleMenuFlyoutItem { Text = Loc.T("Wireframe") }));
+        items.Add(Wire(775, new ToggleMenuFlyoutItem { Text = Loc.T("Surfaces (the game's materials)"), IsChecked = true }));
+        items.Add(Wire(752, new ToggleMenuFlyoutItem { Text = Loc.T("The game's faces"), IsChecked = Settings.GameFaces }));
+        items.Add(Wire(776, new ToggleMenuFlyoutItem { Text = Loc.T("Decals"), IsChecked = Settings.ShowDecals }));
+        items.Add(Wire(729, new ToggleMenuFlyoutItem { Text = Loc.T("Night") }));
+        items.Add(Wire(728, new ToggleMenuFlyoutItem { Text = Loc.T("Night atmosphere (lights, glow, tone)"), IsChecked = Settings.Atmosphere }));
+        items.Add(Wire(727, new ToggleMenuFlyoutItem { Text = Loc.T("Distant city") }));
         items.Add(new MenuFlyoutSeparator());
 
         var overlays = new MenuFlyoutSubItem { Text = Loc.T("Overlays"), Icon = Parts.Icon("\uE81E") };
-        overlays.Items.Add(Parts.Wire(this, 754, new ToggleMenuFlyoutItem { Text = Loc.T("Markers of the game's objects"), IsChecked = Settings.ShowMarkerIcons }));
-        overlays.Items.Add(Parts.Wire(this, 755, new ToggleMenuFlyoutItem { Text = Loc.T("Door icons"), IsChecked = Settings.ShowDoorIcons }));
+        overlays.Items.Add(Wire(754, new ToggleMenuFlyoutItem { Text = Loc.T("Markers of the game's objects"), IsChecked = Settings.ShowMarkerIcons }));
+        overlays.Items.Add(Wire(755, new ToggleMenuFlyoutItem { Text = Loc.T("Door icons"), IsChecked = Settings.ShowDoorIcons }));
         var iconRange = new MenuFlyoutSubItem { Text = Loc.T("Icons shown up to") };
         foreach (var (id, metres) in new[] { (756, 25f), (757, 50f), (758, 100f), (759, 200f) })
-            iconRange.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem { Text = Loc.F("{0:0} m", metres), GroupName = "IconRange", Tag = metres, IsChecked = Settings.IconRange == metres }));
+            iconRange.Items.Add(Wire(id, new RadioMenuFlyoutItem { Text = Loc.F("{0:0} m", metres), GroupName = "IconRange", Tag = metres, IsChecked = Settings.IconRange == metres }));
         overlays.Items.Add(iconRange);
-        overlays.Items.Add(Parts.Wire(this, 753, new ToggleMenuFlyoutItem { Text = Loc.T("Icons of the project's elements"), IsChecked = Settings.ShowProjectIcons }));
+        overlays.Items.Add(Wire(753, new ToggleMenuFlyoutItem { Text = Loc.T("Icons of the project's elements"), IsChecked = Settings.ShowProjectIcons }));
         var projectRange = new MenuFlyoutSubItem { Text = Loc.T("Project icons shown up to") };
         foreach (var (id, metres) in new[] { (760, 10f), (761, 25f), (762, 50f), (763, 75f), (764, 150f) })
-            projectRange.Items.Add(Parts.Wire(this, id, new RadioMenuFlyoutItem { Text = Loc.F("{0:0} m", metres), GroupName = "ProjectIconRange", Tag = metres, IsChecked = Settings.ProjectIconRange == metres }));
+            projectRange.Items.Add(Wire(id, new RadioMenuFlyoutItem { Text = Loc.F("{0:0} m", metres), GroupName = "ProjectIconRange", Tag = metres, IsChecked = Settings.ProjectIconRange == metres }));
         overlays.Items.Add(projectRange);
         overlays.Items.Add(new MenuFlyoutSeparator());
-        overlays.Items.Add(Parts.Wire(this, 769, new ToggleMenuFlyoutItem { Text = Loc.T("Sector bounds") }));
-        overlays.Items.Add(Parts.Wire(this, 765, new ToggleMenuFlyoutItem { Text = Loc.T("Selection bounds") }));
-        overlays.Items.Add(Parts.Wire(this, 770, new ToggleMenuFlyoutItem { Text = Loc.T("Placeholder nodes") }));
-        overlays.Items.Add(Parts.Wire(this, 766, new ToggleMenuFlyoutItem { Text = Loc.T("Collision") }));
-        overlays.Items.Add(Parts.Wire(this, 767, new ToggleMenuFlyoutItem { Text = Loc.T("Traffic paths") }));
-        overlays.Items.Add(Parts.Wire(this, 768, new ToggleMenuFlyoutItem { Text = Loc.T("Navigation") }));
+        overlays.Items.Add(Wire(769, new ToggleMenuFlyoutItem { Text = Loc.T("Sector bounds") }));
+        overlays.Items.Add(Wire(765, new ToggleMenuFlyoutItem { Text = Loc.T("Selection bounds") }));
+        overlays.Items.Add(Wire(770, new ToggleMenuFlyoutItem { Text = Loc.T("Placeholder nodes") }));
+        overlays.Items.Add(Wire(766, new ToggleMenuFlyoutItem { Text = Loc.T("Collision") }));
+        overlays.Items.Add(Wire(767, new ToggleMenuFlyoutItem { Text = Loc.T("Traffic paths") }));
+        overlays.Items.Add(Wire(768, new ToggleMenuFlyoutItem { Text = Loc.T("Navigation") }));
         items.Add(overlays);
-        items.Add(Parts.Wire(this, 730, new MenuFlyoutSubItem { Text = Loc.T("Variants"), Icon = Parts.Icon("\uE8AB") }));
+        items.Add(Wire(730, new MenuFlyoutSubItem { Text = Loc.T("Variants"), Icon = Parts.Icon("\uE8AB") }));
         items.Add(new MenuFlyoutSeparator());
 
-        items.Add(Parts.Wire(this, 731, new ToggleMenuFlyoutItem { Text = Loc.T("Play effects"), IsChecked = Settings.PlayEffects }));
-        items.Add(Parts.Wire(this, 733, new ToggleMenuFlyoutItem { Text = Loc.T("Hear the project's sounds") }));
-        items.Add(Parts.Wire(this, 732, new ToggleMenuFlyoutItem { Text = Loc.T("Hear the game's sounds") }));
+        items.Add(Wire(731, new ToggleMenuFlyoutItem { Text = Loc.T("Play effects"), IsChecked = Settings.PlayEffects }));
+        items.Add(Wire(733, new ToggleMenuFlyoutItem { Text = Loc.T("Hear the project's sounds") }));
+        items.Add(Wire(732, new ToggleMenuFlyoutItem { Text = Loc.T("Hear the game's sounds") }));
         items.Add(new MenuFlyoutSeparator());
 
         var fov = new MenuFlyoutSubItem { Text = Loc.T("Field of view"), Icon = Parts.Icon("\uE7B3") };
         foreach (var (id, degrees) in new[] { (777, 30f), (778, 45f), (779, 60f), (780, 75f), (781, 90f) })
-            fov.Items.Add(Parts.Wire(this, id, new MenuFlyoutItem { Text = Loc.F("{0:0}°", degrees), Tag = degrees }));
+            fov.Items.Add(Wire(id, new MenuFlyoutItem { Text = Loc.F("{0:0}°", degrees), Tag = degrees }));
         items.Add(fov);
         items.Add(BuildLoadingMenu());
         items.Add(BuildDrawDistanceMenu());

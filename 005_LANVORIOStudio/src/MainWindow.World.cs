@@ -18,21 +18,21 @@ public sealed partial class MainWindow
     {
         var stack = new StackPanel { Spacing = 10, Padding = new Thickness(16, 12, 16, 16) };
         stack.Children.Add(Parts.Caption("View"));
-        stack.Children.Add(Parts.Wire(this, 127, new ToggleSwitch { Header = Loc.T("Night") }));
+        stack.Children.Add(Wire(127, new ToggleSwitch { Header = Loc.T("Night") }));
 
         stack.Children.Add(Parts.Caption("Edit layer"));
-        var layers = Parts.Wire(this, 130, new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch });
+        var layers = Wire(130, new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch });
         foreach (var layer in Enum.GetValues<StudioSession.EditLayer>())
             layers.Items.Add(new ComboBoxItem { Content = LayerName(layer), Tag = layer });
         stack.Children.Add(layers);
-        stack.Children.Add(Parts.Wire(this, 128, Parts.Check("Show collision on every layer")));
-        stack.Children.Add(Parts.Wire(this, 129, Parts.Check("Show occluders on every layer")));
+        stack.Children.Add(Wire(128, Parts.Check("Show collision on every layer")));
+        stack.Children.Add(Wire(129, Parts.Check("Show occluders on every layer")));
 
         stack.Children.Add(Parts.Caption("Bookmarks"));
-        stack.Children.Add(Parts.Wire(this, 131, new ListView { IsItemClickEnabled = true, SelectionMode = ListViewSelectionMode.None, MaxHeight = 260 }));
-        stack.Children.Add(Parts.Wire(this, 132, Parts.Hint("No bookmark yet: name this view and add it to come back to it.")));
-        var name = Parts.Wire(this, 138, new TextBox { PlaceholderText = Loc.T("Name of this view") });
-        var add = Parts.Wire(this, 139, Parts.ActionButton("Add", glyph: "\uE734"));
+        stack.Children.Add(Wire(131, new ListView { IsItemClickEnabled = true, SelectionMode = ListViewSelectionMode.None, MaxHeight = 260 }));
+        stack.Children.Add(Wire(132, Parts.Hint("No bookmark yet: name this view and add it to come back to it.")));
+        var name = Wire(138, new TextBox { PlaceholderText = Loc.T("Name of this view") });
+        var add = Wire(139, Parts.ActionButton("Add", glyph: "\uE734"));
         add.HorizontalAlignment = HorizontalAlignment.Right;
         var addRow = new Grid { ColumnSpacing = 6, ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } } };
         addRow.Children.Add(name);
@@ -42,23 +42,23 @@ public sealed partial class MainWindow
 
         stack.Children.Add(Parts.Caption("Go to"));
         stack.Children.Add(Parts.Columns(
-            Parts.Wire(this, 144, Parts.Number("X", -100000, 100000, 1)),
-            Parts.Wire(this, 143, Parts.Number("Y", -100000, 100000, 1)),
-            Parts.Wire(this, 142, Parts.Number("Z", -10000, 10000, 1))));
+            Wire(144, Parts.Number("X", -100000, 100000, 1)),
+            Wire(143, Parts.Number("Y", -100000, 100000, 1)),
+            Wire(142, Parts.Number("Z", -10000, 10000, 1))));
         stack.Children.Add(Parts.Columns(
-            Parts.Wire(this, 140, Parts.ActionButton("Where the camera is", glyph: "\uE81D")),
-            Parts.Wire(this, 141, Parts.ActionButton("Go", glyph: "\uE72A"))));
+            Wire(140, Parts.ActionButton("Where the camera is", glyph: "\uE81D")),
+            Wire(141, Parts.ActionButton("Go", glyph: "\uE72A"))));
 
         stack.Children.Add(Parts.Caption("Map"));
-        stack.Children.Add(Parts.Wire(this, 145, new Grid
+        stack.Children.Add(Wire(145, new Grid
         {
             Height = 180,
             Background = Parts.Resource<Microsoft.UI.Xaml.Media.Brush>("TileBackgroundBrush"),
             Children =
             {
-                Parts.Wire(this, 146, new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform }),
-                Parts.Wire(this, 147, new Canvas()),
-                Parts.Wire(this, 148, new TextBlock
+                Wire(146, new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform }),
+                Wire(147, new Canvas()),
+                Wire(148, new TextBlock
                 {
                     Text = Loc.T("No map picture of this world."),
                     Style = Parts.Resource<Style>("HintStyle"),
@@ -68,7 +68,7 @@ public sealed partial class MainWindow
             },
         }));
         WatchView();
-        return Parts.Wire(this, 67, new ScrollViewer { Content = stack });
+        return Wire(67, new ScrollViewer { Content = stack });
     }
 
     // ── bookmarks ──
@@ -82,7 +82,7 @@ public sealed partial class MainWindow
         {
             var row = new Grid { Tag = bookmark, ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } } };
             row.Children.Add(new TextBlock { Text = bookmark.Name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-            var delete = Parts.Wire(this, 135, new Button { Content = Parts.Icon("\uE74D", 12), Style = Parts.Resource<Style>("IconButtonStyle"), Tag = bookmark });
+            var delete = Wire(135, new Button { Content = Parts.Icon("\uE74D", 12), Style = Parts.Resource<Style>("IconButtonStyle"), Tag = bookmark });
             ToolTipService.SetToolTip(delete, Loc.T("Delete this bookmark"));
             Grid.SetColumn(delete, 1);
             row.Children.Add(delete);
