@@ -55,14 +55,20 @@ public class NavigationTests
             => throw new InvalidOperationException("A block zone rebuilds nothing.");
     }
 
-    private static bool Covers(NavTile tile, Vector2 p) => tile.Polys.Take(tile.GroundCount).Any(poly =>
+    /// <summary>The kind of ground of the tile's floor at a point; null where there is none.</summary>
+    internal static NavArea? AreaAt(NavTile tile, Vector2 p)
     {
-        Vector2 Flat(int v) => new(tile.Vertices[v].X, tile.Vertices[v].Y);
-        float Side(Vector2 a, Vector2 b) => (b.X - a.X) * (p.Y - a.Y) - (b.Y - a.Y) * (p.X - a.X);
-        var (a, b, c) = (Flat(poly.A), Flat(poly.B), Flat(poly.C));
-        var (s0, s1, s2) = (Side(a, b), Side(b, c), Side(c, a));
-        return s0 <= 0 && s1 <= 0 && s2 <= 0 || s0 >= 0 && s1 >= 0 && s2 >= 0;
-    });
+        for (int i = 0; i < tile.GroundCount; i++)
+        {
+            var poly = tile.Polys[i];
+            Vector2 a = new(tile.Vertices[poly.A].X, tile.Vertices[poly.A].Y), b = new(tile.Vertices[poly.B].X, tile.Vertices[poly.B].Y),
+                c = new(tile.Vertices[poly.C].X, tile.Vertices[poly.C].Y);
+            static float Side(Vector2 u, Vector2 v, Vector2 w) => (v.X - u.X) * (w.Y - u.Y) - (w.X - u.X) * (v.Y - u.Y);
+            float ab = Side(a, b, p), bc = Side(b, c, p), ca = Side(c, a, p);
+            if ((ab >= 0 && bc >= 0 && ca >= 0) || (ab <= 0 && bc <= 0 && ca <= 0)) return poly.Area;
+        }
+        return null;
+    }
 
     [Fact]
     public void BlockZoneCutsAHoleAndTheMeshAroundItStays()
@@ -72,9 +78,9 @@ public class NavigationTests
             new CellMesher(), (_, _) => throw new InvalidOperationException("A block zone needs no collision."));
 
         Assert.NotNull(patched);
-        Assert.False(Covers(patched, new(16, 16)));
-        Assert.True(Covers(patched, new(16, 13.9f)));
-        Assert.True(Covers(patched, new(5, 5)));
-        Assert.True(Covers(patched, new(30, 2)));
+        Assert.Null(AreaAt(patched, new(16, 16)));
+        Assert.NotNull(AreaAt(patched, new(16, 13.9f)));
+        Assert.NotNull(AreaAt(patched, new(5, 5)));
+        Assert.NotNull(AreaAt(patched, new(30, 2)));
     }
 }

@@ -1,6 +1,7 @@
 using System.Numerics;
 using LANVORIO.Core.Navigation;
 using Xunit;
+using static LANVORIO.Tests.Core.NavigationTests;
 using Install = LANVORIO.Stubs.GameInstall;
 
 namespace LANVORIO.Tests.Studio;
@@ -16,21 +17,6 @@ public sealed class NavigationJobTests
     {
         var (_, current, _, project) = Assert.Single(await studio.Session.NavigationTilesAsync(Install.NavBlock.Agent, 0, 0));
         return (current, project);
-    }
-
-    /// <summary>The kind of ground of the tile's floor at a point; null where there is none.</summary>
-    private static NavArea? AreaAt(NavTile tile, Vector2 p)
-    {
-        for (int i = 0; i < tile.GroundCount; i++)
-        {
-            var poly = tile.Polys[i];
-            Vector2 a = new(tile.Vertices[poly.A].X, tile.Vertices[poly.A].Y), b = new(tile.Vertices[poly.B].X, tile.Vertices[poly.B].Y),
-                c = new(tile.Vertices[poly.C].X, tile.Vertices[poly.C].Y);
-            static float Side(Vector2 u, Vector2 v, Vector2 w) => (v.X - u.X) * (w.Y - u.Y) - (w.X - u.X) * (v.Y - u.Y);
-            float ab = Side(a, b, p), bc = Side(b, c, p), ca = Side(c, a, p);
-            if ((ab >= 0 && bc >= 0 && ca >= 0) || (ab <= 0 && bc <= 0 && ca <= 0)) return poly.Area;
-        }
-        return null;
     }
 
     private static Task SettledAsync(StudioHarness studio) =>
