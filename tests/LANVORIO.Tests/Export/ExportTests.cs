@@ -28,20 +28,6 @@ public sealed class ExportTests : IDisposable
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
-    /// <summary>The static game mesh the mesh cooker starts from, at a path it looks for, in an archive
-    /// of its own beside the install's (moved in whole, so no index reads it half written); the test
-    /// install holds none.</summary>
-    private static readonly Lazy<Task> CookTemplate = new(async () =>
-    {
-        var staging = Path.Combine(TestGame.Directory, "export-template");
-        var archive = Path.Combine(staging, "basegame_9_export_template.archive");
-        using (var game = new GameArchiveIndex(TestGame.Directory))
-            await game.PackFilesAsync([new CookedFile(@"base\environment\decoration\lighting\residential\poor_desk_lamp\poor_desk_lamp_f.mesh",
-                CustomCr2w.Write(new CMesh { RenderResourceBlob = new CHandle<IRenderResourceBlob>(new rendRenderMeshBlob()) }))],
-                Path.Combine(staging, "raw"), archive);
-        File.Move(archive, Path.Combine(TestGame.Directory, "archive", "pc", "content", Path.GetFileName(archive)));
-    });
-
     /// <summary>The test install's index, with a custom mesh in the library it serves them from,
     /// imported from a one-triangle model and cooked from one of the game's. Named a cable, it serves
     /// as a road's template.</summary>
@@ -57,7 +43,7 @@ public sealed class ExportTests : IDisposable
         model.SaveGLB(source);
         var library = new CustomMeshLibrary(Folder("meshes"));
         var info = library.Import(library.Prepare(source), "cable piece", new CustomImportSettings());
-        await CookTemplate.Value;
+        await TestGame.CookTemplate;
         var index = new GameArchiveIndex(TestGame.Directory) { Custom = library };
         await index.BuildAsync();
         return (index, info);

@@ -44,22 +44,12 @@ public sealed class FormatsJobTests : IDisposable
     private static string Expansion(string name) =>
         Path.Combine(Directory.CreateDirectory(Path.Combine(TestGame.Directory, "archive", "pc", "ep1")).FullName, $"ep1_{name}.archive");
 
-    /// <summary>The static game mesh the mesh cooker starts from, at the path it looks for first; the test install
-    /// holds none.</summary>
-    private static readonly Lazy<Task> CookTemplate = new(async () =>
-    {
-        using var game = await OpenAsync();
-        var mesh = new CMesh { RenderResourceBlob = new CHandle<IRenderResourceBlob>(new rendRenderMeshBlob()) };
-        await game.PackFilesAsync([new CookedFile(@"base\environment\decoration\misc\paper\magazine\magazine_a.mesh", CustomCr2w.Write(mesh))],
-            Path.Combine(TestGame.Directory, "template"), Expansion("template"));
-    });
-
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
     /// <summary>A one-metre square from a small glTF, imported into a custom mesh library.</summary>
     private async Task<(CustomMeshLibrary Library, CustomMeshInfo Info)> ImportSquare()
     {
-        await CookTemplate.Value;
+        await TestGame.CookTemplate;
         var model = ModelRoot.CreateModel();
         var mesh = model.CreateMesh("square");
         mesh.CreatePrimitive()
