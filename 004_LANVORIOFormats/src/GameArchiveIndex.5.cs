@@ -330,7 +330,7 @@ public sealed partial class GameArchiveIndex : IDisposable
             ? Vector3.Normalize(v)
             : Vector3.UnitY;
 
-    private static Vector3[] RecalculateNormals(Vector3[] positions, uint[] indices)
+    internal static Vector3[] RecalculateNormals(Vector3[] positions, uint[] indices)
     {
         var result = new Vector3[positions.Length];
         // A trailing partial triangle is ignored.

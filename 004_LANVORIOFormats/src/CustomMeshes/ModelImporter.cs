@@ -30,7 +30,7 @@ public static class ModelImporter
         var submeshes = source.Parts.Select(part =>
         {
             var positions = part.Positions.Select(p => Vector3.Transform(Orient(p, settings) - centre, rotation)).ToArray();
-            var normals = (part.Normals ?? Normals(part.Positions, part.Indices))
+            var normals = (part.Normals ?? GameArchiveIndex.RecalculateNormals(part.Positions, part.Indices).Select(SafeNormal))
                 .Select(n => SafeNormal(Vector3.Transform(Orient(n, settings with { Scale = 1 }), rotation))).ToArray();
             var uv = part.Uv ?? new Vector2[positions.Length];
             var tangents = part.Tangents?.Select(t =>
@@ -297,19 +297,6 @@ public static class ModelImporter
         (settings.UpAxis == CustomUpAxis.Y ? new Vector3(p.X, -p.Z, p.Y) : p) * settings.Scale;
 
     private static Vector3 SafeNormal(Vector3 n) => n.LengthSquared() > 1e-12f ? Vector3.Normalize(n) : Vector3.UnitZ;
-
-    /// <summary>Area-weighted vertex normals for a part that carries none.</summary>
-    private static Vector3[] Normals(Vector3[] positions, uint[] indices)
-    {
-        var normals = new Vector3[positions.Length];
-        for (int t = 0; t + 2 < indices.Length; t += 3)
-        {
-            uint a = indices[t], b = indices[t + 1], c = indices[t + 2];
-            var face = Vector3.Cross(positions[b] - positions[a], positions[c] - positions[a]);
-            normals[a] += face; normals[b] += face; normals[c] += face;
-        }
-        return [.. normals.Select(SafeNormal)];
-    }
 
     /// <summary>Tangents along U from the UV layout, sign from the bitangent's side.</summary>
     private static Vector4[] Tangents(Vector3[] positions, Vector3[] normals, Vector2[] uv, uint[] indices)
