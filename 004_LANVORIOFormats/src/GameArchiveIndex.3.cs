@@ -129,7 +129,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     /// A near-zero quaternion cannot be normalized, so it is replaced by identity instead of
     /// producing NaN.
     /// </summary>
-    private static Quaternion Normalize(Quaternion q)
+    internal static Quaternion Normalize(Quaternion q)
         => q.LengthSquared() < 1e-8f ? Quaternion.Identity : Quaternion.Normalize(q);
 
     /// A placed entity authors its door on the node itself: the entity propagates its Door

@@ -16,7 +16,6 @@ namespace LANVORIO.Formats;
 /// </summary>
 public static class SectorReader
 {
-    private static readonly Vector4 LightColor = new(1f, 0.85f, 0.3f, 1f);
     private static readonly Vector4 SoundColor = new(0.3f, 0.7f, 1f, 1f);
     private static readonly Vector4 EffectColor = new(1f, 0.4f, 0.9f, 1f);
     private static readonly Vector4 AreaColor = new(0.4f, 1f, 0.5f, 1f);
@@ -204,7 +203,7 @@ public static class SectorReader
                     var color = new Vector3(light.Color.Red, light.Color.Green, light.Color.Blue) / 255f;
                     Add(Place(null, transform, PlacementSupport.EditableEntity) with
                     {
-                        Marker = new DebugMarker("Light", new Vector4(color, LightColor.W), 0.25f),
+                        Marker = new DebugMarker("Light", new Vector4(color, 1f), 0.25f),
                         // The element ElementNodes writes back: the same fields, read the other way.
                         Element = ElementProperties.Preset(ElementKind.Light, (Enums.ELightType)light.Type switch
                         {
@@ -303,11 +302,7 @@ public static class SectorReader
         new Vector3(data.Scale.X, data.Scale.Y, data.Scale.Z));
 
     /// <summary>A RED quaternion (I, J, K, R); a near-zero one reads as no rotation.</summary>
-    private static Quaternion Rotation(WolvenKit.RED4.Types.Quaternion q)
-    {
-        var value = new Quaternion(q.I, q.J, q.K, q.R);
-        return value.LengthSquared() < 1e-8f ? Quaternion.Identity : Quaternion.Normalize(value);
-    }
+    private static Quaternion Rotation(WolvenKit.RED4.Types.Quaternion q) => GameArchiveIndex.Normalize(new Quaternion(q.I, q.J, q.K, q.R));
 
     /// <summary>A foliage stance placed in its node's frame.</summary>
     private static PlacementTransform Compose(PlacementTransform node, FoliageStance stance) => new(
