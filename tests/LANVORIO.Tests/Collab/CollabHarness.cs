@@ -74,6 +74,15 @@ internal sealed class CollabHarness : IAsyncDisposable
         return (member, project, baseSeq);
     }
 
+    /// <summary>Ada hosts a new world and Ben joins it by its code; once Ben is live.</summary>
+    public async Task<(Member Host, Member Guest)> HostAndJoinAsync()
+    {
+        Member host = await HostAsync("Ada", ProjectData.Create("Harbour"));
+        (Member guest, _, _) = await JoinAsync("Ben", host.Live.Code);
+        await guest.Until(l => l.State == LiveState.Live);
+        return (host, guest);
+    }
+
     private Member Own(Member member)
     {
         _owned.Add(member);

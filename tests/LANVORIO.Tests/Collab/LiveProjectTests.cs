@@ -39,9 +39,7 @@ public sealed class LiveProjectTests
     public async Task EditsReachTheOtherDocument()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
 
         ProjectNote hosts = await host.Get(() => Note(host, "crane"));
         await guest.Until(l => l.Document!.Project.Changes.Notes.ContainsKey(hosts.Id));
@@ -56,9 +54,7 @@ public sealed class LiveProjectTests
     public async Task ChatReachesEveryone()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
 
         await guest.Run(() => guest.Live.SendChat("  ready?  "));
         await host.Until(l => l.Chat.Count == 1);
@@ -71,9 +67,8 @@ public sealed class LiveProjectTests
     public async Task PresenceReachesTheOthers()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live && l.You is not null);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
+        await guest.Until(l => l.You is not null);
 
         await guest.Run(() => guest.Live.UpdatePresence(new PresenceData([1, 2, 3], 90, 0, ["a:1"], "Move")));
         string ben = (await guest.Get(() => guest.Live.You))!.ParticipantId;
@@ -84,9 +79,7 @@ public sealed class LiveProjectTests
     public async Task ViewerRoleAndKick()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
         Guid ben = (await guest.Get(() => guest.Live.You))!.AccountId;
 
         await Assert.ThrowsAsync<CollabApiException>(() => guest.Client.SetRoleAsync(host.Live.Code, ben, "viewer"));
@@ -105,9 +98,7 @@ public sealed class LiveProjectTests
     public async Task SelectionLocksObjects()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
         var notices = new List<string>();
         await host.Run(() => host.Live.Notice += notices.Add);
 
@@ -126,9 +117,7 @@ public sealed class LiveProjectTests
     public async Task ReconnectSendsQueuedEditsOnceAndCatchesUp()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
 
         await harness.StopServerAsync();
         await host.Until(l => l.State == LiveState.Reconnecting);
@@ -179,9 +168,7 @@ public sealed class LiveProjectTests
     public async Task CloseEndsTheOthersSession()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
 
         await Assert.ThrowsAsync<CollabApiException>(() => guest.Live.CloseAsync());
         await host.Live.CloseAsync();

@@ -1,6 +1,5 @@
 using LANVORIO.Collab;
 using LANVORIO.Collab.Client;
-using LANVORIO.Core;
 using Xunit;
 
 namespace LANVORIO.Tests.Collab;
@@ -20,8 +19,7 @@ public sealed class SessionSettingsTests
     public async Task ANewcomerIsRefusedWhileAMemberStillGetsBackIn(SessionSettingsRequest settings, string refusal)
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
 
         await host.Client.UpdateSessionAsync(host.Live.Code, settings);
 
@@ -35,9 +33,7 @@ public sealed class SessionSettingsTests
     public async Task TheOwnersChangeReachesTheGuestAndAGuestsChangeIsRefused()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
 
         SessionInfo changed = await host.Client.UpdateSessionAsync(host.Live.Code, new SessionSettingsRequest("viewer", MaxParticipants: 5, Password: "tide"));
         Assert.Equal(("viewer", 5, true, "owner"), (changed.DefaultRole, changed.MaxParticipants, changed.HasPassword, changed.YourRole));
@@ -61,9 +57,7 @@ public sealed class SessionSettingsTests
     public async Task ABanIsListedUntilTheOwnerLetsThemBackIn()
     {
         await using CollabHarness harness = await CollabHarness.StartAsync();
-        Member host = await harness.HostAsync("Ada", ProjectData.Create("Harbour"));
-        (Member guest, _, _) = await harness.JoinAsync("Ben", host.Live.Code);
-        await guest.Until(l => l.State == LiveState.Live);
+        (Member host, Member guest) = await harness.HostAndJoinAsync();
         Guid ben = (await guest.Get(() => guest.Live.You))!.AccountId;
         string code = host.Live.Code;
 
