@@ -103,7 +103,7 @@ public sealed class CustomDecalLibrary : ICustomDecalSource
         }
         catch
         {
-            TryDelete(Folder(id));
+            CustomMeshLibrary.TryDelete(Folder(id));
             throw;
         }
     }
@@ -115,7 +115,7 @@ public sealed class CustomDecalLibrary : ICustomDecalSource
         var saved = info with { Modified = DateTimeOffset.Now };
         WriteInfo(saved);
         lock (_gate) Items()[saved.Id] = saved;
-        TryDelete(Path.Combine(Folder(info.Id), "cooked"));
+        CustomMeshLibrary.TryDelete(Path.Combine(Folder(info.Id), "cooked"));
         return saved;
     }
 
@@ -140,7 +140,7 @@ public sealed class CustomDecalLibrary : ICustomDecalSource
     public void Delete(string id)
     {
         lock (_gate) Items().Remove(id);
-        TryDelete(Folder(id));
+        CustomMeshLibrary.TryDelete(Folder(id));
     }
 
     /// <summary>The game-ready texture and material instance of a decal, kept in its cooked folder.</summary>
@@ -263,11 +263,5 @@ public sealed class CustomDecalLibrary : ICustomDecalSource
         string path = InfoPath(info.Id), temporary = path + ".tmp";
         System.IO.File.WriteAllText(temporary, JsonSerializer.Serialize(info, Json));
         System.IO.File.Move(temporary, path, true);
-    }
-
-    private static void TryDelete(string folder)
-    {
-        try { if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 }

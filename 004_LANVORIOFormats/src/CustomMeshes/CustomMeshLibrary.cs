@@ -430,7 +430,7 @@ public sealed class CustomMeshLibrary : ICustomMeshSource
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(info, Json));
         File.Move(path + ".tmp", path, overwrite: true);
     }
-    private static void TryDelete(string folder)
+    internal static void TryDelete(string folder)
     {
         try { if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, recursive: true); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
