@@ -126,15 +126,7 @@ public sealed partial class MainWindow
     private async void OnAccountSignIn(object sender, RoutedEventArgs e)
     {
         var box = new TextBox { Header = Loc.T("Account name"), Text = DefaultAccountName, SelectionStart = 0, SelectionLength = DefaultAccountName.Length };
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Sign in"),
-            Content = box,
-            PrimaryButtonText = Loc.T("Sign in"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
-        if (answer == ContentDialogResult.Primary && box.Text.Trim() is { Length: > 0 } name)
+        if (await Parts.Ask(this, "Sign in", box, "Sign in") && box.Text.Trim() is { Length: > 0 } name)
             await SignInAsync(name);
     }
 

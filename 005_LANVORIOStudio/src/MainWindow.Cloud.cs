@@ -27,16 +27,9 @@ public sealed partial class MainWindow
     {
         _ = SignedIn;
         var note = new TextBox { Header = Loc.T("What changed (optional)") };
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Save to the cloud"),
-            Content = Parts.Stack(Parts.Text("The world is saved as a new version of its cloud project."), note),
-            PrimaryButtonText = Loc.T("Save"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
+        bool save = await Parts.Ask(this, "Save to the cloud", Parts.Stack(Parts.Text("The world is saved as a new version of its cloud project."), note), "Save");
         // A world never saved to a file is saved to one first: the file is what links it to its cloud project.
-        if (answer == ContentDialogResult.Primary && (ProjectSession?.ProjectPath is not null || await SaveProjectAsync(saveAs: false)))
+        if (save && (ProjectSession?.ProjectPath is not null || await SaveProjectAsync(saveAs: false)))
             await SaveToCloudAsync(note.Text.Trim() is { Length: > 0 } text ? text : null);
     }, "The world could not be saved to the cloud: {0}");
 
@@ -48,15 +41,8 @@ public sealed partial class MainWindow
     {
         _ = SignedIn;
         var name = new TextBox { Header = Loc.T("Their account name") };
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Share this world"),
-            Content = Parts.Stack(Parts.Text("The world is saved to the cloud, and the account you name can open it and save new versions."), name),
-            PrimaryButtonText = Loc.T("Share"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
-        if (answer == ContentDialogResult.Primary && name.Text.Trim().Length > 0
+        if (await Parts.Ask(this, "Share this world", Parts.Stack(Parts.Text("The world is saved to the cloud, and the account you name can open it and save new versions."), name), "Share")
+            && name.Text.Trim().Length > 0
             && (ProjectSession?.ProjectPath is not null || await SaveProjectAsync(saveAs: false)))
             await ShareWorldAsync(name.Text.Trim());
     }, "The world could not be shared: {0}");
@@ -81,17 +67,11 @@ public sealed partial class MainWindow
             });
         var version = Parts.Number("Version (empty: the newest)", 1, 100000, 1);
         version.Value = double.NaN;
-        var dialog = new ContentDialog
-        {
-            Title = Loc.T(shared ? "Open a shared world" : "Open from the cloud"),
-            Content = projects.Count == 0
-                ? Parts.Hint(shared ? "No one has shared a world with this account yet." : "This account has no world in the cloud yet.")
-                : Parts.Stack(list, version),
-            PrimaryButtonText = projects.Count == 0 ? "" : Loc.T("Open"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        };
-        if (await ShowShellDialogAsync(dialog) == ContentDialogResult.Primary && (list.SelectedItem as ListViewItem)?.Tag is CloudProjectInfo chosen)
+        UIElement content = projects.Count == 0
+            ? Parts.Hint(shared ? "No one has shared a world with this account yet." : "This account has no world in the cloud yet.")
+            : Parts.Stack(list, version);
+        if (await Parts.Ask(this, shared ? "Open a shared world" : "Open from the cloud", content, projects.Count == 0 ? "" : "Open")
+            && (list.SelectedItem as ListViewItem)?.Tag is CloudProjectInfo chosen)
             await OpenFromCloudAsync(chosen.Id, double.IsNaN(version.Value) ? null : (int)version.Value);
     }
 

@@ -1,4 +1,6 @@
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
@@ -37,9 +39,9 @@ public sealed partial class MainWindow
             await ShowMessageAsync(Loc.T("Crash dumps"), Loc.F("Crash dumps are on: a crash leaves one in {0}.", CrashReport.DumpFolder));
             return;
         }
-        if (!await ConfirmAsync(Loc.T("Record crash dumps?"),
+        if (!await Parts.AskYes(this, "Record crash dumps?",
                 Loc.T("Windows then keeps a dump when the Studio crashes, which helps find the cause. Turning it on asks for administrator rights once."),
-                Loc.T("Turn on")))
+                "Turn on", ContentDialogButton.Primary))
             return;
         bool on = await Task.Run(CrashReport.EnableDumps);
         App.Breadcrumb(on ? "Crash dumps on" : "Crash dumps not turned on");

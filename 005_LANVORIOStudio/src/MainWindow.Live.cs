@@ -129,15 +129,7 @@ public sealed partial class MainWindow
         var password = new PasswordBox { Header = Loc.T("Password (optional)") };
         var role = Parts.Combo("New people join as", [Loc.T("Editors"), Loc.T("Viewers")]);
         role.SelectedIndex = 0;
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Start a live session"),
-            Content = Parts.Stack(Parts.Text("Others join this world with the invitation code and edit it with you."), role, password),
-            PrimaryButtonText = Loc.T("Start"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
-        if (answer == ContentDialogResult.Primary)
+        if (await Parts.Ask(this, "Start a live session", Parts.Stack(Parts.Text("Others join this world with the invitation code and edit it with you."), role, password), "Start"))
             await StartLiveAsync(password.Password.Length > 0 ? password.Password : null, role.SelectedIndex == 1 ? "viewer" : "editor");
     }, "The live session could not start: {0}");
 
@@ -145,15 +137,8 @@ public sealed partial class MainWindow
     {
         var code = new TextBox { Header = Loc.T("Invitation code"), Text = Settings.LastSessionCode ?? "", CharacterCasing = CharacterCasing.Upper };
         var password = new PasswordBox { Header = Loc.T("Password, if the session has one") };
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Join a live session"),
-            Content = Parts.Stack(Parts.Text("Joining opens the session's world in place of this one; unsaved work goes to recovery."), code, password),
-            PrimaryButtonText = Loc.T("Join"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
-        if (answer == ContentDialogResult.Primary && code.Text.Trim().Length > 0)
+        if (await Parts.Ask(this, "Join a live session", Parts.Stack(Parts.Text("Joining opens the session's world in place of this one; unsaved work goes to recovery."), code, password), "Join")
+            && code.Text.Trim().Length > 0)
             await JoinLiveAsync(code.Text, password.Password.Length > 0 ? password.Password : null);
     }, "Could not join the session: {0}");
 
@@ -161,7 +146,7 @@ public sealed partial class MainWindow
 
     private void OnCloseSession(object sender, RoutedEventArgs e) => RunCollab(async () =>
     {
-        if (await ConfirmAsync(Loc.T("Close the session for everyone?"), Loc.T("Everyone in it is sent out. Each keeps their copy of the world."), Loc.T("Close the session")))
+        if (await Parts.AskYes(this, "Close the session for everyone?", Loc.T("Everyone in it is sent out. Each keeps their copy of the world."), "Close the session", ContentDialogButton.Primary))
             await CloseLiveAsync();
     }, "Could not close the session: {0}");
 
@@ -208,15 +193,8 @@ public sealed partial class MainWindow
     {
         if (_live is not { } live) return;
         var box = new PasswordBox { Header = Loc.T("New password; leave it empty for none") };
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Session password"),
-            Content = Parts.Stack(Parts.Text(live.Session.HasPassword ? "The session has a password. People already in it stay." : "The session has no password."), box),
-            PrimaryButtonText = Loc.T("Set"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
-        if (answer == ContentDialogResult.Primary)
+        if (await Parts.Ask(this, "Session password",
+                Parts.Stack(Parts.Text(live.Session.HasPassword ? "The session has a password. People already in it stay." : "The session has no password."), box), "Set"))
             await UpdateLiveSettingsAsync(new SessionSettingsRequest(Password: box.Password));
     }, "The password could not be changed: {0}");
 

@@ -54,16 +54,6 @@ public sealed partial class MainWindow
         return (await picker.PickSaveFileAsync())?.Path;
     }
 
-    private async Task<bool> ConfirmAsync(string title, string text, string yes)
-        => await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = title,
-            Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap },
-            PrimaryButtonText = yes,
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        }) == ContentDialogResult.Primary;
-
     // ── new, open, recent, recover ──
 
     private void OnHomeNew(object sender, RoutedEventArgs e) => NewProject();
@@ -197,15 +187,7 @@ public sealed partial class MainWindow
             return;
         }
         list.SelectedIndex = 0;
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = Loc.T("Recover unsaved work"),
-            Content = list,
-            PrimaryButtonText = Loc.T("Open"),
-            CloseButtonText = Loc.T("Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-        });
-        if (answer != ContentDialogResult.Primary || list.SelectedIndex < 0)
+        if (!await Parts.Ask(this, "Recover unsaved work", list, "Open") || list.SelectedIndex < 0)
             return;
         var chosen = projects[list.SelectedIndex];
         App.Breadcrumb("Recover " + chosen.File.Name);
@@ -499,15 +481,7 @@ public sealed partial class MainWindow
                         body.Children.Add(new TextBlock { Text = "⚠ " + warning, TextWrapping = TextWrapping.Wrap, Foreground = Parts.Brush("WarningBrush") });
                     if (source.License is { Length: > 0 } license)
                         body.Children.Add(new TextBlock { Text = license, TextWrapping = TextWrapping.Wrap, MaxHeight = 120, Style = Parts.Resource<Style>("HintStyle") });
-                    var answer = await ShowShellDialogAsync(new ContentDialog
-                    {
-                        Title = Loc.F("Import {0}", Path.GetFileName(path)),
-                        Content = new ScrollViewer { MaxHeight = 480, Content = body },
-                        PrimaryButtonText = Loc.T("Import"),
-                        CloseButtonText = Loc.T("Cancel"),
-                        DefaultButton = ContentDialogButton.Primary,
-                    });
-                    if (answer != ContentDialogResult.Primary)
+                    if (!await Parts.Ask(this, Loc.F("Import {0}", Path.GetFileName(path)), new ScrollViewer { MaxHeight = 480, Content = body }, "Import"))
                         continue;
                     chosenName = nameBox.Text;
                     if (!double.IsNaN(scaleBox.Value) && scaleBox.Value > 0)
@@ -697,7 +671,7 @@ public sealed partial class MainWindow
             s.Error = Loc.T("Export the mod first: the install copies the last export into the game.");
             return;
         }
-        if (await ConfirmAsync(Loc.T("Install in the game"), Loc.F("Copy the mod exported to {0} into {1}?", s.LastExportDirectory, s.Index.GameDirectory), Loc.T("Install")))
+        if (await Parts.AskYes(this, "Install in the game", Loc.F("Copy the mod exported to {0} into {1}?", s.LastExportDirectory, s.Index.GameDirectory), "Install", ContentDialogButton.Primary))
         {
             App.Breadcrumb("Install the last export");
             await s.InstallLastExportAsync();
@@ -715,7 +689,7 @@ public sealed partial class MainWindow
             s.Error = Loc.T("This project's mod is not installed.");
             return;
         }
-        if (await ConfirmAsync(Loc.T("Remove the mod"), Loc.F("Remove the files \"{0}\" installed in the game? Files changed since are kept.", s.Document.Project.Name), Loc.T("Remove")))
+        if (await Parts.AskYes(this, "Remove the mod", Loc.F("Remove the files \"{0}\" installed in the game? Files changed since are kept.", s.Document.Project.Name), "Remove", ContentDialogButton.Primary))
         {
             App.Breadcrumb("Remove the installed mod");
             s.RemoveMod(receipt);

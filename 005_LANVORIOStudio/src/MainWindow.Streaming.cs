@@ -93,7 +93,7 @@ public sealed partial class MainWindow
             case LoadingHold.Keep: s.KeepLoaded(); break;
             case float radius: s.HoldArea(radius); break;
             default:
-                if (await AskNumberAsync(Loc.T("Load around the camera only"), Loc.T("Metres around the camera"), s.Settings.HoldRadius) is { } other)
+                if (await AskNumberAsync("Load around the camera only", "Metres around the camera", s.Settings.HoldRadius) is { } other)
                     s.HoldArea(other);
                 break;
         }
@@ -185,7 +185,7 @@ public sealed partial class MainWindow
             return;
         if (item.Tag is float metres)
             SetDrawDistance(metres);
-        else if (await AskNumberAsync(Loc.T("Draw distance"), Loc.T("Metres from the camera (0 draws everything loaded)"), v.Renderer.DrawDistance) is { } other)
+        else if (await AskNumberAsync("Draw distance", "Metres from the camera (0 draws everything loaded)", v.Renderer.DrawDistance) is { } other)
             SetDrawDistance(other);
         else
             ShowDrawDistance(v.Renderer.DrawDistance);
@@ -216,12 +216,8 @@ public sealed partial class MainWindow
     /// <summary>Asks for a number of metres in a dialog; null when cancelled or not a number.</summary>
     private async Task<float?> AskNumberAsync(string title, string header, float initial)
     {
-        var box = new NumberBox { Header = header, Value = initial, Minimum = 0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
-        var answer = await ShowShellDialogAsync(new ContentDialog
-        {
-            Title = title, Content = box, PrimaryButtonText = Loc.T("OK"), CloseButtonText = Loc.T("Cancel"), DefaultButton = ContentDialogButton.Primary,
-        });
-        return answer == ContentDialogResult.Primary && !double.IsNaN(box.Value) ? (float)box.Value : null;
+        var box = new NumberBox { Header = Loc.T(header), Value = initial, Minimum = 0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
+        return await Parts.Ask(this, title, box, "OK") && !double.IsNaN(box.Value) ? (float)box.Value : null;
     }
 
     // ── textured materials ──
