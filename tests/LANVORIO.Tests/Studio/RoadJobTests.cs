@@ -46,8 +46,8 @@ public sealed class RoadJobTests
 
         var road = studio.Session.Roads[id];
         Assert.Equal(3, road.Points.Length);
-        Assert.Equal(Ground(10, 20), road.Points[0], new Vector3Near(0.5f));
-        Assert.Equal(Ground(60, 20), road.Points[^1], new Vector3Near(0.5f));
+        Assert.Equal(Ground(10, 20), road.Points[0], Near);
+        Assert.Equal(Ground(60, 20), road.Points[^1], Near);
         await studio.UntilAsync(() => Drawn(studio, StudioSession.RoadPrefix + id + ":"));
         // The 10 m piece is laid end to end along the 50 m road.
         Assert.InRange(studio.Session.RoadSegmentCount(id), 4, 6);
@@ -63,7 +63,7 @@ public sealed class RoadJobTests
 
         await studio.UntilAsync(() => studio.Session.Junctions.Junctions.Length == 1 && Drawn(studio, StudioSession.JunctionPrefix));
         var junction = studio.Session.Junctions.Junctions[0];
-        Assert.Equal(new Vector2(35, 30), new Vector2(junction.Center.X, junction.Center.Y), new Vector2Near(1f));
+        Assert.Equal(new Vector2(35, 30), new Vector2(junction.Center.X, junction.Center.Y), (a, b) => Vector2.Distance(a, b) <= 1f);
         // Both roads are cut where the junction takes their place.
         Assert.Single(studio.Session.Junctions.GapsOf(east));
         Assert.Single(studio.Session.Junctions.GapsOf(north));
@@ -131,19 +131,10 @@ public sealed class RoadJobTests
         studio.Click(Ground(60, 20));
         var road = Assert.Single(studio.Session.Roads.Values);
         Assert.NotEqual(id, road.Id);
-        Assert.Equal(Ground(10, 20), road.Points[0], new Vector3Near(0.5f));
-        Assert.Equal(Ground(60, 20), road.Points[^1], new Vector3Near(0.5f));
+        Assert.Equal(Ground(10, 20), road.Points[0], Near);
+        Assert.Equal(Ground(60, 20), road.Points[^1], Near);
     }
 
-    private sealed class Vector3Near(float tolerance) : IEqualityComparer<Vector3>
-    {
-        public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) <= tolerance;
-        public int GetHashCode(Vector3 v) => 0;
-    }
-
-    private sealed class Vector2Near(float tolerance) : IEqualityComparer<Vector2>
-    {
-        public bool Equals(Vector2 a, Vector2 b) => Vector2.Distance(a, b) <= tolerance;
-        public int GetHashCode(Vector2 v) => 0;
-    }
+    /// <summary>Points within half a metre of each other, as clicks land.</summary>
+    private static bool Near(Vector3 a, Vector3 b) => Vector3.Distance(a, b) <= 0.5f;
 }
