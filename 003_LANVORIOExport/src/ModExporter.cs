@@ -391,8 +391,7 @@ public static class ModExporter
             var frames = ImmutableArray.CreateBuilder<Matrix4x4>(steps + 1);
             for (var k = 0; k <= steps; k++) frames.Add(Frame(line, distance, from + length * k / steps, origin, road.Banking));
             var bent = (road.IsCable ? CableBending.Deform(template, frames, road.Name) : RoadBending.Deform(template, frames, road.Name, axis)).Bounds;
-            var box = Bounds3.From(Enumerable.Range(0, 8).Select(i => Coordinates.ViewToGame(new Vector3(
-                (i & 1) == 0 ? bent.Min.X : bent.Max.X, (i & 2) == 0 ? bent.Min.Y : bent.Max.Y, (i & 4) == 0 ? bent.Min.Z : bent.Max.Z))));
+            var box = Bounds3.From(WorldResourceWriter.Corners(bent).Select(Coordinates.ViewToGame));
             yield return new AuthoredRoadSegment($"{road.Id}:{s}", road.Name, road.Template, origin, frames.MoveToImmutable(), box)
             {
                 Cable = road.IsCable,

@@ -38,7 +38,8 @@ public static class WorldResourceWriter
     public static float StreamingRange(Bounds3 bounds, Vector3 position) =>
         Corners(bounds).Aggregate(0f, (range, point) => MathF.Max(range, Vector3.Distance(point, position)));
 
-    private static IEnumerable<Vector3> Corners(Bounds3 bounds) => Enumerable.Range(0, 8).Select(corner => new Vector3(
+    /// <summary>The eight corners of a box.</summary>
+    public static IEnumerable<Vector3> Corners(Bounds3 bounds) => Enumerable.Range(0, 8).Select(corner => new Vector3(
         (corner & 1) == 0 ? bounds.Min.X : bounds.Max.X, (corner & 2) == 0 ? bounds.Min.Y : bounds.Max.Y, (corner & 4) == 0 ? bounds.Min.Z : bounds.Max.Z));
 
     public static GeneratedWorld Build(
