@@ -59,7 +59,6 @@ public sealed partial class MainWindow
         Connect(434, convert);
         var bar = new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Brush("AccentSoftBrush") };
         Connect(297, bar);
-        WatchToolPanels();
         return bar;
     }
 
@@ -88,7 +87,6 @@ public sealed partial class MainWindow
             _elevatorFloors, Parts.Columns(above, below), Parts.Columns(ground, delete));
         Connect(318, inspector);
         section.Children.Add(inspector);
-        WatchToolPanels();
         return section;
     }
 

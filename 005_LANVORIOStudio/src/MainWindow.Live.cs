@@ -492,8 +492,7 @@ public sealed partial class MainWindow
     {
         var people = live.Participants.OrderBy(p => p.ConnectedAt).ToList();
         string key = string.Join('|', people.Select(p => $"{p.ParticipantId}:{p.Role}:{ToolOf(live, p)}")) + live.IsOwner;
-        if (key.Equals(_livePeopleKey)) return;
-        _livePeopleKey = key;
+        if (!ToolKeyChanged(ref _livePeopleKey, key)) return;
         LivePeople.Children.Clear();
         foreach (ParticipantInfo person in people)
         {
@@ -540,9 +539,7 @@ public sealed partial class MainWindow
     private void RefreshLiveChat(LiveProject live)
     {
         IReadOnlyList<ChatPosted> chat = live.Chat;
-        object key = (chat.Count, chat.Count == 0 ? 0 : chat[^1].Id);
-        if (key.Equals(_liveChatKey)) return;
-        _liveChatKey = key;
+        if (!ToolKeyChanged(ref _liveChatKey, (chat.Count, chat.Count == 0 ? 0 : chat[^1].Id))) return;
         LiveChatEmpty.Visibility = Parts.Shown(chat.Count == 0);
         LiveChatList.Children.Clear();
         foreach (ChatPosted posted in chat)

@@ -264,7 +264,6 @@ public sealed partial class MainWindow
             Parts.Caption("UVs"), Parts.Columns(offsetU, offsetV), Parts.Columns(scale, rotate), Parts.Columns(button[520], button[521]), uv,
             history, linked, Parts.Columns(removeCollision, removeOccluders), Parts.Columns(button[514], button[515]));
         Connect(244, panel);
-        WatchToolPanels();
         return panel;
     }
 

@@ -123,7 +123,6 @@ public sealed partial class MainWindow
         var panel = Parts.Stack(Parts.Caption("Navigation"), Parts.Columns(people, vehicles), triangles, xray, dim,
             ToolSliderRow(Loc.T("Range"), range, rangeText), stats, legend, zones);
         Connect(251, panel);
-        WatchToolPanels();
         return panel;
     }
 

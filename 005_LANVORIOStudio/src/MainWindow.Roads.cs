@@ -218,7 +218,6 @@ public sealed partial class MainWindow
         Connect(169, apply);
         var actions = Parts.Columns(newRoad, apply);
         Connect(167, actions);
-        WatchToolPanels();
         return actions;
     }
 
@@ -304,7 +303,6 @@ public sealed partial class MainWindow
 
         section.Children.Add(vanilla);
         section.Children.Add(details);
-        WatchToolPanels();
         return section;
     }
 

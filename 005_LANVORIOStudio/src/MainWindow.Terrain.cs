@@ -171,7 +171,6 @@ public sealed partial class MainWindow
             ToolSliderRow(Loc.T("Strength"), strength, strengthText), ToolSliderRow(Loc.T("Hardness"), hardness, hardnessText),
             flattenRow, noiseRow, paint, follow, cursor, edited, clear);
         Connect(245, panel);
-        WatchToolPanels();
         return panel;
     }
 

@@ -1,37 +1,22 @@
 using LANVORIO.Studio.Session;
 using LANVORIO.Studio.Viewport;
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
 namespace LANVORIO.Studio;
 
 /// <summary>What the road, traffic, elevator, terrain, mesh-edit and navigation panels share beside
-/// the panel parts: the timer that keeps them in step with the session, and the slider rows.</summary>
+/// the panel parts: their refresh from the session, and the slider rows.</summary>
 public sealed partial class MainWindow
 {
-    private DispatcherQueueTimer? _toolPanelTimer;
-
     /// <summary>True while the panels are written from the session: the value events that raises
     /// must not write the same values back as edits.</summary>
     private bool _refreshingTools;
 
-    /// <summary>Starts the timer that refreshes the tool panels; each builder calls it, the first
-    /// call starts it. The viewport, the bridge and undo change what the panels show, so they
-    /// follow the session rather than their own clicks.</summary>
-    private void WatchToolPanels()
+    /// <summary>Writes every shown tool panel from the session, on the panels' refresh: the viewport,
+    /// the bridge and undo change what the panels show, so they follow the session rather than their own clicks.</summary>
+    private void RefreshToolPanels(StudioSession s)
     {
-        if (_toolPanelTimer is not null) return;
-        _toolPanelTimer = DispatcherQueue.CreateTimer();
-        _toolPanelTimer.Interval = TimeSpan.FromMilliseconds(200);
-        UiDispatch.OnTick(_toolPanelTimer, RefreshToolPanels);
-        _toolPanelTimer.Start();
-    }
-
-    /// <summary>Writes every shown tool panel from the session.</summary>
-    private void RefreshToolPanels()
-    {
-        if (Controller?.Session is not { } s) return;
         _refreshingTools = true;
         try
         {
@@ -49,7 +34,7 @@ public sealed partial class MainWindow
     /// before the viewport is up.</summary>
     private StudioSession? ToolSession => _refreshingTools ? null : Controller?.Session;
 
-    /// <summary>True when <paramref name="now"/> differs from the key the panel was last drawn for,
+    /// <summary>True when <paramref name="now"/> differs from the key a panel was last drawn for,
     /// and remembers it.</summary>
     private static bool ToolKeyChanged(ref object? key, object now)
     {

@@ -229,7 +229,6 @@ public sealed partial class MainWindow
             ToolSliderRow(Loc.T("Range"), range, rangeText),
             Parts.Caption("New lanes"), kind, Parts.Columns(drawWidth, drawSpeed), drawBoth, drawLink, draw, lane);
         Connect(246, panel);
-        WatchToolPanels();
         return panel;
     }
 
