@@ -114,7 +114,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task DeletesAGameNodeThroughArchiveXl()
     {
-        var (index, _) = await Game();
+        using var index = await TestGame.OpenAsync();
         var (project, pillar) = await StreetEdit(index);
 
         var result = await ModExporter.ExportAsync(project, index, Folder("out"));
@@ -129,7 +129,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task ASectorTheGameChangedIsRefused()
     {
-        var (index, _) = await Game();
+        using var index = await TestGame.OpenAsync();
         var (project, _) = await StreetEdit(index);
         var stale = project with { Sources = project.Sources.SetItem(project.Sources.Keys.Single(), project.Sources.Values.Single() with { Fingerprint = "stale" }) };
         var folder = Folder("out");
@@ -147,7 +147,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task ACancelledExportLeavesNothing()
     {
-        var (index, _) = await Game();
+        using var index = await TestGame.OpenAsync();
         var project = Project();
         using var cancel = new CancellationTokenSource();
         var tracker = ModExporter.Plan(project, index, new CancelAt("world", cancel), new Progress<string>());
@@ -161,7 +161,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task InstallThenUninstallLeavesTheGameAsItWas()
     {
-        var (index, _) = await Game();
+        using var index = await TestGame.OpenAsync();
         var result = await ModExporter.ExportAsync(Project(), index, Folder("out"));
         var game = new GameArchiveIndex(Folder("game"));
         var gameFile = Path.Combine(game.GameDirectory, "archive", "pc", "content", "basegame_1.archive");
@@ -183,7 +183,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task AnotherModsFileIsNotOverwritten()
     {
-        var (index, _) = await Game();
+        using var index = await TestGame.OpenAsync();
         var result = await ModExporter.ExportAsync(Project(), index, Folder("out"));
         var game = new GameArchiveIndex(Folder("game"));
         var taken = Path.Combine(game.GameDirectory, result.Manifest.Files.First(f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal)).RelativePath);
@@ -225,7 +225,7 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task TheWorldBuilderFileReadsBackThroughTheImport()
     {
-        var (index, _) = await Game();
+        using var index = await TestGame.OpenAsync();
         var project = Project();
 
         var report = WorldBuilderExporter.Write(project, Folder("wb"), index.GameDirectory);

@@ -34,12 +34,7 @@ public sealed class FormatsJobTests : IDisposable
 
     /// <summary>The test install's index with the expansion, where the tests pack the archives they read back
     /// (the install's own tests open it without).</summary>
-    private static async Task<GameArchiveIndex> OpenAsync()
-    {
-        var index = new GameArchiveIndex(TestGame.Directory, includeExpansion: true);
-        await index.BuildAsync();
-        return index;
-    }
+    private static Task<GameArchiveIndex> OpenAsync() => TestGame.OpenAsync(expansion: true);
 
     private static string Expansion(string name) =>
         Path.Combine(Directory.CreateDirectory(Path.Combine(TestGame.Directory, "archive", "pc", "ep1")).FullName, $"ep1_{name}.archive");
@@ -165,11 +160,9 @@ public sealed class FormatsJobTests : IDisposable
         }
 
         using var index = await OpenAsync();
-        var original = new GameArchiveIndex(TestGame.Directory);
-        await original.BuildAsync();
+        using var original = await TestGame.OpenAsync();
         var read = Assert.Single(GameNavigation.Read(index, agent, x, y).Tiles).Tile;
         Assert.Equal(Assert.Single(GameNavigation.Read(original, agent, x, y).Tiles).Tile.Vertices.Select(v => v + Vector3.UnitZ), read.Vertices);
-        original.Dispose();
     }
 
     [Fact]

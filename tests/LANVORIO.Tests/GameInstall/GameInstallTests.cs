@@ -12,17 +12,10 @@ namespace LANVORIO.Tests.GameInstall;
 /// <summary>The project's readers on the synthetic install: index, world catalog, sectors, meshes and sounds.</summary>
 public sealed class GameInstallTests
 {
-    private static async Task<GameArchiveIndex> OpenAsync()
-    {
-        var index = new GameArchiveIndex(TestGame.Directory);
-        await index.BuildAsync();
-        return index;
-    }
-
     [Fact]
     public async Task IndexListsTheWorldItsSectorsAndMeshes()
     {
-        using var index = await OpenAsync();
+        using var index = await TestGame.OpenAsync();
         Assert.Equal(Install.WorldPath, Assert.Single(index.Worlds).Path);
         Assert.Contains(index.Sectors, s => s.Path == Install.PlazaSector);
         Assert.Contains(index.Meshes, m => m.Path == Install.CrateMesh);
@@ -31,7 +24,7 @@ public sealed class GameInstallTests
     [Fact]
     public async Task CatalogHoldsTheBlocksAndSectorsAndIsReusedFromTheCache()
     {
-        using var index = await OpenAsync();
+        using var index = await TestGame.OpenAsync();
         var cache = new SnapshotCache(TestGame.Scratch());
         var catalog = await index.LoadWorldCatalogCachedAsync(index.Worlds[0].Hash, cache);
         Assert.Empty(catalog.Diagnostics);
@@ -45,7 +38,7 @@ public sealed class GameInstallTests
     [Fact]
     public async Task SectorGivesItsPlacementsWithTheirMeshes()
     {
-        using var index = await OpenAsync();
+        using var index = await TestGame.OpenAsync();
         var source = new CachedStreamingSource(index, TestGame.Scratch(), sectorDirectory: TestGame.Scratch());
         var sector = await source.ReadSectorAsync(GameArchiveIndex.ResourceHash(Install.PlazaSector), 96L << 20, default);
         Assert.NotNull(sector);
@@ -61,7 +54,7 @@ public sealed class GameInstallTests
     [Fact]
     public async Task DoorDeviceResolvesToItsMovingLeafAndSetup()
     {
-        using var index = await OpenAsync();
+        using var index = await TestGame.OpenAsync();
         var sector = await index.LoadSectorAsync(GameArchiveIndex.ResourceHash(Install.ShopSector));
         var door = Assert.Single(sector.Placements, p => p.Entity is not null);
         Assert.Equal("AUTOMATIC", door.Entity!.Door.DoorType);
@@ -71,7 +64,7 @@ public sealed class GameInstallTests
     [Fact]
     public async Task TerrainNavigationAndTrafficReadFromTheInstall()
     {
-        using var index = await OpenAsync();
+        using var index = await TestGame.OpenAsync();
         var ground = new ArchiveTerrainSource(index).Read(Install.Cell);
         Assert.NotNull(ground);
         Assert.All(ground.Covered, Assert.True);
@@ -86,7 +79,7 @@ public sealed class GameInstallTests
     [Fact]
     public async Task MeshIsWarmedIntoTheCacheOnce()
     {
-        using var index = await OpenAsync();
+        using var index = await TestGame.OpenAsync();
         var source = new CachedStreamingSource(index, TestGame.Scratch());
         var crate = GameArchiveIndex.ResourceHash(Install.CrateMesh);
         Assert.True(await source.WarmMeshAsync(crate, 96L << 20, default));

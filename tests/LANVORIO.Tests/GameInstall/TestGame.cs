@@ -20,6 +20,14 @@ public static class TestGame
 
     public static string Directory => Install.Value;
 
+    /// <summary>The install's index, built; with <paramref name="expansion"/>, over the expansion's archives too.</summary>
+    public static async Task<GameArchiveIndex> OpenAsync(bool expansion = false)
+    {
+        var index = new GameArchiveIndex(Directory, includeExpansion: expansion);
+        await index.BuildAsync();
+        return index;
+    }
+
     /// <summary>The static game mesh the mesh cooker starts from, at a path it looks for, in an archive of its own beside
     /// the install's (moved in whole, so no index reads it half written); the install holds none.</summary>
     public static Task CookTemplate => Template.Value;

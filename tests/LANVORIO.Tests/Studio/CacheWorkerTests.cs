@@ -19,8 +19,7 @@ public sealed class CacheWorkerTests
         var cache = Path.Combine(state, "Cache");
         Assert.Single(Directory.GetFiles(Path.Combine(cache, "Catalog-v1")));
         Assert.Equal(3, Directory.GetFiles(Path.Combine(cache, "Sectors-v1")).Length);
-        using var index = new GameArchiveIndex(TestGame.Directory);
-        await index.BuildAsync();
+        using var index = await TestGame.OpenAsync();
         var meshes = new ConvertedMeshCache(Path.Combine(cache, "Meshes-v1"));
         Assert.All([Install.CrateMesh, Install.PillarMesh, Install.KioskMesh, Install.DoorMesh],
             mesh => Assert.True(meshes.Contains(index.Provenance(GameArchiveIndex.ResourceHash(mesh)))));
