@@ -3,8 +3,6 @@ using LANVORIO.Studio.Session;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Shapes;
 using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
@@ -172,11 +170,7 @@ public sealed partial class MainWindow
                 else hidden.Add(name);
                 s.LayerDisplayVersion++;
             };
-            var color = CollisionPresets.Color(name);
-            LayerLegend.Children.Add(Parts.Row(
-                new Rectangle { Width = 12, Height = 12, RadiusX = 2, RadiusY = 2, VerticalAlignment = VerticalAlignment.Center,
-                    Fill = Parts.BrushOf(new System.Numerics.Vector3(color.X, color.Y, color.Z)) },
-                box));
+            LayerLegend.Children.Add(Parts.Row(Parts.Swatch(CollisionPresets.Color(name)), box));
         }
     }
 

@@ -496,11 +496,10 @@ public sealed partial class MainWindow
         LivePeople.Children.Clear();
         foreach (ParticipantInfo person in people)
         {
-            Vector4 c = PeerColor(person.ParticipantId);
             bool you = person.ParticipantId == live.You?.ParticipantId;
             string detail = RoleName(person.Role) + (ToolOf(live, person) is { Length: > 0 } tool ? " · " + tool : "");
             var row = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } } };
-            row.Children.Add(new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center, Fill = Parts.BrushOf(new Vector3(c.X, c.Y, c.Z)) });
+            row.Children.Add(new Ellipse { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center, Fill = Parts.BrushOf(PeerColor(person.ParticipantId)) });
             var who = Parts.Stack(
                 new TextBlock { Text = you ? Loc.F("{0} (you)", person.DisplayName) : person.DisplayName, TextTrimming = TextTrimming.CharacterEllipsis },
                 new TextBlock { Text = detail, Style = Parts.Resource<Style>("CaptionStyle") });
@@ -544,13 +543,12 @@ public sealed partial class MainWindow
         LiveChatList.Children.Clear();
         foreach (ChatPosted posted in chat)
         {
-            Vector4 c = PeerColor(posted.ParticipantId);
             LiveChatList.Children.Add(Parts.Stack(
                 new TextBlock
                 {
                     Text = Loc.F("{0} · {1:t}", posted.DisplayName, posted.At.LocalDateTime),
                     Style = Parts.Resource<Style>("CaptionStyle"),
-                    Foreground = Parts.BrushOf(new Vector3(c.X, c.Y, c.Z)),
+                    Foreground = Parts.BrushOf(PeerColor(posted.ParticipantId)),
                 },
                 new TextBlock { Text = posted.Text, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true }));
         }

@@ -230,7 +230,7 @@ public sealed partial class MainWindow
         CustomMaterial m = material.Material;
         var name = new TextBox { Header = Loc.T("Name"), Text = material.Name };
         var color = new ColorPicker { IsAlphaEnabled = false, IsMoreButtonVisible = false,
-            Color = Windows.UI.Color.FromArgb(255, (byte)(m.BaseColor.X * 255), (byte)(m.BaseColor.Y * 255), (byte)(m.BaseColor.Z * 255)) };
+            Color = Parts.ColorOf(new Vector3(m.BaseColor.X, m.BaseColor.Y, m.BaseColor.Z)) };
         var roughness = Parts.Number("Roughness", 0, 1, 0.05);
         roughness.Value = m.Roughness;
         var metalness = Parts.Number("Metalness", 0, 1, 0.05);
@@ -243,13 +243,12 @@ public sealed partial class MainWindow
             Parts.Columns(
                 Parts.ActionButton("Apply", (_, _) =>
                 {
-                    Windows.UI.Color c = color.Color;
                     s.UpdateProjectMaterial(material with
                     {
                         Name = name.Text.Trim().Length > 0 ? name.Text.Trim() : material.Name,
                         Material = m with
                         {
-                            BaseColor = new Vector4(c.R / 255f, c.G / 255f, c.B / 255f, m.BaseColor.W),
+                            BaseColor = new Vector4(Parts.VectorOf(color.Color), m.BaseColor.W),
                             Roughness = Parts.Value(roughness, m.Roughness), Metalness = Parts.Value(metalness, m.Metalness),
                             DoubleSided = sides.IsChecked == true,
                         },

@@ -3,7 +3,6 @@ using LANVORIO.Studio.Session;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
@@ -93,8 +92,7 @@ public sealed partial class MainWindow
         foreach (var area in new[] { NavArea.Regular, NavArea.Road, NavArea.Pavement, NavArea.Terrain, NavArea.Stairs, NavArea.Crouchable,
                      NavArea.Door, NavArea.Ladder, NavArea.Jump, NavArea.Elevator, NavArea.Drones })
         {
-            var c = StudioSession.NavAreaColor(area);
-            var swatch = new Rectangle { Width = 12, Height = 12, Fill = new SolidColorBrush(Windows.UI.Color.FromArgb(255, (byte)(c.X * 255), (byte)(c.Y * 255), (byte)(c.Z * 255))) };
+            var swatch = new Rectangle { Width = 12, Height = 12, Fill = Parts.BrushOf(StudioSession.NavAreaColor(area)) };
             legend.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
                 Children = { swatch, new TextBlock { Text = StudioSession.NavAreaName(area), Style = Parts.Resource<Style>("CaptionStyle") } } });
         }
