@@ -106,9 +106,9 @@ public sealed partial class MainWindow
         ElevatorSection.Visibility = Parts.Shown(e is not null);
         if (e is null || !ToolKeyChanged(ref _elevatorPanelKey, (s.ElevatorVersion, s.Document.Revision, s.SelectedElevatorFloor, _elevatorLooksOf))) return;
         _elevatorSummary!.Text = Loc.F("{0}: {1} floors, {2}", e.Name, e.Floors.Length, e.TypeInfo.Description);
-        _elevatorTypeBox!.SelectedItem = _elevatorTypeBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == e.Type);
+        PickTagged(_elevatorTypeBox!, e.Type);
         if (_elevatorLooksOf != e.Type) _ = FillElevatorLooks(s, e.TypeInfo);
-        _elevatorLookBox!.SelectedItem = _elevatorLookBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == e.CabinAppearance);
+        PickTagged(_elevatorLookBox!, e.CabinAppearance);
         _elevatorFloors.Children.Clear();
         for (int i = e.Floors.Length - 1; i >= 0; i--)
         {

@@ -381,7 +381,7 @@ public sealed partial class MainWindow
 
         if (kind == ElementKind.Light)
         {
-            LightTypeBox.SelectedItem = LightTypeBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (LightKind)i.Tag == p.LightType);
+            PickTagged(LightTypeBox, p.LightType);
             LightColorSwatch.Background = Parts.BrushOf(p.DisplayColor);
             LightColorPicker.Color = Parts.ColorOf(p.Color);
             LightTemperatureBox.Value = p.Temperature > 0 ? p.Temperature : double.NaN;
@@ -425,14 +425,14 @@ public sealed partial class MainWindow
             CustomSoundBox.Items.Clear();
             foreach (CustomSoundInfo info in s.CustomSounds.List())
                 CustomSoundBox.Items.Add(new ComboBoxItem { Content = info.Name, Tag = info.Id });
-            CustomSoundBox.SelectedItem = CustomSoundBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == audio.Sound);
+            PickTagged(CustomSoundBox, audio.Sound);
             CustomSoundDetail.Text = s.CustomSounds.Get(audio.Sound) is { } sound
                 ? Loc.F("{0} · {1} · used {2} times", sound.DurationText, sound.File, s.CustomSoundUses(sound.Id))
                 : Loc.T("This sound is no longer in the library: choose another.");
             CustomSoundVolumeBox.Value = audio.Volume;
             CustomSoundNearBox.Value = audio.MinDistance;
             CustomSoundFarBox.Value = p.Radius;
-            CustomSoundPlaybackBox.SelectedItem = CustomSoundPlaybackBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (SoundPlayback)i.Tag == audio.Playback);
+            PickTagged(CustomSoundPlaybackBox, audio.Playback);
             CustomSoundPauseRow.Visibility = Parts.Shown(audio.Playback == SoundPlayback.Interval);
             CustomSoundPauseMinBox.Value = audio.IntervalMin;
             CustomSoundPauseMaxBox.Value = audio.IntervalMax;
@@ -449,8 +449,9 @@ public sealed partial class MainWindow
         }
     }
 
-    private static void PickTagged(ComboBox box, string value) =>
-        box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == value);
+    /// <summary>Selects the box's item whose Tag is <paramref name="value"/>, or none.</summary>
+    private static void PickTagged(ComboBox box, object value) =>
+        box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, value));
 
     /// <summary>Lists an entity's appearances in the door editor; the facts load in the background.</summary>
     private async void FillAppearances(StudioSession s, string resource, string current)
@@ -727,7 +728,7 @@ public sealed partial class MainWindow
         {
             var box = Parts.Combo(header, []);
             foreach (var (name, label) in names) box.Items.Add(new ComboBoxItem { Content = Loc.T(label), Tag = name });
-            box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == current);
+            PickTagged(box, current);
             return box;
         }
         CheckBox Part(string english, bool value, Func<bool, InteriorSettings> change)

@@ -240,12 +240,9 @@ public sealed partial class MainWindow
         // The chevron, eye and lock buttons do their own job: a tap on them does not select.
         for (var element = e.OriginalSource as DependencyObject; element is not null && element != sender; element = VisualTreeHelper.GetParent(element))
             if (element is ButtonBase or TextBox) return;
-        OutlinerClick(row, KeyHeld(VirtualKey.Control), KeyHeld(VirtualKey.Shift));
+        OutlinerClick(row, IsDown(VirtualKey.Control), IsDown(VirtualKey.Shift));
         OutlinerList.Focus(FocusState.Pointer);
     }
-
-    private static bool KeyHeld(VirtualKey key) =>
-        Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(key).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
 
     private void OutlinerClick(OutlinerRow row, bool control, bool shift)
     {
@@ -413,7 +410,7 @@ public sealed partial class MainWindow
     private void OnOutlinerKey(object sender, KeyRoutedEventArgs e)
     {
         if (_outlinerRenaming is not null) return;
-        e.Handled = OutlinerKey(e.Key, KeyHeld(VirtualKey.Control), KeyHeld(VirtualKey.Shift));
+        e.Handled = OutlinerKey(e.Key, IsDown(VirtualKey.Control), IsDown(VirtualKey.Shift));
     }
 
     private bool OutlinerKey(VirtualKey key, bool control, bool shift)

@@ -9,8 +9,6 @@ namespace LANVORIO.Studio;
 /// <summary>A thin grid the user drags to resize the panel beside it.</summary>
 public sealed partial class SizerGrid : Grid
 {
-    private Windows.Foundation.Point? _from;
-
     /// <summary>Horizontal for a bar between two rows (dragged up and down), vertical for one between columns.</summary>
     public Orientation Orientation { get; set; } = Orientation.Vertical;
 
@@ -26,30 +24,36 @@ public sealed partial class SizerGrid : Grid
         Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
         Loaded += (_, _) => ProtectedCursor = InputSystemCursor.Create(
             Orientation == Orientation.Vertical ? InputSystemCursorShape.SizeWestEast : InputSystemCursorShape.SizeNorthSouth);
-        PointerPressed += (_, e) =>
-        {
-            _from = e.GetCurrentPoint(null).Position;
-            CapturePointer(e.Pointer);
-            e.Handled = true;
-        };
-        PointerMoved += (_, e) =>
-        {
-            if (_from is not { } from)
-                return;
-            var at = e.GetCurrentPoint(null).Position;
-            _from = at;
-            Dragged?.Invoke(Orientation == Orientation.Vertical ? at.X - from.X : at.Y - from.Y);
-        };
-        PointerReleased += (_, e) => End(e);
-        PointerCaptureLost += (_, e) => End(e);
+        TrackDrag(this, (dx, dy) => Dragged?.Invoke(Orientation == Orientation.Vertical ? dx : dy), () => DragCompleted?.Invoke());
     }
 
-    private void End(PointerRoutedEventArgs e)
+    /// <summary>Follows a pointer drag on <paramref name="element"/>: the travel (x, y) since the previous report, then the end.</summary>
+    internal static void TrackDrag(UIElement element, Action<double, double> dragged, Action completed)
     {
-        if (_from is null)
-            return;
-        _from = null;
-        ReleasePointerCapture(e.Pointer);
-        DragCompleted?.Invoke();
+        Windows.Foundation.Point? from = null;
+        element.PointerPressed += (_, e) =>
+        {
+            from = e.GetCurrentPoint(null).Position;
+            element.CapturePointer(e.Pointer);
+            e.Handled = true;
+        };
+        element.PointerMoved += (_, e) =>
+        {
+            if (from is not { } start)
+                return;
+            var at = e.GetCurrentPoint(null).Position;
+            from = at;
+            dragged(at.X - start.X, at.Y - start.Y);
+        };
+        void End(PointerRoutedEventArgs e)
+        {
+            if (from is null)
+                return;
+            from = null;
+            element.ReleasePointerCapture(e.Pointer);
+            completed();
+        }
+        element.PointerReleased += (_, e) => End(e);
+        element.PointerCaptureLost += (_, e) => End(e);
     }
 }
