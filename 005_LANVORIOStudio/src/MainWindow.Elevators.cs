@@ -53,20 +53,16 @@ public sealed partial class MainWindow
     /// <summary>The bar over a selected cabin element that offers to make it a working elevator.</summary>
     private Border BuildElevatorConvertBar()
     {
-        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        Connect(433, text);
-        var convert = Parts.ActionButton("Make it a working elevator");
-        Connect(434, convert);
-        var bar = new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Brush("AccentSoftBrush") };
-        Connect(297, bar);
+        var text = Wire(433, new TextBlock { TextWrapping = TextWrapping.Wrap });
+        var convert = Wire(434, Parts.ActionButton("Make it a working elevator"));
+        var bar = Wire(297, new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Brush("AccentSoftBrush") });
         return bar;
     }
 
     /// <summary>The Inspector's elevator section: its kind, look and floors.</summary>
     private PanelSection BuildElevatorSection()
     {
-        var section = new PanelSection { Header = Loc.T("Elevator") };
-        Connect(309, section);
+        var section = Wire(309, new PanelSection { Header = Loc.T("Elevator") });
         _elevatorSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
         _elevatorTypeBox = new ComboBox { Header = Loc.T("Kind"), HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var type in ElevatorTypes.Offered)

@@ -201,18 +201,12 @@ public sealed partial class MainWindow
 
     private StackPanel BuildMeshEditPanel()
     {
-        var title = new TextBlock { TextWrapping = TextWrapping.Wrap, Style = Parts.Resource<Style>("SubtitleTextBlockStyle") };
-        Connect(507, title);
-        var stats = Parts.Hint("");
-        Connect(508, stats);
-        var vertex = new ToggleButton { Content = Loc.T("Vertices"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(541, vertex);
-        var face = new ToggleButton { Content = Loc.T("Faces"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(542, face);
-        var cut = new ToggleButton { Content = Loc.T("Cut"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(543, cut);
-        var selection = Parts.Hint("");
-        Connect(509, selection);
+        var title = Wire(507, new TextBlock { TextWrapping = TextWrapping.Wrap, Style = Parts.Resource<Style>("SubtitleTextBlockStyle") });
+        var stats = Wire(508, Parts.Hint(""));
+        var vertex = Wire(541, new ToggleButton { Content = Loc.T("Vertices"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var face = Wire(542, new ToggleButton { Content = Loc.T("Faces"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var cut = Wire(543, new ToggleButton { Content = Loc.T("Cut"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var selection = Wire(509, Parts.Hint(""));
         var buttons = new Dictionary<int, string>
         {
             [537] = "All", [538] = "None", [539] = "Linked", [540] = "Coplanar",
@@ -225,14 +219,10 @@ public sealed partial class MainWindow
         var extrude = Parts.Number("Distance (m)", -100, 100, 0.05);
         extrude.Value = 0.2;
         Connect(534, extrude);
-        var parts = new ComboBox { Header = Loc.T("Part"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(525, parts);
-        var depth = Parts.Number("Cut depth (m)", 0.01, 10, 0.05);
-        Connect(535, depth);
-        var grid = Parts.Number("Snap (m)", 0, 5, 0.05);
-        Connect(536, grid);
-        var jambs = Parts.Check("Line the opening (jambs)");
-        Connect(510, jambs);
+        var parts = Wire(525, new ComboBox { Header = Loc.T("Part"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var depth = Wire(535, Parts.Number("Cut depth (m)", 0.01, 10, 0.05));
+        var grid = Wire(536, Parts.Number("Snap (m)", 0, 5, 0.05));
+        var jambs = Wire(510, Parts.Check("Line the opening (jambs)"));
         var offsetU = Parts.Number("U", -100, 100, 0.05);
         offsetU.Value = 0;
         Connect(518, offsetU);
@@ -245,16 +235,11 @@ public sealed partial class MainWindow
         var rotate = Parts.Number("Turn (°)", -360, 360, 15);
         rotate.Value = 0;
         Connect(523, rotate);
-        var uv = new Canvas { Width = 200, Height = 200, Background = Parts.Brush("TileBackgroundBrush") };
-        Connect(524, uv);
-        var history = Parts.Hint("");
-        Connect(512, history);
-        var linked = Parts.Hint("");
-        Connect(513, linked);
-        var removeCollision = Parts.ActionButton("Remove its collision");
-        Connect(516, removeCollision);
-        var removeOccluders = Parts.ActionButton("Remove its occluders");
-        Connect(517, removeOccluders);
+        var uv = Wire(524, new Canvas { Width = 200, Height = 200, Background = Parts.Brush("TileBackgroundBrush") });
+        var history = Wire(512, Parts.Hint(""));
+        var linked = Wire(513, Parts.Hint(""));
+        var removeCollision = Wire(516, Parts.ActionButton("Remove its collision"));
+        var removeOccluders = Wire(517, Parts.ActionButton("Remove its occluders"));
 
         var panel = Parts.Stack(title, stats, Parts.Columns(vertex, face, cut), selection,
             Parts.Columns(button[537], button[538]), Parts.Columns(button[539], button[540]),

@@ -72,22 +72,14 @@ public sealed partial class MainWindow
 
     private StackPanel BuildNavigationPanel()
     {
-        var people = new ToggleButton { Content = Loc.T("People"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(268, people);
-        var vehicles = new ToggleButton { Content = Loc.T("Vehicles"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(269, vehicles);
-        var triangles = Parts.Check("Triangles");
-        Connect(262, triangles);
-        var xray = Parts.Check("See through walls");
-        Connect(263, xray);
-        var dim = Parts.Check("Dim the world");
-        Connect(264, dim);
-        var rangeText = new TextBlock();
-        Connect(267, rangeText);
-        var range = ToolSlider(20, 250, 5);
-        Connect(266, range);
-        var stats = Parts.Hint("");
-        Connect(265, stats);
+        var people = Wire(268, new ToggleButton { Content = Loc.T("People"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var vehicles = Wire(269, new ToggleButton { Content = Loc.T("Vehicles"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var triangles = Wire(262, Parts.Check("Triangles"));
+        var xray = Wire(263, Parts.Check("See through walls"));
+        var dim = Wire(264, Parts.Check("Dim the world"));
+        var rangeText = Wire(267, new TextBlock());
+        var range = Wire(266, ToolSlider(20, 250, 5));
+        var stats = Wire(265, Parts.Hint(""));
         var legend = new StackPanel { Spacing = 2 };
         foreach (var area in new[] { NavArea.Regular, NavArea.Road, NavArea.Pavement, NavArea.Terrain, NavArea.Stairs, NavArea.Crouchable,
                      NavArea.Door, NavArea.Ladder, NavArea.Jump, NavArea.Elevator, NavArea.Drones })
@@ -98,12 +90,9 @@ public sealed partial class MainWindow
         }
         Connect(253, legend);
 
-        var zones = new PanelSection { Header = Loc.T("Navigation zones") };
-        Connect(252, zones);
-        var rows = new StackPanel { Spacing = 2 };
-        Connect(257, rows);
-        var inspector = new StackPanel { Spacing = 6 };
-        Connect(254, inspector);
+        var zones = Wire(252, new PanelSection { Header = Loc.T("Navigation zones") });
+        var rows = Wire(257, new StackPanel { Spacing = 2 });
+        var inspector = Wire(254, new StackPanel { Spacing = 6 });
         var add = new List<Button>();
         for (int i = 0; i < NavZoneChoices.Length; i++)
         {
@@ -111,10 +100,8 @@ public sealed partial class MainWindow
             Connect(258 + i, button);
             add.Add(button);
         }
-        var fromChanges = Parts.ActionButton("Zones around the project's changes");
-        Connect(255, fromChanges);
-        var rebuildAll = Parts.ActionButton("Rebuild all");
-        Connect(256, rebuildAll);
+        var fromChanges = Wire(255, Parts.ActionButton("Zones around the project's changes"));
+        var rebuildAll = Wire(256, Parts.ActionButton("Rebuild all"));
         foreach (var child in new UIElement[] { rows, inspector, Parts.Columns(add[0], add[1]), Parts.Columns(add[2], add[3]), fromChanges, rebuildAll })
             zones.Children.Add(child);
 

@@ -212,12 +212,9 @@ public sealed partial class MainWindow
     /// given to the selected road.</summary>
     private Grid BuildRoadActions()
     {
-        var newRoad = Parts.ActionButton("New road");
-        Connect(168, newRoad);
-        var apply = Parts.ActionButton("Apply to selected road");
-        Connect(169, apply);
-        var actions = Parts.Columns(newRoad, apply);
-        Connect(167, actions);
+        var newRoad = Wire(168, Parts.ActionButton("New road"));
+        var apply = Wire(169, Parts.ActionButton("Apply to selected road"));
+        var actions = Wire(167, Parts.Columns(newRoad, apply));
         return actions;
     }
 
@@ -225,76 +222,46 @@ public sealed partial class MainWindow
     /// selected road's details.</summary>
     private PanelSection BuildRoadSection()
     {
-        var section = new PanelSection { Header = Loc.T("Road") };
-        Connect(308, section);
+        var section = Wire(308, new PanelSection { Header = Loc.T("Road") });
 
-        var vanillaText = Parts.Hint("");
-        Connect(347, vanillaText);
-        var rebuildText = new TextBlock();
-        Connect(349, rebuildText);
-        var rebuild = new Button { Content = rebuildText, HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(348, rebuild);
-        var vanilla = Parts.Stack(vanillaText, rebuild);
-        Connect(319, vanilla);
+        var vanillaText = Wire(347, Parts.Hint(""));
+        var rebuildText = Wire(349, new TextBlock());
+        var rebuild = Wire(348, new Button { Content = rebuildText, HorizontalAlignment = HorizontalAlignment.Stretch });
+        var vanilla = Wire(319, Parts.Stack(vanillaText, rebuild));
 
-        var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        Connect(321, summary);
-        var profile = new Canvas { Height = 64 };
-        Connect(346, profile);
+        var summary = Wire(321, new TextBlock { TextWrapping = TextWrapping.Wrap });
+        var profile = Wire(346, new Canvas { Height = 64 });
         var profileBox = new Border { Child = profile, Padding = new Thickness(4), BorderThickness = new Thickness(1),
             BorderBrush = Parts.Brush("TextTertiaryBrush") };
         Connect(322, profileBox);
 
-        var draw = new ToggleButton { Content = Loc.T("Draw"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(332, draw);
-        var insert = Parts.ActionButton("Insert point");
-        Connect(333, insert);
-        var deletePoint = Parts.ActionButton("Delete point");
-        Connect(334, deletePoint);
-        var reverse = Parts.ActionButton("Reverse");
-        Connect(335, reverse);
-        var snap = Parts.ActionButton("Snap to ground");
-        Connect(336, snap);
-        var smooth = Parts.ActionButton("Smooth profile");
-        Connect(330, smooth);
-        var even = Parts.ActionButton("Even grade");
-        Connect(331, even);
+        var draw = Wire(332, new ToggleButton { Content = Loc.T("Draw"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var insert = Wire(333, Parts.ActionButton("Insert point"));
+        var deletePoint = Wire(334, Parts.ActionButton("Delete point"));
+        var reverse = Wire(335, Parts.ActionButton("Reverse"));
+        var snap = Wire(336, Parts.ActionButton("Snap to ground"));
+        var smooth = Wire(330, Parts.ActionButton("Smooth profile"));
+        var even = Wire(331, Parts.ActionButton("Even grade"));
 
-        var banking = Parts.Number("Banking (°)", -30, 30, 0.5);
-        Connect(345, banking);
-        var bankingRow = Parts.Columns(banking);
-        Connect(323, bankingRow);
+        var banking = Wire(345, Parts.Number("Banking (°)", -30, 30, 0.5));
+        var bankingRow = Wire(323, Parts.Columns(banking));
 
-        var ground = Parts.Check("Shape the terrain under the road");
-        Connect(324, ground);
-        var slope = Parts.Number("Side slope (°)", 10, 80, 1);
-        Connect(343, slope);
-        var margin = Parts.Number("Margin (m)", 0, 30, 0.5);
-        Connect(344, margin);
-        var groundRow = Parts.Columns(slope, margin);
-        Connect(325, groundRow);
-        var plants = Parts.Check("Clear plants along the road");
-        Connect(326, plants);
-        var overpass = Parts.Check("Overpass (no junctions, clears the terrain)");
-        Connect(328, overpass);
+        var ground = Wire(324, Parts.Check("Shape the terrain under the road"));
+        var slope = Wire(343, Parts.Number("Side slope (°)", 10, 80, 1));
+        var margin = Wire(344, Parts.Number("Margin (m)", 0, 30, 0.5));
+        var groundRow = Wire(325, Parts.Columns(slope, margin));
+        var plants = Wire(326, Parts.Check("Clear plants along the road"));
+        var overpass = Wire(328, Parts.Check("Overpass (no junctions, clears the terrain)"));
 
-        var joinGame = Parts.ActionButton("Rebuild the game roads it meets");
-        Connect(327, joinGame);
-        var traffic = Parts.ActionButton("Traffic lanes along the road");
-        Connect(329, traffic);
+        var joinGame = Wire(327, Parts.ActionButton("Rebuild the game roads it meets"));
+        var traffic = Wire(329, Parts.ActionButton("Traffic lanes along the road"));
 
-        var pointHeader = Parts.Caption("");
-        Connect(338, pointHeader);
-        var x = Parts.Number("X", double.MinValue, double.MaxValue, 0.1);
-        Connect(342, x);
-        var y = Parts.Number("Y", double.MinValue, double.MaxValue, 0.1);
-        Connect(341, y);
-        var z = Parts.Number("Z", double.MinValue, double.MaxValue, 0.1);
-        Connect(340, z);
-        var applyPoint = Parts.ActionButton("Move point");
-        Connect(339, applyPoint);
-        var delete = Parts.ActionButton("Delete road");
-        Connect(337, delete);
+        var pointHeader = Wire(338, Parts.Caption(""));
+        var x = Wire(342, Parts.Number("X", double.MinValue, double.MaxValue, 0.1));
+        var y = Wire(341, Parts.Number("Y", double.MinValue, double.MaxValue, 0.1));
+        var z = Wire(340, Parts.Number("Z", double.MinValue, double.MaxValue, 0.1));
+        var applyPoint = Wire(339, Parts.ActionButton("Move point"));
+        var delete = Wire(337, Parts.ActionButton("Delete road"));
 
         var details = Parts.Stack(summary, profileBox, Parts.Columns(draw, insert, deletePoint), Parts.Columns(reverse, snap),
             Parts.Columns(smooth, even), bankingRow, ground, groundRow, plants, overpass, joinGame, traffic,

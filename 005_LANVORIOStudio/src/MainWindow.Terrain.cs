@@ -117,55 +117,35 @@ public sealed partial class MainWindow
             brushes.Children.Add(button);
         }
         Connect(492, brushes);
-        var sizeText = new TextBlock();
-        Connect(506, sizeText);
-        var size = ToolSlider(TerrainBrush.MinRadius, TerrainBrush.MaxRadius, 0.5);
-        Connect(505, size);
-        var strengthText = new TextBlock();
-        Connect(504, strengthText);
-        var strength = ToolSlider(0.1, 10, 0.1);
-        Connect(503, strength);
-        var hardnessText = new TextBlock();
-        Connect(502, hardnessText);
-        var hardness = ToolSlider(0, 1, 0.05);
-        Connect(501, hardness);
+        var sizeText = Wire(506, new TextBlock());
+        var size = Wire(505, ToolSlider(TerrainBrush.MinRadius, TerrainBrush.MaxRadius, 0.5));
+        var strengthText = Wire(504, new TextBlock());
+        var strength = Wire(503, ToolSlider(0.1, 10, 0.1));
+        var hardnessText = Wire(502, new TextBlock());
+        var hardness = Wire(501, ToolSlider(0, 1, 0.05));
 
-        var level = Parts.Number("Level (m)", -1000, 2000, 0.5);
-        Connect(499, level);
-        var levelUnder = Parts.Check("Level to where the stroke starts");
-        Connect(500, levelUnder);
-        var flattenRow = Parts.Columns(level, levelUnder);
-        Connect(493, flattenRow);
-        var noise = ToolSlider(1, 500, 1);
-        Connect(497, noise);
-        var seed = Parts.ActionButton("New pattern");
-        Connect(498, seed);
-        var noiseRow = Parts.Columns(Parts.Stack(Parts.Caption("Feature size"), noise), seed);
-        Connect(494, noiseRow);
+        var level = Wire(499, Parts.Number("Level (m)", -1000, 2000, 0.5));
+        var levelUnder = Wire(500, Parts.Check("Level to where the stroke starts"));
+        var flattenRow = Wire(493, Parts.Columns(level, levelUnder));
+        var noise = Wire(497, ToolSlider(1, 500, 1));
+        var seed = Wire(498, Parts.ActionButton("New pattern"));
+        var noiseRow = Wire(494, Parts.Columns(Parts.Stack(Parts.Caption("Feature size"), noise), seed));
 
-        var paint = new PanelSection { Header = Loc.T("Paint") };
-        Connect(485, paint);
-        var layers = new StackPanel { Spacing = 2 };
-        Connect(488, layers);
+        var paint = Wire(485, new PanelSection { Header = Loc.T("Paint") });
+        var layers = Wire(488, new StackPanel { Spacing = 2 });
         var slope = new ComboBox { Header = Loc.T("Where"), HorizontalAlignment = HorizontalAlignment.Stretch };
         slope.Items.Add(Loc.T("On any slope"));
         slope.Items.Add(Loc.T("Only steeper than"));
         slope.Items.Add(Loc.T("Only gentler than"));
         Connect(490, slope);
-        var slopeAngle = Parts.Number("Angle (°)", 1, 89, 1);
-        Connect(491, slopeAngle);
-        var shading = Parts.ActionButton("");
-        Connect(489, shading);
+        var slopeAngle = Wire(491, Parts.Number("Angle (°)", 1, 89, 1));
+        var shading = Wire(489, Parts.ActionButton(""));
         foreach (var child in new UIElement[] { layers, Parts.Columns(slope, slopeAngle), shading }) paint.Children.Add(child);
 
-        var follow = Parts.Check("Objects follow the ground");
-        Connect(496, follow);
-        var cursor = Parts.Hint("");
-        Connect(495, cursor);
-        var edited = Parts.Hint("");
-        Connect(486, edited);
-        var clear = Parts.ActionButton("Clear all terrain edits");
-        Connect(487, clear);
+        var follow = Wire(496, Parts.Check("Objects follow the ground"));
+        var cursor = Wire(495, Parts.Hint(""));
+        var edited = Wire(486, Parts.Hint(""));
+        var clear = Wire(487, Parts.ActionButton("Clear all terrain edits"));
 
         var panel = Parts.Stack(Parts.Caption("Terrain"), brushes, ToolSliderRow(Loc.T("Size"), size, sizeText),
             ToolSliderRow(Loc.T("Strength"), strength, strengthText), ToolSliderRow(Loc.T("Hardness"), hardness, hardnessText),

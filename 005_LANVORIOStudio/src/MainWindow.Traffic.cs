@@ -142,45 +142,28 @@ public sealed partial class MainWindow
 
     private StackPanel BuildTrafficPanel()
     {
-        var stats = Parts.Hint("");
-        Connect(477, stats);
-        var links = Parts.Check("Links");
-        Connect(478, links);
-        var deadEnds = Parts.Check("Dead ends");
-        Connect(479, deadEnds);
-        var roads = Parts.Check("Roads");
-        Connect(480, roads);
-        var pavements = Parts.Check("Pavements");
-        Connect(481, pavements);
-        var disabled = Parts.Check("Disabled lanes");
-        Connect(482, disabled);
-        var rangeText = new TextBlock();
-        Connect(484, rangeText);
-        var range = ToolSlider(20, 600, 10);
-        Connect(483, range);
+        var stats = Wire(477, Parts.Hint(""));
+        var links = Wire(478, Parts.Check("Links"));
+        var deadEnds = Wire(479, Parts.Check("Dead ends"));
+        var roads = Wire(480, Parts.Check("Roads"));
+        var pavements = Wire(481, Parts.Check("Pavements"));
+        var disabled = Wire(482, Parts.Check("Disabled lanes"));
+        var rangeText = Wire(484, new TextBlock());
+        var range = Wire(483, ToolSlider(20, 600, 10));
 
         var kind = new ComboBox { Header = Loc.T("Kind"), HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var k in TrafficKinds) kind.Items.Add(Loc.T(k.Name));
         Connect(476, kind);
-        var drawWidth = Parts.Number("Width (m)", 0.2, 40, 0.1);
-        Connect(474, drawWidth);
-        var drawSpeed = Parts.Number("Speed", 1, 255, 1);
-        Connect(475, drawSpeed);
-        var drawBoth = Parts.Check("Both ways");
-        Connect(470, drawBoth);
-        var drawLink = Parts.Check("Link to the lanes its ends meet");
-        Connect(471, drawLink);
-        var drawText = new TextBlock();
-        Connect(473, drawText);
-        var draw = new Button { Content = drawText, HorizontalAlignment = HorizontalAlignment.Stretch };
-        Connect(472, draw);
+        var drawWidth = Wire(474, Parts.Number("Width (m)", 0.2, 40, 0.1));
+        var drawSpeed = Wire(475, Parts.Number("Speed", 1, 255, 1));
+        var drawBoth = Wire(470, Parts.Check("Both ways"));
+        var drawLink = Wire(471, Parts.Check("Link to the lanes its ends meet"));
+        var drawText = Wire(473, new TextBlock());
+        var draw = Wire(472, new Button { Content = drawText, HorizontalAlignment = HorizontalAlignment.Stretch });
 
-        var lane = new PanelSection { Header = Loc.T("Selected lane") };
-        Connect(451, lane);
-        var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        Connect(452, title);
-        var info = Parts.Hint("");
-        Connect(453, info);
+        var lane = Wire(451, new PanelSection { Header = Loc.T("Selected lane") });
+        var title = Wire(452, new TextBlock { TextWrapping = TextWrapping.Wrap });
+        var info = Wire(453, Parts.Hint(""));
         var flags = new VariableSizedWrapGrid { Orientation = Orientation.Horizontal, ItemWidth = 130 };
         foreach (var (name, flag) in TrafficFlagChoices)
         {
@@ -189,36 +172,21 @@ public sealed partial class MainWindow
             flags.Children.Add(box);
         }
         Connect(454, flags);
-        var width = Parts.Number("Width (m)", 0.2, 40, 0.1);
-        Connect(468, width);
-        var speed = Parts.Number("Speed", 1, 255, 1);
-        Connect(469, speed);
-        var bothWays = new CheckBox { Content = Loc.T("Edit the lane running the other way too"), IsChecked = true };
-        Connect(455, bothWays);
-        var insert = Parts.ActionButton("Insert point");
-        Connect(462, insert);
-        var deletePoint = Parts.ActionButton("Delete point");
-        Connect(463, deletePoint);
-        var reverse = Parts.ActionButton("Reverse");
-        Connect(465, reverse);
-        var autoLink = Parts.ActionButton("Auto-link");
-        Connect(464, autoLink);
-        var linkOut = Parts.ActionButton("Link out…");
-        Connect(466, linkOut);
-        var linkIn = Parts.ActionButton("Link in…");
-        Connect(467, linkIn);
-        var twin = Parts.ActionButton("Other way");
-        Connect(460, twin);
-        var revert = Parts.ActionButton("Revert");
-        Connect(461, revert);
-        var delete = Parts.ActionButton("Delete lane");
-        Connect(458, delete);
-        var deleteBoth = Parts.ActionButton("Delete both ways");
-        Connect(459, deleteBoth);
-        var outList = new StackPanel { Spacing = 2 };
-        Connect(456, outList);
-        var inList = new StackPanel { Spacing = 2 };
-        Connect(457, inList);
+        var width = Wire(468, Parts.Number("Width (m)", 0.2, 40, 0.1));
+        var speed = Wire(469, Parts.Number("Speed", 1, 255, 1));
+        var bothWays = Wire(455, new CheckBox { Content = Loc.T("Edit the lane running the other way too"), IsChecked = true });
+        var insert = Wire(462, Parts.ActionButton("Insert point"));
+        var deletePoint = Wire(463, Parts.ActionButton("Delete point"));
+        var reverse = Wire(465, Parts.ActionButton("Reverse"));
+        var autoLink = Wire(464, Parts.ActionButton("Auto-link"));
+        var linkOut = Wire(466, Parts.ActionButton("Link out…"));
+        var linkIn = Wire(467, Parts.ActionButton("Link in…"));
+        var twin = Wire(460, Parts.ActionButton("Other way"));
+        var revert = Wire(461, Parts.ActionButton("Revert"));
+        var delete = Wire(458, Parts.ActionButton("Delete lane"));
+        var deleteBoth = Wire(459, Parts.ActionButton("Delete both ways"));
+        var outList = Wire(456, new StackPanel { Spacing = 2 });
+        var inList = Wire(457, new StackPanel { Spacing = 2 });
         foreach (var child in new UIElement[] { title, info, flags, Parts.Columns(width, speed), bothWays, Parts.Columns(insert, deletePoint),
             Parts.Columns(reverse, autoLink), Parts.Columns(linkOut, linkIn), Parts.Columns(twin, revert), Parts.Columns(delete, deleteBoth),
             Parts.Caption("Leads into"), outList, Parts.Caption("Comes from"), inList })
