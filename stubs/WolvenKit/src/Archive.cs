@@ -1,7 +1,6 @@
 // Stand-in for the WolvenKit archive classes and hashing. It does not read the game's .archive files: its own .archive
 // is a zip whose entries are named by the FNV-1a 64 hash of their depot path, as 16 lower-case hex digits, with the
 // depot path (when known) as the entry's comment. Entries may be stored or deflated.
-using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.IO.MemoryMappedFiles;
 using System.Security.Cryptography;
@@ -30,16 +29,10 @@ namespace WolvenKit.Common.Services
 
 namespace WolvenKit.RED4.Types.Pools
 {
-    /// <summary>Names whose hashes resolve to them.</summary>
+    /// <summary>The stand-in's names keep their text, so registering one only gives its hash.</summary>
     public static class CNamePool
     {
-        private static readonly ConcurrentDictionary<ulong, string> Names = new();
-        public static ulong AddOrGetHash(string name)
-        {
-            var hash = Common.FNV1A.FNV1A64HashAlgorithm.HashString(name);
-            Names.TryAdd(hash, name);
-            return hash;
-        }
+        public static ulong AddOrGetHash(string name) => Common.FNV1A.FNV1A64HashAlgorithm.HashString(name);
     }
 }
 

@@ -9,14 +9,8 @@ using WolvenKit.RED4.Types;
 
 namespace WolvenKit.RED4.Archive.CR2W
 {
-    public interface ICR2WEmbeddedFile
-    {
-        CName FileName { get; }
-        RedBaseClass Content { get; }
-    }
-
     /// <summary>A file embedded in a CR2W file under its depot path.</summary>
-    public class CR2WEmbeddedFile : ICR2WEmbeddedFile
+    public class CR2WEmbeddedFile
     {
         public CName FileName { get; set; }
         public RedBaseClass Content { get; set; }
@@ -25,7 +19,7 @@ namespace WolvenKit.RED4.Archive.CR2W
     public class CR2WFile : IDisposable
     {
         public RedBaseClass RootChunk { get; set; }
-        public List<ICR2WEmbeddedFile> EmbeddedFiles { get; set; } = [];
+        public List<CR2WEmbeddedFile> EmbeddedFiles { get; set; } = [];
         public void Dispose() { }
     }
 

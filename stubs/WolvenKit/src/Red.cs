@@ -5,7 +5,7 @@ using WolvenKit.RED4.Archive.IO;
 namespace WolvenKit.RED4.Types;
 
 /// <summary>Base of every RED class; a copy goes through the stand-in's CR2W object graph.</summary>
-public class RedBaseClass : IRedClass
+public class RedBaseClass : IRedType
 {
     public RedBaseClass DeepCopy() => (RedBaseClass)RedGraph.Copy(this);
 
@@ -14,15 +14,15 @@ public class RedBaseClass : IRedClass
         GetType().GetProperty(char.ToUpperInvariant(name[0]) + name[1..], BindingFlags.Public | BindingFlags.Instance)?.GetValue(this);
 }
 
-public class CArray<T> : List<T>, IRedArray<T>
+public class CArray<T> : List<T>, IRedArray
 {
     public CArray() { }
     public CArray(IEnumerable<T> items) : base(items) { }
 }
 
-public class CStatic<T> : List<T>, IRedArray<T> { }
+public class CStatic<T> : List<T>, IRedArray { }
 
-public class CHandle<T> : IRedHandle<T> where T : RedBaseClass
+public class CHandle<T> : IRedHandle where T : RedBaseClass
 {
     public CHandle() { }
     public CHandle(T chunk) => Chunk = chunk;
@@ -81,7 +81,7 @@ public class RedBuffer
     public byte[] GetBytes() => Bytes;
 }
 
-public class DataBuffer : IRedPrimitive
+public class DataBuffer : IRedType
 {
     public DataBuffer() { }
     public DataBuffer(byte[] bytes) => Buffer.Bytes = bytes;
@@ -90,7 +90,7 @@ public class DataBuffer : IRedPrimitive
     public CUInt32 EntryOffset { get; set; }
 }
 
-public class SerializationDeferredDataBuffer : IRedPrimitive
+public class SerializationDeferredDataBuffer : IRedType
 {
     public SerializationDeferredDataBuffer() { }
     public SerializationDeferredDataBuffer(byte[] bytes) => Buffer.Bytes = bytes;
@@ -98,7 +98,7 @@ public class SerializationDeferredDataBuffer : IRedPrimitive
     [RedGraph.Skip] public IParseableBuffer Data { get => Buffer.Data; set => Buffer.Data = value; }
 }
 
-public class SharedDataBuffer : IRedPrimitive
+public class SharedDataBuffer : IRedType
 {
     public RedBuffer Buffer { get; set; } = new();
 }
