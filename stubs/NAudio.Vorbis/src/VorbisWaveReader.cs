@@ -5,7 +5,7 @@ using NVorbis;
 
 namespace NAudio.Vorbis;
 
-public sealed class VorbisWaveReader : WaveStream, ISampleProvider
+public sealed class VorbisWaveReader : WaveStream
 {
     private readonly VorbisReader reader;
     private float[] scratch = [];
@@ -28,18 +28,13 @@ public sealed class VorbisWaveReader : WaveStream, ISampleProvider
 
     public override int Read(byte[] buffer, int offset, int count)
     {
+        // NVorbis reads whole sample frames; the count is cut to a multiple of the channel count.
         int floats = count / sizeof(float);
+        floats -= floats % WaveFormat.Channels;
         if (scratch.Length < floats) scratch = new float[floats];
-        int read = Read(scratch, 0, floats);
+        int read = reader.ReadSamples(scratch, 0, floats);
         Buffer.BlockCopy(scratch, 0, buffer, offset, read * sizeof(float));
         return read * sizeof(float);
-    }
-
-    public int Read(float[] buffer, int offset, int count)
-    {
-        // NVorbis reads whole sample frames; the count is cut to a multiple of the channel count.
-        count -= count % WaveFormat.Channels;
-        return reader.ReadSamples(buffer, offset, count);
     }
 
     protected override void Dispose(bool disposing)

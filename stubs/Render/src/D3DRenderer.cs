@@ -61,7 +61,6 @@ public sealed class D3DRenderer : IDisposable
     public List<DebugLine> SceneLines { get; } = [];
     public List<DebugLine> XrayLines { get; } = [];
     public MeshAsset? Mesh { get; private set; }
-    public IReadOnlyList<RenderGroupSet> WorldSets => _sets;
     public IReadOnlyList<RenderDecalGroup> Decals { get; private set; } = [];
     public PreviewLight[] PreviewLights { get; private set; } = [];
     public IMaterialSource? MaterialSource { get; set; }
