@@ -20,14 +20,14 @@ public sealed class PackageClient(CollabClient client, IProjectPackager packager
         string path = (cloudId is { } id ? $"api/projects/{id}" : "api/projects") + $"?name={Uri.EscapeDataString(project.Name)}"
             + (note is null ? "" : "&note=" + Uri.EscapeDataString(note));
         using HttpResponseMessage response = await client.SendAsync(HttpMethod.Post, path, content, cancellation).ConfigureAwait(false);
-        return (await response.Content.ReadFromJsonAsync<CloudProjectInfo>(CollabProtocol.Json, cancellation).ConfigureAwait(false))!;
+        return await CollabClient.ReadAsync<CloudProjectInfo>(response, cancellation).ConfigureAwait(false);
     }
 
     /// <summary>The newest version of every cloud project the account owns or was given.</summary>
     public async Task<IReadOnlyList<CloudProjectInfo>> ListAsync(CancellationToken cancellation = default)
     {
         using HttpResponseMessage response = await client.SendAsync(HttpMethod.Get, "api/projects", null, cancellation).ConfigureAwait(false);
-        return (await response.Content.ReadFromJsonAsync<CloudProjectInfo[]>(CollabProtocol.Json, cancellation).ConfigureAwait(false))!;
+        return await CollabClient.ReadAsync<CloudProjectInfo[]>(response, cancellation).ConfigureAwait(false);
     }
 
     /// <summary>Download one version, the newest when <paramref name="version"/> is null.</summary>
@@ -40,6 +40,6 @@ public sealed class PackageClient(CollabClient client, IProjectPackager packager
     /// <summary>Let the account signed in under <paramref name="name"/> list and open the project.</summary>
     public async Task ShareAsync(Guid cloudId, string name, CancellationToken cancellation = default)
     {
-        using HttpResponseMessage response = await client.SendAsync(HttpMethod.Post, $"api/projects/{cloudId}/share", JsonContent.Create(new ShareRequest(name), options: CollabProtocol.Json), cancellation).ConfigureAwait(false);
+        using HttpResponseMessage response = await client.SendAsync(HttpMethod.Post, $"api/projects/{cloudId}/share", CollabClient.JsonBody(new ShareRequest(name)), cancellation).ConfigureAwait(false);
     }
 }
