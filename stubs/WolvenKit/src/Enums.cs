@@ -40,7 +40,7 @@ public static class Enums
     [Flags] public enum TrafficLaneFlags : ushort { IsTwoWays = 2, IsMovingForward = 4, HasTrafficLights = 32, IsMarkedForDelete = 128 }
     [Flags] public enum TriggerChannel { TC_Player = 1, TC_SoundAmbientArea = 2 }
     public enum worldStreamingSectorCategory { Exterior, Interior, Quest }
-    public enum visWorldOccluderType { Default }
+    public enum visWorldOccluderType { Default, Auto, Interior, Exterior, Terrain, Geometry, Building, Cooker }
     public enum EFreeVectorAxes { FVA_Three, FVA_Two, FVA_One }
     public enum EMaterialVertexFactory {  }
     public enum EMeshParticleOrientationMode { MPOM_NoRotation, MPOM_MovementDirection }
