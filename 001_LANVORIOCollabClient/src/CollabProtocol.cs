@@ -34,7 +34,7 @@ public sealed record JoinSessionRequest(string? Password);
 public sealed record SessionInfo(string Id, string Name, Guid? ProjectId, string YourRole, SnapshotInfo? Snapshot,
     string DefaultRole = "editor", bool Locked = false, int MaxParticipants = 0, bool HasPassword = false);
 
-public sealed record SnapshotInfo(long Seq, string ContentType, long Size);
+public sealed record SnapshotInfo(long Seq, string ContentType);
 
 public sealed record ParticipantInfo(string ParticipantId, Guid AccountId, string DisplayName, string Role, DateTimeOffset ConnectedAt, string? Client);
 
@@ -115,7 +115,7 @@ public sealed record PresenceChanged(string ParticipantId, JsonElement Data) : S
 
 public sealed record LocksChanged(IReadOnlyList<string> Released, IReadOnlyList<LockInfo> Acquired) : ServerMessage;
 
-public sealed record LockResult(IReadOnlyList<string> Granted, IReadOnlyList<LockInfo> Denied) : ServerMessage;
+public sealed record LockResult(IReadOnlyList<LockInfo> Denied) : ServerMessage;
 
 public sealed record ChatPosted(long Id, string ParticipantId, Guid AccountId, string DisplayName, string Text, DateTimeOffset At) : ServerMessage;
 

@@ -84,7 +84,7 @@ public sealed class CollabClient : IDisposable
         using HttpResponseMessage response = await SendAsync(HttpMethod.Get, $"api/sessions/{Uri.EscapeDataString(code)}/snapshot", null, cancellation).ConfigureAwait(false);
         byte[] bytes = await response.Content.ReadAsByteArrayAsync(cancellation).ConfigureAwait(false);
         long seq = long.Parse(response.Headers.GetValues("X-Snapshot-Seq").First());
-        return (new SnapshotInfo(seq, response.Content.Headers.ContentType?.MediaType ?? "application/octet-stream", bytes.Length), bytes);
+        return (new SnapshotInfo(seq, response.Content.Headers.ContentType?.MediaType ?? "application/octet-stream"), bytes);
     }
 
     /// <summary>Open the session's live room, asking for the ops after <paramref name="since"/>.</summary>

@@ -138,7 +138,7 @@ internal sealed class Room(string id, CreateSessionRequest request)
     {
         if (Snapshot is null || seq >= Snapshot.Seq)
         {
-            Snapshot = new SnapshotInfo(seq, contentType, bytes.Length);
+            Snapshot = new SnapshotInfo(seq, contentType);
             SnapshotBytes = bytes;
             Trimmed = seq;
             Log.RemoveAll(o => o.Seq <= seq);
@@ -196,7 +196,7 @@ internal sealed class Room(string id, CreateSessionRequest request)
                     }
                 }
 
-                from.Send(new LockResult(granted.Select(l => l.Id).ToList(), denied));
+                from.Send(new LockResult(denied));
                 if (granted.Count > 0)
                 {
                     Broadcast(new LocksChanged([], granted));
