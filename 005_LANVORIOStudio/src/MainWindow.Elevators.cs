@@ -64,11 +64,11 @@ public sealed partial class MainWindow
     {
         var section = Wire(309, new PanelSection { Header = Loc.T("Elevator") });
         _elevatorSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        _elevatorTypeBox = new ComboBox { Header = Loc.T("Kind"), HorizontalAlignment = HorizontalAlignment.Stretch };
+        _elevatorTypeBox = Parts.Combo("Kind", []);
         foreach (var type in ElevatorTypes.Offered)
             _elevatorTypeBox.Items.Add(new ComboBoxItem { Content = type.Name, Tag = type.Key });
         _elevatorTypeBox.SelectionChanged += OnElevatorType;
-        _elevatorLookBox = new ComboBox { Header = Loc.T("Look"), HorizontalAlignment = HorizontalAlignment.Stretch };
+        _elevatorLookBox = Parts.Combo("Look", []);
         _elevatorLookBox.SelectionChanged += OnElevatorLook;
         _elevatorFloors = new StackPanel { Spacing = 4 };
         var above = Parts.ActionButton("Add a floor above");

@@ -219,7 +219,7 @@ public sealed partial class MainWindow
         var extrude = Parts.Number("Distance (m)", -100, 100, 0.05);
         extrude.Value = 0.2;
         Connect(534, extrude);
-        var parts = Wire(525, new ComboBox { Header = Loc.T("Part"), HorizontalAlignment = HorizontalAlignment.Stretch });
+        var parts = Wire(525, Parts.Combo("Part", []));
         var depth = Wire(535, Parts.Number("Cut depth (m)", 0.01, 10, 0.05));
         var grid = Wire(536, Parts.Number("Snap (m)", 0, 5, 0.05));
         var jambs = Wire(510, Parts.Check("Line the opening (jambs)"));

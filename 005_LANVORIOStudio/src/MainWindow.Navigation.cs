@@ -84,9 +84,8 @@ public sealed partial class MainWindow
         foreach (var area in new[] { NavArea.Regular, NavArea.Road, NavArea.Pavement, NavArea.Terrain, NavArea.Stairs, NavArea.Crouchable,
                      NavArea.Door, NavArea.Ladder, NavArea.Jump, NavArea.Elevator, NavArea.Drones })
         {
-            var swatch = new Rectangle { Width = 12, Height = 12, Fill = Parts.BrushOf(StudioSession.NavAreaColor(area)) };
-            legend.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
-                Children = { swatch, new TextBlock { Text = StudioSession.NavAreaName(area), Style = Parts.Resource<Style>("CaptionStyle") } } });
+            legend.Children.Add(Parts.Row(new Rectangle { Width = 12, Height = 12, Fill = Parts.BrushOf(StudioSession.NavAreaColor(area)) },
+                new TextBlock { Text = StudioSession.NavAreaName(area), Style = Parts.Resource<Style>("CaptionStyle") }));
         }
         Connect(253, legend);
 

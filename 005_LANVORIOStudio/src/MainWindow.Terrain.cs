@@ -133,11 +133,7 @@ public sealed partial class MainWindow
 
         var paint = Wire(485, new PanelSection { Header = Loc.T("Paint") });
         var layers = Wire(488, new StackPanel { Spacing = 2 });
-        var slope = new ComboBox { Header = Loc.T("Where"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        slope.Items.Add(Loc.T("On any slope"));
-        slope.Items.Add(Loc.T("Only steeper than"));
-        slope.Items.Add(Loc.T("Only gentler than"));
-        Connect(490, slope);
+        var slope = Wire(490, Parts.Combo("Where", [Loc.T("On any slope"), Loc.T("Only steeper than"), Loc.T("Only gentler than")]));
         var slopeAngle = Wire(491, Parts.Number("Angle (°)", 1, 89, 1));
         var shading = Wire(489, Parts.ActionButton(""));
         foreach (var child in new UIElement[] { layers, Parts.Columns(slope, slopeAngle), shading }) paint.Children.Add(child);

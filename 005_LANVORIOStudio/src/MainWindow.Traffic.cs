@@ -151,9 +151,7 @@ public sealed partial class MainWindow
         var rangeText = Wire(484, new TextBlock());
         var range = Wire(483, ToolSlider(20, 600, 10));
 
-        var kind = new ComboBox { Header = Loc.T("Kind"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        foreach (var k in TrafficKinds) kind.Items.Add(Loc.T(k.Name));
-        Connect(476, kind);
+        var kind = Wire(476, Parts.Combo("Kind", TrafficKinds.Select(k => Loc.T(k.Name))));
         var drawWidth = Wire(474, Parts.Number("Width (m)", 0.2, 40, 0.1));
         var drawSpeed = Wire(475, Parts.Number("Speed", 1, 255, 1));
         var drawBoth = Wire(470, Parts.Check("Both ways"));
