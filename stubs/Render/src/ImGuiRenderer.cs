@@ -36,16 +36,13 @@ public sealed class ImGuiRenderer : IDisposable
         return ImGui.GetForegroundDrawList();
     }
 
-    /// <summary>Closes the frame; what it would draw is kept as <see cref="Vertices"/>.</summary>
+    /// <summary>Closes the frame and returns how many vertices its draw lists hold.</summary>
     public int Render()
     {
         ImGui.SetCurrentContext(_context);
         ImGui.Render();
-        return Vertices = ImGui.GetDrawData().TotalVtxCount;
+        return ImGui.GetDrawData().TotalVtxCount;
     }
-
-    /// <summary>The vertices of the last frame's draw lists.</summary>
-    public int Vertices { get; private set; }
 
     public void Dispose() => ImGui.DestroyContext(_context);
 }
