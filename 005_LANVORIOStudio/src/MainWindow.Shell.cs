@@ -448,8 +448,7 @@ public sealed partial class MainWindow
             // Entity templates go in as elements (doors as doors), the way the Add panel places them.
             foreach (var item in LibraryWindow.Dragged)
                 if (item.IsEntity)
-                    s.AddElementAt(new StudioSession.ElementStamp(item.Name, ElementProperties.Preset(item.Category == "Doors"
-                        ? ElementKind.Door : ElementKind.Entity) with { Resource = item.Resource.Path }), point);
+                    s.AddElementAt(Parts.EntityStamp(item), point);
                 else
                     s.AddMesh(item.Resource, point);
             App.Breadcrumb($"Placed {LibraryWindow.Dragged.Count} library items by drag and drop");

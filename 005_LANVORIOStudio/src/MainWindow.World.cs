@@ -53,7 +53,7 @@ public sealed partial class MainWindow
         stack.Children.Add(Wire(145, new Grid
         {
             Height = 180,
-            Background = Parts.Resource<Microsoft.UI.Xaml.Media.Brush>("TileBackgroundBrush"),
+            Background = Parts.Brush("TileBackgroundBrush"),
             Children =
             {
                 Wire(146, new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform }),
