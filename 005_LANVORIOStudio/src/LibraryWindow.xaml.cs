@@ -716,8 +716,7 @@ public sealed partial class LibraryWindow : Window
             var item = items[n];
             var at = point + new Vector3(2f * n, 0, 0);
             if (item.IsEntity)
-                _session.AddElementAt(new StudioSession.ElementStamp(item.Name,
-                    ElementProperties.Preset(item.Category == "Doors" ? ElementKind.Door : ElementKind.Entity) with { Resource = item.Key }), at);
+                _session.AddElementAt(Parts.EntityStamp(item), at);
             else
                 _session.AddMesh(item.Resource, at);
             _store.Touch(item.Key);

@@ -114,9 +114,7 @@ internal sealed partial class StudioSession
     }
 
     /// <summary>The eight corners of a view-space box, in game axes.</summary>
-    private static IEnumerable<Vector3> GameCorners(Bounds3 view) =>
-        Enumerable.Range(0, 8).Select(i => Coordinates.ViewToGame(new Vector3(
-            (i & 1) == 0 ? view.Min.X : view.Max.X, (i & 2) == 0 ? view.Min.Y : view.Max.Y, (i & 4) == 0 ? view.Min.Z : view.Max.Z)));
+    private static IEnumerable<Vector3> GameCorners(Bounds3 view) => WorldResourceWriter.Corners(view).Select(Coordinates.ViewToGame);
 
     /// <summary>A view-space box in game axes.</summary>
     public static Bounds3 GameBox(Bounds3 view) => Bounds3.From(GameCorners(view));
