@@ -108,7 +108,8 @@ public sealed partial class EditorDocument
         foreach (var (id, given) in transforms)
         {
             var t = given.Validated();
-            project = Editable(id) switch
+            var scene = Editable(id);
+            project = scene switch
             {
                 { Added: { } a } => WithAdded(project, a with { Transform = t }),
                 { Element: { } e } => With(project, c => c with { Elements = c.Elements.SetItem(id, (e with { Transform = t }).Validated()) }),
@@ -116,6 +117,10 @@ public sealed partial class EditorDocument
                 { Original: { } source } => EditGame(project, source, e => e with { Transform = t }),
                 _ => project,
             };
+            // The collisions attached to the object keep their place on it, unless the same change places them too.
+            foreach (var attached in AttachedCollisions(id).Where(k => !transforms.ContainsKey(k)))
+                project = With(project, c => c with { Collisions = c.Collisions.SetItem(attached,
+                    c.Collisions[attached] with { Transform = t.Apply(scene.Transform.Local(c.Collisions[attached].Transform)) }) });
         }
         return project;
     }

@@ -72,6 +72,13 @@ public readonly record struct PlacementTransform(Vector3 Position, Quaternion Ro
         Quaternion.Concatenate(local.Rotation,Rotation),
         Scale*local.Scale);
 
+    /// <summary>The local transform that <see cref="Apply"/> turns into <paramref name="world"/>.</summary>
+    public PlacementTransform Local(PlacementTransform world)
+    {
+        var inverse = Quaternion.Inverse(Rotation);
+        return new(Vector3.Transform(world.Position - Position, inverse) / Scale, Quaternion.Concatenate(world.Rotation, inverse), world.Scale / Scale);
+    }
+
     public Bounds3 TransformBounds(Bounds3 meshBounds)
     {
         // Bit 0 of i picks the X extreme, bit 1 Y and bit 2 Z, so 0 to 7 gives all eight corners;

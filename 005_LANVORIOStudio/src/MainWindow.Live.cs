@@ -324,6 +324,7 @@ public sealed partial class MainWindow
         live.Notice += OnLiveNotice;
         live.DocumentReplaced += OnLiveDocumentReplaced;
         live.RemoteEdit += OnLiveRemoteEdit;
+        if (Controller is { } v) v.Session.RemoteLockOwner = id => live.LockedByOther(id)?.DisplayName;
         if (_liveTimer is null)
         {
             _liveTimer = DispatcherQueue.CreateTimer();
@@ -347,6 +348,7 @@ public sealed partial class MainWindow
         live.RemoteEdit -= OnLiveRemoteEdit;
         _liveTimer?.Stop();
         Controller?.Ai.SetPeers([]);
+        if (Controller is { } v) v.Session.RemoteLockOwner = null;
         _ = live.DisposeAsync().AsTask();
         if (reason is not null && Controller?.Session is { } s)
             s.Status = reason;

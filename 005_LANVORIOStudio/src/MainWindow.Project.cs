@@ -567,7 +567,8 @@ public sealed partial class MainWindow
                 s.Status = Loc.F("Imported the decal \"{0}\".", last.Name);
                 App.Breadcrumb("Imported decal " + Path.GetFileName(path));
             }
-            catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException or ArgumentException)
+            catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException or ArgumentException
+                or SixLabors.ImageSharp.ImageFormatException)
             {
                 s.Error = Loc.F("{0} could not be imported: {1}", Path.GetFileName(path), error.Message);
             }

@@ -4,6 +4,7 @@ using LANVORIO.Studio.Session;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.ApplicationModel.DataTransfer;
+using Windows.System;
 using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
@@ -23,8 +24,8 @@ public sealed partial class MainWindow
             item.Text = Loc.T(english);
             return Wire(id, item);
         }
-        menu.Items.Add(Item(782, new MenuFlyoutItem(), "Undo"));
-        menu.Items.Add(Item(783, new MenuFlyoutItem(), "Redo"));
+        menu.Items.Add(Parts.Item(this, 782, "Undo", null, VirtualKey.Z));
+        menu.Items.Add(Parts.Item(this, 783, "Redo", null, VirtualKey.Y));
         menu.Items.Add(new MenuFlyoutSeparator());
         menu.Items.Add(Item(790, new MenuFlyoutItem(), "Copy"));
         menu.Items.Add(Item(791, new MenuFlyoutItem(), "Paste"));

@@ -51,6 +51,7 @@ public sealed partial class MainWindow
             presenter.Maximize();
 
         Controller = new ViewportController(Settings);
+        Controller.Placing = PlaceAtPointer;
         Controller.Attach(Viewport);
         // XAML's full-collection requests wait for a calm frame (the controller serves them).
         XamlCollections.Install(Root);

@@ -265,6 +265,8 @@ public sealed partial class MainWindow
         if (Controller is not { } v)
             return;
         v.Tool = tool;
+        // Esc drops what the Place tool holds; choosing the tool again takes the Add panel's item up anew.
+        if (tool == EditorTool.Place) v.Placing = PlaceAtPointer;
         ShowTool(tool);
         App.Breadcrumb("Tool " + tool);
     }

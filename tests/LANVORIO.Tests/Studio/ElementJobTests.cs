@@ -126,6 +126,28 @@ public sealed class ElementJobTests
         Assert.Equal(new Vector3(0.5f, 0.5f, 0.5f), shape.Size, (a, b) => Vector3.Distance(a, b) < 1e-3f);
     }
 
+    [Fact]
+    public async Task AFittedCollisionFollowsItsMeshAndUndoesWithIt()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        var s = studio.Session;
+        var crate = await studio.AddCrateAsync(new Vector3(-4, 30, 0));
+        s.FitCollisionToSelection();
+        var box = s.SelectedId!;
+        var before = s.Document.Project.Changes.Collisions[box].Transform;
+
+        s.Select(crate);
+        var turned = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2);
+        s.SetTransform(new PlacementTransform(new Vector3(2, 30, 1), turned, new Vector3(2)));
+        var moved = s.Document.Project.Changes.Collisions[box].Transform;
+        Assert.Equal(new Vector3(2, 30, 1), moved.Position, (a, b) => Vector3.Distance(a, b) < 1e-4f);
+        Assert.Equal(new Vector3(2), moved.Scale);
+        Assert.True(MathF.Abs(Quaternion.Dot(turned, moved.Rotation)) > 0.9999f);
+
+        s.Undo();
+        Assert.Equal(before, s.Document.Project.Changes.Collisions[box].Transform);
+    }
+
     /// <summary>
     /// The shop's lamp edited in the inspector: a project element takes the game node's place (its name and
     /// transform, the node as its template), the node is deleted, and undo brings the lamp back.
