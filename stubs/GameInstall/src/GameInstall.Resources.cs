@@ -193,6 +193,7 @@ public static partial class GameInstall
         yield return (TrafficNetwork.PersistentPath, Cr2w(new worldTrafficPersistentResource { Data = { Lanes = { Lane(0, false), Lane(0, true) } } }));
         yield return (TrafficNetwork.PolygonsPath, Cr2w(new worldTrafficPersistentLanePolygonResource { Data = { Shape(0, -2f, -60f, 60f), Shape(1, 2f, 60f, -60f) } }));
         yield return (TrafficNetwork.ConnectionsPath, Cr2w(new worldTrafficPersistentLaneConnectionsResource { Data = { Link(0, 1), Link(1, 0) } }));
+        yield return Spatial(Lane(0, false), Lane(0, true));
     }
 
     /// <summary>The sector that carves the meshblock at the origin: a navigation node and, embedded, its tile resource

@@ -2,7 +2,8 @@
 // in the WolvenKit stand-in's own formats (archives as zips of entries keyed by path hash, CR2W files as object
 // graphs): the streaming world at the path the code names, its blocks, a few sectors with the kinds of nodes the editor
 // shows and edits, the meshes and materials they name, a terrain cell, a road piece, a navigation tile, traffic lanes
-// and a sound bank. It holds data only; everything made of it is made by the project's own readers.
+// with their spatial file, a decoration mesh the custom mesh cook starts from, an effect with its particle system and
+// a sound bank. It holds data only; everything made of it is made by the project's own readers.
 using WolvenKit.Common.Services;
 using WolvenKit.Modkit.RED4;
 using WolvenKit.RED4.Archive.CR2W;
@@ -31,7 +32,7 @@ public static partial class GameInstall
         var binaries = Directory.CreateDirectory(Path.Combine(directory, "bin", "x64")).FullName;
         File.WriteAllBytes(Path.Combine(binaries, "oo2ext_7_win64.dll"), []);
         File.WriteAllBytes(Path.Combine(binaries, "Cyberpunk2077.exe"), []);
-        Pack(Path.Combine(content, ArchiveName), [.. World(), .. Resources()]);
+        Pack(Path.Combine(content, ArchiveName), [.. World(), .. Resources(), .. Authoring()]);
         var sounds = GameSounds.ArchivePaths(directory);
         Pack(sounds[0], Events());
         Pack(sounds[1], Banks());
