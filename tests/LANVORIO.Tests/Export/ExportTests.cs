@@ -43,7 +43,6 @@ public sealed class ExportTests : IDisposable
         model.SaveGLB(source);
         var library = new CustomMeshLibrary(Folder("meshes"));
         var info = library.Import(library.Prepare(source), "cable piece", new CustomImportSettings());
-        await TestGame.CookTemplate;
         var index = new GameArchiveIndex(TestGame.Directory) { Custom = library };
         await index.BuildAsync();
         return (index, info);

@@ -44,7 +44,6 @@ public sealed class FormatsJobTests : IDisposable
     /// <summary>A one-metre square from a small glTF, imported into a custom mesh library.</summary>
     private async Task<(CustomMeshLibrary Library, CustomMeshInfo Info)> ImportSquare()
     {
-        await TestGame.CookTemplate;
         var model = ModelRoot.CreateModel();
         var mesh = model.CreateMesh("square");
         mesh.CreatePrimitive()
@@ -169,14 +168,6 @@ public sealed class FormatsJobTests : IDisposable
     public async Task EditedTrafficIsExportedAndReadBack()
     {
         TrafficLaneState moved;
-        using (var game = await OpenAsync())
-        {
-            // The install has no lane grid; the game's holds one identity per lane.
-            var grid = new TrafficSpatialData();
-            grid.Identities.AddRange(TrafficNetwork.Load(game).Ids.Select((id, i) => (id, i)));
-            var spatial = new worldTrafficPersistentSpatialResource { Buffer = grid.Write() };
-            await game.PackFilesAsync([new CookedFile(TrafficNetwork.SpatialPath, CustomCr2w.Write(spatial))], Folder("grid"), Expansion("traffic_grid"));
-        }
         using (var game = await OpenAsync())
         {
             var network = TrafficNetwork.Load(game);

@@ -1,6 +1,4 @@
 using LANVORIO.Formats;
-using LANVORIO.Formats.CustomMeshes;
-using WolvenKit.RED4.Types;
 
 namespace LANVORIO.Tests.GameInstall;
 
@@ -27,21 +25,6 @@ public static class TestGame
         await index.BuildAsync();
         return index;
     }
-
-    /// <summary>The static game mesh the mesh cooker starts from, at a path it looks for, in an archive of its own beside
-    /// the install's (moved in whole, so no index reads it half written); the install holds none.</summary>
-    public static Task CookTemplate => Template.Value;
-
-    private static readonly Lazy<Task> Template = new(async () =>
-    {
-        var staging = Path.Combine(Directory, "export-template");
-        var archive = Path.Combine(staging, "basegame_9_export_template.archive");
-        using (var game = new GameArchiveIndex(Directory))
-            await game.PackFilesAsync([new CookedFile(@"base\environment\decoration\lighting\residential\poor_desk_lamp\poor_desk_lamp_f.mesh",
-                CustomCr2w.Write(new CMesh { RenderResourceBlob = new CHandle<IRenderResourceBlob>(new rendRenderMeshBlob()) }))],
-                Path.Combine(staging, "raw"), archive);
-        File.Move(archive, Path.Combine(Directory, "archive", "pc", "content", Path.GetFileName(archive)));
-    });
 
     /// <summary>A fresh folder for a test's caches, beside the install and removed with it.</summary>
     public static string Scratch() => System.IO.Directory.CreateDirectory(Path.Combine(Directory, "caches", Guid.NewGuid().ToString("N"))).FullName;

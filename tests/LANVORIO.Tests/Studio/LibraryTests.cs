@@ -29,6 +29,18 @@ public sealed class LibraryTests
     }
 
     [Fact]
+    public async Task TheAddPanelsEffectsListHoldsTheInstallsEffect()
+    {
+        using var studio = await StudioHarness.StartAsync();
+
+        // The Add panel's Effects category lists the effects and particle systems among the game's paths.
+        var paths = await studio.Session.AllAssetPaths();
+
+        Assert.Contains(Install.SteamEffect, paths);
+        Assert.Contains(Install.SteamParticles, paths);
+    }
+
+    [Fact]
     public async Task FavouritesAndCollectionsAreSavedAndReadBack()
     {
         using var studio = await StudioHarness.StartAsync(game: false);

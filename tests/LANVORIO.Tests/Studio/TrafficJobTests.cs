@@ -54,6 +54,19 @@ public sealed class TrafficJobTests
     }
 
     [Fact]
+    public async Task ADrawnLaneIsExported()
+    {
+        using var studio = await TrafficAsync();
+        var s = studio.Session;
+        Draw(studio, Ground(10, 30), Ground(50, 30));
+
+        var export = await s.ExportAsync(Path.Combine(studio.State, "export"));
+
+        Assert.True(export is not null, s.Error);
+        Assert.Contains(export.Manifest.Files, f => f.RelativePath.EndsWith(".archive", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public async Task LanesAreLinkedByClickingTheLaneToLeadInto()
     {
         using var studio = await TrafficAsync();
