@@ -220,12 +220,12 @@ public sealed partial class GameArchiveIndex : IDisposable
                     {
                         return null;
                     }
-                    foreach (var property in definition.Values)
+                    foreach (var property in definition.BaseMaterial.Properties)
                     {
                         // Each default is the value the base material hands down with no further
                         // instances in the chain. A property whose name is null maps to the empty
                         // key.
-                        values[property.Key.ToString() ?? ""] = property.Value;
+                        values[property.ToString() ?? ""] = property.GetValueToInherit(definition, Array.Empty<CMaterialInstance>());
                     }
                     return null;
                 });

@@ -298,8 +298,8 @@ public sealed partial class GameArchiveIndex : IDisposable
                 if (sector.Nodes[placement.NodeIndex].Chunk is not worldFoliageNode node) continue;
                 // Only foliage nodes whose mesh path did not resolve are dumped.
                 if (node.Mesh.DepotPath.GetResolvedText() is { Length: > 0 }) continue;
-                var nodeJson = System.Text.Json.JsonSerializer.Serialize(node.FoliageResource, JsonSerializerOptions);
-                var resourceJson = System.Text.Json.JsonSerializer.Serialize(node.Mesh, JsonSerializerOptions);
+                var nodeJson = WolvenKit.RED4.CR2W.Dump.Dump(node.FoliageResource, JsonSerializerOptions);
+                var resourceJson = WolvenKit.RED4.CR2W.Dump.Dump(node.Mesh.Chunk, JsonSerializerOptions);
                 // The node dump is capped at its first 1500 characters; the resource dump is
                 // capped at 2500 and always ends with an ellipsis.
                 yield return (nodeJson.Length > 1500 ? nodeJson[..1500] : nodeJson)[^Math.Min(1500, nodeJson.Length)..];

@@ -34,6 +34,7 @@ public static partial class GameInstall
 
     private static IEnumerable<(string, byte[])> Resources()
     {
+        foreach (var material in HandedDownMaterials()) yield return material;
         yield return (CrateMaterial, Cr2w(Material(0.45f, 0.3f, 0.15f)));
         yield return (CrateMesh, Cr2w(Mesh(Cuboid(0.5f, 0.5f, 1f), "crate", external: CrateMaterial)));
         yield return (PillarMesh, Cr2w(Mesh(Cuboid(0.4f, 0.4f, 4f), "concrete", local: Material(0.6f, 0.6f, 0.62f))));

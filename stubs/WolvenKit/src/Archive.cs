@@ -1,12 +1,14 @@
 // Stand-in for the WolvenKit archive classes and hashing. It does not read the game's .archive files: its own .archive
 // is a zip whose entries are named by the FNV-1a 64 hash of their depot path, as 16 lower-case hex digits, with the
-// depot path (when known) as the entry's comment. Entries may be stored or deflated.
+// depot path (when known) as the entry's comment. Entries may be stored or deflated. The reader keeps the archives it
+// opened, until they are disposed, and a resource reference resolves its depot path through them.
 using System.IO.Compression;
 using System.IO.MemoryMappedFiles;
 using System.Security.Cryptography;
 using System.Text;
 using WolvenKit.Common.Services;
 using WolvenKit.RED4.Archive.IO;
+using WolvenKit.RED4.Types;
 
 namespace WolvenKit.Common.FNV1A
 {
@@ -85,11 +87,29 @@ namespace WolvenKit.RED4.Archive.IO
         internal static ZipArchive Open(string path) =>
             new(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), ZipArchiveMode.Read, false);
 
-        public void Dispose() { }
+        public void Dispose() => ArchiveReader.Close(this);
     }
 
     public class ArchiveReader
     {
+        /// <summary>The archives read and not disposed yet, in the order they were opened.</summary>
+        private static readonly List<Archive> Opened = [];
+
+        /// <summary>The root of the CR2W file at the depot path in the first opened archive that holds it, or null.</summary>
+        internal static RedBaseClass Resolve(ResourcePath path)
+        {
+            Archive archive;
+            lock (Opened) archive = Opened.FirstOrDefault(a => a.Files.ContainsKey(path.GetRedHash()));
+            if (archive == null) return null;
+            using var reader = new CR2WReader(new MemoryStream(archive.Read(path.GetRedHash())));
+            return reader.ReadFile(out var file) == EFileReadErrorCodes.NoError ? file.RootChunk : null;
+        }
+
+        internal static void Close(Archive archive)
+        {
+            lock (Opened) Opened.Remove(archive);
+        }
+
         public EFileReadErrorCodes ReadArchive(string path, HashService hashService, out Archive archive)
         {
             archive = null;
@@ -102,6 +122,7 @@ namespace WolvenKit.RED4.Archive.IO
                     if (!ulong.TryParse(entry.FullName, System.Globalization.NumberStyles.HexNumber, null, out var key)) continue;
                     archive.Files[key] = new FileEntry(archive, key, entry.Comment ?? "", (uint)entry.Length);
                 }
+                lock (Opened) Opened.Add(archive);
                 return EFileReadErrorCodes.NoError;
             }
             catch (InvalidDataException)

@@ -1,10 +1,12 @@
 // Stand-in for the WolvenKit CR2W file classes and their reader and writer. It does not read the game's files: its own
 // format is the magic "CR2W" followed by the object graph as UTF-8 JSON, {"root": ..., "embedded": [{"name", "content"}]},
-// where an object whose class differs from the declared one carries "$type" (see RedGraph).
+// where an object whose class differs from the declared one carries "$type" (see RedGraph). Dump writes any object's
+// graph the same way, as text.
 using System.Text;
 using System.Text.Json.Nodes;
 using WolvenKit.Core.Interfaces;
 using WolvenKit.RED4.Archive.CR2W;
+using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.Types;
 
 namespace WolvenKit.RED4.Archive.CR2W
@@ -122,5 +124,22 @@ namespace WolvenKit.RED4.Archive.IO
         {
             if (!leaveOpen) stream.Dispose();
         }
+    }
+}
+
+namespace WolvenKit.RED4.CR2W
+{
+    /// <summary>Declares <see cref="Dump"/>'s one member, as C# lets no member share the name of its own type.</summary>
+    public abstract class RedDump
+    {
+        /// <summary>The object's graph as JSON, written as the stand-in's CR2W files write it.</summary>
+        public static string Dump(object value, System.Text.Json.JsonSerializerOptions options) =>
+            new RedGraph(null).Write(value, typeof(object))?.ToJsonString(options) ?? "null";
+    }
+
+    /// <summary>An object's graph as JSON, for diagnostics.</summary>
+    public sealed class Dump : RedDump
+    {
+        private Dump() { }
     }
 }

@@ -43,6 +43,8 @@ public class CResourceAsyncReference<T> : IRedResourceReference where T : RedBas
     public CResourceAsyncReference() { }
     public CResourceAsyncReference(ResourcePath path) => DepotPath = path;
     public ResourcePath DepotPath { get; set; }
+    /// <summary>The resource, read from the archives the reader opened; null when none holds it.</summary>
+    public T Chunk => ArchiveReader.Resolve(DepotPath) as T;
 }
 
 public class CKeyValuePair : RedBaseClass

@@ -330,6 +330,15 @@ public sealed class FormatsJobTests : IDisposable
     }
 
     [Fact]
+    public async Task DecalTakesWhatItsTemplatesBaseMaterialHandsDown()
+    {
+        using var index = await TestGame.OpenAsync();
+        var material = index.ReadDecal(GameArchiveIndex.ResourceHash(Install.TiledDecalMaterial));
+        Assert.Equal(4f, material!.Tiling);
+        Assert.Equal(new Vector3(0.5f), material.Color);
+    }
+
+    [Fact]
     public async Task SectorOfAnArchiveGoneSinceIndexingIsReportedMissing()
     {
         var mesh = new MeshReference(1, @"base\props\crate.mesh");
