@@ -248,7 +248,7 @@ public sealed class LiveProject : IAsyncDisposable
                     State = LiveState.Reconnecting;
                     _replaying = true;
                     // Sent is cleared so that OnReplayDone re-sends every unacknowledged op on the
-                    // next connection. The server drops a repeated op id, and the echo by ClientOpId
+                    // next connection. The server dedupes nothing here, so the echo by ClientOpId
                     // is what removes it.
                     foreach (PendingOp op in _pending)
                     {
