@@ -106,6 +106,12 @@ public static class McpClientSetup
                 installed = Directory.Exists(Path.GetDirectoryName(path)!);
                 command = JsonCommand(path, "servers");
                 break;
+            case McpClientKind.GenericJson:
+                // Any client can take the entry by hand; there is no config of its own to read or write.
+                installed = true;
+                command = null;
+                usable = false;
+                break;
             default:
                 installed = Directory.Exists(Path.GetDirectoryName(path)!);
                 command = JsonCommand(path, "mcpServers");
@@ -126,6 +132,7 @@ public static class McpClientSetup
         McpClientKind.ClaudeDesktop => "Claude Desktop",
         McpClientKind.Codex => "Codex",
         McpClientKind.Cursor => "Cursor",
+        McpClientKind.GenericJson => "Other clients",
         _ => "VS Code (Copilot)",
     };
 

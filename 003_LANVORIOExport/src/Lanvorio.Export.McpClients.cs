@@ -11,6 +11,8 @@ public enum McpClientKind
     Codex,
     Cursor,
     VsCode,
+    /// <summary>Any other client, which takes the generic JSON entry pasted by hand.</summary>
+    GenericJson,
 }
 
 /// <summary>

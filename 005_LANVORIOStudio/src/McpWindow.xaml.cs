@@ -441,14 +441,14 @@ public sealed partial class McpWindow : Window
             buttons.Children.Add(disconnect);
         }
         Button copy = new() { Content = new FontIcon { Glyph = "\uE8C8", FontSize = 14 } };
-        ToolTipService.SetToolTip(copy, Loc.T("Copy the configuration to paste by hand"));
+        ToolTipService.SetToolTip(copy, client.Kind is McpClientKind.GenericJson ? Loc.T("Copy the command") : Loc.T("Copy the configuration to paste by hand"));
         copy.Click += (_, _) =>
         {
             Copy(client.Snippet);
             StatusLine.Text = Loc.F("{0}: copied to the clipboard.", client.Name);
         };
         buttons.Children.Add(copy);
-        if (File.Exists(client.ConfigPath))
+        if (File.Exists(client.ConfigPath) && client.Kind is not McpClientKind.GenericJson)
         {
             Button show = new() { Content = new FontIcon { Glyph = "\uE838", FontSize = 14 } };
             ToolTipService.SetToolTip(show, Loc.T("Show the configuration file"));
