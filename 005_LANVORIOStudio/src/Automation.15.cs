@@ -147,6 +147,7 @@ internal sealed partial class Automation
                         return new
                         {
                             media = clip.Media, playAt = clip.PlayAt,
+                            declaredBytes = sounds.MediaSize(clip.Media),
                             channels = pcm.Channels, rate = pcm.Rate,
                             decodedFrames = pcm.Frames,
                             rms = Math.Sqrt(sum / Math.Max(1, pcm.Samples.Length)),

@@ -299,6 +299,22 @@ public sealed class GameSounds : IDisposable
     /// <summary>Whether a sound is in the game's audio.</summary>
     public bool HasMedia(uint media) => _opus.ContainsKey(media) || _hierarchy.Embedded.ContainsKey(media) || Has($"{Folder}media\\{media}.wem");
 
+    /// <summary>The size in bytes of a game sound's media, where <see cref="Decode"/> reads it: its frames in an Opus
+    /// pack, its media file, or its slice of a bank; 0 when the audio does not hold it.</summary>
+    public long MediaSize(uint media)
+    {
+        if (_opus.TryGetValue(media, out int index))
+        {
+            // The frames run from skip to end, read from the index's tables as Decode reads them.
+            ReadOnlySpan<byte> info = _opusInfo;
+            return BinaryPrimitives.ReadInt32LittleEndian(info.Slice(20 + 12 * _opusCount + 4 * index))
+                - BinaryPrimitives.ReadUInt16LittleEndian(info.Slice(20 + 10 * _opusCount + 2 * index));
+        }
+        if (_entries.TryGetValue(Key($"{Folder}media\\{media}.wem"), out FileEntry? entry))
+            return entry.Size;
+        return _hierarchy.Embedded.TryGetValue(media, out var slice) ? slice.Size : 0;
+    }
+
     /// <summary>A sound event by its Wwise event name.</summary>
     public GameSoundEvent? Find(string name) => _byName.GetValueOrDefault(name);
 
