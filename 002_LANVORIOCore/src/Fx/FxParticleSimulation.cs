@@ -116,7 +116,7 @@ public sealed class FxEmitterInstance
     /// </summary>
     private void Idle(float dt)
     {
-        _time += dt;
+        _time = MathF.Min(_time + dt, _duration);
     }
 
     /// <summary>
