@@ -120,6 +120,14 @@ public sealed class FxPlayback
         if (_effect.Loop is { } loop && Time >= loop.Item2)
         {
             var (loopStart, loopEnd) = loop;
+            // Sounds crossed on the way to the loop end fire before time wraps.
+            for (int s = 0; s < _effect.Sounds.Length; s++)
+                if (!_soundPlayed[s] && _effect.Sounds[s].Begin < loopEnd
+                                     && (_effect.Sounds[s].Begin > soundPrev || soundPrev <= 0))
+                {
+                    _soundPlayed[s] = true;
+                    sound?.Invoke(_effect.Sounds[s].Event);
+                }
             // Re-enter the loop where the overshoot lands, not at its start.
             float period = MathF.Max(loopEnd - loopStart, 0.001f);
             // Example: loop 2 to 5, Time 5.3 gives period 3 and re-enters at 2.3.
