@@ -107,14 +107,15 @@ public static class MeshEdits
             + m.M31 + m.M32 + m.M33 + m.M34 + m.M41 + m.M42 + m.M43 + m.M44);
 
     /// <summary>
-    /// What the edit does, as the name of its result. Two edits with the same operations
-    /// give the same name; a changed operation gives another.
+    /// What the edit does, as the name of its result. Two edits with the same operations on
+    /// the same source give the same name; a changed operation or source gives another.
     /// </summary>
     public static string Signature(MeshEditDefinition edit)
     {
-        // The hash covers only the operations, not the source hash, so the same operations on two
-        // meshes give the same signature; ExportPath adds the file name beside it.
-        var json = JsonSerializer.SerializeToUtf8Bytes(OpsOf(edit), ProjectStorage.JsonOptions);
+        // The hash covers the source hash and the operations, so the same operations on two
+        // meshes give different signatures; ExportPath adds the file name beside it.
+        var json = JsonSerializer.SerializeToUtf8Bytes(edit.Source.Hash, ProjectStorage.JsonOptions)
+            .Concat(JsonSerializer.SerializeToUtf8Bytes(OpsOf(edit), ProjectStorage.JsonOptions)).ToArray();
         // The first 16 hex digits, lower case: 64 bits of the SHA-256, e.g. "3fa2…" of 16
         // characters.
         return Convert.ToHexString(SHA256.HashData(json))[..16].ToLowerInvariant();
