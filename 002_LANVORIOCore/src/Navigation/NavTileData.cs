@@ -11,7 +11,9 @@ public sealed record NavTileData(byte[] Data, string Source)
 {
     private string _hash;
 
-    public byte[] Data { get; init; } = Data;
+    private readonly byte[] _data = Data;
+
+    public byte[] Data { get => _data; init { _data = value; _hash = null; } }
 
     public string Source { get; init; } = Source;
 
