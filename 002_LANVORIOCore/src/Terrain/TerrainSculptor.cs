@@ -49,7 +49,9 @@ public sealed class TerrainSculptor
       // A cell counts as known once it is in _bases, even with a null base after a failed read. A
       // cell already known or already loading is not queued again.
       if (!_bases.ContainsKey(cell) && !_loading.ContainsKey(cell))
-        _loading[cell] = System.Threading.Tasks.Task.Run(() =>
+      {
+        // The task is stored before it starts, so its own removal always comes after the store.
+        var task = new System.Threading.Tasks.Task(() =>
         {
           TerrainBase? read = null;
           try { read = _source.Read(cell); }
@@ -61,6 +63,9 @@ public sealed class TerrainSculptor
           // BaseLoaded is raised on the thread-pool thread, not the caller's thread.
           if (read != null) BaseLoaded?.Invoke(cell);
         });
+        _loading[cell] = task;
+        task.Start(System.Threading.Tasks.TaskScheduler.Default);
+      }
     }
   }
 
