@@ -74,6 +74,8 @@ public static class UiParallel
         private int _next;
         public int InFlight;
         public Exception? Error;
+        // Helper admissions left for this loop; set by Crew.Offer before the loop is published.
+        public int Slots;
 
         public LoopState(int count, Action<int> body)
         {
@@ -127,10 +129,11 @@ public static class UiParallel
 
         public void Offer(LoopState state, int helpers)
         {
-            _current = state;
             // Releases beyond the sleeping helpers stay as semaphore count; a helper woken by one
-            // later runs whatever loop is current, or none.
+            // later runs whatever loop is current only if that loop has an admission left.
             int release = Math.Min(helpers, _size);
+            state.Slots = release;
+            _current = state;
             if (release > 0) _signal.Release(release);
         }
 
@@ -144,7 +147,8 @@ public static class UiParallel
                 _signal.Wait();
                 // The read is volatile, so a helper sees the state set in Offer or null after
                 // Withdraw.
-                _current?.Run();
+                var state = _current;
+                if (state != null && Interlocked.Decrement(ref state.Slots) >= 0) state.Run();
             }
         }
     }
