@@ -165,7 +165,7 @@ public sealed class CachedStreamingSource : IStreamingSource
         if (!source.Resolved) throw new FileNotFoundException($"Mesh {hash} is missing from the selected archive profile.");
         if (source.SourceBytes > maximumSourceBytes) throw new NotSupportedException("Mesh exceeds the configured source budget.");
         var started = Stopwatch.GetTimestamp();
-        var cached = await _cache.ReadAsync(source, maximumMeshBytes, cancellation).ConfigureAwait(false);
+        var cached = source.EntrySha1 is { Length: 40 } ? await _cache.ReadAsync(source, maximumMeshBytes, cancellation).ConfigureAwait(false) : null;
         Time(0, started);
         // A cache hit returns before a decode slot is taken.
         if (cached is not null) return cached;
@@ -176,7 +176,7 @@ public sealed class CachedStreamingSource : IStreamingSource
         finally { _decodes?.Release(); }
         Time(1, started);
         started = Stopwatch.GetTimestamp();
-        await _cache.StoreAsync(source, mesh, cancellation).ConfigureAwait(false);
+        if (source.EntrySha1 is { Length: 40 }) await _cache.StoreAsync(source, mesh, cancellation).ConfigureAwait(false);
         Time(2, started);
         return mesh;
     }
