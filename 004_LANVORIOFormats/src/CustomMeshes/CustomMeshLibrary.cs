@@ -91,10 +91,10 @@ public sealed class CustomMeshLibrary : ICustomMeshSource
     }
 
     /// <summary>Most recently modified first.</summary>
-    public IReadOnlyList<CustomMeshInfo> List() => Items().Values.OrderByDescending(static i => i.Modified).ToList();
+    public IReadOnlyList<CustomMeshInfo> List() { lock (_gate) return Items().Values.OrderByDescending(static i => i.Modified).ToList(); }
 
-    public CustomMeshInfo? Get(string id) => Items().GetValueOrDefault(id);
-    public CustomMeshInfo? ByHash(ulong hash) => Items().Values.FirstOrDefault(i => i.Hash == hash);
+    public CustomMeshInfo? Get(string id) { lock (_gate) return Items().GetValueOrDefault(id); }
+    public CustomMeshInfo? ByHash(ulong hash) { lock (_gate) return Items().Values.FirstOrDefault(i => i.Hash == hash); }
 
     public void Reload()
     {
