@@ -69,8 +69,9 @@ public static class XbmReader
             for (var i = 0; i < raw.Length && i * 4 + 3 < pixels.Length; i++)
             {
                 pixels[i * 4] = raw[i].r;
-                pixels[i * 4 + 1] = raw[i].g;
-                pixels[i * 4 + 2] = raw[i].b;
+                // Single-channel BC4 holds gray in red; spread it over RGB.
+                pixels[i * 4 + 1] = bc == CompressionFormat.Bc4 ? raw[i].r : raw[i].g;
+                pixels[i * 4 + 2] = bc == CompressionFormat.Bc4 ? raw[i].r : raw[i].b;
                 pixels[i * 4 + 3] = raw[i].a;
             }
         }
