@@ -148,8 +148,8 @@ public static class ElementNodes
         // on the same node reuses the existing controller rather than adding a second one.
         if (controller == null && template?.Components?.OfType<DoorController>().FirstOrDefault() is { } fromTemplate)
         {
-            package.Chunks.Add(fromTemplate);
-            controller = fromTemplate;
+            controller = (DoorController)fromTemplate.DeepCopy();
+            package.Chunks.Add(controller);
         }
         // Setup values are written only when the controller carries a DoorControllerPS persistent
         // state. Without one, the controller-level door settings are left untouched.
@@ -174,8 +174,8 @@ public static class ElementNodes
             && (canonicalSettings.DoorOpeningType.ToString() != door.Opening
                 || MathF.Abs(canonicalSettings.AutomaticCloseDelay - door.CloseDelay) > 0.001f))
         {
-            package.Chunks.Insert(0, canonicalSettings);
-            settings = canonicalSettings;
+            settings = (Door)canonicalSettings.DeepCopy();
+            package.Chunks.Insert(0, settings);
         }
         if (settings != null)
         {
