@@ -718,9 +718,12 @@ public sealed partial class GameArchiveIndex : IDisposable
                     }
                     // Skip a shape only when its distance, less its footprint, exceeds twice the
                     // radius plus the length of its half-size vector. This margin is wide on
-                    // purpose: a box whose point already lies inside gets footprint 0 and is still
-                    // kept when its centre is far away.
-                    if ((origin - point).Length() - footprint > radius * 2.0f + shape.Size.Length())
+                    // purpose. For a box the footprint is already the distance to its faces, so
+                    // it is compared directly.
+                    var distance = shape.ShapeType is ECollisionShapeType.CST_Sphere or ECollisionShapeType.CST_Capsule
+                        ? (origin - point).Length() - footprint
+                        : footprint;
+                    if (distance > radius * 2.0f + shape.Size.Length())
                     {
                         continue;
                     }
@@ -927,23 +930,26 @@ public sealed partial class GameArchiveIndex : IDisposable
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly))
                 {
                     var value = property.GetValue(owner);
-                    IRedBaseHandle? handle = value switch
+                    IEnumerable<IRedBaseHandle> handles = value switch
                     {
-                        IRedBaseHandle direct => direct,
-                        System.Collections.IEnumerable list => list.OfType<IRedBaseHandle>().FirstOrDefault(),
-                        _ => null,
+                        IRedBaseHandle direct => new[] { direct },
+                        System.Collections.IEnumerable list => list.OfType<IRedBaseHandle>(),
+                        _ => Enumerable.Empty<IRedBaseHandle>(),
                     };
-                    if (handle?.GetValue() is not RedBaseClass inner)
+                    foreach (var handle in handles)
                     {
-                        continue;
+                        if (handle?.GetValue() is not RedBaseClass inner)
+                        {
+                            continue;
+                        }
+                        if (inner.GetType().Name == "physicsCollisionShapeNode")
+                        {
+                            // The parent is the proxy node's ParentNodeId, read by reflection on the
+                            // node, not on the shape that was found.
+                            moved.Add(((int)inner.GetType().GetProperty("NodeIndex")!.GetValue(inner)!, (ulong)node.GetType().GetProperty("ParentNodeId")!.GetValue(node)!));
+                        }
+                        Collect(inner);
                     }
-                    if (inner.GetType().Name == "physicsCollisionShapeNode")
-                    {
-                        // The parent is the proxy node's ParentNodeId, read by reflection on the
-                        // node, not on the shape that was found.
-                        moved.Add(((int)inner.GetType().GetProperty("NodeIndex")!.GetValue(inner)!, (ulong)node.GetType().GetProperty("ParentNodeId")!.GetValue(node)!));
-                    }
-                    Collect(inner);
                 }
             }
             // Collect walks down through handle values with no seen set, so it relies on the proxy
