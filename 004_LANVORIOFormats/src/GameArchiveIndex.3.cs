@@ -51,11 +51,10 @@ public sealed partial class GameArchiveIndex : IDisposable
                     var rotation = Normalize(new Quaternion(
                         (float)qs.Rotation.I, (float)qs.Rotation.J,
                         (float)qs.Rotation.K, (float)qs.Rotation.R));
-                    // The local translation is turned by the bone's own rotation before the parent
-                    // rotation is applied, so the offset is composed in the rotated frame.
-                    var translation = Vector3.Transform(
-                        new Vector3((float)qs.Translation.X, (float)qs.Translation.Y, (float)qs.Translation.Z),
-                        rotation);
+                    // The local translation is expressed in the parent's frame, so only the parent
+                    // rotation turns it.
+                    var translation =
+                        new Vector3((float)qs.Translation.X, (float)qs.Translation.Y, (float)qs.Translation.Z);
                     // Parent indexes are read as signed 16-bit, so a stored -1 marks a root; bones
                     // past the end of the parent list are roots too.
                     int parent = i < rig.BoneParentIndexes.Count ? (short)rig.BoneParentIndexes[i] : -1;
