@@ -128,12 +128,12 @@ public static class GameNavigation
         for (var i = 0; i < resource.TilesData.Count; i++)
         {
             var entry = resource.TilesData[i];
-            // The unsigned index is widened to int so an out-of-range value fails the bound check
-            // below rather than indexing.
+            // The unsigned index is cast to int and compared unsigned below, so an out-of-range
+            // value fails the bound check rather than indexing.
             var buffer = (int)(uint)entry.BufferIndex;
             // Entries that point past the buffer list are dropped, but the index i of each kept
             // entry is still its position in TilesData.
-            if (buffer >= resource.TileBuffers.Count) continue;
+            if ((uint)buffer >= (uint)resource.TileBuffers.Count) continue;
 
             var bytes = resource.TileBuffers[buffer].Buffer.GetBytes();
             // Buffers that are not tiles are skipped rather than failing the whole part.
