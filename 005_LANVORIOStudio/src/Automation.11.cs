@@ -43,9 +43,9 @@ internal sealed partial class Automation : IDisposable
                         size = A(size),
                         height = (analysis.Detected.UpAxis == CustomUpAxis.Z ? size.Z : size.Y) * analysis.Detected.Scale,
                         materials = analysis.Materials.Select(m => m.Name).ToArray(),
-                        textures = analysis.Textures.ToDictionary(
-                            t => Path.GetFileName(t.Key.Replace('\\', '/')),
-                            t => t.Value != null),
+                        textures = analysis.Textures
+                            .GroupBy(t => Path.GetFileName(t.Key.Replace('\\', '/')))
+                            .ToDictionary(g => g.Key, g => g.All(t => t.Value != null)),
                         warnings = analysis.Warnings,
                         license = source.License,
                     };
