@@ -186,7 +186,7 @@ internal sealed partial class Automation : IDisposable
                 // The folder is normalised to backslashes with no trailing separator. For example
                 // "base/worlds/" becomes "base\worlds" and the prefix "base\worlds\". An empty
                 // folder lists the root.
-                var folder = (Str(c, "folder") ?? "").Trim().TrimEnd('\\').Replace('/', '\\');
+                var folder = (Str(c, "folder") ?? "").Trim().Replace('/', '\\').TrimEnd('\\');
                 var prefix = folder.Length == 0 ? "" : folder + "\\";
                 var extension = Str(c, "extension");
                 var limit = Math.Clamp(Int(c, "limit", 200), 1, MaximumBatch);
