@@ -90,7 +90,7 @@ sealed partial class Automation : IDisposable
         // index 0 is first + 0; each is summed with its opposite ray.
         var deep     = n % 4 == 0 ? Across(0) : null;
         var wide     = n % 4 == 0 ? Across(n / 4) : null;
-        var open     = Enumerable.Range(0, n).Where(i => distances[i] is null).Select(i => R(i * 360f / n)).ToArray();
+        var open     = Enumerable.Range(0, n).Where(i => distances[i] is null).Select(i => R((first + i * 360f / n) % 360f)).ToArray();
         if (show)
         {
             // The label is width × depth when both are known, otherwise the narrowest span,
