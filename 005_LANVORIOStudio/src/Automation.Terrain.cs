@@ -48,6 +48,8 @@ internal sealed partial class Automation : IDisposable
                     throw new InvalidOperationException("No terrain under that pixel.");
                 var dragWatch = System.Diagnostics.Stopwatch.StartNew();
                 var shotsTaken = new List<object[]>();
+                try
+                {
                 // With seconds at 0 or below the loop never runs, and the drag is a single press
                 // and release.
                 while (dragWatch.Elapsed.TotalSeconds < seconds)
@@ -73,7 +75,8 @@ internal sealed partial class Automation : IDisposable
                 // before the release.
                 v.SimulatePointer(to);
                 await Task.Delay(32);
-                v.SimulateTerrainButton(false, false);
+                }
+                finally { v.SimulateTerrainButton(false, false); }
                 return new
                 {
                     ok = true,
