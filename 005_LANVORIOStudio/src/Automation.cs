@@ -73,7 +73,7 @@ internal sealed partial class Automation : IDisposable
         if (take) v.LockForAgent(_client!, Str(c, "reason"));
         else { v.Ai.Release("agent"); v.Ai.Did("Gave the view back"); }
         v.Session.Status = take ? $"{v.Ai.Agent} has taken the view{(v.Ai.Reason == null ? "" : ": " + v.Ai.Reason)}." : $"{v.Ai.Agent} gave the view back.";
-        return new { taken = true, state = v.Ai.State() };
+        return new { taken = take, state = v.Ai.State() };
     }
 
     // ── the assistant's voice, onto the panel's feed ──────────────
