@@ -248,9 +248,10 @@ internal static class Loc
                 // Text bound to live data is updated by converters and must not
                 // be replaced by its English template here.
                 if (text.ReadLocalValue(TextBlock.TextProperty) is not BindingExpression
-                    && text.Text is string t)
+                    && text.Text is string t
+                    && _catalog.TryGetValue(t, out var shown))
                 {
-                    text.Text = T(t);
+                    text.Text = shown;
                 }
                 break;
             case TextBox box:
