@@ -138,12 +138,19 @@ internal static class McpDiagnostics
             limit.CancelAfter(8000);
             var line = await reader.ReadLineAsync(limit.Token);
             // Only a reply with "ok": true counts. Any other reply is shown raw as the reason.
-            return line != null && (JsonNode.Parse(line)?["ok"]?.GetValue<bool>() ?? false)
+            return line != null && IsOk(line)
                 ? (true, Loc.F("{0} ms", watch.ElapsedMilliseconds))
                 : (false, line ?? Loc.T("no reply"));
         }
         catch (TimeoutException) { return (false, Loc.T("no connection within 15 s (Studio busy with a long command, or frozen)")); }
         catch (Exception ex) when (ex is IOException or OperationCanceledException) { return (false, ex.Message); }
+    }
+
+    /// <summary>True only for a JSON reply whose "ok" is the boolean true.</summary>
+    private static bool IsOk(string line)
+    {
+        try { return JsonNode.Parse(line)?["ok"]?.GetValue<bool>() ?? false; }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException) { return false; }
     }
 
     /// <summary>Spawn the real agent program with --attach-only (same behaviour and pipe
@@ -312,8 +319,8 @@ internal static class McpDiagnostics
                 // try, so a failure on StartTime also leaves the path empty.
                 try { started = process.StartTime; path = process.MainModule?.FileName ?? ""; }
                 catch (Exception) { }
-                // The launcher is usually between the client and the server: name the
-                // owner by the parent's parent.
+                // Clients start the server program itself (its path is the registered command),
+                // so the parent is the client that owns it.
                 var by = parents.TryGetValue(process.Id, out var up) && parents.TryGetValue(up.Parent, out var owner)
                     ? Loc.F("{0} (pid {1})", owner.Name, up.Parent)
                     : Loc.T("unknown");
