@@ -484,7 +484,7 @@ public sealed partial class McpWindow : Window
             {
                 McpClientSetup.Update(_server);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 await Message(Loc.T("The server could not be installed"), ex.Message);
                 return;
