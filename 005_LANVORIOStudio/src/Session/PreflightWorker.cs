@@ -74,12 +74,13 @@ internal sealed class PreflightWorker : IDisposable
 			start.ArgumentList.Add(arg);
 
 		var child = new Process { StartInfo = start, EnableRaisingEvents = true };
-		child.OutputDataReceived += (_, e) => { if (e.Data is { Length: > 0 } line) Parse(line); };
-		child.ErrorDataReceived += (_, e) => { if (e.Data is { Length: > 0 }) Error = e.Data; };
+		child.OutputDataReceived += (_, e) => { if (ReferenceEquals(process, child) && e.Data is { Length: > 0 } line) Parse(line); };
+		child.ErrorDataReceived += (_, e) => { if (ReferenceEquals(process, child) && e.Data is { Length: > 0 }) Error = e.Data; };
 		child.Exited += (_, _) =>
 		{
 			// A stale child ended by Start or Stop must not mark the new one as exited.
-			if (ReferenceEquals(process, child)) exited = true;
+			if (!ReferenceEquals(process, child)) return;
+			exited = true;
 			try
 			{
 				// ExitCode throws once Stop has disposed the child, hence the filtered catch.
