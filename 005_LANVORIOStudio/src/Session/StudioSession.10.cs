@@ -284,10 +284,10 @@ internal sealed partial class StudioSession : IDisposable
                     Vector2.Distance(pos, pixel) is var d && d < bestDistance + 16f)
                 {
                     var candidate = Vector2.Distance(pos, pixel);
-                    if (best == null || candidate < bestDistance + 16f)
+                    if (best == null || candidate < bestDistance)
                     {
                         best = (part, v);
-                        bestDistance = MathF.Min(bestDistance, candidate);
+                        bestDistance = candidate;
                     }
                 }
             }
