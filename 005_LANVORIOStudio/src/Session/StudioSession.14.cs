@@ -477,6 +477,11 @@ internal sealed partial class StudioSession
             // The selection is cleared because selected members may no longer exist.
             Select(null);
             RoadVersion++;
+            if (ActiveFolder is { } active && Outliner.Subtree(id).Contains(active))
+            {
+                ActiveFolder = Outliner.Folders[id].Parent;
+            }
+
             return EditOutliner(o => o.DeleteSubtree(id), Loc.T("Delete folder"));
         }
 
