@@ -23,6 +23,7 @@ internal sealed partial class StudioSession
     /// This counts tiles whose background read has been claimed but not yet stored.
     /// </summary>
     public int NavigationLoading => _navPending.Count; // tiles still decoding in the background
+    private int _navGeneration; // bumped by ResetNavigation so reads begun earlier are dropped
 
     /// <summary>The decoded navigation block, or <see langword="null"/> while its first read is still in background.</summary>
     private NavBlock? NavBlockAt(NavAgent agent, int x, int y)
@@ -31,6 +32,7 @@ internal sealed partial class StudioSession
         // a failed read.
         if (_navBlocks.TryGetValue((agent, x, y), out var cached))
             return cached;
+        var generation = Volatile.Read(ref _navGeneration);
         // TryAdd claims the key, so a block is read at most once while pending. Without an index
         // nothing is read and null is returned every time.
         if (Index is not { } index || !_navPending.TryAdd((agent, x, y), 0))
@@ -48,7 +50,12 @@ internal sealed partial class StudioSession
             }
             // The block is stored before the key leaves _navPending, so no caller can find the key
             // in neither and start a second read.
-            _navBlocks[(agent, x, y)] = block;
+            if (Volatile.Read(ref _navGeneration) == generation)
+            {
+                _navBlocks[(agent, x, y)] = block;
+                if (Volatile.Read(ref _navGeneration) != generation)
+                    _navBlocks.TryRemove((agent, x, y), out _);
+            }
             _navPending.TryRemove((agent, x, y), out _);
             // The version is bumped atomically because this runs off the render thread.
             Interlocked.Increment(ref _navVersion);
@@ -58,6 +65,7 @@ internal sealed partial class StudioSession
     /// <summary>Forgets every decoded block and the project's navigation state.</summary>
     private void ResetNavigation()
     {
+        Interlocked.Increment(ref _navGeneration);
         _navBlocks.Clear();
         _navigationKey = default;
         _navShown = [];
