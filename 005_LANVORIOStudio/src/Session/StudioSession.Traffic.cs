@@ -71,6 +71,8 @@ internal sealed partial class StudioSession
         if (SelectedLane is not { } key || Lane(key) is not { } state || index < 0 || index >= state.Outline.Length) return;
         Dictionary<string, TrafficLaneState> changes = new();
         WithTwin(changes, key, Relink(key, state with { Outline = state.Outline.SetItem(index, game) }));
+        foreach ((string other, TrafficLaneState lane) in changes.ToList())
+            if (other != key) changes[other] = Relink(other, lane);
         CommitTraffic(changes, Loc.T("Move lane point"));
     }
 
@@ -141,6 +143,8 @@ internal sealed partial class StudioSession
         if (state.Outline.Length <= 2) { Status = Loc.T("A lane keeps two points at least: delete the lane instead."); return; }
         Dictionary<string, TrafficLaneState> changes = new();
         WithTwin(changes, key, Relink(key, state with { Outline = state.Outline.RemoveAt(SelectedLanePoint) }));
+        foreach ((string other, TrafficLaneState lane) in changes.ToList())
+            if (other != key) changes[other] = Relink(other, lane);
         if (CommitTraffic(changes, Loc.T("Delete lane point")))
         {
             // state still holds the outline from before the removal, so Length - 2 is the new last
@@ -181,6 +185,8 @@ internal sealed partial class StudioSession
         // also copies speed and flags to it.
         if (bothWays) WithTwin(changes, key, next, geometryOnly: outline is not null && width is null && speed is null && flags is null);
         else changes[key] = next;
+        foreach ((string other, TrafficLaneState lane) in changes.ToList())
+            if (other != key) changes[other] = Relink(other, lane);
         return CommitTraffic(changes, Loc.T("Edit lane"));
     }
 
