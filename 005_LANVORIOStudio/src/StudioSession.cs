@@ -106,7 +106,7 @@ private SectorRender BuildSector(SectorSnapshot sector,IReadOnlyDictionary<strin
                 // A road proxy is never hidden near the camera; road proxies and terrain meshes share the last flag.
                 var proxy=p.Source.NodeType=="worldRoadProxyMeshNode";
                 if(p.InstanceOffsets.IsDefaultOrEmpty) list.Add(new RenderPlacement(p.Id,hash,t.ViewMatrix,false,false,proxy?0f:p.NearHideDistance,p.Mesh.Appearance,parent,p.MaxStreamingDistance,proxy||p.Source.NodeType=="worldTerrainMeshNode"));
-                else foreach(var offset in p.InstanceOffsets) list.Add(new RenderPlacement(p.Id,hash,p.Transform.Apply(offset).ViewMatrix,false,false,0,p.Mesh.Appearance,parent,p.MaxStreamingDistance,false));
+                else foreach(var offset in p.InstanceOffsets) list.Add(new RenderPlacement(p.Id,hash,t.Apply(offset).ViewMatrix,false,false,0,p.Mesh.Appearance,parent,p.MaxStreamingDistance,false));
             }
             // The box checks the plain mesh hash, not the bent key.
             if(p.Mesh==null || !_assets.ContainsKey(p.Mesh.Hash)) boxes.Add(Placeholder(p.Id,p.Transform,false));
