@@ -184,8 +184,10 @@ internal sealed partial class StudioSession : IDisposable
         var blockY = NavTile.Block(y);
         if (!_navBlocks.TryGetValue((agent, blockX, blockY), out var block))
         {
+            var generation = Volatile.Read(ref _navGeneration);
             block = await Task.Run(() => GameNavigation.Read(index, agent, blockX, blockY));
-            _navBlocks[(agent, blockX, blockY)] = block;
+            if (Volatile.Read(ref _navGeneration) == generation)
+                _navBlocks[(agent, blockX, blockY)] = block;
             // The new version makes UpdateNavigation check again now that this block is available.
             // The atomic increment pairs with the Volatile.Read there.
             Interlocked.Increment(ref _navVersion);
