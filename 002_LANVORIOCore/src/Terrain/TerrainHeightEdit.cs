@@ -249,7 +249,9 @@ public sealed class TerrainCellEdit
 /// <summary>A handle and hash for terrain content nodes.  <c>Hash</c> is derived from the bytes.</summary>
 public sealed record TerrainCellData(byte[] Data)
 {
-    public byte[] Data { get; init; } = Data;
+    private readonly byte[] _data = Data;
+
+    public byte[] Data { get => _data; init { _data = value; _hash = null; } }
 
     [JsonIgnore]
     public string Hash => _hash ??= Convert.ToHexString(SHA256.HashData(Data))[..16];
