@@ -66,13 +66,13 @@ public sealed class CustomDecalLibrary : ICustomDecalSource
     }
 
     /// <summary>By name.</summary>
-    public IReadOnlyList<CustomDecalInfo> List() => [.. Items().Values.OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase)];
+    public IReadOnlyList<CustomDecalInfo> List() { lock (_gate) return [.. Items().Values.OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase)]; }
 
-    public CustomDecalInfo? Get(string id) => Items().GetValueOrDefault(id);
+    public CustomDecalInfo? Get(string id) { lock (_gate) return Items().GetValueOrDefault(id); }
 
     /// <summary>A decal by id, or else by name (case ignored).</summary>
-    public CustomDecalInfo? Resolve(string idOrName) => Get(idOrName)
-        ?? Items().Values.FirstOrDefault(i => i.Name.Equals(idOrName, StringComparison.OrdinalIgnoreCase));
+    public CustomDecalInfo? Resolve(string idOrName) { lock (_gate) return Get(idOrName)
+        ?? Items().Values.FirstOrDefault(i => i.Name.Equals(idOrName, StringComparison.OrdinalIgnoreCase)); }
 
     /// <summary>The decal a material path of the custom decal root names.</summary>
     public CustomDecalInfo? ByMaterialPath(string? path) => CustomDecalPaths.IdOf(path) is { } id ? Get(id) : null;
@@ -184,6 +184,7 @@ public sealed class CustomDecalLibrary : ICustomDecalSource
     /// <summary>The decal whose material, cooked texture or preview picture has this path hash.</summary>
     private (CustomDecalInfo Info, string Path)? Owner(ulong hash)
     {
+        lock (_gate)
         foreach (var info in Items().Values)
             foreach (string path in new[] { CustomDecalPaths.Material(info.Id), CustomDecalPaths.Texture(info.Id), CustomDecalPaths.PreviewTexture(info.Id, info.Version) })
                 if (CustomMeshInfo.Fnv1a64(path) == hash) return (info, path);
