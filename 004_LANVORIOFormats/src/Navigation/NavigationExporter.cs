@@ -260,7 +260,7 @@ public static class NavigationExporter
             {
                 // A tile counts as written only if both its position and its buffer's bytes match,
                 // so a stale buffer at the right position still fails.
-                if (spot.TileX == x && spot.TileY == y
+                if (spot.TileX == x && spot.TileY == y && (uint)spot.BufferIndex < (uint)resource.TileBuffers.Count
                     && resource.TileBuffers[(int)spot.BufferIndex].Buffer.GetBytes().AsSpan().SequenceEqual(want))
                 {
                     found = true;
