@@ -146,7 +146,7 @@ public static class ElementNodes
         var controller = package.Chunks.OfType<DoorController>().FirstOrDefault();
         // The template's controller is added only when the package has none, so calling this again
         // on the same node reuses the existing controller rather than adding a second one.
-        if (controller == null && template?.Components?.OfType<DoorController>().FirstOrDefault() is { } fromTemplate)
+        if (controller == null && template?.Components?.Select(c => c.Chunk).OfType<DoorController>().FirstOrDefault() is { } fromTemplate)
         {
             controller = (DoorController)fromTemplate.DeepCopy();
             package.Chunks.Add(controller);

@@ -76,9 +76,9 @@ public static class ElevatorNodes
         var panel = templates("base\\gameplay\\devices\\elevators\\terminals\\elevator_floor_terminal_1.ent")
             ?? throw new FileNotFoundException($"Elevator \"{e.Name}\": the call panel template is missing.");
 
-        var liftTemplate = cabin.Components.OfType<LiftController>().FirstOrDefault()
+        var liftTemplate = cabin.Components.Select(c => c.Chunk).OfType<LiftController>().FirstOrDefault()
             ?? throw new InvalidDataException($"{type.Template} has no LiftController.");
-        var panelTemplate = panel.Components.OfType<ElevatorFloorTerminalController>().FirstOrDefault()
+        var panelTemplate = panel.Components.Select(c => c.Chunk).OfType<ElevatorFloorTerminalController>().FirstOrDefault()
             ?? throw new InvalidDataException("The call panel has no ElevatorFloorTerminalController.");
 
         var bounds = ElevatorLayout.Bounds(e);
