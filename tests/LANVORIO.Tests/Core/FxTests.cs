@@ -28,4 +28,14 @@ public class FxTests
         Assert.InRange(playback.ParticleCount, 4, 12);
         Assert.Equal(["spark"], sounds);
     }
+
+    [Fact]
+    public void ASoundJustBeforeTheLoopEndFiresOnEveryPass()
+    {
+        var effect = new FxEffect { Path = "hum.effect", Length = 2, Loop = (0f, 1f), Sounds = [new FxEffectSound { Event = "hum", Begin = 0.9f }] };
+        var sounds = new List<string>();
+        var playback = new FxPlayback(effect, _ => null);
+        for (int i = 0; i < 8; i++) playback.Step(0.25f, Matrix4x4.Identity, Vector3.Zero, sounds.Add);
+        Assert.Equal(["hum", "hum"], sounds);
+    }
 }

@@ -54,4 +54,12 @@ public class MeshEditTests
         // A face out of range is no seed.
         Assert.Equal(0, MeshSelection.Count(MeshSelection.Linked(cube, Faces(99))));
     }
+
+    [Fact]
+    public void TheSameEditOnTwoMeshesOfOneNameExportsToTwoPaths()
+    {
+        var first = new MeshEditDefinition("a", "crate", new MeshReference(1, @"base\a\crate.mesh")) { Ops = [new DeleteFacesOp(Faces(0, 1))] };
+        var second = first with { Source = new MeshReference(2, @"ep1\b\crate.mesh") };
+        Assert.NotEqual(MeshEdits.ExportPath(Guid.Empty, first, first.Source.Path), MeshEdits.ExportPath(Guid.Empty, second, second.Source.Path));
+    }
 }

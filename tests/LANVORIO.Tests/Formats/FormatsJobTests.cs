@@ -17,6 +17,8 @@ using NAudio.Wave;
 using SharpGLTF.Schema2;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using WolvenKit.RED4.Archive.Buffer;
+using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.Types;
 using Xunit;
 using Install = LANVORIO.Stubs.GameInstall;
@@ -162,6 +164,45 @@ public sealed class FormatsJobTests : IDisposable
         using var original = await TestGame.OpenAsync();
         var read = Assert.Single(GameNavigation.Read(index, agent, x, y).Tiles).Tile;
         Assert.Equal(Assert.Single(GameNavigation.Read(original, agent, x, y).Tiles).Tile.Vertices.Select(v => v + Vector3.UnitZ), read.Vertices);
+    }
+
+    [Fact]
+    public async Task NavigationTileWithAnUnsetBufferIndexIsSkipped()
+    {
+        var (agent, x, y) = Install.NavBlock;
+        var path = GameNavigation.SectorPath(0, 0, 0);
+        using (var game = await OpenAsync())
+        {
+            using var file = game.ReadFile(path)!;
+            GameNavigation.Find(file, GameNavigation.ResourcePath(agent, x, y))!.TilesData.Insert(0, new worldNavigationTileData { BufferIndex = uint.MaxValue });
+            using var stream = new MemoryStream();
+            using (var writer = new CR2WWriter(stream, Encoding.UTF8, true)) writer.WriteFile(file);
+            await game.PackFilesAsync([new CookedFile(path, stream.ToArray())], Folder("raw"), Expansion("navunset"));
+        }
+        try
+        {
+            using var index = await OpenAsync();
+            var tile = Assert.Single(GameNavigation.Read(index, agent, x, y).Tiles);
+            var export = NavigationExporter.Build(index, new Dictionary<string, NavTileData> { [tile.Key.ToString()] = NavTileData.From(tile.Tile, "test") });
+            Assert.Equal(1, export.Tiles);
+        }
+        finally { File.Delete(Expansion("navunset")); }
+    }
+
+    [Fact]
+    public async Task TwoDoorsOfOneTemplateKeepTheirOwnSettings()
+    {
+        using var game = await OpenAsync();
+        var template = game.ReadEntityTemplate(GameArchiveIndex.ResourceHash(Install.DoorTemplate))!;
+        worldEntityNode a = new(), b = new();
+        ElementNodes.ApplyDoor(a, new DoorSettings { Opening = "HINGED", InitialState = "LOCKED" }, template);
+        ElementNodes.ApplyDoor(b, new DoorSettings { Opening = "GATE", InitialState = "OPENED" }, template);
+        RedPackage Package(worldEntityNode n) => (RedPackage)n.InstanceData.Chunk.Buffer.Data;
+        (Enums.EDoorOpeningType, Enums.EDoorStatus) Setup(worldEntityNode n) => (Package(n).Chunks.OfType<Door>().Single().DoorOpeningType,
+            ((DoorControllerPS)Package(n).Chunks.OfType<DoorController>().Single().PersistentState.Chunk).DoorProperties.InitialDoorState);
+        Assert.Equal((Enums.EDoorOpeningType.HINGED, Enums.EDoorStatus.LOCKED), Setup(a));
+        Assert.Equal((Enums.EDoorOpeningType.GATE, Enums.EDoorStatus.OPENED), Setup(b));
+        Assert.Equal(Enums.EDoorOpeningType.SLIDING_HORIZONTALLY, (Enums.EDoorOpeningType)((Door)template.Entity.Chunk).DoorOpeningType);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Text.Json;
 using Xunit;
 using static LANVORIO.Tests.Studio.StudioHarness;
 
@@ -49,5 +50,37 @@ public sealed class BridgeTests
         Assert.False(noPosition.GetProperty("ok").GetBoolean());
         Assert.Equal(objects, studio.Session.Document.Objects().Count());
         Assert.False(studio.Session.Document.CanUndo);
+    }
+
+    [Fact]
+    public async Task AFolderListingAndAMeasureTakeTheirParametersAsWritten()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        using var bridge = Bridge();
+
+        var folder = await Answer(bridge, studio.View, """{"op":"api.assets.folder","folder":"base/environment/props/"}""");
+        Assert.Contains(folder.GetProperty("files").EnumerateArray(), f => f.GetString() == @"base\environment\props\crate_a.mesh");
+
+        var space = await Answer(bridge, studio.View, """{"op":"api.measure.space","position":[0,0,1.2],"heading":10,"directions":4,"max_distance":1,"show":false}""");
+        Assert.Equal([10f, 100f, 190f, 280f], space.GetProperty("open_headings").EnumerateArray().Select(h => h.GetSingle()));
+    }
+
+    [Fact]
+    public async Task AModelWhoseTexturesShareAFileNameIsAnalyzed()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        using var bridge = Bridge();
+        var folder = Directory.CreateTempSubdirectory("lanvorio-model-").FullName;
+        try
+        {
+            foreach (var sub in new[] { "a", "b" }) File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, sub)).FullName, "diffuse.png"), []);
+            File.WriteAllText(Path.Combine(folder, "box.mtl"), "newmtl one\nmap_Kd a/diffuse.png\nnewmtl two\nmap_Kd b/diffuse.png\n");
+            File.WriteAllText(Path.Combine(folder, "box.obj"), "mtllib box.mtl\nv 0 0 0\nv 1 0 0\nv 0 1 0\nusemtl one\nf 1 2 3\nusemtl two\nf 1 3 2\n");
+
+            var analysis = await Answer(bridge, studio.View, JsonSerializer.Serialize(new { op = "api.custom.analyze", path = Path.Combine(folder, "box.obj") }));
+            Assert.True(analysis.GetProperty("ok").GetBoolean(), analysis.ToString());
+            Assert.True(analysis.GetProperty("textures").GetProperty("diffuse.png").GetBoolean());
+        }
+        finally { Directory.Delete(folder, true); }
     }
 }

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json.Nodes;
+using LANVORIO.Export;
+using LANVORIO.Studio;
 using Xunit;
 
 namespace LANVORIO.Tests.Studio;
@@ -44,6 +46,30 @@ public sealed class McpServerTests
         Assert.True((bool?)result["isError"]);
         Assert.Contains("No LANVORIO Studio", (string?)result["content"]![0]!["text"]);
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task TheDiagnosticsShowABridgeReplyThatIsNotJsonAsTheReason()
+    {
+        var pipe = "lanvorio-test-" + Guid.NewGuid().ToString("N");
+        await using var studio = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        var served = Task.Run(async () =>
+        {
+            await studio.WaitForConnectionAsync();
+            using var reader = new StreamReader(studio, leaveOpen: true);
+            using var writer = new StreamWriter(studio, leaveOpen: true) { AutoFlush = true };
+            await reader.ReadLineAsync();
+            await writer.WriteLineAsync("busy");
+        });
+        var bridge = new BridgeActivity();
+        bridge.SetState(BridgeActivity.BridgeState.Listening, pipe);
+
+        var checks = await McpDiagnostics.RunAsync(new McpDiagnostics.Context(bridge, true, pipe, false, "",
+            new McpServerFiles(null, Path.Combine(Path.GetTempPath(), pipe + ".exe"), false, false, null, 0), []), default);
+
+        await served.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((McpDiagnostics.Level.Error, true), (checks[0].Level, checks[0].Detail.EndsWith("busy")));
     }
 
     /// <summary>Handshake, tools/list and tools/call studio_status; the tool names and the call's result.</summary>

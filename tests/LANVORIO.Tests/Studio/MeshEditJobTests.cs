@@ -113,4 +113,18 @@ public sealed class MeshEditJobTests
         studio.Frames();
         return id;
     }
+
+    /// <summary>In vertex mode a click beside a corner of the crate's front picks that corner.</summary>
+    [Fact]
+    public async Task AClickInVertexModePicksTheNearestCornerOfTheFace()
+    {
+        using var studio = await StudioHarness.StartAsync();
+        var s = studio.Session;
+        await EditCrate(studio);
+        s.MeshSelectMode = MeshSelectMode.Vertex;
+        s.MeshEditClick(studio.PixelOf(Front + new Vector3(-0.45f, 0, -0.45f)), studio.View.ViewportPixels, additive: false, subtract: false);
+        var picked = Assert.Single(s.MeshSelectedVertices);
+        var corner = s.MeshEditResult!.Parts[picked.Part].Positions[Assert.Single(picked.Indices)];
+        Assert.Equal((-0.5f, 0f), (MathF.Round(corner.X, 2), MathF.Round(corner.Y, 2)));
+    }
 }

@@ -128,4 +128,21 @@ public sealed class TrafficJobTests
         Assert.Empty(s.Lane(game)!.Out);
         Assert.Empty(s.Lane(gameTwin)!.In);
     }
+
+    [Fact]
+    public async Task MovingAPointOfATwoWayLaneKeepsItsTwinsExitAtItsEnd()
+    {
+        using var studio = await TrafficAsync();
+        var s = studio.Session;
+        var other = Draw(studio, Ground(5, 20), Ground(0, 10));
+        s.TrafficDraw = s.TrafficDraw with { BothWays = true };
+        var key = Draw(studio, Ground(10, 30), Ground(30, 34), Ground(50, 30));
+        var twin = s.TwinOf(key)!;
+        Assert.True(s.LinkLanes(twin, other), s.Status);
+
+        s.SelectLane(key);
+        s.SetLanePoint(1, Ground(30, 44));
+
+        Assert.Equal(s.Lane(twin)!.Length, Assert.Single(s.Lane(twin)!.Out).ExitPosition, 0.01f);
+    }
 }
