@@ -1,5 +1,0 @@
-namespace LANVORIO.Formats;
-
-public sealed partial class GameArchiveIndex : IDisposable
-{
-}
