@@ -1,18 +1,14 @@
+using LANVORIO.Core;
+using LANVORIO.Formats.CustomMeshes;
+using System.Collections.Generic;
+using System.Numerics;
+using WolvenKit.RED4.CR2W.Archive;
+using WolvenKit.RED4.Types;
+
 namespace LANVORIO.Formats.Terrain;
 
 /// <summary>
-/// A node beyond the collision nodes to remove from a sector.
+/// Immutable result of a terrain export; record equality compares the four references, so lists
+/// with equal content but different instances differ.
 /// </summary>
-public sealed record ExtraNodeDeletion(string SectorPath, int ExpectedNodes, int Placement, string NodeType);
-
-/// <summary>
-/// Counts of an export's results plus free-text notes.
-/// </summary>
-public sealed record TerrainExportSummary(
-    int Cells, int Collisions, int CellsWithoutCollision, int SculptedCells, int PaintedCells, int CutCells, string[] Notes)
-{
-    public int Proxies { get; init; }
-    public int PlantNodes { get; init; }
-    public int PlantsMoved { get; init; }
-    public int PlantsRemoved { get; init; }
-}
+public sealed record TerrainExport(IReadOnlyList<CookedFile> Files, IReadOnlyList<PreparedNode> Nodes, IReadOnlyList<ExtraNodeDeletion> Deletions, TerrainExportSummary Summary);
