@@ -1126,25 +1126,25 @@ internal sealed class AiPresence
         }
         var settled = alpha * Ease((t - sweep) / 0.3);
 
-        // The vertical and horizontal legs, drawn dashed so they read as a
+        // The horizontal and vertical legs, drawn dashed so they read as a
         // ruler rather than as two more measured sides.
         if (v.Legs && pts.Length == 2)
         {
             // The corner has the end's X and Y at the start's height: the first dashed leg is
-            // vertical, the second horizontal. `Texts[1]` labels the vertical leg and `Texts[2]`
-            // the horizontal one.
+            // horizontal, the second vertical. `Texts[1]` labels the horizontal leg and `Texts[2]`
+            // the vertical one.
             var corner = new Vector3(pts[1].X, pts[1].Y, pts[0].Z);
             Dashed(pts[0], corner, color, alpha * 0.55f, dash: 0.15f, offset: (float)t * 0.4f);
             Dashed(corner, pts[1], color, alpha * 0.55f, dash: 0.15f, offset: (float)t * 0.4f);
             if (v.Texts is { Length: > 2 })
             {
-                if (v.Texts[1] is { } dz && Project(Vector3.Lerp(pts[0], corner, 0.5f), out var lz))
+                if (v.Texts[1] is { } flat && Project(Vector3.Lerp(pts[0], corner, 0.5f), out var flatAt))
                 {
-                    Label(lz, dz, color, settled * 0.9f, lift: 6);
+                    Label(flatAt, flat, color, settled * 0.9f, lift: 6);
                 }
-                if (v.Texts[2] is { } dxy && Project(Vector3.Lerp(corner, pts[1], 0.5f), out var lxy))
+                if (v.Texts[2] is { } height && Project(Vector3.Lerp(corner, pts[1], 0.5f), out var heightAt))
                 {
-                    Label(lxy, dxy, color, settled * 0.9f, lift: 6);
+                    Label(heightAt, height, color, settled * 0.9f, lift: 6);
                 }
             }
         }
