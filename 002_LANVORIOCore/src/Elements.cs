@@ -98,7 +98,7 @@ public sealed record ElementProperties
             throw new InvalidDataException("Element color must be finite and positive.");
         // A negative temperature passes this check and means Color is displayed instead. Only the
         // upper bound of 40,000 is enforced here.
-        if (!Finite(Temperature) || Temperature > Kelvin(40_000).X * 0 + 40_000)
+        if (!Finite(Temperature) || Temperature > 40_000)
             throw new InvalidDataException("Light temperature must be at most 40,000 K.");
         if (!Finite(Intensity) || Intensity < 0 || Intensity > 1_000_000)
             throw new InvalidDataException("Light intensity must be between 0 and 1,000,000 lm.");

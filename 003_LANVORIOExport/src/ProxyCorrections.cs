@@ -152,7 +152,7 @@ public static class ProxyCorrections
             if (under == null) continue;
             // The sector fields are filled in by the caller.
             result.Add(new ProxyNode(string.Empty, 0, 0, i, chunk.GetType().Name, uk1,
-                under switch { CUInt32 value => (int)(uint)value, _ => (int)(uint)Convert.ToInt32(under) }));
+                under switch { CUInt32 value => (int)(uint)value, _ => Convert.ToInt32(under) }));
         }
         return result;
     }

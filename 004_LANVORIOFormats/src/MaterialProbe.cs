@@ -1,4 +1,3 @@
-using Reddot = WolvenKit.RED4.Types;
 using WolvenKit.RED4.Archive;
 using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.CR2W;

@@ -121,7 +121,7 @@ internal sealed partial class StudioSession : IDisposable
             var fillColour = colour with { W = fillAlpha };
             for (int t = 0; t + 1 < n; t++)
             {
-                triangles.Add(new DebugTriangle(lift * 0 + V(t), V(t, at: n), V(t + 1), fillColour));
+                triangles.Add(new DebugTriangle(V(t), V(t, at: n), V(t + 1), fillColour));
                 triangles.Add(new DebugTriangle(V(t + 1), V(t, at: n), V(t + 1, at: n), fillColour));
             }
 
