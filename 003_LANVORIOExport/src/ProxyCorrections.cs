@@ -142,8 +142,8 @@ public static class ProxyCorrections
         var result = new List<ProxyNode>();
         for (var i = 0; i < data.Count; i++)
         {
-            var uk1 = (ulong)data[i].QuestPrefabRefHash;
-            if (uk1 == 0 || !wanted.Contains(uk1)) continue;
+            var prefabHash = (ulong)data[i].QuestPrefabRefHash;
+            if (prefabHash == 0 || !wanted.Contains(prefabHash)) continue;
             var chunk = sector.Nodes[(ushort)data[i].NodeIndex].Chunk;
             // The node type is matched by its class name suffix, and the counter is read by
             // reflection because it is only known at run time.
@@ -151,7 +151,7 @@ public static class ProxyCorrections
             var under = chunk.GetType().GetProperty("NbNodesUnderProxy")?.GetValue(chunk);
             if (under == null) continue;
             // The sector fields are filled in by the caller.
-            result.Add(new ProxyNode(string.Empty, 0, 0, i, chunk.GetType().Name, uk1,
+            result.Add(new ProxyNode(string.Empty, 0, 0, i, chunk.GetType().Name, prefabHash,
                 under switch { CUInt32 value => (int)(uint)value, _ => Convert.ToInt32(under) }));
         }
         return result;

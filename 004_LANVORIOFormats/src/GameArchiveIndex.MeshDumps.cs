@@ -64,7 +64,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         {
             // The slot index is truncated to 16 bits before every range check, so an index above
             // 65535 wraps and may select a different material.
-            var index2 = (ushort)slot.Index;
+            var slotIndex = (ushort)slot.Index;
             if (slot.IsLocalInstance)
             {
                 // The buffers are tried in order: the local buffer, then the instances, then the
@@ -72,9 +72,9 @@ public sealed partial class GameArchiveIndex : IDisposable
                 // smaller index never reaches a later list. Null falls through to the type-name
                 // line below.
                 IMaterial? local =
-                    index2 < mesh.LocalMaterialBuffer.Materials.Count ? mesh.LocalMaterialBuffer.Materials[index2] :
-                    index2 < mesh.LocalMaterialInstances.Count ? mesh.LocalMaterialInstances[index2].Chunk :
-                    index2 < mesh.PreloadLocalMaterialInstances.Count ? mesh.PreloadLocalMaterialInstances[index2].Chunk :
+                    slotIndex < mesh.LocalMaterialBuffer.Materials.Count ? mesh.LocalMaterialBuffer.Materials[slotIndex] :
+                    slotIndex < mesh.LocalMaterialInstances.Count ? mesh.LocalMaterialInstances[slotIndex].Chunk :
+                    slotIndex < mesh.PreloadLocalMaterialInstances.Count ? mesh.PreloadLocalMaterialInstances[slotIndex].Chunk :
                     null;
 
                 if (local is CMaterialInstance instance)
@@ -91,7 +91,7 @@ public sealed partial class GameArchiveIndex : IDisposable
             else
             {
                 // An external index past the list prints "?" instead of a depot path.
-                yield return $"slot {slot.Name} external {(index2 < mesh.ExternalMaterials.Count ? mesh.ExternalMaterials[index2].DepotPath.GetResolvedText() : "?")}";
+                yield return $"slot {slot.Name} external {(slotIndex < mesh.ExternalMaterials.Count ? mesh.ExternalMaterials[slotIndex].DepotPath.GetResolvedText() : "?")}";
             }
         }
     }

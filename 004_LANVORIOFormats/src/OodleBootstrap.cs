@@ -37,7 +37,7 @@ public static class OodleBootstrap
             MethodInfo method = type.GetMethod("Load", BindingFlags.Public | BindingFlags.Static)
                 ?? throw new NotSupportedException(
                     "The pinned WolvenKit Oodle loader has changed.");
-            if (method.Invoke(null, new object[] { dll }) is not bool true_ || !true_)
+            if (method.Invoke(null, new object[] { dll }) is not bool loaded || !loaded)
                 throw new InvalidOperationException("Could not load the game's Oodle DLL.");
 
             // Compression is switched to Oodle only after a successful load, and LoadedPath is set

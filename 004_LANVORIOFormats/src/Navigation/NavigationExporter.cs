@@ -37,7 +37,7 @@ public static class NavigationExporter
             byte[] bytes = data.Bytes();
             NavTile made = NavTile.Read(bytes);
             NavBlockPart? holding = null;
-            int index2 = -1;
+            int dataIndex = -1;
             // When a key appears in more than one part, the last match wins.
             foreach (NavBlockPart part in existing.Parts)
             {
@@ -46,7 +46,7 @@ public static class NavigationExporter
                     if (block.Key == key)
                     {
                         holding = part;
-                        index2 = block.DataIndex;
+                        dataIndex = block.DataIndex;
                     }
                 }
             }
@@ -77,7 +77,7 @@ public static class NavigationExporter
             {
                 buffers[holding.SectorPath] = list = [];
             }
-            list.Add((key, holding.ResourcePath, index2, made, bytes, holding.Centre.Z));
+            list.Add((key, holding.ResourcePath, dataIndex, made, bytes, holding.Centre.Z));
         }
 
         var outputs = new List<CookedFile>();

@@ -286,10 +286,10 @@ internal sealed class StudioAudio : IDisposable
         int frames = samples.Length / channels;
         // For example, 44,100 frames at 44.1 kHz become 48,000 frames, read back at steps of
         // 0.91875.
-        int out_ = (int)(frames * 48000L / rate);
-        var result = new float[out_ * channels];
+        int outputFrames = (int)(frames * 48000L / rate);
+        var result = new float[outputFrames * channels];
         double step = rate / 48000d;
-        for (int i = 0; i < out_; i++)
+        for (int i = 0; i < outputFrames; i++)
         {
             double src = i * step;
             // Linear interpolation between neighbouring frames. The last frame is clamped so the

@@ -35,14 +35,14 @@ internal sealed partial class StudioSession : IDisposable
     /// cursor. A double-click finishes a line or object note.</summary>
     public void NoteClick(Vector2 pixel, Vector2 viewport, bool additive)
     {
-        bool double_ = IsNoteDoubleClick(pixel);
+        bool doubleClick = IsNoteDoubleClick(pixel);
         switch (NoteKindChoice)
         {
             case NoteKind.Ground:
                 Complete(NoteKind.Ground, [PlacementPoint(pixel, viewport)]);
                 break;
             case NoteKind.Object:
-                if (double_)
+                if (doubleClick)
                 {
                     FinishNote();
                     break;
@@ -57,7 +57,7 @@ internal sealed partial class StudioSession : IDisposable
             case NoteKind.Line:
                 // With fewer than two points, FinishNote does nothing and this click adds no point
                 // either.
-                if (double_)
+                if (doubleClick)
                 {
                     FinishNote();
                     break;
@@ -218,11 +218,11 @@ internal sealed partial class StudioSession : IDisposable
         long now = Stopwatch.GetTimestamp();
         // A click is a double-click only if it comes under 400 ms after the last recorded click
         // and under 8 pixels from it. A stamp of 0 means no click is waiting to pair.
-        bool double_ = _noteLastClick != 0 && Stopwatch.GetElapsedTime(_noteLastClick, now) < TimeSpan.FromMilliseconds(400)
+        bool doubleClick = _noteLastClick != 0 && Stopwatch.GetElapsedTime(_noteLastClick, now) < TimeSpan.FromMilliseconds(400)
             && Vector2.Distance(pixel, _noteLastPixel) < 8;
-        _noteLastClick = double_ ? 0 : now;   // a third click starts fresh, not a third point
+        _noteLastClick = doubleClick ? 0 : now;   // a third click starts fresh, not a third point
         _noteLastPixel = pixel;
-        return double_;
+        return doubleClick;
     }
 
     void Complete(NoteKind kind, Vector3[] points, string[]? ids = null)

@@ -307,7 +307,7 @@ internal sealed partial class StudioSession
 	public int ExpandInstancedOccluder(string id)
 	{
 		// Returns 0 unless the id is a live occluder node with at least one instance offset.
-		if (Document.TryGetObject(id) is not { Deleted: false, Original: { OccluderNode: true } source } object_
+		if (Document.TryGetObject(id) is not { Deleted: false, Original: { OccluderNode: true } source } placement
 			|| source.InstanceOffsets.IsDefaultOrEmpty) return 0;
 		var resource = source.Mesh?.Path ?? "";
 		var settings = source.Occluder ?? new MeshOccluder("Default", 255);
@@ -315,7 +315,7 @@ internal sealed partial class StudioSession
 		var elements = source.InstanceOffsets.Select((offset, i) => new LANVORIO.Core.AuthoredElement(LANVORIO.Core.AuthoredElement.NewId(),
 			$"{source.Name} {i + 1}",
 			ElementProperties.Preset(ElementKind.Occluder, LightKind.Omni) with { Resource = resource, OccluderType = settings.Type, AutohideScale = settings.AutohideScale },
-			object_.Transform.Apply(offset))).ToArray();
+			placement.Transform.Apply(offset))).ToArray();
 		IReadOnlyList<string> created = [];
 		if (Apply(() => created = Document.ReplaceWithElements(id, elements)))
 		{

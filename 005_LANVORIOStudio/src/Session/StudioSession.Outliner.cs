@@ -438,7 +438,7 @@ internal sealed partial class StudioSession
             // Only editable objects not already deleted, plus roads, lanes and lifts, count as
             // contents to delete.
             string[] members = ObjectsIn(id).Where(o =>
-                (Document.TryGetObject(o) is { CanEdit: true } object_ && !object_.Deleted)
+                (Document.TryGetObject(o) is { CanEdit: true } placement && !placement.Deleted)
                 || Document.Project.Changes.Roads.ContainsKey(o) || TrafficEdits.ContainsKey(o)
                 || Elevators.ContainsKey(o)).ToArray();
             HashSet<string> lanes = members.Where(TrafficEdits.ContainsKey).ToHashSet(StringComparer.Ordinal);

@@ -53,31 +53,31 @@ internal sealed partial class StudioSession : IDisposable
         // Precedence is an icon, then a decal (only in decal mode), then the nearest mesh. The
         // decals flag reaches HitTest as its lights argument.
         var iconHit = IconAt(pixel)?.Id;
-        string? object_ = iconHit ?? (decals ? DecalAt(pixel, viewport) : null) ?? HitTest(pixel, viewport, decals);
+        string? picked = iconHit ?? (decals ? DecalAt(pixel, viewport) : null) ?? HitTest(pixel, viewport, decals);
         // A decal belongs to its road: selecting it selects the whole spline.
         // Roads are handled before the ordinary and elevator placement selection.
-        if (RoadIdOf(object_) is { } road)
+        if (RoadIdOf(picked) is { } road)
         {
             SelectRoad(road, -1);
-            return object_;
+            return picked;
         }
         if (SelectedRoadId is not null) SelectRoad(null, -1);
         // Elevator handling is skipped in additive mode. A floor panel hit by ElevatorFloorAt wins
         // over the elevator that owns the picked object.
-        if (!additive && (ElevatorFloorAt(pixel, viewport) ?? (ElevatorIdOf(object_) is { } owner
-            ? (owner, ElevatorFloorOf(object_))
+        if (!additive && (ElevatorFloorAt(pixel, viewport) ?? (ElevatorIdOf(picked) is { } owner
+            ? (owner, ElevatorFloorOf(picked))
             : ((string, int)?)null)) is { } elevatorHit)
         {
             // An elevator is both an aggregate and selectable floors: picking any of its
             // pieces selects the floor under that piece (or the one bearing the clicked
             // panel), never an unrelated ordinary placement.
-            SelectElevator(elevatorHit.Item1, elevatorHit.Item2); return object_;
+            SelectElevator(elevatorHit.Item1, elevatorHit.Item2); return picked;
         }
         // Leaving an elevator clears its floor selection before an ordinary placement is selected.
         if (SelectedElevatorId is not null && !additive) SelectElevator(null);
-        if (additive) { if (object_ is not null) ToggleSelect(object_); }
-        else Select(object_);
-        return object_;
+        if (additive) { if (picked is not null) ToggleSelect(picked); }
+        else Select(picked);
+        return picked;
     }
 
     /// <summary>Whether a click sees intersecting FRONTS instead of faces: only in surface mode (textured, not wireframe) — the same mode the view drew, so hit and image agree.</summary>

@@ -315,7 +315,7 @@ internal sealed partial class StudioSession
         var next = _publishSpare;
         next.Clear();
         var isolated = _isolated;
-        var built_ = 0;
+        var redrawn = 0;
         var regrouped = 0;
         var regrouping = 0;
         if (isolated is null)
@@ -347,7 +347,7 @@ internal sealed partial class StudioSession
                     rendered.Drawn = groups.ToArray();
                     rendered.DrawnVersion = _drawableVersion;
                     rendered.Set = null;
-                    built_++;
+                    redrawn++;
                 }
 
                 // Placeholders join the set only when shown and present; their group is made once
@@ -503,9 +503,9 @@ internal sealed partial class StudioSession
         AddElevatorInstances(overlay);
         next.Add(new RenderGroupSet([new RenderGroup([.. overlay])]));
 
-        if (built_ != 0)
+        if (redrawn != 0)
         {
-            FrameProfile.Record("pub.n.redrawn", built_);
+            FrameProfile.Record("pub.n.redrawn", redrawn);
         }
         if (regrouped != 0)
         {

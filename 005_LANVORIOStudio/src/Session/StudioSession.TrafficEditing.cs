@@ -194,9 +194,9 @@ internal sealed partial class StudioSession : IDisposable
         if (SelectedLaneState is not { } lane || _renderer.RenderedWorldCamera is not { } camera) return -1;
         int best = -1; float bestDistance = 12f;
         for (int i = 0; i < lane.Outline.Length; i++)
-            if (Project(lane.Outline[i], camera, viewport) is { } pixel_)
-                if (Vector2.Distance(pixel_, pixel) < bestDistance)
-                { best = i; bestDistance = Vector2.Distance(pixel_, pixel); }
+            if (Project(lane.Outline[i], camera, viewport) is { } projected)
+                if (Vector2.Distance(projected, pixel) < bestDistance)
+                { best = i; bestDistance = Vector2.Distance(projected, pixel); }
         return best;
     }
 
