@@ -5,7 +5,7 @@ namespace LANVORIO.Formats;
 using LANVORIO.Core;
 
 /// <summary>One foliage placement: its sector, its transform, its foliage node, its stances,
-/// and the buckets (batch, index) that hold its instances.</summary>
+/// and the buckets (first stance, count) that hold its instances.</summary>
 public sealed record FoliagePlacement(
     string SectorPath,
     int ExpectedNodes,
@@ -13,5 +13,5 @@ public sealed record FoliagePlacement(
     PlacementTransform Transform,
     worldFoliageNode Node,
     FoliageStance[] Stances,
-    (int Batch, int Index)[] Buckets,
+    (int Index, int Count)[] Buckets,
     ulong Resource);

@@ -617,10 +617,10 @@ public static class TerrainExporter
 
             // Gone instances are dropped where the buckets cover the stances in order;
             // otherwise they stay in place, shrunk to nothing, and the buckets are kept.
-            bool contiguous = foliage.Buckets.Length > 0 && foliage.Buckets[0].Item1 == 0
+            bool contiguous = foliage.Buckets.Length > 0 && foliage.Buckets[0].Index == 0
                 && foliage.Buckets.Zip(foliage.Buckets.Skip(1))
-                    .All(p => p.First.Item1 + p.First.Item2 == p.Second.Item1)
-                && foliage.Buckets[^1].Item1 + foliage.Buckets[^1].Item2 == followed.Length;
+                    .All(p => p.First.Index + p.First.Count == p.Second.Index)
+                && foliage.Buckets[^1].Index + foliage.Buckets[^1].Count == followed.Length;
             // Bucket starts count from the node's first stance; a bucket left empty is dropped.
             int first = stances.Count, keyCount = keys.Count;
             if (contiguous)
@@ -629,7 +629,7 @@ public static class TerrainExporter
                     // Bucket starts are relative to this node's first stance, matching
                     // StancesBegin below.
                     int from = stances.Count - first;
-                    for (int i = bucket.Item1; i < bucket.Item1 + bucket.Item2; i++)
+                    for (int i = bucket.Index; i < bucket.Index + bucket.Count; i++)
                         if (present[i]) stances.Add(followed[i]);
                     if (stances.Count - first > from) keys.Add((from, stances.Count - first - from));
                 }

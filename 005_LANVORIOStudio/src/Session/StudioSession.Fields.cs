@@ -319,7 +319,7 @@ internal sealed partial class StudioSession : IDisposable
     /// <summary>
     /// Starts at -1 in all three parts.
     /// </summary>
-    private (long Revision, int X, int Z) _navChecked = (-1, -1, -1);
+    private (long Revision, int Version, int ForceVersion) _navChecked = (-1, -1, -1);
 
     // The build notes walk-through. A polyline of click points in X/Y/Z; the author either creates a
     // waypoint object at one click with a text in its inspector box, or the list is exported as a
@@ -330,7 +330,7 @@ internal sealed partial class StudioSession : IDisposable
     // Cache keyed against both EffectiveRevision and whether a placement is committed. ApplyAction bumps the
     // revision before committing it, and a hydrated object sits in the arena for a frame or two before the
     // document records it — so the revision alone pinned a stale empty answer across the whole gap.
-    private (long Revision, long Arena) _selectionCacheKey = (-1L, -1L);
+    private (long Selection, long Revision) _selectionCacheKey = (-1L, -1L);
     private IReadOnlyList<ScenePlacement> _selectionCache = System.Array.Empty<ScenePlacement>();
 
     public bool ShowSelectionBounds { get; set; } = true;
