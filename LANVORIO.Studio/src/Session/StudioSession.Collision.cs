@@ -123,12 +123,12 @@ internal sealed partial class StudioSession
                 items.Sort((a, b) => a.Rank.CompareTo(b.Rank));
                 foreach (var (_, item) in items)
                 {
-                    if (lines.Count >= MaximumOccluderLines) return (lines, fills, true);
+                    if (lines.Count >= MaximumCollisionLines) return (lines, fills, true);
                     AddCollisionActor(lines, fills, item.Transform, item.Shapes, item.CookedSector, null, item.Disabled, alpha, dim, eye, hidden);
                 }
                 foreach (var (place, mesh, frames) in roads)
                 {
-                    if (lines.Count >= MaximumOccluderLines) return (lines, fills, true);
+                    if (lines.Count >= MaximumCollisionLines) return (lines, fills, true);
                     // Worked out once per bent mesh and kept with it.
                     var shapes = RoadShapeCache.GetValue(mesh, m => new RoadShapeSet(RoadCollision.Shapes(m, frames))).Shapes;
                     AddCollisionActor(lines, fills, PlacementTransform.Identity with { Position = place }, shapes, 0, ProjectCollision, [], alpha, dim, eye, hidden);

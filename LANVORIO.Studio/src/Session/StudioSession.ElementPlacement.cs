@@ -399,7 +399,7 @@ internal sealed partial class StudioSession : IDisposable
         var lift = stamp.Properties.Kind switch
         {
             ElementKind.Light => 0.5f, ElementKind.Decal => 0.02f,
-            ElementKind.Door or ElementKind.Entity => 0f, _ => FillAlpha
+            ElementKind.Door or ElementKind.Entity => 0f, _ => ElementLift
         };
         // Without a template, a door or elevator takes the visual of its resource (and a door its settings).
         if (stamp.Properties.Kind is ElementKind.Door or ElementKind.Entity && stamp.Template is null
@@ -416,7 +416,7 @@ internal sealed partial class StudioSession : IDisposable
                     ? DecalRotation(face, LANVORIO.Core.Coordinates.ViewToGame(Camera.Forward))
                     : Quaternion.Identity,
             Scale = stamp.Scale
-                ?? (stamp.Properties.Kind == ElementKind.Decal ? new(1, 1, FillAlpha) : Vector3.One)
+                ?? (stamp.Properties.Kind == ElementKind.Decal ? new(1, 1, DecalDepth) : Vector3.One)
         };
         string? id = null;
         if (Apply(() => id = Document.AddElement(new(AuthoredElement.NewId(), UniqueName(stamp.Name), stamp.Properties, transform) { Template = stamp.Template })))

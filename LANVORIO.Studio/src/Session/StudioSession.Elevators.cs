@@ -263,11 +263,11 @@ internal sealed partial class StudioSession
             }
             else if (ElevatorMode)
             {
-                // Other elevators are labelled 0.5 above their top, only within MarqueeRange of
+                // Other elevators are labelled 0.5 above their top, only within ElevatorLabelRange of
                 // the eye, with floor -1.
                 var top = ElevatorLayout.Extent(e).Top;
                 var centre = ElevatorLayout.World(e, new Vector3(0, 0, top + 0.5f));
-                if (Vector3.Distance(centre, eye) >= MarqueeRange)
+                if (Vector3.Distance(centre, eye) >= ElevatorLabelRange)
                 {
                     continue;
                 }
@@ -532,10 +532,10 @@ internal sealed partial class StudioSession
                 : Loc.F("“{0}” is already there: selected.", e.Floors[nearest].Name);
             return false;
         }
-        // New floors are refused once the count reaches MaximumEffects.
-        if (e.Floors.Length >= MaximumEffects)
+        // New floors are refused once the count reaches MaximumFloors.
+        if (e.Floors.Length >= MaximumFloors)
         {
-            Status = Loc.F("An elevator serves {0} floors at most.", MaximumEffects);
+            Status = Loc.F("An elevator serves {0} floors at most.", MaximumFloors);
             return false;
         }
         var floors = e.Floors.Add(new ElevatorFloor(height,

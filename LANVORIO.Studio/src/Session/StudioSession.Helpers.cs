@@ -128,9 +128,9 @@ internal sealed partial class StudioSession : IDisposable
         var sample = transform.Position;
         if (GameBounds(item) is { } source)
         {
-            // Objects wider than DecalIconRange are left alone; the rest are sampled at the bottom
+            // Objects wider than MaximumFollowWidth are left alone; the rest are sampled at the bottom
             // centre of their bounds.
-            if (MathF.Max(source.Max.X - source.Min.X, source.Max.Y - source.Min.Y) > DecalIconRange)
+            if (MathF.Max(source.Max.X - source.Min.X, source.Max.Y - source.Min.Y) > MaximumFollowWidth)
                 return;
             sample = new((source.Min.X + source.Max.X) / 2, (source.Min.Y + source.Max.Y) / 2, source.Min.Z);
         }

@@ -81,7 +81,7 @@ private List<string> InteriorsInRectangle(Vector2 min, Vector2 max, CameraFrame 
             .Concat(Document.Project.Changes.Modified.Where(p => p.Value.Deleted)
                     .Select(p => p.Key))
             .ToHashSet(StringComparer.Ordinal);
-        lanes.AddRange(GameRoadPieces.Near(GameRoadPlacements(), defined, covered, RoadProfileOf, DecalIconRange));
+        lanes.AddRange(GameRoadPieces.Near(GameRoadPlacements(), defined, covered, RoadProfileOf, GameRoadReach));
         return RoadJunctions.Find(lanes);
     }
 
@@ -94,7 +94,7 @@ private List<string> InteriorsInRectangle(Vector2 min, Vector2 max, CameraFrame 
         var project = new List<RoadDefinition>();
         project.AddRange(Roads.Values.Where(r => r.Joins));
         // The set is empty here, so replaced and deleted pieces are listed too.
-        return GameRoadPieces.Near(pieces, project, new HashSet<string>(StringComparer.Ordinal), RoadProfileOf, DecalIconRange)
+        return GameRoadPieces.Near(pieces, project, new HashSet<string>(StringComparer.Ordinal), RoadProfileOf, GameRoadReach)
             .Select(r => new
             {
                 kind = r.Id,
@@ -370,8 +370,8 @@ private List<string> InteriorsInRectangle(Vector2 min, Vector2 max, CameraFrame 
     public bool HoldArea(float radius)
     {
         if (_streamer is null || Spatial is null) { Status = Loc.T("The world is not loaded yet."); return false; }
-        // A non-finite radius falls back to MarqueeRange. Any other radius is clamped.
-        radius = float.IsFinite(radius) ? Math.Clamp(radius, MinHoldRadius, MaxHoldRadius) : MarqueeRange;
+        // A non-finite radius falls back to DefaultHoldRadius. Any other radius is clamped.
+        radius = float.IsFinite(radius) ? Math.Clamp(radius, MinHoldRadius, MaxHoldRadius) : DefaultHoldRadius;
         var centre = Coordinates.ViewToGame(Camera.Eye);
         var decided = NeighborhoodPolicy.ChooseArea(Spatial, centre, radius, int.MaxValue);
         // The memory budget still caps what is held; what is left out is counted and reported

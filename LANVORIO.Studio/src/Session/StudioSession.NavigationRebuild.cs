@@ -68,11 +68,11 @@ internal sealed partial class StudioSession : IDisposable
             var low = new Vector3(float.MaxValue);
             var high = new Vector3(float.MinValue);
             // The height grid is 257 by 257 samples, 0.5 apart, spanning 128 units from the cell's
-            // minimum. Only samples whose magnitude exceeds FadedAlpha count as painted.
+            // minimum. Only samples whose magnitude exceeds PaintedHeight count as painted.
             if (edit.Height is { } heights)
                 for (var x = 0; x < 257; x++)
                 for (var y = 0; y < 257; y++)
-                    if (MathF.Abs(heights[TerrainBase.Index(y, x)]) > FadedAlpha)
+                    if (MathF.Abs(heights[TerrainBase.Index(y, x)]) > PaintedHeight)
                     {
                         Ground(minimum.X + y * 0.5f, minimum.Y + x * 0.5f, ref low, ref high);
                     }

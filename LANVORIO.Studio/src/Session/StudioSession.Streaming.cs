@@ -14,7 +14,7 @@ internal sealed partial class StudioSession : IDisposable
 {
     private static (float Range, int Sectors) Preset(ViewDistance distance) => distance switch
     {
-        ViewDistance.Near => (MaximumEffects, 2048),
+        ViewDistance.Near => (NearViewRange, 2048),
         ViewDistance.Far => (250, 2048),
         _ => (120, 2048)
     };
@@ -149,9 +149,9 @@ internal sealed partial class StudioSession : IDisposable
                 {
                     runtime = NeighborhoodPolicy.ChooseRuntime(Spatial, camera, range, sectors,
                         _streamer.Sectors.Keys.ToHashSet());
-                    // The lead is 1.5 s of travel, capped at MarqueeRange.
+                    // The lead is 1.5 s of travel, capped at LookAheadRange.
                     var lead = _velocity * 1.5f;
-                    if (lead.Length() > MarqueeRange) { lead = Vector3.Normalize(lead) * MarqueeRange; }
+                    if (lead.Length() > LookAheadRange) { lead = Vector3.Normalize(lead) * LookAheadRange; }
                     // Look-ahead runs only above 4 units/s and while under the cap.
                     // Current-position picks come first and duplicates are dropped, so the trim to
                     // the cap cuts look-ahead sectors.
@@ -312,8 +312,8 @@ internal sealed partial class StudioSession : IDisposable
         {
             var dt = (float)(now - _velocityTime);
             var moved = position - _velocityPosition;
-            // The velocity is reset on a jump longer than DoorTextureRange or on a gap over 0.5 s.
-            if (moved.Length() > DoorTextureRange || dt > .5f) { _velocity = Vector3.Zero; }
+            // The velocity is reset on a jump longer than JumpDistance or on a gap over 0.5 s.
+            if (moved.Length() > JumpDistance || dt > .5f) { _velocity = Vector3.Zero; }
             else { _velocity = Vector3.Lerp(_velocity, moved / dt, 1 - MathF.Exp(-dt / .3f)); }
         }
         _velocityPosition = position;

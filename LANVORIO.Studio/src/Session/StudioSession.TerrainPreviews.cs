@@ -157,7 +157,7 @@ internal sealed partial class StudioSession
                 // The bounds foliage is drawn within, found the first time and
                 // kept for every rebuild, or the border would come and go with
                 // the strokes.
-                preview.Bounds = new(asset.Bounds.Min - new Vector3(0, MarqueeRange, 0),
+                preview.Bounds = new(asset.Bounds.Min - new Vector3(0, FoliageBoundsDepth, 0),
                     asset.Bounds.Max + new Vector3(0, 600, 0));
                 // The surface's points, once, at their ground positions.
                 TerrainSurfaces[hash] = new(cell, TerrainMaskHash(cell), asset.Parts.Select(p => p.Vertices.Length).ToArray(),

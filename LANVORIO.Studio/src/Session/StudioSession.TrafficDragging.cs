@@ -347,7 +347,7 @@ internal sealed partial class StudioSession : IDisposable
                         TrafficHovered is { Kind: TrafficHandle.Link } over && over.Lane == key && over.Target == link.Lane;
                     // Highlighted links draw at 0.3 alpha and the rest at 0.14.
                     var channel = OutColor; channel.W = highlighted ? 0.3f : 0.14f;
-                    Ribbon(fills, target, channel, NavigationLift);
+                    Ribbon(fills, target, channel, LaneOverlayLift);
                     Arrow(lines, LinkCurve(selected, target, link, 0.45f), highlighted ? HoverColor : OutColor,
                         HandleScale(eye, target.Outline[0]));
                 }
@@ -357,7 +357,7 @@ internal sealed partial class StudioSession : IDisposable
                     var highlighted = HighlightedLink == (pred, key) ||
                                       TrafficHovered is { Kind: TrafficHandle.Link } over && over.Lane == pred && over.Target == key;
                     var channel = InColor; channel.W = highlighted ? 0.3f : 0.14f;
-                    Ribbon(fills, source, channel, NavigationLift);
+                    Ribbon(fills, source, channel, LaneOverlayLift);
                     Arrow(lines, LinkCurve(source, selected, link, 0.45f), highlighted ? HoverColor : InColor,
                         HandleScale(eye, selected.Outline[0]));
                 }

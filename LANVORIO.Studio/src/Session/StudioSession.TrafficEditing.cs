@@ -36,7 +36,7 @@ internal sealed partial class StudioSession : IDisposable
         if (forward + backward == 0) return 0;
         laneWidth = Math.Clamp(laneWidth, 1.5f, 8f);
         var centre = TrafficGeometry.Resample(RoadSpline.Sample(road.Points, .25f), 4f)
-            .Select(p => p + new Vector3(0, 0, FadedAlpha)).ToArray();
+            .Select(p => p + new Vector3(0, 0, RoadLaneLift)).ToArray();
         // A road whose resampled centre is under 1 m long gets no lanes.
         if (TrafficGeometry.Length(centre) < 1f) return 0;
         const TrafficLaneFlags flags = TrafficLaneFlags.UnkA | TrafficLaneFlags.Driving;
@@ -223,12 +223,12 @@ internal sealed partial class StudioSession : IDisposable
                 float off = Vector2.Distance(a + ab * t, pixel);
                 var point = Vector3.Lerp(view.Outline[i], view.Outline[i + 1], t);
                 // Tolerance is the lane's projected half width, kept between 8 px and
-                // DecalIconRange. Only lanes in the built overlay can be picked, and locked lanes
+                // MaximumLanePickRadius. Only lanes in the built overlay can be picked, and locked lanes
                 // never are.
                 float radius = 8f;
                 if (Project(point + Perpendicular(view.Outline[i], view.Outline[i + 1]) * view.Width * .5f,
                         camera, viewport) is { } plate)
-                    radius = Math.Clamp(Vector2.Distance(plate, a + ab * t), 8f, DecalIconRange);
+                    radius = Math.Clamp(Vector2.Distance(plate, a + ab * t), 8f, MaximumLanePickRadius);
                 if (off > radius) continue;
                 // Screen offset is scaled by the tolerance, and distance from the eye adds 0.001
                 // per metre. A lane 100 m away gets +0.1, enough to settle near ties without
@@ -282,7 +282,7 @@ internal sealed partial class StudioSession : IDisposable
         var eye = Coordinates.ViewToGame(Camera.Eye);
         // Cell size in metres, never under 4. A ratio of 2.5 still gives 4 m cells, so moving the
         // camera within one cell reuses the built lines.
-        int cell = Math.Max(4, (int)(TrafficRange / MinHoldRadius)); // metres: the overlay rebuilds once per cell the camera moves
+        int cell = Math.Max(4, (int)(TrafficRange / TrafficCellsPerRange)); // metres: the overlay rebuilds once per cell the camera moves
         var hidden = HiddenIds;
         // While a drag is running, the version slot keeps its previous value, so version bumps
         // from dragging do not restart the build on every move.
@@ -346,12 +346,12 @@ internal sealed partial class StudioSession : IDisposable
         }
         if (TrafficDrawing && _drawPoints.Count > 0)
         {
-            var colour = new Vector4(1, .85f, FillAlpha, 1);
+            var colour = new Vector4(1, .85f, .25f, 1);
             for (int i = 0; i < _drawPoints.Count; i++)
             {
-                var view = Coordinates.GameToView(_drawPoints[i] + new Vector3(0, 0, FillAlpha));
+                var view = Coordinates.GameToView(_drawPoints[i] + new Vector3(0, 0, LaneLineLift));
                 D3DRenderer.AddBox(_renderer.OverlayLines, new Bounds3(view - new Vector3(.25f), view + new Vector3(.25f)), Matrix4x4.Identity, colour);
-                if (i > 0) _renderer.OverlayLines.Add(new(Coordinates.GameToView(_drawPoints[i - 1] + new Vector3(0, 0, FillAlpha)), view, colour));
+                if (i > 0) _renderer.OverlayLines.Add(new(Coordinates.GameToView(_drawPoints[i - 1] + new Vector3(0, 0, LaneLineLift)), view, colour));
             }
         }
         DrawTrafficFeedback();
@@ -361,15 +361,15 @@ internal sealed partial class StudioSession : IDisposable
             for (int i = 0; i < lane.Outline.Length; i++)
             {
                 var view = Coordinates.GameToView(lane.Outline[i] + new Vector3(0, 0, .15f));
-                float off = i == SelectedLanePoint ? .35f : FillAlpha;
+                float off = i == SelectedLanePoint ? .35f : LanePointHalfSize;
                 D3DRenderer.AddBox(_renderer.OverlayLines, new Bounds3(view - new Vector3(off), view + new Vector3(off)),
-                    Matrix4x4.Identity, i == SelectedLanePoint ? new Vector4(1, .9f, FillAlpha, 1) : new Vector4(1, 1, 1, 1));
+                    Matrix4x4.Identity, i == SelectedLanePoint ? new Vector4(1, .9f, .25f, 1) : new Vector4(1, 1, 1, 1));
                 if (i > 0) _renderer.OverlayLines.Add(new(Coordinates.GameToView(lane.Outline[i - 1] + new Vector3(0, 0, .15f)), view, dot));
             }
         }
         if (_lanePreview is { } preview)
             for (int i = 1; i < preview.Outline.Length; i++)
-                _renderer.OverlayLines.Add(new(Coordinates.GameToView(preview.Outline[i - 1] + new Vector3(0, 0, FillAlpha)), Coordinates.GameToView(preview.Outline[i] + new Vector3(0, 0, FillAlpha)), new Vector4(1, .6f, .15f, 1)));
+                _renderer.OverlayLines.Add(new(Coordinates.GameToView(preview.Outline[i - 1] + new Vector3(0, 0, LaneLineLift)), Coordinates.GameToView(preview.Outline[i] + new Vector3(0, 0, LaneLineLift)), new Vector4(1, .6f, .15f, 1)));
     }
 
     /// <summary>1 or −1 for the two lanes of a live twin pair (ordered by the game's lane
@@ -392,7 +392,7 @@ internal sealed partial class StudioSession : IDisposable
     /// </summary>
     public static Vector4 LaneColor(TrafficLaneFlags flags, bool deleted)
     {
-        if (deleted || (flags & TrafficLaneFlags.UnkF) != 0) return new Vector4(.95f, .22f, FillAlpha, 1);
+        if (deleted || (flags & TrafficLaneFlags.UnkF) != 0) return new Vector4(.95f, .22f, .25f, 1);
         if ((flags & TrafficLaneFlags.UnkH) != 0) return new Vector4(.92f, .92f, .96f, 1);
         if ((flags & TrafficLaneFlags.Ped) != 0) return new Vector4(.15f, .85f, .78f, 1);
         if ((flags & TrafficLaneFlags.Driving) != 0)
@@ -401,7 +401,7 @@ internal sealed partial class StudioSession : IDisposable
                 : new Vector4(.97f, .82f, .15f, 1);
         if ((flags & TrafficLaneFlags.Rail) != 0)
             return (flags & TrafficLaneFlags.Restricted) == 0
-                ? new Vector4(ProjectFillAlpha, .58f, 1f, 1)
+                ? new Vector4(.2f, .58f, 1f, 1)
                 : new Vector4(.55f, .45f, 1f, 1);
         if ((flags & TrafficLaneFlags.UnkB) != 0) return new Vector4(.8f, .35f, .95f, 1);
         return new Vector4(.6f, .62f, .68f, 1);

@@ -169,7 +169,7 @@ internal sealed partial class StudioSession : IDisposable
                     // A point of -1 or out of range enlarges no knob.
                     float knobSize = p == point ? 0.45f : 0.30f;
                     var knobColour = p == point ? new Vector4(1.0f, 0.9f, 0.2f, 1.0f) : new Vector4(1, 1, 1, 1);
-                    var knob = outline[p] + new Vector3(0, 0, NavigationLift);
+                    var knob = outline[p] + new Vector3(0, 0, LaneOverlayLift);
                     var k0 = Up(knob + new Vector3(-knobSize, -knobSize, 0));
                     var k1 = Up(knob + new Vector3(knobSize, -knobSize, 0));
                     var k2 = Up(knob + new Vector3(knobSize, knobSize, 0));
@@ -509,10 +509,10 @@ internal sealed partial class StudioSession : IDisposable
         // average height of the outline.
         float height = hovered.Point >= 0 && hovered.Point < lane.Outline.Length ? lane.Outline[hovered.Point].Z : lane.Outline.Average(point => point.Z);
         var eye = Coordinates.ViewToGame(Camera.Eye);
-        // The drag plane reaches at least DoorTextureRange, or four times the flat distance from
+        // The drag plane reaches at least MinimumDragReach, or four times the flat distance from
         // the eye to the grabbed point. With the eye 50 away, that is 200. A whole-lane grab has
         // Point -1 and clamps to the first point.
-        float reach = Math.Max(DoorTextureRange, 4 * Vector2.Distance(new Vector2(eye.X, eye.Y), new Vector2(lane.Outline[Math.Clamp(hovered.Point, 0, lane.Outline.Length - 1)].X, lane.Outline[Math.Clamp(hovered.Point, 0, lane.Outline.Length - 1)].Y)));
+        float reach = Math.Max(MinimumDragReach, 4 * Vector2.Distance(new Vector2(eye.X, eye.Y), new Vector2(lane.Outline[Math.Clamp(hovered.Point, 0, lane.Outline.Length - 1)].X, lane.Outline[Math.Clamp(hovered.Point, 0, lane.Outline.Length - 1)].Y)));
         // If the ray gives no plane point, the drag anchors on the grabbed point itself.
         var ground = PlanePoint(pixel, viewport, height, reach) ?? lane.Outline[Math.Clamp(hovered.Point, 0, lane.Outline.Length - 1)];
         _drag = new TrafficDrag

@@ -292,10 +292,10 @@ internal sealed partial class StudioSession : IDisposable
         if (direction.LengthSquared() < 1e-8f) { return; }
         Vector3 d = new Vector3(Vector2.Normalize(direction), 0f) * r * 0.7f;
         Vector3 side = new Vector3(-d.Y, d.X, 0f) * 0.6f;
-        Vector3 tail = end ? d : d * FillAlpha, tip = end ? -d * FillAlpha : -d;
-        lines.Add(new DebugLine(Coordinates.GameToView(at + tip + new Vector3(0f, 0f, HoverAlpha)), Coordinates.GameToView(at + tail + new Vector3(0f, 0f, HoverAlpha)), HoverColor));
-        lines.Add(new DebugLine(Coordinates.GameToView(at + tail + new Vector3(0f, 0f, HoverAlpha)), Coordinates.GameToView(at + tail - d * 0.5f + side + new Vector3(0f, 0f, HoverAlpha)), HoverColor));
-        lines.Add(new DebugLine(Coordinates.GameToView(at + tail + new Vector3(0f, 0f, HoverAlpha)), Coordinates.GameToView(at + tail - d * 0.5f - side + new Vector3(0f, 0f, HoverAlpha)), HoverColor));
+        Vector3 tail = end ? d : d * ArrowShaftShare, tip = end ? -d * ArrowShaftShare : -d;
+        lines.Add(new DebugLine(Coordinates.GameToView(at + tip + new Vector3(0f, 0f, HoverArrowLift)), Coordinates.GameToView(at + tail + new Vector3(0f, 0f, HoverArrowLift)), HoverColor));
+        lines.Add(new DebugLine(Coordinates.GameToView(at + tail + new Vector3(0f, 0f, HoverArrowLift)), Coordinates.GameToView(at + tail - d * 0.5f + side + new Vector3(0f, 0f, HoverArrowLift)), HoverColor));
+        lines.Add(new DebugLine(Coordinates.GameToView(at + tail + new Vector3(0f, 0f, HoverArrowLift)), Coordinates.GameToView(at + tail - d * 0.5f - side + new Vector3(0f, 0f, HoverArrowLift)), HoverColor));
     }
     private static void Ring(List<DebugLine> lines, Vector3 at, float r, Vector4 color)
     {
@@ -325,7 +325,7 @@ internal sealed partial class StudioSession : IDisposable
         Vector3 stroke = new Vector3(outward, 0f) * size * 0.5f;
         for (int i = 0; i < 2; i++)
         {
-            Vector3 u = new Vector3(0f, 0f, 0.3f + i * FadedAlpha);
+            Vector3 u = new Vector3(0f, 0f, 0.3f + i * StackedLineStep);
             lines.Add(new DebugLine(Coordinates.GameToView(tip + stroke * i + side + u), Coordinates.GameToView(tip + stroke * i - side + u), BadColor));
         }
     }
@@ -384,10 +384,10 @@ internal sealed partial class StudioSession : IDisposable
     private static readonly Bounds3 UnitBox = new(new Vector3(-1f), new Vector3(1f));
     private static readonly Vector4 RoadGentle = new(0.3f, 0.88f, 1f, 1f);
     private static readonly Vector4 RoadSteep = new(1f, 0.72f, 0.25f, 1f);
-    private static readonly Vector4 RoadTooSteep = new(1f, 0.36f, HoverAlpha, 1f);
+    private static readonly Vector4 RoadTooSteep = new(1f, 0.36f, 0.35f, 1f);
     private static readonly Vector4 RoadEdge = new(1f, 1f, 1f, 0.42f);
     private static readonly Vector4 RoadJoint = new(1f, 1f, 1f, 0.75f);
-    private static readonly Vector4 OutColor = new(FillAlpha, 0.95f, 1f, 1f);
+    private static readonly Vector4 OutColor = new(0.25f, 0.95f, 1f, 1f);
     private static readonly Vector4 InColor = new(1f, 0.3f, 0.85f, 1f);
     private static readonly Vector4 HoverColor = new(1f, 1f, 1f, 1f);
     private static readonly Vector4 BadColor = new(1f, 0.3f, 0.25f, 1f);
