@@ -64,15 +64,15 @@ internal sealed partial class Automation : IDisposable
                     new Vector2(Float(c, "image_width", v.ViewportPixels.X), Float(c, "image_height", v.ViewportPixels.Y)));
                 if (hit is { } shown && Show(c))
                 {
-                    var label = s.Document.TryGetObject(shown.Item1)?.Name;
+                    var label = s.Document.TryGetObject(shown.Id)?.Name;
                     // A missing or empty object name falls back to the label "here"; the reticle
                     // stays up for 5.0 seconds.
-                    v.Ai.Reticle(shown.Item2, label != null && label.Length > 0 ? label : "here", 5.0);
+                    v.Ai.Reticle(shown.Point, label != null && label.Length > 0 ? label : "here", 5.0);
                 }
                 if (hit is not { } found)
                     return new { ok = true, hit = false, id = (string?)null, position = (float[]?)null, @object = (object?)null };
-                var picked = s.Document.TryGetObject(found.Item1);
-                return new { ok = true, hit = true, id = (string?)found.Item1, position = (float[]?)A(found.Item2), @object = picked != null ? Info(s, picked, false) : null };
+                var picked = s.Document.TryGetObject(found.Id);
+                return new { ok = true, hit = true, id = (string?)found.Id, position = (float[]?)A(found.Point), @object = picked != null ? Info(s, picked, false) : null };
             }
 
             case "api.raycast":
@@ -233,7 +233,7 @@ internal sealed partial class Automation : IDisposable
                 {
                     ok = true,
                     note = "Sound emitters are copied from the ones loaded around the camera; place them with add_elements kind sound and this name.",
-                    names = s.SoundTemplates().Select(t => t.Item1).ToArray(),
+                    names = s.SoundTemplates().Select(t => t.Text).ToArray(),
                 };
 
             case "api.place":
@@ -442,7 +442,7 @@ internal sealed partial class Automation : IDisposable
                     && s.GroundBelow(at.Position, 2f, 60f, null) is { } below)
                 {
                     var position = at.Position;
-                    position.Z = below.Item1;
+                    position.Z = below.Z;
                     at = at with { Position = position };
                 }
                 var placed = s.PlacePrefab(prefab, at, true) ?? throw new InvalidOperationException(s.Error);
@@ -630,7 +630,7 @@ internal sealed partial class Automation : IDisposable
                 if (c.TryGetProperty("ground", out var ground) && ground.GetBoolean()
                     && s.GroundBelow(position, 2f, 60f, null) is { } below)
                 {
-                    position.Z = below.Item1;
+                    position.Z = below.Z;
                 }
                 var id = s.CreateElevator(position, type, Str(c, "appearance") ?? "",
                              c.TryGetProperty("yaw", out var yaw) ? (float?)yaw.GetSingle() : null,

@@ -240,7 +240,7 @@ internal sealed partial class Automation : IDisposable
         // are drawn. "labels": true takes named objects within 150 of the camera.
         var labelIds = c.TryGetProperty("label_ids", out var explicitLabels) ? Ids(c, "label_ids").ToList()
             : c.TryGetProperty("labels", out var wantLabels) && wantLabels.GetBoolean()
-                ? s.QueryRegion(new StudioSession.RegionQuery(LANVORIO.Core.Coordinates.ViewToGame(s.Camera.Eye), 150, null, null, null, [], true, true, false, false), 4000).Item2
+                ? s.QueryRegion(new StudioSession.RegionQuery(LANVORIO.Core.Coordinates.ViewToGame(s.Camera.Eye), 150, null, null, null, [], true, true, false, false), 4000).Found
                     .Where(o => !string.IsNullOrEmpty(o.Name)).Select(o => o.Id).ToList()
                 : new List<string>();
         var frame = v.Renderer.RenderedWorldCamera;
@@ -328,13 +328,13 @@ internal sealed partial class Automation : IDisposable
         for (int step = 0; step < 16; step++)
         {
             if (s.RaycastGame(origin, direction, 2000, skipped, s.PickFronts) is not { } hit) return null;
-            var original = s.Document.TryGetObject(hit.Item2)?.Original;
+            var original = s.Document.TryGetObject(hit.Object)?.Original;
             var placement = original is { NearHideDistance: > 0 } ? original : null;
             // A hit is kept only when the object has no near-hide distance or the hit lies beyond
             // it. Otherwise that object is skipped and the ray is cast again.
-            if (placement is null || hit.Item1 > placement.NearHideDistance)
-                return (hit.Item2, origin + Vector3.Normalize(direction) * hit.Item1);
-            skipped.Add(hit.Item2);
+            if (placement is null || hit.Metres > placement.NearHideDistance)
+                return (hit.Object, origin + Vector3.Normalize(direction) * hit.Metres);
+            skipped.Add(hit.Object);
         }
         return null;
     }

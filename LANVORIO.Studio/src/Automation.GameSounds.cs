@@ -93,7 +93,7 @@ internal sealed partial class Automation
                     if (!named.Playable) throw new InvalidOperationException(
                         $"{named.Name} plays no recording (it only stops or sets something).");
                     // One at a time: the same sound again ends the one sounding before playing it.
-                    if (_window.GameAudioState().Item1 == named.Name)
+                    if (_window.GameAudioState().Now == named.Name)
                         await _window.ListenGameEventAsync(null, false, 1f);
                     // A missing or non-numeric volume plays at 1. Otherwise it is clamped to 0..1.
                     var volume = c.TryGetProperty("volume", out var v) && v.ValueKind == JsonValueKind.Number
@@ -114,17 +114,17 @@ internal sealed partial class Automation
                     var eye = Coordinates.ViewToGame(s.Camera.Eye);
                     var emitters = s.SoundEmitters(eye, range);
                     // Only the nearest 200 emitters are returned.
-                    var heard = emitters.OrderBy(e => Vector3.Distance(eye, e.Item3)).Take(200);
+                    var heard = emitters.OrderBy(e => Vector3.Distance(eye, e.At)).Take(200);
                     return new
                     {
                         ready = true, emitters = heard.Select(e => new
                         {
-                            name = e.Item1,
-                            sound = e.Item2,
-                            known = sounds.Events.Any(ev => ev.Name == e.Item2),
-                            at = new[] { e.Item3.X, e.Item3.Y, e.Item3.Z },
-                            distance = Vector3.Distance(eye, e.Item3),
-                            radius = e.Item4,
+                            name = e.Id,
+                            sound = e.Event,
+                            known = sounds.Events.Any(ev => ev.Name == e.Event),
+                            at = new[] { e.At.X, e.At.Y, e.At.Z },
+                            distance = Vector3.Distance(eye, e.At),
+                            radius = e.Range,
                         }).ToArray(),
                     };
                 }

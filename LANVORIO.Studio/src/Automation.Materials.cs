@@ -416,12 +416,12 @@ sealed partial class Automation : IDisposable
                     reason = wearable ? null : whyNot,
                     slots = s.SlotsOf(id).Select(x => new
                     {
-                        slot = x.Item1.Name,
-                        material = x.Item1.Material,
-                        local = x.Item1.Local,
-                        parts = x.Item1.Parts,
-                        project_material = x.Item2?.Id,
-                        name = x.Item2?.Name,
+                        slot = x.Slot.Name,
+                        material = x.Slot.Material,
+                        local = x.Slot.Local,
+                        parts = x.Slot.Parts,
+                        project_material = x.Assigned?.Id,
+                        name = x.Assigned?.Name,
                     }).ToArray(),
                 });
             }

@@ -135,8 +135,8 @@ sealed partial class Automation : IDisposable
                     tile = new[] { tx, ty },
                     tiles = tiles.Select(t => new
                     {
-                        current = TileJson(t.Item1, t.Item2, t.Item4),
-                        baseline = t.Item3 == null ? null : TileJson(t.Item1, t.Item3, false)
+                        current = TileJson(t.Key, t.Current, t.Project),
+                        baseline = t.Vanilla == null ? null : TileJson(t.Key, t.Vanilla, false)
                     }).ToArray()
                 };
             }
@@ -187,10 +187,10 @@ sealed partial class Automation : IDisposable
                 {
                     ok = true,
                     hit = true,
-                    position = A(hit.Item3),
-                    area = hit.Item2.ToString().ToLowerInvariant(),
-                    tile = new[] { hit.Item1.X, hit.Item1.Y },
-                    flagged = hit.Item4
+                    position = A(hit.point),
+                    area = hit.area.ToString().ToLowerInvariant(),
+                    tile = new[] { hit.tile.X, hit.tile.Y },
+                    flagged = hit.changed
                 };
             }
             default: throw new ArgumentException("Unknown navigation operation: " + op);

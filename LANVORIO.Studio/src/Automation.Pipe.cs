@@ -564,7 +564,7 @@ sealed partial class Automation : IDisposable
                 var floorBelow = s.GameBounds(obj) is { } gb ? gb.Min.Z - obj.Transform.Position.Z : 0f;
                 var anchor = s.GroundBelow(t.Position with { Z = t.Position.Z + floorBelow }, 1.5f, exclude: exclude);
                 if (anchor is { } hit)
-                    Apply(id, t with { Position = t.Position with { Z = hit.Item1 - floorBelow } });
+                    Apply(id, t with { Position = t.Position with { Z = hit.Z - floorBelow } });
             }
         }
         // When the batch is not applied in full, count reports 0. The listed placements are read

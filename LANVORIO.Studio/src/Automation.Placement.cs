@@ -73,7 +73,7 @@ internal sealed partial class Automation : IDisposable
                     ? new Vector3(position.X, position.Y, Coordinates.ViewToGame(s.Camera.Eye).Z + 300f)
                     : position;
                 if (s.GroundBelow(from, positionJson.GetArrayLength() < 3 ? 0f : Float(item, "probe_above", 1.5f), 2000f, skip) is { } hit)
-                    position.Z = hit.Item1 - (ground == "bottom" && facts is not null ? LowestPoint(facts.Min, facts.Max, rotation, scale) : 0f);
+                    position.Z = hit.Z - (ground == "bottom" && facts is not null ? LowestPoint(facts.Min, facts.Max, rotation, scale) : 0f);
                 else
                     warnings.Add($"{Path.GetFileName(asset)} at ({position.X:0.#}, {position.Y:0.#}): no loaded surface below, kept z = {position.Z:0.##}.");
             }

@@ -81,7 +81,7 @@ internal sealed partial class Automation : IDisposable
                 {
                     ok = true,
                     name = s.Document.UndoName,
-                    cells = s.TerrainSummary().Item1,
+                    cells = s.TerrainSummary().Total,
                     cursor = s.TerrainCursor is { } cu ? new[] { R(cu.X), R(cu.Y), R(cu.Z) } : null,
                     shots = shotsTaken,
                 };
@@ -179,7 +179,7 @@ internal sealed partial class Automation : IDisposable
             }
             case "api.terrain.clear":
                 s.ClearTerrain();
-                return new { ok = true, edited = s.TerrainSummary().Item1 };
+                return new { ok = true, edited = s.TerrainSummary().Total };
             default:
                 throw new ArgumentException("Unknown terrain operation: " + op);
         }

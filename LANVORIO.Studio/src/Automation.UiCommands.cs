@@ -636,7 +636,7 @@ internal sealed partial class Automation
                     decodedMB = v.Renderer.TextureBytes >> 20,
                     budgetMB = v.Renderer.TextureBudget >> 20,
                     budgetNowMB = v.Renderer.TextureBudgetNow >> 20,
-                    videoMemoryMB = v.Renderer.VideoMemory() is { } vm ? new { free = vm.Item1 >> 20, total = vm.Item2 >> 20 } : null,
+                    videoMemoryMB = v.Renderer.VideoMemory() is { } vm ? new { free = vm.Free >> 20, total = vm.Total >> 20 } : null,
                     loaded = v.Renderer.MaterialLoads,
                     drawn = v.Renderer.MaterialDraws,
                     boundsHit = v.Renderer.MaterialBindsSkipped,
@@ -931,7 +931,7 @@ internal sealed partial class Automation
                 await Task.Delay(Int(o, "wait_ms", 400));
                 StudioSession.RoadCursor cursor = s.RoadHover;
                 var insert = s.RoadInsertHover is { } ih
-                    ? new { index = ih.Item1, point = new[] { ih.Item2.X, ih.Item2.Y, ih.Item2.Z } } : null;
+                    ? new { index = ih.Segment, point = new[] { ih.At.X, ih.At.Y, ih.At.Z } } : null;
                 var hover = cursor == null ? null : new
                 {
                     point = new[] { cursor.Point.X, cursor.Point.Y, cursor.Point.Z },
@@ -945,12 +945,12 @@ internal sealed partial class Automation
                     level = cursor.Level,
                 };
                 var handles = s.RoadHandles(v.ViewportPixels)
-                    .Select(h => new { index = h.Item2, x = h.Item1.X, y = h.Item1.Y }).ToArray();
+                    .Select(h => new { index = h.Index, x = h.Position.X, y = h.Position.Y }).ToArray();
                 // Built only on request. It takes snap targets within 400 of the camera's game
                 // position, projects them, keeps those on screen (edges included) and returns the
                 // first 12.
                 var ends = o.TryGetProperty("ends", out JsonElement rhe) && rhe.GetBoolean()
-                    ? s.SnapTargetsNear(s.CameraGame().Item1, 400f)
+                    ? s.SnapTargetsNear(s.CameraGame().At, 400f)
                         .Select(t => (target: t, screen: s.ProjectToScreen(t.Point, v.ViewportPixels)))
                         .Where(e => e.screen is { } px && px.X >= 0 && px.Y >= 0
                             && px.X <= v.ViewportPixels.X && px.Y <= v.ViewportPixels.Y)
@@ -1251,9 +1251,9 @@ internal sealed partial class Automation
                     // FirstOrDefault on an empty tuple sequence yields the default tuple, whose
                     // Item2 is null. That null is what the next check catches.
                     var sound = s.SoundTemplates().FirstOrDefault();
-                    if (sound.Item2 == null) throw new InvalidOperationException("No sound emitter loaded.");
-                    template = sound.Item2.Element;
-                    easrc = sound.Item2.Source;
+                    if (sound.Source == null) throw new InvalidOperationException("No sound emitter loaded.");
+                    template = sound.Source.Element;
+                    easrc = sound.Source.Source;
                 }
                 s.ArmElement(new LANVORIO.Studio.Session.StudioSession.ElementStamp(
                     o.TryGetProperty("name", out JsonElement ean) ? ean.GetString() : eak.ToString(), template, easrc));
@@ -1308,7 +1308,7 @@ internal sealed partial class Automation
                         position = new[] { e.Transform.Position.X, e.Transform.Position.Y, e.Transform.Position.Z },
                         replaces = e.Template?.ObjectId, covers = e.Replaces.Length
                     }).ToArray(),
-                    sounds = s.SoundTemplates().Take(10).Select(t => t.Item1).ToArray(),
+                    sounds = s.SoundTemplates().Take(10).Select(t => t.Text).ToArray(),
                 };
 
             case "marquee":
@@ -1526,8 +1526,8 @@ internal sealed partial class Automation
                             v.ViewportPixels, o.TryGetProperty("selected", out JsonElement jes) && jes.GetBoolean(), 30f);
                         // The snap point comes back in view space and is reported in game
                         // coordinates.
-                        System.Numerics.Vector3? gamePoint = snap is { } hit ? Coordinates.ViewToGame(hit.Item1) : null;
-                        return new { ok = true, found = snap.HasValue, exact = snap?.Item2,
+                        System.Numerics.Vector3? gamePoint = snap is { } hit ? Coordinates.ViewToGame(hit.Point) : null;
+                        return new { ok = true, found = snap.HasValue, exact = snap?.Exact,
                             point = gamePoint is { } gp ? new[] { gp.X, gp.Y, gp.Z } : null };
                     }
                     case "snap-move":

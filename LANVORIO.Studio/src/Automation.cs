@@ -135,8 +135,8 @@ internal sealed partial class Automation : IDisposable
                 var (o, d) = RayOf(arr[k]);
                 var r = Cast(s, v, o, d, arr[k].TryGetProperty("max_distance", out var m) ? m.GetSingle() : defaultMax,
                     ignore, each, show, arr.Length <= 12, Math.Min(1.4, k * 0.035));
-                report[k] = r.Item2;
-                if (r.Item1) hit++;
+                report[k] = r.Result;
+                if (r.Hit) hit++;
             }
             return new { ok = true, rays = arr.Length, hit, results = report };
         }
@@ -147,8 +147,8 @@ internal sealed partial class Automation : IDisposable
         // One ray. Nothing under it: say so —
         // `hit: false` is an answer to a question, never a failure to give one.
         var shot = Cast(s, v, origin, direction, defaultMax, ignore, normals, show, true, 0);
-        if (!shot.Item1) return new { ok = true, hit = false };
-        var h = shot.Item3!.Value;
+        if (!shot.Hit) return new { ok = true, hit = false };
+        var h = shot.Ray!.Value;
         return new
         {
             ok = true, hit = true, distance = R(h.Distance), point = A(h.Point),

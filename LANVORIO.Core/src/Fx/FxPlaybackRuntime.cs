@@ -117,7 +117,7 @@ public sealed class FxPlayback
 
         float soundPrev = Time;
         Time += dt;
-        if (_effect.Loop is { } loop && Time >= loop.Item2)
+        if (_effect.Loop is { } loop && Time >= loop.End)
         {
             var (loopStart, loopEnd) = loop;
             // Sounds crossed on the way to the loop end fire before time wraps.

@@ -249,7 +249,7 @@ public static class NavPatcher
             if (lowestNow < minimum) minimum -= MathF.Ceiling((minimum - lowestNow) / 0.3f) * 0.3f;
             if (highestNow > maximum) maximum += MathF.Ceiling((highestNow - maximum) / 0.3f) * 0.3f;
         }
-        var links = original is null ? Array.Empty<NavLinkSource>() : NavTileBuilder.Sources(original).Item2;
+        var links = original is null ? Array.Empty<NavLinkSource>() : NavTileBuilder.Sources(original).Links;
         // The link capacity is freed by the old ground polygons' internal links. The top bit of
         // each neighbour field marks links that take two more.
         var capacity = original is null ? -1

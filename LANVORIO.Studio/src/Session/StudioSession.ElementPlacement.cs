@@ -528,7 +528,7 @@ internal sealed partial class StudioSession : IDisposable
         .Where(p => p.Element is { Kind: ElementKind.Sound } && p.CanEdit)
         .GroupBy(p => SoundName(p.Name), StringComparer.OrdinalIgnoreCase)
         .Select(g => (g.Key, g.First()))
-        .OrderBy(e => e.Item1, StringComparer.OrdinalIgnoreCase)
+        .OrderBy(e => e.Key, StringComparer.OrdinalIgnoreCase)
         .ToArray();
 
     private static string SoundName(string name)

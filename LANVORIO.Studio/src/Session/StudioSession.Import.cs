@@ -103,7 +103,7 @@ internal sealed partial class StudioSession
     {
         var flags = new List<string>();
         // Isolation is a fraction: 0.8 shows as "80 %".
-        if (s.Sound) flags.Add(Loc.F("sound ({0}, city shut out at {1:0} %)", Formats.InteriorNodes.Heard(s).Item2.Replace("revb_", ""), s.Isolation * 100f));
+        if (s.Sound) flags.Add(Loc.F("sound ({0}, city shut out at {1:0} %)", Formats.InteriorNodes.Heard(s).Reverb.Replace("revb_", ""), s.Isolation * 100f));
         if (s.Air) flags.Add(Loc.F("own air (fog {0:0.###})", s.FogDensity));
         if (s.Interior) flags.Add(Loc.T("interior"));
         // Abs because a scale can be negative after a mirror.

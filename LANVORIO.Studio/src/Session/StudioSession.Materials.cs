@@ -379,7 +379,7 @@ internal sealed partial class StudioSession
         // With no locks, the lookup into the locked set is skipped.
         var drawn = NearestDrawn(ray, frame, item => locked.Count == 0 || !locked.Contains(item.Id), false);
         if (drawn is not { } hit) return null;
-        var placed = hit.Item1;
+        var placed = hit.Placement;
         // The hit may belong to an object no longer in the document, or one with no mesh.
         if (Document.TryGetObject(placed.Id) is not { Mesh: { } mesh })
             return null;

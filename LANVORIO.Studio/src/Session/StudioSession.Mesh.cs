@@ -193,7 +193,7 @@ internal sealed partial class StudioSession
 
         // The default scale is the texel density of the first selected face's part only. A part
         // index outside the mesh gives a density of 1.
-        var firstPart = MeshSelection.Flatten(faces).Select(static f => f.Item1).FirstOrDefault();
+        var firstPart = MeshSelection.Flatten(faces).Select(static f => f.Part).FirstOrDefault();
         var density = firstPart < mesh.Parts.Count ? mesh.Parts[firstPart].TexelDensity() : 1f;
         return MeshEditDo(new UvProjectOp(faces, Vector3.Zero, u, v, scale ?? new Vector2(density), offset, channel), null);
     }

@@ -346,7 +346,7 @@ internal sealed partial class StudioSession : IDisposable
         // Everything the bake reads is gathered here, before Task.Run, so the background work uses
         // values taken at this moment.
         var roads = _roadMeshes.Values.Where(r => !r.Road.IsCable)
-            .SelectMany(r => r.Segments.Select(s => (s.Item3, RoadCollision.Shapes(s.Item2, s.Item4)))).ToArray();
+            .SelectMany(r => r.Segments.Select(s => (s.Offset, RoadCollision.Shapes(s.Mesh, s.Transforms)))).ToArray();
         var shapes = Terrain?.Shapes.ToArray() ?? [];
         var source = _source!;
         var spatial = Spatial;

@@ -84,7 +84,7 @@ internal sealed partial class StudioSession
 				// The result was built with the key captured at launch, but the cap is only known
 				// now. Storing the heading for the actual cap keeps the stored key equal to the
 				// next frame's wanted key, so a finished build does not trigger another one.
-				_occluderKey.Item9 = Heading(_occluderCapped);
+				_occluderKey.Heading = Heading(_occluderCapped);
 				// Bumping the versions tells the renderer the static data changed.
 				_renderer.SetStaticXray(1, _occluderLines, ++_xrayVersion, OccluderXray);
 				_renderer.SetStaticFill(2, _occluderFills, ++_fillVersion);

@@ -173,13 +173,13 @@ internal sealed partial class StudioSession
 			foreach (var sectorHash in Document.ResidentSectors.Keys)
 				if (_sectorBounds.TryGetValue(sectorHash, out var sb))
 				{
-					Bounds3 bounds = sb.Item1;
+					Bounds3 bounds = sb.GameBounds;
 					// GameToView can swap the sign of an axis, so the corners are re-sorted into a
 					// true min and max before the box is drawn.
 					System.Numerics.Vector3 a = bounds.Min.GameToView(), bPos = bounds.Max.GameToView();
 					D3DRenderer.AddBox(_renderer.SceneLines,
 						new Bounds3(Vector3.Min(a, bPos), Vector3.Max(a, bPos)), Matrix4x4.Identity,
-						LevelLines[Math.Min(sb.Item2, LevelLines.Length - 1)]);
+						LevelLines[Math.Min(sb.Level, LevelLines.Length - 1)]);
 				}
 		}
 	}
@@ -254,8 +254,8 @@ internal sealed partial class StudioSession
 		// Roads is compared by reference, so only a new road set, a new revision or a change in
 		// the resident sector count rebuilds the list. The fourth part is never compared.
 		var key = (Document.Revision, Document.ResidentSectors.Count, (object)Roads, 0d);
-		if (_roadSnapTargets != null && _roadSnapTargetsKey.Item1 == key.Item1 &&
-			_roadSnapTargetsKey.Item2 == key.Item2 && _roadSnapTargetsKey.Item3 == key.Item3)
+		if (_roadSnapTargets != null && _roadSnapTargetsKey.Item1 == key.Revision &&
+			_roadSnapTargetsKey.Item2 == key.Count && _roadSnapTargetsKey.Item3 == key.Item3)
 			return _roadSnapTargets;
 		var targets = new List<RoadSnapTarget>();
 		foreach (var road in Roads.Values)

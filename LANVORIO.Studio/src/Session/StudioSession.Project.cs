@@ -71,7 +71,7 @@ internal sealed partial class StudioSession : IDisposable
             // An elevator is both an aggregate and selectable floors: picking any of its
             // pieces selects the floor under that piece (or the one bearing the clicked
             // panel), never an unrelated ordinary placement.
-            SelectElevator(elevatorHit.Item1, elevatorHit.Item2); return picked;
+            SelectElevator(elevatorHit.Id, elevatorHit.Floor); return picked;
         }
         // Leaving an elevator clears its floor selection before an ordinary placement is selected.
         if (SelectedElevatorId is not null && !additive) SelectElevator(null);

@@ -256,7 +256,7 @@ internal sealed partial class StudioSession : IDisposable
         var now = Environment.TickCount64 / 1000.0;
         // A double click means the same lane, within 0.4 s and 8 px of the previous click.
         var clicked = hit != null && _lastLaneClick is { } last
-            && last.Item1 == hit && now - last.Item2 < 0.4 && Vector2.Distance(last.Item3, pixel) < 8f;
+            && last.Lane == hit && now - last.At < 0.4 && Vector2.Distance(last.Pixel, pixel) < 8f;
         // Every click is remembered; a click on no lane forgets the previous one.
         _lastLaneClick = hit == null ? null : (hit, now, pixel);
         if (!clicked || hit != SelectedLane)
@@ -394,7 +394,7 @@ internal sealed partial class StudioSession : IDisposable
             var where = arrow.Ground;
             if (arrow.Target is { } removal && Lane(removal) is { } into)
             {
-                where = Along(into.Outline.ToArray(), arrow.TargetStation).Item1;
+                where = Along(into.Outline.ToArray(), arrow.TargetStation).Tip;
                 Ribbon(fills, into, channel with { W = 0.3f }, 0.14f);
             }
             // Both ends are lifted above the road, and the arc leaves the origin along the lane's direction.

@@ -54,7 +54,7 @@ internal sealed partial class StudioSession : IDisposable
     private (ProjectOutliner Source, IReadOnlySet<string> Hidden, IReadOnlySet<string> Locked) Flags()
     {
         ProjectOutliner outliner = Outliner;
-        if (_flags is { } cached && ReferenceEquals(cached.Item1, outliner))
+        if (_flags is { } cached && ReferenceEquals(cached.Source, outliner))
         {
             return cached;
         }
