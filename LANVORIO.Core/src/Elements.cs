@@ -247,8 +247,8 @@ public sealed record AuthoredElement(
             var size = Transform.Scale;
             // The comparisons are negated so that NaN sizes fail too. Every comparison with NaN is
             // false, so "not at least 0.2" catches it.
-            if (!(size.X >= 0.2f) || !(size.Y >= 0.2f) || !(size.Z >= 0.2f) ||
-                size.X > 2000 || size.Y > 2000 || size.Z > 2000)
+            if (!(size.X >= InteriorSettings.MinSize) || !(size.Y >= InteriorSettings.MinSize) || !(size.Z >= InteriorSettings.MinSize) ||
+                size.X > InteriorSettings.MaxSize || size.Y > InteriorSettings.MaxSize || size.Z > InteriorSettings.MaxSize)
                 throw new InvalidDataException(
                     "An interior zone is a box between 0.2 and 2,000 m a side.");
         }

@@ -34,8 +34,8 @@ public sealed record SoundSettings
             throw new InvalidDataException("A custom sound needs a sound of the library.");
         if (!float.IsFinite(Volume) || Volume < 0 || Volume > 1)
             throw new InvalidDataException("Sound volume must be between 0 and 1.");
-        if (!float.IsFinite(maxDistance) || maxDistance > 1000f)
-            throw new InvalidDataException($"A custom sound is heard up to {1000f:0} m at most.");
+        if (!float.IsFinite(maxDistance) || maxDistance > Open77Audio.MaxDistance)
+            throw new InvalidDataException($"A custom sound is heard up to {Open77Audio.MaxDistance:0} m at most.");
         // A full-volume distance equal to the reach is rejected, leaving a non-zero fade range.
         if (!float.IsFinite(MinDistance) || MinDistance < 0 || MinDistance >= maxDistance)
             throw new InvalidDataException("The full-volume distance must be smaller than the reach.");

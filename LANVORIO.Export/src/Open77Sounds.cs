@@ -93,16 +93,14 @@ public static class Open77Sounds
     public static void Validate(Open77SoundSet set)
     {
         // Synced sounds are counted from the emitters, so the same file placed twice counts twice.
-        if (set.Synced > 16)
+        if (set.Synced > Open77Audio.HandlesPerResource)
         {
             throw new InvalidDataException($"{set.Synced} sounds are synced between players: Open77 plays 16 at most per resource. Untick \"Synced\" on the ambient ones (they then start near each player).");
         }
 
         foreach (var file in set.Files)
         {
-            // 16 MiB is 16 * 1024 * 1024 = 16,777,216 bytes; the long literal keeps the product in
-            // 64 bits.
-            if (file.Bytes > 16L * 1024 * 1024)
+            if (file.Bytes > Open77Audio.MaxFileBytes)
             {
                 throw new InvalidDataException($"{file.PublishedPath} is larger than Open77's 16 MiB per sound.");
             }
@@ -112,7 +110,7 @@ public static class Open77Sounds
         {
             // Only synced sounds are checked, because the server script plays them as loops with
             // this duration; non-synced ones are timed by the client script instead.
-            if (emitter.Duration is <= 0 or > 600)
+            if (emitter.Duration is <= 0 or > Open77Audio.MaxDuration)
             {
                 throw new InvalidDataException($"Sound \"{emitter.Name}\": a synced loop needs a clip of 0 to 600 seconds.");
             }
@@ -186,7 +184,7 @@ public static class Open77Sounds
     {
         var local = set.Emitters.Where(static e => !e.Settings.Synced).ToArray();
         // Server sounds take slots of their own, so this script only fills what is left.
-        var active = Math.Clamp(16 - set.Synced, 0, MaxLocalActive);
+        var active = Math.Clamp(Open77Audio.HandlesPerResource - set.Synced, 0, MaxLocalActive);
         var sb = new StringBuilder();
         sb.Append($"{Marker} from the world project \"{Escape(project)}\": its custom sounds, started near each player.\n");
         sb.Append("-- Rewritten by every export: edit the sounds in the Studio, not here.\n");
@@ -274,7 +272,7 @@ public static class Open77Sounds
         {
             // Validate refuses synced durations over 600, so this cap only matters for sets built
             // without Validate.
-            var played = (float)Math.Min(e.Duration, 600d);
+            var played = (float)Math.Min(e.Duration, Open77Audio.MaxDuration);
             sb.Append($"    {{ name = {Quote(e.Name)}, file = {Quote(e.PublishedPath)}, x = {N(e.Position.X)}, y = {N(e.Position.Y)}, z = {N(e.Position.Z)}, volume = {N(e.Settings.Volume)}, min = {N(e.Settings.MinDistance)}, max = {N(e.MaxDistance)}, duration = {N(played)} }},\n");
         }
 

@@ -603,7 +603,7 @@ internal sealed partial class Automation : IDisposable
                 {
                     ok = true,
                     floor_height = 2.5f,
-                    max_floors = 40,
+                    max_floors = ElevatorDefinition.MaxFloors,
                     types = ElevatorTypes.Offered.Select(t => new
                     {
                         key = t.Key,

@@ -94,7 +94,7 @@ private SectorRender BuildSector(SectorSnapshot sector,IReadOnlyDictionary<strin
             if(p.Source.NodeType=="worldFoliageNode") { // foliage follows edited ground, and is left out where that ground is gone
                 // The cell is recorded whether or not the foliage is moved.
                 var cell=TerrainCell.At(new(t.Position.X,t.Position.Y)); (foliageCells??=new()).Add(cell);
-                if(terrain?.Effective(cell) is not null && TerrainFollow.OnEditedGround(terrain,t.Position,2.5f,1f) is {} follow) {
+                if(terrain?.Effective(cell) is not null && TerrainFollow.OnEditedGround(terrain,t.Position,TerrainFollow.FoliageBelow,TerrainFollow.FoliageAbove) is {} follow) {
                     if(follow.Gone) continue;
                     t=t with{Position=t.Position+new Vector3(0,0,follow.Delta)}; }
             }

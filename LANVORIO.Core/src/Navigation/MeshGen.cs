@@ -26,15 +26,15 @@ public sealed class NavFloorGrid
     /// Same placement and step origin, but with no floors.
     /// </summary>
     public NavFloorGrid Like() => new(Rect, TileWest, TileSouth, TileMinimumUp, StepOffset);
-    public float CornerX(float i) => TileWest + (Rect.X0 + i) * 0.1f;
-    public float CornerY(float j) => TileSouth + (Rect.Y0 + j) * 0.1f;
-    public float CentreX(int i) => TileWest + (Rect.X0 + i + 0.5f) * 0.1f;
-    public float CentreY(int j) => TileSouth + (Rect.Y0 + j + 0.5f) * 0.1f;
-    public float Up(int step) => TileMinimumUp + (step - StepOffset) * 0.3f;
+    public float CornerX(float i) => TileWest + (Rect.X0 + i) * NavTile.CellSize;
+    public float CornerY(float j) => TileSouth + (Rect.Y0 + j) * NavTile.CellSize;
+    public float CentreX(int i) => TileWest + (Rect.X0 + i + 0.5f) * NavTile.CellSize;
+    public float CentreY(int j) => TileSouth + (Rect.Y0 + j + 0.5f) * NavTile.CellSize;
+    public float Up(int step) => TileMinimumUp + (step - StepOffset) * NavTile.CellHeight;
     /// <summary>
     /// Inverse of Up: with StepOffset 2, a height 0.6 above TileMinimumUp gives step 4.
     /// </summary>
-    public int Step(float up) => (int)MathF.Round((up - TileMinimumUp) / 0.3f) + StepOffset;
+    public int Step(float up) => (int)MathF.Round((up - TileMinimumUp) / NavTile.CellHeight) + StepOffset;
 
     public IReadOnlyList<NavFloor> At(int i, int j) => (IReadOnlyList<NavFloor>?)_cells[j * Rect.Width + i] ?? Array.Empty<NavFloor>();
     public bool Any => Array.Exists(_cells, c => c is { Count: > 0 });
@@ -97,10 +97,10 @@ public sealed class NavFloorGrid
         var maxY = MathF.Max(a.Y, MathF.Max(b.Y, c.Y));
         // The extra cell on the low side and the ceiling on the high side widen the scan so
         // centres on the triangle's edge are still tested.
-        var i0 = Math.Max(0, (int)MathF.Floor((minX - CornerX(0)) / 0.1f) - 1);
-        var i1 = Math.Min(Rect.Width - 1, (int)MathF.Ceiling((maxX - CornerX(0)) / 0.1f));
-        var j0 = Math.Max(0, (int)MathF.Floor((minY - CornerY(0)) / 0.1f) - 1);
-        var j1 = Math.Min(Rect.Height - 1, (int)MathF.Ceiling((maxY - CornerY(0)) / 0.1f));
+        var i0 = Math.Max(0, (int)MathF.Floor((minX - CornerX(0)) / NavTile.CellSize) - 1);
+        var i1 = Math.Min(Rect.Width - 1, (int)MathF.Ceiling((maxX - CornerX(0)) / NavTile.CellSize));
+        var j0 = Math.Max(0, (int)MathF.Floor((minY - CornerY(0)) / NavTile.CellSize) - 1);
+        var j1 = Math.Min(Rect.Height - 1, (int)MathF.Ceiling((maxY - CornerY(0)) / NavTile.CellSize));
         var det = (b.Y - c.Y) * (a.X - c.X) + (c.X - b.X) * (a.Y - c.Y);
         // A triangle with near-zero flat area has no usable barycentric weights, so it adds
         // nothing.
@@ -123,14 +123,14 @@ public sealed class NavFloorGrid
     public void ForEachIn(NavZone zone, Action<int, int, int, int> cell)
     {
         var (b0, b1) = zone.FlatBounds();
-        var i0 = Math.Max(0, (int)MathF.Floor((b0.X - CornerX(0)) / 0.1f) - 1);
-        var i1 = Math.Min(Rect.Width - 1, (int)MathF.Ceiling((b1.X - CornerX(0)) / 0.1f));
-        var j0 = Math.Max(0, (int)MathF.Floor((b0.Y - CornerY(0)) / 0.1f) - 1);
-        var j1 = Math.Min(Rect.Height - 1, (int)MathF.Ceiling((b1.Y - CornerY(0)) / 0.1f));
+        var i0 = Math.Max(0, (int)MathF.Floor((b0.X - CornerX(0)) / NavTile.CellSize) - 1);
+        var i1 = Math.Min(Rect.Width - 1, (int)MathF.Ceiling((b1.X - CornerX(0)) / NavTile.CellSize));
+        var j0 = Math.Max(0, (int)MathF.Floor((b0.Y - CornerY(0)) / NavTile.CellSize) - 1);
+        var j1 = Math.Min(Rect.Height - 1, (int)MathF.Ceiling((b1.Y - CornerY(0)) / NavTile.CellSize));
         // Rounds the zone inward: a floor counts only if its rounded step lies between Bottom and
         // Top, matching how Step rounds heights.
-        var low = (int)MathF.Ceiling((zone.Bottom - TileMinimumUp) / 0.3f - 0.5f) + StepOffset;
-        var high = (int)MathF.Floor((zone.Top - TileMinimumUp) / 0.3f + 0.5f) + StepOffset;
+        var low = (int)MathF.Ceiling((zone.Bottom - TileMinimumUp) / NavTile.CellHeight - 0.5f) + StepOffset;
+        var high = (int)MathF.Floor((zone.Top - TileMinimumUp) / NavTile.CellHeight + 0.5f) + StepOffset;
         for (var j = j0; j <= j1; j++)
             for (var i = i0; i <= i1; i++)
                 if (zone.ContainsFlat(CentreX(i), CentreY(j))) cell(i, j, low, high);

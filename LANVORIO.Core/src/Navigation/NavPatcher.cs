@@ -24,10 +24,10 @@ public static class NavPatcher
         var west = NavTile.Edge(tileX);
         var south = NavTile.Edge(tileY);
         return new NavRect(
-            Math.Clamp((int)MathF.Floor((low.X - west) / 0.1f) - Margin, 0, 324),
-            Math.Clamp((int)MathF.Floor((low.Y - south) / 0.1f) - Margin, 0, 324),
-            Math.Clamp((int)MathF.Ceiling((high.X - west) / 0.1f) + Margin, 0, 324),
-            Math.Clamp((int)MathF.Ceiling((high.Y - south) / 0.1f) + Margin, 0, 324));
+            Math.Clamp((int)MathF.Floor((low.X - west) / NavTile.CellSize) - Margin, 0, NavTile.Cells),
+            Math.Clamp((int)MathF.Floor((low.Y - south) / NavTile.CellSize) - Margin, 0, NavTile.Cells),
+            Math.Clamp((int)MathF.Ceiling((high.X - west) / NavTile.CellSize) + Margin, 0, NavTile.Cells),
+            Math.Clamp((int)MathF.Ceiling((high.Y - south) / NavTile.CellSize) + Margin, 0, NavTile.Cells));
     }
     private const float OnLine = 0.0002f;
     /// <summary>
@@ -52,11 +52,11 @@ public static class NavPatcher
         var lowest = MathF.Min(minimum, input.Zones.Min(z => z.Bottom)) - 6f;
         // The number of 0.3 m steps from the floor down to six metres below the lowest zone, plus
         // eight. Zones below the tile's old floor then still land on non-negative steps.
-        var count = (int)MathF.Ceiling((minimum - lowest) / 0.3f) + 8;
+        var count = (int)MathF.Ceiling((minimum - lowest) / NavTile.CellHeight) + 8;
         var soup = new Soup(input.Agent.Climb);
         var areas = rects.Select(r => (Rect: r,
-            West: west + r.X0 * 0.1f, South: south + r.Y0 * 0.1f,
-            East: west + r.X1 * 0.1f, North: south + r.Y1 * 0.1f)).ToArray();
+            West: west + r.X0 * NavTile.CellSize, South: south + r.Y0 * NavTile.CellSize,
+            East: west + r.X1 * NavTile.CellSize, North: south + r.Y1 * NavTile.CellSize)).ToArray();
         var polygons = original?.GroundCount ?? 0;
         var partitioned = false;
         var outside = new List<List<Corner>>();
@@ -134,7 +134,7 @@ public static class NavPatcher
                                 input.Agent, bottom, top);
                         }
                         var found = refreshed;
-                        var climb = (int)MathF.Floor(input.Agent.Climb / 0.3f + 1e-3f);
+                        var climb = (int)MathF.Floor(input.Agent.Climb / NavTile.CellHeight + 1e-3f);
                         grid.ForEachIn(zone, (i, j, low, high) =>
                         {
                             // Taken before the rebuild drops them
@@ -161,7 +161,7 @@ public static class NavPatcher
                         // The zone's bottom in steps from the minimum, rounded up with a
                         // five-centimetre allowance, then shifted by count onto the grid's step
                         // origin.
-                        var step = (int)MathF.Ceiling((zone.Bottom - minimum) / 0.3f - 0.05f) + count;
+                        var step = (int)MathF.Ceiling((zone.Bottom - minimum) / NavTile.CellHeight - 0.05f) + count;
                         grid.ForEachIn(zone, (i, j, low, high) => { grid.Remove(i, j, low, high); grid.Add(i, j, step, zone.Area); });
                         break;
                     }
@@ -173,7 +173,7 @@ public static class NavPatcher
                         break;
                 }
             }
-            var rise = (int)MathF.Floor(input.Agent.Climb / 0.3f + 1e-3f);
+            var rise = (int)MathF.Floor(input.Agent.Climb / NavTile.CellHeight + 1e-3f);
             var onto = rise;
             if (refreshed is not null)
             {
@@ -218,7 +218,7 @@ public static class NavPatcher
                 // ground. Inner vertices merge only at equal height.
                 var bordered = x <= 0.001f || y <= 0.001f || x >= r.Rect.Width - 0.001f || y >= r.Rect.Height - 0.001f;
                 stance[index] = bordered
-                    ? onto > rise && GoesOn(refreshed!, r.Rect, x, y, step, rise + 1) ? onto * 0.3f + 0.01f : input.Agent.Climb + 0.01f
+                    ? onto > rise && GoesOn(refreshed!, r.Rect, x, y, step, rise + 1) ? onto * NavTile.CellHeight + 0.01f : input.Agent.Climb + 0.01f
                     : 0f;
             }
             foreach (var (a, b, c, area) in mesh.Triangles)
@@ -246,8 +246,8 @@ public static class NavPatcher
             var highestNow = vertices.Max(v => v.Z);
             // The span grows only in whole 0.3 m steps. Example: a low of 0.1 under the minimum
             // lowers it by 0.3.
-            if (lowestNow < minimum) minimum -= MathF.Ceiling((minimum - lowestNow) / 0.3f) * 0.3f;
-            if (highestNow > maximum) maximum += MathF.Ceiling((highestNow - maximum) / 0.3f) * 0.3f;
+            if (lowestNow < minimum) minimum -= MathF.Ceiling((minimum - lowestNow) / NavTile.CellHeight) * NavTile.CellHeight;
+            if (highestNow > maximum) maximum += MathF.Ceiling((highestNow - maximum) / NavTile.CellHeight) * NavTile.CellHeight;
         }
         var links = original is null ? Array.Empty<NavLinkSource>() : NavTileBuilder.Sources(original).Links;
         // The link capacity is freed by the old ground polygons' internal links. The top bit of

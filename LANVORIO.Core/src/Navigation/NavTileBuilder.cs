@@ -167,11 +167,11 @@ public static class NavTileBuilder
             var max = Vector3.Max(a, Vector3.Max(b, c));
             // Height is snapped to 0.3 steps and then given in 0.1 cells; for example, min.Z 0.65
             // gives lo 2 and a cell of 6.
-            var lo = Low(min.Z / 0.3f);
-            var hi = High(max.Z / 0.3f);
+            var lo = Low(min.Z / NavTile.CellHeight);
+            var hi = High(max.Z / NavTile.CellHeight);
             items[i] = new Item(
-                i, Cell(Low(min.X * factor)), Cell(MathF.Floor(lo * 0.3f / 0.1f)), Cell(Low(min.Y * factor)),
-                Cell(High(max.X * factor)), Cell(MathF.Ceiling(hi * 0.3f / 0.1f)), Cell(High(max.Y * factor)));
+                i, Cell(Low(min.X * factor)), Cell(MathF.Floor(lo * NavTile.CellHeight / NavTile.CellSize)), Cell(Low(min.Y * factor)),
+                Cell(High(max.X * factor)), Cell(MathF.Ceiling(hi * NavTile.CellHeight / NavTile.CellSize)), Cell(High(max.Y * factor)));
         }
 
         // A binary tree over n leaves needs at most 2n - 1 nodes.

@@ -19,8 +19,8 @@ public static class NavZones
         var west = NavTile.Edge(x);
         var south = NavTile.Edge(y);
         // Tile edges are 32.4 apart, matching Edge(x + 1).
-        var east = west + 32.4f;
-        var north = south + 32.4f;
+        var east = west + NavTile.Size;
+        var north = south + NavTile.Size;
         return zones
             .Where(z => z.For(agent) && Touches(z, west, south, east, north))
             .OrderBy(z => z.Kind switch

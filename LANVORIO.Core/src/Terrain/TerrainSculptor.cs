@@ -274,7 +274,7 @@ public sealed class TerrainSculptor
     var ty = (int)Math.Floor((double)gy / CellSteps);
     // The +16384 offset moves the signed step quotient into the cell coordinate range that
     // TerrainCell uses. The local X and Y come out in 0..255 here; only Holders produces 256.
-    return (new TerrainCell(tx + 16384, ty + 16384), (int)(gx - tx * (long)CellSteps), (int)(gy - ty * (long)CellSteps));
+    return (new TerrainCell(tx + TerrainCell.Origin, ty + TerrainCell.Origin), (int)(gx - tx * (long)CellSteps), (int)(gy - ty * (long)CellSteps));
   }
 
   /// <summary>

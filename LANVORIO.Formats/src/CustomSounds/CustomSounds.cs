@@ -73,18 +73,18 @@ public static class AudioFiles
         // A WAV that is not 16-bit PCM is converted even when every other limit is met.
         if (probe.Extension == ".wav" && !probe.PcmWav)
             return "this WAV is not 16-bit PCM";
-        if (probe.Bytes > 16_777_216)
+        if (probe.Bytes > Open77Audio.MaxFileBytes)
             return $"the file is {probe.Bytes / 1_048_576.0:0.#} MiB (16 MiB at most)";
         if (probe.Channels is < 1 or > 2)
             return $"{probe.Channels} channels (mono or stereo only)";
-        if (probe.SampleRate is < 8_000 or > 96_000)
+        if (probe.SampleRate is < Open77Audio.MinSampleRate or > Open77Audio.MaxSampleRate)
             return $"{probe.SampleRate} Hz (8 to 96 kHz)";
-        if (probe.Duration > 600)
+        if (probe.Duration > Open77Audio.MaxDuration)
             return $"{probe.Duration:0} s long (10 minutes at most)";
         // The decoded size limit can refuse a clip within 10 minutes at a high rate and channel
         // count.
         return Open77Audio.PcmBytes(probe.Duration, probe.SampleRate, probe.Channels)
-                   > 33_554_432
+                   > Open77Audio.MaxPcmBytes
                ? "too long once decoded at this quality (32 MiB of sound per clip)" : null;
     }
 
@@ -108,7 +108,7 @@ public static class AudioFiles
         // A clip with no length could not be sized by the limits below, so it is refused.
         if (seconds <= 0)
             throw new InvalidDataException($"{Path.GetFileName(source)} holds no sound.");
-        if (seconds > 600)
+        if (seconds > Open77Audio.MaxDuration)
             throw new InvalidDataException(
                 $"{Path.GetFileName(source)} lasts {seconds / 60:0.#} minutes: Open77 plays clips of 10 minutes at most.");
 
@@ -122,7 +122,7 @@ public static class AudioFiles
             var bytes = Open77Audio.PcmBytes(seconds, rate, 1);
             // The 44 bytes are the WAV header, so the whole file stays within 16 MiB while the
             // decoded sound stays within 32 MiB.
-            return bytes + 44 <= 16_777_216 && bytes <= 33_554_432;
+            return bytes + 44 <= Open77Audio.MaxFileBytes && bytes <= Open77Audio.MaxPcmBytes;
         }
 
         // A mono WAV at the best rate is used when it fits.
@@ -134,7 +134,7 @@ public static class AudioFiles
         {
             // Only the decoded size limits an MP3, since compression keeps the file well under 16
             // MiB; 44.1 kHz is tried before 32 kHz.
-            if (Open77Audio.PcmBytes(seconds, rate, 1) <= 33_554_432)
+            if (Open77Audio.PcmBytes(seconds, rate, 1) <= Open77Audio.MaxPcmBytes)
             {
                 var compressed = destinationStem + ".mp3";
                 try

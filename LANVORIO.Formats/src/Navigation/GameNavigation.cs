@@ -71,8 +71,8 @@ public static class GameNavigation
     {
         // The block's centre in world units is blockX * 162 + 81; for block 3 that is 567, and 567
         // / 256 floors to sector 2.
-        var x = System.Math.Floor((blockX * 162f + 81f) / SectorSize);
-        var y = System.Math.Floor((blockY * 162f + 81f) / SectorSize);
+        var x = System.Math.Floor((blockX * NavTile.BlockSize + 81f) / SectorSize);
+        var y = System.Math.Floor((blockY * NavTile.BlockSize + 81f) / SectorSize);
         // Every z slot from -2 to 3 is tried, because the block's height does not say which one
         // carves it.
         for (var z = LowestSector; z <= HighestSector; z++)

@@ -201,7 +201,7 @@ public static class NavigationExporter
     /// Where a tile lies inside its block, for the game as well as ours: a 5x5 grid.
     /// </summary>
     public static int Place(int tileX, int tileY)
-        => (tileX - NavTile.Block(tileX) * 5) * 5 + tileY - NavTile.Block(tileY) * 5;
+        => (tileX - NavTile.Block(tileX) * NavTile.PerBlock) * NavTile.PerBlock + tileY - NavTile.Block(tileY) * NavTile.PerBlock;
 
     /// <summary>
     /// Widens the bounds over a covering's level. Those stand beside the tile, not on it, and

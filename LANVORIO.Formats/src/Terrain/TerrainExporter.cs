@@ -149,10 +149,10 @@ public static class TerrainExporter
         // Floor, not integer division, so cells below the offset still fall into the block that
         // starts at or before them. At level 2 (4 cells a side), X 16390 gives floor(6 / 4) = 1,
         // so the block starts at 16388; X 16383 gives floor(-1 / 4) = -1, so it starts at 16380.
-        return new((int)Math.Floor((cell.X - 16384) / (double)size) * size
-                + 16384,
-            (int)Math.Floor((cell.Y - 16384) / (double)size) * size
-                + 16384);
+        return new((int)Math.Floor((cell.X - TerrainCell.Origin) / (double)size) * size
+                + TerrainCell.Origin,
+            (int)Math.Floor((cell.Y - TerrainCell.Origin) / (double)size) * size
+                + TerrainCell.Origin);
     }
 
     public static string ProxyPath(int level, TerrainCell block) =>
@@ -181,7 +181,7 @@ public static class TerrainExporter
         int size = 1 << level;
         // A block holds size cells of 128 m, so its centre is half that span past its minimum
         // corner; at level 3 that is 512 m in.
-        var centre = block.Minimum + new Vector2(size * 128f / 2f);
+        var centre = block.Minimum + new Vector2(size * TerrainCell.Size / 2f);
         var cmesh = TerrainCellMesh.Read(mesh);
 
         // The surface itself: each distant piece is its own cut of the same cell, so the part
@@ -482,10 +482,10 @@ public static class TerrainExporter
                 // Holes win over paint.
                 if (sculptor.IsHole(sample + new Vector2(0.25f)))
                 {
-                    field.Material0[i] = (byte)(flags | 127);
-                    field.Material1[i] = 127;
+                    field.Material0[i] = (byte)(flags | PhysxHeightField.HoleMaterial);
+                    field.Material1[i] = PhysxHeightField.HoleMaterial;
                 }
-                else if ((field.Material0[i] & 127) != 127
+                else if ((field.Material0[i] & PhysxHeightField.HoleMaterial) != PhysxHeightField.HoleMaterial
                     && resolved is not null && previous is not null)
                 {
                     // Relative to the cell centre, at the middle of the sample's lattice square.
@@ -560,8 +560,8 @@ public static class TerrainExporter
             cells.Min(c => c.Minimum.X) - 64,
             cells.Min(c => c.Minimum.Y) - 64);
         var end = new Vector2(
-            cells.Max(c => c.Minimum.X) + 128 + 64,
-            cells.Max(c => c.Minimum.Y) + 128 + 64);
+            cells.Max(c => c.Minimum.X) + TerrainCell.Size + 64,
+            cells.Max(c => c.Minimum.Y) + TerrainCell.Size + 64);
         var found = await index.FindFoliageAsync(region, end, cancellation);
 
         // The stances of every replaced node, each node's kept together, with their buckets.
@@ -592,8 +592,8 @@ public static class TerrainExporter
                 followed[s] = stance;
                 present[s] = true;
                 // Only when the cell an instance actually stands in was sculpted differently.
-                if (TerrainFollow.OnEditedGround(sculptor, world, below: 2.5f,
-                    above: 1f) is not { } follow) continue;
+                if (TerrainFollow.OnEditedGround(sculptor, world, below: TerrainFollow.FoliageBelow,
+                    above: TerrainFollow.FoliageAbove) is not { } follow) continue;
                 if (follow.Gone)
                 {
                     present[s] = false;

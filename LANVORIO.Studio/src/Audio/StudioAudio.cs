@@ -286,9 +286,9 @@ internal sealed class StudioAudio : IDisposable
         int frames = samples.Length / channels;
         // For example, 44,100 frames at 44.1 kHz become 48,000 frames, read back at steps of
         // 0.91875.
-        int outputFrames = (int)(frames * 48000L / rate);
+        int outputFrames = (int)(frames * (long)Rate / rate);
         var result = new float[outputFrames * channels];
-        double step = rate / 48000d;
+        double step = rate / (double)Rate;
         for (int i = 0; i < outputFrames; i++)
         {
             double src = i * step;

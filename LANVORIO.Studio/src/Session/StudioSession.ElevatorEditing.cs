@@ -17,7 +17,7 @@ namespace LANVORIO.Studio.Session
             if (count < 2 || count > MaximumFloors) { Error = Loc.F("Between 2 and {0} floors.", MaximumFloors); return; }
             // The negated test also rejects NaN spacing. The total cap bounds the top stop: 10
             // floors at 60 m put it at 540 m, and at 67 m it would be 603 m and fail.
-            if (!(spacing >= 2.5f) || spacing * (count - 1) > 600f) { Error = Loc.F("Floors are at least {0:0.0} m apart (and {1:0} m in all).", 2.5f, 600f); return; }
+            if (!(spacing >= ElevatorDefinition.MinFloorGap) || spacing * (count - 1) > ElevatorDefinition.MaxHeight) { Error = Loc.F("Floors are at least {0:0.0} m apart (and {1:0} m in all).", ElevatorDefinition.MinFloorGap, ElevatorDefinition.MaxHeight); return; }
             // Existing stops keep their names and are only re-levelled. Extra stops are dropped,
             // and new ones get default names. For example, 4 floors at 3 m give heights 0, 3, 6
             // and 9.
@@ -158,8 +158,8 @@ namespace LANVORIO.Studio.Session
                 // A floor keeps 2.5 m from each neighbour, so the order never changes. With
                 // neighbours at 0 and 8 m, it moves between 2.5 and 5.5 m. The end stops are
                 // limited to ±300 m from the elevator.
-                var floorZ = i <= 0 ? -300f : e.Floors[i - 1].Height + 2.5f;
-                var ceiling = i >= e.Floors.Length - 1 ? 300f : e.Floors[i + 1].Height - 2.5f;
+                var floorZ = i <= 0 ? -300f : e.Floors[i - 1].Height + ElevatorDefinition.MinFloorGap;
+                var ceiling = i >= e.Floors.Length - 1 ? 300f : e.Floors[i + 1].Height - ElevatorDefinition.MinFloorGap;
                 var height = Math.Clamp(t.Position.Z - e.Position.Z, floorZ, ceiling);
                 _elevatorPreview = e with { Floors = e.Floors.SetItem(i, e.Floors[i] with { Height = height }) };
             }

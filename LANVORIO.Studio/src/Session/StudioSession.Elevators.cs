@@ -523,12 +523,12 @@ internal sealed partial class StudioSession
         var distance = MathF.Abs(e.Floors[nearest].Height - height);
         // A click within 2.5 m of an existing floor selects that floor instead of adding one,
         // which keeps floors at least 2.5 m apart. It returns false because nothing was added.
-        if (distance < 2.5f)
+        if (distance < ElevatorDefinition.MinFloorGap)
         {
             SelectElevatorFloor(nearest);
             Status = distance >= 0.3f
                 ? Loc.F("“{0}” is {1:0.0} m from there (floors are at least {2:0.0} m apart): selected, drag its " +
-                    "gizmo to adjust it.", e.Floors[nearest].Name, distance, 2.5f)
+                    "gizmo to adjust it.", e.Floors[nearest].Name, distance, ElevatorDefinition.MinFloorGap)
                 : Loc.F("“{0}” is already there: selected.", e.Floors[nearest].Name);
             return false;
         }
@@ -566,7 +566,7 @@ internal sealed partial class StudioSession
         var difference = e.Floors.Length >= 2
             ? above ? e.Floors[^1].Height - e.Floors[^2].Height : e.Floors[1].Height - e.Floors[0].Height
             : 4f;
-        difference = Math.Max(difference, 2.5f);
+        difference = Math.Max(difference, ElevatorDefinition.MinFloorGap);
         AddElevatorFloorAt(e.Position.Z + (above ? e.Floors[^1].Height + difference : e.Floors[0].Height - difference));
     }
 
