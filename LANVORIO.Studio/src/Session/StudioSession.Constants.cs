@@ -45,9 +45,6 @@ internal sealed partial class StudioSession
     /// <summary>Effects played at once.</summary>
     private const int MaximumEffects = 64;
 
-    /// <summary>Floors an elevator serves at most.</summary>
-    private const int MaximumFloors = 64;
-
     /// <summary>Metres: the Near view range.</summary>
     private const int NearViewRange = 64;
 

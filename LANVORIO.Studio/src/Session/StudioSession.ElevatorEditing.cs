@@ -14,7 +14,7 @@ namespace LANVORIO.Studio.Session
         public void SetElevatorFloors(int count, float spacing)
         {
             if (SelectedElevatorId is not { } id || !Elevators.TryGetValue(id, out var e)) return;
-            if (count < 2 || count > MaximumFloors) { Error = Loc.F("Between 2 and {0} floors.", MaximumFloors); return; }
+            if (count < 2 || count > ElevatorDefinition.MaxFloors) { Error = Loc.F("Between 2 and {0} floors.", ElevatorDefinition.MaxFloors); return; }
             // The negated test also rejects NaN spacing. The total cap bounds the top stop: 10
             // floors at 60 m put it at 540 m, and at 67 m it would be 603 m and fail.
             if (!(spacing >= ElevatorDefinition.MinFloorGap) || spacing * (count - 1) > ElevatorDefinition.MaxHeight) { Error = Loc.F("Floors are at least {0:0.0} m apart (and {1:0} m in all).", ElevatorDefinition.MinFloorGap, ElevatorDefinition.MaxHeight); return; }

@@ -532,10 +532,10 @@ internal sealed partial class StudioSession
                 : Loc.F("“{0}” is already there: selected.", e.Floors[nearest].Name);
             return false;
         }
-        // New floors are refused once the count reaches MaximumFloors.
-        if (e.Floors.Length >= MaximumFloors)
+        // New floors are refused once the count reaches ElevatorDefinition.MaxFloors.
+        if (e.Floors.Length >= ElevatorDefinition.MaxFloors)
         {
-            Status = Loc.F("An elevator serves {0} floors at most.", MaximumFloors);
+            Status = Loc.F("An elevator serves {0} floors at most.", ElevatorDefinition.MaxFloors);
             return false;
         }
         var floors = e.Floors.Add(new ElevatorFloor(height,
