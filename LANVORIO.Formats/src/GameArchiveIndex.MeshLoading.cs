@@ -60,7 +60,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         cancellation.ThrowIfCancellationRequested();
         // A resource stalls for a whole second inside the mod's Extract while a city street is
         // dressing; mapping the immutable current archive removes that stream handle lock.
-        var bytes = new MemoryStream(checked((int)Math.Max(0U, entry.Size)));
+        var bytes = new MemoryStream(checked((int)entry.Size));
         var start = Stopwatch.GetTimestamp();
         var archive = (Archive)entry.Archive;
         archive.CopyFileToStream(bytes, entry.Key, false, Mapping(archive));

@@ -162,7 +162,7 @@ public sealed class GameSounds : IDisposable
         }
         // Allocates exactly Size bytes; checked makes a size over int.MaxValue throw rather than
         // wrap.
-        using var mem = new MemoryStream(checked((int)Math.Max(0u, entry.Size)));
+        using var mem = new MemoryStream(checked((int)entry.Size));
         archive.CopyFileToStream(mem, entry.Key, false, mapping);
         return mem.ToArray();
     }
