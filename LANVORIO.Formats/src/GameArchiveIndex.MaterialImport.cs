@@ -270,7 +270,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         if (reader.ReadFile(out var file) != EFileReadErrorCodes.NoError || file is null) throw new InvalidDataException("The mesh could not be read.");
         using var _ = file;
         if (file.RootChunk is not CMesh root) throw new NotSupportedException("This resource is not a mesh.");
-        var (mesh, hidden, appearances, visibility) = EditableMeshReader.Read(root, allLods, cancellation);
+        var (mesh, chunkCount, appearances, surfaceParts) = EditableMeshReader.Read(root, allLods, cancellation);
         // Each part takes the one-sided flag of its chunk.
         if (root.RenderResourceBlob?.Chunk is rendRenderMeshBlob blob)
         {
@@ -283,7 +283,7 @@ public sealed partial class GameArchiveIndex : IDisposable
         // Without a file name the hash in decimal stands in as the name; the SHA-1 is kept as hex
         // with the source.
         return new EditableSource(mesh, entry.FileName ?? $"{hash}.mesh", Convert.ToHexString(entry.SHA1Hash),
-            hidden, appearances, visibility);
+            chunkCount, appearances, surfaceParts);
     }
 
     /// <summary>

@@ -131,9 +131,9 @@ public sealed partial class GameArchiveIndex : IDisposable
             // The placement counts as identity only when the rotation's real part is near 1 in
             // magnitude and every scale axis is within 0.0001 of 1.
             bool identity = Math.Abs((float)data.Orientation.R) > .9999f && Math.Abs((float)(data.Scale.X - 1)) < .0001f && Math.Abs((float)(data.Scale.Y - 1)) < .0001f && Math.Abs((float)(data.Scale.Z - 1)) < .0001f;
-            ulong path = cable.Mesh.DepotPath.GetRedHash();
-            string id = cable.Mesh.DepotPath.GetResolvedText() ?? path.ToString();
-            facts.Add(new(id, EntryOrNull(path) is not null, transforms.Length, (float)cable.CableLength, (float)cable.CableRadius, length, orthogonality, gravity, span, determinant, matrixError, identity,
+            ulong meshHash = cable.Mesh.DepotPath.GetRedHash();
+            string id = cable.Mesh.DepotPath.GetResolvedText() ?? meshHash.ToString();
+            facts.Add(new(id, EntryOrNull(meshHash) is not null, transforms.Length, (float)cable.CableLength, (float)cable.CableRadius, length, orthogonality, gravity, span, determinant, matrixError, identity,
                 $"road={cable.IsBendedRoad} nav={cable.NavigationSetting.NavmeshImpact} shadows={cable.CastShadows}/{cable.CastLocalShadows} rain={cable.RemoveFromRainMap} version={cable.Version} zw={(float)cable.DeformationData[0].Z.W:0.##} ww={(float)cable.DeformationData[0].W.W:0.##}", boxError, (float)data.MaxStreamingDistance, (float)data.UkFloat1, (hi - lo).Length(), ((lo + hi) / 2).Length(), (int)root.Level));
         }
         return facts;

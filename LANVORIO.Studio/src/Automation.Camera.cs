@@ -155,7 +155,7 @@ internal sealed partial class Automation : IDisposable
 
     private static void ApplyCamera(StudioSession s, JsonElement c)
     {
-        var (pos, head, pitch, fov) = s.CameraGame();
+        var (pos, head, pitch, _) = s.CameraGame();
         // Set before framing so the distance uses the new field of view.
         if (OptFloat(c, "fov") is { } f) s.Camera.FieldOfView = f;
         // A look-at shot: an explicit point or a set of frame ids — distance defaults to framing them.

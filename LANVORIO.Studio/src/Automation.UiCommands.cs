@@ -1262,9 +1262,9 @@ internal sealed partial class Automation
 
             case "element-place":
             {
-                string point = s.PlaceElement(new System.Numerics.Vector2(Dbl("x"), Dbl("y")),
+                string id = s.PlaceElement(new System.Numerics.Vector2(Dbl("x"), Dbl("y")),
                     v.ViewportPixels);
-                return new { ok = point != null, id = point, error = s.Error, status = s.Status };
+                return new { ok = id != null, id, error = s.Error, status = s.Status };
             }
 
             case "element-edit":

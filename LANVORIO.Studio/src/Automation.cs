@@ -444,15 +444,15 @@ internal sealed partial class Automation : IDisposable
     /// One end of a measure: a point, or an object id — which resolves to the centre of its box
     /// (its position when it has none), and the box rides along so a gap can be read off the boxes.
     /// </summary>
-    private static (Vector3 The, Bounds3? Over, string? Label) Endpoint(StudioSession s, JsonElement e)
+    private static (Vector3 Point, Bounds3? Box, string? Label) Endpoint(StudioSession s, JsonElement e)
     {
         if (e.ValueKind == JsonValueKind.String)
         {
             var id = e.GetString()!;
             var placement = s.Document.TryGetObject(id) ?? throw new InvalidOperationException("No object " + id + ".");
-            var over = s.GameBounds(placement);
+            var box = s.GameBounds(placement);
             // An object has no single point: the centre of its box stands in.
-            return (over?.Center ?? placement.Transform.Position, over, placement.Name);
+            return (box?.Center ?? placement.Transform.Position, box, placement.Name);
         }
         return (PointOn(s, e), null, null);
     }

@@ -115,7 +115,7 @@ internal sealed class StudioAudio : IDisposable
             string fp = $"{source.Path}|{settings.Playback}|{settings.IntervalMin}|{settings.IntervalMax}";
             if (_spatial.TryGetValue(source.Id, out var live) && live.Fp != fp) { Remove(source.Id); live = default; }
             // The first two results become the voice's left- and right-ear gains.
-            var (vol, pan, gain) = Open77Audio.Spatial(source.Position, listener, listenerRight,
+            var (left, right, volume) = Open77Audio.Spatial(source.Position, listener, listenerRight,
                 settings.Volume, settings.MinDistance, source.MaxDistance);
             if (live.Voice is null)
             {
@@ -125,12 +125,12 @@ internal sealed class StudioAudio : IDisposable
                     ? Random.Shared.NextSingle() * settings.IntervalMax : 0;
                 var voice = new Voice(FileClip(source.Path), settings.Playback,
                     settings.IntervalMin, settings.IntervalMax, once: false, delay)
-                { TargetLeft = vol, TargetRight = pan };
+                { TargetLeft = left, TargetRight = right };
                 voice.Snap();
                 _spatial[source.Id] = (fp, voice);
                 _mixer.AddMixerInput(voice);
             }
-            else { live.Voice.TargetLeft = vol; live.Voice.TargetRight = pan; }
+            else { live.Voice.TargetLeft = left; live.Voice.TargetRight = right; }
         }
     }
 
@@ -164,12 +164,12 @@ internal sealed class StudioAudio : IDisposable
         if (wanted.Count == 0 || !Start()) return;
         foreach (var source in wanted.Values)
         {
-            var (vol, pan, gain) = Open77Audio.Spatial(source.Position, listener, listenerRight,
+            var (left, right, volume) = Open77Audio.Spatial(source.Position, listener, listenerRight,
                 1f, Math.Min(1f, source.MaxDistance * .1f), source.MaxDistance);
             if (_gameSpatial.TryGetValue(source.Id, out var play))
-            { play.Left = vol; play.Right = pan; play.Apply(); continue; }
+            { play.Left = left; play.Right = right; play.Apply(); continue; }
             play = new EventPlayback(this, sounds, source.Event, false)
-            { Left = vol, Right = pan, Repeat = true };
+            { Left = left, Right = right, Repeat = true };
             if (play.Begin()) _gameSpatial[source.Id] = play;
         }
     }
@@ -195,11 +195,11 @@ internal sealed class StudioAudio : IDisposable
         _oneShots.RemoveAll(p => p.Finished);
         // At most 8 one-shots at once. Extra ones are dropped, not queued.
         if (_oneShots.Count >= 8) return;
-        var (vol, pan, gain) = Open77Audio.Spatial(position, listener, listenerRight,
+        var (left, right, volume) = Open77Audio.Spatial(position, listener, listenerRight,
             1f, Math.Min(2f, maxDistance * .1f), maxDistance);
         // Too far down the falloff: never play.
-        if (gain <= .002f || !Start()) return;
-        var play = new EventPlayback(this, sounds, eventName, false) { Left = vol, Right = pan, Once = true };
+        if (volume <= .002f || !Start()) return;
+        var play = new EventPlayback(this, sounds, eventName, false) { Left = left, Right = right, Once = true };
         if (play.Begin()) _oneShots.Add(play);
     }
 
@@ -483,14 +483,14 @@ internal sealed class StudioAudio : IDisposable
             }
             // Count is in floats and output is always stereo, so frames are half of it.
             int frames1 = count / 2;
-            float vol = TargetLeft, pan = TargetRight;
+            float left = TargetLeft, right = TargetRight;
             bool stereo = _channels == 2;
             for (int f = 0; f < frames1; f++)
             {
                 // One-pole easing at 0.001 per frame gives a time constant of about 1000 frames,
                 // roughly 21 ms at 48 kHz. Gain changes glide instead of clicking.
-                _left += (vol - _left) * .001f;
-                _right += (pan - _right) * .001f;
+                _left += (left - _left) * .001f;
+                _right += (right - _right) * .001f;
                 float l = 0, r = 0;
                 if (_silence > 0) _silence--; // pre-delay or pause between cycles
                 else

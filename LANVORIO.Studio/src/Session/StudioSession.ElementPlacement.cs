@@ -60,10 +60,10 @@ internal sealed partial class StudioSession : IDisposable
         if (Index is null || _streamer is null || Settings.Game is not { } game) return;
         if (Preflight.Completed)
         {
-            var done = Preflight.Center;
-            if (!_preflightDone.Contains((done, Preflight.Radius)))
+            var centre = Preflight.Center;
+            if (!_preflightDone.Contains((centre, Preflight.Radius)))
             {
-                _preflightDone.Add((done, Preflight.Radius));
+                _preflightDone.Add((centre, Preflight.Radius));
                 // Any newly recorded completion ends whole-city mode, so the camera-following
                 // logic takes over again on the next frame.
                 _preflightWholeCity = false;

@@ -287,10 +287,9 @@ namespace LANVORIO.Studio.Session
             var cable = ElevatorCable with { W = Math.Min(1f, alpha + 0.2f) };
             foreach (var offset in new[] { -0.035f, 0.035f })
             {
-                const float atX = 0f;
                 // Floors[0] is taken as the lowest stop, so an elevator needs at least one floor
                 // here.
-                Line(P(offset, atX, e.Floors[0].Height), P(offset, 0f, topZ), cable);
+                Line(P(offset, 0f, e.Floors[0].Height), P(offset, 0f, topZ), cable);
             }
             Line(P(-0.25f, 0f, topZ), P(0.25f, 0f, topZ), cable);          // the sheave they round
             Line(P(0f, -0.25f, topZ), P(0f, 0.25f, topZ), cable);

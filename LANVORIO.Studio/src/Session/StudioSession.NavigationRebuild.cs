@@ -70,21 +70,21 @@ internal sealed partial class StudioSession : IDisposable
             // The height grid is 257 by 257 samples, 0.5 apart, spanning 128 units from the cell's
             // minimum. Only samples whose magnitude exceeds PaintedHeight count as painted.
             if (edit.Height is { } heights)
-                for (var x = 0; x < 257; x++)
                 for (var y = 0; y < 257; y++)
-                    if (MathF.Abs(heights[TerrainBase.Index(y, x)]) > PaintedHeight)
+                for (var x = 0; x < 257; x++)
+                    if (MathF.Abs(heights[TerrainBase.Index(x, y)]) > PaintedHeight)
                     {
-                        Ground(minimum.X + y * 0.5f, minimum.Y + x * 0.5f, ref low, ref high);
+                        Ground(minimum.X + x * 0.5f, minimum.Y + y * 0.5f, ref low, ref high);
                     }
             // The hole mask is 128 by 128, one unit per entry. Each hole adds both opposite
             // corners of its unit square.
             if (edit.Holes is { } holes)
-                for (var x = 0; x < 128; x++)
                 for (var y = 0; y < 128; y++)
-                    if (holes[x * 128 + y])
+                for (var x = 0; x < 128; x++)
+                    if (holes[y * 128 + x])
                     {
-                        Ground(minimum.X + y, minimum.Y + x, ref low, ref high);
-                        Ground(minimum.X + y + 1f, minimum.Y + x + 1f, ref low, ref high);
+                        Ground(minimum.X + x, minimum.Y + y, ref low, ref high);
+                        Ground(minimum.X + x + 1f, minimum.Y + y + 1f, ref low, ref high);
                     }
             if (low.X <= high.X) boxes.Add((low, high));
         }

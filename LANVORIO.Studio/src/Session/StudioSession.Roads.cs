@@ -181,19 +181,19 @@ internal sealed partial class StudioSession
                 // constrained by a snap as well.
                 var leave = arrive.HasValue ? tangent : null;
                 // Round runs from the first point outward, so it is reversed to fit in front of
-                // index 0. After insertion, the old first point sits at index count.Length, which
+                // index 0. After insertion, the old first point sits at index rounded.Length, which
                 // closes the span.
-                var count = Enumerable.Reverse(Round(last, point, leave, arrive,
+                var rounded = Enumerable.Reverse(Round(last, point, leave, arrive,
                     road.Points.Length > 1 ? road.Points[1] : null, radius)).ToArray();
-                return (road.Points.InsertRange(0, count), 0, 0, count.Length);
+                return (road.Points.InsertRange(0, rounded), 0, 0, rounded.Length);
             }
             // Extending from the last point: the new points follow it.
             if (atEnd)
             {
                 var leave = arrive.HasValue ? tangent : null;
-                var count = Round(last, point, leave, arrive,
+                var rounded = Round(last, point, leave, arrive,
                     road.Points.Length > 1 ? road.Points[^2] : null, radius);
-                var added = road.Points.AddRange(count);
+                var added = road.Points.AddRange(rounded);
                 // The finger is the new last point. The span starts at the old last point, which
                 // is now where the added piece joins.
                 return (added, added.Length - 1, road.Points.Length - 1, added.Length - 1);
@@ -210,8 +210,8 @@ internal sealed partial class StudioSession
         // the outward direction of what that click snapped to.
         if (_roadFirstPoint is { } first)
         {
-            var count = Round(first, point, _roadFirstOutward, arrive, null, radius);
-            var points = new[] { first }.Concat(count).ToArray();
+            var rounded = Round(first, point, _roadFirstOutward, arrive, null, radius);
+            var points = new[] { first }.Concat(rounded).ToArray();
             return (ImmutableArray.Create(points), points.Length - 1, 0, points.Length - 1);
         }
         return null;
