@@ -179,13 +179,13 @@ public sealed class NeighborhoodStreamer
     {
         if(_deferRefresh)return;
         _nearest.Clear();
-        foreach(var (hash,bounds) in _sectorMeshes)
-            if(_sectors.ContainsKey(hash))foreach(var (candidate,bounds2) in bounds)
+        foreach(var (hash,meshes) in _sectorMeshes)
+            if(_sectors.ContainsKey(hash))foreach(var (candidate,bounds) in meshes)
             {
                 // Hash 0 means "no mesh" here and elsewhere; pending candidate 0 is treated as no
                 // candidate in Advance.
                 if(candidate==0)continue;
-                var distance=SectorSpatialIndex.DistanceSquared(_position,bounds2);
+                var distance=SectorSpatialIndex.DistanceSquared(_position,bounds);
                 ref var best=ref CollectionsMarshal.GetValueRefOrAddDefault(_nearest,candidate,out var seen);
                 // A mesh used by several sectors keeps the smallest squared distance, so it is
                 // ranked by its nearest use.

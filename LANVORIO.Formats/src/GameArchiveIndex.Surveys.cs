@@ -161,7 +161,7 @@ public sealed partial class GameArchiveIndex : IDisposable
     }
 
     /// <summary>The facing test's inputs as one distribution per sector.</summary>
-    public IReadOnlyList<(bool NormalThreshold, float Treshold, bool Stretch, float Alpha, string Mode, string Surface, string File)> DecalFacingSurvey(ulong sectorHash)
+    public IReadOnlyList<(bool EnableNormalThreshold, float NormalThreshold, bool Stretch, float Alpha, string Mode, string Surface, string File)> DecalFacingSurvey(ulong sectorHash)
     {
         var sector = EntryOrNull(sectorHash) ?? throw new FileNotFoundException();
         using var stream = ExtractEntry(sector); using var reader = new WolvenKit.RED4.Archive.IO.CR2WReader(stream);

@@ -33,5 +33,5 @@ public readonly record struct NavTileKey(NavAgent Agent, int X, int Y, int Slot)
     }
 
     /// <summary>The blocks this tile's X and Y coordinates lie in.</summary>
-    public (int Block, int BlockZ) Block => (NavTile.Block(X), NavTile.Block(Y));
+    public (int X, int Y) Block => (NavTile.Block(X), NavTile.Block(Y));
 }

@@ -592,7 +592,7 @@ public static class WorldImportFiles
 					import.Note("Meshes of other node kinds (destructible, rotating, cloth, proxies, plants) are imported as static meshes.");
 				// A "Default" occluder on a plain mesh is dropped; only a specific type is carried
 				// to the object.
-				MeshOccluder? occluder = placement.Occluder is { Type: not "Default" } point ? placement.Occluder : null;
+				MeshOccluder? occluder = placement.Occluder is { Type: not "Default" } ? placement.Occluder : null;
 				if (placement.InstanceOffsets.IsDefaultOrEmpty)
 					import.Objects.Add(new ImportedObject(ImportedKind.Mesh, name, placement.Transform)
 					{ Resource = placement.Mesh.Path, Appearance = placement.Mesh.Appearance, Occluder = occluder });

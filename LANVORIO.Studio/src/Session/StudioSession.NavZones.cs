@@ -31,10 +31,10 @@ internal sealed partial class StudioSession : IDisposable
         var (x1, y1) = NavTile.At(eye.X + range, eye.Y + range);
         var shownKeys = new HashSet<string>(StringComparer.Ordinal);
         // Only the blocks around the point have any tiles to look at.
-        for (int block = NavTile.Block(y0); block <= NavTile.Block(y1); block++)
+        for (int blockY = NavTile.Block(y0); blockY <= NavTile.Block(y1); blockY++)
             for (int blockX = NavTile.Block(x0); blockX <= NavTile.Block(x1); blockX++)
             {
-                var nav = NavBlockAt(agent, blockX, block);
+                var nav = NavBlockAt(agent, blockX, blockY);
                 if (nav == null) continue;
                 foreach (var navTile in nav.Tiles)
                     if (navTile.Key.X >= x0 && navTile.Key.X <= x1 && navTile.Key.Y >= y0 && navTile.Key.Y <= y1)

@@ -73,7 +73,7 @@ internal sealed partial class StudioSession
 		// cell. For example, X 3.9 gives cell 1 and X 4.1 gives cell 2.
 		var wanted = (X: (int)MathF.Floor(eye.X / 2), Y: (int)MathF.Floor(eye.Y / 2), Z: (int)MathF.Floor(eye.Z / 2),
 			Document.Revision, SelectionVersion, Arrivals: _occluderVersion + _assets.Count, Range: OccluderRange,
-			Display: show, Heading: Heading(_occluderCapped), Lighting: LayerDisplayVersion);
+			Display: show, Heading: Heading(_occluderCapped), DisplayVersion: LayerDisplayVersion);
 		if (_occluderBuild is { IsCompleted: true } finished)
 		{
 			_occluderBuild = null;

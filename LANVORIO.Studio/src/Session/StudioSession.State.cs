@@ -98,8 +98,8 @@ internal sealed partial class StudioSession
     private long _noteLastClick;
     private Vector2 _noteLastPixel;
     private Task<(List<DebugLine>, List<DebugTriangle>, bool)>? _occluderBuild;
-    private (int X, int Y, int Z, long, long, int Arrivals, float Range, bool Display, int Heading, long Lighting) _occluderKey;
-    private (int X, int Y, int Z, long, long, int Arrivals, float Range, bool Display, int Heading, long Lighting) _occluderBuildKey;
+    private (int X, int Y, int Z, long, long, int Arrivals, float Range, bool Display, int Heading, long DisplayVersion) _occluderKey;
+    private (int X, int Y, int Z, long, long, int Arrivals, float Range, bool Display, int Heading, long DisplayVersion) _occluderBuildKey;
     private bool _occluderCapped;
     private int _occluderVersion;
     private (long Revision, bool TrafficLoaded, IReadOnlyList<OutlinerItem> Items)? _outlinerItems;

@@ -335,8 +335,8 @@ internal sealed partial class StudioSession : IDisposable
 
         // A lane under the pointer, other than the selected one, is washed over lightly.
         if (TrafficHovered is { Lane: { } hovered, Kind: TrafficHandle.Lane or TrafficHandle.End } && hovered != SelectedLane &&
-            Lane(hovered) is { } affirmed)
-            Ribbon(fills, affirmed, new Vector4(1, 1, 1, 0.22f), 0.1f);
+            Lane(hovered) is { } hoveredLane)
+            Ribbon(fills, hoveredLane, new Vector4(1, 1, 1, 0.22f), 0.1f);
 
         if (SelectedLane is not null and var key && SelectedLaneState is { } selected)
         {
