@@ -63,7 +63,7 @@ public static class EditableMeshReader
             {
                 Name = r.name ?? $"submesh_{i:00}",
                 Chunk = i,
-                LodMask = (uint)(allLods ? r.lod : 1),
+                LodMask = allLods ? r.lod : 1,
                 Positions = [.. r.positions],
                 Normals = r.normals?.Length == n
                     ? r.normals.Select(v => EditablePart.Unit(v)).ToList()

@@ -363,7 +363,7 @@ public sealed partial class GameArchiveIndex : IDisposable
                         // bits select the tile's page in the atlas. The offset is column plus row
                         // within the tile, plus that page times tileSize².
                         var tile = (fineX / tileSize) + tilesX * (fineY / tileSize);
-                        offset = (fineX % tileSize) + tileSize * ((fineY % tileSize) + tileSize * (uint)(tiles[tile] & 0x3FFFFFFF));
+                        offset = (fineX % tileSize) + tileSize * ((fineY % tileSize) + tileSize * (tiles[tile] & 0x3FFFFFFF));
                     }
                     else
                     {

@@ -511,7 +511,7 @@ internal sealed partial class Automation
                     foreach (char ch in jty.GetString()!)
                         v.Modal?.Type(ch);
                 if (o.TryGetProperty("drag", out JsonElement jdr))
-                    v.SimulateModalPointer(new System.Numerics.Vector2((float)jdr[0].GetSingle(), (float)jdr[1].GetSingle()));
+                    v.SimulateModalPointer(new System.Numerics.Vector2(jdr[0].GetSingle(), jdr[1].GetSingle()));
                 if (o.TryGetProperty("confirm", out JsonElement jcf) && jcf.GetBoolean()) v.ConfirmModal();
                 if (o.TryGetProperty("cancel", out JsonElement jcn) && jcn.GetBoolean()) v.CancelModal();
                 ModalTransform m = v.Modal;
@@ -970,8 +970,8 @@ internal sealed partial class Automation
             case "road-drag":
             {
                 JsonElement rfr = o.GetProperty("from"), rto = o.GetProperty("to");
-                System.Numerics.Vector2 ra = new((float)rfr[0].GetSingle(), (float)rfr[1].GetSingle());
-                System.Numerics.Vector2 rb = new((float)rto[0].GetSingle(), (float)rto[1].GetSingle());
+                System.Numerics.Vector2 ra = new(rfr[0].GetSingle(), rfr[1].GetSingle());
+                System.Numerics.Vector2 rb = new(rto[0].GetSingle(), rto[1].GetSingle());
                 // A miss returns ok = false without starting a drag.
                 if (!s.BeginRoadDrag(ra, v.ViewportPixels)) return new { ok = false, error = "Nothing to drag under that pixel." };
                 // The drag moves only when the two pixels are more than 3 apart. Otherwise it

@@ -444,7 +444,7 @@ public sealed partial class MainWindow
             if (LibraryWindow.Dragged.Count == 0 || s.Index is null)
                 return;
             var at = e.GetPosition(Viewport);
-            float scale = (float)Viewport.CompositionScaleX;
+            float scale = Viewport.CompositionScaleX;
             var point = s.PlacementPoint(new Vector2((float)at.X * scale, (float)at.Y * scale), Controller.ViewportPixels);
             // Entity templates go in as elements (doors as doors), the way the Add panel places them.
             foreach (var item in LibraryWindow.Dragged)

@@ -35,7 +35,7 @@ public static class XbmReader
         var header = resource.Header;
         int width = header.SizeInfo.Width;
         int height = header.SizeInfo.Height;
-        var levels = (int)header.MipMapInfo.Count;
+        var levels = header.MipMapInfo.Count;
         if (width <= 0 || height <= 0 || levels == 0)
             return null;
 

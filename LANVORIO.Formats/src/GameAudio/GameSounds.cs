@@ -541,7 +541,7 @@ public sealed class GameSounds : IDisposable
         switch (codec)
         {
             case 0x0001: // PCM
-            case unchecked((int)0xFFFE): // extensible
+            case 0xFFFE: // extensible
             {
                 // Only 16-bit PCM is decoded here. A bits value of 0 is read as 16; any other
                 // width falls through to the Opus check and then the unsupported error.

@@ -145,14 +145,14 @@ public sealed class TrafficNetwork
             // Entries whose index is past the lane list are dropped. A later entry for the same
             // index replaces an earlier one.
             var index = (ushort)shape.Index;
-            if (index >= 0 && index < count)
+            if (index < count)
                 shapes[index] = shape.Value.Outline.Select(v => new Vector3((float)v.X, (float)v.Y, (float)v.Z)).ToArray();
         }
         var links = new WolvenKit.RED4.Types.worldTrafficPersistentLaneConnections?[count];
         foreach (var entry in connections.Data)
         {
             var index = (ushort)entry.Index;
-            if (index >= 0 && index < count) links[index] = entry.Value;
+            if (index < count) links[index] = entry.Value;
         }
         var states = new TrafficLaneState[count];
         var ids = new TrafficLaneId[count];

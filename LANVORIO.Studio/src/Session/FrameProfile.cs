@@ -103,7 +103,7 @@ internal static class FrameProfile
         // strictly longer than ms count. For [10, 25, 25, 30], Above(25) is 1.
         int Above(double ms) { var i = Array.BinarySearch(sorted, (float)ms); if (i < 0) i = ~i; while (i < sorted.Length && sorted[i] <= ms) i++; return sorted.Length - i; }
         var summary = new { intervals = sorted.Length, totalSeconds = Math.Round(sorted.Sum(v => (double)v) / 1000, 2),
-            threshold = (double)HitchMilliseconds, mean = Quantile(0.5), p95 = Quantile(0.95), p99 = Quantile(0.99), p999 = Quantile(0.999), worst = sorted.Length == 0 ? 0 : Math.Round(sorted[^1], 1),
+            threshold = HitchMilliseconds, mean = Quantile(0.5), p95 = Quantile(0.95), p99 = Quantile(0.99), p999 = Quantile(0.999), worst = sorted.Length == 0 ? 0 : Math.Round(sorted[^1], 1),
             // how many intervals run longer than each frame rate allows
             above = new { hz60 = Above(16.7), hz40 = Above(25), hz30 = Above(33.4), hz20 = Above(50), hz10 = Above(100), hz4 = Above(250), hz2 = Above(500) },
             stalled = Math.Round(sorted.Where(v => v >= HitchMilliseconds).Sum(v => v - Quantile(0.5)), 0), captured = Long.Count,

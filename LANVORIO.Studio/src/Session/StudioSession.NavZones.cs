@@ -116,7 +116,7 @@ internal sealed partial class StudioSession : IDisposable
                 _navigationDrawn = true;
                 NavigationStats = (
                     _navShown.Length,
-                    _navShown.Sum(s => (int)s.Tile.GroundCount),
+                    _navShown.Sum(s => s.Tile.GroundCount),
                     _navShown.Count(s => s.Changed));
             }
         }
