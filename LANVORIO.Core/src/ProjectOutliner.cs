@@ -318,8 +318,7 @@ public sealed partial record ProjectOutliner
         }
         // Returns the same instance when nothing was broken, so reference comparison can tell
         // whether the repair changed anything.
-        var result = folders != Folders ? this with { Folders = folders } : this;
-        return result;
+        return folders != Folders ? this with { Folders = folders } : this;
     }
 
     /// <summary>An exception where the document cannot be made safe, so a

@@ -141,9 +141,8 @@ public sealed class CachedStreamingSource : IStreamingSource
             {
                 // Copies the record before Node is set, so the actor in the input sector is left
                 // unchanged.
-                var value = a with { Node =
+                return a with { Node =
                 nodeNames.TryGetValue(a.Node, out var existing) ? existing : nodeNames[a.Node] = a.Node };
-                return value;
             })];
         return sector with
         {

@@ -55,8 +55,7 @@ public sealed partial class MainWindow
     {
         var text = Wire(433, new TextBlock { TextWrapping = TextWrapping.Wrap });
         var convert = Wire(434, Parts.ActionButton("Make it a working elevator"));
-        var bar = Wire(297, new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Brush("AccentSoftBrush") });
-        return bar;
+        return Wire(297, new Border { Child = Parts.Stack(text, convert), Padding = new Thickness(8), Background = Parts.Brush("AccentSoftBrush") });
     }
 
     /// <summary>The Inspector's elevator section: its kind, look and floors.</summary>

@@ -214,8 +214,7 @@ public sealed partial class MainWindow
     {
         var newRoad = Wire(168, Parts.ActionButton("New road"));
         var apply = Wire(169, Parts.ActionButton("Apply to selected road"));
-        var actions = Wire(167, Parts.Columns(newRoad, apply));
-        return actions;
+        return Wire(167, Parts.Columns(newRoad, apply));
     }
 
     /// <summary>The Inspector's road section: the rebuild offer for a game road piece, or the

@@ -157,8 +157,8 @@ public static class TerrainMesher
 		var up = Math.Min(Grid - 1, j + 1);
 
 		// One-sided difference at the border, two-sided inside, divided by the actual step count.
-		var dx = (heights[j * Grid + right] - heights[j * Grid + left]) / ((right - left) * 1f);
-		var dy = (heights[up * Grid + i] - heights[down * Grid + i]) / ((up - down) * 1f);
+		var dx = (heights[j * Grid + right] - heights[j * Grid + left]) / (right - left);
+		var dy = (heights[up * Grid + i] - heights[down * Grid + i]) / (up - down);
 		var normal = new Vector3(-dx, -dy, 1f);
 		return Vector3.Normalize(normal);
 	}

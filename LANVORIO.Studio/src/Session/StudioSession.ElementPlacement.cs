@@ -536,7 +536,6 @@ internal sealed partial class StudioSession : IDisposable
         var trimmed = name.Trim('{', '}');
         // One trailing "_digits" group is removed, plus a closing brace just before it. For
         // example, "door_loop_02" becomes "door_loop", and "a_1_2" becomes "a_1".
-        var cut = System.Text.RegularExpressions.Regex.Replace(trimmed, @"[}]?(_\d+)?$", "").Trim('{', '}');
-        return cut;
+        return System.Text.RegularExpressions.Regex.Replace(trimmed, @"[}]?(_\d+)?$", "").Trim('{', '}');
     }
 }

@@ -82,14 +82,14 @@ internal sealed partial class StudioSession : IDisposable
     }
     private void Fill(int p, int f, Vector4 color, Matrix4x4 model)
     {
-        var a = (mesh: MeshEditResult!, model);
-        if (p >= a.mesh.Parts.Count || f >= a.mesh.Parts[p].TriangleCount)
+        var mesh = MeshEditResult!;
+        if (p >= mesh.Parts.Count || f >= mesh.Parts[p].TriangleCount)
             return;
-        var (i0, i1, i2) = a.mesh.Parts[p].Triangle(f);
+        var (i0, i1, i2) = mesh.Parts[p].Triangle(f);
         _renderer.OverlayFills.Add(new(
-            V(a.mesh.Parts[p].Positions[i0], model),
-            V(a.mesh.Parts[p].Positions[i1], model),
-            V(a.mesh.Parts[p].Positions[i2], model),
+            V(mesh.Parts[p].Positions[i0], model),
+            V(mesh.Parts[p].Positions[i1], model),
+            V(mesh.Parts[p].Positions[i2], model),
             color));
     }
     private Vector3 ObjectPosition(string id) => Document.TryGetObject(id)?.Transform.Position ?? Vector3.Zero;
@@ -104,11 +104,9 @@ internal sealed partial class StudioSession : IDisposable
 
     private static Vector3[] Round(Vector3 anchor, Vector3 p, Vector3? leave, Vector3? arrive, Vector3? behind, float radius)
     {
-        var a = (anchor: (Point: anchor, 0), p, arrive, radius);
-        var links = RoadGeometry.Connect(a.anchor.Point, leave, a.p, a.arrive, a.radius, behind);
-        var i = 0;
-        var pts = new Vector3[1 + links.Length]; links.AsSpan().CopyTo(pts.AsSpan(i, links.Length)); i += links.Length;
-        pts[i] = a.p;
+        var links = RoadGeometry.Connect(anchor, leave, p, arrive, radius, behind);
+        var pts = new Vector3[1 + links.Length]; links.AsSpan().CopyTo(pts);
+        pts[links.Length] = p;
         return pts;
     }
     /// <summary>
@@ -119,7 +117,6 @@ internal sealed partial class StudioSession : IDisposable
     private static bool InCells(Vector3 p, HashSet<TerrainCell> cells) => cells.Contains(TerrainCell.At(new(p.X, p.Y)));
     private void FollowTerrain(ScenePlacement item, TerrainSculptor sculptor, Dictionary<string, PlacementTransform> moved)
     {
-        var a = (sculptor, moved);
         if (!item.CanEdit || item.Deleted || item.IsCollision || item.Original?.OccluderNode == true ||
             item.Original?.Source.NodeType is "worldFoliageNode" or "worldTerrainMeshNode"
                 or "worldTerrainCollisionNode" or "worldRoadProxyMeshNode")
@@ -135,8 +132,8 @@ internal sealed partial class StudioSession : IDisposable
             sample = new((source.Min.X + source.Max.X) / 2, (source.Min.Y + source.Max.Y) / 2, source.Min.Z);
         }
         // Only height changes; a null delta leaves the object out of moved.
-        if (TerrainFollow.GroundMoved(a.sculptor, a.sculptor.CommittedDeltaAt, sample, 1.5f, 0.75f)
+        if (TerrainFollow.GroundMoved(sculptor, sculptor.CommittedDeltaAt, sample, 1.5f, 0.75f)
             is { } delta)
-            a.moved[item.Id] = transform with { Position = transform.Position + new Vector3(0, 0, delta) };
+            moved[item.Id] = transform with { Position = transform.Position + new Vector3(0, 0, delta) };
     }
 }

@@ -252,8 +252,8 @@ internal sealed partial class StudioSession
 	private List<RoadSnapTarget> SnapTargets()
 	{
 		// Roads is compared by reference, so only a new road set, a new revision or a change in
-		// the resident sector count rebuilds the list. The fourth part is never compared.
-		var key = (Document.Revision, Document.ResidentSectors.Count, (object)Roads, 0d);
+		// the resident sector count rebuilds the list.
+		var key = (Document.Revision, Document.ResidentSectors.Count, (object)Roads);
 		if (_roadSnapTargets != null && _roadSnapTargetsKey.Item1 == key.Revision &&
 			_roadSnapTargetsKey.Item2 == key.Count && _roadSnapTargetsKey.Item3 == key.Item3)
 			return _roadSnapTargets;

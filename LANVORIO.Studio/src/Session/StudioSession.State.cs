@@ -119,7 +119,7 @@ internal sealed partial class StudioSession
     private bool _restStale;
     private string? _roadCreatedNow;
     private List<RoadSnapTarget>? _roadSnapTargets;
-    private (long, int, object, double) _roadSnapTargetsKey;
+    private (long, int, object) _roadSnapTargetsKey;
     private Dictionary<ulong, (Bounds3 GameBounds, byte Level)>? _sectorBounds;
     private ScenePlacement? _selected;
     private string? _selectedFor;
