@@ -11,7 +11,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-/// <summary>The account (job 8): signing in to the collaboration server the settings name, through the
+/// <summary>The account: signing in to the collaboration server the settings name, through the
 /// collab client, shown on the home screen's account card and the title bar's account button and menu.</summary>
 public sealed partial class MainWindow
 {

@@ -6,7 +6,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-/// <summary>The agent feed (job 37): what AI agents tell the user through the bridge's <c>api.say</c>, shown over
+/// <summary>The agent feed: what AI agents tell the user through the bridge's <c>api.say</c>, shown over
 /// the viewport's top right as messages with their steps and status; it collapses to its header and the newest line.</summary>
 public sealed partial class MainWindow
 {

@@ -7,7 +7,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-/// <summary>Cloud projects (job 36) and shared worlds: each save to the cloud is a new version of the project's
+/// <summary>Cloud projects and shared worlds: each save to the cloud is a new version of the project's
 /// cloud project (the settings' CloudProjects link a project file to it), opened back through the same
 /// <see cref="RemoteProjectSource"/>; a world in the cloud can be shared with another account by name.</summary>
 public sealed partial class MainWindow

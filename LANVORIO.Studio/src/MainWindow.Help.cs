@@ -4,7 +4,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-/// <summary>Help (job 39): about, the credits of what the Studio is made with, crash dumps; and the AI agents window (37).</summary>
+/// <summary>Help: about, the credits of what the Studio is made with, crash dumps; and the AI agents window.</summary>
 public sealed partial class MainWindow
 {
     /// <summary>The about and credits window while it is open.</summary>

@@ -13,7 +13,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// The inspector (job rows 18 and 19): the selected object's name, folder, colour and transform,
+// The inspector: the selected object's name, folder, colour and transform,
 // and the editors of the element kinds (light, door, sound, custom sound, decal, resource,
 // interior zone). Every edit goes through the session calls the bridge's element and transform
 // ops make, so it is one undo step.

@@ -7,7 +7,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// The edit layers (job row 14): what the edits work on — the scene, collision, occlusion,
+// The edit layers: what the edits work on — the scene, collision, occlusion,
 // navigation or interiors — picked from the toolbar or the World panel, and the layer panel the
 // inspector shows on the Collision and Occlusion layers: which volumes show, how far, see-through
 // and dimming, the colours by preset or type, and adding and fitting volumes. The same session

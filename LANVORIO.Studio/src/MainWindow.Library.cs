@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml;
 
 namespace LANVORIO.Studio;
 
-// The asset library window (job row 38): opened from the Add panel's button, the Window menu and
+// The asset library window: opened from the Add panel's button, the Window menu and
 // the bridge's "library" op.
 public sealed partial class MainWindow
 {

@@ -19,7 +19,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-/// <summary>Live collaboration (job 35): hosting and joining a session on the collaboration server through
+/// <summary>Live collaboration: hosting and joining a session on the collaboration server through
 /// <see cref="LiveProject"/>, its people, chat and settings in the Live panel, and the others' cameras and
 /// selections handed to the viewport as <see cref="CollabPeer"/>s.</summary>
 public sealed partial class MainWindow

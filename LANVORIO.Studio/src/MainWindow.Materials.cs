@@ -11,7 +11,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// Materials (job row 27): the inspector's slot tiles of the selected mesh, the picker that puts a
+// Materials: the inspector's slot tiles of the selected mesh, the picker that puts a
 // material on a slot, the tile's own view that edits the slot's project material, and the Add
 // panel's material bank. Assignments go through ApplyMaterial and ApplyBankMaterial, as the
 // bridge's materials ops do.

@@ -12,7 +12,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// The outliner (job row 20): the project's folders and objects as a tree, with search, kind
+// The outliner: the project's folders and objects as a tree, with search, kind
 // filters, hide and lock, renaming in place and drag and drop into folders; and the world scope,
 // the game objects loaded around the camera. Every change goes through the session's outliner
 // calls, the same the bridge's outliner op makes.

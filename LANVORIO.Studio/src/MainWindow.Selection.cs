@@ -9,7 +9,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// Selection operations (job row 17): the Edit menu, the inspector's transform and arrange buttons
+// Selection operations: the Edit menu, the inspector's transform and arrange buttons
 // and the outliner all land here, and each runs the session call the matching bridge op makes.
 public sealed partial class MainWindow
 {

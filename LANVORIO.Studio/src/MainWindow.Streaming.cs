@@ -7,7 +7,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// What loads and how it looks (job row 11): the streaming area (following the camera, keeping what
+// What loads and how it looks: the streaming area (following the camera, keeping what
 // is loaded, holding an area) and its resume card, the background cache pre-warm (the session's
 // PreflightWorker starts this exe's --cache-worker), the view distance, the draw distance, and the
 // textured materials with their range and texture quality. The same session and renderer calls as

@@ -11,7 +11,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// The floating toolbar over the viewport (job rows 15 and 16): the tools, the selection's quick
+// The floating toolbar over the viewport: the tools, the selection's quick
 // actions, fly and walk with the speed, the field of view, the edit layer, local space, snapping,
 // the pivot, the view distance, the materials and the wireframe and atmosphere toggles; its grip,
 // orientation and reset. Also the transform preferences the Edit menu holds: Blender keys and

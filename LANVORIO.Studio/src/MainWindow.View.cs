@@ -11,7 +11,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 
 namespace LANVORIO.Studio;
 
-// The View menu (job rows 12 and 13): shading, wireframe, night, atmosphere, the game's faces,
+// The View menu: shading, wireframe, night, atmosphere, the game's faces,
 // decals and surfaces, the distant city, the overlays and icons with their ranges, the field of
 // view, variants, and the effects and sounds played in the world. The same renderer and session
 // calls as the bridge's overlays, api.view, variants, api.fx and sound ops. Also the timer that

@@ -8,7 +8,7 @@ using Parts = LANVORIO.Studio.MainWindow.PanelParts;
 namespace LANVORIO.Studio;
 
 // The World tab: night, the edit layer with collision and occluders shown on every layer, the
-// camera's bookmarks and going to coordinates (job row 28: settings.Bookmarks, s.CurrentView and
+// camera's bookmarks and going to coordinates (settings.Bookmarks, s.CurrentView and
 // s.GoTo, as the bridge's goto and api.bookmarks), and the map area.
 public sealed partial class MainWindow
 {

@@ -5,8 +5,8 @@ namespace LANVORIO.Core.MeshEditing;
 
 /// <summary>The operation set consumed by the browser's box and move tools. Deterministic:
 /// identical <see cref="MeshEditOp"/> sequences produce identical meshes, which is what makes
-/// client prediction (ADR-014) sound and lets the transcript be a compact log of recipes.</summary>
-/// <remarks>CPU vertex arithmetic stays in <see cref="float"/> (ADR-014): a recipe is logged and
+/// client prediction sound and lets the transcript be a compact log of recipes.</summary>
+/// <remarks>CPU vertex arithmetic stays in <see cref="float"/>: a recipe is logged and
 /// re-run identically on a host that may predict on a different GPU stack, and when one recipe
 /// feeds the next (a deform inside a subdivide inside a cut) any precision difference would
 /// compound.</remarks>
