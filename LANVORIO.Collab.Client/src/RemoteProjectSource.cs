@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using LANVORIO.Collab;
 using LANVORIO.Core;
-using EditorCore = LANVORIO.Core;
 
 namespace LANVORIO.Collab.Client;
 
@@ -13,13 +12,13 @@ namespace LANVORIO.Collab.Client;
 /// </summary>
 public sealed class RemoteProjectSource(PackageClient packages, IDictionary<string, Guid> cloudProjects)
 {
-    public async Task<CloudProjectInfo> SaveAsync(EditorCore.EditorDocument document, string path, string? note, CancellationToken cancellation = default)
+    public async Task<CloudProjectInfo> SaveAsync(EditorDocument document, string path, string? note, CancellationToken cancellation = default)
     {
         CloudProjectInfo saved = await packages.SaveAsync(document.Project, cloudProjects.TryGetValue(path, out Guid id) ? id : null, note, cancellation).ConfigureAwait(false);
         cloudProjects[path] = saved.Id;
         return saved;
     }
 
-    public async Task<EditorCore.EditorDocument> OpenAsync(Guid cloudId, int? version, CancellationToken cancellation = default) =>
+    public async Task<EditorDocument> OpenAsync(Guid cloudId, int? version, CancellationToken cancellation = default) =>
         new(await packages.OpenAsync(cloudId, version, cancellation).ConfigureAwait(false));
 }

@@ -13,7 +13,6 @@ using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.CR2W.JSON;
 using WolvenKit.RED4.IO;
 using WolvenKit.RED4.Types;
-using CMesh = WolvenKit.RED4.Types.CMesh;
 
 namespace LANVORIO.Formats;
 

@@ -19,7 +19,6 @@ using WolvenKit.RED4.IO;
 using WolvenKit.RED4.Types;
 using LANVORIO.Core;
 using LANVORIO.Formats.CustomDecals;
-using RED = WolvenKit.RED4.Types;
 
 namespace LANVORIO.Formats;
 

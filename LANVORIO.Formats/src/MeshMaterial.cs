@@ -3,7 +3,6 @@ using WolvenKit.RED4.Archive.CR2W;
 using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.IO;
 using WolvenKit.RED4.Types;
-using CMesh = WolvenKit.RED4.Types.CMesh;
 
 namespace LANVORIO.Formats;
 

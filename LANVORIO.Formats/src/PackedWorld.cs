@@ -4,7 +4,6 @@ using WolvenKit.RED4.Archive;
 using WolvenKit.RED4.Archive.IO;
 using WolvenKit.RED4.CR2W;
 using WolvenKit.RED4.Types;
-using ArchiveFile = WolvenKit.RED4.Archive.IO.Archive;
 
 namespace LANVORIO.Formats;
 

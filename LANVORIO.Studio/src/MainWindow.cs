@@ -27,8 +27,6 @@ using Windows.Foundation;
 using Windows.Storage.Pickers;
 using Windows.UI;
 using Microsoft.UI.Text;
-using Path = System.IO.Path;
-using WinColor = Windows.UI.Color;
 
 namespace LANVORIO.Studio;
 

@@ -1,11 +1,10 @@
 using System.Collections.Immutable;
 using LANVORIO.Core;
-using MaterialRecord = LANVORIO.Core.CustomMaterial;
 #nullable enable
 
 namespace LANVORIO.Formats.CustomMeshes;
 
-public sealed record ModelAnalysis(string ModelPath, CustomImportSettings Detected, ImmutableArray<MaterialRecord> Materials, ImmutableArray<string> Warnings, int Vertices, int Triangles, int Meshes, bool Skinned, Bounds3 SourceBounds)
+public sealed record ModelAnalysis(string ModelPath, CustomImportSettings Detected, ImmutableArray<CustomMaterial> Materials, ImmutableArray<string> Warnings, int Vertices, int Triangles, int Meshes, bool Skinned, Bounds3 SourceBounds)
 {
 	/// <summary>
 	/// Defaults to empty, so an analysis built without this initializer never holds a null texture
@@ -17,7 +16,7 @@ public sealed record ModelAnalysis(string ModelPath, CustomImportSettings Detect
 /// <summary>
 /// Materials and Warnings here are kept separately from those held in Analysis.
 /// </summary>
-public sealed record ImportedModel(ModelAnalysis Analysis, CustomGeometry Geometry, ImmutableArray<MaterialRecord> Materials, ImmutableArray<string> Warnings)
+public sealed record ImportedModel(ModelAnalysis Analysis, CustomGeometry Geometry, ImmutableArray<CustomMaterial> Materials, ImmutableArray<string> Warnings)
 {
 	public ImmutableDictionary<string, byte[]> Embedded { get; init; } = ImmutableDictionary<string, byte[]>.Empty;
 }

@@ -5,7 +5,6 @@ using System.Numerics;
 using LANVORIO.Core;
 using LANVORIO.Formats;
 using LANVORIO.Render;
-using Quaternion = System.Numerics.Quaternion;
 
 namespace LANVORIO.Studio.Session;
 
