@@ -14,23 +14,14 @@ public sealed class McpServerTests
     public async Task StudioStatusGoesThroughThePipeAndComesBackAsTheToolResult()
     {
         var pipe = "lanvorio-test-" + Guid.NewGuid().ToString("N");
-        await using var studio = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        var served = Task.Run(async () =>
-        {
-            await studio.WaitForConnectionAsync();
-            using var reader = new StreamReader(studio, leaveOpen: true);
-            using var writer = new StreamWriter(studio, leaveOpen: true) { AutoFlush = true };
-            var request = await reader.ReadLineAsync();
-            await writer.WriteLineAsync("{\"ok\":true,\"status\":\"Ready\",\"fps\":60}");
-            return JsonNode.Parse(request!)!;
-        });
+        await using var studio = Listen(pipe);
+        var served = ServeOnce(studio, "{\"ok\":true,\"status\":\"Ready\",\"fps\":60}");
 
         var (tools, result) = await RunAsync(pipe);
 
         Assert.Contains("studio_status", tools);
         Assert.Contains("lanvorio_gui", tools);
-        var request = await served.WaitAsync(TimeSpan.FromSeconds(10));
+        var request = JsonNode.Parse(await served.WaitAsync(TimeSpan.FromSeconds(10)))!;
         Assert.Equal("api.status", (string?)request["op"]);
         Assert.StartsWith("lanvorio-test", (string?)request["client"]);
         Assert.False((bool?)result["isError"] ?? false);
@@ -52,16 +43,8 @@ public sealed class McpServerTests
     public async Task TheDiagnosticsShowABridgeReplyThatIsNotJsonAsTheReason()
     {
         var pipe = "lanvorio-test-" + Guid.NewGuid().ToString("N");
-        await using var studio = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        var served = Task.Run(async () =>
-        {
-            await studio.WaitForConnectionAsync();
-            using var reader = new StreamReader(studio, leaveOpen: true);
-            using var writer = new StreamWriter(studio, leaveOpen: true) { AutoFlush = true };
-            await reader.ReadLineAsync();
-            await writer.WriteLineAsync("busy");
-        });
+        await using var studio = Listen(pipe);
+        var served = ServeOnce(studio, "busy");
         var bridge = new BridgeActivity();
         bridge.SetState(BridgeActivity.BridgeState.Listening, pipe);
 
@@ -71,6 +54,21 @@ public sealed class McpServerTests
         await served.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal((McpDiagnostics.Level.Error, true), (checks[0].Level, checks[0].Detail.EndsWith("busy")));
     }
+
+    /// <summary>The Studio's end of the bridge pipe.</summary>
+    private static NamedPipeServerStream Listen(string pipe) => new(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+
+    /// <summary>Answers the first request line with <paramref name="reply"/>; the request's text.</summary>
+    private static Task<string> ServeOnce(NamedPipeServerStream studio, string reply) => Task.Run(async () =>
+    {
+        await studio.WaitForConnectionAsync();
+        using var reader = new StreamReader(studio, leaveOpen: true);
+        using var writer = new StreamWriter(studio, leaveOpen: true) { AutoFlush = true };
+        var request = await reader.ReadLineAsync();
+        await writer.WriteLineAsync(reply);
+        return request!;
+    });
 
     /// <summary>Handshake, tools/list and tools/call studio_status; the tool names and the call's result.</summary>
     private static async Task<(string[] Tools, JsonNode Result)> RunAsync(string pipe)
