@@ -25,7 +25,8 @@ public sealed partial class LibraryWindow : Window
             return;
         }
         this._store.RenameFolder(folder, name);
-        if (this._scope?.Value == folder)
+        // The store refuses a blank name or one another folder has, and then keeps the old name.
+        if (this._scope?.Value == folder && !this._store.Folders.Contains(folder))
         {
             // The scope and stored ScopeValue switch to the trimmed name so the view stays on the
             // renamed folder.

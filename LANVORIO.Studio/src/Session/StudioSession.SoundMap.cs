@@ -48,14 +48,15 @@ internal sealed partial class StudioSession
         // Edits applied within a sector (its spots): the game's own way of
         // recording a sound turned off or moved.
         ImmutableDictionary<string, PlacementEdit> modified = Document.Project.Changes.Modified;
-        // A spot is heard only if it has a non-empty event, is in range, and is not deleted by a
-        // project edit under its object id.
+        // A spot is heard only if it has a non-empty event, is not deleted by a project edit under
+        // its object id, and is in range where that edit moved it.
         foreach (SectorSnapshot sector in Document.ResidentSectors.Values)
             foreach (SourcePlacement p in sector.Placements)
                 if (p.Element is { Kind: ElementKind.Sound, SoundEvent: { Length: > 0 } @event }
-                    && Vector3.DistanceSquared(p.Transform.Position, around) <= limit
-                    && (!modified.TryGetValue(p.Source.ObjectId, out PlacementEdit? edit) || !edit.Deleted))
-                    yield return (p.Source.ObjectId, p.Element.SoundEvent, p.Transform.Position, p.Element.Radius);
+                    && (!modified.TryGetValue(p.Source.ObjectId, out PlacementEdit? edit) || !edit.Deleted)
+                    && (edit?.Transform ?? p.Transform).Position is var at
+                    && Vector3.DistanceSquared(at, around) <= limit)
+                    yield return (p.Source.ObjectId, p.Element.SoundEvent, at, p.Element.Radius);
         // Authored elements are checked only for kind, event and range.
         foreach (AuthoredElement element in Elements.Values)
             if (element.Properties is { Kind: ElementKind.Sound, SoundEvent: { Length: > 0 } @event }
